@@ -1,0 +1,24 @@
+using CyleNia.MiscSupport;
+using CyleNia.BridaNo.Charting.OrderEntry;
+using CyleNia.BridaNo.QuickListManagement.Rows.AlertsV2.Trigger;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using CyleNia.EldeLioData;
+
+namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+{
+	/// <summary>
+	/// One execution marker. It can group several executions, so Accounts and ExecutionIds are
+	/// lists that default to empty rather than null.
+	/// </summary>
+	public class DrawOrderExecutionViewModel
+	{
+		public string Image { get; set; } = string.Empty;
+		public string Symbol { get; set; } = string.Empty;
+		public string Tooltip { get; set; } = string.Empty;
+		public IReadOnlyList<string> Accounts { get; set; } = System.Array.Empty<string>();
+		public IReadOnlyList<string> ExecutionIds { get; set; } = System.Array.Empty<string>();
+		public double AveragePrice { get; set; }
+		public double ExactEntryX { get; set; }
+	}
+}

@@ -1,0 +1,10 @@
+namespace CyleNia.BridaNo.OddsMaker
+{
+    public interface IHoldOddsMakerConfig
+    {
+        /// <summary>
+        /// Receives a memento of the backtest settings rather than the live configuration object.
+        /// </summary>
+        void SetOddsMakerSettings(OddsMakerConfiguration.OddsMakerConfigMemento oddsMakerSettings);
+    }
+}

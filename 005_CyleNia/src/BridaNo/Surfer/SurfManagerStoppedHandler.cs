@@ -1,0 +1,7 @@
+namespace CyleNia.BridaNo.Surfer
+{
+    /// <summary>
+    /// Takes no arguments, so handlers learn only that surfing has ended.
+    /// </summary>
+    public delegate void SurfManagerStoppedHandler();
+}

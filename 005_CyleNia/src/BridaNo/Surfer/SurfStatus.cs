@@ -1,0 +1,12 @@
+namespace CyleNia.BridaNo.Surfer
+{
+    /// <summary>
+    /// What a surfable reports when asked whether it can be surfed right now.
+    /// </summary>
+    public enum SurfStatus
+    {
+        Available,
+        Unavailable,
+        Disabled,
+    }
+}

@@ -1,0 +1,12 @@
+namespace CyleNia.BridaNo.UserNotifications
+{
+    /// <summary>
+    /// Lowercase member names are kept as declared; their text form may be matched elsewhere.
+    /// </summary>
+    public enum UserNotificationStatus
+    {
+        unread,
+        read,
+        deleted
+    }
+}

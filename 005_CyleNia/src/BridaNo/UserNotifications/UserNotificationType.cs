@@ -1,0 +1,12 @@
+namespace CyleNia.BridaNo.UserNotifications
+{
+    /// <summary>
+    /// Kinds of user notice; lowercase names are kept as they stand.
+    /// </summary>
+    public enum UserNotificationType
+    {
+        info,
+        notification,
+        outage
+    }
+}

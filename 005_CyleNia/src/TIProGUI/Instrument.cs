@@ -1,0 +1,7 @@
+namespace CyleNia.TIProGUI
+{
+    /// <summary>
+    /// Receives the instrument whose data has become ready.
+    /// </summary>
+    public delegate void InstrumentDataReadyHandler( Instrument instrument );
+}

@@ -1,0 +1,10 @@
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.Profile;
+
+namespace CyleNia.TIProGUI.SymbolPlus
+{
+    /// <summary>
+    /// Side of the symbol the logo is drawn on.
+    /// </summary>
+    public enum LogoSide { Left, Right }
+}

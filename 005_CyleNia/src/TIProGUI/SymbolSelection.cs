@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using CyleNia.MiscSupport;
+
+namespace CyleNia.TIProGUI
+{
+    /// <summary>
+    /// Parse the user's text box and match the result to a list of symbols.
+    /// 
+    /// Must be created in the Swing UI thread.  This will create Swing components.
+    /// 
+    /// This was moved into the services layer so  that we can reuse the the same code for multiple pieces of client 
+    /// code.
+    /// </summary>
+    public class SymbolSelection
+    {
+        /// <summary>
+        /// Every callback here is empty, so a listener only reacts where it has its own code.
+        /// </summary>
+        public class StateListener
+        {
+            public void beforeChange(SymbolSelection symbolSelection) {}
+            public void onTextBoxValid(SymbolSelection symbolSelection) {}
+            public void onTextBoxInvalid(SymbolSelection symbolSelection) {}
+            public void onStateChange(SymbolSelection symbolSelection) {}
+            public void onListValid(SymbolSelection symbolSelection) {}
+            public void onListInvalid(SymbolSelection symbolSelection) {}
+            public void onSubmit(SymbolSelection symbolSelection) {}
+            public void onUserCancel(SymbolSelection symbolSelection) {}
+        }
+
+        /// <summary>
+        /// Duplicates are allowed, and RemoveStateListener takes out only the first match.
+        /// </summary>
+        private readonly List<StateListener> theStateListeners = new List<StateListener>();
+        public void AddStateListener(StateListener s)
+        {
+            theStateListeners.Add(s);
+        }
+        public void RemoveStateListener(StateListener s)
+        {
+            theStateListeners.Remove(s);
+        }
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using System.Windows.Forms.DataVisualization.Charting;
+using CyleNia.ZenbeLio;
+
+namespace CyleNia.TIProGUI
+{
+    public class TIChartPnPStateModel
+    {               
+        public DateTime? OldestDate { get; set; }
+        public string Symbol { get; set; }
+        public string Position { get; set; }
+        public bool Expanded { get; set; }
+        public bool IsHover { get; set; }
+        public bool IsInitialed { get; set; } // Detrmine if we are receving data
+
+        public bool IsBackFillRequest { get; set; }
+        public double FirstPnPDataPointXValue { get; set; }
+        public ChartTimeframe Timeframe { get; set; } = ChartTimeframe.day1;
+        public PnPChartTimeFrameRange Range { get; internal set; } = PnPChartTimeFrameRange.OneMonthRange;
+        public Charts.TIDataPoint LastDataPoint { get; set; }
+
+        /// <summary>
+        /// Returns true before the first load and whenever the symbol changes, so a new symbol
+        /// always triggers a fresh request. The comparison ignores case, so "aapl" and "AAPL" count
+        /// as the same symbol.
+        /// </summary>
+        public bool ShouldRequestNewPnP(string symbol)
+        {
+            return !IsInitialed || !Symbol.EqualsIgnoreCase(symbol);
+        }
+
+        /// <summary>
+        /// Anything other than day, week or month counts as intraday, so a timeframe added to the
+        /// enum is treated as intraday unless it is added to this list.
+        /// </summary>
+        public bool IsTimeframeIntraday()
+        {
+            return Timeframe != ChartTimeframe.day1 && Timeframe != ChartTimeframe.week1 && Timeframe != ChartTimeframe.month1;
+        }
+
+        /// <summary>
+        /// Returns 0 for day, week and month timeframes and for any timeframe not listed here.
+        /// Callers that divide by the result must check for zero first.
+        /// </summary>
+        public int GetMinutesPerCandle()
+        {
+            if (Timeframe == ChartTimeframe.min1) return 1;
+            else if (Timeframe == ChartTimeframe.min2) return 2;
+            else if (Timeframe == ChartTimeframe.min3) return 3;
+            else if (Timeframe == ChartTimeframe.min5) return 5;
+            else if (Timeframe == ChartTimeframe.min10) return 10;
+            else if (Timeframe == ChartTimeframe.min15) return 15;
+            else if (Timeframe == ChartTimeframe.min30) return 30;
+            else if (Timeframe == ChartTimeframe.min60) return 60;
+            else return 0;
+        }
+
+        /// <summary>
+        /// Every range except five years maps to daily candles, and five years maps to monthly
+        /// candles. A range with no branch here leaves Timeframe unchanged but still updates Range.
+        /// </summary>
+        public void SetTimeFrameFromRange(PnPChartTimeFrameRange range)
+        {
+            if (range == PnPChartTimeFrameRange.OneMonthRange) 
+            {
+                Timeframe = ChartTimeframe.day1;
+            }
+            else if (range == PnPChartTimeFrameRange.SixMonthRange) 
+            {
+                Timeframe = ChartTimeframe.day1;
+            }
+            else if (range == PnPChartTimeFrameRange.YearToDateRange) 
+            {
+                Timeframe = ChartTimeframe.day1;
+            }
+            else if (range == PnPChartTimeFrameRange.OneYearRange) 
+            {
+                Timeframe = ChartTimeframe.day1;
+            }
+            else if (range == PnPChartTimeFrameRange.FiveYearRange) 
+            {
+                Timeframe = ChartTimeframe.month1;
+            }
+
+            Range = range;
+        }
+    }
+
+    public static class SeriesExtensions
+    {
+        /// <summary>
+        /// Returns false for a null series, so it can be called without a null check.
+        /// </summary>
+        public static bool HasPoints(this Series series)
+        {
+            return series != null && series.Points != null && series.Points.Count > 0;
+        }
+        public static bool DoesNotHavePoints(this Series series)
+        {
+            // Relies on HasPoints handling null, so a null series counts as having no points.
+            return !series.HasPoints();
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+using CyleNia.MiscSupport;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.ListManager;
+using CyleNia.ZenbeLio.SharedListener;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.SymbolListEditorV2;
+using static CyleNia.TIProGUI.SymbolListEditorV2.SymbolListBook;
+using CyleNia.TIProGUI.WatchlistV2;
+using TLog = CyleNia.TIProGUI.WatchlistV2.WatchlistLog;
+using TFmt = CyleNia.TIProGUI.WatchlistV2.WatchlistFormat;
+
+namespace CyleNia.ZenbeLio
+{
+}

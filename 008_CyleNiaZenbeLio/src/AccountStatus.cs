@@ -1,0 +1,33 @@
+namespace CyleNia.ZenbeLio
+{
+    /// <summary>
+    /// The login information held offline is either waiting to know whether it is good or not, or it is out of date because someone logged in so someone else had to be logged out, or the information is good.
+    /// </summary>
+    public enum AccountStatus
+    {
+        /// <summary>
+        /// no one is logged in and we are waiting for something
+        /// </summary>
+        Waiting,
+        /// <summary>
+        /// the account information is good
+        /// </summary>
+        Good,
+        /// <summary>
+        /// the account information has expired because we logged into a different account so this program has to sit out for a while
+        /// </summary>
+        AnotherUser,
+        /// <summary>
+        /// this account information is not good because you supplied the wrong account name/email
+        /// </summary>
+        BadUserName,
+        /// <summary>
+        /// this account information is not good because you supplied the wrong password (this name exists)
+        /// </summary>
+        BadPassword,
+        /// <summary>
+        /// the client enters this state if the login request should have worked, but it was rejected because there was a requirement for another payment.
+        /// </summary>
+        RequirePayment
+    }
+}

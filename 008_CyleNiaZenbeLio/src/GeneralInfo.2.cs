@@ -1,0 +1,6 @@
+using CyleNia.ServerConnection;
+using CyleNia.XML;
+
+namespace CyleNia.ZenbeLio
+{
+}
