@@ -14,10 +14,8 @@ using CefSharp.WinForms;
 using CefSharp.WinForms.Host;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.AutoTrade;
-using CyleNia.EldeLioGUI;
-using CyleNia.EldeLioGUI.WelcomeScreen;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI;
 using CyleNia.XML;
 
 namespace EvvoTia

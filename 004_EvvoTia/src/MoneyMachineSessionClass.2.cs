@@ -9,12 +9,11 @@ using Newtonsoft.Json;
 using DalneVia.Clients.MarketData;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.ServerConnection;
-using CyleNia.EldeLioData.TradeWaveClient.Models;
-using CyleNia.EldeLioGUI;
-using CyleNia.EldeLioGUI.RealTimeStockRace;
-using static CyleNia.EldeLioData.TopListRequest;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.TradeWaveClient.Models;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.RealTimeStockRace;
+using static CyleNia.ZenbeLio.TopListRequest;
 
 namespace EvvoTia
 {
@@ -504,7 +503,7 @@ namespace EvvoTia
             }
         }
 
-        void Listener.OnMetaData(CyleNia.EldeLioData.TopListRequest.Token requestToken)
+        void Listener.OnMetaData(CyleNia.ZenbeLio.TopListRequest.Token requestToken)
         {
             if (requestToken == _requestToken)
             {

@@ -4,17 +4,12 @@ using System.Data;
 using System.Xml;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
-using CyleNia.TIPro;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.TopList;
-using CyleNia.TIProExtensions;
 using CyleNia.TIProGUI;
-using CyleNia.ServerConnectionClient;
 using CyleNia.TIProGUI.LimitAlerts;
 using System.Linq;
 using EvvoTia;
 using CyleNia.Logging;
-using CyleNia.TIProGUI.Tutoring;
 using DalneVia.Clients.MarketData;
 
 namespace EvvoTia

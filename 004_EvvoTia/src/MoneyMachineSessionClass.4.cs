@@ -7,10 +7,6 @@ using DalneVia.Clients.MarketData;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
-using DalneVia.Json;
-using DalneVia.Monitor;
-using Time_Conversion;
-using CyleNia.TIProExtensions;
 
 
 

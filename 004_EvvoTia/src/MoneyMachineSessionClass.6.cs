@@ -1,18 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using TIProExtensions;
-using TIProExtensions.Windows;
 using DalneVia.Clients.MarketData;
-using DalneVia.Clients.Trading;
 using System.Linq;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.TopListRequest;
+using static CyleNia.ZenbeLio.TopListRequest;
 using CyleNia.ZenbeLio.TradeWaveClient.Models;
 using CyleNia.TIProGUI;
-using CyleNia.TIProGUI.RaceCommon;
 
 namespace EvvoTia
 {

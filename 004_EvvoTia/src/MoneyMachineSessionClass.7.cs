@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioGUI;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
 

@@ -1,21 +1,17 @@
 using System;
 using System.Windows.Forms;
-using CyleNia.EldeLioGUI;
-using CyleNia.EldeLioData;
+using CyleNia.TIProGUI;
+using CyleNia.ZenbeLio;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.EldeLioGUI.Interfaces;
-using CyleNia.EldeLioGUI.IconMenus;
-using CyleNia.EldeLioGUI.IconMenus.Interfaces;
+using CyleNia.ZenbeLio.Interfaces;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Xml;
-using CyleNia.EldeLioExtensions;
+using CyleNia.Extensions;
 using CyleNia.Extensions;
 using WeifenLuo.WinFormsUI.Docking;
-using CyleNia.EldeLioData.Containers;
 using Newtonsoft.Json;
-using static CyleNia.EldeLioGUI.BindingListWithRemoving<EvvoTia.TradingStrategy>;
+using static CyleNia.TIProGUI.BindingListWithRemoving<EvvoTia.TradingStrategy>;
 
 namespace EvvoTia
 {

@@ -1,6 +1,5 @@
 using CefSharp;
 using Informacija;
-using ProfitCaster;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,17 +14,14 @@ using UserControl = System.Windows.Forms.UserControl;
 using Newtonsoft.Json;
 using DalneVia;
 using CyleNia;
-using CyleNia.ClientClient;
 using CyleNia.Extensions;
 using CyleNia.MiscSupport;
-using CyleNia.Strategy;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioExtensions;
-using CyleNia.EldeLioGUI;
-using CyleNia.EldeLioGUI.Properties;
-using CyleNia.EldeLioGUI.RealTimeStockRace;
-using CyleNia.EldeLioGUI.Signals;
-using static CyleNia.EldeLioData.TopListRequest;
+using CyleNia.ZenbeLio;
+using CyleNia.Extensions;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.Properties;
+using CyleNia.TIProGUI.RealTimeStockRace;
+using static CyleNia.ZenbeLio.TopListRequest;
 using static CyleNia.XmlGen;
 
 namespace EvvoTia
@@ -515,7 +511,7 @@ namespace EvvoTia
         private List<IAcceptSymbolLinking> GetOrderEntryControls()
         {
             List<IAcceptSymbolLinking> OrderEntryControls = new List<IAcceptSymbolLinking>();
-            List<TITabPageWithSingleControl> titabs = GuiEnvironment.GetAll(this, typeof(CyleNia.EldeLioGUI.TITabPageWithSingleControl)).OfType<TITabPageWithSingleControl>().ToList();
+            List<TITabPageWithSingleControl> titabs = GuiEnvironment.GetAll(this, typeof(CyleNia.TIProGUI.TITabPageWithSingleControl)).OfType<TITabPageWithSingleControl>().ToList();
             foreach (TITabPageWithSingleControl titab in titabs)
             {
                 PositionsGrid orderEntry = titab.TheControl as PositionsGrid;
@@ -557,7 +553,7 @@ namespace EvvoTia
         private List<IAcceptSymbolLinking> GetOrderEntryControls2()
         {
             List<IAcceptSymbolLinking> OrderEntryControls = new List<IAcceptSymbolLinking>();
-            List<TITabPageWithSingleControl> titabs = GuiEnvironment.GetAll(this, typeof(CyleNia.EldeLioGUI.TITabPageWithSingleControl)).OfType<TITabPageWithSingleControl>().ToList();
+            List<TITabPageWithSingleControl> titabs = GuiEnvironment.GetAll(this, typeof(CyleNia.TIProGUI.TITabPageWithSingleControl)).OfType<TITabPageWithSingleControl>().ToList();
             foreach (TITabPageWithSingleControl titab in titabs)
             {
                 PositionsGrid orderEntry = titab.TheControl as PositionsGrid;
@@ -596,7 +592,7 @@ namespace EvvoTia
         public List<UserControl> GetOrderEntryUserControls()
         {
             List<UserControl> OrderEntryControls = new List<UserControl>();
-            List<TITabPageWithSingleControl> titabs = GuiEnvironment.GetAll(this, typeof(CyleNia.EldeLioGUI.TITabPageWithSingleControl)).OfType<TITabPageWithSingleControl>().ToList();
+            List<TITabPageWithSingleControl> titabs = GuiEnvironment.GetAll(this, typeof(CyleNia.TIProGUI.TITabPageWithSingleControl)).OfType<TITabPageWithSingleControl>().ToList();
             foreach (TITabPageWithSingleControl titab in titabs)
             {
                 PositionsGrid orderEntry = titab.TheControl as PositionsGrid;
@@ -629,7 +625,7 @@ namespace EvvoTia
         public List<UserControl> GetPositionsGridUserControls()
         {
             List<UserControl> PositionsGridControls = new List<UserControl>();
-            List<TITabPageWithSingleControl> titabs = GuiEnvironment.GetAll(this, typeof(CyleNia.EldeLioGUI.TITabPageWithSingleControl)).OfType<TITabPageWithSingleControl>().ToList();
+            List<TITabPageWithSingleControl> titabs = GuiEnvironment.GetAll(this, typeof(CyleNia.TIProGUI.TITabPageWithSingleControl)).OfType<TITabPageWithSingleControl>().ToList();
             foreach (TITabPageWithSingleControl titab in titabs)
             {
                 PositionsGrid positionsGrid = titab.TheControl as PositionsGrid;

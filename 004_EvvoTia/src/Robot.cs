@@ -14,14 +14,9 @@ using LumenWorks.Framework.IO.Csv;
 using Newtonsoft.Json;
 using CyleNia.Extensions;
 using CyleNia.MiscSupport;
-using CyleNia.ServerConnection.TalkWithServer;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Exceptions;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.TIProGUI;
-using CyleNia.TIProGUI.Menus;
-using CyleNia.TIProGUI.SymbolLinking;
-using CyleNia.TIProWebAPI;
 using CyleNia.XML;
 using WeifenLuo.WinFormsUI.Docking;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Xml;
-using CyleNia.EldeLioData.AutoTrade;
 using CyleNia.XML;
 
 namespace EvvoTia
@@ -13,7 +12,7 @@ namespace EvvoTia
     {
         private Control _control;
         private BrokerManagerWidget _widgetType;
-        private CyleNia.EldeLioData.Interfaces.IConnectionMaster _connectionMaster;
+        private CyleNia.ZenbeLio.Interfaces.IConnectionMaster _connectionMaster;
 
         public Control TheControl
         {
@@ -33,7 +32,7 @@ namespace EvvoTia
                 _widgetType = value;
             }
         }
-        public TabPageWithSingleControl(BrokerManagerWidget widgetType, Control control, CyleNia.EldeLioData.Interfaces.IConnectionMaster connectionMaster)
+        public TabPageWithSingleControl(BrokerManagerWidget widgetType, Control control, CyleNia.ZenbeLio.Interfaces.IConnectionMaster connectionMaster)
         {
             _widgetType = widgetType;
             _connectionMaster = connectionMaster;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CyleNia.DataDecoder;
 
 
 namespace CyleNia.ZenbeLio

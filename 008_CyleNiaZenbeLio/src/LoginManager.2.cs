@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using CyleNia.DataDecoder;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
 

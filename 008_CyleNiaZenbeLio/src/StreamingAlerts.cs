@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Xml;
-using CyleNia.DataDecoder;
 
 namespace CyleNia.ZenbeLio
 {

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using CyleNia.XML;
-using CyleNia.Configuration;
 using CyleNia.ZenbeLio.Configuration;
 using System.Linq;
 using System.Text;
-using CyleNia.MiscSwing;
 using CyleNia.ServerConnection;
 
 namespace CyleNia.ZenbeLio

@@ -1,10 +1,10 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.Charting;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.Charting;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class AVWAPSetting
     {

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// form to enter new theme name

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Raises BeforeRemove while the item is still at index, so handlers can read it before it is

@@ -10,12 +10,12 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using CyleNia;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 using CyleNia.XML;
-using CyleNia.BridaNo;
-using static CyleNia.BridaNo.GuiEnvironment;
+using CyleNia.TIProGUI;
+using static CyleNia.TIProGUI.GuiEnvironment;
 
-namespace CyleNia.BridaNo {
+namespace CyleNia.TIProGUI {
     /// <summary>
     /// Owns the process-wide CEF lifecycle: startup, browser creation, deferred disposal and
     /// shutdown. All state is static, so InitializeChromium runs once before any browser is

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Dialog that lets the user pick a new ticker. On OK the caller reads the chosen ticker from

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Holds chart drawings in memory, keyed by ticker. Each entry keeps the timeframe it was drawn

@@ -1,7 +1,7 @@
 using CefSharp;
 using CefSharp.WinForms;
 
-namespace CyleNia.BridaNo {
+namespace CyleNia.TIProGUI {
     /// <summary>
     /// Browser control that ignores zero-sized resizes.
     /// </summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public static class ChartEnvironment
     {

@@ -23,16 +23,14 @@ using System.Windows.Forms.DataVisualization.Charting;
 using CefSharp;
 using CefSharp.WinForms;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.Charting;
-using CyleNia.BridaNo.Charting.Controls;
-using CyleNia.BridaNo.Charting.JavaScriptBridge;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Models;
-using CyleNia.BridaNo.Properties;
-using CyleNia.DalneVia.Clients.MarketData;
-using CyleNia.DalneVia.Models;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.Charting;
+using CyleNia.TIProGUI.Charting.Controls;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
+using CyleNia.TIProGUI.Properties;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /**
      * @class Charts
@@ -781,16 +779,16 @@ namespace CyleNia.BridaNo
         {
         }
 
-        private CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.PopperMenuButton GetClockToolbarButton()
+        private CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.PopperMenuButton GetClockToolbarButton()
         {
-            var clockMenuParent = new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.PopperMenuButton(GetClockMenuSubmenu())
+            var clockMenuParent = new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.PopperMenuButton(GetClockMenuSubmenu())
             {
                 DarkImage = Resources.chart_toolbar_dark_clock,
                 LightImage = Resources.chart_toolbar_light_clock,
                 ToolTipText = "Set a Timeframe"
             };
 
-            clockMenuParent.PopedContainer = new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.ExpandableDropMenu(
+            clockMenuParent.PopedContainer = new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.ExpandableDropMenu(
                 clockMenuParent.SubMenuButtons,
                 chart1.BackColor
             );
@@ -798,21 +796,21 @@ namespace CyleNia.BridaNo
             return clockMenuParent;
         }
 
-        private List<CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton> GetClockMenuSubmenu()
+        private List<CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton> GetClockMenuSubmenu()
         {
-            var subMenuButtons = new List<CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton>
+            var subMenuButtons = new List<CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton>
             {
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "1m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_1m); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "2m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_2m); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "3m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_3m); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "5m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_5m); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "10m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_10m); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "15m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_15m); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "30m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_30m); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "60m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_60m); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Day", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_D); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Week", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_W); }) },
-                new CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Month", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_M); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "1m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_1m); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "2m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_2m); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "3m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_3m); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "5m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_5m); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "10m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_10m); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "15m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_15m); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "30m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_30m); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "60m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_60m); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Day", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_D); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Week", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_W); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Month", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_M); }) },
             };
             return subMenuButtons;
         }

@@ -8,25 +8,12 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml.Serialization;
-using CyleNia.Charting;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.Charting;
-using CyleNia.BridaNo.Charting.AIChartUI;
-using CyleNia.BridaNo.Charting.JavaScriptBridge;
-using CyleNia.BridaNo.MainPanelComponent;
-using CyleNia.BridaNo.MiscUI;
-using CyleNia.BridaNo.ResourceManagment;
-using CyleNia.BridaNo.Theme;
-using CyleNia.BridaNo.UiModel;
-using CyleNia.BridaNo.Utility;
-using CyleNia.BridaNo.Utility.ChartHelpers;
-using CyleNia.BridaNo.Utility.Colors;
-using CyleNia.BridaNo.Utility.UI.Mapper;
-using CyleNia.BridaNo.Utility.ZXingUI;
-using CyleNia.EldeLioSpeechManager;
-using CyleNia.EldeLioSpeechManager.Model;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.Charting;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge;
+using CyleNia.TIProSpeechManager;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont, IAccountStatusChanged, TopListRequest.Listener, IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
     {

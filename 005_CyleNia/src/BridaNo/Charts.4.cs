@@ -8,22 +8,15 @@ using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.MiscSupport;
-using CyleNia.MiscSupport.Pattern_Matching;
 using CyleNia.XML;
 using CyleNia.ServerConnection;
-using CyleNia.ZenbeLio.SymbolDetailsCacheManager;
-using CyleNia.ServerConnection.UserFilters;
-using CyleNia.BridaNo.Charting;
-using CyleNia.ZenbeLio.DataSets;
-using CyleNia.ZenbeLio.Accounts.TradesData;
-using CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.JSFunctions;
-using CyleNia.ZenbeLio.ListManager;
-using CyleNia.BridaNo.Surfer;
-using CyleNia.ZenbeLio.Accounts.HistoricalFillsData;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Models;
+using CyleNia.TIProGUI.Charting;
+using CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar;
+using static CyleNia.ZenbeLio.ListManager;
+using CyleNia.TIProGUI.Surfer;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont, IAccountStatusChanged, TopListRequest.Listener, IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
     {

@@ -7,9 +7,9 @@ using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.Charting;
+using CyleNia.TIProGUI.Charting;
 
-namespace CyleNia.BridaNo {
+namespace CyleNia.TIProGUI {
 
     public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont, IAccountStatusChanged, TopListRequest.Listener, IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel {
         /// <summary>
@@ -297,7 +297,7 @@ namespace CyleNia.BridaNo {
             AddHorizontalLineAnnotation(_lastContextMenuLocationY, DEFAULT_ANNOTATION_COLOR, true, "", _userAnnotationTag);
         }
 
-        private void AddHorizontalLineAnnotation(double y, Color color, bool cache = true, string id = "", string type = "user", int lineWidth = 2, ChartDashStyle lineDashStyle = ChartDashStyle.Solid, bool allowMoving = true, string toolTip = "", CyleNia.BridaNo.LimitAlerts.LimitAlert limitAlert = null) {
+        private void AddHorizontalLineAnnotation(double y, Color color, bool cache = true, string id = "", string type = "user", int lineWidth = 2, ChartDashStyle lineDashStyle = ChartDashStyle.Solid, bool allowMoving = true, string toolTip = "", CyleNia.TIProGUI.LimitAlerts.LimitAlert limitAlert = null) {
             try {
                 bool foundAnnotationInChart = false;
                 TIHorizontalLineAnnotation hLine = new TIHorizontalLineAnnotation();

@@ -13,10 +13,10 @@ using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.Charting;
-using CyleNia.BridaNo.Charting.JavaScriptBridge;
+using CyleNia.TIProGUI.Charting;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 
-namespace CyleNia.BridaNo {
+namespace CyleNia.TIProGUI {
     public partial class Charts :
         Form,
         IAcceptSymbolLinking,
@@ -386,7 +386,7 @@ namespace CyleNia.BridaNo {
             }
         }
 
-        private CyleNia.BridaNo.Charting.Controls.ChartMenuToolBar.ChartMenuToolBar _MenuToolBar { get; set; }
+        private CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.ChartMenuToolBar _MenuToolBar { get; set; }
 
         public bool PrimitiveMode { get; set; }
 

@@ -7,25 +7,18 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using CSharpAPI.TypeSupport;
 using LumenWorks.Framework.IO.Csv;
-using CyleNia.Cache;
-using CyleNia.ClientOnly.PrimitiveMode.Charting;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
-using CyleNia.ZenbeLio.Utils;
-using CyleNia.BridaNo.Charting;
-using CyleNia.BridaNo.Charting.JavaScriptBridge;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Models;
-using CyleNia.BridaNo.Charting.Utilities;
-using CyleNia.BridaNo.Charting.Utilities.PatternDetection;
-using CyleNia.BridaNo.Helpers;
-using CyleNia.BridaNo.Properties;
+using CyleNia.TIProGUI.Charting;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
+using CyleNia.TIProGUI.Properties;
 using CyleNia.XML;
 using CyleNia.ZenbeLio;
 using WebApi=DalneVia.ApiTiWebClient.ApiTiWebClient;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class Charts
     {

@@ -9,22 +9,14 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml;
-using CyleNia.ClientResources;
-using CyleNia.JsonHelpers;
 using CyleNia.MiscSupport;
-using CyleNia.PIProSupport;
-using CyleNia.TIMiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.Charting.Controls.ComparisonSymbol;
-using CyleNia.BridaNo.Charting.Controls.Model;
-using CyleNia.BridaNo.Charting.Pnp.Models;
-using CyleNia.BridaNo.ColorMenu;
+using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
 using CyleNia.XML;
-using TIChart.FrontEnd;
 
 using WeifenLuo.WinFormsUI.Docking;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Window to display one chart.

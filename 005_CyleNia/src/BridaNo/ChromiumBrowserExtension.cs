@@ -1,9 +1,9 @@
 using CefSharp.WinForms;
 using System;
 using System.Windows.Forms;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo {
+namespace CyleNia.TIProGUI {
     public static class ChromiumBrowserExtension {
 
         public static bool IsValidWebBrowser(this ChromiumWebBrowser webBrowser) {

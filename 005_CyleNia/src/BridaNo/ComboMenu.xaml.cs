@@ -4,13 +4,13 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Controls;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Configuration;
-using CyleNia.EldeLioData.Interfaces;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Configuration;
+using CyleNia.ZenbeLio.Interfaces;
 using MenuItem = System.Windows.Controls.MenuItem;
 using System.Linq;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Interaction logic for ComboMenu.xaml

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class ConfigWindow : Form
     {
@@ -93,7 +93,7 @@ namespace CyleNia.BridaNo
             this.btnShowColumn = new System.Windows.Forms.Button();
             this.btnFind = new System.Windows.Forms.Button();
             this.btnHelp = new System.Windows.Forms.Button();
-            this.txtSearchTerms = new CyleNia.BridaNo.DelayTextBox();
+            this.txtSearchTerms = new CyleNia.TIProGUI.DelayTextBox();
             this.lstSearchResults = new System.Windows.Forms.ListBox();
             this.cboSearchCategory = new System.Windows.Forms.ComboBox();
             this.tableLayoutPanel1 = new System.Windows.Forms.TableLayoutPanel();
@@ -230,7 +230,7 @@ namespace CyleNia.BridaNo
             // 
             this.btnGPTHelp.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
             this.btnGPTHelp.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F);
-            this.btnGPTHelp.Image = global::CyleNia.BridaNo.Properties.Resources.GPT_icon_small;
+            this.btnGPTHelp.Image = global::CyleNia.TIProGUI.Properties.Resources.GPT_icon_small;
             this.btnGPTHelp.ImageAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.btnGPTHelp.Location = new System.Drawing.Point(236, 442);
             this.btnGPTHelp.Margin = new System.Windows.Forms.Padding(4);

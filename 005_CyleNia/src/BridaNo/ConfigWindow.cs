@@ -6,16 +6,16 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Configuration;
-using CyleNia.EldeLioData.Interfaces;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Configuration;
+using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
-using static CyleNia.EldeLioData.Configuration.SymbolList;
+using static CyleNia.ZenbeLio.Configuration.SymbolList;
 using static CyleNia.XML.XmlHelper;
-using static CyleNia.BridaNo.GuiEnvironment;  // Use no prefix when we used to write that it was a GuiEnvironment field.
+using static CyleNia.TIProGUI.GuiEnvironment;  // Use no prefix when we used to write that it was a GuiEnvironment field.
 using Newtonsoft.Json;
 
-namespace CyleNia.BridaNo {
+namespace CyleNia.TIProGUI {
   /// <summary>
   /// This is the user control that contains the entire configuration
   /// window. This also provides the parsing functions for loading configurations.
@@ -173,7 +173,7 @@ namespace CyleNia.BridaNo {
     /// True if they clicked New instead of Show Me and if they watch all symbols.
     /// In that case we should enable OK right away.
     /// </param>
-    public ConfigWindow(ConfigurationType configurationType, IConnectionMaster connectionMaster, String config, bool columnChooserMode = false, bool fromScratch = false, bool dontShowColumns = false, IList<IDisplayColumn> extraColumns = null, String useCaseName = null, bool notAWindow = false, List<MultiStrategy.DataWatcher> multiStrategies = null, bool isSingleStock = false, bool usingOddsMaker = false, double? setMinFilter = null, double? setMaxFilter = null, List<CyleNia.EldeLioData.ColumnInfo> allCustomColumns = null, List<CyleNia.EldeLioData.ColumnInfo> allVisibleCustomColumns = null, int columnCount = 1) {
+    public ConfigWindow(ConfigurationType configurationType, IConnectionMaster connectionMaster, String config, bool columnChooserMode = false, bool fromScratch = false, bool dontShowColumns = false, IList<IDisplayColumn> extraColumns = null, String useCaseName = null, bool notAWindow = false, List<MultiStrategy.DataWatcher> multiStrategies = null, bool isSingleStock = false, bool usingOddsMaker = false, double? setMinFilter = null, double? setMaxFilter = null, List<CyleNia.ZenbeLio.ColumnInfo> allCustomColumns = null, List<CyleNia.ZenbeLio.ColumnInfo> allVisibleCustomColumns = null, int columnCount = 1) {
       StartPosition = FormStartPosition.CenterParent;
 
       // Everything above the null check must stay before it: with no connection master the window

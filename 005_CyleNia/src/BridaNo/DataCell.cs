@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using CyleNia.ZenbeLio;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class DataCell : DataGridViewTextBoxCell, IProvidesAlignment
     {
@@ -1960,7 +1960,7 @@ namespace CyleNia.BridaNo
         }
 
         // Copied from Table_Control.
-        public static Column GetColumn(ColumnInfo columnInfo, TIProData.Interfaces.IConnectionMaster connectionMaster, Control threadControl, DataGridViewCell cellTemplate = null, bool isFrozen = false, Graphics graphics = null, Font font = null, SymbolPlusLayoutType symbolPlusLayoutType = SymbolPlusLayoutType.Off)
+        public static Column GetColumn(ColumnInfo columnInfo, CyleNia.ZenbeLio.Interfaces.IConnectionMaster connectionMaster, Control threadControl, DataGridViewCell cellTemplate = null, bool isFrozen = false, Graphics graphics = null, Font font = null, SymbolPlusLayoutType symbolPlusLayoutType = SymbolPlusLayoutType.Off)
         {
             if (cellTemplate is null)
             {

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class DataGridViewHelper
     {

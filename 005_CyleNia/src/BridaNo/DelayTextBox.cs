@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Timers;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// TextBox that holds back TextChanged from typing until no key has been pressed for Delay

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class EMACloudSettings
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public static class ExtensionMethods
     {

@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     [Serializable]
     public class ExternalLink
@@ -97,7 +97,7 @@ namespace CyleNia.BridaNo
     {
         public RawSymbolInfo() { }
 
-        public RawSymbolInfo(string symbol, string exchange, MiscSupport.RowData rowData, string linkChannel, string dockWindowID)
+        public RawSymbolInfo(string symbol, string exchange, CyleNia.MiscSupport.RowData rowData, string linkChannel, string dockWindowID)
         {
             Symbol = symbol;
             Exchange = exchange;
@@ -118,7 +118,7 @@ namespace CyleNia.BridaNo
             set;
         }
 
-        public MiscSupport.RowData RowData
+        public CyleNia.MiscSupport.RowData RowData
         {
             get;
             set;

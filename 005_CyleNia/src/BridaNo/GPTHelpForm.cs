@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class GPTHelpForm : Form
     {

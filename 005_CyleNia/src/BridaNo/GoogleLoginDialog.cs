@@ -5,7 +5,7 @@ using CefSharp;
 using CefSharp.WinForms;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class GoogleLoginDialog : Form
     {

@@ -1,4 +1,3 @@
-using GoogleAuthentication;
 using Microsoft.IdentityModel.Tokens;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,7 @@ using System.Windows.Forms;
 using System.IdentityModel.Tokens.Jwt;
 using System.Web.Script.Serialization;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Signs in through Google only when no refresh token is saved, then takes the user's names and

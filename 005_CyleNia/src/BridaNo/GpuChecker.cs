@@ -2,7 +2,7 @@ using System;
 using System.Management;
 using CyleNia;
 
-namespace CyleNia.BridaNo {
+namespace CyleNia.TIProGUI {
     /// <summary>
     /// Detection uses WMI video controller names only.
     /// </summary>

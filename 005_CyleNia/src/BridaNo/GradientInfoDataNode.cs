@@ -4,7 +4,7 @@ using CyleNia.XML;
 using System.Xml;
 using System.Drawing;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     [XmlSerializerInit("*")]
     public class GradientInfoDataNode : DataNode

@@ -6,7 +6,7 @@ using System.Xml;
 using CyleNia.XML;
 using CyleNia;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Holds a scan window's alert grouping and sort choices. By default it keeps the newest

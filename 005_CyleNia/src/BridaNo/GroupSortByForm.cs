@@ -7,7 +7,7 @@ using CyleNia.XML;
 using CyleNia.ZenbeLio;
 using System.Xml;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class GroupSortByForm : Form, ICultureListener
     {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     [XmlSerializerInit]
     public class GuiDataNode : DataNode

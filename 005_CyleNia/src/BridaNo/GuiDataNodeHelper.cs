@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public static class GuiDataNodeHelper
     {

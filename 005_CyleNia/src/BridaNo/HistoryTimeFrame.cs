@@ -1,14 +1,14 @@
-using CyleNia.EldeLioData.Interfaces;
+using CyleNia.ZenbeLio.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Windows.Forms;
 using System.Xml;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class HistoryTimeFrame : Form, ICultureListener
     {
@@ -27,7 +27,7 @@ namespace CyleNia.BridaNo
         DateTime _endDateTime;
         DateTime _today;
 
-        private CyleNia.EldeLioData.Interfaces.IConnectionMaster _connectionMaster;
+        private CyleNia.ZenbeLio.Interfaces.IConnectionMaster _connectionMaster;
 
         private ToolTip _okTip;
 

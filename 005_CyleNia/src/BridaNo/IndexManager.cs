@@ -4,7 +4,7 @@ using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo 
+namespace CyleNia.TIProGUI 
 {
     //Singleton class to control index subscription and distribution
     public sealed class IndexManager

@@ -8,10 +8,10 @@ using CefSharp.WinForms;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.EnhancedSingleStockWindow;
-using CyleNia.BridaNo.RealTimeStockRace;
+using CyleNia.TIProGUI.EnhancedSingleStockWindow;
+using CyleNia.TIProGUI.RealTimeStockRace;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Object exposed to JavaScript running in an embedded Chromium browser.

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     partial class LoadFromCloud
     {
@@ -48,8 +48,8 @@ namespace CyleNia.BridaNo
             this.label2 = new System.Windows.Forms.Label();
             this.importFileTextBox = new System.Windows.Forms.TextBox();
             this.cboFileType = new System.Windows.Forms.ComboBox();
-            this.txtSearch = new CyleNia.BridaNo.WatermarkTextBox();
-            this.listView1 = new CyleNia.BridaNo.ListViewWithColumnArrow();
+            this.txtSearch = new CyleNia.TIProGUI.WatermarkTextBox();
+            this.listView1 = new CyleNia.TIProGUI.ListViewWithColumnArrow();
             this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
             this.columnHeader2 = new System.Windows.Forms.ColumnHeader();
             this.columnHeader3 = new System.Windows.Forms.ColumnHeader();

@@ -9,7 +9,7 @@ using CyleNia.ZenbeLio.Interfaces;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class LoadFromCloud : Form
     {

@@ -12,7 +12,7 @@ using System.Windows.Forms;
 using DalneVia;
 using CyleNia.ZenbeLio.Interfaces;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class MainDockForm : Form, ISnapToGrid
     {
@@ -762,7 +762,7 @@ namespace CyleNia.BridaNo
         private void SaveToCloud()
         {
             // The shared static ConnectionMaster must be assigned before this command is used.
-            CyleNia.BridaNo.SaveToCloud.DoIt(_connectionMaster.SendManager, this, false);
+            CyleNia.TIProGUI.SaveToCloud.DoIt(_connectionMaster.SendManager, this, false);
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     partial class MultiStrategy
     {
@@ -74,7 +74,7 @@ namespace CyleNia.BridaNo
             this.lblWelcome = new System.Windows.Forms.Label();
             this.streamingStrategyTimer = new System.Windows.Forms.Timer(this.components);
             this.formSnapper1 = new Informacija.FormSnapper(this.components);
-            this.pnlMarketing = new CyleNia.BridaNo.CustomPanel();
+            this.pnlMarketing = new CyleNia.TIProGUI.CustomPanel();
             this.lblGoBack = new System.Windows.Forms.LinkLabel();
             this.linkLabel = new System.Windows.Forms.LinkLabel();
             this.lblMessage = new System.Windows.Forms.Label();

@@ -9,15 +9,14 @@ using System.Web;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Xml;
-using TI.ExternalCache;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.OddsMaker;
+using CyleNia.TIProGUI.OddsMaker;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class MultiStrategy : Form, ISaveLayout, ICultureListener, IFont, IGrid, IRowSelect, IDemoMode,
                                               IChildable, IContextMenuStrip, ISnapToGrid,
@@ -2890,7 +2889,7 @@ namespace CyleNia.BridaNo
             DataWatcher chosenStrategy = getSpecificStrategy(sender);
             GuiEnvironment.RecordUseCase("MultiStrat.RightClick.Strategies.Oddsmaker", _sendManager);
             chosenStrategy._alert = new AlertForm(_connectionMaster, chosenStrategy.Config);
-            chosenStrategy._odds = new CyleNia.BridaNo.OddsMaker.OddsMakerConfigWindow(chosenStrategy.Config, _connectionMaster, chosenStrategy.Name, chosenStrategy, chosenStrategy._userOddsSettings);
+            chosenStrategy._odds = new CyleNia.TIProGUI.OddsMaker.OddsMakerConfigWindow(chosenStrategy.Config, _connectionMaster, chosenStrategy.Name, chosenStrategy, chosenStrategy._userOddsSettings);
             // The dialog is placed 50 px from the main window. If that would leave the working
             // area, it goes 50 px into this window's screen instead.
             if (GuiEnvironment.openRelativeToMainWindow)

@@ -1,8 +1,8 @@
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     using System;
     using System.Windows.Forms;
-    using CyleNia.EldeLioData;
+    using CyleNia.ZenbeLio;
 
     public partial class NumericTextBox : UserControl
     {

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     partial class SettingsControl
     {

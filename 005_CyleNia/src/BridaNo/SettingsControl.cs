@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class SettingsControl : UserControl
     {  

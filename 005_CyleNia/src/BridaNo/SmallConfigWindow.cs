@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using ServerCommunication;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
@@ -11,7 +10,7 @@ using MiscSupport;
 using System.Drawing;
 
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Wizard for picking a base strategy. Tabs run Loading, Select Base, Customize, Name. Strategy

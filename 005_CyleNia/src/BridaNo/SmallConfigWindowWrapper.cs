@@ -5,7 +5,7 @@ using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
 
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Opens the small wizard, or the traditional window when the request needs options the wizard

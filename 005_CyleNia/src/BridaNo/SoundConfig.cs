@@ -1,11 +1,11 @@
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     using System;
     using System.Collections.Generic;
     using System.Linq;
     using System.Windows.Forms;
-    using CyleNia.BridaNo;
-    using CyleNia.EldeLioSpeechManager;
+    using CyleNia.TIProGUI;
+    using CyleNia.TIProSpeechManager;
     using CyleNia.XML;
 
     /// <summary>
@@ -16,11 +16,11 @@ namespace CyleNia.BridaNo
         /// <summary>
         /// This is the caller's object, and the controls change it as the user edits.
         /// </summary>
-        private CyleNia.BridaNo.Actions _currentSettings;
+        private CyleNia.TIProGUI.Actions _currentSettings;
         /// <summary>
         /// Copy of the settings as they were on entry. It is used only by Cancel.
         /// </summary>
-        private CyleNia.BridaNo.Actions _restoreSettings;
+        private CyleNia.TIProGUI.Actions _restoreSettings;
         private System.ComponentModel.IContainer components = null;
         private System.Windows.Forms.Button btnOK;
         private System.Windows.Forms.Button btnCancel;
@@ -72,7 +72,7 @@ namespace CyleNia.BridaNo
         /// object will be altered as the user manipulates the controls on this form.
         /// If the user clicks Cancel then the original settings are copied back.
         /// </param>
-        public SoundConfig(CyleNia.BridaNo.Actions actions)
+        public SoundConfig(CyleNia.TIProGUI.Actions actions)
         {
             this._currentSettings = actions;
             // Snapshot taken before the constructor or CultureChanged can force SoundType to Beep,
@@ -374,7 +374,7 @@ namespace CyleNia.BridaNo
 
         private void comboBoxVoiceGender_SelectedIndexChanged(object sender, EventArgs e)
         {
-            _currentSettings.VoiceGender = (CyleNia.EldeLioSpeechManager.VoiceGender)Enum.Parse(typeof(CyleNia.EldeLioSpeechManager.VoiceGender), comboBoxVoiceGender.SelectedItem.ToString());
+            _currentSettings.VoiceGender = (CyleNia.TIProSpeechManager.VoiceGender)Enum.Parse(typeof(CyleNia.TIProSpeechManager.VoiceGender), comboBoxVoiceGender.SelectedItem.ToString());
         }
 
         /// <summary>

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using CyleNia.BridaNo.OptionsV2;
+using CyleNia.TIProGUI.OptionsV2;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>Decides where the start-up splash paints, from the saved main window.</summary>
     public static class SplashPlacement

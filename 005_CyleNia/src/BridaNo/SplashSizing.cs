@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Worked out apart from the form, so they can be tested: the splash is laid out in design

@@ -6,7 +6,7 @@ using CyleNia.ZenbeLio;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class StandardColumnPicker : Form
     {

@@ -7,11 +7,11 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.OptionsV2;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.OptionsV2;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
 #region Reveal
 

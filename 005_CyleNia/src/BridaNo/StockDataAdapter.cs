@@ -2,9 +2,9 @@ using System;
 using System.Text;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Keeps one live data subscription for a control and hands each fresh row to the callback on

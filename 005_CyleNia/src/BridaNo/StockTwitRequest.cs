@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Class to manage sending a message to Stocktwits

@@ -6,7 +6,7 @@ using CefSharp;
 using CefSharp.WinForms;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// A form that allows an user to authorize his stocktwits profile

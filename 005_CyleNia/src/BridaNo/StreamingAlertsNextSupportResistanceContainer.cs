@@ -6,12 +6,12 @@ using System.Text;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.BridaNo.Charting.JavaScriptBridge;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Models;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Collects next support and resistance lines per symbol from three sources: live alerts, alert
@@ -59,17 +59,17 @@ namespace CyleNia.BridaNo
                 PopulateResistanceLine(symbol, data);
             };
 
-            _nextResistanceHistory.HistoryData += delegate (List<RowData> data, CyleNia.EldeLioData.History sender)
+            _nextResistanceHistory.HistoryData += delegate (List<RowData> data, CyleNia.ZenbeLio.History sender)
             {
                 PopulateResistanceLine(symbol, data);
             };
 
-            _nextSupport.StreamingAlertsData += delegate (List<RowData> data, CyleNia.EldeLioData.StreamingAlerts sender)
+            _nextSupport.StreamingAlertsData += delegate (List<RowData> data, CyleNia.ZenbeLio.StreamingAlerts sender)
             {
                 PopulateSupportLine(symbol, data);
             };
 
-            _nextSupportHistory.HistoryData += delegate (List<RowData> data, CyleNia.EldeLioData.History sender)
+            _nextSupportHistory.HistoryData += delegate (List<RowData> data, CyleNia.ZenbeLio.History sender)
             {
                 PopulateSupportLine(symbol, data);
             };

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using System;
 using System.Reflection;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class StyledNumericUpDown : NumericUpDown
     {

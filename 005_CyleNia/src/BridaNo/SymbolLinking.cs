@@ -4,7 +4,7 @@ using WeifenLuo.WinFormsUI.Docking;
 using System.Windows.Forms;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {   
     /// <summary>
     /// Holds the chosen symbol list name for one owner window and stores it under SYMBOL_LINKING /

@@ -3,10 +3,10 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.Surfer;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.Surfer;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class SymbolLinkingChannelsForm : Form
     {

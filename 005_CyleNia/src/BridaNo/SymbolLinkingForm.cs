@@ -4,11 +4,11 @@ using System.Xml;
 using System.Drawing;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
-using CyleNia.BridaNo;
+using CyleNia.TIProGUI;
 using System.Linq;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class SymbolLinkingForm : Form, ICultureListener
     {

@@ -6,15 +6,13 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Management;
 using CyleNia.MiscSupport;
-using CSharpAPI;
-using CyleNia.BridaNo.Surfer;
+using CyleNia.TIProGUI.Surfer;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Net;
 using System.Linq;
-using CyleNia.BridaNo.Utils;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     #region Symbol Lookup Base Class
     public class SymbolLookupB : UserControl

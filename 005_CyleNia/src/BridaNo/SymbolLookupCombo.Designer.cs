@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     partial class SymbolLookupCombo
     {
@@ -64,4 +64,4 @@ namespace CyleNia.BridaNo
 
         private System.Windows.Forms.ComboBox cboSymbol;
     } // class
-} // CyleNia.BridaNo
+} // CyleNia.TIProGUI

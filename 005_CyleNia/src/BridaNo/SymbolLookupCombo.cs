@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class SymbolLookupCombo : SymbolLookupB
     {
@@ -253,4 +253,4 @@ namespace CyleNia.BridaNo
             base.lstSymbolLookup_KeyPress( sender, e );
         } // lstSymbolLookup_KeyPress
     } // class
-} // CyleNia.BridaNo
+} // CyleNia.TIProGUI

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     partial class SymbolLookupTextBox
     {
@@ -64,4 +64,4 @@ namespace CyleNia.BridaNo
 
         private System.Windows.Forms.TextBox txtSymbol;
     } // class
-} // CyleNia.BridaNo
+} // CyleNia.TIProGUI

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public partial class SymbolLookupTextBox : SymbolLookupB
     {
@@ -330,4 +330,4 @@ namespace CyleNia.BridaNo
         public event EventHandler OnKeyup;
         public event EventHandler OnLostFocusOrEsc;
     } // class
-} // CyleNia.BridaNo
+} // CyleNia.TIProGUI

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Rewrites a symbol using the first regex rule of a named group that matches the

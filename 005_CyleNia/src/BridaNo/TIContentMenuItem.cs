@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// A menu item that raises OnClick with the internal code it was built with.

@@ -1,7 +1,7 @@
 using System;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class TIContentSortMenuItem : TIContentMenuItem
     {

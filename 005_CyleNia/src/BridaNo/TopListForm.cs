@@ -1,4 +1,3 @@
-using AquaTester;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,18 +7,14 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Forms;
-using CyleNia.INIcapsulate;
 using CyleNia.MiscSupport;
-using CyleNia.ProviderDefined;
-using CyleNia.SymbolMapping;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.ZenbeLio.ListFilter;
-using CyleNia.ZenbeLio.TopListRequest;
-using CyleNia.BridaNo.Surfer;
+using static CyleNia.ZenbeLio.TopListRequest;
+using CyleNia.TIProGUI.Surfer;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo {
+namespace CyleNia.TIProGUI {
     public partial class TopListForm : Form, ISaveLayout, ICultureListener, IFont, IGrid, IRowSelect, IDemoMode, ICanConfigure, IChildable, IContextMenuStrip, ISnapToGrid, ISupportLimitedMode, IAccountStatusChanged, TopListRequest.Listener, Surfable, ICanRefreshNow, IHaveGrids, ISymbolLinkingChannel, IHandlesStrategies, ITreemapSource {
 
         private ContextMenuStrip BuildColumnContextMenu(ColumnInfo columnInfo) {

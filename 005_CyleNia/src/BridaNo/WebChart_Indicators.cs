@@ -10,16 +10,16 @@ using Newtonsoft.Json.Linq;
 using System.Web;
 
 using CyleNia.MiscSupport;
-using Charts;
+using static CyleNia.TIProGUI.Charts;
 using System.Collections.Concurrent;
-using CyleNia.BridaNo.Charting.JavaScriptBridge;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Models;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 using System.Management;
 using Facebook;
 using System.Security.Cryptography;
 using System.Net.Http;
 using System.Security.Principal;
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class EmaCloudIndicator
     {

@@ -8,7 +8,7 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio.Configuration;
 using System.Drawing;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     public class WhyNoMatch
     {

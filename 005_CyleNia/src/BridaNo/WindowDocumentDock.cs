@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Dock content that hosts a child form or control as a document.
@@ -95,7 +95,7 @@ namespace CyleNia.BridaNo
         protected override string GetPersistString()
         {
             // Persist string is type, ID and Name separated by commas, for example
-            // "CyleNia.BridaNo.WindowDocumentDock,abc,WindowDocumentDock"; an ID containing a
+            // "CyleNia.TIProGUI.WindowDocumentDock,abc,WindowDocumentDock"; an ID containing a
             // comma would shift the fields.
             return GetType().ToString() + "," + _id + "," + Name;
         }

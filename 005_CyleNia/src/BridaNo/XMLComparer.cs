@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace CyleNia.BridaNo
+namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Compares XML documents while ignoring the order of child nodes.

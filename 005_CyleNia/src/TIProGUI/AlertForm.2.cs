@@ -7,14 +7,10 @@ using System.Windows.Forms;
 using CyleNia.TIProGUI.OddsMaker;
 using System.Text;
 using CyleNia.XML;
-using CyleNia.Diagnostics;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.SymbolColoring;
 using System.Xml;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.TIProAppSupport;
-using CyleNia.Tracking;
 
 namespace CyleNia.TIProGUI
 {

@@ -6,15 +6,10 @@ using CyleNia.MiscSupport;
 using CyleNia.XML;
 using Facebook;
 using System.Diagnostics;
-using CyleNia.Auto;
 using CyleNia.ZenbeLio;
-using DockSample.Customization;
 using CyleNia.TIProGUI.OddsMaker;
-using CyleNia.ZenbeLio.OddsMaker;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.ZenbeLio.SchemaUtilities;
 using CyleNia.ServerConnection;
-using CyleNia.ZenbeLio.StrategyIPC;
 using System.Drawing;
 
 namespace CyleNia.TIProGUI
@@ -95,7 +90,7 @@ namespace CyleNia.TIProGUI
                     {
                         dataRow.setRecent(true);
                         //Begin consolidating to be read by TTS.
-                        _notInRepeatList.Add(TIProData.CommonAlertFields.GetSymbol(dataRow, ""));
+                        _notInRepeatList.Add(CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(dataRow, ""));
                         // The spoken text is built per row from the global template, or the
                         // default when the global template is empty, with DESCRIPTION, PRICE,
                         // SYMBOL and WINDOW_NAME filled in.
@@ -134,7 +129,7 @@ namespace CyleNia.TIProGUI
                             // removed do not affect which symbols are acted on.
                             if (_boundList[i].isRecent())
                             {
-                                deletedSymbols.Add(TIProData.CommonAlertFields.GetSymbol(_boundList[i], ""));
+                                deletedSymbols.Add(CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(_boundList[i], ""));
                             }
                             _boundList.RemoveAt(i);
                         }
@@ -259,7 +254,7 @@ namespace CyleNia.TIProGUI
                     //Add data
                     if (!_inNoRepeatMode)
                     {
-                        _notInRepeatList.Add(TIProData.CommonAlertFields.GetSymbol(rowData, ""));
+                        _notInRepeatList.Add(CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(rowData, ""));
                         _notInRepeatListText.Add(_actions.GetTextToSpeak(GetAlertTemplate(), GetSubstitutionRules(rowData)));
                     }
                     _boundList.Insert(0, rowData);
@@ -271,7 +266,7 @@ namespace CyleNia.TIProGUI
 
                 // With the symbolplus format the symbol column width depends on its content, so
                 // the layout is applied again after the new rows are added.
-                if (TIProData.GlobalDataSettings.GetDataGridColumnSetting(FORM_TYPE, "D_Symbol").Format == "symbolplus")
+                if (CyleNia.ZenbeLio.GlobalDataSettings.GetDataGridColumnSetting(FORM_TYPE, "D_Symbol").Format == "symbolplus")
                 {
                     //Get AutoSize To RecalculateWidth
                     DataGridViewHelper.SetSymbolPlusLayout(dataGridView1, this._symbolPlusLayout);
@@ -346,9 +341,9 @@ namespace CyleNia.TIProGUI
         {
 
             //Get symbol.
-            string symbol = TIProData.CommonAlertFields.GetSymbol(rowData, "");
+            string symbol = CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(rowData, "");
             // Callers must have checked isRowDataGood first; .Value throws if the row has no time.
-            DateTime time = TIProData.CommonAlertFields.GetTime(rowData).Value;
+            DateTime time = CyleNia.ZenbeLio.CommonAlertFields.GetTime(rowData).Value;
 
             //Comparing time of alert with oldTime+rpeatInterval in table. 
             if (!_symbolDelayTable.ContainsKey(symbol)) //Symbol not in table, add it

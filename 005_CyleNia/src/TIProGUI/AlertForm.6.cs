@@ -12,12 +12,10 @@ using System.Windows;
 using CyleNia.TIProSpeechManager;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Strategies;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
 using CyleNia.TIProGUI.OddsMaker;
 using System.Windows.Controls;
-using CyleNia.Licensing;
 
 namespace CyleNia.TIProGUI
 {

@@ -9,7 +9,7 @@ using System.Xml.Serialization;
 using System.Globalization;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.TopListRequest;
+using static CyleNia.ZenbeLio.TopListRequest;
 
 
 namespace CyleNia.TIProGUI

@@ -9,22 +9,10 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using CyleNia.ComponentModel;
-using CyleNia.DragUtilities;
 using CyleNia.MiscSupport;
-using CyleNia.Security;
-using CyleNia.SecurityGUI;
-using CyleNia.TIGUI;
-using CyleNia.TIGUI.SCCEvents;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Fundamental;
-using CyleNia.ZenbeLio.SystemData;
 using CyleNia.TIProGUI;
-using CyleNia.TIProGUI.PopUps;
-using CyleNia.TIProGUI.Prefs;
 using CyleNia.TIProSpeechManager;
-using CyleNia.TimeZoneChanges;
-using CyleNia.Tools;
 using CyleNia.XML;
 
 #endregion

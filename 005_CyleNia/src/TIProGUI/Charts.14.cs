@@ -10,15 +10,12 @@ using System.Linq;
 using System.Web;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using TI_Speech_Mgr;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.TIProGUI;
-using CyleNia.TIProGUI.AccountNotifications;
 using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
-using CyleNia.TIProGUI.EasyModeTab;
 
 namespace CyleNia.TIProGUI
 {

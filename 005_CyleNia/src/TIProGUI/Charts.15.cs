@@ -12,25 +12,13 @@ using System.Web;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Windows.Forms.Integration;
-using TIMiscSupport;
-using TIProGUI.Charting.Controls.PerGaps;
 using TIProSpeechManager;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProGUI.Charting.Controls;
-using CyleNia.TIProGUI.Charting.Controls.AnnotationControls;
-using CyleNia.TIProGUI.Charting.Controls.AnnotationPanels;
 using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
-using CyleNia.TIProGUI.Charting.Controls.FundamentalsControls;
-using CyleNia.TIProGUI.Charting.Controls.IndicatorControls;
-using CyleNia.TIProGUI.Charting.Controls.PerGaps;
-using CyleNia.TIProGUI.Charting.Controls.ProfilerControls;
-using CyleNia.TIProGUI.Controls;
-using CyleNia.TIProGUI.M10;
-using CyleNia.TIProGUI.M9;
-using CyleNia.TIProGUI.Utilities;
 
 namespace CyleNia.TIProGUI
 {

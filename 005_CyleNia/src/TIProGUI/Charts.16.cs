@@ -34,7 +34,7 @@ namespace CyleNia.TIProGUI {
                 string[] headers = csvReader.GetFieldHeaders();
 
                 while (csvReader.ReadNextRecord()) {
-                    MiscSupport.RowData rowData = new MiscSupport.RowData();
+                    CyleNia.MiscSupport.RowData rowData = new CyleNia.MiscSupport.RowData();
                     for (int i = 0; i < headers.Length; i++) {
                         rowData.Data.Add(headers[i], csvReader[headers[i]]);
                     }
@@ -54,7 +54,7 @@ namespace CyleNia.TIProGUI {
         /// Every field except END must be present. END falls back to NaN, so a missing END still
         /// gives a point, with NaN as its end time.
         /// </summary>
-        private TIDataPoint MakeTIDataPointForChartComparison(MiscSupport.RowData rowData, string symbol) {
+        private TIDataPoint MakeTIDataPointForChartComparison(CyleNia.MiscSupport.RowData rowData, string symbol) {
             double? start = rowData.GetAsDouble("START", double.NaN);
             double? end = rowData.GetAsDouble("END", double.NaN);
             double? open = rowData.GetAsDouble("OPEN", double.NaN);

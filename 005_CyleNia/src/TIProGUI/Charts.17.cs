@@ -1,22 +1,14 @@
 using CefSharp;
 using Newtonsoft.Json.Linq;
-using SnapComponent;
-using SnapComponent.BlitzChart;
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
-using TIMiscSupport;
 using TIProGUI;
-using TIProGUI.Charting.Browser;
 using TIProSpeechManager;
 using CyleNia.ServerConnection;
-using CyleNia.TiSockets;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.TiSockets;
-using CyleNia.DalneVia;
-using CyleNia.DalneVia;
 using CyleNia.XML;
 
 namespace CyleNia.TIProGUI

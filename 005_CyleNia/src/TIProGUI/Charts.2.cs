@@ -7,27 +7,11 @@ using System.Drawing.Imaging;
 using WeifenLuo.WinFormsUI.Docking;
 using CyleNia.ZenbeLio;
 using CyleNia.MiscSupport;
-using CyleNia.ZenbeLio.IndicatorParameters;
 using CyleNia.TIProGUI.Charting;
-using CyleNia.TIProGUI.Helpers;
-using CyleNia.TIProGUI.Colors;
-using CyleNia.TIProGUI.LookAndFeel;
 using ChartThreading = System.Windows.Forms.DataVisualization.Charting.Chart;
 using System.Linq.Expressions;
-using CyleNia.TIProGUI.Charting.ChartPanels;
-using CyleNia.TIProGUI.Charting.Analytics;
-using CyleNia.TIProGUI.Charting.Customizations;
-using CyleNia.TIProGUI.Charting.Imaging;
-using CyleNia.TIProGUI.Charting.Indicators;
-using CyleNia.TIProGUI.Charting.Properties;
-using CyleNia.TIProGUI.Charting.SQLizer;
-using CyleNia.TIProGUI.Charting.Theming;
-using CyleNia.TIProGUI.Charting.VersionControl;
-using CyleNia.TIController_TradingAutomation;
 using TimeZoneConverter;
 using System.Timers;
-using CyleNia.TIProGUI.Main.Symbols;
-using CyleNia.TIProGUI.Tools;
 using static CyleNia.TIProGUI.Charts;
 using CefSharp.WinForms;
 using CefSharp;
@@ -38,7 +22,6 @@ using CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 using HtmlAgilityPack;
-using Logging.net;
 
 
 namespace CyleNia.TIProGUI

@@ -1,10 +1,8 @@
 using CefSharp;
 using CefSharp.WinForms;
-using HoldOutCountdown;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Win32;
 using NAudio.Wave;
-using SnapComponent.SnapMenu;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -18,26 +16,13 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using ThreeLineBreakChart;
-using TIPro.Plugin.CompanyModel.Vendor;
-using TIProGUI.Annotations;
-using TIProGUI.ChartRendering;
 using TIProGUI.Charting.JavaScriptBridge;
 using TIProGUI.Charting.JavaScriptBridge.Models;
-using TIProGUI.Explains;
-using TIProGUI.Explanations;
 using TIProGUI.LimitAlerts;
-using TIProGUI.PriceLevels;
-using TIProGUI.SlsComponents;
-using DalneViaLibrary.Models;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Schema;
 using CyleNia.TIProGUI;
-using CyleNia.TIProGUI.API;
-using CyleNia.TIProGUI.FloatingTile;
-using CyleNia.TIProGUI.Tracks;
 using WeifenLuo.WinFormsUI.Docking;
 
 namespace CyleNia.TIProGUI {

@@ -20,7 +20,7 @@ using Serialization = System.Runtime.Serialization;
 using TextBox = System.Windows.Forms.TextBox;
 namespace CyleNia.TIProGUI
 {
-    public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont, IAccountStatusChanged, TIProData.TopListRequest.Listener, IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
+    public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont, IAccountStatusChanged, CyleNia.ZenbeLio.TopListRequest.Listener, IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
     {
         #region link management
         private void SetLinkChannel(String linkChannel)
@@ -207,12 +207,12 @@ namespace CyleNia.TIProGUI
 
         private bool HasAiTrade(string symbol) =>
             GuiEnvironment.CurrentAiTrades.ToList()
-                .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == symbol).Count() > 0;
+                .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == symbol).Count() > 0;
 
         private RowData GetCurrentAiTrade(string symbol)
         {
             var aiTradesForSymbol = GuiEnvironment.CurrentAiTrades.ToList()
-                .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == symbol);
+                .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == symbol);
 
             if (aiTradesForSymbol.Count() > 0)
             {
@@ -356,7 +356,7 @@ namespace CyleNia.TIProGUI
                     if (NeedsToDrawTradeData())
                     {
                         var currentOrders = GuiEnvironment.CurrentOrders
-                            .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == _symbol)
+                            .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == _symbol)
                             .ToList();
                         DrawOrders(currentOrders);
                         // Remembers whether markers are on the browser chart, so the else branch
@@ -398,11 +398,11 @@ namespace CyleNia.TIProGUI
                     if (NeedsToDrawTradeData())
                     {
                         var currentExecutions = GuiEnvironment.CurrentExecutions
-                            .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == _symbol)
+                            .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == _symbol)
                             .ToList();
 
                         var currentOrders = GuiEnvironment.CurrentOrders
-                            .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == _symbol)
+                            .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == _symbol)
                             .ToList();
 
                         // Executions are sent only when there are some. Orders are always sent,
@@ -438,10 +438,10 @@ namespace CyleNia.TIProGUI
                 try
                 {
                     var currentExecutions = GuiEnvironment.CurrentExecutions
-                        .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == _symbol)
+                        .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == _symbol)
                         .ToList();
                     var currentOrders = GuiEnvironment.CurrentOrders
-                        .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == _symbol)
+                        .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == _symbol)
                         .ToList();
 
                     UpdateCurrentPositionBrowserChart();
@@ -504,11 +504,11 @@ namespace CyleNia.TIProGUI
                         // another thread cannot alter the sequence while it is being enumerated
                         // here.
                         var currentExecutions = GuiEnvironment.CurrentExecutions.ToList()
-                            .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == _symbol)
+                            .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == _symbol)
                             .ToList();
 
                         var currentOrders = GuiEnvironment.CurrentOrders.ToList()
-                            .Where(x => TIProData.CommonAlertFields.GetSymbol(x, "") == _symbol)
+                            .Where(x => CyleNia.ZenbeLio.CommonAlertFields.GetSymbol(x, "") == _symbol)
                             .ToList();
 
                         if (currentExecutions.Count > 0)

@@ -20,7 +20,6 @@ using System.Xml.Serialization;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
-using CyleNia.TIProGUI.Legos;
 using CyleNia.TIProSpeechManager;
 using static CyleNia.ZenbeLio.ConfigDataManager;
 using static CyleNia.TIProGUI.ColorUtils;

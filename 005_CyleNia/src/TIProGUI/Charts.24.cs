@@ -1,4 +1,3 @@
-using SnapComponent.Drawing;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,21 +10,11 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.MiscSupport;
-using CyleNia.MiscSupport.Graphics;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
-using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models.DrawingTools.AnchoredText;
-using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models.DrawingTools.Polygon;
-using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models.DrawingTools.Rectangle;
-using CyleNia.TIProGUI.Types;
-using CyleNia.TIProGUI.UI.Charting;
-using CyleNia.TIProGUI.UI.Position;
-using CyleNia.TIProGUI.Views;
-using CyleNia.TIProSpeechManager.XML;
-using CyleNia.DalneVia;
 using CyleNia.XML;
 using windowing = System.Windows.Forms;
 

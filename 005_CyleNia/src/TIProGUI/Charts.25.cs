@@ -7,21 +7,12 @@ using System.Drawing.Drawing2D;
 using System.Management;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using CyleNia.Licensing;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.WinFormsUI;
-using CyleNia.ZenbeLio.TopList;
-using CyleNia.ZenbeLio.CallbackQueue;
-using CyleNia.ZenbeLio.RealTimeConnection;
-using CyleNia.ZenbeLio.Events;
 using CyleNia.TIProGUI.Charting;
 using static CyleNia.ZenbeLio.Events.EndpointEvents;
-using CyleNia.TIProGUI.Charting.DataFeed;
 using static CyleNia.ZenbeLio.TIMessage;
-using CyleNia.ZenbeLio.GUIFields;
 using Facebook;
-using CyleNia.TIProGUI.ChartJS;
 
 namespace CyleNia.TIProGUI
 {

@@ -2,7 +2,6 @@ using CefSharp;
 using CefSharp.WinForms;
 using HtmlAgilityPack;
 using Informacija;
-using Informacija.SnapComponent.VirtualGridSupport;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -21,17 +20,10 @@ using System.Timers;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml;
-using CyleNia.TIMiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Indicator;
-using CyleNia.ZenbeLio.TopListRequest;
+using static CyleNia.ZenbeLio.TopListRequest;
 using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProSpeechManager;
-using CyleNia.TIProUtils;
-using CyleNia.TIProUtils.API;
-using CyleNia.TIProUtils.Extensions;
-using CyleNia.TIProUtils.Models;
-using CyleNia.WebFeeds;
 using Logger = CyleNia.TIMiscSupport.Logger;
 
 namespace CyleNia.TIProGUI

@@ -1,6 +1,3 @@
-using Common.Utils;
-using CSharpAPI.Models.BarData;
-using CSharpAPI.Web.BarData;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

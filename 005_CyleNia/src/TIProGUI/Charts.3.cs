@@ -18,16 +18,11 @@ using Newtonsoft.Json;
 using TimeZoneConverter;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Contents.SplitAndSecDays;
 using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
-using CyleNia.TIProGUI.Charting.Indicator;
-using CyleNia.TIProGUI.Charting.Indicator.Delegates;
-using CyleNia.TIProGUI.Charting.Indicator.Dtos;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Mapper;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
-using CyleNia.TIProGUI.Charting.Model;
 using CyleNia.TIProGUI.LimitAlerts;
 
 namespace CyleNia.TIProGUI

@@ -5,27 +5,13 @@ using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
-using CyleNia.SnapComponents;
 using CyleNia.ZenbeLio;
-using CyleNia.TIProGUI.UDI_Elements;
-using CyleNia.TIPro_Charting;
 using CyleNia.XML;
-using CyleNia.TIProSpeech;
 using static CyleNia.TIProGUI.Charting.Controls.TIPairsControl;
 using static CyleNia.TIProGUI.Charting.Controls.TIJournalControl;
 using Color = System.Drawing.Color;
 using System.Linq;
-using CyleNia.TIProGUI.Chart.Helpers;
 using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
-using CyleNia.TIProGUI.DataMenu;
-using CyleNia.TIProGUI.DataMenu.Helpers;
-using CyleNia.TIProGUI.Chart.Chart.Settings;
-using CyleNia.TIProGUI.Charting.Chart.Report;
-using CyleNia.TIProGUI.Charting.ChartBuilders;
-using CyleNia.TIProGUI.Charting.PnPStateModel;
-using CyleNia.Chart.Model.Request;
-using CyleNia.TIProGUI.Chart.Controls.ContextMenu;
-using CyleNia.TIProGUI.Chart.Controls;
 using static CyleNia.TIProGUI.Chart.Controls.TIChartWithCloseButton;
 
 namespace CyleNia.TIProGUI

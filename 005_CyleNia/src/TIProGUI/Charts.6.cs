@@ -8,11 +8,8 @@ using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.FakePreferences;
-using CyleNia.ZenbeLio.TopListRequest;
-using CyleNia.TIProGUI.Images;
+using static CyleNia.ZenbeLio.TopListRequest;
 using CyleNia.TIProGUI.LimitAlerts;
-using CyleNia.TIProGUI.MessageManagers;
 using CyleNia.XML;
 
 namespace CyleNia.TIProGUI

@@ -12,25 +12,15 @@ using System.Xml;
 using CefSharp;
 using CefSharp.WinForms;
 using Newtonsoft.Json;
-using CyleNia.Charting.JavaScriptBridge.Models;
-using CyleNia.HighStock;
 using CyleNia.MiscSupport;
-using CyleNia.Native.WinUser;
-using CyleNia.Native.Windows.Input;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.Charting;
-using CyleNia.TIProGUI.Charting.Annotations;
 using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Mapper;
-using CyleNia.TIProGUI.ChartSupport;
-using CyleNia.TIProGUI.Controls;
 using CyleNia.TIProSpeechManager;
 using CyleNia.ZenbeLio;
 using CyleNia.XML;
-using CyleNia.TIProGUI.JavaScriptBridge;
-using CyleNia.Properties;
-using CyleNia.TIProGUI.SRLWindow;
 
 namespace CyleNia.TIProGUI
 {

@@ -4,11 +4,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms.DataVisualization.Charting;
-using TIProSpeechSupport;
-using TIProSpeechSupport.SpeechData;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Stocks;
 using CyleNia.TIProGUI.Properties;
 using CyleNia.XML;
 

@@ -10,7 +10,6 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
-using CyleNia.TIProGUI.CustomComponents;
 using CyleNia.TIProGUI.Properties;
 using System.Collections.Concurrent;
 

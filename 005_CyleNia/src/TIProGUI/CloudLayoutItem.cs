@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CyleNia.Diagnostics;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
 using System.Windows.Forms;
@@ -54,7 +53,7 @@ namespace CyleNia.TIProGUI
             // Creation stays empty when CREATION is missing or does not decode. Otherwise it holds
             // display text in the current culture's default date format, which does not sort by
             // time as a string.
-            var dt = MiscSupport.ServerFormats.DecodeServerTime(XmlHelper.Property(source, "CREATION", ""));
+            var dt = CyleNia.MiscSupport.ServerFormats.DecodeServerTime(XmlHelper.Property(source, "CREATION", ""));
             if (!dt.HasValue)
                 Creation = "";
             else

@@ -7,7 +7,6 @@ using System.Xml;
 using System.Linq;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.ZenbeLio.Configuration.Converters;
 using CyleNia.XML;
 using CyleNia.MiscSupport;
 

@@ -7,16 +7,8 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Comparers;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.ZenbeLio.DownloadNetwork;
-using CyleNia.ZenbeLio.Extensions;
-using CyleNia.ZenbeLio.generalImageLoader;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.ZenbeLio.List;
-using CyleNia.ZenbeLio.PanelNamingDataModels;
-using CyleNia.TIProSystem;
-using CyleNia.DalneVia;
 using Keys = System.Windows.Forms.Keys;
 
 namespace CyleNia.TIProGUI

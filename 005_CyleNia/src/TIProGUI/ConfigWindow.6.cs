@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
-using CyleNia.SuggestionBoxControl;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;

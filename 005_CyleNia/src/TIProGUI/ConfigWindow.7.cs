@@ -12,9 +12,7 @@ using System.Xml.Linq;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
-using CyleNia.TIMiscSupport;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.ZenbeLio.DataStructures;
 
 namespace CyleNia.TIProGUI
 {

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using CyleNia.SymbolLstGUI;
 using CyleNia.ZenbeLio.Configuration;
 using System.Xml;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using System.ComponentModel;
-using CyleNia.ZenbeLio.Color;
 
 namespace CyleNia.TIProGUI
 {

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.DataNode;
 
 namespace CyleNia.TIProGUI {
     /// <summary>

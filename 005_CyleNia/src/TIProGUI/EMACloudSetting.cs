@@ -1,5 +1,4 @@
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Portrayals;
 
 namespace CyleNia.TIProGUI
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Xml;
-using AxCyleNiaGenericConnector3Proj1;
 using System.ComponentModel;
 using System.Drawing;
 using CyleNia.XML;
@@ -19,7 +18,7 @@ namespace CyleNia.TIProGUI
         public const string FORM_TYPE = "EXTERNAL_LINKING_WINDOW";
         List<XmlNode> _phrases;
         List<XmlNode> _commonPhrases;
-        readonly TIProData.ConnectionMaster _connectionMaster;
+        readonly CyleNia.ZenbeLio.ConnectionMaster _connectionMaster;
         private bool _cultureAlreadyProcessed;
         /// <summary>
         /// LinkNames holds only the non-default names, sorted. FComboItems is the default name
@@ -62,7 +61,7 @@ namespace CyleNia.TIProGUI
             set { FComboItems = value; }
         }
 
-        public ExternalLinkingForm(TIProData.ConnectionMaster connectionMaster, List<XmlNode> appConfig)
+        public ExternalLinkingForm(CyleNia.ZenbeLio.ConnectionMaster connectionMaster, List<XmlNode> appConfig)
         {
             Links = new ExternalLinkList();
             LinkNames = new List<string>();

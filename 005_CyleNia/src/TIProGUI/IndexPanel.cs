@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using System.Linq;
 using System.Web;
 using CyleNia.ZenbeLio;
-using GuiEnvironment;
+using static CyleNia.TIProGUI.GuiEnvironment;
 
 
 

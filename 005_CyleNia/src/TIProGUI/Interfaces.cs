@@ -8,7 +8,6 @@ using System.Xml;
 using System.IdentityModel.Tokens.Jwt;
 
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.Charts;
 using CyleNia.ZenbeLio;
 
 namespace CyleNia.TIProGUI

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using System.Web;
-using GuiEnvironment;
+using static CyleNia.TIProGUI.GuiEnvironment;
 
 
 using CyleNia.XML;

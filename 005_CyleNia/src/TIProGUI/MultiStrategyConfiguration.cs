@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using CyleNia.TIProGUI.Configuration.CollaborationWindow;
 using CyleNia.XML;
 using CyleNia.ZenbeLio.Configuration;
 using System.Drawing;

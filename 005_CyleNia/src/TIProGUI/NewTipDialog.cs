@@ -3,8 +3,7 @@ using System.Windows;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.ListManager;
-using CyleNia.ZenbeLio.SharedListener;
+using static CyleNia.ZenbeLio.ListManager;
 using CyleNia.TIProGUI.SymbolListEditorV2;
 
 namespace CyleNia.TIProGUI

@@ -1,7 +1,5 @@
 using CefSharp;
 using CefSharp.WinForms;
-using Council;
-using DataCell;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -16,7 +14,6 @@ using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.TIProGUI.SendManager;
 using CyleNia.TIProSpeechManager;
 
 namespace CyleNia.TIProGUI

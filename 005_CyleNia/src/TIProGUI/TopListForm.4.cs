@@ -5,17 +5,9 @@ using System.Linq;
 using System.Security.Authentication;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
-using CyleNia.MiscSupport.DeDup;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.BrowserData;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.ZenbeLio.SystemCore;
-using CyleNia.ZenbeLio.TableMaintenance;
-using CyleNia.ZenbeLio.Util;
-using CyleNia.TIProGUI.ExtIntegration;
-using CyleNia.TIProGUI.ExtIntegration.Messages;
-using CyleNia.TIProGUI.ExtIntegration.Messages.Helpers;
 using CyleNia.TIProGUI.Surfer;
 
 namespace CyleNia.TIProGUI

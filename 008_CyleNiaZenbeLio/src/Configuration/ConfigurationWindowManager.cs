@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Xml;
-using CyleNia.Configuration;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
-using CyleNia.MiscSwing;
 
 namespace CyleNia.ZenbeLio.Configuration
 {

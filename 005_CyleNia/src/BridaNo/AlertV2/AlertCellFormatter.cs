@@ -1,8 +1,8 @@
 using System;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     /// <summary>
     /// Picks the description an alert shows. The server sends two and a row has one.
     /// </summary>

@@ -4,10 +4,10 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
 	/// <summary>
 	/// The coloring ranges for the alert columns, in one place and without

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	/// <summary>
 	/// How the alert table's available width is divided among its columns once every
 	/// column has been asked how wide it would like to be. Pure arithmetic, kept here

@@ -1,7 +1,7 @@
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.SymbolPlus;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	/// <summary>
 	/// The sizes the alert table's columns are drawn at, in one place, each with a
 	/// preferred width and the least width the column may be given.

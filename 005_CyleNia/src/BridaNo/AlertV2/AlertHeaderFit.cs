@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	/// <summary>
 	/// What a heading is shown as so nothing has to be clipped: the full heading, the
 	/// abbreviated one instead, and the text at a smaller size or across more lines.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	/// <summary>
 	/// Every alert a version 2 window has received, newest first.
 	/// </summary>

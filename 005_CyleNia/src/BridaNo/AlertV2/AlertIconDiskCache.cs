@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     /// <summary>
     /// Keeps one picture file and one "no picture" marker per kind and name. The age of each comes

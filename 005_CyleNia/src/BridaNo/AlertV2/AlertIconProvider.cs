@@ -5,10 +5,10 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 using ImageSource = System.Windows.Media.ImageSource;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     /// <summary>
     /// Supplies the small alert icon to show in the Icon cell, asking the existing image cache for
     /// the same alert/filter icons the Classic alert window uses.

@@ -1,7 +1,7 @@
 using System;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.SymbolPlus;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	public static class AlertLineSpacings
 	{
 		/// <summary>

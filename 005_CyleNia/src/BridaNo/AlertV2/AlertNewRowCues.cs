@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
 	// The cue's timing and the place a new row takes.
 	public static class AlertNewRowCues

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
 	/// <summary>
 	/// Rules for the notice bar above the alert table: when it is wanted, when it

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     /// <summary>
     /// The pure decisions behind the Alert Window's past-alert rows.

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     /// <summary>
     /// When an Auto-hide rail is revealed.

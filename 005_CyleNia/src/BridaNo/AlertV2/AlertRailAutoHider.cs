@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     /// <summary>
     /// Auto-hide: the two delays AlertRailAutoHide owes a rail, run on

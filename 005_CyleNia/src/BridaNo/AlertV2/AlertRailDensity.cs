@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     // The icon rail's button sizes: the largest step whose stack fits the available space is
     // chosen, and the smallest step otherwise.

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     /// <summary>
     /// Tucking the rail away when its window is too narrow for it.

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
 	// How the workspace's Alerts column lays itself out: pinned open, pinned
 	// collapsed, or unpinned, where the pointer at the window's right edge

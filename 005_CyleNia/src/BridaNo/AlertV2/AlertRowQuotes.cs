@@ -5,7 +5,7 @@ using DalneVia.Clients.MarketData;
 using DalneVia.Models;
 using MarketClient = DalneVia.Clients.MarketData.MarketDataClient;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
 	// The ticks the feed hands over: the price, the change in dollars and in
 	// percent, and whether a real close exists to change against.
@@ -54,7 +54,7 @@ namespace CyleNia.BridaNo.AlertV2
 			List<string> remove, add;
 			lock (_gate)
 			{
-				CyleNia.BridaNo.WatchlistV2.WatchlistQuoteFeed.Changes(symbols, _subscribed, out remove, out add);
+				CyleNia.TIProGUI.WatchlistV2.WatchlistQuoteFeed.Changes(symbols, _subscribed, out remove, out add);
 				foreach (string symbol in remove)
 				{
 					_subscribed.Remove(symbol);

@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using CyleNia.ZenbeLio.AlertData;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     // Window-model fixup: when an alert's identity repeats, the newest copy
     // updates the row already on screen, moved to its new place in the

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     /// <summary>
     /// The row that keeps what the reader has dragged each alert column to.

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     /// <summary>One mark on the Speed control's slider: the value the setting takes there, and the words it is said as.</summary>
     public sealed class AlertSpeedStop

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Windows.Data;
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     // How a time cell's text shrinks to fit: the full text, the time with its period, or the
     // time alone. The date is always the first part to drop.

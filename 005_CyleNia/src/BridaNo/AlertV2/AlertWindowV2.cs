@@ -5,24 +5,24 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Configuration;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.BridaNo.ModernActions;
-using CyleNia.BridaNo.ModernCollaborate;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.MultiStrategyV2;
-using CyleNia.BridaNo.OddsMaker;
-using CyleNia.BridaNo.OddsMakerClassic;
-using CyleNia.BridaNo.OddsMakerConfiguration;
-using CyleNia.BridaNo.OddsMakerV2;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.PerformanceMonitorV2;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Configuration;
+using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.TIProGUI.ModernActions;
+using CyleNia.TIProGUI.ModernCollaborate;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.MultiStrategyV2;
+using CyleNia.TIProGUI.OddsMaker;
+using CyleNia.TIProGUI.OddsMakerClassic;
+using static CyleNia.TIProGUI.OddsMakerConfiguration;
+using CyleNia.TIProGUI.OddsMakerV2;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.PerformanceMonitorV2;
+using CyleNia.TIProGUI.SymbolPlus;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     public sealed class AlertWindowV2 : DockableWindowV2, IHoldOddsMakerConfig, IHoldAlertStrategy,
         IGrid, IWindowTheme, ISaveClassicLayout, ICanRefreshNow, IPerformanceCounted
@@ -266,7 +266,7 @@ namespace CyleNia.BridaNo.AlertV2
             // last one announced. This stops the Odds Maker from reloading on every restart of the
             // same strategy.
             if (_announcedConfig != null &&
-                CyleNia.BridaNo.OddsMakerV2.OmAlertWindowLink.Same(_announcedConfig, _config))
+                CyleNia.TIProGUI.OddsMakerV2.OmAlertWindowLink.Same(_announcedConfig, _config))
                 return;
             _announcedConfig = _config;
             AlertStrategyChanged?.Invoke();

@@ -10,10 +10,10 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
 using Newtonsoft.Json.Linq;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.IdeaSurfV2;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.IdeaSurfV2;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.AlertV2;
+namespace CyleNia.TIProGUI.AlertV2;
 
 /// <summary>
 /// The alert window's list of ideas, shown as a grid, a treemap, a scatter

@@ -7,10 +7,10 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.SymbolPlus;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     public partial class AlertWindowV2View : System.Windows.Controls.UserControl
     {

@@ -7,10 +7,10 @@ using System.Windows.Controls.Primitives;
 using System.Xml;
 using System.Windows.Media;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.SymbolPlus;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     public partial class AlertWindowV2View : UserControl {
         /// <summary>Scores the bar by another column; null only closes the menu.</summary>
         /// <param name="column">The column to score by.</param>
@@ -32,15 +32,15 @@ namespace CyleNia.BridaNo.AlertV2 {
             double value;
             // The two values are compared by their shown text, so typing a number that displays
             // the same as the current threshold changes nothing and raises no event.
-            if (CyleNia.BridaNo.TopListV2.ScoreCylinder.TryParseThreshold(text, out value)
-                && CyleNia.BridaNo.TopListV2.ScoreCylinder.ThresholdText(value) != CyleNia.BridaNo.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold)) {
+            if (CyleNia.TIProGUI.TopListV2.ScoreCylinder.TryParseThreshold(text, out value)
+                && CyleNia.TIProGUI.TopListV2.ScoreCylinder.ThresholdText(value) != CyleNia.TIProGUI.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold)) {
                 _score.Threshold = value;
                 RefreshScoreBar();
                 ScoreBarChanged?.Invoke();
             }
             // This runs whether or not the text was taken, so unreadable input is put back to the
             // current threshold and accepted input is shown in its standard form.
-            boxScoreThreshold.Text = CyleNia.BridaNo.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
+            boxScoreThreshold.Text = CyleNia.TIProGUI.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
         }
 
         public bool ScorePickOpen {
@@ -50,8 +50,8 @@ namespace CyleNia.BridaNo.AlertV2 {
             get { return scorePickPopup.Placement; }
         }
 
-        private void MoveScoreBar(CyleNia.BridaNo.TopListV2.ScoreCylinderEdge edge) {
-            Border host = edge == CyleNia.BridaNo.TopListV2.ScoreCylinderEdge.Top ? scoreTopHost : scoreBottomHost;
+        private void MoveScoreBar(CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge edge) {
+            Border host = edge == CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge.Top ? scoreTopHost : scoreBottomHost;
             // An element can have only one parent, so the bar is taken out of its old host before
             // it goes into the new one. Otherwise WPF throws.
             if (scoreBar.Parent != host) {
@@ -60,7 +60,7 @@ namespace CyleNia.BridaNo.AlertV2 {
                     oldHost.Child = null;
                 host.Child = scoreBar;
             }
-            bool top = edge == CyleNia.BridaNo.TopListV2.ScoreCylinderEdge.Top;
+            bool top = edge == CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge.Top;
             // The divider line is on whichever side faces the grid. The menu opens away from the
             // edge, 2 px clear of the bar.
             scoreBar.BorderThickness = top ? new Thickness(0, 0, 0, 1) : new Thickness(0, 1, 0, 0);
@@ -70,7 +70,7 @@ namespace CyleNia.BridaNo.AlertV2 {
         }
         private void UpdateScoreRail() {
             string description = ScoreBarShown
-                ? "Showing at the " + (_score.Edge == CyleNia.BridaNo.TopListV2.ScoreCylinderEdge.Top ? "top" : "bottom") + ". Click to hide it"
+                ? "Showing at the " + (_score.Edge == CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge.Top ? "top" : "bottom") + ". Click to hide it"
                 : _score.Shown ? "On. It shows over the grid. Click to hide it" : "Show how much of the list is above a threshold in one column";
             AwRail.SetDescription(btnRailScore, description);
             btnRailScore.SetResourceReference(Control.ForegroundProperty, _score.Shown ? "AccentBrush" : "TextMutedBrush");
@@ -88,7 +88,7 @@ namespace CyleNia.BridaNo.AlertV2 {
                 // Any failure while reading the config, including a missing node, gives 0 in place
                 // of an exception.
                 XmlNode colors = GuiEnvironment.XmlConfig?.Node("FILTER_DEFAULT_COLORS")?.FirstOrDefault();
-                return CyleNia.BridaNo.TopListV2.ScoreCylinder.DefaultThreshold(CyleNia.BridaNo.TopListV2.ScoreCylinder.BreaksOf(colors, column.InternalCode));
+                return CyleNia.TIProGUI.TopListV2.ScoreCylinder.DefaultThreshold(CyleNia.TIProGUI.TopListV2.ScoreCylinder.BreaksOf(colors, column.InternalCode));
             } catch (Exception) {
                 return 0;
             }
@@ -102,12 +102,12 @@ namespace CyleNia.BridaNo.AlertV2 {
                 LightScoredHeading();
                 return;
             }
-            ColumnInfo column = CyleNia.BridaNo.TopListV2.ScoreCylinder.Choose(_columns, _score.Column);
+            ColumnInfo column = CyleNia.TIProGUI.TopListV2.ScoreCylinder.Choose(_columns, _score.Column);
             _scoreColumn = column;
             // With no column to score, the count is emptied so both shares are zero and the
             // tooltips are cleared. The bar stays up and shows the message.
             if (column == null) {
-                _scoreCount = new CyleNia.BridaNo.TopListV2.ScoreCylinderCount();
+                _scoreCount = new CyleNia.TIProGUI.TopListV2.ScoreCylinderCount();
                 _scoreNameFull = "No column to score";
                 txtScoreThreshold.Text = "";
                 ShowScoreShares();
@@ -118,13 +118,13 @@ namespace CyleNia.BridaNo.AlertV2 {
             }
             // The threshold is stored here, and the menu box and Escape later restore this value.
             _scoreThreshold = ScoreThresholdFor(column);
-            _scoreCount = CyleNia.BridaNo.TopListV2.ScoreCylinder.Count(_rows, column, _scoreThreshold);
+            _scoreCount = CyleNia.TIProGUI.TopListV2.ScoreCylinder.Count(_rows, column, _scoreThreshold);
             string name = HeaderTip(column);
             _scoreNameFull = name;
-            txtScoreThreshold.Text = "threshold " + CyleNia.BridaNo.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
+            txtScoreThreshold.Text = "threshold " + CyleNia.TIProGUI.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
             ShowScoreShares();
-            scoreBar.ToolTip = CyleNia.BridaNo.TopListV2.ScoreCylinder.Tip(name, _scoreCount, _scoreThreshold);
-            scoreTrack.ToolTip = CyleNia.BridaNo.TopListV2.ScoreCylinder.TrackTip(name, _scoreCount, _scoreThreshold);
+            scoreBar.ToolTip = CyleNia.TIProGUI.TopListV2.ScoreCylinder.Tip(name, _scoreCount, _scoreThreshold);
+            scoreTrack.ToolTip = CyleNia.TIProGUI.TopListV2.ScoreCylinder.TrackTip(name, _scoreCount, _scoreThreshold);
             LightScoredHeading();
         }
 
@@ -132,7 +132,7 @@ namespace CyleNia.BridaNo.AlertV2 {
         private void ShowScoreShares() {
             scoreAboveCol.Width = new GridLength(_scoreCount.Above, GridUnitType.Star);
             scoreBelowCol.Width = new GridLength(_scoreCount.Below, GridUnitType.Star);
-            txtScoreSummary.Text = CyleNia.BridaNo.TopListV2.ScoreCylinder.Summary(_scoreCount);
+            txtScoreSummary.Text = CyleNia.TIProGUI.TopListV2.ScoreCylinder.Summary(_scoreCount);
             FitScoreBar();
             FitScorePercents();
         }
@@ -146,8 +146,8 @@ namespace CyleNia.BridaNo.AlertV2 {
         private void FitScorePercents() {
             if (scoreBar == null || !ScoreBarShown)
                 return;
-            ShowScoreShare(txtScoreAbovePct, scoreAboveFill, CyleNia.BridaNo.TopListV2.ScoreCylinder.PercentText(_scoreCount, true), "GainBrush");
-            ShowScoreShare(txtScoreBelowPct, scoreBelowFill, CyleNia.BridaNo.TopListV2.ScoreCylinder.PercentText(_scoreCount, false), "LossBrush");
+            ShowScoreShare(txtScoreAbovePct, scoreAboveFill, CyleNia.TIProGUI.TopListV2.ScoreCylinder.PercentText(_scoreCount, true), "GainBrush");
+            ShowScoreShare(txtScoreBelowPct, scoreBelowFill, CyleNia.TIProGUI.TopListV2.ScoreCylinder.PercentText(_scoreCount, false), "LossBrush");
         }
 
         private void ShowScoreShare(TextBlock label, Border fill, string text, string fillBrush) {
@@ -155,7 +155,7 @@ namespace CyleNia.BridaNo.AlertV2 {
             Brush ink = Brushes.White;
             SolidColorBrush color = TryFindResource(fillBrush) as SolidColorBrush;
             if (color != null)
-                ink = CyleNia.BridaNo.SymbolPlus.PlusInk.Contrast(Colors.White, color.Color) >= CyleNia.BridaNo.SymbolPlus.PlusInk.Contrast(Colors.Black, color.Color) ? Brushes.White : Brushes.Black;
+                ink = CyleNia.TIProGUI.SymbolPlus.PlusInk.Contrast(Colors.White, color.Color) >= CyleNia.TIProGUI.SymbolPlus.PlusInk.Contrast(Colors.Black, color.Color) ? Brushes.White : Brushes.Black;
             label.Foreground = ink;
             label.Visibility = Visibility.Visible;
             // Measuring happens while the label is Visible, since a Collapsed element measures to
@@ -193,25 +193,25 @@ namespace CyleNia.BridaNo.AlertV2 {
             txtScoreThreshold.Measure(unbounded);
             txtScoreSummary.Measure(unbounded);
             double fixedWidth = scoreGrip.Width + scoreTrack.Margin.Left + scoreTrack.Margin.Right;
-            CyleNia.BridaNo.TopListV2.ScoreBarParts parts = CyleNia.BridaNo.TopListV2.ScoreCylinder.FitParts(
+            CyleNia.TIProGUI.TopListV2.ScoreBarParts parts = CyleNia.TIProGUI.TopListV2.ScoreCylinder.FitParts(
                 scoreBar.ActualWidth, fixedWidth, fullNameWidth, txtScoreThreshold.DesiredSize.Width, txtScoreSummary.DesiredSize.Width);
             string shownName = _scoreNameFull;
             // If the whole name does not fit, a shortened name is tried in the room left after the
             // fixed parts less 90. When one fits, only the name is shown and the threshold and
             // summary are hidden.
-            if ((parts & CyleNia.BridaNo.TopListV2.ScoreBarParts.Name) == 0) {
-                string shortName = CyleNia.BridaNo.TopListV2.ScoreCylinder.FitName(
+            if ((parts & CyleNia.TIProGUI.TopListV2.ScoreBarParts.Name) == 0) {
+                string shortName = CyleNia.TIProGUI.TopListV2.ScoreCylinder.FitName(
                     _scoreNameFull, scoreBar.ActualWidth - fixedWidth - 90, nameWidth, HeaderRules.Shorten);
                 if (shortName != null) {
-                    parts = CyleNia.BridaNo.TopListV2.ScoreBarParts.Name;
+                    parts = CyleNia.TIProGUI.TopListV2.ScoreBarParts.Name;
                     shownName = shortName;
                 }
             }
             btnScoreColumn.Content = shownName + ScoreNameArrow;
             ScoreBarRoom = parts;
-            btnScoreColumn.Visibility = (parts & CyleNia.BridaNo.TopListV2.ScoreBarParts.Name) != 0 ? Visibility.Visible : Visibility.Collapsed;
-            txtScoreThreshold.Visibility = (parts & CyleNia.BridaNo.TopListV2.ScoreBarParts.Threshold) != 0 ? Visibility.Visible : Visibility.Collapsed;
-            txtScoreSummary.Visibility = (parts & CyleNia.BridaNo.TopListV2.ScoreBarParts.Summary) != 0 ? Visibility.Visible : Visibility.Collapsed;
+            btnScoreColumn.Visibility = (parts & CyleNia.TIProGUI.TopListV2.ScoreBarParts.Name) != 0 ? Visibility.Visible : Visibility.Collapsed;
+            txtScoreThreshold.Visibility = (parts & CyleNia.TIProGUI.TopListV2.ScoreBarParts.Threshold) != 0 ? Visibility.Visible : Visibility.Collapsed;
+            txtScoreSummary.Visibility = (parts & CyleNia.TIProGUI.TopListV2.ScoreBarParts.Summary) != 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void ScoreTrack_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
@@ -256,7 +256,7 @@ namespace CyleNia.BridaNo.AlertV2 {
                 return;
             // The earlier edge is passed in, so EdgeAt can keep it when the pointer is not clearly
             // nearer the other edge.
-            _scoreDragEdge = CyleNia.BridaNo.TopListV2.ScoreCylinder.EdgeAt(
+            _scoreDragEdge = CyleNia.TIProGUI.TopListV2.ScoreCylinder.EdgeAt(
                 e.GetPosition(contentArea).Y, contentArea.ActualHeight, _scoreDragEdge);
             ShowScoreDropHint(_scoreDragEdge);
         }
@@ -274,7 +274,7 @@ namespace CyleNia.BridaNo.AlertV2 {
         }
 
         /// <summary>The line the drop would put the bar on.</summary>
-        private void ShowScoreDropHint(CyleNia.BridaNo.TopListV2.ScoreCylinderEdge edge) {
+        private void ShowScoreDropHint(CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge edge) {
             if (_scoreDropHint == null) {
                 // The hint is made once and reused. It is not hit-testable, so it cannot take
                 // mouse events from the grip or the grid under it. It spans the content grid's
@@ -286,7 +286,7 @@ namespace CyleNia.BridaNo.AlertV2 {
                 Grid.SetColumnSpan(_scoreDropHint, 2);
                 contentArea.Children.Add(_scoreDropHint);
             }
-            _scoreDropHint.VerticalAlignment = edge == CyleNia.BridaNo.TopListV2.ScoreCylinderEdge.Top ? VerticalAlignment.Top : VerticalAlignment.Bottom;
+            _scoreDropHint.VerticalAlignment = edge == CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge.Top ? VerticalAlignment.Top : VerticalAlignment.Bottom;
             _scoreDropHint.Visibility = Visibility.Visible;
         }
         public VerticalAlignment? ScoreDropHintEdge {
@@ -314,7 +314,7 @@ namespace CyleNia.BridaNo.AlertV2 {
             if (!ScoreBarShown)
                 return;
             scorePickChoices.Children.Clear();
-            foreach (ColumnInfo column in CyleNia.BridaNo.TopListV2.TreemapSizing.SizeChoices(_columns ?? new List<ColumnInfo>())) {
+            foreach (ColumnInfo column in CyleNia.TIProGUI.TopListV2.TreemapSizing.SizeChoices(_columns ?? new List<ColumnInfo>())) {
                 bool chosen = _scoreColumn != null && column.InternalCode == _scoreColumn.InternalCode;
                 Button row = new Button {
                     Content = (chosen ? "✓  " : "     ") + HeaderTip(column),
@@ -324,7 +324,7 @@ namespace CyleNia.BridaNo.AlertV2 {
                 row.Click += (s, e) => ChooseScoreColumn((ColumnInfo)((Button)s).Tag);
                 scorePickChoices.Children.Add(row);
             }
-            boxScoreThreshold.Text = CyleNia.BridaNo.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
+            boxScoreThreshold.Text = CyleNia.TIProGUI.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
             _scorePickClosedByCode = false;
             scorePickPopup.IsOpen = true;
         }
@@ -356,7 +356,7 @@ namespace CyleNia.BridaNo.AlertV2 {
             if (e.Key != System.Windows.Input.Key.Escape || e.Handled)
                 return;
             e.Handled = true;
-            boxScoreThreshold.Text = CyleNia.BridaNo.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
+            boxScoreThreshold.Text = CyleNia.TIProGUI.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
             CloseScorePick();
         }
 
@@ -368,7 +368,7 @@ namespace CyleNia.BridaNo.AlertV2 {
                 CloseScorePick();
             } else if (e.Key == System.Windows.Input.Key.Escape) {
                 e.Handled = true;
-                boxScoreThreshold.Text = CyleNia.BridaNo.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
+                boxScoreThreshold.Text = CyleNia.TIProGUI.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
                 CloseScorePick();
             }
         }
@@ -387,12 +387,12 @@ namespace CyleNia.BridaNo.AlertV2 {
             // was just worked out and not the old typed value.
             _score.Threshold = null;
             RefreshScoreBar();
-            boxScoreThreshold.Text = CyleNia.BridaNo.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
+            boxScoreThreshold.Text = CyleNia.TIProGUI.TopListV2.ScoreCylinder.ThresholdText(_scoreThreshold);
             ScoreBarChanged?.Invoke();
         }
 
         /// <summary>Moves the bar to the given edge.</summary>
-        public void ChooseScoreEdge(CyleNia.BridaNo.TopListV2.ScoreCylinderEdge edge) {
+        public void ChooseScoreEdge(CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge edge) {
             // Choosing the edge the bar is already on does nothing, so no event is raised.
             if (_score.Edge == edge)
                 return;
@@ -420,7 +420,7 @@ namespace CyleNia.BridaNo.AlertV2 {
             Style separator = (Style)FindResource("Mc.MenuSeparator");
 
             MenuItem score = new MenuItem { Header = "Score by", Style = item, ToolTip = "The column whose values are counted above and below the threshold" };
-            foreach (ColumnInfo column in CyleNia.BridaNo.TopListV2.TreemapSizing.SizeChoices(_columns ?? new List<ColumnInfo>())) {
+            foreach (ColumnInfo column in CyleNia.TIProGUI.TopListV2.TreemapSizing.SizeChoices(_columns ?? new List<ColumnInfo>())) {
                 ColumnInfo chosen = column;
                 bool isChosen = _scoreColumn != null && column.InternalCode == _scoreColumn.InternalCode;
                 MenuItem pick = new MenuItem { Header = HeaderTip(column), IsCheckable = true, IsChecked = isChosen, Style = item };
@@ -450,9 +450,9 @@ namespace CyleNia.BridaNo.AlertV2 {
             menu.Items.Add(ownThreshold);
 
             menu.Items.Add(new Separator { Style = separator });
-            bool top = _score.Edge == CyleNia.BridaNo.TopListV2.ScoreCylinderEdge.Top;
+            bool top = _score.Edge == CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge.Top;
             MenuItem edge = new MenuItem { Header = top ? "Move to the bottom" : "Move to the top", Style = item };
-            edge.Click += (s, e) => ChooseScoreEdge(top ? CyleNia.BridaNo.TopListV2.ScoreCylinderEdge.Bottom : CyleNia.BridaNo.TopListV2.ScoreCylinderEdge.Top);
+            edge.Click += (s, e) => ChooseScoreEdge(top ? CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge.Bottom : CyleNia.TIProGUI.TopListV2.ScoreCylinderEdge.Top);
             menu.Items.Add(edge);
 
             MenuItem hide = new MenuItem { Header = "Hide the score bar", Style = item };

@@ -10,26 +10,14 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.AccountUi;
-using CyleNia.BridaNo.FilterV2.Skin;
-using CyleNia.BridaNo.ImageRelevantLogic;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.NsWindowNS;
-using CyleNia.BridaNo.RealTimeStockRace;
-using CyleNia.BridaNo.RealTimeStockRace.NextGen;
-using CyleNia.BridaNo.Support;
-using CyleNia.BridaNo.Support.CephWatchlist;
-using CyleNia.BridaNo.Support.CSharpPullManager;
-using CyleNia.BridaNo.Support.IntermarketSpdrs;
-using CyleNia.BridaNo.Support.LeftSidebarSupport;
-using CyleNia.BridaNo.Support.NotSwing;
-using CyleNia.BridaNo.Support.ObjectNS;
-using CyleNia.BridaNo.Support.TextToSpeech;
-using CyleNia.BridaNo.WatchlistV2;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.RealTimeStockRace;
+using CyleNia.TIProGUI.RealTimeStockRace.NextGen;
+using CyleNia.TIProGUI.WatchlistV2;
 using WF = System.Windows.Forms;
 
-namespace CyleNia.BridaNo.AlertV2;
+namespace CyleNia.TIProGUI.AlertV2;
 
     public partial class AlertWindowV2View : UserControl
     {

@@ -5,12 +5,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using CyleNia.BridaNo.FirstRunV2;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.SymbolListEditorV2;
-using CyleNia.BridaNo.WatchlistV2;
+using CyleNia.TIProGUI.FirstRunV2;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.SymbolListEditorV2;
+using CyleNia.TIProGUI.WatchlistV2;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     public partial class AlertWindowV2View : UserControl
     {

@@ -6,12 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     public partial class AlertWindowV2View
     {
-        private System.Windows.FrameworkElement PlusPreview(CyleNia.BridaNo.SymbolPlus.SymbolPlusLayout layout,
-            CyleNia.BridaNo.SymbolPlus.LogoSide side, CyleNia.BridaNo.SymbolPlus.SymbolPlusBackground background,
+        private System.Windows.FrameworkElement PlusPreview(CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout layout,
+            CyleNia.TIProGUI.SymbolPlus.LogoSide side, CyleNia.TIProGUI.SymbolPlus.SymbolPlusBackground background,
             RowColorMode rowMode, RowColors rowCustom)
         {
             // The row brushes follow the given colour mode, not the current one, so each choice
@@ -28,14 +28,14 @@ namespace CyleNia.BridaNo.AlertV2
                    : dir == CyleNia.ZenbeLio.AlertColorType.Bullish ? rb.BullishFg : (Brush)Token("TextBrush");
             // A plate is drawn only when the layout is on and the chosen background has one. With
             // the layout Off, the background choice has no effect.
-            bool onPlate = layout != CyleNia.BridaNo.SymbolPlus.SymbolPlusLayout.Off &&
-                CyleNia.BridaNo.SymbolPlus.SymbolPlusPlates.HasPlate(background);
+            bool onPlate = layout != CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.Off &&
+                CyleNia.TIProGUI.SymbolPlus.SymbolPlusPlates.HasPlate(background);
             double contentW = 168, rowMinHeight = this.Resources["Aw.RowMinHeight"] is double rh ? rh : 24;
-            FrameworkElement content = layout == CyleNia.BridaNo.SymbolPlus.SymbolPlusLayout.Off
+            FrameworkElement content = layout == CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.Off
                 ? (FrameworkElement)new TextBlock { Text = _plusSample.Symbol, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center }
                 : new ContentControl { Content = _plusSample,
-                    ContentTemplate = CyleNia.BridaNo.SymbolPlus.SymbolPlusTemplates.Get(layout, side),
-                    Height = CyleNia.BridaNo.SymbolPlus.SymbolPlusLayouts.RowHeight(layout) is var h ? (h > 0 ? h : rowMinHeight) : rowMinHeight,
+                    ContentTemplate = CyleNia.TIProGUI.SymbolPlus.SymbolPlusTemplates.Get(layout, side),
+                    Height = CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayouts.RowHeight(layout) is var h ? (h > 0 ? h : rowMinHeight) : rowMinHeight,
                     IsHitTestVisible = false };
             var cell = new Border { Width = contentW, MinHeight = rowMinHeight, Padding = new Thickness(8, 0, 8, 0), Child = content,
                 Background = onPlate ? PlateBrush(background) : Brushes.Transparent };
@@ -45,8 +45,8 @@ namespace CyleNia.BridaNo.AlertV2
             var row = new Grid { Background = bg };
             // The backdrop is recorded separately from Background so the logo ink can pick against
             // what is actually behind it. On a plate, the cell's backdrop overrides the row's.
-            CyleNia.BridaNo.SymbolPlus.PlusInk.SetBackdrop(row, bg);
-            if (onPlate) CyleNia.BridaNo.SymbolPlus.PlusInk.SetBackdrop(cell, PlateBrush(background));
+            CyleNia.TIProGUI.SymbolPlus.PlusInk.SetBackdrop(row, bg);
+            if (onPlate) CyleNia.TIProGUI.SymbolPlus.PlusInk.SetBackdrop(cell, PlateBrush(background));
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             // A fixed 32-pixel trailing column stands for the rest of the row beside the symbol
             // cell.
@@ -59,7 +59,7 @@ namespace CyleNia.BridaNo.AlertV2
         }
         private void UpdatePlusControls()
         {
-            bool onLogo = CyleNia.BridaNo.SymbolPlus.SymbolPlusLayouts.HasLogo(_plusDraft.Layout);
+            bool onLogo = CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayouts.HasLogo(_plusDraft.Layout);
             plusSidePanel.IsEnabled = onLogo;
             plusSidePanel.Opacity = onLogo ? 1 : 0.45;
             bool onBack = _plusDraft.IsOn;
@@ -71,9 +71,9 @@ namespace CyleNia.BridaNo.AlertV2
             // Setting IsChecked below raises the Checked handlers. With the flag up, those
             // handlers return without touching the draft or rebuilding the choices.
             _buildingPlus = true;
-            (_plusDraft.Side == CyleNia.BridaNo.SymbolPlus.LogoSide.Left ? plusSideLeft : plusSideRight).IsChecked = true;
-            (_plusDraft.Background == CyleNia.BridaNo.SymbolPlus.SymbolPlusBackground.Row ? plusBgRow
-                : _plusDraft.Background == CyleNia.BridaNo.SymbolPlus.SymbolPlusBackground.Black ? plusBgBlack
+            (_plusDraft.Side == CyleNia.TIProGUI.SymbolPlus.LogoSide.Left ? plusSideLeft : plusSideRight).IsChecked = true;
+            (_plusDraft.Background == CyleNia.TIProGUI.SymbolPlus.SymbolPlusBackground.Row ? plusBgRow
+                : _plusDraft.Background == CyleNia.TIProGUI.SymbolPlus.SymbolPlusBackground.Black ? plusBgBlack
                 : plusBgCard).IsChecked = true;
             _buildingPlus = wasBuilding;
         }
@@ -84,9 +84,9 @@ namespace CyleNia.BridaNo.AlertV2
             if (_plusDraft == null || _buildingPlus || !IsLoaded) return;
             string tag = (sender as RadioButton).Tag as string;
             // Any tag other than Row or Black maps to Card.
-            var bg = tag == "Row" ? CyleNia.BridaNo.SymbolPlus.SymbolPlusBackground.Row
-                  : tag == "Black" ? CyleNia.BridaNo.SymbolPlus.SymbolPlusBackground.Black
-                  : CyleNia.BridaNo.SymbolPlus.SymbolPlusBackground.Card;
+            var bg = tag == "Row" ? CyleNia.TIProGUI.SymbolPlus.SymbolPlusBackground.Row
+                  : tag == "Black" ? CyleNia.TIProGUI.SymbolPlus.SymbolPlusBackground.Black
+                  : CyleNia.TIProGUI.SymbolPlus.SymbolPlusBackground.Card;
             // Re-checking the current choice returns here, so the preview choices are not rebuilt
             // for no change.
             if (_plusDraft.Background == bg) return;
@@ -97,7 +97,7 @@ namespace CyleNia.BridaNo.AlertV2
         {
             if (_plusDraft == null || _buildingPlus || !IsLoaded) return;
             // Any tag other than Right maps to Left.
-            var side = ((sender as RadioButton).Tag as string) == "Right" ? CyleNia.BridaNo.SymbolPlus.LogoSide.Right : CyleNia.BridaNo.SymbolPlus.LogoSide.Left;
+            var side = ((sender as RadioButton).Tag as string) == "Right" ? CyleNia.TIProGUI.SymbolPlus.LogoSide.Right : CyleNia.TIProGUI.SymbolPlus.LogoSide.Left;
             if (_plusDraft.Side == side) return;
             _plusDraft.Side = side;
             BuildPlusChoices();
@@ -190,16 +190,16 @@ namespace CyleNia.BridaNo.AlertV2
         }
 
         // The strip the host lifts out of the content and docks where the host wants it.
-        CyleNia.BridaNo.ModernCard.FloatingCard ShareCard
+        CyleNia.TIProGUI.ModernCard.FloatingCard ShareCard
         {
             get
             {
-                return _shareCard ?? (_shareCard = new CyleNia.BridaNo.ModernCard.FloatingCard(
+                return _shareCard ?? (_shareCard = new CyleNia.TIProGUI.ModernCard.FloatingCard(
                     "ShareStrategy", this, collaborate, () => ThemePalette));
             }
         }
-        public void ShowCollaborate(CyleNia.BridaNo.ModernCollaborate.CollaborateRequest request,
-            Func<CyleNia.BridaNo.ModernCollaborate.CollaborateRequest> rebuild = null)
+        public void ShowCollaborate(CyleNia.TIProGUI.ModernCollaborate.CollaborateRequest request,
+            Func<CyleNia.TIProGUI.ModernCollaborate.CollaborateRequest> rebuild = null)
         {
             // The rebuild callback is replaced on every call, including the floating path below. A
             // later refresh therefore uses the newest one, or none if null was passed.
@@ -236,7 +236,7 @@ namespace CyleNia.BridaNo.AlertV2
                     (_shareCard != null && _shareCard.IsFloating);
             }
         }
-        public CyleNia.BridaNo.ModernCard.CardWindow CollaborateWindow
+        public CyleNia.TIProGUI.ModernCard.CardWindow CollaborateWindow
         {
             get { return _shareCard == null ? null : _shareCard.Window; }
         }
@@ -257,8 +257,8 @@ namespace CyleNia.BridaNo.AlertV2
             collaborate.Show(request);
             _sharing = request;
         }
-        static bool SameAs(CyleNia.BridaNo.ModernCollaborate.CollaborateRequest a,
-            CyleNia.BridaNo.ModernCollaborate.CollaborateRequest b)
+        static bool SameAs(CyleNia.TIProGUI.ModernCollaborate.CollaborateRequest a,
+            CyleNia.TIProGUI.ModernCollaborate.CollaborateRequest b)
         {
             // A null on either side counts as different, so a missing share always gets re-shown.
             // Config and Name compare by string value.
@@ -281,11 +281,11 @@ namespace CyleNia.BridaNo.AlertV2
         }
 
         // The ActionsCard strip over the host, which puts it where its own surface is.
-        CyleNia.BridaNo.ModernCard.FloatingCard ActionsFloating
+        CyleNia.TIProGUI.ModernCard.FloatingCard ActionsFloating
         {
             get
             {
-                return _actionsFloating ?? (_actionsFloating = new CyleNia.BridaNo.ModernCard.FloatingCard(
+                return _actionsFloating ?? (_actionsFloating = new CyleNia.TIProGUI.ModernCard.FloatingCard(
                     "Actions", this, actionsCard, () => ThemePalette));
             }
         }
@@ -302,12 +302,12 @@ namespace CyleNia.BridaNo.AlertV2
             // As with the share, this queries the floating card without building the surfaces.
             get { return (_overlaysMade && actionsOverlay.Visibility == Visibility.Visible) || (_actionsFloating != null && _actionsFloating.IsFloating); }
         }
-        public CyleNia.BridaNo.ModernCard.CardWindow ActionsWindow
+        public CyleNia.TIProGUI.ModernCard.CardWindow ActionsWindow
         {
             get { return _actionsFloating == null ? null : _actionsFloating.Window; }
         }
-        public CyleNia.BridaNo.ModernActions.ActionsCardView ActionsCard { get { return actionsCard; } }
-        public void ShowActions(CyleNia.BridaNo.ModernActions.ActionsCardRequest request, Action<Actions> apply)
+        public CyleNia.TIProGUI.ModernActions.ActionsCardView ActionsCard { get { return actionsCard; } }
+        public void ShowActions(CyleNia.TIProGUI.ModernActions.ActionsCardRequest request, Action<Actions> apply)
         {
             // One at a time: a floating one is brought forward, a shown one stays.
             if (ActionsFloating.IsFloating)
@@ -362,7 +362,7 @@ namespace CyleNia.BridaNo.AlertV2
             Action cancel)
         {
             // A later attach of the same kind replaces the earlier entry.
-            _pickerCards[kind] = CyleNia.BridaNo.ModernCard.OverlayCard.Attach(kind, overlay, card,
+            _pickerCards[kind] = CyleNia.TIProGUI.ModernCard.OverlayCard.Attach(kind, overlay, card,
                 () => string.IsNullOrEmpty(Title) ? what : what + " - " + Title, cancel, false, PickerKey);
         }
         private void PickerKey(System.Windows.Input.KeyEventArgs e)
@@ -410,7 +410,7 @@ namespace CyleNia.BridaNo.AlertV2
             {
                 // The flag is sticky. Once any ancestor below the card is a button, selector or
                 // date picker, Enter stays with that control, however far the walk still climbs.
-                if (d is Button || d is Selector || d is CyleNia.BridaNo.ModernTheme.McDateTimePicker) own = true;
+                if (d is Button || d is Selector || d is CyleNia.TIProGUI.ModernTheme.McDateTimePicker) own = true;
                 // Only a TextBox inside the colour card keeps its Enter. A TextBox in the other
                 // cards, such as the days field, lets Enter apply the card.
                 if (d == colorCard && source is TextBox) own = true;
@@ -422,15 +422,15 @@ namespace CyleNia.BridaNo.AlertV2
             return false;
         }
         // A picker's floating strip, so the refresh keeps its place and the lock fits it.
-        public CyleNia.BridaNo.ModernCard.CardWindow PickerWindow(string kind)
+        public CyleNia.TIProGUI.ModernCard.CardWindow PickerWindow(string kind)
         {
-            CyleNia.BridaNo.ModernCard.OverlayCard card;
+            CyleNia.TIProGUI.ModernCard.OverlayCard card;
             // Unknown kinds, and kinds asked for before the pickers are attached, give null.
             return _pickerCards.TryGetValue(kind, out card) ? card.Window : null;
         }
         public bool PickerFloating(string kind)
         {
-            CyleNia.BridaNo.ModernCard.OverlayCard card;
+            CyleNia.TIProGUI.ModernCard.OverlayCard card;
             // Unknown kinds count as not floating.
             return _pickerCards.TryGetValue(kind, out card) && card.IsFloating;
         }
@@ -529,8 +529,8 @@ namespace CyleNia.BridaNo.AlertV2
         internal System.Windows.Controls.RadioButton histDays { get { return Overlay<System.Windows.Controls.RadioButton>("histDays"); } }
         internal System.Windows.Controls.TextBox txtDays { get { return Overlay<System.Windows.Controls.TextBox>("txtDays"); } }
         internal System.Windows.Controls.RadioButton histBetween { get { return Overlay<System.Windows.Controls.RadioButton>("histBetween"); } }
-        internal CyleNia.BridaNo.ModernTheme.McDateTimePicker pickFrom { get { return Overlay<CyleNia.BridaNo.ModernTheme.McDateTimePicker>("pickFrom"); } }
-        internal CyleNia.BridaNo.ModernTheme.McDateTimePicker pickTo { get { return Overlay<CyleNia.BridaNo.ModernTheme.McDateTimePicker>("pickTo"); } }
+        internal CyleNia.TIProGUI.ModernTheme.McDateTimePicker pickFrom { get { return Overlay<CyleNia.TIProGUI.ModernTheme.McDateTimePicker>("pickFrom"); } }
+        internal CyleNia.TIProGUI.ModernTheme.McDateTimePicker pickTo { get { return Overlay<CyleNia.TIProGUI.ModernTheme.McDateTimePicker>("pickTo"); } }
         internal System.Windows.Controls.Grid dockOverlay { get { return Overlay<System.Windows.Controls.Grid>("dockOverlay"); } }
         internal System.Windows.Controls.Border dockCard { get { return Overlay<System.Windows.Controls.Border>("dockCard"); } }
         internal System.Windows.Controls.TextBlock txtDockStatus { get { return Overlay<System.Windows.Controls.TextBlock>("txtDockStatus"); } }
@@ -543,16 +543,16 @@ namespace CyleNia.BridaNo.AlertV2
         internal System.Windows.Controls.RadioButton viewRace { get { return Overlay<System.Windows.Controls.RadioButton>("viewRace"); } }
         internal System.Windows.Controls.RadioButton viewCards { get { return Overlay<System.Windows.Controls.RadioButton>("viewCards"); } }
         internal System.Windows.Controls.RadioButton viewCharts { get { return Overlay<System.Windows.Controls.RadioButton>("viewCharts"); } }
-        internal CyleNia.BridaNo.ModernTheme.ColorLockButton colorLock { get { return Overlay<CyleNia.BridaNo.ModernTheme.ColorLockButton>("colorLock"); } }
+        internal CyleNia.TIProGUI.ModernTheme.ColorLockButton colorLock { get { return Overlay<CyleNia.TIProGUI.ModernTheme.ColorLockButton>("colorLock"); } }
         internal System.Windows.Controls.Grid timeFrameOverlay { get { return Overlay<System.Windows.Controls.Grid>("timeFrameOverlay"); } }
         internal System.Windows.Controls.Border timeFrameCard { get { return Overlay<System.Windows.Controls.Border>("timeFrameCard"); } }
         internal System.Windows.Controls.TextBlock txtTfError { get { return Overlay<System.Windows.Controls.TextBlock>("txtTfError"); } }
         internal System.Windows.Controls.TextBlock txtTfNote { get { return Overlay<System.Windows.Controls.TextBlock>("txtTfNote"); } }
         internal System.Windows.Controls.RadioButton tfMarket { get { return Overlay<System.Windows.Controls.RadioButton>("tfMarket"); } }
         internal System.Windows.Controls.Grid collaborateOverlay { get { return Overlay<System.Windows.Controls.Grid>("collaborateOverlay"); } }
-        internal CyleNia.BridaNo.ModernCollaborate.CollaborateView collaborate { get { return Overlay<CyleNia.BridaNo.ModernCollaborate.CollaborateView>("collaborate"); } }
+        internal CyleNia.TIProGUI.ModernCollaborate.CollaborateView collaborate { get { return Overlay<CyleNia.TIProGUI.ModernCollaborate.CollaborateView>("collaborate"); } }
         internal System.Windows.Controls.Grid actionsOverlay { get { return Overlay<System.Windows.Controls.Grid>("actionsOverlay"); } }
-        internal CyleNia.BridaNo.ModernActions.ActionsCardView actionsCard { get { return Overlay<CyleNia.BridaNo.ModernActions.ActionsCardView>("actionsCard"); } }
+        internal CyleNia.TIProGUI.ModernActions.ActionsCardView actionsCard { get { return Overlay<CyleNia.TIProGUI.ModernActions.ActionsCardView>("actionsCard"); } }
         internal System.Windows.Controls.Grid extraOverlay { get { return Overlay<System.Windows.Controls.Grid>("extraOverlay"); } }
         internal System.Windows.Controls.ContentPresenter extraOverlayHost { get { return Overlay<System.Windows.Controls.ContentPresenter>("extraOverlayHost"); } }
         internal LinkChannelOverlay linkOverlay { get { return Overlay<LinkChannelOverlay>("linkOverlay"); } }

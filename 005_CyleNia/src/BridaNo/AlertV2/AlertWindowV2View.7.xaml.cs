@@ -11,13 +11,11 @@ using System.Windows.Shapes;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.AlertWindow;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.Utility;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
 using ColumnInfo = CyleNia.ZenbeLio.ColumnInfo;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     public partial class AlertWindowV2View : UserControl
     {

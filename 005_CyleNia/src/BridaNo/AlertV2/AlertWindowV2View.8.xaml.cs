@@ -10,14 +10,14 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.SymbolPlus;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.SymbolPlus;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     public partial class AlertWindowV2View : UserControl
     {

@@ -6,10 +6,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	public partial class AlertWindowV2View : UserControl {
 		void UpdateCount() {
 			txtEmpty.Visibility = _rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -190,7 +190,7 @@ namespace CyleNia.BridaNo.AlertV2 {
         }
 
         private string TreemapSizeName() {
-            return _treemapSizeBy != null ? HeaderText(_treemapSizeBy, _columns ?? new List<EldeLioData.ColumnInfo>()) : "a column";
+            return _treemapSizeBy != null ? HeaderText(_treemapSizeBy, _columns ?? new List<CyleNia.ZenbeLio.ColumnInfo>()) : "a column";
         }
 
         private void RefreshTreemap() {
@@ -309,7 +309,7 @@ namespace CyleNia.BridaNo.AlertV2 {
         private void ShowTreemapHover() {
             if (ScatterShown) { ShowScatterHover(); return; }
             if (_treemapHover == null) { treemapHoverPill.Visibility = Visibility.Collapsed; return; }
-            txtTreemapHover.Text = TopListV2.TreemapSizing.Details(_treemapHover, TreemapSizeName(), null, _treemapColorBy != null ? HeaderText(_treemapColorBy, _columns ?? new List<EldeLioData.ColumnInfo>()) : null);
+            txtTreemapHover.Text = TopListV2.TreemapSizing.Details(_treemapHover, TreemapSizeName(), null, _treemapColorBy != null ? HeaderText(_treemapColorBy, _columns ?? new List<CyleNia.ZenbeLio.ColumnInfo>()) : null);
             var over = treemap3d.Wanted ? (FrameworkElement)treemap3d : treemap;
             // NaN is passed as the pointer when the pointer is off the map; HoverAtTop then
             // decides the pill's side without a position.
@@ -354,7 +354,7 @@ namespace CyleNia.BridaNo.AlertV2 {
             return KnownColumnNames.TryGetValue(_serverSort, out var known) ? known : "the server's ranking";
         }
 
-        private static void RememberColumnNames(IList<EldeLioData.ColumnInfo> columns) {
+        private static void RememberColumnNames(IList<CyleNia.ZenbeLio.ColumnInfo> columns) {
             if (columns == null) return;
             foreach (var column in columns) {
                 if (string.IsNullOrEmpty(column?.InternalCode)) continue;

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     using System;
     using System.Linq;
     using System.Windows;

@@ -12,12 +12,12 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.SymbolPlus;
-using CyleNia.BridaNo.WatchlistV2;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.SymbolPlus;
+using CyleNia.TIProGUI.WatchlistV2;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     public partial class AlertWindowV2View
     {

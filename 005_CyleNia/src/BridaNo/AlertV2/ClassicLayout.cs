@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Xml;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.MultiStrategyV2;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.MultiStrategyV2;
+using CyleNia.TIProGUI.SymbolPlus;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	/// <summary>
 	/// Translation between classic layout descriptions and the state each class
 	/// keeps. The classic window is handed the XmlNode it wrote in every layout file,
@@ -116,7 +116,7 @@ namespace CyleNia.BridaNo.AlertV2 {
 			AlertSavedColumnWidths.Save(V2SettingsOf(description), widths);
 		}
 
-		public static void FillTopListViews(XmlNode description, CyleNia.BridaNo.TopListV2.TreemapSettings treemap, CyleNia.BridaNo.TopListV2.ScoreCylinderSettings scoreBar)
+		public static void FillTopListViews(XmlNode description, CyleNia.TIProGUI.TopListV2.TreemapSettings treemap, CyleNia.TIProGUI.TopListV2.ScoreCylinderSettings scoreBar)
 		{
 			// Default settings are not written, so a layout without a customised view gains no
 			// V2_SETTINGS node from this call.

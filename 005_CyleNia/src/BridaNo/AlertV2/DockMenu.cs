@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     /// <summary>
     /// One entry in a dock window's right-click menu. Not a WinForms <c>ToolStripItem</c> - like
     /// <see cref="SearchMenuItem"/>, the decision happens here, in a type that can be built in a test,

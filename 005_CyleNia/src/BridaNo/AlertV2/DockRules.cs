@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     /// <summary>
     /// The rules about moving a window between a dock and the rest of the app, with the window taken
     /// out. What <see cref="AlertListWindow"/> decides when a window opens, when one is moved to a new

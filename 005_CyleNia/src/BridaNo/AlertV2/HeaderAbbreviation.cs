@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	/// <summary>
 	/// The regular expression rules the alert headings are shortened through,
 	/// applied in order.

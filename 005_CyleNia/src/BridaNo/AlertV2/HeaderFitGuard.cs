@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
 	/// <summary>
 	/// What is allowed of one header row's fitting: the same call decided twice in a
 	/// row says nothing measured has changed, and more than a handful of them in a

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     /// <summary>One row of the link channel list - the channel, what it does, its color and whether it is in use.</summary>
     public sealed class LinkChannelChoice {
         public LinkChannelChoice(string channel, string detail, Color color, bool isCurrent) {

@@ -9,9 +9,9 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernCard;
+using CyleNia.TIProGUI.ModernCard;
 
-namespace CyleNia.BridaNo.AlertV2 {
+namespace CyleNia.TIProGUI.AlertV2 {
     /// <summary>
     /// The channel list, inside a dock window. One row a channel, the channel's own color, a check
     /// against the one in use, and the underlined footnote at the bottom that goes to the full

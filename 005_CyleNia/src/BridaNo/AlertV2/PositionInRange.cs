@@ -1,8 +1,8 @@
 using System;
 using System.Globalization;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.AlertV2
+namespace CyleNia.TIProGUI.AlertV2
 {
     /// <summary>
     /// Where a column's value sits in its range - the %R column's own reading of

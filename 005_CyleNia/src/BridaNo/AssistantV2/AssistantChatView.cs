@@ -11,9 +11,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.ZenbeLio.DataObjects;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
 using Color = System.Windows.Media.Color;
 using ListView = System.Windows.Controls.ListView;
 using MessageBox = System.Windows.MessageBox;
@@ -21,7 +20,7 @@ using ToolTip = System.Windows.Controls.ToolTip;
 using WpfPoint = System.Windows.Point;
 using WpfSize = System.Windows.Size;
 
-namespace CyleNia.BridaNo.AssistantV2 {
+namespace CyleNia.TIProGUI.AssistantV2 {
     public partial class AssistantChatView : System.Windows.Controls.UserControl, IDisposable {
 
         private readonly AssistantController _controller;

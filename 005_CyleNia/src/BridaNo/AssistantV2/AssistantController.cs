@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>
     /// The assistant for one window: the provider it talks to, the transcript, and

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>
     /// One dictation connection to the relay. Owns the websocket, nothing else: no microphone, no text

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>One thing that earned its reward, named.</summary>
     public sealed class EngagementBadge

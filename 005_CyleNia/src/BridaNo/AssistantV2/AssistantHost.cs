@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using CyleNia.BridaNo.AssistantV2.Holly;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AssistantV2.Holly;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>
     /// The basic chat view presented as an <see cref="IAssistantFace"/>: every member forwards to the view.

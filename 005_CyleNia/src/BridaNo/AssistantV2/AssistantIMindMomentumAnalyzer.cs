@@ -1,6 +1,6 @@
 using System.Linq;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>
     /// Market momentum read from snapshots: a baseline period against a recent one, the

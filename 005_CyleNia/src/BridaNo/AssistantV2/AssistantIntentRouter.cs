@@ -1,7 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>
     /// Decides whether a question asks for a window to be built (a top list or an alert

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     // A self-contained Markdown subset aimed at assistant text. The assistant's
     // replies are mostly plain prose with the occasional bullet list, code span,

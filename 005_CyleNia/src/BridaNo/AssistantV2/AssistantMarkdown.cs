@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>One run inside a block of an answer — text, code, a break, a styled run or a link.</summary>
     public abstract class MdInline

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Xml;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>
     /// The trader's first name, remembered in a small file in the layout directory so the

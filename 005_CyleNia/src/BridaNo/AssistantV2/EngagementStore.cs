@@ -1,10 +1,10 @@
 using System;
 using System.IO;
 using System.Xml;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.AssistantV2.Holly;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.AssistantV2.Holly;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>
     /// Where the engagement state and the chosen hero live on disk:

@@ -1,7 +1,7 @@
 using System;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.AssistantV2
+namespace CyleNia.TIProGUI.AssistantV2
 {
     /// <summary>
     /// Where a moment sits around the trading day: the phase in market time, with the last

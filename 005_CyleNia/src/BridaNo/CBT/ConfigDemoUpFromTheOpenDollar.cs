@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.CBT
+namespace CyleNia.TIProGUI.CBT
 {
     [ToolboxItem(false)]
     public class ConfigDemoUpFromTheOpenDollar : UserControl, IChild

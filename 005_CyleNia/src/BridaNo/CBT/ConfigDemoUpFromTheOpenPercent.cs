@@ -6,7 +6,7 @@ using System.Linq;
 using System.Drawing;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.CBT
+namespace CyleNia.TIProGUI.CBT
 {
     /// <summary>
     /// <para>Show what the config dialog will do for the user.</para>

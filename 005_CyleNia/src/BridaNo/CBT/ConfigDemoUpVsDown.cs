@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.Xml;
 using CyleNia.XML;
 using CyleNia.MiscSupport;
-namespace CyleNia.BridaNo.CBT
+namespace CyleNia.TIProGUI.CBT
 {
     /// <summary>
     /// To be paired with a ConfigDemoRange.

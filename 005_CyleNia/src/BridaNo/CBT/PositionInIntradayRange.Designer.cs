@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 
-namespace CyleNia.BridaNo.CBT
+namespace CyleNia.TIProGUI.CBT
 {
 	partial class PositionInIntradayRange
 	{

@@ -7,7 +7,7 @@ using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.CBT
+namespace CyleNia.TIProGUI.CBT
 {
 	[ToolboxItem(false)]
 	public partial class PositionInIntradayRange : UserControl, IChild 

@@ -12,12 +12,12 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernTheme;
 using Orientation = System.Windows.Controls.Orientation;
 using Panel = System.Windows.Controls.Panel;
 
-namespace CyleNia.BridaNo.ChannelBarV2 {
+namespace CyleNia.TIProGUI.ChannelBarV2 {
     public partial class ChannelBarView : UserControl, IDisposable {
         // The size of an icon tile.
         public const double IconSize = 40;

@@ -8,15 +8,15 @@ using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.LayoutConversion;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.LayoutConversion;
+using CyleNia.TIProGUI.ModernTheme;
 using CyleNia.XML;
 using WeifenLuo.WinFormsUI.Docking;
 using WinFormsHost = System.Windows.Forms.Integration.ElementHost;
 
-namespace CyleNia.BridaNo.ChannelBarV2
+namespace CyleNia.TIProGUI.ChannelBarV2
 {
     /// <summary>
     /// The new Channel Bar. One window; in the dock or standing up by itself.

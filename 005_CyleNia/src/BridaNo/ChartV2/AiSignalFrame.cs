@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     public static class AiSignalFrame
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// One price bar: its time in seconds since 1970 (UTC), open, high, low, close and volume.

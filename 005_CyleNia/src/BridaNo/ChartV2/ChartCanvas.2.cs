@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.ChartV2 {
+namespace CyleNia.TIProGUI.ChartV2 {
     public sealed partial class ChartCanvas : FrameworkElement, Drawings.IChartContext {
         /// <summary>
         /// Width of an AI chip: the label cell, plus the value cell only when a value is given,

@@ -9,10 +9,9 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Snap3D;
-using CyleNia.BridaNo.ChartV2.Drawings;
+using CyleNia.TIProGUI.ChartV2.Drawings;
 
-namespace CyleNia.BridaNo.ChartV2 {
+namespace CyleNia.TIProGUI.ChartV2 {
     public sealed partial class ChartCanvas : FrameworkElement, IChartContext {
         private void DrawTradeLineTags(DrawingContext dc, double dpi) {
         if (_tradeLines.Count == 0) return;

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     using System;
     using System.Collections.Generic;
@@ -6,8 +6,7 @@ namespace CyleNia.BridaNo.ChartV2
     using System.Windows;
     using System.Windows.Input;
     using System.Windows.Media;
-    using CyleNia.BridaNo.ChartV2.Drawings;
-    using CyleNia.EldeLioSupport;
+    using CyleNia.TIProGUI.ChartV2.Drawings;
 
 	public sealed partial class ChartCanvas
 	{

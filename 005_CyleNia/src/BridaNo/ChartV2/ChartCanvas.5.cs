@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
-using CyleNia.BridaNo.ChartV2.Drawings;
-using CyleNia.BridaNo.ChartV2.Indicators;
+using CyleNia.TIProGUI.ChartV2.Drawings;
+using CyleNia.TIProGUI.ChartV2.Indicators;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     public sealed partial class ChartCanvas : FrameworkElement, IChartContext
     {

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using CyleNia.BridaNo.ChartV2.Drawings;
+using CyleNia.TIProGUI.ChartV2.Drawings;
 
-namespace CyleNia.BridaNo.ChartV2 {
+namespace CyleNia.TIProGUI.ChartV2 {
 	public sealed partial class ChartCanvas : FrameworkElement, IChartContext {
 		void RenderChart() {
 			ChartTheme t = _theme;

@@ -5,9 +5,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using CyleNia.BridaNo.ChartV2.Drawings;
+using CyleNia.TIProGUI.ChartV2.Drawings;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     public sealed partial class ChartCanvas : FrameworkElement, IChartContext
     {

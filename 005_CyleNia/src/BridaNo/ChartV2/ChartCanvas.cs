@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.ChartV2 {
+namespace CyleNia.TIProGUI.ChartV2 {
     public sealed partial class ChartCanvas : FrameworkElement, Drawings.IChartContext {
         List<KeyValuePair<AiTrade, AiSignalOutcome>> _aiOutcomes;
 

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     // Everything the tilted board draws, one per shape - candles, bars, line, area, volume and grid.
     public sealed partial class ChartCanvas

@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     // Which plane the price pane is drawn on - flat or tilted - and the mapping onto it.
     public sealed partial class ChartCanvas

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     // The tickers that ride the price axis. ChartCanvas owns the drawing and the drag gesture;
     // the host owns the values and the meaning.

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     // The host-facing state: what a window may ask of the chart, and what the chart hands back at
     // quote time without re-deriving from bars.

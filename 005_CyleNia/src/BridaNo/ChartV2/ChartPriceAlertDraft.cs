@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
 	/// <summary>
 	/// What the user is typing for a price alert.

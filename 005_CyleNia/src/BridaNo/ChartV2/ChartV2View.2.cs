@@ -5,12 +5,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ChartV2.Drawings;
-using CyleNia.BridaNo.ChartV2.Indicators;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ChartV2.Drawings;
+using CyleNia.TIProGUI.ChartV2.Indicators;
+using CyleNia.TIProGUI.ModernTheme;
 using WPFColor = System.Windows.Media.Color;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     public partial class ChartV2View
     {

@@ -9,9 +9,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Interop;
 using WinForms = System.Windows.Forms;
-using CyleNia.BridaNo.ChartV2.Indicators;
+using CyleNia.TIProGUI.ChartV2.Indicators;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// The embeddable chart. This part holds the indicator picker, the list of active

@@ -10,9 +10,9 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
-using CyleNia.BridaNo.ChartV2.Host;
+using CyleNia.TIProGUI.ChartV2.Host;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// The RS planning card, the entry chips, and the RS hint that introduces them. The card's

@@ -11,13 +11,10 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using CyleNia.MiscSupport;
-using CyleNia.TextHelpers;
-using CyleNia.BridaNo.ChartV2.Host;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.EldeLioStockInfo.Data;
-using CyleNia.EldeLioSystemInfo;
+using CyleNia.TIProGUI.ChartV2.Host;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     public sealed class ChartAlert
     {

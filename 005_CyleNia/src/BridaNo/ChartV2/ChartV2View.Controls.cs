@@ -8,10 +8,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using CyleNia.BridaNo.TradeTicket;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.TradeTicket;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// The panels' contents: the nine folds of More Controls, the order
@@ -652,7 +652,7 @@ namespace CyleNia.BridaNo.ChartV2
             CandleCard.Width = WholePx(250);
             StockCard.Width = WholePx(400);
             TimeframeCard.Width = WholePx(250);
-            CyleNia.BridaNo.ModernTheme.TokenSlot.Set(Resources, "Cv.ToolFont",
+            CyleNia.TIProGUI.ModernTheme.TokenSlot.Set(Resources, "Cv.ToolFont",
                 Px(_compact ? 11.0 : 13.0));
         }
 

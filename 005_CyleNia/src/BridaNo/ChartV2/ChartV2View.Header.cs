@@ -10,9 +10,9 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.ChartV2 {
+namespace CyleNia.TIProGUI.ChartV2 {
     /// <summary>
     /// The pane header: logo tile, symbol box, Last, change, open change, relative volume,
     /// volume, the live light, and the surfed-from chip.

@@ -7,14 +7,13 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using CyleNia.BridaNo.Buying;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.LimitAlerts;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.EldeLioSpeechManager;
+using CyleNia.TIProGUI.LimitAlerts;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProSpeechManager;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     public partial class ChartV2View
     {

@@ -4,7 +4,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.ChartV2 {
+namespace CyleNia.TIProGUI.ChartV2 {
 	public partial class ChartV2View {
 		public void ApplyResponsiveLayout() {
 			if (_disposed || ActualWidth < 1 || ActualHeight < 1)
@@ -417,7 +417,7 @@ namespace CyleNia.BridaNo.ChartV2 {
 		private void ApplyCompact() {
 			// Theme resources are switched before the font sizes and paddings below are reapplied,
 			// and the layout is refit last because all of them change measured widths.
-			CyleNia.BridaNo.ModernTheme.ModernCompact.Apply(Resources, _compact);
+			CyleNia.TIProGUI.ModernTheme.ModernCompact.Apply(Resources, _compact);
 			SetResourceReference(FontFamilyProperty, _compact ? "WordFontFamily" : "AppFontFamily");
 			foreach (TextBlock t in HeaderFigures)
 				if (_compact)

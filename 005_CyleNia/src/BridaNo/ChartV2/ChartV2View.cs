@@ -9,11 +9,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Xml;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.ChartV2.Drawings;
-using CyleNia.BridaNo.LimitAlerts;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.ChartV2.Drawings;
+using CyleNia.TIProGUI.LimitAlerts;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// The chart-type popup, the context menu, alert markers, drawing-tool

@@ -8,12 +8,11 @@ using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CyleNia.ServerConnection;
-using CyleNia.TIMiscSupport;
-using CyleNia.BridaNo.ChartV2.Drawings;
-using CyleNia.BridaNo.ChartV2.Indicators;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ChartV2.Drawings;
+using CyleNia.TIProGUI.ChartV2.Indicators;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     public partial class ChartV2View : UserControl, IDisposable, IComponentConnector
     {

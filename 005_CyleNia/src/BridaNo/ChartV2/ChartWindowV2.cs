@@ -14,16 +14,16 @@ using WinFormsIntegration = System.Windows.Forms.Integration;
 using WpfMedia = System.Windows.Media;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.DockV2;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ChartV2.Drawings;
-using CyleNia.BridaNo.IdeaSurfV2;
-using CyleNia.BridaNo.SingleStockV2;
-using CyleNia.BridaNo.ToolbarV2;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.DockV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ChartV2.Drawings;
+using CyleNia.TIProGUI.IdeaSurfV2;
+using CyleNia.TIProGUI.SingleStockV2;
+using CyleNia.TIProGUI.ToolbarV2;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.ChartV2;
+namespace CyleNia.TIProGUI.ChartV2;
 
 /// <summary>
 /// One Chart v2 window. Docked or floating, and this sees either way: layout, link
@@ -757,7 +757,7 @@ public sealed class ChartWindowV2 : DockableWindowV2, IAcceptSymbolLinking, ISym
         ClearRecentLists = () => Guarded("clear the recent lists", ClearRecentLists),
         ManageSymbolLists = () => Guarded("open the symbol lists", ManageSymbolLists),
         // Only when the Assistant supports the Chart tab; the Off build leaves it out of the menu.
-        ReadChart = CyleNia.BridaNo.AssistantV2.AssistantController.ChartReadOffered
+        ReadChart = CyleNia.TIProGUI.AssistantV2.AssistantController.ChartReadOffered
             ? () => Guarded("read the chart", () =>
             {
                 // The spinner is stopped here and the exception is thrown again, so Guarded still
@@ -1160,7 +1160,7 @@ public sealed class ChartWindowV2 : DockableWindowV2, IAcceptSymbolLinking, ISym
         _view.ReadingChart = true;
         GuiEnvironment.RecordUseCase("ChartV2.ReadChart", _connectionMaster.SendManager);
         _view.Say($"Reading {symbol} for the AI Assistant…");
-        bool premium = CyleNia.BridaNo.EndOfDayV2.EodRules.IsPremium(
+        bool premium = CyleNia.TIProGUI.EndOfDayV2.EodRules.IsPremium(
             LayoutManager.OddsMakerAvailable, LayoutManager.OddsMakerTrials);
         // The lookalike fetch starts before the briefing gathers, so the two run side by side.
         Task<BriefingLookalike?> lookalike = FetchLookalike(symbol, LookalikeMoment());

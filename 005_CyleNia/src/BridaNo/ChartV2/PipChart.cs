@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     using System;
     using System.Windows;
@@ -6,7 +6,7 @@ namespace CyleNia.BridaNo.ChartV2
     using System.Windows.Media;
     using System.Windows.Media.Effects;
     using System.Windows.Shapes;
-    using CyleNia.BridaNo.ChartV2.Drawings;
+    using CyleNia.TIProGUI.ChartV2.Drawings;
 
     /// <summary>
     /// A floating second chart over the main one. State lives in the shared PipState, so every user

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// Draws a flat chart content (plots described in price/slot space) onto a

@@ -4,10 +4,10 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.LimitAlerts;
-using CyleNia.EldeLioData;
+using CyleNia.TIProGUI.LimitAlerts;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>The chart's price alert layer: the GuiEnvironment.LimitAlerts bridge, the chart-line
     /// markers, and create/move/delete wiring.</summary>

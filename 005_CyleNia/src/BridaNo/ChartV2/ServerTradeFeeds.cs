@@ -9,12 +9,12 @@ using System.Xml;
 using CyleNia;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Interfaces;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
-using CyleNia.BridaNo;
+using CyleNia.TIProGUI;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// Reads the executed fills, positions, working orders and money-machine plans that GuiEnvironment holds and hands the

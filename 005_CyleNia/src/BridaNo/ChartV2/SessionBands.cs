@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// The extended-hours bands of a session calendar: Pre covers [SessionStartMinute, OpenMinute) and Post covers

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.ChartV2
+namespace CyleNia.TIProGUI.ChartV2
 {
     /// <summary>
     /// Throttles redraws while preserving the <em>last</em> state.

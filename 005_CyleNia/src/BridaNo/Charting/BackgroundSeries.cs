@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Drawing;
-using CyleNia.BridaNo.AI;
+using CyleNia.TIProGUI.AI;
 
-namespace CyleNia.BridaNo.Charting
+namespace CyleNia.TIProGUI.Charting
 {
     /// <summary>
     /// Background series for trades or AI reports on the candle chart.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.CompareCountV2
+namespace CyleNia.TIProGUI.CompareCountV2
 {
     /// <summary>A recency-weighted average of a rate: each closed point blends a
     /// fresh reading with the faded past.</summary>

@@ -10,11 +10,11 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.CompareCountV2
+namespace CyleNia.TIProGUI.CompareCountV2
 {
     /// <summary>
     /// CompareCount v2 on the AlertV2 skin.
@@ -1006,8 +1006,8 @@ namespace CyleNia.BridaNo.CompareCountV2
             get { return ConfigureButton; }
         }
 
-        private static readonly CyleNia.BridaNo.ModernTheme.ModernPalette[] ThemesInOrder =
-            CyleNia.BridaNo.ModernTheme.ModernPalette.PickerOrder;
+        private static readonly CyleNia.TIProGUI.ModernTheme.ModernPalette[] ThemesInOrder =
+            CyleNia.TIProGUI.ModernTheme.ModernPalette.PickerOrder;
 
         private void BuildDisplayPills()
         {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.CompareCountV2
+namespace CyleNia.TIProGUI.CompareCountV2
 {
 	/// <summary>
 	/// Pure data for the make-up from history: how far back a request for history ought to reach, how

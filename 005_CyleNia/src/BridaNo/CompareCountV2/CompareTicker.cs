@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.CompareCountV2
+namespace CyleNia.TIProGUI.CompareCountV2
 {
     /// <summary>One symbol riding the strip.</summary>
     public sealed class CompareTickerItem

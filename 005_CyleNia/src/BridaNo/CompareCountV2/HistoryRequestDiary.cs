@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Text;
 
-namespace CyleNia.BridaNo.CompareCountV2
+namespace CyleNia.TIProGUI.CompareCountV2
 {
 	/// <summary>
 	/// What one attempt at making up a series' path from the server's history did, written down as it

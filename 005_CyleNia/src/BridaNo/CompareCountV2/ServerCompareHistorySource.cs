@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.CompareCountV2
+namespace CyleNia.TIProGUI.CompareCountV2
 {
 	/// <summary>
 	/// Reaches the server's alert history through HistoryManager, asking for further pages as they

@@ -4,7 +4,7 @@ using WeifenLuo.WinFormsUI.Docking;
 using WeifenLuo.WinFormsUI.ThemeVS2012;
 using WeifenLuo.WinFormsUI.ThemeVS2015;
 
-namespace CyleNia.BridaNo.DockV2;
+namespace CyleNia.TIProGUI.DockV2;
 
 /// <summary>
 /// A dock theme built from a modern palette, with the stock VS2015 blue file standing in for the

@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
 
-namespace CyleNia.BridaNo.DockV2;
+namespace CyleNia.TIProGUI.DockV2;
 
 internal static class DockEdge
 {

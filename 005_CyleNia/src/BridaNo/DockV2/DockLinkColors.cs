@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
-namespace CyleNia.BridaNo.DockV2;
+namespace CyleNia.TIProGUI.DockV2;
 
 public sealed class DockLinkColor
 {

@@ -4,11 +4,11 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows;
 using System.Windows.Forms;
-using CyleNia.BridaNo.IdeaSurfV2;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.IdeaSurfV2;
+using CyleNia.TIProGUI.ModernTheme;
 using WeifenLuo.WinFormsUI.Docking;
 
-namespace CyleNia.BridaNo.DockV2;
+namespace CyleNia.TIProGUI.DockV2;
 
 // A 3px line under the tab and a 7px dot beside its text mark a surfed window's tab.
 public static class DockTabSurfMark

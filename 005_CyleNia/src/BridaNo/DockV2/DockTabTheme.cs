@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 using WeifenLuo.WinFormsUI.Docking;
 using WeifenLuo.WinFormsUI.ThemeVS2012;
 
-namespace CyleNia.BridaNo.DockV2;
+namespace CyleNia.TIProGUI.DockV2;
 
 /// <summary>
 /// Per-tab colours for windows whose own theme differs from the dock window's.

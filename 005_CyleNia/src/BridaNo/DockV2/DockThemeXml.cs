@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.DockV2
+namespace CyleNia.TIProGUI.DockV2
 {
     /// <summary>
     /// Composes a docking theme XML document from the host palette. Every palette colour is written as plain ARGB hex, and each element is set

@@ -1,7 +1,7 @@
 using System.Drawing;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.DockV2;
+namespace CyleNia.TIProGUI.DockV2;
 
 /// <summary>
 /// Tab colours derived from one palette and accent, shared through the cache in DockTabTheme.

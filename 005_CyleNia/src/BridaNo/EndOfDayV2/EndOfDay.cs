@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.BridaNo.Journey;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.TIProGUI.Journey;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.EndOfDayV2
+namespace CyleNia.TIProGUI.EndOfDayV2
 {
     /// <summary>
     /// The watch over the end of the day.

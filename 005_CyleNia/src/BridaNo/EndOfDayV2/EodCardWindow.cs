@@ -9,9 +9,9 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.ExitDialogV2;
+using CyleNia.TIProGUI.ExitDialogV2;
 
-namespace CyleNia.BridaNo.EndOfDayV2
+namespace CyleNia.TIProGUI.EndOfDayV2
 {
     /// <summary>
     /// Today's Biggest Mover card. Shows the percent from the open, the session's

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 
-namespace CyleNia.BridaNo.EndOfDayV2
+namespace CyleNia.TIProGUI.EndOfDayV2
 {
 	/// <summary>The low of the run, and the high it was the low of.</summary>
 	public sealed class MoveStart

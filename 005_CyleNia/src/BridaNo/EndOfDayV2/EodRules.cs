@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.TopListV2;
 using TimeZoneConverter;
 
-namespace CyleNia.BridaNo.EndOfDayV2
+namespace CyleNia.TIProGUI.EndOfDayV2
 {
 	/// <summary>
 	/// When the end-of-day card is offered, who gets it, and what there is to say about the

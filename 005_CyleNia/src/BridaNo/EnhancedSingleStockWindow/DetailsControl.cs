@@ -5,17 +5,15 @@ using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Globalization;
-using CyleNia.BridaNoAPI;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioDataLanguage;
+using CyleNia.ZenbeLio;
 using CyleNia.XML;
 using System.ComponentModel;
 using System.Xml;
 using System.Text.RegularExpressions;
 using System.IO;
 
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     // Makes the details panel
     public partial class DetailsControl : UserControl

@@ -1,7 +1,7 @@
 using System;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow {
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow {
     /// <remarks>
     /// This class helps us standardize and avoid cruft throughout the module.
     /// First we make a static pass to unify multiple confusing naming schemes

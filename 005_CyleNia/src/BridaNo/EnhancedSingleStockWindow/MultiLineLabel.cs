@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Linq;
 
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow {
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow {
     /// <summary>
     /// Label that draws each non-empty line of its text centred horizontally, with LineDistance
     /// added between lines.

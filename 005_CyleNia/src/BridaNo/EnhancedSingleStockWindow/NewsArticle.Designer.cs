@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     partial class NewsArticle
     {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Diagnostics;
 
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     public partial class NewsArticle : UserControl
     {

@@ -4,8 +4,8 @@ using System.Linq;
 using System.Windows.Forms;
 using System.IO;
 
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Interfaces;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
 using System.ComponentModel.Design;
@@ -13,14 +13,13 @@ using Facebook;
 using CefSharp.WinForms;
 using System.CodeDom.Compiler;
 using System.Security.Cryptography.X509Certificates;
-using CSharpAPI;
-using static CyleNia.EldeLioData.NewsManager;
-using static CyleNia.EldeLioData.StringExtensions;
-using static CyleNia.EldeLioData.GoogleNews;
+using static CyleNia.ZenbeLio.NewsManager;
+using static CyleNia.ZenbeLio.StringExtensions;
+using static CyleNia.ZenbeLio.GoogleNews;
 using TimeZoneConverter;
 using Newtonsoft.Json;
 
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     public partial class NewsControl : UserControl
     {

@@ -12,7 +12,7 @@ using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     public partial class SimilarControl : UserControl, TopListRequest.Listener
     {

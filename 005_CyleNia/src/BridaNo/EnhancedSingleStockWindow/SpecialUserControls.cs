@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow {
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow {
     /// <summary>
     /// Horizontal gauge centred at 50. Values below 50 extend red to the left of centre, values
     /// above extend green to the right, and out-of-range values fill the whole control.

@@ -4,9 +4,8 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using CyleNia.EldeLioData.InsiderTrade;
 
-namespace CyleNia.BridaNo.EnhancedSingleStockWindow
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     public class TransactionsWindow : Form
     {

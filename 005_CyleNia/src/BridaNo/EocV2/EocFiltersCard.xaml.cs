@@ -2,9 +2,9 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.EocV2
+namespace CyleNia.TIProGUI.EocV2
 {
     /// <summary>
     /// Entry for the little card the Filter button opens: seven limit

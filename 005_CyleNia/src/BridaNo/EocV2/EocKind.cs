@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-namespace CyleNia.BridaNo.EocV2
+namespace CyleNia.TIProGUI.EocV2
 {
     /// <summary>
     /// One RBI/GBI flavour: side plus timeframe, and whether the

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo.EocV2
+namespace CyleNia.TIProGUI.EocV2
 {
     /// <summary>
     /// The Premium menu's nesting: "Premium RBI and GBI v2" lists the
@@ -63,7 +63,7 @@ namespace CyleNia.BridaNo.EocV2
             // Only confirmed kinds are registered; preview windows are reached through the Premium
             // menu alone.
             foreach (var kind in EocKind.All(preview: false))
-                BridaNo.DockV2.DockAddMenu.Register(DockLabel(kind), addTo(kind));
+                TIProGUI.DockV2.DockAddMenu.Register(DockLabel(kind), addTo(kind));
         }
     }
 }

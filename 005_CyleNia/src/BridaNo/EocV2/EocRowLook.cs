@@ -1,7 +1,7 @@
 using System.Windows.Media;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.EocV2
+namespace CyleNia.TIProGUI.EocV2
 {
     /// <summary>The per-side wash and bar, set on each row as it is built:
     /// GBI orange, RBI green.</summary>

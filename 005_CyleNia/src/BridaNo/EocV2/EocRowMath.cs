@@ -1,7 +1,7 @@
 using System.Globalization;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.EocV2
+namespace CyleNia.TIProGUI.EocV2
 {
     /// <summary>
     /// Columns the feed doesn't send, computed onto each row. volPercent and

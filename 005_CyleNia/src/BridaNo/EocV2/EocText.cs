@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace CyleNia.BridaNo.EocV2
+namespace CyleNia.TIProGUI.EocV2
 {
     /// <summary>
     /// Strings the EOC views share, in one place so they can't drift apart.

@@ -3,15 +3,15 @@ using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernActions;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.PerformanceMonitorV2;
-using CyleNia.BridaNo.SaveToCloudV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernActions;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.PerformanceMonitorV2;
+using CyleNia.TIProGUI.SaveToCloudV2;
 using CyleNia.XML;
 using WpfGrid = System.Windows.Controls.Grid;
 
-namespace CyleNia.BridaNo.EocV2
+namespace CyleNia.TIProGUI.EocV2
 {
     /// <summary>
     /// The window that shows end-of-candle signals as grid rows for one EocKind. Signals arrive on
@@ -553,7 +553,7 @@ namespace CyleNia.BridaNo.EocV2
 
         CyleNia.ZenbeLio.GradientInfo OnCustomGradientRequested(CyleNia.ZenbeLio.ColumnInfo column, CyleNia.ZenbeLio.GradientInfo current)
         {
-            CyleNia.ZenbeLio.GradientInfo result = CyleNia.BridaNo.ModernConfig.GradientEditorWindow.Edit(
+            CyleNia.ZenbeLio.GradientInfo result = CyleNia.TIProGUI.ModernConfig.GradientEditorWindow.Edit(
                 this, _connectionMaster, column,
                 current == null ? new CyleNia.ZenbeLio.GradientInfo() : current.DeepCopy(),
                 _view.Rows.Select(r => r.Source).Where(r => r != null), _columns);
@@ -759,7 +759,7 @@ namespace CyleNia.BridaNo.EocV2
                 XmlHelper.Property(description, "OWN_ACCENT", null));
             RestoreLinkChannel(description);
             _view.ColorSettings = AlertColorSettings.Load(description);
-            _view.SymbolPlus = CyleNia.BridaNo.SymbolPlus.SymbolPlusSettings.Load(description);
+            _view.SymbolPlus = CyleNia.TIProGUI.SymbolPlus.SymbolPlusSettings.Load(description);
             _actions.Load(description);
             ShowActionsState();
             // -1 means no saved value, so a saved 0 still turns "No repeat" on.

@@ -11,10 +11,10 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 using WinForms = System.Windows.Forms;
 
-namespace CyleNia.BridaNo.ExitDialogV2
+namespace CyleNia.TIProGUI.ExitDialogV2
 {
     /// <summary>
     /// The exit card: a question, optional session and streak chips, and two answers. Closing it

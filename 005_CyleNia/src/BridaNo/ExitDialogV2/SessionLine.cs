@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.ExitDialogV2
+namespace CyleNia.TIProGUI.ExitDialogV2
 {
     /// <summary>The praise line ("3h 42m today · great work").</summary>
     public static class SessionLine

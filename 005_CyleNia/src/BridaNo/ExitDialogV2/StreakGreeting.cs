@@ -7,10 +7,10 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 using WinForms = System.Windows.Forms;
 
-namespace CyleNia.BridaNo.ExitDialogV2
+namespace CyleNia.TIProGUI.ExitDialogV2
 {
     /// <summary>Whether this launch gets the greeting at all - the day's first
     /// run only.</summary>

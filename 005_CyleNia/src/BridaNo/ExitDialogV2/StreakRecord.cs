@@ -3,7 +3,7 @@ using System.Configuration;
 using System.Globalization;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo.ExitDialogV2 {
+namespace CyleNia.TIProGUI.ExitDialogV2 {
 
     /// <summary>
     /// How many weekdays in a row they have opened the program: how many mornings.

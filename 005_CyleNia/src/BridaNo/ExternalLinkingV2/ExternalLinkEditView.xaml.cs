@@ -10,9 +10,9 @@ using System.Windows.Threading;
 using Key = System.Windows.Input.Key;
 using Border = System.Windows.Controls.Border;
 using Button = System.Windows.Controls.Button;
-using CyleNia.BridaNo.ModernCard;
+using CyleNia.TIProGUI.ModernCard;
 
-namespace CyleNia.BridaNo.ExternalLinkingV2
+namespace CyleNia.TIProGUI.ExternalLinkingV2
 {
     /// <summary>
     /// Adds or edits an external link: what it is pointed at (the window picker),
@@ -42,7 +42,7 @@ namespace CyleNia.BridaNo.ExternalLinkingV2
             _windowTitle = windowTitle ?? ExternalLinking.GetWindowText;
 
             InitializeComponent();
-            CyleNia.BridaNo.ModernCard.OverlayCard.AttachScrimmed(
+            CyleNia.TIProGUI.ModernCard.OverlayCard.AttachScrimmed(
                 "ExternalLinkPrograms", RuleLayer, "Which program?", null, false, null, null);
             RegisterTokens();
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.ExternalLinkingV2
+namespace CyleNia.TIProGUI.ExternalLinkingV2
 {
     // ------------------------------------------------------------------ The rules it can choose between
 
@@ -108,7 +108,7 @@ namespace CyleNia.BridaNo.ExternalLinkingV2
             // Blank or whitespace-only text offers the whole list, not an empty one.
             if (words.Length == 0) return _rules;
 
-            return _rules.Where(r => CyleNia.BridaNo.ModernConfig.ClassicSearch.MatchesOrContains(words, new[] { r.Name })).ToList();
+            return _rules.Where(r => CyleNia.TIProGUI.ModernConfig.ClassicSearch.MatchesOrContains(words, new[] { r.Name })).ToList();
         }
     }
 

@@ -7,11 +7,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ExternalLinkingV2
+namespace CyleNia.TIProGUI.ExternalLinkingV2
 {
     // ────────────────────────────────────────────────────────────────────────────
     //  External Linking — V2 panel.

@@ -2,9 +2,9 @@ using System;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ExternalLinkingV2
+namespace CyleNia.TIProGUI.ExternalLinkingV2
 {
     /// <summary>
     /// A view that follows <see cref="ModernThemeService"/> and <see cref="ModernFontService"/>: it registers

@@ -6,7 +6,7 @@ using System.Windows.Media;
 using Border = System.Windows.Controls.Border;
 using Control = System.Windows.Controls.UserControl;
 
-namespace CyleNia.BridaNo.ExternalLinkingV2
+namespace CyleNia.TIProGUI.ExternalLinkingV2
 {
     /// <summary>
     /// The small drag disk on the content page that marks the window a link points at.

@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo.FirstRunV2
+namespace CyleNia.TIProGUI.FirstRunV2
 {
     /// <summary>
     /// Helpers that measure on-screen rectangles in device pixels and inspect the foreground

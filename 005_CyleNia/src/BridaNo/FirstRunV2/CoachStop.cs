@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.FirstRunV2
+namespace CyleNia.TIProGUI.FirstRunV2
 {
     /// <summary>
     /// A reward shown after a gated step is met. Null text arguments become empty strings.

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.AssistantV2;
-using CyleNia.BridaNo.AssistantV2.Holly;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.AssistantV2;
+using CyleNia.TIProGUI.AssistantV2.Holly;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.FirstRunV2
+namespace CyleNia.TIProGUI.FirstRunV2
 {
     /// <summary>
     /// The coach's walk from the main window: it opens the windows the cards are about, waits
@@ -328,7 +328,7 @@ namespace CyleNia.BridaNo.FirstRunV2
 
             // The chart type is held as well, because a chart may be opened from the Alerts window
             // before the coach shows it.
-            CoachQuietOpen.Begin(typeof(ModernConfigWindow), typeof(AlertWindowV2), typeof(CyleNia.BridaNo.ChartV2.ChartWindowV2));
+            CoachQuietOpen.Begin(typeof(ModernConfigWindow), typeof(AlertWindowV2), typeof(CyleNia.TIProGUI.ChartV2.ChartWindowV2));
             try
             {
                 // _listPlace is the Top List's floating bounds, or null when it was docked or not
@@ -1135,7 +1135,7 @@ namespace CyleNia.BridaNo.FirstRunV2
             }
 
             // The windows her answer opens stay hidden until the coach shows them.
-            CoachQuietOpen.Begin(typeof(TopListWindowV2), typeof(CyleNia.BridaNo.ChartV2.ChartWindowV2));
+            CoachQuietOpen.Begin(typeof(TopListWindowV2), typeof(CyleNia.TIProGUI.ChartV2.ChartWindowV2));
 
             if (face.CoachSend())
             {

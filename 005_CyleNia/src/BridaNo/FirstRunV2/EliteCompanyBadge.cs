@@ -1,9 +1,9 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
 	/// <summary>
 	/// Elite Company's mark: a star on a round seal with a laurel for a belt. It says what has just happened, never how to
 	/// do it; and it settles, so it does not keep flashing once the eye has gone to it.

@@ -5,20 +5,20 @@ using System.Linq;
 using System.Windows.Forms;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.AssistantV2;
-using CyleNia.BridaNo.AssistantV2.Holly;
-using CyleNia.BridaNo.AIAssistant;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.ChannelBarV2;
-using CyleNia.BridaNo.HollyV2;
-using CyleNia.BridaNo.IdeaSurfV2;
-using CyleNia.BridaNo.SymbolListEditorV2;
-using CyleNia.BridaNo.TopListV2;
-using CyleNia.BridaNo.WatchlistV2;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.AssistantV2;
+using CyleNia.TIProGUI.AssistantV2.Holly;
+using CyleNia.TIProGUI.AIAssistant;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.ChannelBarV2;
+using CyleNia.TIProGUI.HollyV2;
+using CyleNia.TIProGUI.IdeaSurfV2;
+using CyleNia.TIProGUI.SymbolListEditorV2;
+using CyleNia.TIProGUI.TopListV2;
+using CyleNia.TIProGUI.WatchlistV2;
 
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
 	/// <summary>
 	/// The first-run flow: the welcome, the starter workspace it opens, and the Get started card afterwards.
 	/// </summary>

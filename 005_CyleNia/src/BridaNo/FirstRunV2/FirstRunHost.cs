@@ -3,19 +3,19 @@ using System.Linq;
 using System.Windows.Forms;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.AssistantV2;
-using CyleNia.BridaNo.AssistantV2.Holly;
-using CyleNia.BridaNo.AIAssistant;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.ChannelBarV2;
-using CyleNia.BridaNo.HollyV2;
-using CyleNia.BridaNo.SymbolListEditorV2;
-using CyleNia.BridaNo.TopListV2;
-using CyleNia.BridaNo.WatchlistV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.AssistantV2;
+using CyleNia.TIProGUI.AssistantV2.Holly;
+using CyleNia.TIProGUI.AIAssistant;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.ChannelBarV2;
+using CyleNia.TIProGUI.HollyV2;
+using CyleNia.TIProGUI.SymbolListEditorV2;
+using CyleNia.TIProGUI.TopListV2;
+using CyleNia.TIProGUI.WatchlistV2;
 using CyleNia.ZenbeLio.Interfaces;
 
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
 	/// <summary>
 	/// What the first run needs from the host that asks it, so it does not reach into BridaNo to find the main window, the
 	/// connection, or where the record lives.

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
-using CyleNia.BridaNo.FirstRunV2;
+using CyleNia.TIProGUI.FirstRunV2;
 
-namespace CyleNia.BridaNo.FirstRunV2
+namespace CyleNia.TIProGUI.FirstRunV2
 {
     /// <summary>
     /// Where the first run toolbar opens, and which monitor the tour goes on.

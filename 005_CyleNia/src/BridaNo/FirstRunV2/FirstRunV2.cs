@@ -7,7 +7,7 @@ using System.Linq;
 using System.Xml;
 using System.Globalization;
 
-namespace CyleNia.BridaNo.FirstRunV2
+namespace CyleNia.TIProGUI.FirstRunV2
 {
     /// <summary>
     /// What this trader said about themselves, and when.

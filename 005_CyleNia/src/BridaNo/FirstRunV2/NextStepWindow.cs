@@ -4,9 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
     /// <summary>
     /// The choices after Holly builds the first window: try a trade with pretend money, ask for
     /// another window, or look around. A small modern dialog centered on its screen. Picked stays

@@ -2,11 +2,11 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using CyleNia.BridaNo.AssistantV2;
-using CyleNia.BridaNo.AssistantV2.Holly;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AssistantV2;
+using CyleNia.TIProGUI.AssistantV2.Holly;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
     /// <summary>
     /// The end card's night sky: twinkling stars, a moon sliding down, and the chosen assistant's
     /// face in a glowing orange ring.

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.FirstRunV2
+namespace CyleNia.TIProGUI.FirstRunV2
 {
     /// <summary>The Odds lesson's picture: a question built from chips, its days tested one by one, and the results it would have got.</summary>
     public sealed class OddsPreview : TourPicture

@@ -2,9 +2,9 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
     /// <summary>
     /// Asked at the end of the Tour, which cleared the screen: put the saved windows back in place
     /// of the current ones, or keep what is there. Escape keeps them.

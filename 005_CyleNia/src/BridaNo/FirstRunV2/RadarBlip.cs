@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
     /// <summary>
     /// A stock or alert shown as a blip on a radar picture: its symbol, its alert, and where it
     /// lies on the radar.

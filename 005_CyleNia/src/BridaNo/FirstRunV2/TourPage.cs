@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.FirstRunV2
+namespace CyleNia.TIProGUI.FirstRunV2
 {
     /// One step of the tour: its glyph, its words, and what carries it.
     public sealed class TourPage

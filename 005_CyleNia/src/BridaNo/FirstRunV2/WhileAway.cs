@@ -4,10 +4,10 @@ using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Linq;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.FirstRunV2
+namespace CyleNia.TIProGUI.FirstRunV2
 {
     /// <summary>One alert a scanner has accumulated.</summary>
     public sealed class AwayAlert

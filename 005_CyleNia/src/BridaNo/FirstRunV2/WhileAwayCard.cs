@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CyleNia.BridaNo;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.ModernTheme;
 using SWF = System.Windows.Forms;
 
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
     /// <summary>
     /// The small card that says what your alert windows found while you were away.
     /// </summary>

@@ -5,14 +5,14 @@ using System.Linq;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.ExitDialogV2;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.ExitDialogV2;
+using CyleNia.TIProGUI.TopListV2;
 using SWF = System.Windows.Forms;
 
-namespace CyleNia.BridaNo.FirstRunV2 {
+namespace CyleNia.TIProGUI.FirstRunV2 {
 
     /// <summary>
     /// When they step away, the day moves without them. The main window notices what

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.FormulaEditorV2
+namespace CyleNia.TIProGUI.FormulaEditorV2
 {
     /// <summary>
     /// The sentences of the editor, kept apart from the form, so the rule for each of them -- which check

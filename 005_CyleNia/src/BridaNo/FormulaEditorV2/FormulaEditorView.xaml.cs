@@ -9,10 +9,10 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.FormulaEditorV2
+namespace CyleNia.TIProGUI.FormulaEditorV2
 {
     /// <summary>
     /// The formula editor's screen.

@@ -5,12 +5,12 @@ using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.OptionsV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.OptionsV2;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.FormulaEditorV2
+namespace CyleNia.TIProGUI.FormulaEditorV2
 {
     /// <summary>
     /// The new formula editor window: hosts the editor view, asks about unsaved work on close,

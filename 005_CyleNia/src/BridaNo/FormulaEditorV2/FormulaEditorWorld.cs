@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.FormulaEditor;
+using CyleNia.TIProGUI.FormulaEditor;
 
-namespace CyleNia.BridaNo.FormulaEditorV2
+namespace CyleNia.TIProGUI.FormulaEditorV2
 {
     /// <summary>
     /// The real formula editor world: the server for this connection, the old editor's help window,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace CyleNia.BridaNo.FormulaEditorV2
+namespace CyleNia.TIProGUI.FormulaEditorV2
 {
     /// <summary>
     /// An <see cref="IFormulaServer"/> that keeps everything in this computer's memory: the formulas, the

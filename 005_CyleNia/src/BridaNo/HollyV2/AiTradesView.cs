@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     using System;
     using System.Collections.Generic;
@@ -10,9 +10,9 @@ namespace CyleNia.BridaNo.HollyV2
     using System.Windows.Input;
     using System.Windows.Media;
     using System.Windows.Threading;
-    using CyleNia.BridaNo.AlertV2;
-    using CyleNia.BridaNo.ChartV2;
-    using CyleNia.BridaNo.ModernActions;
+    using CyleNia.TIProGUI.AlertV2;
+    using CyleNia.TIProGUI.ChartV2;
+    using CyleNia.TIProGUI.ModernActions;
 
     /// <summary>
     /// The AI signals page: the today list and the historical list, each with its
@@ -1055,7 +1055,7 @@ namespace CyleNia.BridaNo.HollyV2
         bool IsUnseenNow()
         {
             if (UnseenProbe != null) return UnseenProbe();
-            return CyleNia.BridaNo.AlertV2.UnseenHold.IsUnseen(this);
+            return CyleNia.TIProGUI.AlertV2.UnseenHold.IsUnseen(this);
         }
 
         /// <summary>Optional check of whether the page is out of sight.</summary>
@@ -1382,7 +1382,7 @@ namespace CyleNia.BridaNo.HollyV2
                 // The request is made only while a source exists. Get may still return null until
                 // the first answer arrives, and such a signal then adds no path to the curve.
                 if (ask) _curveBars.Ask(request);
-                IReadOnlyList<CyleNia.BridaNo.ChartV2.ChartBar> bars = _curveBars.Get(request);
+                IReadOnlyList<CyleNia.TIProGUI.ChartV2.ChartBar> bars = _curveBars.Get(request);
                 if (bars == null) return null;
 
                 KeyValuePair<int, IReadOnlyList<SnapshotBar>> held;
@@ -1659,7 +1659,7 @@ namespace CyleNia.BridaNo.HollyV2
                 if (!_gapAsked.Add(s.Id + "|" + now.ToString("yyyyMMdd", CultureInfo.InvariantCulture))) continue;
                 string id = s.Id;
                 DateTime entry = s.EntryTime;
-                _bars.Request(s.Symbol, true, s.Days + 6, delegate(IReadOnlyList<CyleNia.BridaNo.ChartV2.ChartBar> bars)
+                _bars.Request(s.Symbol, true, s.Days + 6, delegate(IReadOnlyList<CyleNia.TIProGUI.ChartV2.ChartBar> bars)
                 {
                     if (_disposed) return;
                     double? dayOneClose, nextOpen;

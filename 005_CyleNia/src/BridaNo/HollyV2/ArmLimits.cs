@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>The arm screen's money limits, saved with the arm strip and handed to the send
     /// path as part of the arm request. The take profit is off by default.</summary>

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>The shape of an arm request. Size is in shares or in dollars, as Units says.</summary>
     public sealed class ArmRequest

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>The end-of-day strip and its header clock.</summary>
     public static class EodClock

@@ -7,9 +7,9 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo;
+using CyleNia.TIProGUI;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>
     /// Plots the running total of Points either as stairs, one step per event, or along real time

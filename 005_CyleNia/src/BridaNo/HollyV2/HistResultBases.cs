@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>Text keys of the result bases: "last" and "traded".</summary>
     public static class HistResultBases

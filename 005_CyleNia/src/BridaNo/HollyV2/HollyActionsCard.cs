@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using CyleNia.BridaNo.ModernActions;
+using CyleNia.TIProGUI.ModernActions;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>The Actions tab card of the Holly trades window: four announcements.</summary>
     public static class HollyActionsCard

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using CyleNia.BridaNo.ModernActions;
+using CyleNia.TIProGUI.ModernActions;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>Events to spoken texts: per event, or, when GroupExitsFrom or more trades
     /// exit in one batch, those exits as a single count.</summary>

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// Professional candlestick chart: OHLC candles with wicks and green/red semantic
     /// color, right-edge last-price tag, dotted crosshair with value + time readouts,

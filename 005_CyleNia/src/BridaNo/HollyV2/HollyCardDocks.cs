@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>Where a Holly window's Actions card can go: one of the window's sides, or
     /// Auto, where the window's width decides.</summary>

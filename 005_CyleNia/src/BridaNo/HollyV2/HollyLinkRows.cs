@@ -1,7 +1,7 @@
 using System;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>What the window offers in the Link column: a signal as a row, its symbol
     /// plus its trade fields.

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.SymbolPlus;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>The Holly page's logo cells, through the shared company logo service
     /// (SymbolPlus.CompanyLogoProvider.Shared).</summary>

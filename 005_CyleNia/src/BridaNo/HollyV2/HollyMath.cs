@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
 	/// <summary>
 	/// The arithmetic behind the calculator. Kept free of the window so every number it can

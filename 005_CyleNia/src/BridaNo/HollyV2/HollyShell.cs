@@ -9,11 +9,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>
     /// Holly's shell: the control row, the pulse strip and the content area, plus the

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
 	/// <summary>
 	/// The size of each trade, in dollars or shares, translated into shares at every entry.

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>
     /// The divider between the Pulse strip and the tables.

@@ -1,7 +1,7 @@
 using System;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>The Holly windows put their times in the user's zone: the website sends
     /// Eastern, and the conversion is one local call here. Also the zone's label, for

@@ -1,7 +1,7 @@
 using System;
-using CyleNia.BridaNo.ModernActions;
+using CyleNia.TIProGUI.ModernActions;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
 	/// <summary>
 	/// A trade decision the machine took, in calculator terms.

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.ModernActions;
+using CyleNia.TIProGUI.ModernActions;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>What the window remembers across refreshes, to turn a refresh into events.
     /// Four events, per signal:

@@ -4,7 +4,7 @@ using System.Xml;
 
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>
     /// What the panel remembers between sessions.

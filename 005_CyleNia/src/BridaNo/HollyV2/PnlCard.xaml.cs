@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Controls;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>
     /// The P&amp;L summary card.

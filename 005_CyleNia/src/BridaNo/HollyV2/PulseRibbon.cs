@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>The latest new highs and lows, newest first, at most Capacity of them; a
     /// symbol is on it once per side.</summary>

@@ -1,6 +1,6 @@
 using System.Globalization;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>What the market pulse says to a trade, and the texts that show it.</summary>
     public static class PulseRules

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>The market pulse as shares of positive and negative counts, in percent.</summary>
     public struct PulseState

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>One symbol on the pulse ribbon: a new high or a new low, and when.</summary>
     public sealed class PulseSymbol

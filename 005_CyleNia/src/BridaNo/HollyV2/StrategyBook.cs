@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.BridaNo.ModernConfig;
+using CyleNia.TIProGUI.ModernConfig;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     public sealed class StrategyBook
     {

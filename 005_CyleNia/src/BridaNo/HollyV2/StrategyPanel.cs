@@ -13,7 +13,7 @@ using System.Windows.Media;
 using System.Xml;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>
     /// The Strategies page: a grid of strategies with a filter, a segment choice, an order size

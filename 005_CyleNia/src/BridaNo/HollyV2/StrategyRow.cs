@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>One row of the strategy table: a strategy's stats as the table's columns read
     /// them, and its signals today.</summary>

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.BridaNo.ModernConfig;
+using CyleNia.TIProGUI.ModernConfig;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>Today's blotter state: the session's signals, the sort, the filter, and the
     /// end-of-day decisions. Pure and UI-free; the view renders View() and nothing else.</summary>

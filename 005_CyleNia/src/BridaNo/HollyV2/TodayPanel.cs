@@ -10,9 +10,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CyleNia.BridaNo.AssistantV2.Holly;
+using CyleNia.TIProGUI.AssistantV2.Holly;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     public partial class TodayPanel : UserControl
     {

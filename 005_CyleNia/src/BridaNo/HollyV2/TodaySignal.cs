@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
-using CyleNia.BridaNo.ModernConfig;
+using CyleNia.TIProGUI.ModernConfig;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>One signal of today's session as the blotter renders it.</summary>
     public sealed class TodaySignal

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.HollyV2
+namespace CyleNia.TIProGUI.HollyV2
 {
     /// <summary>Turns a signal's exit, re-entry and end-of-day decision into its status.</summary>
     public static class TodayStatusRules

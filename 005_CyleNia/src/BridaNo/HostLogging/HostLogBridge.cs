@@ -3,7 +3,7 @@ using System.Threading;
 using CyleNia.Logging;
 using CyleNia.RemoteLogging;
 
-namespace CyleNia.BridaNo.HostLogging
+namespace CyleNia.TIProGUI.HostLogging
 {
     /// <summary>
     /// Forwards TILogger lines to the remote logging service. Lines below MinimumLevel are

@@ -2,7 +2,7 @@ using System;
 using CyleNia.Logging;
 using CyleNia.RemoteLogging;
 
-namespace CyleNia.BridaNo.HostLogging
+namespace CyleNia.TIProGUI.HostLogging
 {
     /// <summary>
     /// The decisions the TILogger bridge makes, and the words it writes, with nothing in

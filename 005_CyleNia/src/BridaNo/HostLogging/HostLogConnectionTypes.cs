@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.HostLogging
+namespace CyleNia.TIProGUI.HostLogging
 {
     /// <summary>
     /// The connection type sent with remote log lines.

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace CyleNia.BridaNo.HostLogging
+namespace CyleNia.TIProGUI.HostLogging
 {
     /// <summary>
     /// What the remote logging switch's readout says.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.HostLogging
+namespace CyleNia.TIProGUI.HostLogging
 {
     /// <summary>
     /// Decides which log lines pass to the remote logging service.

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
-using CyleNia.BridaNo.HollyV2;
+using CyleNia.TIProGUI.HollyV2;
 
-namespace CyleNia.BridaNo.IdeaSurfV2
+namespace CyleNia.TIProGUI.IdeaSurfV2
 {
     // The open AI Trades window, read through its AiTradesView. Its rows are
     // the TodayRowVm rows its list currently shows, in order. A locked or

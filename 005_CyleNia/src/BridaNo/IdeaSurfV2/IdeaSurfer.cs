@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.IdeaSurfV2
+namespace CyleNia.TIProGUI.IdeaSurfV2
 {
     /// <summary>
     /// Idea Surfing, version 2: goes through the top stocks of every open window

@@ -7,13 +7,13 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using System.Windows.Media;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.EnhancedSingleStockWindow;
-using CyleNia.BridaNo.SingleStockV2;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.EnhancedSingleStockWindow;
+using CyleNia.TIProGUI.SingleStockV2;
 using Control = System.Windows.Forms.Control;
 using Point = System.Drawing.Point;
 
-namespace CyleNia.BridaNo.IdeaSurfV2
+namespace CyleNia.TIProGUI.IdeaSurfV2
 {
     public static class SurfPointer
     {

@@ -5,10 +5,10 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 using Form = System.Windows.Forms.Form;
 
-namespace CyleNia.BridaNo.IdeaSurfV2
+namespace CyleNia.TIProGUI.IdeaSurfV2
 {
     /// <summary>
     /// A small card with one window's own Idea Surfing settings: whether it is

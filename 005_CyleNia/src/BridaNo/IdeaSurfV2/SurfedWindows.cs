@@ -1,9 +1,9 @@
 using System;
 using System.Windows.Forms;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.IdeaSurfV2
+namespace CyleNia.TIProGUI.IdeaSurfV2
 {
     /// <summary>
     /// The one window Idea Surfing is surfing at the moment, so that it can say

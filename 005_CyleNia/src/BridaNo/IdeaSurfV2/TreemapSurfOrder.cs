@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.IdeaSurfV2
+namespace CyleNia.TIProGUI.IdeaSurfV2
 {
     // Walk order of a treemap surf: largest first, ties broken by position.
     public static class TreemapSurfOrder

@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 
-using CyleNia.EldeLioData.Interfaces;
+using CyleNia.ZenbeLio.Interfaces;
 
-namespace CyleNia.BridaNo.Journey
+namespace CyleNia.TIProGUI.Journey
 {
     /// <summary>
     /// The name of a use case the app sends to report that someone did something.

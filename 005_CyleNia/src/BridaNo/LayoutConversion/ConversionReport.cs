@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyleNia.BridaNo.LayoutConversion
+namespace CyleNia.TIProGUI.LayoutConversion
 {
     /// <summary>What became of one window of the layout.</summary>
     public sealed class WindowOutcome

@@ -1,12 +1,12 @@
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Interfaces;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Interfaces;
 using System;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using System.Collections.Generic;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.LimitAlerts
+namespace CyleNia.TIProGUI.LimitAlerts
 {
     /// <summary>
     /// Dialog for creating or editing one price alert. The caller sets the public properties, shows

@@ -13,9 +13,9 @@ using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Diagnostics;
-using CyleNia.BridaNo.Surfer;
+using CyleNia.TIProGUI.Surfer;
 
-namespace CyleNia.BridaNo.LimitAlerts
+namespace CyleNia.TIProGUI.LimitAlerts
 {
     public class LimitAlertsForm : Form, IFont, ISaveLayout, IRowSelect, IAccountStatusChanged, ISnapToGrid, IDemoMode, Surfer.Surfable, IContextMenuStrip, IHaveGrids, ISymbolLinkingChannel
     {
@@ -814,7 +814,7 @@ namespace CyleNia.BridaNo.LimitAlerts
             if (cm != null)
             {
                 GuiEnvironment.RecordUseCase("LimitAlerts.RightClick.SaveToCloud", cm.SendManager);
-                BridaNo.SaveToCloud.DoIt(cm.SendManager, this, false);
+                TIProGUI.SaveToCloud.DoIt(cm.SendManager, this, false);
             }
         }
 

@@ -8,7 +8,7 @@ using CyleNia.XML;
 using System.Windows.Forms;
 using CyleNia.ServerConnection;
 
-namespace CyleNia.BridaNo.LimitAlerts
+namespace CyleNia.TIProGUI.LimitAlerts
 {
     /// <summary>
     /// Processor for Limit Alerts server messages.

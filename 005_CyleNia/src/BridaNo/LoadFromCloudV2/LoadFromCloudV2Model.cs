@@ -1,10 +1,10 @@
 using System;
 using System.ComponentModel;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.OptionsV2;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.OptionsV2;
 using CyleNia.XML;
-namespace CyleNia.BridaNo.LoadFromCloudV2
+namespace CyleNia.TIProGUI.LoadFromCloudV2
 {
     public sealed class CloudItem
     {

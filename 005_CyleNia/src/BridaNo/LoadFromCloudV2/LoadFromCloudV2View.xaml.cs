@@ -8,12 +8,12 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernCollaborate;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernCollaborate;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.LoadFromCloudV2
+namespace CyleNia.TIProGUI.LoadFromCloudV2
 {
     public partial class LoadFromCloudV2View : UserControl, IDisposable
     {

@@ -13,7 +13,7 @@ using Forms = System.Windows.Forms;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 
-namespace CyleNia.BridaNo.LoginV2
+namespace CyleNia.TIProGUI.LoginV2
 {
     /// <summary>
     /// The v2 sign-in card: a borderless window shown modally over its owner.

@@ -10,13 +10,13 @@ using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.PerformanceMonitorV2;
-using CyleNia.BridaNo.ToolbarV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.PerformanceMonitorV2;
+using CyleNia.TIProGUI.ToolbarV2;
 using CyleNia.XML;
 using IO = System.IO;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     /// <summary>
     /// Market Explorer Windows, rebuilt on the alert plate.
@@ -779,7 +779,7 @@ namespace CyleNia.BridaNo.MarketExplorerV2
         private void KeepInCloud()
         {
             if (_spec == null) { _view.ShowToast("Choose a window first."); return; }
-            CyleNia.BridaNo.SaveToCloudV2.SaveToCloudWindowV2.DoIt(_connectionMaster.SendManager, this, this);
+            CyleNia.TIProGUI.SaveToCloudV2.SaveToCloudWindowV2.DoIt(_connectionMaster.SendManager, this, this);
         }
 
         /// <summary>
@@ -908,8 +908,8 @@ namespace CyleNia.BridaNo.MarketExplorerV2
             _view.SetOwnTheme(XmlHelper.Property(description, "OWN_THEME", (string)null), XmlHelper.Property(description, "OWN_ACCENT", (string)null));
             RestoreLinkChannel(description);
             _view.ColorSettings = AlertColorSettings.Load(description);
-            _view.SymbolPlus = CyleNia.BridaNo.SymbolPlus.SymbolPlusSettings.Load(description);
-            _view.Treemap = CyleNia.BridaNo.TopListV2.TreemapSettings.Load(description);
+            _view.SymbolPlus = CyleNia.TIProGUI.SymbolPlus.SymbolPlusSettings.Load(description);
+            _view.Treemap = CyleNia.TIProGUI.TopListV2.TreemapSettings.Load(description);
             // The treemap settings are loaded before ApplySpec runs. A layout spec is applied with
             // fromServer false, so it keeps the restored treemap state instead of the one the
             // server saved.

@@ -4,7 +4,7 @@ using System.Linq;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     // One line of the window browser.
     public sealed class MeCardRow

@@ -2,9 +2,9 @@ using System;
 using System.Globalization;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     // Turns column content into text, leaving all but the date columns to the
     // alert formatter.

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     /// <summary>
     /// One option in the column chooser, for a check box in a WPF list.

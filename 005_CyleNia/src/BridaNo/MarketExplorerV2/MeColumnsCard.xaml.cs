@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace CyleNia.BridaNo.MarketExplorerV2 {
+namespace CyleNia.TIProGUI.MarketExplorerV2 {
     public partial class MeColumnsCard : UserControl {
 
         private readonly MeWindowSpec _spec;

@@ -5,7 +5,7 @@ using System.Linq;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     // What a linked chart is handed for a row: the symbol, and the indicators
     // the row asks for.

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     /// <summary>The header's quote feed, behind the interface the quotes class speaks.</summary>
     public sealed class QuoteFeedManagerSource : IMeQuoteSource
@@ -167,7 +167,7 @@ namespace CyleNia.BridaNo.MarketExplorerV2
     /// <summary>Sorting the rows the body has.  Numbers order as numbers; an empty cell sits at the end either way.</summary>
     public static class MeServerSort
     {
-        public static List<RowData> Order(IEnumerable<RowData> rows, CyleNia.EldeLioData.ColumnInfo column, bool descending)
+        public static List<RowData> Order(IEnumerable<RowData> rows, CyleNia.ZenbeLio.ColumnInfo column, bool descending)
         {
             var list = rows.ToList();
             if (column == null || string.IsNullOrEmpty(column.WireName)) return list;
@@ -187,7 +187,7 @@ namespace CyleNia.BridaNo.MarketExplorerV2
                 .Concat(list.Where(r => text(r).Length == 0)).ToList();
         }
 
-        private static bool IsNumber(CyleNia.EldeLioData.ColumnInfo column)
+        private static bool IsNumber(CyleNia.ZenbeLio.ColumnInfo column)
         {
             return column.IsNumeric() || column.Format == "percent" || column.Format == "dollars";
         }

@@ -6,9 +6,9 @@ using System.Text;
 using LumenWorks.Framework.IO.Csv;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     // The rows as they come off the server, and the rows shown.
     public static class MeRows

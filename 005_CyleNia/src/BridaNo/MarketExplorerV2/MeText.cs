@@ -4,10 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
-using CyleNia.BridaNo.SymbolPlus;
-using AlertRowV2 = CyleNia.BridaNo.AlertV2.AlertRowV2;
+using CyleNia.TIProGUI.SymbolPlus;
+using AlertRowV2 = CyleNia.TIProGUI.AlertV2.AlertRowV2;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     /// <summary>The words the window uses; here so they can be tested.</summary>
     public static class MeText
@@ -87,7 +87,7 @@ namespace CyleNia.BridaNo.MarketExplorerV2
     /// <summary>The plain values on screen, as they would be typed.</summary>
     public static class MeExport
     {
-        public static string Delimited(IList<CyleNia.EldeLioData.ColumnInfo> columns, IList<string> order, IEnumerable<AlertRowV2> rows,
+        public static string Delimited(IList<CyleNia.ZenbeLio.ColumnInfo> columns, IList<string> order, IEnumerable<AlertRowV2> rows,
                                        string separator = ",", string newline = "\r\n")
         {
             // The column indexes in display order. Every cell below is looked up by these same

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.Charting;
+using CyleNia.TIProGUI.Charting;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     public sealed class MeWindowSpec
     {

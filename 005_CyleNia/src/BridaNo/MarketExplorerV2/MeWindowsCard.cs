@@ -6,11 +6,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 using ListBoxItem = System.Windows.Controls.ListBoxItem;
 using UserControl = System.Windows.Controls.UserControl;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     /// <summary>Indents a row by the number the converter is given.</summary>
     public sealed class IndentConverter : IValueConverter

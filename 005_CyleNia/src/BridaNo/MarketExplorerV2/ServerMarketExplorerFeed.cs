@@ -7,7 +7,7 @@ using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.MarketExplorerV2
+namespace CyleNia.TIProGUI.MarketExplorerV2
 {
     // The server's answers, turned into events. Nothing here knows what a grid is.
     public sealed class ServerMarketExplorerFeed : IMarketExplorerFeed, IDisposable

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyleNia.BridaNo.Messaging
+namespace CyleNia.TIProGUI.Messaging
 {
     /// <summary>
     /// One message card.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyleNia.BridaNo.Messaging
+namespace CyleNia.TIProGUI.Messaging
 {
     /// <summary>
     /// What a source has just been offered.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo.ModernActions
+namespace CyleNia.TIProGUI.ModernActions
 {
     // What the Actions card is opened with.
     public sealed class ActionsCardRequest

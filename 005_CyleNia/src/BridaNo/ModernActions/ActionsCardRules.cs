@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using CyleNia.GUI;
 using CyleNia.TIProSpeechManager;
 
-namespace CyleNia.BridaNo.ModernActions
+namespace CyleNia.TIProGUI.ModernActions
 {
     // The Actions card's answers about a window's sound and pop-up settings, shared by the
     // dialog and the card so they cannot disagree.

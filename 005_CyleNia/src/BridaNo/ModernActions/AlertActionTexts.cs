@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
-using CyleNia.GUI;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.ModernActions
+namespace CyleNia.TIProGUI.ModernActions
 {
     public enum AiTradeEvent { NewTrade, Stopped, ReEntered, Exited }
 

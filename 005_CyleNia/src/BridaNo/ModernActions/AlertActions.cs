@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
-using CyleNia.GUI;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.ModernActions
+namespace CyleNia.TIProGUI.ModernActions
 {
     // One alert window's actions: what it plays or pops up when alerts, fills or trade
     // events arrive, the words it speaks, and how the settings are saved.

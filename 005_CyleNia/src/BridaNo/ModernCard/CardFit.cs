@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-namespace CyleNia.BridaNo.ModernCard
+namespace CyleNia.TIProGUI.ModernCard
 {
     /// <summary>
     /// Decides about what will not fit.

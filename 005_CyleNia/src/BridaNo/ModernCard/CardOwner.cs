@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows;
 using WinForms = System.Windows.Forms;
 
-namespace CyleNia.BridaNo.ModernCard;
+namespace CyleNia.TIProGUI.ModernCard;
 
 /// <summary>
 /// Who a card belongs to. The anchor and the owning window follow the window

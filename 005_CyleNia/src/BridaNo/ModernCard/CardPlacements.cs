@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using NX = CyleNia.XML.XmlHelper;
 
-namespace CyleNia.BridaNo.ModernCard;
+namespace CyleNia.TIProGUI.ModernCard;
 
 /// <summary>
 /// The placement of each card a control offers, and the setting that changes it.

@@ -10,13 +10,13 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.OptionsV2;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.OptionsV2;
 using Color = System.Drawing.Color;
 using Size = System.Drawing.Size;
 using WinForms = System.Windows.Forms;
 
-namespace CyleNia.BridaNo.ModernCard;
+namespace CyleNia.TIProGUI.ModernCard;
 
 public sealed class CardWindowOptions
 {
@@ -47,7 +47,7 @@ public sealed class CardWindowOptions
     public CardBoundsStore Store;
 
     /// <summary>The theme to draw with, or null to follow the app's.</summary>
-    public System.Func<CyleNia.BridaNo.ModernTheme.ModernPalette> Palette;
+    public System.Func<CyleNia.TIProGUI.ModernTheme.ModernPalette> Palette;
 }
 
 /// <summary>

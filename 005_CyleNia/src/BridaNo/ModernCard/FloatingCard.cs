@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ModernCard
+namespace CyleNia.TIProGUI.ModernCard
 {
     /// <summary>
     /// One card, rehoused in its own window.

@@ -3,9 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ModernCard
+namespace CyleNia.TIProGUI.ModernCard
 {
     /// <summary>
     /// A card that is shown by its overlay's visibility, and that can be floated.

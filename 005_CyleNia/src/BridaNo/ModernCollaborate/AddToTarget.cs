@@ -1,6 +1,6 @@
 using CyleNia.ZenbeLio.Configuration;
 
-namespace CyleNia.BridaNo.ModernCollaborate
+namespace CyleNia.TIProGUI.ModernCollaborate
 {
     /// <summary>
     /// One thing the panel can be added to.

@@ -5,10 +5,10 @@ using System.Windows.Threading;
 using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.ModernCollaborate
+namespace CyleNia.TIProGUI.ModernCollaborate
 {
     /// <summary>
     /// What happened on the server's and what the panel is to show.

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace CyleNia.BridaNo.ModernCollaborate
+namespace CyleNia.TIProGUI.ModernCollaborate
 {
     /// <summary>
     /// A QR code as a picture to put in the panel.

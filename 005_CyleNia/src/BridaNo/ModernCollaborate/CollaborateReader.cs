@@ -5,9 +5,9 @@ using System.Windows.Threading;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.ModernConfig;
+using CyleNia.TIProGUI.ModernConfig;
 
-namespace CyleNia.BridaNo.ModernCollaborate
+namespace CyleNia.TIProGUI.ModernCollaborate
 {
     /// <summary>
     /// What a configuration is, read out of the server's own reply.

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace CyleNia.BridaNo.ModernConfig {
+namespace CyleNia.TIProGUI.ModernConfig {
     /// <summary>
     /// Groups catalog alerts into "what are you looking for?" buckets. One goal
     /// covers every catalog alert whose family is among its families.

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-namespace CyleNia.BridaNo.ModernConfig {
+namespace CyleNia.TIProGUI.ModernConfig {
     /// <summary>
     /// Finds catalog alerts named anywhere in a plain-English sentence —
     /// "when a stock touches BB upper band or crosses above EMA 21" yields

@@ -1,7 +1,7 @@
 using System;
 using CyleNia.ZenbeLio.Configuration;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     // One suggested setup, taken apart.
     //

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>Lays its cards into the columns the width allows — as many as will hold
     /// <see cref="MinCardWidth"/>, however many that is. A child marked

@@ -4,11 +4,11 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.BridaNo.AIAssistant;
-using CyleNia.BridaNo.AssistantV2;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AIAssistant;
+using CyleNia.TIProGUI.AssistantV2;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     // The configuration window's way of talking to the assistant.
     //

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     // Where each person's next Configure opens.
     //

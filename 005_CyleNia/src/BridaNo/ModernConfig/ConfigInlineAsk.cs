@@ -3,9 +3,9 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Threading;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.BridaNo.AssistantV2;
+using CyleNia.TIProGUI.AssistantV2;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     // What one question headed for the ASK box came back as.
     //

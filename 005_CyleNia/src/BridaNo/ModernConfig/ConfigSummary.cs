@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Linq;
 using CyleNia.ZenbeLio.Configuration;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>
     /// One row of a compact summary card: a title and an optional detail.

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>
     /// Finds a country in a chart or exchange name and draws its flag.

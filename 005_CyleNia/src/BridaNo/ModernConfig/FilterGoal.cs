@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>
     /// One of the things a filter knows how to do: a name, a word, an icon, and the

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>One line on a filter fact sheet: how the top, the 10th and the 100th stocks
     /// stack up against today's cut.</summary>

@@ -6,10 +6,10 @@ using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>
     /// The whole gradient editor in one window. Named defaults and recents are offered

@@ -7,9 +7,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>
     /// The modern configuration screen.

@@ -7,11 +7,11 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData.Configuration;
-using CyleNia.BridaNo;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.ZenbeLio.Configuration;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     public partial class ModernConfigView : UserControl
     {

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     using System;
     using System.Collections.Generic;
@@ -11,15 +11,11 @@ namespace CyleNia.BridaNo.ModernConfig
     using System.Windows.Threading;
     using System.Windows.Media.Animation;
     using System.Windows.Shapes;
-    using SnapComponent;
-    using SnapComponent.FlexibleControl;
-    using SnapComponent.FlexibleControl.API;
     using CyleNia.MiscSupport;
     using CyleNia.ZenbeLio;
     using CyleNia.ZenbeLio.Configuration;
     using CyleNia.ZenbeLio.Interfaces;
-    using CyleNia.ZenbeLio.Preferences;
-    using CyleNia.BridaNo;
+    using CyleNia.TIProGUI;
 
     public partial class ModernConfigView
     {
@@ -529,7 +525,7 @@ namespace CyleNia.BridaNo.ModernConfig
             {
                 var request = new TopListRequest
                 {
-                    Collaborate = CyleNia.BridaNo.TopListV2.TopListTimeFrame.Strip(configuration),
+                    Collaborate = CyleNia.TIProGUI.TopListV2.TopListTimeFrame.Strip(configuration),
                     SaveToMru = false,
                     Streaming = false,
                     SkipMetaData = true,

@@ -5,7 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Shapes;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     public partial class ModernConfigView : UserControl
     {

@@ -10,13 +10,11 @@ using System.Windows.Media;
 using System.Text.RegularExpressions;
 using System.Windows.Media.Animation;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData.Configuration;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.Config;
-using CyleNia.BridaNo.Strategy;
+using CyleNia.ZenbeLio.Configuration;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>
     /// Turns a string into Visibility: null or empty collapses the element and any other string

@@ -11,7 +11,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using CyleNia.ZenbeLio.Configuration;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     public partial class ModernConfigView
     {

@@ -9,7 +9,7 @@ using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.TIProSpeechManager;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     // Typing a sentence into the search box (top gappers, up 10 to 30, volume
     // at least 20000, sorted by relative volume, under 50) shows a card under

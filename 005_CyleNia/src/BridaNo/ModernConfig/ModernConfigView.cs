@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     public partial class ModernConfigView
     {
@@ -212,7 +212,7 @@ namespace CyleNia.BridaNo.ModernConfig
             };
             chip.SetResourceReference(Control.BorderBrushProperty, "AccentBrush");
             McNumberBox.SetEnabled(chip, true);
-            CyleNia.BridaNo.ModernTheme.McHint.SetText(chip, "default");
+            CyleNia.TIProGUI.ModernTheme.McHint.SetText(chip, "default");
             chip.LostFocus += (s, e) => CommitAlertChip(chip);
             chip.KeyDown += (s, e) =>
             {
@@ -341,11 +341,11 @@ namespace CyleNia.BridaNo.ModernConfig
                 (_manager.AlertsInOrder ?? new List<CyleNia.ZenbeLio.Configuration.Alert>()).ToList();
             // The count leaves out hidden alerts, matching what the groups can show.
             int total = alerts.Count(a => !TagsOf(a.InternalCode).Hidden);
-            CyleNia.BridaNo.ModernTheme.McHint.SetText(searchAlerts,
+            CyleNia.TIProGUI.ModernTheme.McHint.SetText(searchAlerts,
                 "Find alerts: moving averages, bullish candles 5 min, 52 week highs…  (" + total.ToString("N0") + " alerts)");
             btnAlertSeeAll.Content = "See all " + total.ToString("N0") + " alerts";
             string text = (searchAlerts.Text ?? "").Trim();
-            bool narrowing = CyleNia.BridaNo.ModernConfig.ClassicSearch.Words(new[] { text }).Count > 0;
+            bool narrowing = CyleNia.TIProGUI.ModernConfig.ClassicSearch.Words(new[] { text }).Count > 0;
             var shown = new HashSet<CyleNia.ZenbeLio.Configuration.Alert>(strategy.Alerts);
             // With no direction chosen, every group matches.
             Func<AlertGroup, bool> matches = group =>
@@ -373,13 +373,13 @@ namespace CyleNia.BridaNo.ModernConfig
         {
             string text = searchAlerts.Text ?? "";
             // Search text with no words clears the quick pick instead of running a search.
-            _alertQuick = CyleNia.BridaNo.ModernConfig.ClassicSearch.Words(new[] { text }).Count == 0
+            _alertQuick = CyleNia.TIProGUI.ModernConfig.ClassicSearch.Words(new[] { text }).Count == 0
                 ? null
-                : CyleNia.BridaNo.ModernConfig.AlertSearch.Read(text, SearchAlertCatalog());
+                : CyleNia.TIProGUI.ModernConfig.AlertSearch.Read(text, SearchAlertCatalog());
         }
 
         /// <summary>"moving averages bullish 5m" turns on what it says. Never removes anything.</summary>
-        private void TurnOnWords(CyleNia.BridaNo.ModernConfig.AlertSearchResult quick)
+        private void TurnOnWords(CyleNia.TIProGUI.ModernConfig.AlertSearchResult quick)
         {
             if (!(_work is CyleNia.ZenbeLio.Configuration.AlertStrategy strategy))
                 return;
@@ -394,9 +394,9 @@ namespace CyleNia.BridaNo.ModernConfig
         }
 
         private void AddPicks(CyleNia.ZenbeLio.Configuration.AlertStrategy strategy,
-                              IEnumerable<CyleNia.BridaNo.ModernConfig.AlertPick> picks)
+                              IEnumerable<CyleNia.TIProGUI.ModernConfig.AlertPick> picks)
         {
-            foreach (CyleNia.BridaNo.ModernConfig.AlertPick pick in picks)
+            foreach (CyleNia.TIProGUI.ModernConfig.AlertPick pick in picks)
             {
                 // Picks whose code is not in the lookup are skipped silently.
                 if (!_alertByCode.TryGetValue(pick.Code, out CyleNia.ZenbeLio.Configuration.Alert alert))

@@ -8,11 +8,10 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
-using CyleNia.TIMiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.BridaNo.ModernTheme;
-namespace CyleNia.BridaNo.ModernConfig
+using CyleNia.TIProGUI.ModernTheme;
+namespace CyleNia.TIProGUI.ModernConfig
 {
     public partial class ModernConfigView : UserControl
     {
@@ -243,11 +242,11 @@ namespace CyleNia.BridaNo.ModernConfig
 
         private static void KeepColumnOrder(PrepairedStrategy strategy, string config)
         {
-            IReadOnlyList<string> chosen = CyleNia.BridaNo.SymbolPlus.AlertConfigColumns.ShowCodes(config);
+            IReadOnlyList<string> chosen = CyleNia.TIProGUI.SymbolPlus.AlertConfigColumns.ShowCodes(config);
             // Reordering needs at least two chosen codes and two columns; with fewer there is no
             // order to keep.
             if (chosen.Count < 2 || strategy.Columns.Count < 2) return;
-            List<IDisplayColumn> ordered = CyleNia.BridaNo.SymbolPlus.AlertConfigColumns.InOrder(
+            List<IDisplayColumn> ordered = CyleNia.TIProGUI.SymbolPlus.AlertConfigColumns.InOrder(
                 strategy.Columns, delegate (IDisplayColumn c) { return c.InternalCode; }, chosen);
             strategy.Columns.Clear();
             strategy.Columns.AddRange(ordered);

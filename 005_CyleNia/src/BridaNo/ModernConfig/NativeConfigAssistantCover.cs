@@ -4,16 +4,14 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.ZenbeLio.ClientServerCommon;
-using CyleNia.AlteZo;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.AssistantV2;
-using CyleNia.BridaNo.AssistantV2.Holly;
-using CyleNia.BridaNo.AIAssistant;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.AssistantV2;
+using CyleNia.TIProGUI.AssistantV2.Holly;
+using CyleNia.TIProGUI.AIAssistant;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>
     /// The assistant surface hosted in place of a configuration form's content area. When the person

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     // Reads what somebody typed right into the list's name box as a description of a search and
     // turns it into settings: filter bounds, the sort column and its order, stock lists, exchanges,

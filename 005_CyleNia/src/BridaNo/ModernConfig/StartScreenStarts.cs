@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyleNia.BridaNo.ModernConfig
+namespace CyleNia.TIProGUI.ModernConfig
 {
     /// <summary>The strategies the start screen shows on each door.
     ///

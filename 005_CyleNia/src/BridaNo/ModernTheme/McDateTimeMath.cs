@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// Pure date-and-time arithmetic for the calendar picker, kept free of any
     /// WPF type so the rules can be reasoned about on their own.
@@ -114,7 +114,7 @@ namespace CyleNia.BridaNo.ModernTheme
             {
                 // Anything thrown here, from the zone lookups or from ConvertTime, falls to the
                 // catch below.
-                return MarketClockIn(day, marketClock, GuiEnvironment.GetMarketTimeZone(), MiscSupport.ServerFormats.CurrentTimeZone);
+                return MarketClockIn(day, marketClock, GuiEnvironment.GetMarketTimeZone(), CyleNia.MiscSupport.ServerFormats.CurrentTimeZone);
             }
             catch (Exception)
             {
@@ -123,6 +123,6 @@ namespace CyleNia.BridaNo.ModernTheme
         }
 
         /// The present, as ServerFormats gives it.
-        public static DateTime UserNow() => MiscSupport.ServerFormats.Now;
+        public static DateTime UserNow() => CyleNia.MiscSupport.ServerFormats.Now;
     }
 }

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// A date and a time, side by side - a day and a clock for the reading box.
     ///

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// <summary>
     /// Attached flag marking an element as an active filter.

@@ -7,7 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// <summary>
     /// Drag to reorder the rows of an ItemsControl, with Escape to cancel.

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// A single-line search field with a watermark and a clear button.
     ///

@@ -3,7 +3,7 @@ using System.IO.Packaging;
 using System.Windows;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     // What Compact mode puts into a window's resources: the number face and the word face,
     // and the sizes it works at.
@@ -12,7 +12,7 @@ namespace CyleNia.BridaNo.ModernTheme
         /// <summary>
         /// The pack URI of the font folder inside the BridaNo assembly.
         /// </summary>
-        const string FontFolder = "pack://application:,,,/BridaNo;component/Resources/Fonts/";
+        const string FontFolder = "pack://application:,,,/CyleNia;component/Resources/Fonts/";
 
         static FontFamily _numbers;
         static FontFamily _words;

@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// <summary>
     /// Shared dictionary of the modern control styles.

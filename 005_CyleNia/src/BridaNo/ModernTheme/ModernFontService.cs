@@ -4,9 +4,8 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
-using CyleNia.GUI;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     // The font the modern windows use: the application's when one has been set, otherwise
     // the default face and size, and a window's own family or size where it has one. The

@@ -9,7 +9,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Drawing = System.Drawing;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// <summary>
     /// The undecorated frame around one page: a 32px caption bar - icon, page title, and the caption buttons -

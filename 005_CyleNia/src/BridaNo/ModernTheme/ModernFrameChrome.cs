@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Drawing = System.Drawing;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// <summary>
     /// Gives a form the carbon bar of a <see cref="ModernFrame"/> - title, help, minimize,

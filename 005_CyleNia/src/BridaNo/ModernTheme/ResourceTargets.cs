@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// <summary>
     /// The resource dictionaries a theme service writes to, each held weakly together with
@@ -197,7 +197,7 @@ namespace CyleNia.BridaNo.ModernTheme
                     var type = method.DeclaringType.FullName ?? method.DeclaringType.Name;
                     // Frames from a Modern…Service type in this namespace are skipped, so the name
                     // shown is the window that registered, not the theme service.
-                    if (type.StartsWith("CyleNia.BridaNo.ModernTheme.Modern", StringComparison.Ordinal) &&
+                    if (type.StartsWith("CyleNia.TIProGUI.ModernTheme.Modern", StringComparison.Ordinal) &&
                         type.EndsWith("Service", StringComparison.Ordinal))
                         continue;
                     names.Add(method.DeclaringType.Name + "." + method.Name);

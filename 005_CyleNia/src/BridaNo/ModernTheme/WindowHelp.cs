@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.ModernTheme
+namespace CyleNia.TIProGUI.ModernTheme
 {
     /// <summary>What one window is for, in plain words.</summary>
     public sealed class WindowHelpEntry

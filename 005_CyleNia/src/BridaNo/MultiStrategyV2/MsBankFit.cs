@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// What the strategy bank does with a window that is too narrow for it.

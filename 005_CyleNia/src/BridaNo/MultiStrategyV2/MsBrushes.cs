@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Windows.Media;
 using DrawingColor = System.Drawing.Color;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// WPF brushes for the multi strategy v2 screens, made from System.Drawing colors.

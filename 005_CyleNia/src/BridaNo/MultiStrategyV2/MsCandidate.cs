@@ -1,7 +1,7 @@
 using System.Drawing;
-using OddsMakerConfiguration;
+using static CyleNia.TIProGUI.OddsMakerConfiguration;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// A strategy as it arrives from a link or another window, before it is

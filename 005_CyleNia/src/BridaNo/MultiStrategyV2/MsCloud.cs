@@ -7,7 +7,7 @@ using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// Asks the server what a cloud link holds and unwraps the reply.

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>What one read of the Cloud window came back with.</summary>
     public sealed class MsCloudResult

@@ -1,9 +1,9 @@
 using System;
-using CyleNia.EldeLioData.Configuration;
-using CyleNia.BridaNo.ModernCollaborate;
-using CyleNia.BridaNo.ModernConfig;
+using CyleNia.ZenbeLio.Configuration;
+using CyleNia.TIProGUI.ModernCollaborate;
+using CyleNia.TIProGUI.ModernConfig;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>The collaborate window's services for the multi-strategy v2 screens.
     /// The bank shares whole bank links as well as single strategy links, so reading

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.SymbolPlus;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// The "Strategy Name" column in a window's own grid.

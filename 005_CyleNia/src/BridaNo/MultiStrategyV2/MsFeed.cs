@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// One bank strategy's live feed: its streaming alerts plus a one row pull of

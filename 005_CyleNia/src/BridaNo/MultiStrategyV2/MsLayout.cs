@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using OddsMakerConfiguration;
+using static CyleNia.TIProGUI.OddsMakerConfiguration;
 using CyleNia.XML;
 using FormencyColor = System.Drawing.Color;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// Saves and loads the window's strategies in a layout, and finds

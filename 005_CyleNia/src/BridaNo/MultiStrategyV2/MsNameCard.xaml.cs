@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// The window's Name button opens this card, which says in words what changing the name

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// The open windows whose strategies can be pulled into a Multi-Strategy

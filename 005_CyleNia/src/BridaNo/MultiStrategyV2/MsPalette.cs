@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using ModernPalette = CyleNia.BridaNo.ModernTheme.ModernPalette;
+using ModernPalette = CyleNia.TIProGUI.ModernTheme.ModernPalette;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// The colours a strategy may take, and their translation to and from

@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using DrawingColor = System.Drawing.Color;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>One strategy offered in an alert dialog.</summary>
     public sealed class MsPick : INotifyPropertyChanged

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// One row's background and text in a strategy bank: the strategy's colour

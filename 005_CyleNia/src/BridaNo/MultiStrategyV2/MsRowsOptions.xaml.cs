@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Drawing.Color;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     public partial class MsRowsOptions : System.Windows.Controls.UserControl
     {

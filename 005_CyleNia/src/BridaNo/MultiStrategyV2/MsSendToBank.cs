@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// Turning the strategies a current window holds into candidates, and from
@@ -113,7 +113,7 @@ namespace CyleNia.BridaNo.MultiStrategyV2
 
     /// <summary>Offers a strategy to the open Multi-Strategy windows, or to a
     /// new one.</summary>
-    public sealed class MsAddOffer : CyleNia.BridaNo.ModernCollaborate.IAddToMultiStrategy
+    public sealed class MsAddOffer : CyleNia.TIProGUI.ModernCollaborate.IAddToMultiStrategy
     {
         private readonly MsCandidate _candidate;
 

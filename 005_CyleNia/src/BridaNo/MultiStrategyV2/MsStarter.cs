@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// The strategies a new window opens with.

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// What the status strip says about the alerts the window holds.

@@ -1,12 +1,12 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using OddsMakerConfiguration;
-using CyleNia.BridaNo.AlertV2;
+using static CyleNia.TIProGUI.OddsMakerConfiguration;
+using CyleNia.TIProGUI.AlertV2;
 using CyleNia.XML;
 using FormencyColor = System.Drawing.Color;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// One strategy inside the V2 Multi-Strategy Window: its scan server

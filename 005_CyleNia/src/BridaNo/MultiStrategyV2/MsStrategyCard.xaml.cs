@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// Everything about one strategy, opened by its name chip: which color its alerts show in, how

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// A strategy window's configuration string, taken apart into its condition,

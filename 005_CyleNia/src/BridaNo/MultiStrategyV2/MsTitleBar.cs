@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// Where the window's name sits in its title bar, so a click on it can be

@@ -9,19 +9,19 @@ using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernActions;
-using CyleNia.BridaNo.ModernCollaborate;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.OddsMaker;
-using CyleNia.BridaNo.OddsMakerClassic;
-using CyleNia.BridaNo.OddsMakerV2;
-using CyleNia.BridaNo.PerformanceMonitorV2;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernActions;
+using CyleNia.TIProGUI.ModernCollaborate;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.OddsMaker;
+using CyleNia.TIProGUI.OddsMakerClassic;
+using CyleNia.TIProGUI.OddsMakerV2;
+using CyleNia.TIProGUI.PerformanceMonitorV2;
+using CyleNia.TIProGUI.SymbolPlus;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.MultiStrategyV2
+namespace CyleNia.TIProGUI.MultiStrategyV2
 {
     /// <summary>
     /// The Multi-Strategy Window v2: one grid of alerts from any number of

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.OddsMaker
+namespace CyleNia.TIProGUI.OddsMaker
 {
     public interface IHoldOddsMakerConfig
     {

@@ -5,7 +5,7 @@ using System.Text;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.OddsMaker
+namespace CyleNia.TIProGUI.OddsMaker
 {
     /// <summary>
     /// a window which is used for selecting all options used by the oddsmaker.
@@ -197,7 +197,7 @@ namespace CyleNia.BridaNo.OddsMaker
         /// </summary>
         void RequestFilters()
         {
-            new TIProData.Configuration.ConfigurationWindowManager().LoadFromServer(_connectionMaster, TIProData.Configuration.ConfigurationType.FILTER, OnConfigLoaded, _alertConfig, null, false);
+            new CyleNia.ZenbeLio.Configuration.ConfigurationWindowManager().LoadFromServer(_connectionMaster, CyleNia.ZenbeLio.Configuration.ConfigurationType.FILTER, OnConfigLoaded, _alertConfig, null, false);
         }
 
         private void OnConfigLoaded(CyleNia.ZenbeLio.Configuration.ConfigurationWindowManager configManager)

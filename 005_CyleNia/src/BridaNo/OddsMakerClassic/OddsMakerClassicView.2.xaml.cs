@@ -10,11 +10,11 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernTheme;
 using Microsoft.Win32;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     /// <summary>
     /// The Odds Maker workspace: the setup of a run, its progress and its results.

@@ -10,7 +10,7 @@ using System.Windows.Controls;
 using LumenWorks.Framework.IO.Csv;
 using Microsoft.Win32;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     public partial class OddsMakerClassicView : UserControl, IDisposable
     {

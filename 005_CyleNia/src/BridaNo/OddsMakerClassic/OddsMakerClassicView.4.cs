@@ -7,7 +7,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     public partial class OddsMakerClassicView
     {

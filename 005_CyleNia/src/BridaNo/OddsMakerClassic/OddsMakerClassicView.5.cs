@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Controls;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     public partial class OddsMakerClassicView : UserControl, IDisposable
     {

@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     public partial class OddsMakerClassicView
     {

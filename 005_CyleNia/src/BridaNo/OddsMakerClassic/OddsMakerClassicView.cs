@@ -8,10 +8,10 @@ using System.Windows.Automation;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     /// <summary>
     /// OddsMaker Classic in one view: the setup, a progress page while a run goes on, and the results.

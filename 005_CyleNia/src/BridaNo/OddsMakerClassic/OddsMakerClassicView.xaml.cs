@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
 	public partial class OddsMakerClassicView : UserControl, IDisposable
 	{

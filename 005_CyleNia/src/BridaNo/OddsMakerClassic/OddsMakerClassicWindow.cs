@@ -8,14 +8,14 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.OddsMakerConfiguration;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.OddsMaker;
+using static CyleNia.TIProGUI.OddsMakerConfiguration;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.OddsMaker;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     /// <summary>
     /// The OddsMaker Classic window: the alert window's ribbon and frame, and an OddsMaker

@@ -5,10 +5,9 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using LumenWorks.Framework.IO.Csv;
-using CyleNia.ConstantsDefinitions;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     /// <summary>
     /// One trade, ready to be reasoned about. Has not been decided yet whether it

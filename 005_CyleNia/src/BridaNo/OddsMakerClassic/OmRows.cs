@@ -2,7 +2,7 @@ using System;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.OddsMakerClassic
+namespace CyleNia.TIProGUI.OddsMakerClassic
 {
     /// <summary>
     /// Grid row wrapping one trade; all columns except Profit read through to Trade, so Trade must

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using TIProData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// Settings for the scan that compares filter ranges against shuffled trades; each field starts

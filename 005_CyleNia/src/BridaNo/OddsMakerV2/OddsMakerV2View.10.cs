@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
   using System;
   using System.Collections.Generic;

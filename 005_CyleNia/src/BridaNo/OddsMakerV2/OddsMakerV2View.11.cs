@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.OddsMakerV2 {
+namespace CyleNia.TIProGUI.OddsMakerV2 {
     public partial class OddsMakerV2View : System.Windows.Controls.UserControl, System.IDisposable, System.Windows.Markup.IComponentConnector {
         private System.Windows.Controls.Border CoachBar() {
             // Warnings are left out of the count, so the "fixes found" text counts only items that

@@ -7,9 +7,8 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Newtonsoft.Json;
-using CyleNia.BridaNo.SearchModel;
 
-namespace CyleNia.BridaNo.OddsMakerV2;
+namespace CyleNia.TIProGUI.OddsMakerV2;
 
 public partial class OddsMakerV2View : UserControl, IDisposable
 {

@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View : UserControl, IDisposable
     {

@@ -9,7 +9,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// The new Oddsmaker's screen: the one window does everything — setup, run, and results.

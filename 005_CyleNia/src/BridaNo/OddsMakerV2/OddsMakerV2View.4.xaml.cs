@@ -10,17 +10,11 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.AlertV2.Config;
-using CyleNia.BridaNo.ChartV2.Drawings;
-using CyleNia.BridaNo.ChartV2.Rendering;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.ModernTheme.Components;
-using CyleNia.BridaNo.OddsMakerV2.CoachV2;
-using CyleNia.BridaNo.OddsMakerV2.Guardrails;
-using CyleNia.BridaNo.OddsMakerV2.Ingest;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ChartV2.Drawings;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// The dockable OddsMaker window. A shell with a page bar and a chart dock that can be split,

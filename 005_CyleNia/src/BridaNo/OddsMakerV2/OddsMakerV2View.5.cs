@@ -9,7 +9,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
 	public partial class OddsMakerV2View : UserControl, IDisposable
 	{

@@ -6,9 +6,9 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using TIProData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View : UserControl, IDisposable
     {

@@ -11,7 +11,7 @@ using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View : UserControl, IDisposable
     {

@@ -10,7 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View
     {

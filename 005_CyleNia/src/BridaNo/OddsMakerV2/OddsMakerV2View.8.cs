@@ -15,7 +15,7 @@ using CyleNia.MiscSupport;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View : UserControl, IDisposable, System.Windows.Markup.IComponentConnector
     {

@@ -15,14 +15,12 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Windows.Interop;
 using CyleNia.ZenbeLio;
-using CyleNia.WinFormsUI.Menus;
-using CyleNia.WinFormsUI.DataGrid;
 using Color = System.Windows.Media.Color;
 using WinFormsKeys = System.Windows.Forms.Keys;
 using WpfKeyboard = System.Windows.Input.Keyboard;
 using WinFormsKeyEventArgs = System.Windows.Forms.KeyEventArgs;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View : UserControl, IDisposable
     {

@@ -10,7 +10,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.OddsMakerV2 {
+namespace CyleNia.TIProGUI.OddsMakerV2 {
     public partial class OddsMakerV2View {
         private OddsMakerV2View.StockScreen _stockScreen;
         private string _stockSymbol;
@@ -31,13 +31,13 @@ namespace CyleNia.BridaNo.OddsMakerV2 {
         private OmSlSearch _stockSearch;
         private string _stockNoFiltersFor;
         private Grid _stockChart;
-        private CyleNia.BridaNo.ChartV2.ChartCanvas _stockCanvas;
-        private CyleNia.BridaNo.ChartV2.SlotAxis _stockAxis;
+        private CyleNia.TIProGUI.ChartV2.ChartCanvas _stockCanvas;
+        private CyleNia.TIProGUI.ChartV2.SlotAxis _stockAxis;
         private Canvas _dotLayer;
         private Ellipse _dotShape;
-        private CyleNia.BridaNo.ChartV2.IChartDataSource _stockSource;
-        private readonly System.Collections.Generic.List<CyleNia.BridaNo.ChartV2.ChartBar> _stockBars =
-            new System.Collections.Generic.List<CyleNia.BridaNo.ChartV2.ChartBar>();
+        private CyleNia.TIProGUI.ChartV2.IChartDataSource _stockSource;
+        private readonly System.Collections.Generic.List<CyleNia.TIProGUI.ChartV2.ChartBar> _stockBars =
+            new System.Collections.Generic.List<CyleNia.TIProGUI.ChartV2.ChartBar>();
         private string _stockBarsFor;
         private int _stockBarsAsk;
         // Chart clicks vs drags: hold the press until the button comes up.
@@ -47,7 +47,7 @@ namespace CyleNia.BridaNo.OddsMakerV2 {
         public event Action<string, double, Action<OmSlProfile, string>> StocksLikeThisRequested;
         public event Action<string, string> StockStrategyChosen;
 
-        public Func<CyleNia.BridaNo.ChartV2.IChartDataSource> ChartSourceFactory { get; set; }
+        public Func<CyleNia.TIProGUI.ChartV2.IChartDataSource> ChartSourceFactory { get; set; }
 
         /// <summary>A lookup takes as long as it takes; the status line ticks on.</summary>
         private void StartLookupClock(string symbol) {
@@ -231,10 +231,10 @@ namespace CyleNia.BridaNo.OddsMakerV2 {
             // The chart is built once and reused across rebuilds of the hand-shake screen, so its
             // view and handlers survive.
             if (_stockChart != null) return _stockChart;
-            _stockAxis = new CyleNia.BridaNo.ChartV2.SlotAxis(
-                CyleNia.BridaNo.ChartV2.SessionCalendar.UsEquities(false), 5);
-            _stockCanvas = new CyleNia.BridaNo.ChartV2.ChartCanvas(
-                _stockAxis, new CyleNia.BridaNo.ChartV2.Drawings.DrawingStore(new OmNoDrawings())) {
+            _stockAxis = new CyleNia.TIProGUI.ChartV2.SlotAxis(
+                CyleNia.TIProGUI.ChartV2.SessionCalendar.UsEquities(false), 5);
+            _stockCanvas = new CyleNia.TIProGUI.ChartV2.ChartCanvas(
+                _stockAxis, new CyleNia.TIProGUI.ChartV2.Drawings.DrawingStore(new OmNoDrawings())) {
                 Compact = true,
                 Cursor = Cursors.Cross,
             };

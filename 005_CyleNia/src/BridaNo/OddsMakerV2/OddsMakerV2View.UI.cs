@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     // OddsMakerV2 — the view helpers: the trade rows, the setup tab line and
     // layout, the Why-events explainer, saved strategies and the past-runs panel,

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Automation;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View
     {
@@ -177,7 +177,7 @@ namespace CyleNia.BridaNo.OddsMakerV2
         /// </summary>
         public bool ColorsLocked
         {
-            get { return CyleNia.BridaNo.ModernTheme.ColorLock.IsLocked(Resources); }
+            get { return CyleNia.TIProGUI.ModernTheme.ColorLock.IsLocked(Resources); }
         }
 
         private void AttachColorLock()
@@ -221,8 +221,8 @@ namespace CyleNia.BridaNo.OddsMakerV2
 
         public event Action SettingsChanged;
         public event Action ColorsChanged;
-        public event Action<CyleNia.BridaNo.AlertV2.DockMenuItem> DockChosen;
-        public event Action<CyleNia.BridaNo.AlertV2.LinkChannelChoice> LinkChosen;
+        public event Action<CyleNia.TIProGUI.AlertV2.DockMenuItem> DockChosen;
+        public event Action<CyleNia.TIProGUI.AlertV2.LinkChannelChoice> LinkChosen;
         public event Action LinkManageRequested;
 
         // ─── State in, state out ────────────────────────────────────────────

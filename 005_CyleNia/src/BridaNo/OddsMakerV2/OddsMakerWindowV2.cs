@@ -5,19 +5,19 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Configuration;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.MultiStrategyV2;
-using CyleNia.BridaNo.OddsMaker;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Configuration;
+using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.MultiStrategyV2;
+using CyleNia.TIProGUI.OddsMaker;
+using CyleNia.TIProGUI.TopListV2;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// The OddsMaker Quant window. A dockable V2 window hosting <see cref="OddsMakerV2View"/>.
@@ -866,7 +866,7 @@ namespace CyleNia.BridaNo.OddsMakerV2
         /// <summary>This window draws no link dot.</summary>
         protected override bool ShowsLinkDot { get { return false; } }
 
-        public override global::CyleNia.BridaNo.WindowIconCache WindowIconCache
+        public override global::CyleNia.TIProGUI.WindowIconCache WindowIconCache
         {
             get { return OddsMakerResults.WindowIconCache; }
         }

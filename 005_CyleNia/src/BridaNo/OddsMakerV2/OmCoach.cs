@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// One step of the Auto run: a change that was tried and kept, or weighed and passed over.

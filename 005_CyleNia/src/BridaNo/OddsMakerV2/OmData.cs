@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using LumenWorks.Framework.IO.Csv;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// One row of the loaded results, with its entry and exit days on the exchange's clock.

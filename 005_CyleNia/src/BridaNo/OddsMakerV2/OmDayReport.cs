@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// One trade, ready to show in a list: its prices, times, move and profit,

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// Width and height thresholds for the window's layout, given as pure

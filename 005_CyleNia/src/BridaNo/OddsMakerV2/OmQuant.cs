@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// One set of thresholds, with a flag that says whether anyone has measured them.

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Text;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     /// <summary>
     /// One candidate exit: where you buy, when you stop waiting, where you take profit,

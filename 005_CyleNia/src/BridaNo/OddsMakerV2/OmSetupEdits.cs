@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     // The OddsMaker's three readouts: When -- the entry window; Then -- how long to hold; and
     // If win / If lose -- each leg's width, which an AUTO <see cref="OmLevelMode.Filter"/> leg

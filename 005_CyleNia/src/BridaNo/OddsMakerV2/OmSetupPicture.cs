@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.OddsMakerV2
+namespace CyleNia.TIProGUI.OddsMakerV2
 {
     // THE SETUP AS A PICTURE.  One day, minute by minute, open to close, with the setup spread across it as draggable handles: the window inside which an entry is allowed, the moment it is given up, the loss line and the profit line.
     public sealed class OmSetupPicture : FrameworkElement

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.OddsMakerV2 {
+namespace CyleNia.TIProGUI.OddsMakerV2 {
     /// <summary>
     /// One run, stepped one loosening at a time, keeping the step that has
     /// produced the most trades so far.

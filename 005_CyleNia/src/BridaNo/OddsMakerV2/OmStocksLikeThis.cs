@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 
-namespace CyleNia.BridaNo.OddsMakerV2 {
+namespace CyleNia.TIProGUI.OddsMakerV2 {
 
     /// <summary>
     /// Builds a scan for stocks like one picked on a chart, anchored at one

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace CyleNia.BridaNo.OptionsV2
+namespace CyleNia.TIProGUI.OptionsV2
 {
     /// <summary>
     /// The Quick Buttons tab: three lists of one-click commands.

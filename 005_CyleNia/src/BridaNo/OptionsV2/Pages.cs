@@ -5,9 +5,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.OptionsV2 {
+namespace CyleNia.TIProGUI.OptionsV2 {
     /// <summary>The path geometry for each page's mark.</summary>
     public static class OptionsIcons {
         public static string For(OptionsPage page) {

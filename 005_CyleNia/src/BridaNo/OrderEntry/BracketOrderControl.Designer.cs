@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.OrderEntry
+namespace CyleNia.TIProGUI.OrderEntry
 {
     partial class BracketOrderControl
     {

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo.OrderEntry
+namespace CyleNia.TIProGUI.OrderEntry
 {
     public partial class BracketOrderControl : UserControl
     {

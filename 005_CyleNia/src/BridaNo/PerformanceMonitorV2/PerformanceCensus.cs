@@ -1,20 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.EnhancedSingleStockWindow;
-using CyleNia.BridaNo.EocV2;
-using CyleNia.BridaNo.LimitAlerts;
-using CyleNia.BridaNo.MarketExplorerV2;
-using CyleNia.BridaNo.MultiStrategyV2;
-using CyleNia.BridaNo.PriceAlertsV2;
-using CyleNia.BridaNo.SingleStockV2;
-using CyleNia.BridaNo.TopListV2;
-using CyleNia.BridaNo.WatchlistV2;
-using CyleNia.ZenbeLio.TopListRequest;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.EnhancedSingleStockWindow;
+using CyleNia.TIProGUI.EocV2;
+using CyleNia.TIProGUI.LimitAlerts;
+using CyleNia.TIProGUI.MarketExplorerV2;
+using CyleNia.TIProGUI.MultiStrategyV2;
+using CyleNia.TIProGUI.PriceAlertsV2;
+using CyleNia.TIProGUI.SingleStockV2;
+using CyleNia.TIProGUI.TopListV2;
+using CyleNia.TIProGUI.WatchlistV2;
+using static CyleNia.ZenbeLio.TopListRequest;
 
-namespace CyleNia.BridaNo.PerformanceMonitorV2
+namespace CyleNia.TIProGUI.PerformanceMonitorV2
 {
     /// <summary>
     /// Counts the windows the GUI has open, by category, for

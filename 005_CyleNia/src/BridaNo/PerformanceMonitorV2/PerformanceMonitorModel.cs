@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.PerformanceMonitorV2
+namespace CyleNia.TIProGUI.PerformanceMonitorV2
 {
     /// <summary>How many windows, grids and rows of one kind are open right now.</summary>
     public sealed class WindowCensusEntry

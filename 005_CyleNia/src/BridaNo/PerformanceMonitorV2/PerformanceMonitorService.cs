@@ -5,7 +5,7 @@ using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using DalneVia.Clients.MarketData;
 
-namespace CyleNia.BridaNo.PerformanceMonitorV2
+namespace CyleNia.TIProGUI.PerformanceMonitorV2
 {
     // The timer, the sampler and what gets sent. It samples once every
     // IntervalMilliseconds, whatever is subscribed to the monitor.

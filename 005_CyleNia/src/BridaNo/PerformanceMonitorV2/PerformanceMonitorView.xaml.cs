@@ -8,10 +8,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.PerformanceMonitorV2
+namespace CyleNia.TIProGUI.PerformanceMonitorV2
 {
     public partial class PerformanceMonitorView : UserControl, IDisposable
     {

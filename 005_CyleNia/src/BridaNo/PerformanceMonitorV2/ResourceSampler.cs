@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace CyleNia.BridaNo.PerformanceMonitorV2
+namespace CyleNia.TIProGUI.PerformanceMonitorV2
 {
     /// <summary>
     /// Reads CPU, memory and GDI handle counts off the UI thread and keeps the

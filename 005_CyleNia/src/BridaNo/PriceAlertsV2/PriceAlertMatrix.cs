@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-namespace CyleNia.BridaNo.PriceAlertsV2
+namespace CyleNia.TIProGUI.PriceAlertsV2
 {
 	public static class PriceAlertMatrix
 	{

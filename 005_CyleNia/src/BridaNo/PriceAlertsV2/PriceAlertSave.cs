@@ -1,6 +1,6 @@
-using CyleNia.BridaNo.LimitAlerts;
+using CyleNia.TIProGUI.LimitAlerts;
 
-namespace CyleNia.BridaNo.PriceAlertsV2
+namespace CyleNia.TIProGUI.PriceAlertsV2
 {
     /// <summary>
     /// Plain holder class; fields are public, not properties, and unvalidated.

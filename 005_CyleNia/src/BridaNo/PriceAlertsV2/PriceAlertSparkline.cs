@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.PriceAlertsV2 {
+namespace CyleNia.TIProGUI.PriceAlertsV2 {
 	/// <summary>
 	/// Tiny, dependency-free sparkline.  Geometry is frozen, so re-renders are cheap.
 	/// </summary>

@@ -12,11 +12,10 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Xml;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.AlertV2.AlertRailMenu;
+using CyleNia.TIProGUI.AlertV2;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.PriceAlertsV2
+namespace CyleNia.TIProGUI.PriceAlertsV2
 {
     public partial class PriceAlertsV2View : UserControl, IDisposable
     {

@@ -5,11 +5,11 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using CyleNia.BridaNo.LimitAlerts;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI.LimitAlerts;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.SymbolPlus;
 
-namespace CyleNia.BridaNo.PriceAlertsV2
+namespace CyleNia.TIProGUI.PriceAlertsV2
 {
     public partial class PriceAlertsV2View : UserControl, IDisposable
     {

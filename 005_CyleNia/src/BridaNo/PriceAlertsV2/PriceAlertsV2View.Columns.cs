@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.PriceAlertsV2
+namespace CyleNia.TIProGUI.PriceAlertsV2
 {
     public partial class PriceAlertsV2View
     {

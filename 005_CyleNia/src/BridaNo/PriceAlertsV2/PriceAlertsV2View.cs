@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Generic;
-using CyleNia.BridaNo;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.SymbolPlus;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.SymbolPlus;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.PriceAlertsV2
+namespace CyleNia.TIProGUI.PriceAlertsV2
 {
     public partial class PriceAlertsV2View
     {

@@ -10,7 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.PriceAlertsV2
+namespace CyleNia.TIProGUI.PriceAlertsV2
 {
     /// <summary>
     /// The price alert list: state filter chips, a running total, a table whose columns fit the width,
@@ -83,13 +83,13 @@ namespace CyleNia.BridaNo.PriceAlertsV2
 
             // each button's description says what it would do for the current selection
             foreach (var button in new[] { EditButton, RearmButton, DeleteButton, ShareButton })
-                CyleNia.BridaNo.AlertV2.AwRail.SetDescription(
+                CyleNia.TIProGUI.AlertV2.AwRail.SetDescription(
                     button, PriceAlertsRail.Description((string)button.Tag, selected, rearmable));
         }
 
         private void UpdateStatus()
         {
-            var note = CyleNia.BridaNo.AlertV2.AlertNotice.CaptionNote(_status);
+            var note = CyleNia.TIProGUI.AlertV2.AlertNotice.CaptionNote(_status);
             // The event fires only when the caption note actually changes, not on every filter
             // change.
             if (note == _noteInCaption)

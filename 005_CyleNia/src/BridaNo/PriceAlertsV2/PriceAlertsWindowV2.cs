@@ -9,21 +9,18 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using CefSharp.WinForms;
-using CyleNia.Administration;
-using CyleNia.Debug;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.LimitAlerts;
-using CyleNia.BridaNo.ModernActions;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.PerformanceMonitorV2;
-using CyleNia.EldeLioSpeechManager;
-using CyleNia.EldeLioSpeechManager.Actions;
+using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.LimitAlerts;
+using CyleNia.TIProGUI.ModernActions;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.PerformanceMonitorV2;
+using CyleNia.TIProSpeechManager;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.PriceAlertsV2
+namespace CyleNia.TIProGUI.PriceAlertsV2
 {
     /// <summary>
     /// The Price Alerts window, version 2, in its modern form: the frame around

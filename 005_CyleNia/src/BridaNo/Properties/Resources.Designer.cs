@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Properties {
+namespace CyleNia.TIProGUI.Properties {
     using System;
     
     
@@ -28,7 +28,7 @@ namespace CyleNia.BridaNo.Properties {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("CyleNia.BridaNo.Properties.Resources", typeof(Resources).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("CyleNia.TIProGUI.Properties.Resources", typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

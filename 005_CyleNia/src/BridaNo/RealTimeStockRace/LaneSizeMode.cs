@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     /// <summary>
     /// Size of each lane in the live race chart, from smallest to largest.

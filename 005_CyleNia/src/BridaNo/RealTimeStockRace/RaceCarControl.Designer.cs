@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     partial class RaceCarControl
     {

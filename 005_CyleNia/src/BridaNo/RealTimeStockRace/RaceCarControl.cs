@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     public partial class RaceCarControl : UserControl
     {

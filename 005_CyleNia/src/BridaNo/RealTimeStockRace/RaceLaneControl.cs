@@ -10,7 +10,7 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using ServerFormats = CyleNia.MiscSupport.ServerFormats;
 
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     public partial class RaceLaneControl : UserControl
     {

@@ -5,16 +5,12 @@ using System.Linq;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.Properties;
-using CyleNia.BridaNo.UI.Theme;
+using CyleNia.TIProGUI.Properties;
 using CyleNia.ZenbeLio.Configuration;
 using NAudio.Wave;
-using CyleNia.BridaNo.ProfitLossMixFutures;
-using CyleNia.BridaNo.UI.Snapping;
-using CyleNia.BridaNo.MenuIntegration;
 using System.Data;
 
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     public partial class RealTimeStockRaceForm : Form, TopListRequest.Listener, ISymbolLinkingChannel, ISaveLayout, IContextMenuStrip, ISnapToGrid, IFont, IHandlesStrategies
     {

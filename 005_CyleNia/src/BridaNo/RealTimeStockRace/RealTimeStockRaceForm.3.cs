@@ -8,10 +8,10 @@ using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.BridaNo.RealTimeStockRace;
+using CyleNia.TIProGUI.RealTimeStockRace;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     public partial class RealTimeStockRaceForm : Form, TopListRequest.Listener, ISymbolLinkingChannel, ISaveLayout, IContextMenuStrip, ISnapToGrid, IFont, IHandlesStrategies
     {

@@ -16,9 +16,8 @@ using TimeZoneConverter;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.XML;
-using Win32Input;
 
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     /// <summary>
     /// This realtime stock race for only one list.

@@ -1,6 +1,3 @@
-using com.cylenia.data.accounts;
-using CSharpAPI.ProfitsAndLosses;
-using CSharpAPI.Sockets;
 using HtmlAgilityPack;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
@@ -18,15 +15,11 @@ using System.Xml.Linq;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.ZenbeLio.Constants;
-using CyleNia.ZenbeLio.ExternalCommunications;
-using CyleNia.ZenbeLio.ServerConnection.ConfigXmlUpdates;
 using Newtonsoft.Json.Linq;
 using System.Text.Json;
-using CyleNia.ZenbeLio.Utility;
 using CyleNia.ZenbeLio.Interfaces;
 
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     /// <summary>
     /// A window that shows a horizontal bar chart, similar to a stock race. Backed by a RealTimeStockRaceControl, which is a partner to this window.

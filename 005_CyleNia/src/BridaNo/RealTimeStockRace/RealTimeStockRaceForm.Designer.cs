@@ -1,38 +1,24 @@
 using System;
 using System.Windows.Forms;
-using CyleNia.BridaNo.ChartSetup;
-using CyleNia.BridaNo.ChartSetup.Cloud.UI;
-using CyleNia.BridaNo.MainScreen;
-using CyleNia.CyleNia2.Chart;
-using CyleNia.TradingView.Chart;
-using CyleNia.BridaNo.RealTimeStockRace.ConfigurationSettings;
-using CyleNia.TradingView.Chart.Interfaces;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Collections.Generic;
 using CyleNia.TIProSpeechManager;
-using CyleNia.BridaNo.CodeBase;
-using CyleNia.BridaNo.FloatingBoard;
 using CefSharp;
 using CefSharp.WinForms;
 using LumenWorks.Framework.IO.Csv;
-using CyleNia.BridaNo.Chart.Examples;
-using CyleNia.BridaNo.ChartViews;
 using CyleNia.ServerConnection;
 using CyleNia.TIProSpeechManager;
 using CyleNia.ZenbeLio;
-using CyleNia.CyleNia2;
-using CyleNia.TradingView.Chart.Messaging;
 using System.Speech.Synthesis;
 using System.Speech.Synthesis.TtsEngine;
-using CyleNia.BridaNo.RealTimeStockRace.ConfigurationSettings.MessageInfo;
 using PointF = System.Drawing.PointF;
 using Size = System.Drawing.Size;
 using Timer = System.Windows.Forms.Timer;
 
-namespace CyleNia.BridaNo.RealTimeStockRace
+namespace CyleNia.TIProGUI.RealTimeStockRace
 {
-    public partial class RealTimeStockRaceForm : Form, TIProData.TopListRequest.Listener, ISymbolLinkingChannel, ISaveLayout, IContextMenuStrip, ISnapToGrid, IFont, IHandlesStrategies
+    public partial class RealTimeStockRaceForm : Form, CyleNia.ZenbeLio.TopListRequest.Listener, ISymbolLinkingChannel, ISaveLayout, IContextMenuStrip, ISnapToGrid, IFont, IHandlesStrategies
     {
         private void InitializeComponent() {
             this.components = new System.ComponentModel.Container();
@@ -385,7 +371,7 @@ namespace CyleNia.BridaNo.RealTimeStockRace
             // btnStartStop
             // 
             this.btnStartStop.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            this.btnStartStop.BackgroundImage = global::CyleNia.BridaNo.Properties.Resources.play_enabled;
+            this.btnStartStop.BackgroundImage = global::CyleNia.TIProGUI.Properties.Resources.play_enabled;
             this.btnStartStop.BackgroundImageLayout = ImageLayout.Stretch;
             this.btnStartStop.FlatAppearance.BorderSize = 0;
             this.btnStartStop.FlatStyle = FlatStyle.Flat;
@@ -609,7 +595,7 @@ namespace CyleNia.BridaNo.RealTimeStockRace
             // picWinnersScrollDown
             // 
             this.picWinnersScrollDown.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            this.picWinnersScrollDown.Image = global::CyleNia.BridaNo.Properties.Resources.down;
+            this.picWinnersScrollDown.Image = global::CyleNia.TIProGUI.Properties.Resources.down;
             this.picWinnersScrollDown.Location = new Point(5, 227);
             this.picWinnersScrollDown.Name = "picWinnersScrollDown";
             this.picWinnersScrollDown.Size = new Size(75, 20);
@@ -620,7 +606,7 @@ namespace CyleNia.BridaNo.RealTimeStockRace
             // 
             // picWinnersScrollUp
             // 
-            this.picWinnersScrollUp.Image = global::CyleNia.BridaNo.Properties.Resources.up;
+            this.picWinnersScrollUp.Image = global::CyleNia.TIProGUI.Properties.Resources.up;
             this.picWinnersScrollUp.Location = new Point(5, 5);
             this.picWinnersScrollUp.Name = "picWinnersScrollUp";
             this.picWinnersScrollUp.Size = new Size(75, 20);
@@ -690,7 +676,7 @@ namespace CyleNia.BridaNo.RealTimeStockRace
             // btnReplay
             // 
             this.btnReplay.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            this.btnReplay.BackgroundImage = global::CyleNia.BridaNo.Properties.Resources.replay_enabled;
+            this.btnReplay.BackgroundImage = global::CyleNia.TIProGUI.Properties.Resources.replay_enabled;
             this.btnReplay.BackgroundImageLayout = ImageLayout.Stretch;
             this.btnReplay.FlatAppearance.BorderSize = 0;
             this.btnReplay.FlatStyle = FlatStyle.Flat;
@@ -888,7 +874,7 @@ namespace CyleNia.BridaNo.RealTimeStockRace
             // btnAddEditSymbols
             // 
             this.btnAddEditSymbols.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            this.btnAddEditSymbols.BackgroundImage = global::CyleNia.BridaNo.Properties.Resources.add_remove_symbols;
+            this.btnAddEditSymbols.BackgroundImage = global::CyleNia.TIProGUI.Properties.Resources.add_remove_symbols;
             this.btnAddEditSymbols.BackgroundImageLayout = ImageLayout.Stretch;
             this.btnAddEditSymbols.FlatStyle = FlatStyle.Flat;
             this.btnAddEditSymbols.Location = new Point(353, 271);
@@ -984,7 +970,7 @@ namespace CyleNia.BridaNo.RealTimeStockRace
             // btnConfigure
             // 
             this.btnConfigure.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            this.btnConfigure.BackgroundImage = global::CyleNia.BridaNo.Properties.Resources.gear;
+            this.btnConfigure.BackgroundImage = global::CyleNia.TIProGUI.Properties.Resources.gear;
             this.btnConfigure.BackgroundImageLayout = ImageLayout.Stretch;
             this.btnConfigure.FlatStyle = FlatStyle.Flat;
             this.btnConfigure.Location = new Point(389, 271);
@@ -998,7 +984,7 @@ namespace CyleNia.BridaNo.RealTimeStockRace
             // btnShare
             // 
             this.btnShare.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            this.btnShare.BackgroundImage = global::CyleNia.BridaNo.Properties.Resources.chart_toolbar_camera_black;
+            this.btnShare.BackgroundImage = global::CyleNia.TIProGUI.Properties.Resources.chart_toolbar_camera_black;
             this.btnShare.BackgroundImageLayout = ImageLayout.Center;
             this.btnShare.FlatAppearance.BorderSize = 0;
             this.btnShare.FlatStyle = FlatStyle.Flat;
@@ -1017,7 +1003,7 @@ namespace CyleNia.BridaNo.RealTimeStockRace
             this.btnLaunchMoneyMachine.BackgroundImageLayout = ImageLayout.Center;
             this.btnLaunchMoneyMachine.FlatAppearance.BorderSize = 0;
             this.btnLaunchMoneyMachine.ForeColor = Color.White;
-            this.btnLaunchMoneyMachine.Image = global::CyleNia.BridaNo.Properties.Resources.race_mm_button;
+            this.btnLaunchMoneyMachine.Image = global::CyleNia.TIProGUI.Properties.Resources.race_mm_button;
             this.btnLaunchMoneyMachine.Location = new Point(320, 312);
             this.btnLaunchMoneyMachine.Name = "btnLaunchMoneyMachine";
             this.btnLaunchMoneyMachine.Size = new Size(180, 28);

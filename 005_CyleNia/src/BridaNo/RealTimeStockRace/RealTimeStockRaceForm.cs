@@ -7,16 +7,13 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
-using CyleNia.TIProConnection.ChartMasterMessages;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.ZenbeLio.TopListRequest;
-using CyleNia.ZenbeLio.TopListRequest.SortInternals;
-using CyleNia.BridaNo.Charting;
-using CyleNia.BridaNo.ProGUITools;
+using static CyleNia.ZenbeLio.TopListRequest;
+using CyleNia.TIProGUI.Charting;
 #endregion
-namespace CyleNia.BridaNo.RealTimeStockRace {
+namespace CyleNia.TIProGUI.RealTimeStockRace {
 
     public partial class RealTimeStockRaceForm : Form, TopListRequest.Listener, ISymbolLinkingChannel, ISaveLayout, IContextMenuStrip, ISnapToGrid, IFont, IHandlesStrategies {
 

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 
-namespace CyleNia.BridaNo.SaveToCloudV2
+namespace CyleNia.TIProGUI.SaveToCloudV2
 {
 	/// <summary>
 	/// The indent of a row as its left margin; anything that is not a

@@ -8,9 +8,9 @@ using System.Windows.Threading;
 using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.SaveToCloudV2
+namespace CyleNia.TIProGUI.SaveToCloudV2
 {
 	/// <summary>
 	/// The real connections to the windows, the server and the settings.

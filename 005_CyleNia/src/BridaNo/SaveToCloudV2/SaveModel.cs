@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using CyleNia.ServerConnection;
-using CyleNia.BridaNo.ModernCollaborate;
+using CyleNia.TIProGUI.ModernCollaborate;
 
-namespace CyleNia.BridaNo.SaveToCloudV2
+namespace CyleNia.TIProGUI.SaveToCloudV2
 {
 	/// <summary>
 	/// Everything the dialog does, not knowing about the screen.  Turning a

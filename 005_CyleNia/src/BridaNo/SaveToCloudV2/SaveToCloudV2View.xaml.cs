@@ -1,9 +1,9 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.SaveToCloudV2
+namespace CyleNia.TIProGUI.SaveToCloudV2
 {
     public partial class SaveToCloudV2View : System.Windows.Controls.UserControl, IDisposable
     {

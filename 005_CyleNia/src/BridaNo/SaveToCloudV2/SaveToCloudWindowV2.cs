@@ -1,15 +1,15 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using CyleNia.BridaNo;
-using CyleNia.BridaNo.ModernConfig;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.ModernConfig;
 
 using CyleNia.ZenbeLio.Interfaces;
 
 
 
 
-namespace CyleNia.BridaNo.SaveToCloudV2
+namespace CyleNia.TIProGUI.SaveToCloudV2
 {
     public sealed class SaveToCloudWindowV2 : Form
     {

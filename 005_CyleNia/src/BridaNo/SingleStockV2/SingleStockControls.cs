@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-namespace CyleNia.BridaNo.SingleStockV2
+namespace CyleNia.TIProGUI.SingleStockV2
 {
     /// <summary>
     /// Merges the prefixed controls layer: SingleStockControls.xaml is a
@@ -27,7 +27,7 @@ namespace CyleNia.BridaNo.SingleStockV2
             {
                 return _shared ??
                     (_shared = (ResourceDictionary)System.Windows.Application.LoadComponent(
-                        new Uri("/BridaNo;component/SingleStockV2/Themes/SingleStockControls.xaml", UriKind.Relative)));
+                        new Uri("/CyleNia;component/SingleStockV2/Themes/SingleStockControls.xaml", UriKind.Relative)));
             }
         }
     }

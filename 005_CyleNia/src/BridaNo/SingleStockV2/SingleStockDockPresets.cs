@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-namespace CyleNia.BridaNo.SingleStockV2
+namespace CyleNia.TIProGUI.SingleStockV2
 {
     /// <summary>One named arrangement the selector changes to. The arrangement string
     /// names panels by TypeName, so a preset reads legibly regardless of the page's

@@ -1,8 +1,8 @@
 using System.Windows;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.SingleStockV2
+namespace CyleNia.TIProGUI.SingleStockV2
 {
     /// <summary>
     /// The page-local theme dictionary: the palette's colours under the Ti. prefix,

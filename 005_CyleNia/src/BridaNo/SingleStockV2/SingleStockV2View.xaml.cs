@@ -6,17 +6,17 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Configuration;
-using CyleNia.EldeLioData.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ChartV2;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Configuration;
+using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.SingleStockV2
+namespace CyleNia.TIProGUI.SingleStockV2
 {
     /// <summary>The modern Single Stock window: a symbol header with the
     /// day's quote beside it - move, volume, Relative Volume, session -
@@ -370,7 +370,7 @@ namespace CyleNia.BridaNo.SingleStockV2
         }
         private bool _syncing;
 
-        private readonly List<CyleNia.EldeLioData.Configuration.SymbolList> _symbolLists = new List<CyleNia.EldeLioData.Configuration.SymbolList>();
+        private readonly List<CyleNia.ZenbeLio.Configuration.SymbolList> _symbolLists = new List<CyleNia.ZenbeLio.Configuration.SymbolList>();
         private string _symbol = "";
         private string _config = "";
         private string _lastSubIndustry = "";

@@ -9,14 +9,14 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.IdeaSurfV2;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.IdeaSurfV2;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.TopListV2;
 using CyleNia.XML;
 using CyleNia.Logging;
 
-namespace CyleNia.BridaNo.SingleStockV2
+namespace CyleNia.TIProGUI.SingleStockV2
 {
     // The single-symbol window: one symbol, one window, with the view hosted over the whole client area.
     // The window commands are configuration, outside market hours, symbol linking, docking, duplicating,

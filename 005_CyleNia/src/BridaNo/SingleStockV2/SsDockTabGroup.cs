@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows.Controls;
 
-namespace CyleNia.BridaNo.SingleStockV2
+namespace CyleNia.TIProGUI.SingleStockV2
 {
     /// <summary>A node of the dock tree.</summary>
     public abstract class SsDockNode { }

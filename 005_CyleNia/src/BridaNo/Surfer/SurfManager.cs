@@ -5,11 +5,10 @@ using System.Drawing;
 using System;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.Symbols;
 
 // We will now get the required number of rows from the surfable window, update there backgroun colour to indicate they are being surfed and select the row.
 
-namespace CyleNia.BridaNo.Surfer
+namespace CyleNia.TIProGUI.Surfer
 {
     public class SurfManager
     {

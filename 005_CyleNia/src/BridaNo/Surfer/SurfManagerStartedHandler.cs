@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Surfer
+namespace CyleNia.TIProGUI.Surfer
 {
     /// <summary>
     /// Takes no arguments, so handlers learn only that surfing has begun.

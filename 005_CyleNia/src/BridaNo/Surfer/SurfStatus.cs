@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Surfer
+namespace CyleNia.TIProGUI.Surfer
 {
     /// <summary>
     /// What a surfable reports when asked whether it can be surfed right now.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
 
-namespace CyleNia.BridaNo.Surfer
+namespace CyleNia.TIProGUI.Surfer
 {
     /// <summary>
     /// When super timer ticks, and if Surf flag is currently on, SurfManager uses this interface to interact with the 

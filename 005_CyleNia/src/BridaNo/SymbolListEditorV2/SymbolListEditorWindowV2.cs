@@ -7,12 +7,11 @@ using System.Windows.Forms;
 using System.Xml;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.ZenbeLio.XmlUsage;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernTheme;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.SymbolListEditorV2
+namespace CyleNia.TIProGUI.SymbolListEditorV2
 {
     /// The Symbol Lists window, version 2.
     ///

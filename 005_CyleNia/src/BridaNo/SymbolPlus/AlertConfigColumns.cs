@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.SymbolPlus
+namespace CyleNia.TIProGUI.SymbolPlus
 {
     /// <summary>
     /// The show columns an alert window asks the server for, including the Symbol+ cells

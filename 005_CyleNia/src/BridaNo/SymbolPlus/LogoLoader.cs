@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-namespace CyleNia.BridaNo.SymbolPlus
+namespace CyleNia.TIProGUI.SymbolPlus
 {
 	/// <summary>Loads one symbol logo, first from the disk cache and otherwise from the server.</summary>
 	public sealed class LogoLoader

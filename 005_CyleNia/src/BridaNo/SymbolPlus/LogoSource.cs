@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows.Media;
 using DrawingColor = System.Drawing.Color;
 
-namespace CyleNia.BridaNo.SymbolPlus
+namespace CyleNia.TIProGUI.SymbolPlus
 {
     /// <summary>
     /// One symbol's logo as the grid binds to it: the picture once it arrives, and a

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.SymbolPlus
+namespace CyleNia.TIProGUI.SymbolPlus
 {
 	/// <summary>Picks a readable gain, loss or plain text brush for a tile background. Returning null keeps the default foreground.</summary>
 	public static class PlusInk

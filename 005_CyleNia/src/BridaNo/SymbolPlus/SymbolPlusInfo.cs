@@ -4,10 +4,10 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.SymbolPlus
+namespace CyleNia.TIProGUI.SymbolPlus
 {
     // THE ONE-ROW SNAPSHOT. A price and a change go in, formatted text comes out.
 

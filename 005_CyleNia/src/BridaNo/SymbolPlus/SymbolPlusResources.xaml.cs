@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace CyleNia.BridaNo.SymbolPlus
+namespace CyleNia.TIProGUI.SymbolPlus
 {
 	public partial class SymbolPlusResources : ResourceDictionary
 	{

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Markup;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.SymbolPlus
+namespace CyleNia.TIProGUI.SymbolPlus
 {
 	/// <summary>Builds and caches one cell template per layout and logo side.</summary>
 	public static class SymbolPlusTemplates

@@ -4,9 +4,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ToolbarV2
+namespace CyleNia.TIProGUI.ToolbarV2
 {
     /// <summary>
     /// The card with the colors and the fonts. It keeps no settings of its own;

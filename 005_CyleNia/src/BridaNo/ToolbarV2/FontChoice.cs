@@ -1,7 +1,7 @@
 using System;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ToolbarV2
+namespace CyleNia.TIProGUI.ToolbarV2
 {
     /// <summary>
     /// A null Family means the default font, and its Points value is ignored.

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using CyleNia.BridaNo.MultiStrategyV2;
+using CyleNia.TIProGUI.MultiStrategyV2;
 
-namespace CyleNia.BridaNo.ToolbarV2
+namespace CyleNia.TIProGUI.ToolbarV2
 {
     /// <summary>
     /// The toolbar's 3D button targets every open window that can do 3D,

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Reflection;
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo.ToolbarV2
+namespace CyleNia.TIProGUI.ToolbarV2
 {
     // Reflection access to non-public WinForms members, used to inspect and raise tool strip and control
     // events.

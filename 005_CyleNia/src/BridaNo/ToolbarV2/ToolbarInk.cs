@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Media;
 
-namespace CyleNia.BridaNo.ToolbarV2
+namespace CyleNia.TIProGUI.ToolbarV2
 {
     public static class ToolbarInk
     {

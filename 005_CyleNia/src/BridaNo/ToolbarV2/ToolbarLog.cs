@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.ToolbarV2
+namespace CyleNia.TIProGUI.ToolbarV2
 {
     public static class ToolbarLog
     {

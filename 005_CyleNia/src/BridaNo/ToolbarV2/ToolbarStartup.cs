@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 using System.Xml;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ToolbarV2
+namespace CyleNia.TIProGUI.ToolbarV2
 {
     /// <summary>
     /// What the saved settings say about the toolbar, read from attributes of a node:

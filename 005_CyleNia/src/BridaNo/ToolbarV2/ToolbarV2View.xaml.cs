@@ -12,10 +12,10 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 using Rectangle = System.Drawing.Rectangle;
 
-namespace CyleNia.BridaNo.ToolbarV2 {
+namespace CyleNia.TIProGUI.ToolbarV2 {
     /// <summary>
     /// The new toolbar. It draws the same menus as the classic one, but from
     /// the shared <see cref="ToolbarModel"/>, and follows the modern theme.

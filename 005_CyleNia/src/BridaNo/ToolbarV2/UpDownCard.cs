@@ -6,9 +6,9 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.ToolbarV2
+namespace CyleNia.TIProGUI.ToolbarV2
 {
     /// <summary>
     /// The Options card's colors row: one radio pill per up/down scheme,

@@ -4,10 +4,10 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Media;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.TopListV2
+namespace CyleNia.TIProGUI.TopListV2
 {
     /// <summary>
     /// The pure half of Dot Plot: which column goes across and which goes up, what

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.AlertV2;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.TopListV2
+namespace CyleNia.TIProGUI.TopListV2
 {
     /// <summary>
     /// How the rows stand about Score Cylinder's threshold: the count on either side of

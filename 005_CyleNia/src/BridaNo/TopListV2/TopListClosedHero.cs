@@ -7,7 +7,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 
-namespace CyleNia.BridaNo.TopListV2
+namespace CyleNia.TIProGUI.TopListV2
 {
     /// <summary>
     /// The top list's once-per-close card for a trader who opens it after the close: it says the day just ended,
@@ -19,7 +19,7 @@ namespace CyleNia.BridaNo.TopListV2
     /// </remarks>
     public sealed class TopListClosedHero : Border
     {
-        /// <summary>The <see cref="CyleNia.BridaNo.ModernCard.CardKind"/> shared by every closed hero.</summary>
+        /// <summary>The <see cref="CyleNia.TIProGUI.ModernCard.CardKind"/> shared by every closed hero.</summary>
         public const string CardKind = "MarketClosed";
 
         /// <summary>How long the card takes to arrive: lifting the few points it rises into place, and melting in.</summary>

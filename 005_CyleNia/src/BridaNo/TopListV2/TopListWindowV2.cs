@@ -7,18 +7,18 @@ using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernCollaborate;
-using CyleNia.BridaNo.ModernConfig;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.PerformanceMonitorV2;
-using CyleNia.BridaNo.RealTimeStockRace.NextGen;
-using CyleNia.BridaNo.SymbolPlus;
-using CyleNia.BridaNo.ToolbarV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernCollaborate;
+using CyleNia.TIProGUI.ModernConfig;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.PerformanceMonitorV2;
+using CyleNia.TIProGUI.RealTimeStockRace.NextGen;
+using CyleNia.TIProGUI.SymbolPlus;
+using CyleNia.TIProGUI.ToolbarV2;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.TopListV2
+namespace CyleNia.TIProGUI.TopListV2
 {
     /// <summary>
     /// A Top List window drawn as a table like every other window.

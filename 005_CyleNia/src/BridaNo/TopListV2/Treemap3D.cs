@@ -7,9 +7,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.TopListV2
+namespace CyleNia.TIProGUI.TopListV2
 {
     /// <summary>
     /// The 3D face of the treemap: the same tiles as the 2D board, drawn as boxes whose

@@ -7,12 +7,12 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.SymbolPlus;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.SymbolPlus;
+using CyleNia.TIProGUI.AlertV2;
 using TFontWeights = System.Windows.FontWeights;
 
-namespace CyleNia.BridaNo.TopListV2
+namespace CyleNia.TIProGUI.TopListV2
 {
     /// <summary>
     /// Draws every tile in OnRender rather than as child elements; lay-out is cached per size and

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.TopListV2
+namespace CyleNia.TIProGUI.TopListV2
 {
     public static class TreemapHeights
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-namespace CyleNia.BridaNo.TopListV2
+namespace CyleNia.TIProGUI.TopListV2
 {
     public static class TreemapPixels
     {

@@ -5,9 +5,9 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.TopListV2 {
+namespace CyleNia.TIProGUI.TopListV2 {
   /// <summary>
   /// The treemap's pure decisions: what the size/color/sort menus offer, the sort button's captions, whether the control strip fits
   /// its row, whether the pointer is in the hover zone, and what a tile says.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-namespace CyleNia.BridaNo.TradeTicket
+namespace CyleNia.TIProGUI.TradeTicket
 {
     // Stateless math for the order ticket: the little $ handed to a share field, and assembling the chips
     // and price presets into one verifiable order. The UI holds no opinion; this does, and says no before

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.TopListV2;
 
-namespace CyleNia.BridaNo.Treemap
+namespace CyleNia.TIProGUI.Treemap
 {
 	/// <summary>One symbol's input row for the treemap.</summary>
 	public struct ClassicTreemapRow

@@ -10,7 +10,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using WpfForms = System.Windows.Forms;
 
-namespace CyleNia.BridaNo.Treemap
+namespace CyleNia.TIProGUI.Treemap
 {
     /// <summary>
     /// A WPF treemap of the top list's rows, hosted in Windows Forms by TreemapView. Rows and

@@ -4,7 +4,7 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 
-namespace CyleNia.BridaNo.Treemap
+namespace CyleNia.TIProGUI.Treemap
 {
     /// <summary>
     /// The top list's treemap: maps the list's rows onto <see cref="TreemapView"/>, with the tile limit,

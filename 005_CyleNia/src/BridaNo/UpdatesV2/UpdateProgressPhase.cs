@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.UpdatesV2
+namespace CyleNia.TIProGUI.UpdatesV2
 {
     /// <summary>The robust updater reports a download against a total, then installs.</summary>
     public static class UpdateProgressPhase

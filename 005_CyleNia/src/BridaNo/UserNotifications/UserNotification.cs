@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
-namespace CyleNia.BridaNo.UserNotifications
+namespace CyleNia.TIProGUI.UserNotifications
 {
     public static class UserNotifications
     {

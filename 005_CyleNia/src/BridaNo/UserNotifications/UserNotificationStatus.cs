@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.UserNotifications
+namespace CyleNia.TIProGUI.UserNotifications
 {
     /// <summary>
     /// Lowercase member names are kept as declared; their text form may be matched elsewhere.

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.UserNotifications
+namespace CyleNia.TIProGUI.UserNotifications
 {
     /// <summary>
     /// Kinds of user notice; lowercase names are kept as they stand.

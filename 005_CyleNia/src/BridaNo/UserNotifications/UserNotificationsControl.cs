@@ -1,12 +1,12 @@
 using System.Linq;
 
-namespace CyleNia.BridaNo.UserNotifications
+namespace CyleNia.TIProGUI.UserNotifications
 {
     using System;
     using System.ComponentModel;
     using System.Drawing;
     using System.Windows.Forms;
-    using CyleNia.EldeLioData.Interfaces;
+    using CyleNia.ZenbeLio.Interfaces;
 
     /// <summary>
     /// Envelope icon showing notification state: steady unread or no-message icon, or flashing
@@ -166,7 +166,7 @@ namespace CyleNia.BridaNo.UserNotifications
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(CyleNia.BridaNo.UserNotifications.UserNotificationsControl));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(CyleNia.TIProGUI.UserNotifications.UserNotificationsControl));
             this.picNoMessage = new System.Windows.Forms.PictureBox();
             this.picNewMessage = new System.Windows.Forms.PictureBox();
             this.timer1 = new System.Windows.Forms.Timer(this.components);

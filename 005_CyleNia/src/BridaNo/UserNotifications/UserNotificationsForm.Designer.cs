@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.UserNotifications
+namespace CyleNia.TIProGUI.UserNotifications
 {
     partial class UserNotificationsForm
     {

@@ -8,10 +8,10 @@ using CefSharp.WinForms;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.UserNotifications;
+using CyleNia.TIProGUI.UserNotifications;
 using CyleNia.XML;
 
-namespace CyleNia.BridaNo.UserNotifications
+namespace CyleNia.TIProGUI.UserNotifications
 {
     public partial class UserNotificationsForm : Form
     {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using CyleNia.BridaNo.SymbolListEditorV2;
+using CyleNia.TIProGUI.SymbolListEditorV2;
 
-namespace CyleNia.BridaNo.WatchlistV2
+namespace CyleNia.TIProGUI.WatchlistV2
 {
     /// <summary>
     /// What would happen if the Add box's words were added: the parse, the symbols that are

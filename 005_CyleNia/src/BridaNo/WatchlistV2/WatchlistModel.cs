@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyleNia.BridaNo.WatchlistV2
+namespace CyleNia.TIProGUI.WatchlistV2
 {
     /// <summary>What one add did, so the panel can say what happened.</summary>
     public sealed class WatchlistAddResult

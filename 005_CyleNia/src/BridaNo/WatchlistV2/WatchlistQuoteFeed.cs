@@ -4,7 +4,7 @@ using System.Linq;
 using DalneVia.Clients.MarketData;
 using DalneVia.Models;
 
-namespace CyleNia.BridaNo.WatchlistV2
+namespace CyleNia.TIProGUI.WatchlistV2
 {
     /// <summary>
     /// The live source for the cards: switches a subscription per symbol on and

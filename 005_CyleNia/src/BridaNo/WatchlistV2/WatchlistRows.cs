@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.EldeLioData;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.WatchlistV2
+namespace CyleNia.TIProGUI.WatchlistV2
 {
     /// <summary>
     /// Puts a screener result into the saved watchlist's order, and fills in the symbols the

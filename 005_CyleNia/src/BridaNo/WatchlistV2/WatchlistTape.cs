@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.WatchlistV2
+namespace CyleNia.TIProGUI.WatchlistV2
 {
     /// <summary>
     /// How far the watchlist's mini-chart looks back, bucketed by moments

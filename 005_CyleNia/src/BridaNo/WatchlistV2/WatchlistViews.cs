@@ -1,6 +1,6 @@
-using CyleNia.BridaNo.AlertV2;
+using CyleNia.TIProGUI.AlertV2;
 
-namespace CyleNia.BridaNo.WatchlistV2
+namespace CyleNia.TIProGUI.WatchlistV2
 {
     /// <summary>
     /// Which arrangements of a list the watchlist offers: the grid, cards or charts.

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.WelcomeV2
+namespace CyleNia.TIProGUI.WelcomeV2
 {
     /// <summary>
     /// One thing a tile can be told to do.

@@ -10,13 +10,13 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CyleNia.Logging;
-using CyleNia.BridaNo.ChannelBarV2;
-using CyleNia.BridaNo.ModernCard;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ChannelBarV2;
+using CyleNia.TIProGUI.ModernCard;
+using CyleNia.TIProGUI.ModernTheme;
 using Primitives = System.Windows.Controls.Primitives;
 using Shapes = System.Windows.Shapes;
 
-namespace CyleNia.BridaNo.WelcomeV2
+namespace CyleNia.TIProGUI.WelcomeV2
 {
     /// <summary>
     /// The v2 Welcome surface. Everything here is about showing a <see cref="WelcomeBoard"/>: its

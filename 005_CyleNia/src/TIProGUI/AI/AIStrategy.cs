@@ -1,5 +1,5 @@
 using LumenWorks.Framework.IO.Csv;
-using OddsMakerConfiguration;
+using static CyleNia.TIProGUI.OddsMakerConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

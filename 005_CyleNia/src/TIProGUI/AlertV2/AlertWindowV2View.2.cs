@@ -12,7 +12,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.AlertV2;
-using CyleNia.TIProGUI.HotZones.Classes;
 using CyleNia.TIProGUI.TopListV2;
 
 namespace CyleNia.TIProGUI.AlertV2

@@ -18,7 +18,7 @@ namespace CyleNia.TIProGUI.AlertV2
 
 		/// <summary>True when the row holds the watched number, and the shade
 		/// for it.</summary>
-		public bool TryColor(MiscSupport.RowData source, out Color back)
+		public bool TryColor(CyleNia.MiscSupport.RowData source, out Color back)
 		{
 			back = Color.Empty;
 			double watched;
@@ -27,7 +27,7 @@ namespace CyleNia.TIProGUI.AlertV2
 			if ((Column == null) || (Gradient == null) || (source == null)) return false;
 			// The column's text is parsed with the server's own number format, so a blank or
 			// unparsable cell means no shade at all rather than the shade for zero.
-			if (!MiscSupport.ServerFormats.TryParse(source.GetAsString(Column.WireName, ""), out watched)) return false;
+			if (!CyleNia.MiscSupport.ServerFormats.TryParse(source.GetAsString(Column.WireName, ""), out watched)) return false;
 			back = Gradient.GetColor(watched);
 			return true;
 		}
@@ -39,7 +39,7 @@ namespace CyleNia.TIProGUI.AlertV2
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			bool on; Color back;
-			on = TryColor(value as MiscSupport.RowData, out back);
+			on = TryColor(value as CyleNia.MiscSupport.RowData, out back);
 			switch (parameter as string)
 			{
 				case "on": return on;

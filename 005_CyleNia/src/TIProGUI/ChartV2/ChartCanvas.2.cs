@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using CyleNia.TIMiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.ChartV2.Drawings;
 using CyleNia.TIProGUI.ChartV2.Indicators;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using CyleNia.TiproClient;
 
 namespace CyleNia.TIProGUI.ChartV2
 {

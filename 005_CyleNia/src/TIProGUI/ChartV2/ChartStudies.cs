@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using CyleNia.TiproClient;
 
 namespace CyleNia.TIProGUI.ChartV2
 {

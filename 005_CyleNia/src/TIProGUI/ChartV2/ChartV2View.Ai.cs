@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using CyleNia.TIProGUI.Charts;
 
 namespace CyleNia.TIProGUI.ChartV2
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using CyleNia.TIProGUI.ChartV2Rendering;
 
 namespace CyleNia.TIProGUI.ChartV2
 {

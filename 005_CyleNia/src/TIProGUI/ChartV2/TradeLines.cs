@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using CyleNia.TiproClient;
 
 namespace CyleNia.TIProGUI.ChartV2
 {

@@ -4,8 +4,6 @@ using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Attributes;
-using CyleNia.ZenbeLio.Charting;
 using CyleNia.ZenbeLio.Configuration;
 
 namespace CyleNia.TIProGUI.Charting

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.MiscSupport;
-using CyleNia.TIProGUI.Composites;
 using WeifenLuo.WinFormsUI.Docking;
 using System.Linq;
 

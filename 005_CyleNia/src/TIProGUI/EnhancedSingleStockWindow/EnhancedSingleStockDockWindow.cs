@@ -7,17 +7,13 @@ using System.IO;
 using System.Xml;
 using System.Collections.Generic;
 using CyleNia.XML;
-using CyleNia.SimpleWistia;
 using System.Runtime.InteropServices;
 using System.Linq;
 using CyleNia.ZenbeLio;
 using CyleNia.MiscSupport;
-using CyleNia.ZenbeLio.InsiderTrade;
-using CyleNia.ZenbeLio.CallableWebApi;
 using WeifenLuo.WinFormsUI.Docking;
 using System.Text;
 using DalneVia.Clients.MarketData;
-using DalneVia.Models.InsidersTrades;
 
 namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
@@ -113,7 +109,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                     _configurationWindowManager.Abandon();
                 _configurationWindowManager = new CyleNia.ZenbeLio.Configuration.ConfigurationWindowManager();
                 _configurationWindowManager.LoadFromServer(GuiEnvironment.FindConnectionMaster(""),
-                    TIProData.Configuration.ConfigurationType.SINGLE_STOCK, OnLoaded);
+                    CyleNia.ZenbeLio.Configuration.ConfigurationType.SINGLE_STOCK, OnLoaded);
             }
             competitorsToolStripMenuItem.Checked = true;
             priceActionToolStripMenuItem.Checked = false;
@@ -401,7 +397,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
         /// </summary>
         private void doConfiguration()
         {
-            ConfigWindowWrapper configWindowWrapper = ConfigWindowWrapper.DefaultFactory(TIProData.Configuration.ConfigurationType.SINGLE_STOCK, GuiEnvironment.FindConnectionMaster(""));
+            ConfigWindowWrapper configWindowWrapper = ConfigWindowWrapper.DefaultFactory(CyleNia.ZenbeLio.Configuration.ConfigurationType.SINGLE_STOCK, GuiEnvironment.FindConnectionMaster(""));
             configWindowWrapper.InitialConfig = _config;
             configWindowWrapper.AllowOkayImmediately = true;
             configWindowWrapper.IsSingleStock = true;
@@ -1075,7 +1071,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                 });
 
                 item.BackColor = channel.Value;
-                Color textColor = TIProData.GradientInfo.AltColor(channel.Value);
+                Color textColor = CyleNia.ZenbeLio.GradientInfo.AltColor(channel.Value);
                 item.ForeColor = textColor;
                 item.Checked = _linkChannel == channel.Key;
                 doSymbolLinkingToolStripMenuItem.DropDown.Items.Add(item);

@@ -12,7 +12,6 @@ using CyleNia.TIProGUI.Surfer;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.ObjCommon;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.ServerConnection;
 using Informacija;
@@ -21,7 +20,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Forms.Integration;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
-using CyleNia.ZenbeLio.InsiderTrade;
 
 namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
@@ -324,7 +322,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             if (SymbolLinkingEnabled && symbol != null && "" != symbol)
             {
                 RecordExternalLinkUseCase(symbol);
-                TIProData.SymbolDetailsCacheManager.Info info = GuiEnvironment.FindConnectionMaster("").SymbolDetailsCacheManager.Request(symbol);
+                CyleNia.ZenbeLio.SymbolDetailsCacheManager.Info info = GuiEnvironment.FindConnectionMaster("").SymbolDetailsCacheManager.Request(symbol);
                 string exchange = (info == null) ? "" : info.Exchange;
 
                 GuiEnvironment.sendSymbolToExternalConnector(symbol, exchange, "", this, null, false, "", false, null, null);

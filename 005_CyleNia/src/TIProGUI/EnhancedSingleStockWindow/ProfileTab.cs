@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using CyleNia.MiscSupport;
-using CyleNia.TiproMessages;
 using CyleNia.ZenbeLio;
 
 namespace CyleNia.TIProGUI.EnhancedSingleStockWindow

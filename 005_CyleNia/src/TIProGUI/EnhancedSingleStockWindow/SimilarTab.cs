@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Forms.Integration;
 using System.Xml;
 using CyleNia.MiscSupport;
-using CyleNia.TiproMessages;
 using CyleNia.ZenbeLio;
 using CyleNia.XML;
 

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using CyleNia.TIProGUI.HTTPHelper;
 
 namespace CyleNia.TIProGUI.FormulaEditor
 {

@@ -115,19 +115,19 @@ namespace CyleNia.TIProGUI.FormulaEditorV2
         /// <summary>The one shared client; <see cref="HttpClient.Timeout" /> is always infinite.</summary>
         private static readonly HttpClient SharedClient = MakeClient(null);
 
-        private readonly TIProData.Interfaces.ILoginManager _loginManager;
+        private readonly CyleNia.ZenbeLio.Interfaces.ILoginManager _loginManager;
         private readonly HttpClient _client;
         private readonly TimeSpan _asking;
         private readonly TimeSpan _checking;
 
         private const string NotSignedInText = "You are not signed in yet.";
 
-        public FormulaServer(TIProData.Interfaces.ILoginManager loginManager)
+        public FormulaServer(CyleNia.ZenbeLio.Interfaces.ILoginManager loginManager)
           : this(loginManager, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(15), null)
         { }
 
         /// <param name="handler"><c>null</c> for the shared client.</param>
-        public FormulaServer(TIProData.Interfaces.ILoginManager loginManager,
+        public FormulaServer(CyleNia.ZenbeLio.Interfaces.ILoginManager loginManager,
             TimeSpan asking, TimeSpan checking, HttpMessageHandler handler)
         {
             if (loginManager == null) throw new ArgumentNullException("loginManager");

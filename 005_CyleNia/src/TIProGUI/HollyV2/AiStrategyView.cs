@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using CyleNia.TIProGUI.AlertV2;
 using CyleNia.TIProGUI.ModernTheme;
-using CyleNia.TIProGUI.PredictionsV2;
 
 namespace CyleNia.TIProGUI.HollyV2
 {

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using CyleNia.TIProGUI.SymbolPlus;
-using CyleNia.TIProGUI.WS_Strategy;
 
 namespace CyleNia.TIProGUI.HollyV2 {
 

@@ -9,7 +9,6 @@ using CyleNia.TIProGUI.ChartV2;
 using CyleNia.TIProGUI.MultiStrategyV2;
 using CyleNia.TIProGUI.PriceAlertsV2;
 using CyleNia.TIProGUI.TopListV2;
-using CyleNia.TIProGUI.Tws.DockV2;
 
 namespace CyleNia.TIProGUI.LayoutConversion
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.TIProGUI.LoadFromCloud;
 
 namespace CyleNia.TIProGUI.LoadFromCloudV2
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using CyleNia.TIMiscSupport;
 using CyleNia.TIProSpeechManager;
 using CyleNia.TIProGUI.ModernCard;
 

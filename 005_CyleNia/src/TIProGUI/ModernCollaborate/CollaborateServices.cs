@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
-using CyleNia.TIProServer;
 using CyleNia.XML;
 
 namespace CyleNia.TIProGUI.ModernCollaborate

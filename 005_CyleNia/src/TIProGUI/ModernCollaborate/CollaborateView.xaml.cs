@@ -51,7 +51,7 @@ namespace CyleNia.TIProGUI.ModernCollaborate
 
         // "top list" for a top list, "strategy" for everything else.
         private string Noun =>
-            _request != null && _request.Type == TIProData.Configuration.ConfigurationType.TopList ? "top list" : "strategy";
+            _request != null && _request.Type == CyleNia.ZenbeLio.Configuration.ConfigurationType.TopList ? "top list" : "strategy";
 
         public CollaborateTab CurrentTab
         {
@@ -77,7 +77,7 @@ namespace CyleNia.TIProGUI.ModernCollaborate
             _cloudNumber++;
 
             string noun = Noun;
-            bool alert = request.Type != TIProData.Configuration.ConfigurationType.TopList;
+            bool alert = request.Type != CyleNia.ZenbeLio.Configuration.ConfigurationType.TopList;
 
             cardTitle.Text = "Share " + noun;
             cloudTab.Content = "Save to cloud";

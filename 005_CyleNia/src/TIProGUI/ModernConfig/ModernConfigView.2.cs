@@ -96,7 +96,7 @@ namespace CyleNia.TIProGUI.ModernConfig
         /// Only the newest request's rows are shown. Anything tied to an older or cancelled token
         /// is ignored.
         /// </summary>
-        private void PreviewArrived(TopListRequest.Token token, List<MiscSupport.RowData> rows)
+        private void PreviewArrived(TopListRequest.Token token, List<CyleNia.MiscSupport.RowData> rows)
         {
             if (token != _previewToken)
             {
@@ -114,7 +114,7 @@ namespace CyleNia.TIProGUI.ModernConfig
             List<ColumnInfo> shown = columns.Where(c => c.InternalCode != SymbolCode && c.InternalCode != "D_Name").Take(3).ToList();
             List<LaunchRow> launch = new List<LaunchRow>();
             int number = 0;
-            foreach (MiscSupport.RowData row in rows ?? new List<MiscSupport.RowData>())
+            foreach (CyleNia.MiscSupport.RowData row in rows ?? new List<CyleNia.MiscSupport.RowData>())
             {
                 // At most 8 rows are kept, matching the ResultCount asked for, even if the servers
                 // send more.

@@ -8,7 +8,6 @@ using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.ModernTheme;
-using CyleNia.TIMiscSupport;
 
 namespace CyleNia.TIProGUI.ModernConfig
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.TIProGUI_GrabConfigurationLogic;
 using CyleNia.TIProGUI.ModernTheme;
 
 namespace CyleNia.TIProGUI.ModernConfig

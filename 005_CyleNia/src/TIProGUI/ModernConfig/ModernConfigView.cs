@@ -10,10 +10,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
-using CyleNia.Tools;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using CyleNia.ZenbeLio.Framework;
 using CyleNia.TIProGUI.ModernTheme;
 
 namespace CyleNia.TIProGUI.ModernConfig

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CyleNia.SnapComponent;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.OddsMaker;
 using CyleNia.TIProSpeechManager;

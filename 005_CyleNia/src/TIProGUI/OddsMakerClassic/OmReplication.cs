@@ -1,4 +1,3 @@
-using CyleNia.ZenbeLio.Testing;
 
 namespace CyleNia.TIProGUI.OddsMakerClassic
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CyleNia.ZenbeLio.Testing;
 
 namespace CyleNia.TIProGUI.OddsMakerClassic
 {

@@ -580,7 +580,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             setup.Long = isLong;
             // Only the copy sent to the run gets every column; the saved setup keeps its own
             // column choice.
-            if (allColumns) setup.Columns = TIProData.OddsMakerColumnConfiguration.All;
+            if (allColumns) setup.Columns = CyleNia.ZenbeLio.OddsMakerColumnConfiguration.All;
             RaiseSettingsChanged();
             RunRequested?.Invoke(setup, _s.Mode);
         }

@@ -13,15 +13,9 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using LumenWorks.Framework.IO.Csv;
 using Newtonsoft.Json;
-using CyleNia.Library.Automation;
 using CyleNia.MiscSupport;
-using CyleNia.ProGUI.OptionsAutomation;
-using CyleNia.ServerClientInterface.AlertConfig;
-using CyleNia.ServerClientInterface.DataWindow;
 using CyleNia.TIProGUI.ModernTheme;
 using CyleNia.TIProSpeechManager;
-using CyleNia.TIProSpeechManager.SpeechEvents;
-using CyleNia.DalneVia.api.v2;
 
 namespace CyleNia.TIProGUI.OddsMakerV2
 {

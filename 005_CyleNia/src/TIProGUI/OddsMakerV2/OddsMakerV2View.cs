@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using CyleNia.TIProGUI.ChartV2;
-using CyleNia.TIProGUI.StrategyV2;
 using CyleNia.TIProSpeechManager;
 
 namespace CyleNia.TIProGUI.OddsMakerV2

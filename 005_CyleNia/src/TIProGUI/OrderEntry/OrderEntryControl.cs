@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using CyleNia.Enterprise;
 using CyleNia.XML;
 
 namespace CyleNia.TIProGUI.OrderEntry

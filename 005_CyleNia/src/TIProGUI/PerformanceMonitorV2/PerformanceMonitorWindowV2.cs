@@ -127,7 +127,7 @@ namespace CyleNia.TIProGUI.PerformanceMonitorV2
         /// The monitor takes no symbol, so linking is accepted but ignored and the current symbol
         /// is always empty.
         /// </summary>
-        void IAcceptSymbolLinking.ChangeSymbol(string symbol, MiscSupport.RowData rowData, string sourceWindow)
+        void IAcceptSymbolLinking.ChangeSymbol(string symbol, CyleNia.MiscSupport.RowData rowData, string sourceWindow)
         {
         }
 

@@ -152,11 +152,11 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
 
         // Kept behind a delegate so the list can be supplied without the globals.
         public static Func<IEnumerable<KeyValuePair<string, string>>> Rules = () =>
-            TIProData.GlobalDataSettings.MoneyMachineTradingRules != null
+            CyleNia.ZenbeLio.GlobalDataSettings.MoneyMachineTradingRules != null
                 ? (IEnumerable<KeyValuePair<string, string>>)System.Linq.Enumerable.ToList(
                     System.Linq.Enumerable.Select(
                         System.Linq.Enumerable.Where(
-                            TIProData.GlobalDataSettings.MoneyMachineTradingRules,
+                            CyleNia.ZenbeLio.GlobalDataSettings.MoneyMachineTradingRules,
                             r => r.UsePriceAlertsForEntry),
                         r => new KeyValuePair<string, string>(r.RuleName, r.RuleTitle)))
                 : System.Linq.Enumerable.Empty<KeyValuePair<string, string>>();
@@ -164,8 +164,8 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
         // A saved name with no matching rule reads as empty.
         public static Func<string, string> TitleLookup = name =>
         {
-            if (TIProData.GlobalDataSettings.MoneyMachineTradingRules == null) return "";
-            TIProData.MoneyMachineTradingRule rule = TIProData.GlobalDataSettings.MoneyMachineTradingRules.Find(r => r.RuleName == name);
+            if (CyleNia.ZenbeLio.GlobalDataSettings.MoneyMachineTradingRules == null) return "";
+            CyleNia.ZenbeLio.MoneyMachineTradingRule rule = CyleNia.ZenbeLio.GlobalDataSettings.MoneyMachineTradingRules.Find(r => r.RuleName == name);
             return rule != null ? rule.RuleTitle : "";
         };
 

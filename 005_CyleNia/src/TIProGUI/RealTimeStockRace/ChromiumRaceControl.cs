@@ -4,11 +4,9 @@ using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CefSharp;
-using CefSharp.DevTools.Page;
 using CefSharp.WinForms;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
-using CyleNia.TIProGUI.WelcomeScreen;
 using CyleNia.ZenbeLio;
 using static CyleNia.TIProGUI.GuiEnvironment;
 

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.Skeleton;
 
 namespace CyleNia.TIProGUI.RealTimeStockRace
 {

@@ -4,27 +4,11 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml.Serialization;
-using CyleNia.ConfigSaver;
-using CyleNia.Feeds;
 using CyleNia.MiscSupport;
-using CyleNia.Robot;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.TopListRequest;
+using static CyleNia.ZenbeLio.TopListRequest;
 using CyleNia.TIProGUI;
-using CyleNia.TIProGUI.ChartCategory;
 using CyleNia.TIProGUI.ChartV2;
-using CyleNia.TIProGUI.ChartV3;
-using CyleNia.TIProGUI.ChartV3.Wrappers;
-using CyleNia.TIProGUI.CustomRules;
-using CyleNia.TIProGUI.EnvUpdater;
-using CyleNia.TIProGUI.EnvUpdater.Json;
-using CyleNia.TIProGUI.FactorStream;
-using CyleNia.TIProGUI.MarketMovers;
-using CyleNia.TIProGUI.ModelsTesting;
-using CyleNia.TIProGUI.NewsStream;
-using CyleNia.TIProGUI.PatternSearchCategory;
-using CyleNia.TIProGUI.PatternSearchCategory.ControlsTest;
-using CyleNia.TIProGUI.SplitterPanel;
 
 namespace CyleNia.TIProGUI.RealTimeStockRace
 {

@@ -2,13 +2,9 @@ using LumenWorks.Framework.IO.Csv;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using TIMiscSupport.TimeZoneSupport;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Fields;
-using CyleNia.ZenbeLio.ListId;
-using CyleNia.ZenbeLio.TopListRequest;
-using CyleNia.TIProGUI.SymClick;
+using static CyleNia.ZenbeLio.TopListRequest;
 using WeifenLuo.WinFormsUI.Docking;
 
 namespace CyleNia.TIProGUI.RealTimeStockRace

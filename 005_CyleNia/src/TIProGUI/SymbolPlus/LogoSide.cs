@@ -1,5 +1,4 @@
 using CyleNia.ZenbeLio;
-using CyleNia.TIProGUI.Profile;
 
 namespace CyleNia.TIProGUI.SymbolPlus
 {

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using CSharpAPI;
 using ServerConnection;
 
 namespace CyleNia.TIProGUI.TradeTicket

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 
-namespace CyleNia.BridaNo.ChartV2.Drawings
+namespace CyleNia.TIProGUI.ChartV2.Drawings
 {
     /// <summary>Plot-local outline of one drawing, recomputed every paint from anchors.</summary>
     public sealed class DrawingShape

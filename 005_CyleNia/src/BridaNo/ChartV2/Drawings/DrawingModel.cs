@@ -7,7 +7,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace CyleNia.BridaNo.ChartV2.Drawings
+namespace CyleNia.TIProGUI.ChartV2.Drawings
 {
     /// <summary>
     /// A drawing is a set of <em>time anchors</em> (slot + price), not pixels, so the

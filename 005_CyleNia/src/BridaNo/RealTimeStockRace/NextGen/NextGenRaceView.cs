@@ -10,10 +10,10 @@ using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.RealTimeStockRace.NextGen
+namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
 {
     /// The race with the next-gen face on it: the track and its 3D view, the podium, the drawer
     /// that opens when Settings is pressed, and the rail of actions beside them.

@@ -11,16 +11,16 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
-using CyleNia.BridaNo.AlertV2;
-using CyleNia.BridaNo.ModernTheme;
-using CyleNia.BridaNo.ToolbarV2;
-using CyleNia.BridaNo.TopListV2;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.ModernTheme;
+using CyleNia.TIProGUI.ToolbarV2;
+using CyleNia.TIProGUI.TopListV2;
 using CyleNia.XML;
 using MediaColor = System.Windows.Media.Color;
 using Thickness = System.Windows.Thickness;
 using Visibility = System.Windows.Visibility;
 
-namespace CyleNia.BridaNo.RealTimeStockRace.NextGen
+namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
 {
     public class NextGenRaceWindow : Form,
         TopListRequest.Listener,

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Media;
 
 
-namespace CyleNia.BridaNo.RealTimeStockRace.NextGen {
+namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen {
 
     public static class RaceDirectionColors {
 

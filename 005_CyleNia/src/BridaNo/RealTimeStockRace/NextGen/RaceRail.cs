@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace CyleNia.BridaNo.RealTimeStockRace.NextGen
+namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
 {
     // The identifiers of the items on the configuration rail.
     //

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using CyleNia.BridaNo.ModernTheme;
+using CyleNia.TIProGUI.ModernTheme;
 
-namespace CyleNia.BridaNo.RealTimeStockRace.NextGen {
+namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen {
 
     public static class RaceTheme {
 

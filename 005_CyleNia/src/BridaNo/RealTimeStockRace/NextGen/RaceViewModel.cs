@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace CyleNia.BridaNo.RealTimeStockRace.NextGen
+namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
 {
 	/// Everything the view shows, as plain properties. XAML binds to this.
 	public class RaceViewModel : INotifyPropertyChanged

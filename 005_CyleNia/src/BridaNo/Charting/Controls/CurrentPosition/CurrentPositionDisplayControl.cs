@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.Controls.CurrentPosition {
+namespace CyleNia.TIProGUI.Charting.Controls.CurrentPosition {
     using System;
     using System.Drawing;
     using System.Windows.Forms;

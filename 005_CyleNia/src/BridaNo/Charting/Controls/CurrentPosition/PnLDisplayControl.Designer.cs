@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.Controls.CurrentPosition {
+namespace CyleNia.TIProGUI.Charting.Controls.CurrentPosition {
     partial class PnLDisplayControl {
         /// <summary> 
         /// Required designer variable.

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.Controls.CustomHelpTooltip {
+namespace CyleNia.TIProGUI.Charting.Controls.CustomHelpTooltip {
     public class CustomHelpTooltipMessageModel {
         public string Title { get; set; } = string.Empty;
 

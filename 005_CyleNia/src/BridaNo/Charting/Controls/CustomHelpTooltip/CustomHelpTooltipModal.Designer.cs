@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.Controls.CustomHelpTooltip {
+namespace CyleNia.TIProGUI.Charting.Controls.CustomHelpTooltip {
     partial class CustomHelpTooltipModal {
         /// <summary>
         /// Required designer variable.
@@ -23,7 +23,7 @@ namespace CyleNia.BridaNo.Charting.Controls.CustomHelpTooltip {
         /// the contents of this method with the code editor.
         /// </summary>
         private void InitializeComponent() {
-            this.button = new CyleNia.BridaNo.Charting.Controls.RoundedButton.RounedButtonControl();
+            this.button = new CyleNia.TIProGUI.Charting.Controls.RoundedButton.RounedButtonControl();
             this.lbl_Title = new System.Windows.Forms.Label();
             this.lbl_Description = new System.Windows.Forms.Label();
             this.lbl_Footer = new System.Windows.Forms.Label();

@@ -1,9 +1,9 @@
-namespace CyleNia.BridaNo.Charting.Controls.CustomHelpTooltip {
+namespace CyleNia.TIProGUI.Charting.Controls.CustomHelpTooltip {
     using System.Collections.Generic;
     using System.Drawing;
     using System.Drawing.Drawing2D;
     using System.Windows.Forms;
-    using CyleNia.BridaNo.Charting.Controls.RoundedButton;
+    using CyleNia.TIProGUI.Charting.Controls.RoundedButton;
 
     public partial class CustomHelpTooltipModal :Form {
 

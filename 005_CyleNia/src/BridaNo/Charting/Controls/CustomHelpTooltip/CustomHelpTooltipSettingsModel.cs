@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.Controls.CustomHelpTooltip {
+namespace CyleNia.TIProGUI.Charting.Controls.CustomHelpTooltip {
     using System.Collections.Generic;
 
     public class CustomHelpTooltipSettingsModel {

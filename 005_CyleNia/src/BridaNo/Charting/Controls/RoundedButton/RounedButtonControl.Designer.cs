@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.Controls.RoundedButton {
+namespace CyleNia.TIProGUI.Charting.Controls.RoundedButton {
     partial class RounedButtonControl {
         /// <summary> 
         /// Required designer variable.

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.Controls.RoundedButton {
+namespace CyleNia.TIProGUI.Charting.Controls.RoundedButton {
     using System.Drawing.Drawing2D;
     using System.Drawing;
     using System.Windows.Forms;

@@ -1,9 +1,9 @@
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Models;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 using System;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Mapper
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Mapper
 {
 	/// <summary>
 	/// Converts one scanner result row into trade-idea data for the chart.

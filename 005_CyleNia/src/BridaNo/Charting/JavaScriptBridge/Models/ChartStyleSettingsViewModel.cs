@@ -1,26 +1,12 @@
 using System.Drawing;
 using System.Windows.Forms;
-using CyleNia.Shared;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Schema;
-using CyleNia.BridaNo.Charting;
-using CyleNia.BridaNo.DefaultLayoutManagement.Theming;
-using CyleNia.BridaNo.JavaScriptBridge;
-using CyleNia.BridaNo.QuickListManagement.Cells;
-using CyleNia.BridaNo.QuickListManagement.Columns;
-using CyleNia.BridaNo.QuickListManagement.Rows.Alerts;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.Charting;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Enums;
-using CyleNia.BridaNo.Resources;
-using CyleNia.BridaNo.QuickListManagement.Rows.AlertsV2.Trigger;
-using CyleNia.BridaNo._2._0_Widgets.ChartWindow;
-using CyleNia.BridaNo.RightPanel;
-using CyleNia.BridaNo.TickerTrak;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Mapper;
-using CyleNia.BridaNo.Charting.NonSerializedChartObjects;
-using CyleNia.BridaNo.Charting.OrderEntry;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Enums;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Mapper;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Settings bag sent to the browser chart in one piece. String fields default to empty so the

@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Tells the chart which accounts are used for long and short trades, and whether each side

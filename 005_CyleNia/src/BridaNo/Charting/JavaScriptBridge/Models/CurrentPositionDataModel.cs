@@ -1,13 +1,10 @@
 using System.Collections.Generic;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CSAPI;
-using CyleNia.BridaNo.TickerTrak;
+using CyleNia.ZenbeLio;
 using BagEntry = System.Collections.Generic.KeyValuePair<string, double>;
 using System.Drawing;
-using CyleNia.BridaNo.TickerTrak.OpenOrdersManagement;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Position summary already formatted for display. The text fields and colour are precomputed,

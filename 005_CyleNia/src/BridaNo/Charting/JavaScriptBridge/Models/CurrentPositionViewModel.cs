@@ -1,4 +1,4 @@
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Raw per-account position figures, unlike CurrentPositionDataModel, which carries formatted

@@ -1,11 +1,9 @@
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.Charting.OrderEntry;
-using CyleNia.BridaNo.QuickListManagement.Rows.AlertsV2.Trigger;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using CyleNia.EldeLioData;
+using CyleNia.ZenbeLio;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// One execution marker. It can group several executions, so Accounts and ExecutionIds are

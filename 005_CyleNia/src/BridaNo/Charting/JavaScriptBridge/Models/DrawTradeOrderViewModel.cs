@@ -2,18 +2,12 @@ using System;
 using System.Drawing;
 using System.Runtime.InteropServices.WindowsRuntime;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData;
-using CyleNia.EldeLioData.Events;
-using CyleNia.BridaNo.Charting.OrderEntry;
-using CyleNia.BridaNo.TickerTrak;
-using CyleNia.BridaNo.TickerTrak.OpenOrdersManagement;
-using static CyleNia.BridaNo.Charting.OrderEntry.BrokerageOrderEntry2JS;
-using static CyleNia.BridaNo.TickerTrak.OpenOrdersManagement.OpenOrdersManager;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Enums;
-using CyleNia.EldeLioData.MessageCenter.Commands.Execution;
-using CSAPI;
+using CyleNia.ZenbeLio;
+using static CyleNia.TIProGUI.Charting.OrderEntry.BrokerageOrderEntry2JS;
+using static CyleNia.TIProGUI.TickerTrak.OpenOrdersManagement.OpenOrdersManager;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Enums;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// One order line drawn on the chart. Nullable fields mean the value is not known:

@@ -1,17 +1,10 @@
 using System.Drawing;
-using CyleNia.EldeLioData.Schema;
-using CyleNia.EldeLioData;
-using CyleNia.BridaNo.Charting.OrderEntry;
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Enums;
+using CyleNia.ZenbeLio;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Enums;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
-using CyleNia.EldeLioData.Events;
-using CyleNia.BridaNo.TickerTrak.OpenOrdersManagement;
-using CyleNia.BridaNo.Localization;
-using CyleNia.Shared;
-using CyleNia.BridaNo.TickerTrak;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Price marker placed at X and Y on the chart. The nullable risk, reward, stop, target and

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Emoji marker symbol together with its display label.

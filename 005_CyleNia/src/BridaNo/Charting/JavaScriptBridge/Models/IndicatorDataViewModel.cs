@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using CyleNia.MiscSupport;
-using CyleNia.BridaNo.QuickListManagement.Cells;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// One indicator series. ChildIndicators nests further series with the same shape, and both

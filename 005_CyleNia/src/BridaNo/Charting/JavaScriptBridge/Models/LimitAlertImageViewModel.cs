@@ -1,7 +1,6 @@
-using CyleNia.BridaNo.Shapes;
 using static System.Net.Mime.MediaTypeNames;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Up selects the direction of the image; a null XValue means no bar position is given.

@@ -1,6 +1,6 @@
 using System.Drawing;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Horizontal price-alert line; ImageAnnotationName links the line to its image marker.

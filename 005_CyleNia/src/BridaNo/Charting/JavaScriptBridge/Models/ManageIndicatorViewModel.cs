@@ -1,7 +1,7 @@
-using CyleNia.BridaNo.Charting.JavaScriptBridge.Enums;
-using static CyleNia.BridaNo.Tabs.AlertsTab.TAStudies;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Enums;
+using static CyleNia.TIProGUI.Tabs.AlertsTab.TAStudies;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Indicator editor state with up to three colour slots. Each slot holds a plain colour plus up

@@ -1,6 +1,6 @@
 using System.Drawing;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Stop and target lines for a position. Show hides everything, and IsLong decides which side

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Support or resistance segment. A null From or To leaves that end open, and Count is carried

@@ -1,7 +1,6 @@
 using System.Drawing;
-using CyleNia.BridaNo.RightPanel;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Swing-exit line; Show false means it is not drawn.

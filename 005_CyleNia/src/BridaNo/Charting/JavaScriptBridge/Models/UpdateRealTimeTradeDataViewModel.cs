@@ -1,6 +1,6 @@
 using System;
 
-namespace CyleNia.BridaNo.Charting.JavaScriptBridge.Models
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
 	/// <summary>
 	/// Live bar update. ShouldCreateNewBar starts a new bar; otherwise the last bar is updated with

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
-using CyleNia.TIProGUI.Charting.Controls.SimpleSymbol;
 
 namespace CyleNia.TIProGUI.Charting.Controls.ColorHexagonPicker
 {

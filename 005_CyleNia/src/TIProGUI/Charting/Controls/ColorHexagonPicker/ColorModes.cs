@@ -4,8 +4,6 @@ using System.Drawing.Drawing2D;
 
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio;
-using CyleNia.ZenbeLio.Attributes;
-using CyleNia.ZenbeLio.TypeWrappers;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI.Charting;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms.DataVisualization.Charting;
-using CyleNia.TIProGUI.Charting.Charts;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 
 namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Mapper
