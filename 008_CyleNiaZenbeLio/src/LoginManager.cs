@@ -2,7 +2,7 @@ using System;
 using System.Xml;
 using CyleNia.XML;
 using CyleNia.ServerConnection;
-using ServerFormats=CyleNia.ServerConnection.ServerFormats;
+using ServerFormats=CyleNia.MiscSupport.ServerFormats;
 using System.Reflection;
 
 namespace CyleNia.ZenbeLio

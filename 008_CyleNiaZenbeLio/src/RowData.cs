@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ServerFormats=CyleNia.ServerConnection.ServerFormats;
+using ServerFormats=CyleNia.MiscSupport.ServerFormats;
 using CacheKeyValuesType=System.UInt64;
 
 namespace CyleNia.ZenbeLio

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
-using ServerFormats=CyleNia.ServerConnection.ServerFormats;
+using ServerFormats=CyleNia.MiscSupport.ServerFormats;
 using System.Xml;
 namespace CyleNia.ZenbeLio
 {
