@@ -69,6 +69,16 @@ namespace CyleNia.MiscSupport
         }
 
         /// <summary>
+        /// As above; null stays null.
+        /// </summary>
+        public static DateTime? ToUtc(DateTime? time)
+        {
+            if (!time.HasValue)
+                return null;
+            return ToUtc(time.Value);
+        }
+
+        /// <summary>
         /// The time_t for a CurrentTimeZone time.
         /// </summary>
         public static long ToTimeT(this DateTime time)
@@ -77,12 +87,12 @@ namespace CyleNia.MiscSupport
         }
 
         /// <summary>
-        /// The time_t for a CurrentTimeZone time; null stays null.
+        /// The time_t for a CurrentTimeZone time; null gives 0, the server's "no time".
         /// </summary>
-        public static long? ToTimeT(this DateTime? time)
+        public static long ToTimeT(this DateTime? time)
         {
             if (!time.HasValue)
-                return null;
+                return 0;
             return ToTimeT(time.Value);
         }
 

@@ -46,10 +46,10 @@ namespace CyleNia.XML
         }
 
         /// <summary>
-        /// The i-th child element (counting elements only), or null. Node(document, 0) is the
-        /// root element.
+        /// The i-th child element (counting elements only), or null. Node(document) and
+        /// Node(document, 0) are the root element.
         /// </summary>
-        public static XmlElement Node(this XmlNode node, int index)
+        public static XmlElement Node(this XmlNode node, int index = 0)
         {
             if (null == node || index < 0)
                 return null;

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
+using CyleNia.XML;
 
 namespace CyleNia.TIProGUI
 {

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
+using CyleNia.XML;
 
 namespace CyleNia.TIProGUI {
     /// <summary>

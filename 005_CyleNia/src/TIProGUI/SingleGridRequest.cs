@@ -247,7 +247,7 @@ namespace CyleNia.TIProGUI
         private Response PopulateResponseSymbolData(byte[] body)
         {
             var doc = XmlHelper.Get(body);
-            var serializer = new XmlSerializer(typeof(SingleGridResponse));
+            var serializer = new System.Xml.Serialization.XmlSerializer(typeof(SingleGridResponse));
 
             #region populate parent node
 

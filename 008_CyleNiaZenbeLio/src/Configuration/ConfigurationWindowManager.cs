@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using CyleNia.ServerConnection;
+using CyleNia.MiscSupport;
 using CyleNia.XML;
 
 namespace CyleNia.ZenbeLio.Configuration

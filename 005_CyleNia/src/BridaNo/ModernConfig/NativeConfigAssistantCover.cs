@@ -118,7 +118,7 @@ namespace CyleNia.TIProGUI.ModernConfig
             {
                 _started = true;
                 // Fetch the token off the UI thread; its arrival personalizes the greeting.
-                if (!TelneMex.TokenNewIsValid())
+                if (!TIUserSession.TokenNewIsValid())
                 {
                     var ui = Dispatcher.CurrentDispatcher;
                     // The continuation runs whether the fetch succeeded or failed; TokenArrived
@@ -133,8 +133,8 @@ namespace CyleNia.TIProGUI.ModernConfig
         /// <summary>The first name for the greeting: the supplied name source, else the signed-in account.</summary>
         private string FirstNameNow()
         {
-            return _names == null ? AssistantEndpoint.FirstNameFromToken(TelneMex.TokenNew)
-                                  : _names.NameFor(TelneMex.TokenNew);
+            return _names == null ? AssistantEndpoint.FirstNameFromToken(TIUserSession.TokenNew)
+                                  : _names.NameFor(TIUserSession.TokenNew);
         }
 
         /// <summary>Sign-in landed: personalize the greeting.</summary>
