@@ -28,6 +28,31 @@ namespace CyleNia.ZenbeLio
         /// <summary>
         /// the client enters this state if the login request should have worked, but it was rejected because there was a requirement for another payment.
         /// </summary>
-        RequirePayment
+        RequirePayment,
+        /// <summary>
+        /// The server is being upgraded; the client should try again later.
+        /// </summary>
+        UpgradingServers,
+        /// <summary>
+        /// The account has no paid membership.
+        /// </summary>
+        Free,
+        /// <summary>
+        /// The membership does not cover this program.
+        /// </summary>
+        BadMembership,
+        /// <summary>
+        /// A Lightspeed account, which connects through the broker.
+        /// </summary>
+        Lightspeed,
+        // Names the GUI reads for the states above.
+        Valid = Good,
+        OK = Good,
+        Active = Good,
+        ACTIVE = Good,
+        Authenticated = Good,
+        Available = Good,
+        DoubleLogin = AnotherUser,
+        ExpiredAccount = RequirePayment
     }
 }

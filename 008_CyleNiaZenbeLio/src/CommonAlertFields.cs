@@ -1,4 +1,5 @@
 using System;
+using CyleNia.MiscSupport;
 
 namespace CyleNia.ZenbeLio
 {

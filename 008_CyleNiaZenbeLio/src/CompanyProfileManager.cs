@@ -51,8 +51,13 @@ namespace CyleNia.ZenbeLio
             XmlNode profileXml = XmlHelper.Node(XmlHelper.Node(response, 0), "PROFILE");
             if (null != profileXml)
             {
-                String text = XmlHelper.Text(profileXml);
-                String symbol = XmlHelper.Property(profileXml, "SYMBOL", "");
+                CompanyProfileInfo profile = new CompanyProfileInfo
+                {
+                    Symbol = XmlHelper.Property(profileXml, "SYMBOL", ""),
+                    Country = XmlHelper.Property(profileXml, "COUNTRY", ""),
+                    Website = XmlHelper.Property(profileXml, "WEBSITE", ""),
+                    Summary = XmlHelper.Text(profileXml)
+                };
                 // Copy the delegate first so an unsubscribe on another thread between the null
                 // check and the call cannot cause a null call.
                 var profileReceived = ProfileReceived;
@@ -62,7 +67,7 @@ namespace CyleNia.ZenbeLio
                     // so its exceptions are swallowed here.
                     try
                     {
-                        profileReceived(symbol, text);
+                        profileReceived(profile);
                     }
                     catch
                     { }

@@ -20,8 +20,9 @@ namespace CyleNia.ZenbeLio
         public volatile ConnectionStatus Status = ConnectionStatus.None;
         private volatile bool _endThread;
 
-        public ConnectionLifeCycle()
+        public ConnectionLifeCycle(IConnectionFactory connectionFactory)
         {
+            _connectionFactory = connectionFactory;
             Thread item = new Thread(new ThreadStart(this.DoTimerThread));
             item.IsBackground = true;
             item.Start();

@@ -4,5 +4,5 @@ namespace CyleNia.ZenbeLio
     /// Reports the measured round-trip time.
     /// </summary>
     public delegate void PingUpdate(System.TimeSpan pingTime);
-    public delegate void CompanyProfileReceived(string symbol, string profile);
+    public delegate void CompanyProfileReceived(CompanyProfileInfo profile);
 }

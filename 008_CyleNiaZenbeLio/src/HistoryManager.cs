@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
+using CyleNia.MiscSupport;
 
 namespace CyleNia.ZenbeLio
 {
@@ -263,7 +264,7 @@ namespace CyleNia.ZenbeLio
             {
                 // Only a window that never started, or one that paused with more to come, may be
                 // started.
-                return HistoryDisposition.Waiting == HistoryDisposition || HistoryDisposition.MoreAvailable == HistoryDisposition;
+                return HistoryDisposition.NotSent == HistoryDisposition || HistoryDisposition.MoreAvailable == HistoryDisposition;
             }
             private HistoryData _data;
             public event HistoryData HistoryData

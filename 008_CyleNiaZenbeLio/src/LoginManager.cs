@@ -4,6 +4,7 @@ using CyleNia.XML;
 using CyleNia.ServerConnection;
 using ServerFormats=CyleNia.ServerConnection.ServerFormats;
 using System.Reflection;
+using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.ZenbeLio
 {
@@ -32,7 +33,7 @@ namespace CyleNia.ZenbeLio
         }
     }
 
-    public class LoginManager
+    public class LoginManager : ILoginManager
     {/// <summary>
         /// When sent as the username, this field will give a different welcome 
         /// message and more importantly produce some simulated data.  

@@ -109,9 +109,9 @@ namespace CyleNia.ZenbeLio
         /// <param name="serverConnection"></param>
         private void OnConnect(ConnectionLifeCycle sender, TalkWithServer serverConnection)
         {
-            // Connection events in any state other than Initialized are ignored, so pinging starts
+            // Connection events in any state other than Full are ignored, so pinging starts
             // only on a working connection.
-            if (ConnectionLifeCycle.Status.Initialized != sender.Status)
+            if (ConnectionLifeCycle.ConnectionStatus.Full != sender.Status)
                 return;
             _serverConnection = serverConnection;
             // A new connection gets a full 20 seconds before it can be judged dead.
@@ -125,7 +125,7 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         private void OnTimer(ConnectionLifeCycle sender)
         {
-            if (ConnectionLifeCycle.Status.Initialized != sender.Status)
+            if (ConnectionLifeCycle.ConnectionStatus.Full != sender.Status)
                 return;
             DateTime now = DateTime.Now;
             if (now >= _cutOffTime)

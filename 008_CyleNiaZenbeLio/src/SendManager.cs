@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyleNia.ServerConnection;
+using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.ZenbeLio
 {
@@ -9,7 +10,7 @@ namespace CyleNia.ZenbeLio
     /// Sends messages at once when the connection is up, otherwise queues them and flushes the
     /// queue on the connection timer.
     /// </summary>
-    public class SendManager
+    public class SendManager : ISendManager
     {
         /// <summary>
         /// This is used to keep track of requests that we wanted to send, but have to wait on the connection
@@ -23,13 +24,15 @@ namespace CyleNia.ZenbeLio
             public readonly TalkWithServer.Response Response;
             public readonly bool Streaming;
             public readonly Object ClientId;
+            public readonly TalkWithServer.CancelToken Token;
 
-            public Request(Dictionary<String, byte[]> message, TalkWithServer.Response response, bool streaming, Object clientId)
+            public Request(Dictionary<String, byte[]> message, TalkWithServer.Response response, bool streaming, Object clientId, TalkWithServer.CancelToken token)
             {
                 Message = message;
                 Response = response;
                 Streaming = streaming;
                 ClientId = clientId;
+                Token = token;
             }
         }
 
@@ -54,6 +57,17 @@ namespace CyleNia.ZenbeLio
             // Clearing this first lets the next SendMessage request a connection again if this
             // flush finds none usable.
             _recentlyCreated = false;
+            Action<string> isTheGuiAliveAction = IsTheGuiAliveAction;
+            if (null != isTheGuiAliveAction)
+            {
+                try
+                {
+                    isTheGuiAliveAction("SendManager");
+                }
+                catch
+                {
+                }
+            }
             List<Request> pendingRequestsCopy = null;
             lock (_mutex)
             {
@@ -71,7 +85,7 @@ namespace CyleNia.ZenbeLio
                 TalkWithServer serverConnectionNow = _connectionLifeCycle.GetServerConnection(true);
                 foreach (Request request in pendingRequestsCopy)
                 {
-                    serverConnectionNow.SendMessage(request.Message, request.Response, request.Streaming, request.ClientId);
+                    serverConnectionNow.SendMessage(request.Message, request.Response, request.Streaming, request.ClientId, request.Token);
                 }
             }
         }
@@ -81,7 +95,7 @@ namespace CyleNia.ZenbeLio
             _recentlyCreated = true;
         }
 
-        public void SendMessage(Dictionary<String, byte[]> message, TalkWithServer.Response response = null, bool streaming = false, Object clientId = null)
+        public void SendMessage(Dictionary<String, byte[]> message, TalkWithServer.Response response = null, bool streaming = false, Object clientId = null, TalkWithServer.CancelToken token = null)
         {
             lock (_mutex)
             {
@@ -89,7 +103,7 @@ namespace CyleNia.ZenbeLio
                 // reach the server in the order they were sent here.
                 if (_pendingRequests.Count > 0)
                 {
-                    _pendingRequests.Add(new Request(message, response, streaming, clientId));
+                    _pendingRequests.Add(new Request(message, response, streaming, clientId, token));
                     return;
                 }
                 bool okToCreate = !_recentlyCreated;
@@ -98,14 +112,45 @@ namespace CyleNia.ZenbeLio
                 // the next timer flush.
                 if ((null == serverConnectionNow) || (serverConnectionNow.GetStatus() == TalkWithServer.Status.NEITHER))
                 {
-                    _pendingRequests.Add(new Request(message, response, streaming, clientId));
+                    _pendingRequests.Add(new Request(message, response, streaming, clientId, token));
                     return;
                 }
                 // This send stays inside the lock so a concurrent flush cannot slip a later
                 // message ahead of this one.
-                serverConnectionNow.SendMessage(message, response, streaming, clientId);
+                serverConnectionNow.SendMessage(message, response, streaming, clientId, token);
             }
         }
+
+        /// <summary>
+        /// A request still queued here is dropped from the queue; one already sent is cancelled
+        /// on its link. Either way its response is not called again.
+        /// </summary>
+        public void CancelMessage(TalkWithServer.CancelToken token)
+        {
+            if (null == token)
+                return;
+            lock (_mutex)
+            {
+                _pendingRequests.RemoveAll(request => request.Token == token);
+            }
+            TalkWithServer serverConnection = _connectionLifeCycle.GetServerConnection(false);
+            if (null != serverConnection)
+                serverConnection.CancelMessage(token);
+        }
+
+        /// <summary>
+        /// Set by ConnectionMaster; isDemo asks it about the current user.
+        /// </summary>
+        internal LoginManager LoginManager;
+
+        public bool isDemo()
+        {
+            LoginManager loginManager = LoginManager;
+            return null != loginManager && loginManager.IsDemo;
+        }
+
+        public Action<string> IsTheGuiAliveAction { get; set; }
+
         private object _mutex = new object();
         /// <summary>
         /// These are requests that we wanted to

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Xml;
+using CyleNia.MiscSupport;
 
 namespace CyleNia.ZenbeLio
 {

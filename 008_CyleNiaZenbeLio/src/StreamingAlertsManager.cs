@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
+using CyleNia.MiscSupport;
 
 namespace CyleNia.ZenbeLio
 {
@@ -33,11 +34,11 @@ namespace CyleNia.ZenbeLio
         private DateTime _cutOffTime;
 
         /// <summary>
-        /// Called on each connection timer tick; a reset is only triggered while the status is Up.
+        /// Called on each connection timer tick; a reset is only triggered while the status is Full.
         /// </summary>
         private void OnTimer(ConnectionLifeCycle sender)
         {
-            if (sender.Status != ConnectionLifeCycle.StatusEnum.Up) return;
+            if (sender.Status != ConnectionLifeCycle.ConnectionStatus.Full) return;
             var now = DateTime.Now;
             if (now < _cutOffTime) return;
             // No get_alerts reply within the cut-off means the poll loop has stalled, so the
@@ -53,7 +54,7 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         private void OnConnect(ConnectionLifeCycle sender, TalkWithServer serverConnection)
         {
-            if (sender.Status != ConnectionLifeCycle.StatusEnum.Up)
+            if (sender.Status != ConnectionLifeCycle.ConnectionStatus.Full)
             {
                 lock (_mutex)
                 {
@@ -143,11 +144,12 @@ namespace CyleNia.ZenbeLio
         }
 
         /// <summary>
-        /// The returned window receives nothing until Start is called.
+        /// The returned window receives nothing until Start is called. saveToMru asks the server
+        /// to keep the config in the user's recently used list (the user's own alert windows do).
         /// </summary>
-        public StreamingAlerts GetAlerts(string config)
+        public StreamingAlerts GetAlerts(string config, bool saveToMru = false)
         {
-            return new StreamingAlertsImpl(config, this);
+            return new StreamingAlertsImpl(config, this, saveToMru);
         }
 
         private void ResetCutOffTime()
@@ -170,8 +172,11 @@ namespace CyleNia.ZenbeLio
             private readonly StreamingAlertsManager _manager;
             private bool _dataPresent;
 
-            public StreamingAlertsImpl(string config, StreamingAlertsManager manager)
+            private readonly bool _saveToMru;
+
+            public StreamingAlertsImpl(string config, StreamingAlertsManager manager, bool saveToMru)
             {
+                _saveToMru = saveToMru;
                 // Locks on a shared type object so concurrent constructors never produce the same
                 // id.
                 lock (typeof(StreamingAlerts))
@@ -195,7 +200,8 @@ namespace CyleNia.ZenbeLio
                     "long_form", Config,
                     "custom_columns", 1,
                     "non_filter_columns", 1,
-                    "skip_history", _dataPresent?"1":"0"
+                    "skip_history", _dataPresent?"1":"0",
+                    "save_to_mru", _saveToMru?"1":null
                     ), Response, false, null);
             }
 

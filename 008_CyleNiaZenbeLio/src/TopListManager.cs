@@ -4,6 +4,7 @@ using CyleNia.ServerConnection;
 using CyleNia.XML;
 using ServerFormats=CyleNia.ServerConnection.ServerFormats;
 using System.Xml;
+using CyleNia.MiscSupport;
 namespace CyleNia.ZenbeLio
 {
     /// <summary>
