@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using CyleNia.ServerConnection;
+using CyleNia.MiscSupport;
 
 namespace CyleNia.ZenbeLio
 {

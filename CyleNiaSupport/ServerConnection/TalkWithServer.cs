@@ -256,8 +256,8 @@ namespace CyleNia.ServerConnection
 
         /// <summary>
         /// Strings as UTF-8; byte[] as is; bool as "1" or "0"; DateTime as time_t (seconds since
-        /// 1970 UTC, an unspecified kind taken as local time); other values in the invariant
-        /// culture.
+        /// 1970 UTC, a time not marked UTC read in ServerFormats.CurrentTimeZone); other values in
+        /// the invariant culture.
         /// </summary>
         private static byte[] ToBytes(object value)
         {
@@ -269,7 +269,7 @@ namespace CyleNia.ServerConnection
             if (value is bool b)
                 text = b ? "1" : "0";
             else if (value is DateTime time)
-                text = new DateTimeOffset(time.Kind == DateTimeKind.Utc ? time : time.ToUniversalTime()).ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
+                text = CyleNia.MiscSupport.ServerFormats.ToTimeT(time).ToString(CultureInfo.InvariantCulture);
             else if (value is double d)
                 text = d.ToString("R", CultureInfo.InvariantCulture);
             else if (value is IFormattable formattable)
