@@ -8,6 +8,21 @@ namespace CyleNia.ZenbeLio
         Unknown,
         Bullish,
         Bearish,
-        Neutral
+        Neutral,
+        /// <summary>
+        /// The chart's colour for a reversal; GeneralInfo never gives it, it only knows + and -.
+        /// </summary>
+        amber,
+        // Other names the windows use for the same colours.
+        NOT_SET = Unknown,
+        NONE = Unknown,
+        empty = Unknown,
+        NeutralUnlit = Unknown,
+        BULLISH = Bullish,
+        green = Bullish,
+        BEARISH = Bearish,
+        red = Bearish,
+        NEUTRAL = Neutral,
+        black = Neutral
     }
 }

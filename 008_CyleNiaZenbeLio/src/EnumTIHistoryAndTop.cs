@@ -66,6 +66,16 @@ namespace CyleNia.ZenbeLio
         Alert,
         TrailingBars,
         TrailingPercent,
+        // Other names the windows use for the same conditions.
+        NONE = None,
+        ExitAlert = Alert,
+        AnotherAlert = Alert,
+        ALARM = Alert,
+        TrailingStopBars = TrailingBars,
+        TRAILING_STOP_BAR = TrailingBars,
+        TrailingStopPercent = TrailingPercent,
+        TrailingStopPercentTile = TrailingPercent,
+        TRAILING_STOP_PERCENT = TrailingPercent
     }
 
     /// <summary>
@@ -76,13 +86,47 @@ namespace CyleNia.ZenbeLio
         Close,
         Open,
         MinutesAfterEntry,
-        FutureClose
+        FutureClose,
+        // Other names the windows use for the same exits: Close is the close less
+        // BeforeCloseMinutes, Open the open AtOpenDays later, FutureClose the close AtCloseDays later.
+        AT_CLOSE_MINUS_MINUTES = Close,
+        AtCloseMinusMinutes = Close,
+        MarketClose = Close,
+        TimeOfDay = Close,
+        DAYS_AFTER_OPEN = Open,
+        AtOpenPlusDay = Open,
+        NumDays = Open,
+        OpenTimeFuture = Open,
+        MIN_AFTER_ENTRY = MinutesAfterEntry,
+        MinutesAfter = MinutesAfterEntry,
+        MinutesFromEntry = MinutesAfterEntry,
+        DAYS_AFTER_CLOSE = FutureClose,
+        AtClosePlusDay = FutureClose,
+        CloseFuture = FutureClose,
+        CloseTimeFuture = FutureClose
     }
 
+    /// <summary>
+    /// Which columns an OddsMaker run shows: the strategy's own, or the wider set (the user's
+    /// favorites, or all columns).
+    /// </summary>
     public enum OddsMakerColumnConfiguration
     {
         Strategy,
-        Favorites
+        Favorites,
+        // Other names the windows use for the same two choices.
+        Columns_From_Strategy = Strategy,
+        From_Strategy = Strategy,
+        StrategyColumns = Strategy,
+        StrategyOnly = Strategy,
+        Standard = Strategy,
+        Off = Strategy,
+        AllColumns = Favorites,
+        All_Available_Columns = Favorites,
+        AllPossibleColumns = Favorites,
+        All = Favorites,
+        WithStatistics = Favorites,
+        Good = Favorites
     }
 
     /// <summary>
@@ -94,6 +138,12 @@ namespace CyleNia.ZenbeLio
         /// Market the data refers to; US is the default.
         /// </summary>
         US,
-        Canada
+        Canada,
+        // Other names the windows use: the first entry of their location list is US, the
+        // second Canada.
+        NORMAL = US,
+        Display = US,
+        NoPremarket = US,
+        StartOfFirstBar = Canada
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
+using CyleNia.ZenbeLio.Interfaces;
 namespace CyleNia.ZenbeLio
 {
     /// <summary>
@@ -37,7 +38,7 @@ namespace CyleNia.ZenbeLio
             }
         }
         int _debugCountBad=0, _debugCountGood=0;
-        public void RequestNow(SendManager sendManager)
+        public void RequestNow(ISendManager sendManager)
         {
             sendManager.SendMessage(
                 TalkWithServer.CreateMessage(
@@ -107,6 +108,10 @@ namespace CyleNia.ZenbeLio
             XmlNode count = XmlHelper.Node(daysOddsmaker, "COUNT");
             // If OM_DAY_COUNT or its DAYS value is missing, the default of 30 days applies.
             _oddsmakerDays = XmlHelper.Property(count, "DAYS", ODDSMAKER_DAYS_DEFAULT);
+            // OLDEST_ALERT@TIME (time_t) is the oldest alert history can reach; without it the
+            // oldest alert is unknown.
+            long oldest = XmlHelper.Property(XmlHelper.Node(XmlHelper.Node(response, 0), "OLDEST_ALERT"), "TIME", 0L);
+            _oldestAlert = (oldest > 0) ? ServerFormats.FromTimeT(oldest) : (DateTime?)null;
             // DataReady is set only once every table has been replaced, so a listener sees
             // complete data.
             DataReady = true;
@@ -195,9 +200,30 @@ namespace CyleNia.ZenbeLio
             XmlNode xmlNode = exchangeInfo[internalCode];
             return XmlHelper.PropertyForCulture(xmlNode, "DESCRIPTION", defaultValue);
         }
-        public int getOddsMakerDays()
+        public int GetOddsMakerDays()
         {
             return _oddsmakerDays;
+        }
+        /// <summary>
+        /// The exchange's SHORT_NAME. With no default given, an unknown exchange code or one
+        /// without a short name is returned as it is.
+        /// </summary>
+        public String GetShortExchangeName(String internalCode, String defaultValue = "")
+        {
+            if ("" == defaultValue)
+                defaultValue = internalCode;
+            Dictionary<string, XmlNode> exchangeInfo = _exchangeInfo;
+            if ((null == exchangeInfo) || (null == internalCode) || !exchangeInfo.ContainsKey(internalCode))
+                return defaultValue;
+            return XmlHelper.PropertyForCulture(exchangeInfo[internalCode], "SHORT_NAME", defaultValue);
+        }
+        private DateTime? _oldestAlert;
+        /// <summary>
+        /// The time of the oldest alert the server keeps, or null when it did not say.
+        /// </summary>
+        public DateTime? GetOldestAlert()
+        {
+            return _oldestAlert;
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.XML;
+using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.ZenbeLio
 {
@@ -13,7 +14,7 @@ namespace CyleNia.ZenbeLio
     /// </summary>
     public abstract class HistogramRequest
     {
-        private readonly SendManager _sendManager;
+        private readonly ISendManager _sendManager;
 
         /// <summary>
         /// Once we get a response from the server, this method is called.
@@ -25,7 +26,7 @@ namespace CyleNia.ZenbeLio
 
         protected abstract string GetConfigString();
 
-        public HistogramRequest(SendManager sendManager)
+        public HistogramRequest(ISendManager sendManager)
         {
             _sendManager = sendManager;
         }
@@ -110,7 +111,7 @@ namespace CyleNia.ZenbeLio
         public TopListStrategy BaseStrategy;
 
         public HistogramRequestBuilder(ConfigurationWindowManager configurationWindowManager,
-            SendManager sendManager)
+            ISendManager sendManager)
             : base(sendManager)
         {
             _configurationWindowManager = configurationWindowManager;
@@ -174,7 +175,7 @@ namespace CyleNia.ZenbeLio
             return _filterString;
         }
 
-        public HistogramRequestFixed(string configStringString, string filterString, SendManager sendManager)
+        public HistogramRequestFixed(string configStringString, string filterString, ISendManager sendManager)
             : base(sendManager)
         {
             _configString = configStringString;

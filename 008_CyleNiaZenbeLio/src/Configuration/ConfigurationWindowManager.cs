@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
+using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.ZenbeLio.Configuration
 {
@@ -21,7 +22,7 @@ namespace CyleNia.ZenbeLio.Configuration
         /// Loaded and calls onLoaded. A null language falls back to the two-letter UI culture of
         /// the calling thread, for example "en".
         /// </summary>
-        public void LoadFromServer(ConnectionMaster connectionMaster, 
+        public void LoadFromServer(IConnectionMaster connectionMaster, 
             ConfigurationType configurationType,
             OnLoaded onLoaded = null, 
             string currentSettings = null,
@@ -43,7 +44,7 @@ namespace CyleNia.ZenbeLio.Configuration
             _skipStrategies = skipStrategies;
             LoadFromServerImpl();
         }
-        private ConnectionMaster _connectionMaster;
+        private IConnectionMaster _connectionMaster;
         private OnLoaded _onLoaded;
         public bool Loaded { get; private set; }
         private bool _loadRequested;
