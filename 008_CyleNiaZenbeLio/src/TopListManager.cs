@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
-using ServerFormats=CyleNia.ServerConnection.ServerFormats;
+using ServerFormats=CyleNia.MiscSupport.ServerFormats;
 using System.Xml;
+using CyleNia.MiscSupport;
 namespace CyleNia.ZenbeLio
 {
     /// <summary>
