@@ -5,6 +5,7 @@ using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
+using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.ZenbeLio.Configuration
 {
@@ -22,7 +23,7 @@ namespace CyleNia.ZenbeLio.Configuration
         /// Loaded and calls onLoaded. A null language falls back to the two-letter UI culture of
         /// the calling thread, for example "en".
         /// </summary>
-        public void LoadFromServer(ConnectionMaster connectionMaster, 
+        public void LoadFromServer(IConnectionMaster connectionMaster, 
             ConfigurationType configurationType,
             OnLoaded onLoaded = null, 
             string currentSettings = null,
@@ -44,7 +45,7 @@ namespace CyleNia.ZenbeLio.Configuration
             _skipStrategies = skipStrategies;
             LoadFromServerImpl();
         }
-        private ConnectionMaster _connectionMaster;
+        private IConnectionMaster _connectionMaster;
         private OnLoaded _onLoaded;
         public bool Loaded { get; private set; }
         private bool _loadRequested;
