@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
 using System.Xml;
-using CyleNia.ServerConnection;
+using CyleNia.MiscSupport;
 using CyleNia.XML;
 
 namespace CyleNia.ZenbeLio

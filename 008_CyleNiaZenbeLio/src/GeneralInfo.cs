@@ -5,6 +5,7 @@ using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
 using CyleNia.ZenbeLio.Interfaces;
+using ServerFormats = CyleNia.MiscSupport.ServerFormats;
 namespace CyleNia.ZenbeLio
 {
     /// <summary>

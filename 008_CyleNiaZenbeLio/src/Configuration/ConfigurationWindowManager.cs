@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
+using ServerFormats = CyleNia.MiscSupport.ServerFormats;
 using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.ZenbeLio.Configuration
