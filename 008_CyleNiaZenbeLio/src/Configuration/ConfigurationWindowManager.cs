@@ -5,6 +5,7 @@ using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.MiscSupport;
 using CyleNia.XML;
+using ServerFormats = CyleNia.MiscSupport.ServerFormats;
 using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.ZenbeLio.Configuration
