@@ -161,7 +161,7 @@ namespace CyleNia.RemoteLogging
         /// <summary>
         /// Flushes, then stops the sending thread. What is still pending afterwards is dropped.
         /// </summary>
-        internal bool Stop(TimeSpan timeout)
+        public bool Stop(TimeSpan timeout)
         {
             bool flushed = Flush(timeout);
             _stopping = true;
