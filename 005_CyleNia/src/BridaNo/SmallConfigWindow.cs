@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.ZenbeLio.Interfaces;
-using MiscSupport;
+using CyleNia.MiscSupport;
 using System.Drawing;
 
 

@@ -12,7 +12,7 @@ using System.Web;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Windows.Forms.Integration;
-using TIProSpeechManager;
+using CyleNia.TIProSpeechManager;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI;

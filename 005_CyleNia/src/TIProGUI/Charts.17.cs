@@ -6,7 +6,7 @@ using System.Drawing;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using TIProGUI;
-using TIProSpeechManager;
+using CyleNia.TIProSpeechManager;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using CyleNia.XML;

@@ -24,7 +24,6 @@ using CyleNia.ZenbeLio;
 using static CyleNia.ZenbeLio.TopListRequest;
 using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProSpeechManager;
-using Logger = CyleNia.TIMiscSupport.Logger;
 
 namespace CyleNia.TIProGUI
 {

@@ -26,7 +26,6 @@ using CyleNia.XML;
 using WeifenLuo.WinFormsUI.Docking;
 using Color = System.Drawing.Color;
 using Component = System.ComponentModel.Component;
-using DescriptionFormatter = CyleNia.MiscSupport.DescriptionFormatter;
 using Font = System.Drawing.Font;
 using Image = System.Drawing.Image;
 using Size = System.Drawing.Size;
