@@ -14,7 +14,6 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI;
 using WeifenLuo.WinFormsUI.Docking;
-using TiDoublePoint = CyleNia.MiscSupport.Point;
 using DoublePoint = System.Drawing.PointF;
 using System.Net.WebSockets;
 using System.Data.SqlClient;

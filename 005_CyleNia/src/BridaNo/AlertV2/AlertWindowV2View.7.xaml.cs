@@ -317,7 +317,7 @@ namespace CyleNia.TIProGUI.AlertV2
             // The numbers the window now shows, each with its symbol; rows without a real number are left out.
             var samples = _rows.Where(r => r.Source != null)
                 .Select(r => (symbol: CommonAlertFields.GetSymbol(r.Source, ""),
-                    value: ServerFormats.TryParse(r.Source.GetAsString(column.WireName, ""), out var sampled) ? sampled : double.NaN))
+                    value: ServerFormats.TryParse(r.Source.GetAsString(column.WireName, ""), out double sampled) ? sampled : double.NaN))
                 .Where(s => !double.IsNaN(s.value) && !double.IsInfinity(s.value)).ToList();
 
             var tile = new Border

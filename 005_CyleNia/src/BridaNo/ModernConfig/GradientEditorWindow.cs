@@ -117,7 +117,7 @@ namespace CyleNia.TIProGUI.ModernConfig
                     continue;
                 // A value that does not parse or is NaN gives no tick, so a column with blank
                 // cells simply has fewer dots.
-                if (ServerFormats.TryParse(row.GetAsString(column.WireName, ""), out var value) && !double.IsNaN(value))
+                if (ServerFormats.TryParse(row.GetAsString(column.WireName, ""), out double value) && !double.IsNaN(value))
                 {
                     results.Add(new GradientSample
                     {
