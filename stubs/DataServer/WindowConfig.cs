@@ -1,0 +1,182 @@
+// Stand-in for the data server (see Program.cs): reads a window's config string (long_form) and
+// applies it to the market: filters, exchanges, alert types, sort, count and shown columns.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml;
+
+namespace DataServerStandIn
+{
+    /// <summary>
+    /// A config is a URL query string such as
+    /// form=1&amp;sort=MaxFCP&amp;count=25&amp;MinPrice=1&amp;X_NYSE=on&amp;WN=Gainers&amp;show0=D_Symbol&amp;show1=Price.
+    /// Min&lt;code&gt;/Max&lt;code&gt; bound a numeric column, X_&lt;exchange&gt;=on leaves an exchange out,
+    /// Sh_&lt;alert type&gt;=on picks alert types (none picked means all), sort=Max&lt;code&gt; puts the
+    /// biggest first and sort=Min&lt;code&gt; the smallest, count caps the rows, showN names the
+    /// columns, WN the window, hist=1 asks for one answer instead of a stream.
+    /// </summary>
+    public class WindowConfig
+    {
+        public readonly List<KeyValuePair<string, string>> Pairs = new List<KeyValuePair<string, string>>();
+        public readonly Dictionary<string, double> Minimum = new Dictionary<string, double>();
+        public readonly Dictionary<string, double> Maximum = new Dictionary<string, double>();
+        public readonly HashSet<string> ExcludedExchanges = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        public readonly HashSet<string> AlertTypes = new HashSet<string>();
+        public readonly List<string> Shown = new List<string>();
+        public string SortCode = "";
+        public bool BiggestFirst = true;
+        public int Count = 100;
+        public string WindowName = "";
+        public bool OneAnswer;
+        public string ShortForm;
+
+        public WindowConfig(string config)
+        {
+            SortedDictionary<int, string> shows = new SortedDictionary<int, string>();
+            foreach (string part in (config ?? "").Split('&'))
+            {
+                if (part == "")
+                    continue;
+                int equals = part.IndexOf('=');
+                string key = Unescape(equals < 0 ? part : part.Substring(0, equals));
+                string value = equals < 0 ? "" : Unescape(part.Substring(equals + 1));
+                if (value == "")
+                    continue;
+                Pairs.Add(new KeyValuePair<string, string>(key, value));
+                double number;
+                int index;
+                if (key == "sort")
+                {
+                    BiggestFirst = !value.StartsWith("Min");
+                    SortCode = value.StartsWith("Min") || value.StartsWith("Max") ? value.Substring(3) : value;
+                }
+                else if (key == "count" && int.TryParse(value, out index))
+                    Count = Math.Max(1, Math.Min(1000, index));
+                else if (key == "WN")
+                    WindowName = value;
+                else if (key == "hist")
+                    OneAnswer = value == "1";
+                else if (key.StartsWith("show") && int.TryParse(key.Substring(4), out index))
+                    shows[index] = value;
+                else if (key.StartsWith("X_") && value == "on")
+                    ExcludedExchanges.Add(key.Substring(2));
+                else if (key.StartsWith("Sh_") && value == "on")
+                    AlertTypes.Add(key.Substring(3));
+                else if ((key.StartsWith("Min") || key.StartsWith("Max")) && Market.NUMERIC.ContainsKey(key.Substring(3))
+                    && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+                    (key.StartsWith("Min") ? Minimum : Maximum)[key.Substring(3)] = number;
+            }
+            Shown.AddRange(shows.Values);
+            if (Shown.Count == 0)
+                Shown.AddRange(new[] { "D_Symbol", "Price", "FCP", "TV" });
+            // The short form keeps only the settings that mean something, in the order given.
+            ShortForm = string.Join("&", Pairs.Select(pair => Uri.EscapeDataString(pair.Key) + "=" + Uri.EscapeDataString(pair.Value)));
+        }
+
+        private static string Unescape(string text)
+        {
+            return Uri.UnescapeDataString(text.Replace('+', ' '));
+        }
+
+        public bool Matches(Stock stock)
+        {
+            if (ExcludedExchanges.Contains(stock.Exchange))
+                return false;
+            foreach (KeyValuePair<string, double> bound in Minimum)
+                if (Market.Value(stock, bound.Key) < bound.Value)
+                    return false;
+            foreach (KeyValuePair<string, double> bound in Maximum)
+                if (Market.Value(stock, bound.Key) > bound.Value)
+                    return false;
+            return true;
+        }
+
+        public bool Matches(Alert alert, Stock stock)
+        {
+            return (AlertTypes.Count == 0 || AlertTypes.Contains(alert.Type)) && Matches(stock);
+        }
+
+        /// <summary>
+        /// The matching stocks, sorted and cut to Count.
+        /// </summary>
+        public List<Stock> TopList(IEnumerable<Stock> stocks)
+        {
+            List<Stock> result = stocks.Where(Matches).ToList();
+            if (Market.NUMERIC.ContainsKey(SortCode))
+            {
+                result = (BiggestFirst
+                    ? result.OrderByDescending(stock => Market.Value(stock, SortCode))
+                    : result.OrderBy(stock => Market.Value(stock, SortCode))).ThenBy(stock => stock.Symbol).ToList();
+            }
+            return result.Take(Count).ToList();
+        }
+
+        /// <summary>
+        /// COLUMNS with one COLUMN per shown code.
+        /// </summary>
+        public void AddColumns(XmlElement parent)
+        {
+            XmlElement columns = Xml.Add(parent, "COLUMNS");
+            foreach (string code in Shown)
+            {
+                XmlElement column = Xml.Add(columns, "COLUMN");
+                column.SetAttribute("CODE", code);
+                column.SetAttribute("WIRE_NAME", "c_" + code);
+                string[] numeric;
+                string text;
+                if (Market.NUMERIC.TryGetValue(code, out numeric))
+                {
+                    column.SetAttribute("DESCRIPTION", numeric[0]);
+                    column.SetAttribute("TEXT_HEADER", numeric[0]);
+                    column.SetAttribute("FORMAT", numeric[1]);
+                    column.SetAttribute("UNITS", numeric[2]);
+                }
+                else
+                {
+                    text = Market.TEXT.TryGetValue(code, out text) ? text : code;
+                    column.SetAttribute("DESCRIPTION", text);
+                    column.SetAttribute("TEXT_HEADER", text);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The fields every row carries, then c_&lt;code&gt; for each shown column.
+        /// </summary>
+        public void AddFields(XmlElement row, Stock stock)
+        {
+            row.SetAttribute("SYMBOL", stock.Symbol);
+            row.SetAttribute("EXCHANGE", stock.Exchange);
+            row.SetAttribute("c_D_Symbol", stock.Symbol);
+            row.SetAttribute("c_D_Name", stock.Name);
+            row.SetAttribute("c_Price", Market.Text(stock, "Price"));
+            foreach (string code in Shown)
+                row.SetAttribute("c_" + code, Market.Text(stock, code));
+        }
+    }
+
+    public static class Xml
+    {
+        public static XmlElement Root(out XmlDocument doc)
+        {
+            doc = new XmlDocument();
+            XmlElement root = doc.CreateElement("API");
+            doc.AppendChild(root);
+            return root;
+        }
+
+        public static XmlElement Add(XmlNode parent, string name)
+        {
+            XmlDocument doc = parent as XmlDocument ?? parent.OwnerDocument;
+            XmlElement child = doc.CreateElement(name);
+            parent.AppendChild(child);
+            return child;
+        }
+
+        public static byte[] Bytes(XmlDocument doc)
+        {
+            return System.Text.Encoding.UTF8.GetBytes(doc.OuterXml);
+        }
+    }
+}
