@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using CyleNia.ServerConnection;
+using CyleNia.ZenbeLio;
+using DataServerStandIn;
+using Xunit;
+
+namespace CyleNia.Tests.DataServer
+{
+    /// <summary>
+    /// The client's link to the data server (TalkWithServer, ConnectionMaster and its managers)
+    /// against the stand-in server, started in-process on a free loopback port.
+    /// </summary>
+    public class DataServerLinkTests : IDisposable
+    {
+        private readonly string _state = Path.Combine(Path.GetTempPath(), "dataserver-test-" + Guid.NewGuid().ToString("N"));
+        private readonly List<IDisposable> _toDispose = new List<IDisposable>();
+        private Server _server;
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private Server StartServer(int port = 0)
+        {
+            string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataServerData", "market.xml");
+            _server = new Server(port, data, _state);
+            _server.Start();
+            return _server;
+        }
+
+        private ConnectionMaster Connect(int port)
+        {
+            ConnectionMaster master = new ConnectionMaster(new TcpIpConnection("127.0.0.1", port));
+            _toDispose.Add(master);
+            return master;
+        }
+
+        private static T Wait<T>(Func<T> poll, int seconds = 10) where T : class
+        {
+            DateTime until = DateTime.Now.AddSeconds(seconds);
+            T result;
+            while (null == (result = poll()) && DateTime.Now < until)
+                Thread.Sleep(50);
+            return result;
+        }
+
+        public void Dispose()
+        {
+            foreach (IDisposable item in _toDispose)
+                item.Dispose();
+            if (null != _server)
+                _server.Stop();
+            try { Directory.Delete(_state, true); } catch { }
+        }
+
+        private static AccountStatus? LogIn(ConnectionMaster master, string user, string password)
+        {
+            AccountStatus? status = null;
+            master.LoginManager.AccountStatusUpdate += (source, args) => status = args.accountStatus;
+            master.LoginManager.Username = user;
+            master.LoginManager.Password = password;
+            object seen = Wait(() => status.HasValue && status != AccountStatus.Waiting ? (object)status : null);
+            return status;
+        }
+
+        [Fact]
+        public void LoginThroughConnectionMasterGetsTheAccountStatus()
+        {
+            ConnectionMaster master = Connect(StartServer().Port);
+            Assert.Equal(AccountStatus.Good, LogIn(master, "alice", "alice-pw"));
+            Assert.Equal(AccountStatus.Good, master.LoginManager.AccountStatus);
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            ConnectionMaster master = Connect(StartServer().Port);
+            Assert.Equal(AccountStatus.BadPassword, LogIn(master, "alice", "wrong"));
+        }
+
+        [Fact]
+        public void PingAnswerReportsTheLatency()
+        {
+            ConnectionMaster master = Connect(StartServer().Port);
+            TimeSpan? latency = null;
+            master.PingManager.PingUpdate += time => latency = time;
+            LogIn(master, "bob", "bob-pw");
+            Assert.NotNull(Wait(() => latency.HasValue ? (object)latency : null));
+        }
+
+        private class Listener : TalkWithServer.IListener
+        {
+            public void OnDisconnected(string errorMessage) { }
+            public void OnAutoRetry(string errorMessage) { }
+            public void OnMessagePreview(TalkWithServer.PreviewArgs args) { }
+        }
+
+        [Fact]
+        public void OneShotReplyReachesItsResponseAndACancelledRequestGetsNone()
+        {
+            TalkWithServer link = new TalkWithServer(new TcpIpConnection("127.0.0.1", StartServer().Port), new Listener());
+            link.Connect();
+            byte[] details = null;
+            object clientId = null;
+            link.SendMessage(TalkWithServer.CreateMessage("command", "symbol_details", "symbol", "NOVA"),
+                (body, id) => { clientId = id; details = body; }, false, "mine");
+            // With no alert window the server holds get_alerts for a few seconds before answering.
+            bool cancelledAnswered = false;
+            TalkWithServer.CancelToken token = new TalkWithServer.CancelToken();
+            link.SendMessage(TalkWithServer.CreateMessage("command", "get_alerts"), (body, id) => cancelledAnswered = true, false, null, token);
+            Assert.NotNull(Wait(() => details));
+            Assert.Equal("mine", clientId);
+            Assert.Contains("COMPANY_NAME=\"Nova Semiconductor\"", Encoding.UTF8.GetString(details));
+            link.CancelMessage(token);
+            Thread.Sleep(5500);
+            Assert.False(cancelledAnswered);
+            Assert.Equal(TalkWithServer.Status.Connected, link.GetStatus());
+            link.Disconnect();
+        }
+
+        [Fact]
+        public void SendManagerHoldsAMessageWhileTheServerIsDown()
+        {
+            int port = FreePort();
+            ConnectionMaster master = Connect(port);
+            Thread.Sleep(600);
+            byte[] reply = null;
+            master.SendManager.SendMessage(TalkWithServer.CreateMessage("command", "get_profile", "symbol", "ACME"), (body, id) => reply = body);
+            StartServer(port);
+            Assert.NotNull(Wait(() => reply));
+            Assert.Contains("WEBSITE=\"https://www.acme.example\"", Encoding.UTF8.GetString(reply));
+        }
+    }
+}
