@@ -238,6 +238,22 @@ namespace DataServerStandIn
                 case "use_case":
                     _server.Store.LogUseCase(UserName, request.Fields);
                     break;
+                case "ai_feed_command":
+                    // The AI service is a paid feature: the stand-in offers no segments, no
+                    // strategies and no trade history, and its update stream stays silent.
+                    switch (request.Get("subcommand"))
+                    {
+                        case "ai_segments":
+                            Xml.Add(root, "SEGMENTS");
+                            break;
+                        case "ai_trade_history":
+                            root.SetAttribute("type", "ai_history");
+                            root.SetAttribute("count", "0");
+                            break;
+                        case "ai_subscribe":
+                            return;
+                    }
+                    break;
                 case "traditional_alerts_command":
                     if (request.Get("subcommand") == "subscribe")
                     {
