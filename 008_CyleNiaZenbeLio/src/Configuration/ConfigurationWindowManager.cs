@@ -481,7 +481,7 @@ namespace CyleNia.ZenbeLio.Configuration
         {
             get
             {
-                return _symbolListsInOrder.AsReadOnly();
+                return _symbolListsInOrder?.AsReadOnly();
             }
         }
         private Dictionary<string, SymbolList> _symbolListsById = new Dictionary<string, SymbolList>();
