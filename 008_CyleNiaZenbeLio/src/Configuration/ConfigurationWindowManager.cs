@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using CyleNia.ServerConnection;
+using CyleNia.MiscSupport;
 using CyleNia.XML;
+using ServerFormats = CyleNia.MiscSupport.ServerFormats;
+using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.ZenbeLio.Configuration
 {
@@ -21,7 +24,7 @@ namespace CyleNia.ZenbeLio.Configuration
         /// Loaded and calls onLoaded. A null language falls back to the two-letter UI culture of
         /// the calling thread, for example "en".
         /// </summary>
-        public void LoadFromServer(ConnectionMaster connectionMaster, 
+        public void LoadFromServer(IConnectionMaster connectionMaster, 
             ConfigurationType configurationType,
             OnLoaded onLoaded = null, 
             string currentSettings = null,
@@ -43,7 +46,7 @@ namespace CyleNia.ZenbeLio.Configuration
             _skipStrategies = skipStrategies;
             LoadFromServerImpl();
         }
-        private ConnectionMaster _connectionMaster;
+        private IConnectionMaster _connectionMaster;
         private OnLoaded _onLoaded;
         public bool Loaded { get; private set; }
         private bool _loadRequested;
@@ -479,7 +482,7 @@ namespace CyleNia.ZenbeLio.Configuration
         {
             get
             {
-                return _symbolListsInOrder.AsReadOnly();
+                return _symbolListsInOrder?.AsReadOnly();
             }
         }
         private Dictionary<string, SymbolList> _symbolListsById = new Dictionary<string, SymbolList>();
