@@ -24,6 +24,13 @@ namespace DataServerStandIn
         private class TopWindow
         {
             public WindowConfig Config;
+            /// <summary>
+            /// The request replies go to: the top_list_start itself (TopListRequest), or -1 for
+            /// the top_list_listen channel (TopListManager's TL windows).
+            /// </summary>
+            public long ReplyId = -1;
+            public bool Streaming = true;
+            public bool SkipMetaData;
         }
 
         private class Subscription
@@ -97,6 +104,11 @@ namespace DataServerStandIn
             }
         }
 
+        private WindowConfig Config(string config)
+        {
+            return new WindowConfig(config, id => _server.Store.ListSymbols(UserName, id));
+        }
+
         private void Reply(long id, XmlDocument doc)
         {
             Reply(id, Xml.Bytes(doc));
@@ -160,19 +172,33 @@ namespace DataServerStandIn
                     return;
                 case "top_list_start":
                     {
-                        TopWindow window = new TopWindow { Config = new WindowConfig(request.Get("long_form")) };
+                        TopWindow window = new TopWindow { Config = Config(request.Get("long_form")) };
                         string id = request.Get("window_id");
+                        window.Config.AddExtraColumns(request.Get("extra_columns"));
+                        window.SkipMetaData = request.Get("skip_metadata") == "1";
+                        // TopListManager's windows (TL<n>) answer on the listen channel and keep
+                        // streaming; a TopListRequest is answered on its own id, once unless it
+                        // was sent streaming.
+                        if (request.Kind == Request.STREAMING || !id.StartsWith("TL"))
+                        {
+                            window.ReplyId = request.Id;
+                            window.Streaming = request.Kind == Request.STREAMING && !window.Config.OneAnswer;
+                        }
                         lock (_mutex)
                             _topWindows[id] = window;
-                        SendTopList(id, window, true);
+                        SendTopList(id, window, !window.SkipMetaData);
                     }
-                    break;
+                    return;
                 case "top_list_stop":
                     lock (_mutex)
                         _topWindows.Remove(request.Get("window_id"));
                     break;
                 case "general_info":
                     GeneralInfo(root);
+                    break;
+                case "edit_config_new":
+                case "edit_top_list_config":
+                    EditConfig(root, command == "edit_config_new" ? request.Get("config") : request.Get("settings"), command == "edit_top_list_config");
                     break;
                 case "get_profile":
                     {
@@ -283,6 +309,8 @@ namespace DataServerStandIn
                     _historyStreamId = -1;
                 if (_topListStreamId == id)
                     _topListStreamId = -1;
+                foreach (string window in _topWindows.Where(pair => pair.Value.ReplyId == id).Select(pair => pair.Key).ToList())
+                    _topWindows.Remove(window);
             }
         }
 
@@ -349,8 +377,99 @@ namespace DataServerStandIn
                 XmlElement element = Xml.Add(exchanges, "EXCHANGE");
                 element.SetAttribute("CODE", exchange);
                 element.SetAttribute("DESCRIPTION", exchange);
+                element.SetAttribute("SHORT_NAME", exchange);
+            }
+            lock (_server.Market.Mutex)
+            {
+                if (_server.Market.Alerts.Count > 0)
+                    Xml.Add(root, "OLDEST_ALERT").SetAttribute("TIME", _server.Market.Alerts[0].TimeT.ToString(CultureInfo.InvariantCulture));
             }
             Xml.Add(Xml.Add(root, "OM_DAY_COUNT"), "COUNT").SetAttribute("DAYS", _server.Market.Stocks[0].Bars.Count.ToString());
+        }
+
+        /// <summary>
+        /// The choices of the configuration window: alert types, filters, display-only fields,
+        /// exchanges and the user's symbol lists, and a few strategies, the settings sent coming
+        /// back as the CURRENT one.
+        /// </summary>
+        private void EditConfig(XmlElement root, string current, bool topList)
+        {
+            XmlElement config = Xml.Add(root, "CONFIG");
+            XmlElement types = Xml.Add(config, "ALERT_TYPES");
+            foreach (string[] type in Market.ALERT_TYPES)
+            {
+                XmlElement alert = Xml.Add(types, type[0]);
+                alert.SetAttribute("CODE", type[0]);
+                alert.SetAttribute("DESCRIPTION", type[2]);
+                alert.SetAttribute("DIRECTION", type[1]);
+                alert.SetAttribute("FLIP", Flip(type[0]));
+            }
+            XmlElement filters = Xml.Add(config, "WINDOW_SPECIFIC_FILTERS");
+            foreach (KeyValuePair<string, string[]> numeric in Market.NUMERIC)
+            {
+                XmlElement filter = Xml.Add(filters, "F");
+                filter.SetAttribute("CODE", numeric.Key);
+                filter.SetAttribute("DESCRIPTION", numeric.Value[0]);
+                filter.SetAttribute("UNITS", numeric.Value[2]);
+            }
+            XmlElement fields = Xml.Add(config, "DISPLAY_ONLY_FIELDS");
+            foreach (KeyValuePair<string, string> text in Market.TEXT)
+            {
+                XmlElement field = Xml.Add(fields, "F");
+                field.SetAttribute("CODE", text.Key);
+                field.SetAttribute("DESCRIPTION", text.Value);
+            }
+            XmlElement exchanges = Xml.Add(config, "EXCHANGES");
+            foreach (string exchange in _server.Market.Stocks.Select(s => s.Exchange).Distinct().OrderBy(e => e))
+            {
+                XmlElement element = Xml.Add(exchanges, "E");
+                element.SetAttribute("CODE", "X_" + exchange);
+                element.SetAttribute("DESCRIPTION", exchange);
+            }
+            XmlDocument listsDoc;
+            XmlElement listsRoot = Xml.Root(out listsDoc);
+            _server.Store.ListOfLists(UserName, listsRoot);
+            XmlElement symbolLists = Xml.Add(config, "SYMBOL_LISTS");
+            foreach (XmlElement list in listsRoot.FirstChild.ChildNodes)
+            {
+                XmlElement element = Xml.Add(symbolLists, "L");
+                element.SetAttribute("ID", list.GetAttribute("ID"));
+                element.SetAttribute("OWNER", "0");
+                element.SetAttribute("NAME", list.GetAttribute("NAME"));
+            }
+            XmlElement folder = Xml.Add(Xml.Add(root, "STRATEGIES"), "FOLDER");
+            folder.SetAttribute("NAME", topList ? "Top lists" : "Alerts");
+            folder.SetAttribute("DESCRIPTION", "Strategies of the stand-in server.");
+            string[][] strategies = topList
+                ? new[] { new[] { "Biggest gainers", "form=1&sort=MaxFCP&count=25&show0=D_Symbol&show1=Price&show2=FCP&show3=TV&show4=&col_ver=1&WN=Biggest+gainers" },
+                          new[] { "Most active", "form=1&sort=MaxTV&count=25&show0=D_Symbol&show1=Price&show2=TV&show3=RV&show4=&col_ver=1&WN=Most+active" } }
+                : new[] { new[] { "New highs and lows", "form=1&Sh_NHP=on&Sh_NLP=on&show0=D_Symbol&show1=Price&show2=FCP&show3=&col_ver=1&WN=Highs+and+lows" },
+                          new[] { "Crossing the close", "form=1&Sh_CAC=on&Sh_CBC=on&show0=D_Symbol&show1=Price&show2=FCD&show3=&col_ver=1&WN=Crossing+the+close" } };
+            foreach (string[] strategy in strategies)
+            {
+                XmlElement element = Xml.Add(folder, "STRATEGY");
+                element.SetAttribute("NAME", strategy[0]);
+                element.SetAttribute("DESCRIPTION", strategy[0]);
+                element.SetAttribute("SETTINGS", strategy[1]);
+            }
+            if (!string.IsNullOrEmpty(current))
+            {
+                XmlElement element = Xml.Add(folder, "STRATEGY");
+                element.SetAttribute("NAME", "Current settings");
+                element.SetAttribute("SETTINGS", current);
+                element.SetAttribute("CURRENT", "1");
+            }
+        }
+
+        private static string Flip(string code)
+        {
+            switch (code)
+            {
+                case "NHP": return "NLP";
+                case "NLP": return "NHP";
+                case "CAC": return "CBC";
+                default: return "CAC";
+            }
         }
 
         private static void AddStatus(XmlElement root, WindowConfig config, string cookie)
@@ -364,7 +483,7 @@ namespace DataServerStandIn
 
         private void AddAlertWindow(Request request, XmlElement root)
         {
-            AlertWindow window = new AlertWindow { Config = new WindowConfig(request.Get("long_form")) };
+            AlertWindow window = new AlertWindow { Config = Config(request.Get("long_form")) };
             Market market = _server.Market;
             lock (market.Mutex)
             {
@@ -448,7 +567,7 @@ namespace DataServerStandIn
         private void History(Request request, XmlDocument statusDoc, XmlElement root)
         {
             string windowId = request.Get("window_id");
-            WindowConfig config = new WindowConfig(request.Get("long_form"));
+            WindowConfig config = Config(request.Get("long_form"));
             AddStatus(root, config, windowId);
             long startTime, endTime, startId;
             int maxCount;
@@ -487,7 +606,7 @@ namespace DataServerStandIn
 
         private void SendTopList(string windowId, TopWindow window, bool withInfo)
         {
-            long listen = _topListStreamId;
+            long listen = window.ReplyId >= 0 ? window.ReplyId : _topListStreamId;
             if (listen < 0)
                 return;
             XmlDocument doc;
@@ -517,7 +636,7 @@ namespace DataServerStandIn
                 foreach (Stock stock in config.TopList(market.Stocks))
                     config.AddFields(Xml.Add(data, "ROW"), stock);
             }
-            if (config.OneAnswer)
+            if (config.OneAnswer || !window.Streaming)
             {
                 data.SetAttribute("DONE", "1");
                 lock (_mutex)

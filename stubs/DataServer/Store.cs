@@ -227,6 +227,15 @@ namespace DataServerStandIn
             return text.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim().ToUpperInvariant()).Where(s => s != "");
         }
 
+        public List<string> ListSymbols(string user, string id)
+        {
+            lock (_mutex)
+            {
+                XmlElement list = Load("lists_" + SafeUser(user) + ".xml", "LISTS").DocumentElement.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("ID") == id);
+                return null == list ? new List<string>() : list.ChildNodes.OfType<XmlElement>().Select(e => e.GetAttribute("NAME")).ToList();
+            }
+        }
+
         public void DeleteAllLists(string user)
         {
             lock (_mutex)

@@ -11,7 +11,9 @@ namespace DataServerStandIn
     /// <summary>
     /// A config is a URL query string such as
     /// form=1&amp;sort=MaxFCP&amp;count=25&amp;MinPrice=1&amp;X_NYSE=on&amp;WN=Gainers&amp;show0=D_Symbol&amp;show1=Price.
-    /// Min&lt;code&gt;/Max&lt;code&gt; bound a numeric column, X_&lt;exchange&gt;=on leaves an exchange out,
+    /// Min&lt;code&gt;/Max&lt;code&gt; bound a numeric column, X_&lt;exchange&gt;=on picks an exchange (none
+    /// picked means all), SL_0_&lt;id&gt;=on picks one of the user's symbol lists (with EntireUniverse=3
+    /// the lists are left out instead), SingleSymbol=&lt;symbol&gt; keeps one symbol,
     /// Sh_&lt;alert type&gt;=on picks alert types (none picked means all), sort=Max&lt;code&gt; puts the
     /// biggest first and sort=Min&lt;code&gt; the smallest, count caps the rows, showN names the
     /// columns, WN the window, hist=1 asks for one answer instead of a stream.
@@ -21,7 +23,15 @@ namespace DataServerStandIn
         public readonly List<KeyValuePair<string, string>> Pairs = new List<KeyValuePair<string, string>>();
         public readonly Dictionary<string, double> Minimum = new Dictionary<string, double>();
         public readonly Dictionary<string, double> Maximum = new Dictionary<string, double>();
-        public readonly HashSet<string> ExcludedExchanges = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        public readonly HashSet<string> Exchanges = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        public readonly List<string> ListIds = new List<string>();
+        public HashSet<string> ListSymbols;
+        public bool ExcludeLists;
+        public string SingleSymbol;
+        /// <summary>
+        /// Extra row fields: wire name to the code whose value it carries.
+        /// </summary>
+        public readonly Dictionary<string, string> ExtraColumns = new Dictionary<string, string>();
         public readonly HashSet<string> AlertTypes = new HashSet<string>();
         public readonly List<string> Shown = new List<string>();
         public string SortCode = "";
@@ -31,7 +41,10 @@ namespace DataServerStandIn
         public bool OneAnswer;
         public string ShortForm;
 
-        public WindowConfig(string config)
+        /// <summary>
+        /// listSymbols gives the symbols of one of the user's lists by id.
+        /// </summary>
+        public WindowConfig(string config, Func<string, IEnumerable<string>> listSymbols = null)
         {
             SortedDictionary<int, string> shows = new SortedDictionary<int, string>();
             foreach (string part in (config ?? "").Split('&'))
@@ -60,7 +73,13 @@ namespace DataServerStandIn
                 else if (key.StartsWith("show") && int.TryParse(key.Substring(4), out index))
                     shows[index] = value;
                 else if (key.StartsWith("X_") && value == "on")
-                    ExcludedExchanges.Add(key.Substring(2));
+                    Exchanges.Add(key.Substring(2));
+                else if (key.StartsWith("SL_0_") && value == "on")
+                    ListIds.Add(key.Substring(5));
+                else if (key == "EntireUniverse")
+                    ExcludeLists = value == "3";
+                else if (key == "SingleSymbol")
+                    SingleSymbol = value;
                 else if (key.StartsWith("Sh_") && value == "on")
                     AlertTypes.Add(key.Substring(3));
                 else if ((key.StartsWith("Min") || key.StartsWith("Max")) && Market.NUMERIC.ContainsKey(key.Substring(3))
@@ -68,6 +87,8 @@ namespace DataServerStandIn
                     (key.StartsWith("Min") ? Minimum : Maximum)[key.Substring(3)] = number;
             }
             Shown.AddRange(shows.Values);
+            if (ListIds.Count > 0 && null != listSymbols)
+                ListSymbols = new HashSet<string>(ListIds.SelectMany(listSymbols), StringComparer.OrdinalIgnoreCase);
             if (Shown.Count == 0)
                 Shown.AddRange(new[] { "D_Symbol", "Price", "FCP", "TV" });
             // The short form keeps only the settings that mean something, in the order given.
@@ -81,7 +102,14 @@ namespace DataServerStandIn
 
         public bool Matches(Stock stock)
         {
-            if (ExcludedExchanges.Contains(stock.Exchange))
+            if (Exchanges.Count > 0 && !Exchanges.Contains(stock.Exchange))
+                return false;
+            if (!string.IsNullOrEmpty(SingleSymbol))
+            {
+                if (!string.Equals(SingleSymbol, stock.Symbol, StringComparison.OrdinalIgnoreCase))
+                    return false;
+            }
+            else if (null != ListSymbols && ListSymbols.Contains(stock.Symbol) == ExcludeLists)
                 return false;
             foreach (KeyValuePair<string, double> bound in Minimum)
                 if (Market.Value(stock, bound.Key) < bound.Value)
@@ -90,6 +118,21 @@ namespace DataServerStandIn
                 if (Market.Value(stock, bound.Key) > bound.Value)
                     return false;
             return true;
+        }
+
+        /// <summary>
+        /// extra_columns of a TopListRequest: a query string of wire name = formula, the formula
+        /// [CODE] being the value of that column (other formulas give an empty value).
+        /// </summary>
+        public void AddExtraColumns(string query)
+        {
+            foreach (KeyValuePair<string, string> pair in new WindowConfig(query).Pairs)
+            {
+                if (!System.Text.RegularExpressions.Regex.IsMatch(pair.Key, "^[A-Za-z_][A-Za-z0-9_]*$"))
+                    continue;
+                string formula = pair.Value.Trim();
+                ExtraColumns[pair.Key] = formula.StartsWith("[") && formula.EndsWith("]") ? formula.Substring(1, formula.Length - 2) : "";
+            }
         }
 
         public bool Matches(Alert alert, Stock stock)
@@ -113,23 +156,24 @@ namespace DataServerStandIn
         }
 
         /// <summary>
-        /// COLUMNS with one COLUMN per shown code.
+        /// COLUMNS with one element per shown code, named by its wire name c_&lt;code&gt;.
         /// </summary>
         public void AddColumns(XmlElement parent)
         {
             XmlElement columns = Xml.Add(parent, "COLUMNS");
             foreach (string code in Shown)
             {
-                XmlElement column = Xml.Add(columns, "COLUMN");
+                if (!System.Text.RegularExpressions.Regex.IsMatch(code, "^[A-Za-z_][A-Za-z0-9_]*$"))
+                    continue;
+                XmlElement column = Xml.Add(columns, "c_" + code);
                 column.SetAttribute("CODE", code);
-                column.SetAttribute("WIRE_NAME", "c_" + code);
                 string[] numeric;
                 string text;
                 if (Market.NUMERIC.TryGetValue(code, out numeric))
                 {
                     column.SetAttribute("DESCRIPTION", numeric[0]);
                     column.SetAttribute("TEXT_HEADER", numeric[0]);
-                    column.SetAttribute("FORMAT", numeric[1]);
+                    column.SetAttribute("FORMAT", code == "Price" ? "p" : numeric[1]);
                     column.SetAttribute("UNITS", numeric[2]);
                 }
                 else
@@ -152,7 +196,10 @@ namespace DataServerStandIn
             row.SetAttribute("c_D_Name", stock.Name);
             row.SetAttribute("c_Price", Market.Text(stock, "Price"));
             foreach (string code in Shown)
-                row.SetAttribute("c_" + code, Market.Text(stock, code));
+                if (System.Text.RegularExpressions.Regex.IsMatch(code, "^[A-Za-z_][A-Za-z0-9_]*$"))
+                    row.SetAttribute("c_" + code, Market.Text(stock, code));
+            foreach (KeyValuePair<string, string> extra in ExtraColumns)
+                row.SetAttribute(extra.Key, Market.Text(stock, extra.Value));
         }
     }
 

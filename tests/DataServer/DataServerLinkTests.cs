@@ -130,6 +130,24 @@ namespace CyleNia.Tests.DataServer
         }
 
         [Fact]
+        public void TopListComesFilteredAndSortedAsItsConfigSays()
+        {
+            ConnectionMaster master = Connect(StartServer().Port);
+            LogIn(master, "alice", "alice-pw");
+            List<CyleNia.MiscSupport.RowData> rows = null;
+            TopList topList = master.TopListManager.GetTopList("form=1&sort=MaxPrice&count=3&X_NASDAQ=on&show0=D_Symbol&show1=Price&WN=Dear");
+            topList.TopListData += (data, start, end, sender) => rows = data;
+            topList.Start();
+            Assert.NotNull(Wait(() => rows));
+            Assert.Equal(3, rows.Count);
+            Assert.All(rows, row => Assert.Equal("NASDAQ", row.GetAsString("EXCHANGE")));
+            double[] prices = rows.ConvertAll(row => row.GetAsDouble("c_Price", 0.0)).ToArray();
+            Assert.True(prices[0] >= prices[1] && prices[1] >= prices[2]);
+            Assert.Equal("Dear", topList.TopListInfo.WindowName);
+            topList.Stop();
+        }
+
+        [Fact]
         public void SendManagerHoldsAMessageWhileTheServerIsDown()
         {
             int port = FreePort();
