@@ -34,9 +34,25 @@ namespace CyleNia.ServerConnection
             internal TalkWithServer Connection;
             internal long MessageId;
 
-            public bool IsCancelled
+            internal bool IsCancelled
             {
                 get { lock (Mutex) return Cancelled; }
+            }
+
+            /// <summary>
+            /// Same as CancelMessage on the link the request went out on (or, before it went out,
+            /// keeps it from being sent).
+            /// </summary>
+            public void Cancel()
+            {
+                TalkWithServer connection;
+                lock (Mutex)
+                {
+                    Cancelled = true;
+                    connection = Connection;
+                }
+                if (null != connection)
+                    connection.CancelMessage(this);
             }
         }
 

@@ -12,7 +12,7 @@ using System.Xml;
 
 namespace DataServerStandIn
 {
-    public class Session
+    public partial class Session
     {
         private class AlertWindow
         {
@@ -280,6 +280,35 @@ namespace DataServerStandIn
                             return;
                     }
                     break;
+                case "download":
+                    Reply(request.Id, Icons.Get(request.Get("location"), request.Get("file")));
+                    return;
+                case "symbol_count_request":
+                    SymbolCount(request, root);
+                    break;
+                case "notification_command":
+                    Notifications(request, root);
+                    break;
+                case "indices_command":
+                    if (Indices(request))
+                        return;
+                    break;
+                case "heart_command":
+                    Heart(request, root);
+                    break;
+                case "alerts_service_command":
+                    Reply(request.Id, Encoding.UTF8.GetBytes(SupportResistance(request.Get("symbol"))));
+                    return;
+                case "haltresume":
+                case "haltresume_command":
+                    // Trading halts: nothing halts in the stand-in's market, so the listener hears
+                    // nothing until it is cancelled.
+                    if (request.Get("subcommand") == "haltresume_add_listener")
+                        return;
+                    break;
+                case "candles_command":
+                    Candles(request);
+                    return;
                 case "traditional_alerts_command":
                     if (request.Get("subcommand") == "subscribe")
                     {
@@ -311,6 +340,8 @@ namespace DataServerStandIn
                     _topListStreamId = -1;
                 foreach (string window in _topWindows.Where(pair => pair.Value.ReplyId == id).Select(pair => pair.Key).ToList())
                     _topWindows.Remove(window);
+                if (_indicesId == id)
+                    _indicesId = -1;
             }
         }
 
@@ -654,6 +685,7 @@ namespace DataServerStandIn
             PollAlerts(false);
             if (_ticks % 2 == 0)
             {
+                SendIndices();
                 List<KeyValuePair<string, TopWindow>> windows;
                 lock (_mutex)
                     windows = _topWindows.ToList();

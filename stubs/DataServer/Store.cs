@@ -1,6 +1,6 @@
 // Stand-in for the data server (see Program.cs): what the server keeps for its users, as files
-// in its state folder: cloud layouts (cloud.xml), each user's symbol lists (lists_<user>.xml) and
-// the use-case log (use_cases.log).
+// in its state folder: cloud layouts (cloud.xml), each user's symbol lists (lists_<user>.xml),
+// notifications and chart likes, and the use-case log (use_cases.log).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -233,6 +233,88 @@ namespace DataServerStandIn
             {
                 XmlElement list = Load("lists_" + SafeUser(user) + ".xml", "LISTS").DocumentElement.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("ID") == id);
                 return null == list ? new List<string>() : list.ChildNodes.OfType<XmlElement>().Select(e => e.GetAttribute("NAME")).ToList();
+            }
+        }
+
+        // ---- notifications: NOTIFICATIONS/N{@ID @CREATED @SUBJECT @MSG_TYPE @STATUS ...}; a new user
+        // starts with a welcome note.
+
+        public List<Dictionary<string, string>> Notifications(string user)
+        {
+            lock (_mutex)
+                return LoadNotifications(user).DocumentElement.ChildNodes.OfType<XmlElement>()
+                    .Where(e => e.GetAttribute("STATUS") != "deleted")
+                    .Select(e => e.Attributes.Cast<XmlAttribute>().ToDictionary(a => a.Name, a => a.Value)).ToList();
+        }
+
+        private XmlDocument LoadNotifications(string user)
+        {
+            string file = "notifications_" + SafeUser(user) + ".xml";
+            bool fresh = !File.Exists(Path.Combine(_folder, file));
+            XmlDocument doc = Load(file, "NOTIFICATIONS");
+            if (fresh)
+            {
+                XmlElement welcome = Xml.Add(doc.DocumentElement, "N");
+                welcome.SetAttribute("ID", "1");
+                welcome.SetAttribute("CREATED", Market.TimeT(DateTime.UtcNow).ToString());
+                welcome.SetAttribute("SUBJECT", "Welcome");
+                welcome.SetAttribute("MSG_TYPE", "info");
+                welcome.SetAttribute("STATUS", "unread");
+                welcome.SetAttribute("MSG_TEXT", "You are connected to the data-server stand-in.");
+                welcome.SetAttribute("URL", "");
+                welcome.SetAttribute("REQUIRES_ACKNOWLEDGEMENT", "0");
+                welcome.SetAttribute("ACKNOWLEDGED_DATE", "0");
+                Save(doc, file);
+            }
+            return doc;
+        }
+
+        /// <summary>
+        /// how is deleted, read or acknowledged.
+        /// </summary>
+        public void MarkNotification(string user, string id, string how)
+        {
+            lock (_mutex)
+            {
+                XmlDocument doc = LoadNotifications(user);
+                XmlElement item = doc.DocumentElement.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("ID") == id);
+                if (null == item)
+                    return;
+                if (how == "acknowledged")
+                    item.SetAttribute("ACKNOWLEDGED_DATE", Market.TimeT(DateTime.UtcNow).ToString());
+                else
+                    item.SetAttribute("STATUS", how);
+                Save(doc, "notifications_" + SafeUser(user) + ".xml");
+            }
+        }
+
+        // ---- chart likes: LIKES/LIKE{@SYMBOL @DATE}
+
+        /// <summary>
+        /// like "1" or "0" sets or clears the user's like of the symbol; null only asks. Gives the
+        /// time_t it was liked, 0 when not liked.
+        /// </summary>
+        public long Like(string user, string symbol, string like)
+        {
+            string file = "likes_" + SafeUser(user) + ".xml";
+            lock (_mutex)
+            {
+                XmlDocument doc = Load(file, "LIKES");
+                XmlElement item = doc.DocumentElement.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("SYMBOL") == symbol);
+                if (like == "1" && null == item)
+                {
+                    item = Xml.Add(doc.DocumentElement, "LIKE");
+                    item.SetAttribute("SYMBOL", symbol);
+                    item.SetAttribute("DATE", Market.TimeT(DateTime.UtcNow).ToString());
+                    Save(doc, file);
+                }
+                else if (like == "0" && null != item)
+                {
+                    doc.DocumentElement.RemoveChild(item);
+                    item = null;
+                    Save(doc, file);
+                }
+                return null == item ? 0 : long.Parse(item.GetAttribute("DATE"));
             }
         }
 

@@ -102,6 +102,14 @@ namespace DataServerStandIn
 
         public bool Matches(Stock stock)
         {
+            return Matches(stock, null);
+        }
+
+        /// <summary>
+        /// Like Matches, leaving out the limits on one column (for symbol_count_request).
+        /// </summary>
+        public bool Matches(Stock stock, string ignoredCode)
+        {
             if (Exchanges.Count > 0 && !Exchanges.Contains(stock.Exchange))
                 return false;
             if (!string.IsNullOrEmpty(SingleSymbol))
@@ -112,10 +120,10 @@ namespace DataServerStandIn
             else if (null != ListSymbols && ListSymbols.Contains(stock.Symbol) == ExcludeLists)
                 return false;
             foreach (KeyValuePair<string, double> bound in Minimum)
-                if (Market.Value(stock, bound.Key) < bound.Value)
+                if (bound.Key != ignoredCode && Market.Value(stock, bound.Key) < bound.Value)
                     return false;
             foreach (KeyValuePair<string, double> bound in Maximum)
-                if (Market.Value(stock, bound.Key) > bound.Value)
+                if (bound.Key != ignoredCode && Market.Value(stock, bound.Key) > bound.Value)
                     return false;
             return true;
         }
