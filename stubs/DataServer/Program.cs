@@ -21,6 +21,7 @@ namespace DataServerStandIn
     {
         public readonly Market Market;
         public readonly Store Store;
+        public readonly LimitAlerts LimitAlerts;
         private readonly TcpListener _listener;
         private readonly List<Session> _sessions = new List<Session>();
         private volatile bool _stopped;
@@ -29,6 +30,7 @@ namespace DataServerStandIn
         {
             Market = new Market(dataFile, seed);
             Store = new Store(stateFolder);
+            LimitAlerts = new LimitAlerts(stateFolder);
             _listener = new TcpListener(IPAddress.Loopback, port);
         }
 
@@ -93,8 +95,14 @@ namespace DataServerStandIn
             while (!_stopped)
             {
                 Thread.Sleep(1000);
+                List<Tuple<string, Dictionary<string, string>, string>> changes;
                 lock (Market.Mutex)
+                {
                     Market.Tick(DateTime.UtcNow);
+                    changes = LimitAlerts.Check(Market, DateTime.UtcNow);
+                }
+                foreach (Tuple<string, Dictionary<string, string>, string> change in changes)
+                    TellLimitAlertListeners(change.Item1, change.Item3, change.Item2);
                 foreach (Session session in Sessions())
                 {
                     try
@@ -106,6 +114,16 @@ namespace DataServerStandIn
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Every session of the user that listens for limit alerts gets the message.
+        /// </summary>
+        public void TellLimitAlertListeners(string user, string type, Dictionary<string, string> alert)
+        {
+            foreach (Session session in Sessions())
+                if (session.UserName == user)
+                    session.LimitAlertMessage(LimitAlerts.Message(type, new[] { alert }, false));
         }
 
         public long LastAlertId()

@@ -306,6 +306,18 @@ namespace DataServerStandIn
                     if (request.Get("subcommand") == "haltresume_add_listener")
                         return;
                     break;
+                case "oddsmaker_listen":
+                    _oddsMakerStreamId = request.Id;
+                    return;
+                case "oddsmaker_new_request":
+                    OddsMakerRefused(request);
+                    break;
+                case "oddsmaker_cancel_request":
+                    break;
+                case "limit_alert_command":
+                    if (LimitAlertCommand(request, root))
+                        return;
+                    break;
                 case "candles_command":
                     Candles(request);
                     return;
@@ -342,6 +354,10 @@ namespace DataServerStandIn
                     _topWindows.Remove(window);
                 if (_indicesId == id)
                     _indicesId = -1;
+                if (_limitAlertsId == id)
+                    _limitAlertsId = -1;
+                if (_oddsMakerStreamId == id)
+                    _oddsMakerStreamId = -1;
             }
         }
 

@@ -59,6 +59,78 @@ namespace DataServerStandIn
     public partial class Session
     {
         private long _indicesId = -1;
+        private long _oddsMakerStreamId = -1;
+        private long _limitAlertsId = -1;
+
+        /// <summary>
+        /// la_add_listener (a stream: first a status with all the user's alerts, then alert,
+        /// update and removed messages), la_remove_listener, la_add_alert {options},
+        /// la_remove_alert {id}. True when nothing is to be replied now.
+        /// </summary>
+        private bool LimitAlertCommand(Request request, XmlElement root)
+        {
+            if (!LoggedIn)
+            {
+                root.SetAttribute("type", "error");
+                return false;
+            }
+            switch (request.Get("subcommand"))
+            {
+                case "la_add_listener":
+                    _limitAlertsId = request.Id;
+                    Reply(request.Id, LimitAlerts.Message("status", _server.LimitAlerts.All(UserName), true));
+                    return true;
+                case "la_remove_listener":
+                    _limitAlertsId = -1;
+                    break;
+                case "la_add_alert":
+                    bool created;
+                    Dictionary<string, string> alert = _server.LimitAlerts.Add(UserName, request.Get("options"), out created);
+                    root.SetAttribute("type", "ok");
+                    root.SetAttribute("ID", alert["ID"]);
+                    _server.TellLimitAlertListeners(UserName, "update", alert);
+                    break;
+                case "la_remove_alert":
+                    Dictionary<string, string> removed = _server.LimitAlerts.Remove(UserName, request.Get("id"));
+                    if (null != removed)
+                        _server.TellLimitAlertListeners(UserName, "removed", removed);
+                    break;
+            }
+            return false;
+        }
+
+        public void LimitAlertMessage(XmlDocument message)
+        {
+            long id = _limitAlertsId;
+            if (id >= 0)
+                Reply(id, message);
+        }
+
+        /// <summary>
+        /// OddsMaker is a paid feature that no account of the stand-in has (login says
+        /// ODDSMAKER="0"): a request is answered, then its window gets one progress message
+        /// saying so and is finished.
+        /// </summary>
+        private void OddsMakerRefused(Request request)
+        {
+            long listen = _oddsMakerStreamId;
+            if (listen < 0)
+                return;
+            const string TEXT = "OddsMaker is not included in this account.";
+            XmlDocument doc;
+            XmlElement root = Xml.Root(out doc);
+            XmlElement progress = Xml.Add(root, "OM");
+            progress.SetAttribute("WINDOW", request.Get("window_id"));
+            progress.SetAttribute("TYPE", "progress");
+            if (request.Get("xml_mode") == "1")
+                Xml.Add(Xml.Add(progress, "MESSAGE"), "TEXT").InnerText = TEXT;
+            else
+                progress.InnerText = TEXT;
+            XmlElement finished = Xml.Add(root, "OM");
+            finished.SetAttribute("WINDOW", request.Get("window_id"));
+            finished.SetAttribute("TYPE", "finished");
+            Reply(listen, doc);
+        }
 
         /// <summary>
         /// FILTERS with one element per numeric column: @CODE, @TOTAL (symbols passing the
