@@ -318,6 +318,21 @@ namespace DataServerStandIn
                     if (LimitAlertCommand(request, root))
                         return;
                     break;
+                case "market_explorer":
+                    // Market Explorer is a subscription the stand-in's accounts do not have: no
+                    // windows, and a subscription is told it is unauthorized.
+                    if (request.Get("subcommand") == "me_get_windows")
+                    {
+                        root.SetAttribute("type", "windows");
+                        root.SetAttribute("cnt", "0");
+                    }
+                    else if (request.Get("subcommand") == "me_subscribe_window")
+                    {
+                        root.SetAttribute("type", "unauthorized");
+                        root.SetAttribute("error_msg", "Market Explorer is not included in this account.");
+                        root.SetAttribute("url", "");
+                    }
+                    break;
                 case "candles_command":
                     Candles(request);
                     return;
