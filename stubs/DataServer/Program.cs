@@ -22,6 +22,7 @@ namespace DataServerStandIn
         public readonly Market Market;
         public readonly Store Store;
         public readonly LimitAlerts LimitAlerts;
+        public readonly QuadaRo QuadaRo = new QuadaRo();
         private readonly TcpListener _listener;
         private readonly List<Session> _sessions = new List<Session>();
         private volatile bool _stopped;
@@ -96,11 +97,17 @@ namespace DataServerStandIn
             {
                 Thread.Sleep(1000);
                 List<Tuple<string, Dictionary<string, string>, string>> changes;
+                List<KeyValuePair<string, string>> brokerMessages;
                 lock (Market.Mutex)
                 {
                     Market.Tick(DateTime.UtcNow);
                     changes = LimitAlerts.Check(Market, DateTime.UtcNow);
+                    brokerMessages = QuadaRo.Tick(Market, DateTime.UtcNow);
                 }
+                foreach (KeyValuePair<string, string> message in brokerMessages)
+                    foreach (Session session in Sessions())
+                        if (session.UserName == message.Key)
+                            session.QuadaRoMessage(message.Value);
                 foreach (Tuple<string, Dictionary<string, string>, string> change in changes)
                     TellLimitAlertListeners(change.Item1, change.Item3, change.Item2);
                 foreach (Session session in Sessions())

@@ -333,6 +333,9 @@ namespace DataServerStandIn
                         root.SetAttribute("url", "");
                     }
                     break;
+                case "quadaro_command":
+                    QuadaRoCommand(request);
+                    return;
                 case "candles_command":
                     Candles(request);
                     return;
@@ -373,6 +376,8 @@ namespace DataServerStandIn
                     _limitAlertsId = -1;
                 if (_oddsMakerStreamId == id)
                     _oddsMakerStreamId = -1;
+                if (_quadaRoStreamId == id)
+                    _quadaRoStreamId = -1;
             }
         }
 

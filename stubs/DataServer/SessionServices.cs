@@ -61,6 +61,57 @@ namespace DataServerStandIn
         private long _indicesId = -1;
         private long _oddsMakerStreamId = -1;
         private long _limitAlertsId = -1;
+        private long _quadaRoStreamId = -1;
+
+        /// <summary>
+        /// quadaro_command: connect (a stream: authorized, then the account's order, position and
+        /// account changes), get_portfolio, new_order, modify_order, cancel_order {order_id},
+        /// reset and disconnect. Only a logged-in user has an account.
+        /// </summary>
+        private void QuadaRoCommand(Request request)
+        {
+            string answer;
+            if (!LoggedIn)
+                answer = QuadaRo.Message("server_disconnect", null);
+            else
+            {
+                QuadaRo broker = _server.QuadaRo;
+                switch (request.Get("subcommand"))
+                {
+                    case "connect":
+                        _quadaRoStreamId = request.Id;
+                        answer = QuadaRo.Message("authorized", null);
+                        break;
+                    case "get_portfolio":
+                        answer = broker.Portfolio(UserName);
+                        break;
+                    case "new_order":
+                        answer = broker.NewOrders(UserName, request.Get("data", "{}"));
+                        break;
+                    case "modify_order":
+                        answer = broker.Modify(UserName, request.Get("data", "{}"));
+                        break;
+                    case "cancel_order":
+                        answer = broker.Cancel(UserName, request.Get("order_id"));
+                        break;
+                    case "disconnect":
+                        _quadaRoStreamId = -1;
+                        answer = QuadaRo.Message("ping", null);
+                        break;
+                    default:
+                        answer = QuadaRo.Message("ping", null);
+                        break;
+                }
+            }
+            Reply(request.Id, Encoding.UTF8.GetBytes(answer));
+        }
+
+        public void QuadaRoMessage(string message)
+        {
+            long id = _quadaRoStreamId;
+            if (id >= 0)
+                Reply(id, Encoding.UTF8.GetBytes(message));
+        }
 
         /// <summary>
         /// la_add_listener (a stream: first a status with all the user's alerts, then alert,
