@@ -36,9 +36,10 @@ namespace CyleNia.ZenbeLio
 
 		/// <summary>
 		/// connectionFactory makes each link to the data server (the program's start builds it
-		/// from the address in the settings).
+		/// from the address in the settings). Without one (a form in the designer) nothing
+		/// connects.
 		/// </summary>
-		public ConnectionMaster(IConnectionFactory connectionFactory)
+		public ConnectionMaster(IConnectionFactory connectionFactory = null)
 		{
 			_connectionLifeCycle = new ConnectionLifeCycle(connectionFactory);
 			LoginManager = new LoginManager(_connectionLifeCycle);

@@ -261,7 +261,7 @@ namespace DataServerStandIn
                     else
                         root.SetAttribute("CODE", _server.Store.SaveLayout(UserName, request));
                     break;
-                case "use_case":
+                case "record_use_case":
                     _server.Store.LogUseCase(UserName, request.Fields);
                     break;
                 case "ai_feed_command":
