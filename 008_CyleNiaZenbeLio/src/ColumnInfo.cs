@@ -70,6 +70,11 @@ namespace CyleNia.ZenbeLio
         public int MinimumWidth { get; set; }
 
         /// <summary>
+        /// The width the column starts with; 0 leaves it to SizeHint or the grid.
+        /// </summary>
+        public int PreferredWidth { get; set; }
+
+        /// <summary>
         /// 0 means no limit.
         /// </summary>
         public int MaximumWidth { get; set; }
@@ -81,6 +86,19 @@ namespace CyleNia.ZenbeLio
         public bool WrapMode { get; set; }
 
         public bool HideProfitDigits { get; set; }
+
+        /// <summary>
+        /// The cells change between server messages (a clock, a live price) and are repainted on
+        /// the window's timer.
+        /// </summary>
+        public bool RealTimeUpdates { get; set; }
+
+        /// <summary>
+        /// The values of a red-white-green colouring the column asks for; null when not given.
+        /// </summary>
+        public double? MinForColor { get; set; }
+        public double? MidForColor { get; set; }
+        public double? MaxForColor { get; set; }
 
         /// <summary>
         /// Numbers are coloured by this; null leaves the cells plain.
@@ -119,12 +137,17 @@ namespace CyleNia.ZenbeLio
             TextHeader = node.Property("TEXT_HEADER", false);
             Graphics = node.Property("GRAPHICS", (string)null);
             SizeHint = node.Property("SIZE_HINT", (string)null);
-            MinimumWidth = node.Property("MIN_WIDTH", 0);
-            MaximumWidth = node.Property("MAX_WIDTH", 0);
+            MinimumWidth = node.Property("MINIMUMWIDTH", 0);
+            MaximumWidth = node.Property("MAXIMUMWIDTH", 0);
+            PreferredWidth = node.Property("PREFERREDWIDTH", 0);
             DefaultVisible = node.Property("DEFAULT_VISIBLE", true);
             FillMode = node.Property("FILL_MODE", false);
             WrapMode = node.Property("WRAP_MODE", false);
             HideProfitDigits = node.Property("HIDE_PROFIT_DIGITS", false);
+            RealTimeUpdates = node.Property("REAL_TIME_UPDATES", false);
+            MinForColor = node.PropertyDouble("MIN_FOR_COLOR");
+            MidForColor = node.PropertyDouble("MID_FOR_COLOR");
+            MaxForColor = node.PropertyDouble("MAX_FOR_COLOR");
         }
 
         /// <summary>
