@@ -167,7 +167,7 @@ namespace DataServerStandIn
             long listen = _oddsMakerStreamId;
             if (listen < 0)
                 return;
-            const string TEXT = "OddsMaker is not included in this account.";
+            const string TEXT = "The OddsMaker is not part of this account.";
             XmlDocument doc;
             XmlElement root = Xml.Root(out doc);
             XmlElement progress = Xml.Add(root, "OM");

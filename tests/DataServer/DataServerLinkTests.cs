@@ -75,11 +75,15 @@ namespace CyleNia.Tests.DataServer
         }
 
         [Fact]
-        public void LoginThroughConnectionMasterGetsTheAccountStatus()
+        public void LoginThroughConnectionMasterGetsTheAccountStatusWithoutOddsMaker()
         {
             ConnectionMaster master = Connect(StartServer().Port);
+            int? oddsMaker = null;
+            master.LoginManager.AccountStatusUpdate += (source, args) => oddsMaker = args.oddsmakerAvailable;
             Assert.Equal(AccountStatus.Good, LogIn(master, "alice", "alice-pw"));
             Assert.Equal(AccountStatus.Good, master.LoginManager.AccountStatus);
+            // The stand-in grants no paid feature: OddsMaker stays locked.
+            Assert.Equal(0, oddsMaker);
         }
 
         [Fact]
