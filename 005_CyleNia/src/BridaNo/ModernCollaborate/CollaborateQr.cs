@@ -36,16 +36,16 @@ namespace CyleNia.TIProGUI.ModernCollaborate
             }
             try
             {
-                com.google.zxing.common.ByteMatrix code =
-                    new com.google.zxing.qrcode.QRCodeWriter().encode(
-                        text, com.google.zxing.BarcodeFormat.QR_CODE, 1, 1, null);
+                ZXing.Common.BitMatrix code =
+                    new ZXing.QrCode.QRCodeWriter().encode(
+                        text, ZXing.BarcodeFormat.QR_CODE, 1, 1, null);
                 bool[,] modules = new bool[code.Width, code.Height];
                 for (int y = 0; y < code.Height; y++)
                 {
                     for (int x = 0; x < code.Width; x++)
                     {
-                        // -1 is a light module; anything else is dark.
-                        modules[x, y] = (code.get_Renamed(x, y) != -1);
+                        // A set bit is a dark module.
+                        modules[x, y] = code[x, y];
                     }
                 }
                 return modules;
