@@ -1,0 +1,235 @@
+// Stand-in for CefSharp.WinForms.ChromiumWebBrowser, the WinForms browser control. It draws no page:
+// it keeps the address it is given, records every script run in it (ExecutedScripts), and raises its
+// address, loading-state and frame-load events as if each page loaded at once and empty.
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace CefSharp.WinForms
+{
+    public class ChromiumWebBrowser : Control, IWebBrowser
+    {
+        private readonly List<string> _executedScripts = new List<string>();
+        private readonly StandInBrowser _browser;
+        private string _address;
+        private bool _isBrowserInitialized;
+        private bool _isLoading;
+
+        public ChromiumWebBrowser(string address, IRequestContext requestContext = null)
+        {
+            _address = address ?? "";
+            RequestContext = requestContext;
+            _browser = new StandInBrowser(this);
+            JavascriptObjectRepository = new StandInObjectRepository();
+        }
+
+        /// <summary>The address last given, by the constructor or by Load.</summary>
+        public string Address
+        {
+            get { return _address; }
+        }
+
+        public IRequestContext RequestContext { get; private set; }
+
+        /// <summary>True once the control has a window handle.</summary>
+        public bool IsBrowserInitialized
+        {
+            get { return _isBrowserInitialized; }
+        }
+
+        public bool IsLoading
+        {
+            get { return _isLoading; }
+        }
+
+        public bool CanExecuteJavascriptInMainFrame
+        {
+            get { return _isBrowserInitialized && !IsDisposed; }
+        }
+
+        public IJavascriptObjectRepository JavascriptObjectRepository { get; private set; }
+
+        public IKeyboardHandler KeyboardHandler { get; set; }
+        public IRequestHandler RequestHandler { get; set; }
+        public IRenderProcessMessageHandler RenderProcessMessageHandler { get; set; }
+        public IContextMenuHandler MenuHandler { get; set; }
+        public IDownloadHandler DownloadHandler { get; set; }
+
+        /// <summary>Every script run in the browser, in order: a test can read what was sent.</summary>
+        public IReadOnlyList<string> ExecutedScripts
+        {
+            get { return _executedScripts; }
+        }
+
+        public event EventHandler IsBrowserInitializedChanged;
+        public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
+        public event EventHandler<FrameLoadStartEventArgs> FrameLoadStart;
+        public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
+        public event EventHandler<LoadErrorEventArgs> LoadError;
+        public event EventHandler<AddressChangedEventArgs> AddressChanged;
+        public event EventHandler<TitleChangedEventArgs> TitleChanged;
+
+        public IBrowser GetBrowser()
+        {
+            return _browser;
+        }
+
+        /// <summary>Goes to an address: the address and load events follow at once.</summary>
+        public void Load(string url)
+        {
+            _address = url ?? "";
+            if (_isBrowserInitialized) RaiseLoad();
+        }
+
+        /// <summary>Stops a load; the stand-in's loads are already over.</summary>
+        public void Stop()
+        {
+        }
+
+        public void ShowDevTools()
+        {
+        }
+
+        /// <summary>The zoom level the page would be drawn at.</summary>
+        public double ZoomLevel { get; private set; }
+
+        public void SetZoomLevel(double zoomLevel)
+        {
+            ZoomLevel = zoomLevel;
+        }
+
+        internal void RecordScript(string script)
+        {
+            lock (_executedScripts) _executedScripts.Add(script);
+        }
+
+        /// <summary>The browser's size changed; the stand-in has no page to resize.</summary>
+        protected virtual void ResizeBrowser(int width, int height)
+        {
+        }
+
+        protected override void OnSizeChanged(EventArgs e)
+        {
+            base.OnSizeChanged(e);
+            ResizeBrowser(Width, Height);
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (_isBrowserInitialized) return;
+            _isBrowserInitialized = true;
+            IsBrowserInitializedChanged?.Invoke(this, EventArgs.Empty);
+            RaiseLoad();
+        }
+
+        private void RaiseLoad()
+        {
+            AddressChanged?.Invoke(this, new AddressChangedEventArgs(_browser, _address));
+            _isLoading = true;
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, false, false, true));
+            FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(_browser, _browser.MainFrame));
+            _isLoading = false;
+            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(_browser, _browser.MainFrame, 200));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, false, false, false));
+        }
+
+        /// <summary>The one browser behind the control.</summary>
+        private sealed class StandInBrowser : IBrowser, IBrowserHost
+        {
+            private readonly ChromiumWebBrowser _control;
+            private readonly StandInFrame _frame;
+
+            public StandInBrowser(ChromiumWebBrowser control)
+            {
+                _control = control;
+                _frame = new StandInFrame(control, this);
+            }
+
+            public bool IsDisposed
+            {
+                get { return _control.IsDisposed; }
+            }
+
+            public IFrame MainFrame
+            {
+                get { return _frame; }
+            }
+
+            public IBrowserHost GetHost()
+            {
+                return this;
+            }
+
+            public void ShowDevTools()
+            {
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+
+        /// <summary>The main frame: its address is the control's, and scripts run in it are recorded.</summary>
+        private sealed class StandInFrame : IFrame
+        {
+            private readonly ChromiumWebBrowser _control;
+            private readonly IBrowser _browser;
+
+            public StandInFrame(ChromiumWebBrowser control, IBrowser browser)
+            {
+                _control = control;
+                _browser = browser;
+            }
+
+            public bool IsMain
+            {
+                get { return true; }
+            }
+
+            public bool IsValid
+            {
+                get { return !_control.IsDisposed; }
+            }
+
+            public string Url
+            {
+                get { return _control.Address; }
+            }
+
+            public IBrowser Browser
+            {
+                get { return _browser; }
+            }
+
+            public void ExecuteJavaScriptAsync(string code)
+            {
+                _control.RecordScript(code);
+            }
+
+            public Task<JavascriptResponse> EvaluateScriptAsync(string script)
+            {
+                _control.RecordScript(script);
+                return Task.FromResult(new JavascriptResponse { Success = false, Message = "No page is loaded in the stand-in browser." });
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+
+        /// <summary>Keeps the objects registered for the page's scripts.</summary>
+        private sealed class StandInObjectRepository : IJavascriptObjectRepository
+        {
+            private readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
+
+            public JavascriptBindingSettings Settings { get; } = new JavascriptBindingSettings();
+
+            public void Register(string name, object objectToBind, bool isAsync = false, BindingOptions options = null)
+            {
+                _objects[name] = objectToBind;
+            }
+        }
+    }
+}
