@@ -32,7 +32,7 @@ namespace CefSharp
         bool IsValid { get; }
         string Url { get; }
         IBrowser Browser { get; }
-        void ExecuteJavaScriptAsync(string code);
+        void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank");
         Task<JavascriptResponse> EvaluateScriptAsync(string script);
     }
 

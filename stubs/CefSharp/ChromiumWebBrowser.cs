@@ -11,6 +11,7 @@ namespace CefSharp.WinForms
     public class ChromiumWebBrowser : Control, IWebBrowser
     {
         private readonly List<string> _executedScripts = new List<string>();
+        private readonly List<string> _waitingScripts = new List<string>();
         private readonly StandInBrowser _browser;
         private string _address;
         private bool _isBrowserInitialized;
@@ -55,6 +56,7 @@ namespace CefSharp.WinForms
         public IRenderProcessMessageHandler RenderProcessMessageHandler { get; set; }
         public IContextMenuHandler MenuHandler { get; set; }
         public IDownloadHandler DownloadHandler { get; set; }
+        public IPermissionHandler PermissionHandler { get; set; }
 
         /// <summary>Every script run in the browser, in order: a test can read what was sent.</summary>
         public IReadOnlyList<string> ExecutedScripts
@@ -64,7 +66,6 @@ namespace CefSharp.WinForms
 
         public event EventHandler IsBrowserInitializedChanged;
         public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
-        public event EventHandler<FrameLoadStartEventArgs> FrameLoadStart;
         public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
         public event EventHandler<LoadErrorEventArgs> LoadError;
         public event EventHandler<AddressChangedEventArgs> AddressChanged;
@@ -80,6 +81,12 @@ namespace CefSharp.WinForms
         {
             _address = url ?? "";
             if (_isBrowserInitialized) RaiseLoad();
+        }
+
+        /// <summary>Shows the given HTML, as a data address.</summary>
+        public void LoadHtml(string html)
+        {
+            Load("data:text/html;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(html ?? "")));
         }
 
         /// <summary>Stops a load; the stand-in's loads are already over.</summary>
@@ -119,7 +126,7 @@ namespace CefSharp.WinForms
         {
             base.OnHandleCreated(e);
             if (_isBrowserInitialized) return;
-            _isBrowserInitialized = true;
+            lock (_executedScripts) _isBrowserInitialized = true;
             IsBrowserInitializedChanged?.Invoke(this, EventArgs.Empty);
             RaiseLoad();
         }
@@ -128,11 +135,33 @@ namespace CefSharp.WinForms
         {
             AddressChanged?.Invoke(this, new AddressChangedEventArgs(_browser, _address));
             _isLoading = true;
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, false, false, true));
-            FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(_browser, _browser.MainFrame));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, true));
+            // A page without a title is titled with its address.
+            TitleChanged?.Invoke(this, new TitleChangedEventArgs(_address));
             _isLoading = false;
             FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(_browser, _browser.MainFrame, 200));
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, false, false, false));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, false));
+            List<string> waiting;
+            lock (_executedScripts)
+            {
+                waiting = new List<string>(_waitingScripts);
+                _waitingScripts.Clear();
+            }
+            foreach (string script in waiting) RecordScript(script);
+        }
+
+        /// <summary>Runs a script now if a page has loaded, else once one has.</summary>
+        internal void RunWhenLoaded(string script)
+        {
+            lock (_executedScripts)
+            {
+                if (!_isBrowserInitialized)
+                {
+                    _waitingScripts.Add(script);
+                    return;
+                }
+            }
+            RecordScript(script);
         }
 
         /// <summary>The one browser behind the control.</summary>
@@ -203,7 +232,7 @@ namespace CefSharp.WinForms
                 get { return _browser; }
             }
 
-            public void ExecuteJavaScriptAsync(string code)
+            public void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank")
             {
                 _control.RecordScript(code);
             }

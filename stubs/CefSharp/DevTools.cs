@@ -1,5 +1,5 @@
 // Stand-in for CefSharp.DevTools (DevToolsClient, Emulation.EmulationClient, Page.Viewport,
-// Page.CaptureScreenshotFormat) as the program calls them. The emulation settings are kept and have
+// Page.CaptureScreenshotFormat, Structs.DomRect) as the program calls them. The emulation settings are kept and have
 // no page to act on.
 using System;
 using System.Threading.Tasks;
@@ -54,5 +54,25 @@ namespace CefSharp.DevTools.Page
         public double Width { get; set; }
         public double Height { get; set; }
         public double Scale { get; set; }
+    }
+}
+
+namespace CefSharp.Structs
+{
+    /// <summary>A rectangle of the page, in CSS pixels.</summary>
+    public class DomRect
+    {
+        public DomRect(double x, double y, double width, double height)
+        {
+            X = x;
+            Y = y;
+            Width = width;
+            Height = height;
+        }
+
+        public double X { get; private set; }
+        public double Y { get; private set; }
+        public double Width { get; private set; }
+        public double Height { get; private set; }
     }
 }

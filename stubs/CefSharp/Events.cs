@@ -1,4 +1,4 @@
-// Stand-in for CefSharp's event arguments (LoadingStateChanged, FrameLoadStart, FrameLoadEnd,
+// Stand-in for CefSharp's event arguments (LoadingStateChanged, FrameLoadEnd,
 // LoadError, AddressChanged, TitleChanged) as the program reads them.
 using System;
 
@@ -6,32 +6,14 @@ namespace CefSharp
 {
     public class LoadingStateChangedEventArgs : EventArgs
     {
-        public LoadingStateChangedEventArgs(IBrowser browser, bool canGoBack, bool canGoForward, bool isLoading)
+        public LoadingStateChangedEventArgs(IBrowser browser, bool isLoading)
         {
             Browser = browser;
-            CanGoBack = canGoBack;
-            CanGoForward = canGoForward;
             IsLoading = isLoading;
         }
 
         public IBrowser Browser { get; private set; }
-        public bool CanGoBack { get; private set; }
-        public bool CanGoForward { get; private set; }
         public bool IsLoading { get; private set; }
-    }
-
-    public class FrameLoadStartEventArgs : EventArgs
-    {
-        public FrameLoadStartEventArgs(IBrowser browser, IFrame frame)
-        {
-            Browser = browser;
-            Frame = frame;
-            Url = frame.Url;
-        }
-
-        public IBrowser Browser { get; private set; }
-        public IFrame Frame { get; private set; }
-        public string Url { get; private set; }
     }
 
     public class FrameLoadEndEventArgs : EventArgs

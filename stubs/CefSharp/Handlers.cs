@@ -55,6 +55,7 @@ namespace CefSharp
     public interface IRequest
     {
         string Url { get; }
+        TransitionType TransitionType { get; }
     }
 
     public interface IResponse
@@ -113,6 +114,13 @@ namespace CefSharp
         KeyDown,
         KeyUp,
         Char,
+    }
+
+    /// <summary>How a navigation was started.</summary>
+    public enum TransitionType
+    {
+        LinkClicked = 0,
+        Explicit = 1,
     }
 
     public enum CefReturnValue

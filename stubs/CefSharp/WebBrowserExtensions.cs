@@ -18,10 +18,10 @@ namespace CefSharp
             browser.GetBrowser().MainFrame.ExecuteJavaScriptAsync(script);
         }
 
-        /// <summary>Runs a script once the page has loaded; the stand-in's pages load at once.</summary>
-        public static void ExecuteScriptAsyncWhenPageLoaded(this IWebBrowser browser, string script, bool oneTime = true)
+        /// <summary>Runs a script once the page has loaded; the stand-in's pages load as soon as the control has a window.</summary>
+        public static void ExecuteScriptAsyncWhenPageLoaded(this ChromiumWebBrowser browser, string script, bool oneTime = true)
         {
-            browser.ExecuteScriptAsync(script);
+            browser.RunWhenLoaded(script);
         }
 
         public static Task<JavascriptResponse> EvaluateScriptAsync(this IWebBrowser browser, string script)
@@ -51,6 +51,12 @@ namespace CefSharp
                 bitmap.Save(stream, format == CaptureScreenshotFormat.Jpeg ? ImageFormat.Jpeg : ImageFormat.Png);
                 return Task.FromResult(stream.ToArray());
             }
+        }
+
+        /// <summary>The size of the page's content: the stand-in's empty page fills the control.</summary>
+        public static Task<CefSharp.Structs.DomRect> GetContentSizeAsync(this ChromiumWebBrowser browser)
+        {
+            return Task.FromResult(new CefSharp.Structs.DomRect(0, 0, Math.Max(1, browser.Width), Math.Max(1, browser.Height)));
         }
 
         public static DevToolsClient GetDevToolsClient(this ChromiumWebBrowser browser)
