@@ -7,37 +7,30 @@ using System.Threading.Tasks;
 namespace CefSharp
 {
     /// <summary>A browser control as the handlers see it.</summary>
-    public interface IWebBrowser : IDisposable
+    public interface IWebBrowser
     {
-        string Address { get; }
-        bool IsBrowserInitialized { get; }
-        bool IsLoading { get; }
-        bool CanExecuteJavascriptInMainFrame { get; }
-        IJavascriptObjectRepository JavascriptObjectRepository { get; }
         IBrowser GetBrowser();
     }
 
     /// <summary>The browser behind a control.</summary>
-    public interface IBrowser : IDisposable
+    public interface IBrowser
     {
-        bool IsDisposed { get; }
         IFrame MainFrame { get; }
         IBrowserHost GetHost();
     }
 
     /// <summary>A frame of a page.</summary>
-    public interface IFrame : IDisposable
+    public interface IFrame
     {
         bool IsMain { get; }
         bool IsValid { get; }
         string Url { get; }
-        IBrowser Browser { get; }
         void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank");
         Task<JavascriptResponse> EvaluateScriptAsync(string script);
     }
 
     /// <summary>The host side of a browser.</summary>
-    public interface IBrowserHost : IDisposable
+    public interface IBrowserHost
     {
         void ShowDevTools();
     }
@@ -79,6 +72,5 @@ namespace CefSharp
     /// <summary>A script error a page did not catch.</summary>
     public class JavascriptException
     {
-        public string Message { get; set; }
     }
 }

@@ -9,11 +9,8 @@ namespace CefSharp
         /// <summary>The version the stand-in reports.</summary>
         public const string CefSharpVersion = "0.0.0.0";
 
-        public static bool IsInitialized { get; private set; }
-
         public static bool Initialize(CefSharp.WinForms.CefSettings settings, bool performDependencyCheck, IBrowserProcessHandler browserProcessHandler)
         {
-            IsInitialized = true;
             return true;
         }
 
@@ -25,7 +22,6 @@ namespace CefSharp
 
         public static void Shutdown()
         {
-            IsInitialized = false;
         }
     }
 

@@ -15,12 +15,10 @@ namespace CefSharp.WinForms
         private readonly StandInBrowser _browser;
         private string _address;
         private bool _isBrowserInitialized;
-        private bool _isLoading;
 
         public ChromiumWebBrowser(string address, IRequestContext requestContext = null)
         {
             _address = address ?? "";
-            RequestContext = requestContext;
             _browser = new StandInBrowser(this);
             JavascriptObjectRepository = new StandInObjectRepository();
         }
@@ -31,17 +29,10 @@ namespace CefSharp.WinForms
             get { return _address; }
         }
 
-        public IRequestContext RequestContext { get; private set; }
-
         /// <summary>True once the control has a window handle.</summary>
         public bool IsBrowserInitialized
         {
             get { return _isBrowserInitialized; }
-        }
-
-        public bool IsLoading
-        {
-            get { return _isLoading; }
         }
 
         public bool CanExecuteJavascriptInMainFrame
@@ -98,12 +89,9 @@ namespace CefSharp.WinForms
         {
         }
 
-        /// <summary>The zoom level the page would be drawn at.</summary>
-        public double ZoomLevel { get; private set; }
-
+        /// <summary>Sets the zoom the page would be drawn at; the stand-in draws none.</summary>
         public void SetZoomLevel(double zoomLevel)
         {
-            ZoomLevel = zoomLevel;
         }
 
         internal void RecordScript(string script)
@@ -134,11 +122,9 @@ namespace CefSharp.WinForms
         private void RaiseLoad()
         {
             AddressChanged?.Invoke(this, new AddressChangedEventArgs(_browser, _address));
-            _isLoading = true;
             LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, true));
             // A page without a title is titled with its address.
             TitleChanged?.Invoke(this, new TitleChangedEventArgs(_address));
-            _isLoading = false;
             FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(_browser, _browser.MainFrame, 200));
             LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, false));
             List<string> waiting;
@@ -173,12 +159,7 @@ namespace CefSharp.WinForms
             public StandInBrowser(ChromiumWebBrowser control)
             {
                 _control = control;
-                _frame = new StandInFrame(control, this);
-            }
-
-            public bool IsDisposed
-            {
-                get { return _control.IsDisposed; }
+                _frame = new StandInFrame(control);
             }
 
             public IFrame MainFrame
@@ -194,22 +175,15 @@ namespace CefSharp.WinForms
             public void ShowDevTools()
             {
             }
-
-            public void Dispose()
-            {
-            }
         }
 
         /// <summary>The main frame: its address is the control's, and scripts run in it are recorded.</summary>
         private sealed class StandInFrame : IFrame
         {
             private readonly ChromiumWebBrowser _control;
-            private readonly IBrowser _browser;
-
-            public StandInFrame(ChromiumWebBrowser control, IBrowser browser)
+            public StandInFrame(ChromiumWebBrowser control)
             {
                 _control = control;
-                _browser = browser;
             }
 
             public bool IsMain
@@ -227,11 +201,6 @@ namespace CefSharp.WinForms
                 get { return _control.Address; }
             }
 
-            public IBrowser Browser
-            {
-                get { return _browser; }
-            }
-
             public void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank")
             {
                 _control.RecordScript(code);
@@ -241,10 +210,6 @@ namespace CefSharp.WinForms
             {
                 _control.RecordScript(script);
                 return Task.FromResult(new JavascriptResponse { Success = false, Message = "No page is loaded in the stand-in browser." });
-            }
-
-            public void Dispose()
-            {
             }
         }
 

@@ -1,7 +1,6 @@
 // Stand-in for CefSharp's handler interfaces, callbacks, request types and enums, as the program
 // implements and calls them. The stand-in browser never calls a handler: no page is loaded.
 using System;
-using System.Security.Cryptography.X509Certificates;
 
 namespace CefSharp
 {
@@ -99,19 +98,16 @@ namespace CefSharp
 
     public enum CefMenuCommand
     {
-        NotFound = -1,
     }
 
     [Flags]
     public enum CefEventFlags
     {
-        None = 0,
     }
 
     public enum KeyType
     {
-        RawKeyDown = 0,
-        KeyDown,
+        RawKeyDown,
         KeyUp,
         Char,
     }
@@ -119,49 +115,28 @@ namespace CefSharp
     /// <summary>How a navigation was started.</summary>
     public enum TransitionType
     {
-        LinkClicked = 0,
-        Explicit = 1,
+        LinkClicked,
     }
 
     public enum CefReturnValue
     {
-        Cancel = 0,
         Continue,
-        ContinueAsync,
     }
 
     public enum CefErrorCode
     {
-        None = 0,
-        Aborted = -3,
     }
 
     public enum CefTerminationStatus
     {
-        AbnormalTermination,
-        ProcessWasKilled,
-        ProcessCrashed,
-        OutOfMemory,
     }
 
     public enum WindowOpenDisposition
     {
-        Unknown,
-        CurrentTab,
-        SingletonTab,
-        NewForegroundTab,
-        NewBackgroundTab,
-        NewPopup,
-        NewWindow,
     }
 
     public enum UrlRequestStatus
     {
-        Unknown,
-        Success,
-        IoPending,
-        Canceled,
-        Failed,
     }
 
     [Flags]
@@ -169,16 +144,12 @@ namespace CefSharp
     {
         None = 0,
         DeviceAudioCapture = 1,
-        DeviceVideoCapture = 2,
-        DesktopAudioCapture = 4,
-        DesktopVideoCapture = 8,
     }
 
     [Flags]
     public enum PermissionRequestType : uint
     {
         None = 0,
-        CameraStream = 8,
         MicStream = 256,
     }
 
@@ -186,18 +157,11 @@ namespace CefSharp
     {
         Accept,
         Deny,
-        Dismiss,
-        Ignore,
     }
 
     public enum LogSeverity
     {
-        Default = 0,
         Verbose,
-        Info,
-        Warning,
         Error,
-        Fatal,
-        Disable = 99,
     }
 }

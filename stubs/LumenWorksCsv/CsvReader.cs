@@ -49,17 +49,6 @@ namespace LumenWorks.Framework.IO.Csv
             get { return _hasHeaders; }
         }
 
-        /// <summary>The number of fields of a record: the header's, or the first record's.</summary>
-        public int FieldCount
-        {
-            get
-            {
-                EnsureHeaders();
-                if (_headers != null) return _headers.Length;
-                return _record == null ? 0 : _record.Length;
-            }
-        }
-
         public string[] GetFieldHeaders()
         {
             EnsureHeaders();
