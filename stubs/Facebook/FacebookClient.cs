@@ -15,14 +15,8 @@ namespace Facebook
     {
         public bool IsSuccess
         {
-            get { return !string.IsNullOrEmpty(AccessToken); }
+            get { return false; }
         }
-
-        public string AccessToken { get; private set; }
-
-        public string Error { get; private set; } = "unavailable";
-
-        public string ErrorDescription { get; private set; } = "Facebook sign-in is not available.";
     }
 
     /// <summary>A Graph API client for an access token.</summary>
@@ -30,10 +24,7 @@ namespace Facebook
     {
         public FacebookClient(string accessToken)
         {
-            AccessToken = accessToken;
         }
-
-        public string AccessToken { get; private set; }
 
         /// <summary>A Graph read; fails, as nobody is signed in.</summary>
         public object Get(string path)

@@ -36,20 +36,12 @@ namespace System.Windows.Controls.DataVisualization.Charting
         public Collection<ResourceDictionary> Palette { get; set; }
 
         public Style LegendStyle { get; set; }
-
-        public object Title { get; set; }
     }
 
     /// <summary>A series whose points come from the items of ItemsSource.</summary>
     public abstract class DataPointSeries : Control, ISeries
     {
         public IEnumerable ItemsSource { get; set; }
-
-        /// <summary>The item property that names a point.</summary>
-        public string IndependentValuePath { get; set; }
-
-        /// <summary>The item property that gives a point's value.</summary>
-        public string DependentValuePath { get; set; }
     }
 
     public class PieSeries : DataPointSeries
