@@ -21,7 +21,7 @@ namespace WeifenLuo.WinFormsUI.ThemeVS2015
             ImageService = new ImageService(this);
             ToolStripRenderer = new VisualStudioToolStripRenderer(ColorPalette)
             {
-                UseGlassOnMenuStrip = true,
+                UseGlassOnMenuStrip = false,
             };
             PlainParts.Fit(Extender);
         }
