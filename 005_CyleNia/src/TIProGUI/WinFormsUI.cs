@@ -167,7 +167,12 @@ namespace CyleNia.TIProGUI
 		/// <summary>
 		/// A stop loss created by a Trade Filter Strategy. These can't be modified in Advanced OEP.
 		/// </summary>
-		Filter
+		Filter,
+
+		// The Robot's strategies (Brokerage Plus) name their stop and target kinds these ways.
+		NoStop = None,
+		OffsetPrice = 5,
+		Price = 6,
     }
 
 	/// <summary>
@@ -205,6 +210,31 @@ namespace CyleNia.TIProGUI
 		custom_row_data = 23,
 		money_machine = 24,
 		chart_advanced_oep = 25,
+
+		// The sources the broker plug-ins and Brokerage Plus pass; the first two are other
+		// spellings of unknown and money_machine.
+		Unknown = unknown,
+		MoneyMachine = money_machine,
+		Subscripted = 26,
+		ManuallyChanged = 27,
+		AutoExitStop = 28,
+		AutoExitTarget = 29,
+		AutoExitTrailingStop = 30,
+		Strategy = 31,
+		IdeaMap = 32,
+		DoubleBuy = 33,
+		EXIT = 34,
+		SUB_BUY = 35,
+		CLOSE = 36,
+		ORB = 37,
+		NOSO = 38,
+		manual = 39,
+		resume = 40,
+		ai_stop = 41,
+		Autotrade = 42,
+		TradeSignalAutoTrade = 43,
+		MoneyMachineAutoTrade = 44,
+		MoneyMachineReversal = 45,
 	}
 
 	/// <summary>

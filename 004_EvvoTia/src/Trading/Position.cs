@@ -1,0 +1,6 @@
+namespace EvvoTia
+{
+    public class Position
+    {
+    }
+}
