@@ -4,6 +4,7 @@ using CyleNia.ServerConnection;
 using CyleNia.XML;
 using ServerFormats=CyleNia.MiscSupport.ServerFormats;
 using System.Xml;
+using CyleNia.MiscSupport;
 namespace CyleNia.ZenbeLio
 {
     /// <summary>
