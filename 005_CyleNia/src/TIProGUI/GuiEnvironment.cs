@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
+using CyleNia.XML;
 
 namespace CyleNia.TIProGUI
 {
@@ -91,39 +92,14 @@ namespace CyleNia.TIProGUI
             return result;
         }
 
-        /// <summary>
-        /// The first root of the cascade that has the child, or null.
-        /// </summary>
-        private static XmlElement FirstNode(List<XmlNode> cascade, string name)
+        private static string Setting(List<XmlNode> cascade, string node, string attribute, string defaultValue)
         {
-            foreach (XmlNode root in cascade)
-            {
-                XmlElement found = root[name];
-                if (null != found)
-                    return found;
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// The attribute of the first root whose child has it: a setting missing from the
-        /// user's file falls through to the shipped one.
-        /// </summary>
-        public static string Setting(List<XmlNode> cascade, string node, string attribute, string defaultValue)
-        {
-            foreach (XmlNode root in cascade)
-            {
-                XmlElement found = root[node];
-                if (null != found && found.HasAttribute(attribute))
-                    return found.GetAttribute(attribute);
-            }
-            return defaultValue;
+            return XmlHelper.Property(XmlHelper.Node(cascade, node), attribute, defaultValue);
         }
 
         private static bool SettingBool(List<XmlNode> cascade, string node, bool defaultValue)
         {
-            bool result;
-            return bool.TryParse(Setting(cascade, node, "VALUE", ""), out result) ? result : defaultValue;
+            return XmlHelper.Property(XmlHelper.Node(cascade, node), "VALUE", defaultValue);
         }
 
         /// <summary>
@@ -146,14 +122,13 @@ namespace CyleNia.TIProGUI
             WarnOnPrivateListMessage = Setting(GlobalSettings, "WARN_ON_PRIVATE_LIST", "MESSAGE", WarnOnPrivateListMessage);
             BeakerOpensOddsMakerClassic = SettingBool(GlobalSettings, "BEAKER_OPENS_ODDSMAKER_CLASSIC", BeakerOpensOddsMakerClassic);
             AllowStrategyMenus = SettingBool(GlobalSettings, "ALLOW_STRATEGY_MENUS", AllowStrategyMenus);
-            int trials;
-            if (int.TryParse(Setting(GlobalSettings, "SUBSCRIBED_ODDSMAKER_TRIALS", "VALUE", ""), out trials))
-                SUBSCRIBED_ODDSMAKER_TRIALS = trials;
-            XmlElement authorizations = FirstNode(GlobalSettings, "AUTHORIZATIONS");
+            SUBSCRIBED_ODDSMAKER_TRIALS = XmlHelper.Property(XmlHelper.Node(GlobalSettings, "SUBSCRIBED_ODDSMAKER_TRIALS"), "VALUE", SUBSCRIBED_ODDSMAKER_TRIALS);
+            // The first file that names a feature decides it.
             Authorizations = new Dictionary<string, bool>();
-            if (null != authorizations)
+            foreach (XmlNode authorizations in XmlHelper.Node(GlobalSettings, "AUTHORIZATIONS"))
                 foreach (XmlAttribute attribute in authorizations.Attributes)
-                    Authorizations[attribute.Name] = attribute.Value.Equals("true", StringComparison.OrdinalIgnoreCase);
+                    if (!Authorizations.ContainsKey(attribute.Name))
+                        Authorizations[attribute.Name] = attribute.Value.Equals("true", StringComparison.OrdinalIgnoreCase);
         }
 
         #region Product flags
@@ -216,12 +191,8 @@ namespace CyleNia.TIProGUI
         {
             HashSet<string> hidden = new HashSet<string>();
             foreach (List<XmlNode> cascade in new[] { AppConfig, GlobalSettings })
-            {
-                XmlElement list = FirstNode(cascade, "HIDE_MENU_ITEMS");
-                if (null != list)
-                    foreach (XmlNode item in list.ChildNodes.OfType<XmlElement>())
-                        hidden.Add(((XmlElement)item).GetAttribute("NAME"));
-            }
+                foreach (XmlNode item in XmlHelper.Enum(XmlHelper.Node(cascade, "HIDE_MENU_ITEMS")))
+                    hidden.Add(XmlHelper.Property(item, "NAME", ""));
             HideMenuItems(items, hidden);
         }
 
