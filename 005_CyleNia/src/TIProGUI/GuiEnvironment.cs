@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
+using CyleNia.Logging;
 using CyleNia.XML;
 
 namespace CyleNia.TIProGUI
@@ -131,6 +132,14 @@ namespace CyleNia.TIProGUI
                         Authorizations[attribute.Name] = attribute.Value.Equals("true", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// A line for the support log.
+        /// </summary>
+        public static void LogMessage(string message)
+        {
+            TILogger.Information(message, "GuiEnvironment");
+        }
+
         #region Product flags
         public static bool OPTIMA;
         public static bool QUADARO;
@@ -161,7 +170,7 @@ namespace CyleNia.TIProGUI
         public static bool HollyAIAllowed()
         {
             bool allowed;
-            return Authorizations.TryGetValue("HOLLY_AI", out allowed) && allowed;
+            return Authorizations.TryGetValue("ai", out allowed) && allowed;
         }
 
         /// <summary>
