@@ -1327,31 +1327,60 @@ namespace EvvoTia
                 messagesGrid.Messages = widgetType == BrokerManagerWidget.MoneyMachineMessages ? _moneyMachineMessages : _messages;
         }
 
+        /// <summary>
+        /// The Money Machine treemap of an account (by its privacy name), docked or in a window
+        /// of its own; null when none is open.
+        /// </summary>
+        public ChromiumTreemapControl GetMoneyMachineTreemapControl(string accountName)
+        {
+            foreach (ChromiumTreemapControl treemap in GetDockedWidgets().OfType<ChromiumTreemapControl>())
+            {
+                if (treemap.AccountName == accountName)
+                    return treemap;
+            }
+            foreach (FormWithSingleControl form in Application.OpenForms.OfType<FormWithSingleControl>().Where(x => !x.IsDisposed).ToList())
+            {
+                ChromiumTreemapControl treemap = form.TheControl as ChromiumTreemapControl;
+                if (treemap != null && !treemap.IsDisposed && treemap.AccountName == accountName)
+                    return treemap;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The widgets docked in the Robot.
+        /// </summary>
+        private List<Control> GetDockedWidgets()
+        {
+            List<Control> widgets = new List<Control>();
+            foreach (IDockContent content in _tabControl.Contents)
+            {
+                WindowDocumentDock document = content as WindowDocumentDock;
+                Control child = document == null ? null : document.ChildControl;
+                TITabPageWithSingleControl page = child as TITabPageWithSingleControl;
+                if (page != null)
+                    child = page.TheControl;
+                if (child != null && !child.IsDisposed)
+                    widgets.Add(child);
+            }
+            return widgets;
+        }
+
         public List<DataGridView> DataGrids
         {
             get
             {
                 List<DataGridView> grids = new List<DataGridView>();
-                foreach (IDockContent content in _tabControl.Contents)
-                {
-                    WindowDocumentDock document = content as WindowDocumentDock;
-                    IHaveGrids haveGrids = document == null ? null : document.ChildControl as IHaveGrids;
-                    if (haveGrids != null)
-                        grids.AddRange(haveGrids.DataGrids);
-                }
+                foreach (IHaveGrids haveGrids in GetDockedWidgets().OfType<IHaveGrids>())
+                    grids.AddRange(haveGrids.DataGrids);
                 return grids;
             }
         }
 
         public void RefreshNow()
         {
-            foreach (IDockContent content in _tabControl.Contents)
-            {
-                WindowDocumentDock document = content as WindowDocumentDock;
-                ICanRefreshNow refreshable = document == null ? null : document.ChildControl as ICanRefreshNow;
-                if (refreshable != null)
-                    refreshable.RefreshNow();
-            }
+            foreach (ICanRefreshNow refreshable in GetDockedWidgets().OfType<ICanRefreshNow>())
+                refreshable.RefreshNow();
         }
 
         #endregion

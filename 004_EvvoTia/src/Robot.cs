@@ -14,6 +14,8 @@ using LumenWorks.Framework.IO.Csv;
 using Newtonsoft.Json;
 using CyleNia.Extensions;
 using CyleNia.MiscSupport;
+using CyleNia.ServerConnection;
+using static CyleNia.ServerConnection.TalkWithServer;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.TIProGUI;

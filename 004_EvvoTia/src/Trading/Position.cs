@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
@@ -12,8 +13,21 @@ namespace EvvoTia
     /// A holding of one symbol in one account, as a broker manager reports it. The Robot keeps
     /// one per symbol, account and broker; a flat position has zero shares.
     /// </summary>
-    public class Position
+    public class Position : INotifyPropertyChanged
     {
+        /// <summary>
+        /// Raised by MarkChanged, so the grids bound to the Robot's positions redraw the row.
+        /// </summary>
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// Tells the grids that a value of the position changed (a new quote, a fill).
+        /// </summary>
+        public void MarkChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
         public IBroker Broker { get; set; }
         public Account Account { get; set; }
         public Instrument Instrument { get; set; }
