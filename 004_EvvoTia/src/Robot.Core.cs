@@ -200,6 +200,8 @@ namespace EvvoTia
             _strategies.BeforeRemove += Strategies_BeforeRemove;
             _strategies.Add(_manualLongStrategy);
             _strategies.Add(_manualShortStrategy);
+            foreach (TradingStrategy strategy in _robotSettings.Strategies)
+                _strategies.Add(strategy);
 
             FormClosing += Robot_FormClosing;
             FormClosed += Robot_FormClosed;
@@ -406,6 +408,14 @@ namespace EvvoTia
         public IEnumerable<IBroker> Brokers
         {
             get { return _brokerInterfaces.Values.ToList(); }
+        }
+
+        /// <summary>
+        /// The broker of an account, or null.
+        /// </summary>
+        public IBroker GetBroker(Account account)
+        {
+            return account == null ? null : account.Broker;
         }
 
         /// <summary>
@@ -886,9 +896,15 @@ namespace EvvoTia
                 return;
             }
             Instrument instrument = GetInstrument(model.Symbol, "STK");
+            decimal shares = model.Shares ?? 0;
+            if (shares <= 0)
+            {
+                AddMessage("Not sending order for " + model.Symbol + "; for 0 Shares", "Order Entry", true);
+                return;
+            }
             decimal price = model.Price ?? model.StopPrice ?? instrument.Last;
             string reason;
-            if (!ValidateOrderMaximums(price * model.Shares, model.Shares, out reason))
+            if (!ValidateOrderMaximums(price * shares, shares, out reason))
             {
                 AddMessage("Not sending order for " + model.Symbol + "; " + reason, "Order Entry", true);
                 return;
@@ -924,8 +940,41 @@ namespace EvvoTia
             DateTime? goodUntil = null;
             if (model.TimeInForce == "GTD" && model.LimitGoodForSeconds > 0)
                 goodUntil = ServerFormats.Now.AddSeconds(model.LimitGoodForSeconds);
-            account.Broker.SubmitOrder(account, model.Symbol, model.Buy, model.TradeType, model.Shares, model.Price, model.StopPrice, strategy,
+            account.Broker.SubmitOrder(account, model.Symbol, model.Buy, model.TradeType, shares, model.Price, model.StopPrice, strategy,
                 null, null, model.OcaGroup, goodUntil, null, model.TradeOrderSource, "STK", model.TimeInForce ?? "DAY");
+        }
+
+        /// <summary>
+        /// The order entry panels (of a positions grid or a window) send their orders here.
+        /// </summary>
+        private void LinkToOrderEntry(OrderEntry orderEntry)
+        {
+            LinkOrderEntryPanel(orderEntry);
+        }
+
+        private void LinkToOrderEntry2(OrderEntryControl orderEntryControl)
+        {
+            LinkOrderEntryPanel(orderEntryControl);
+        }
+
+        private void LinkOrderEntryPanel(OrderEntryPanel panel)
+        {
+            if (panel == null)
+                return;
+            panel.Accounts = _accounts;
+            panel.TradeSubmitted -= orderEntry_TradeSubmitted;
+            panel.TradeSubmitted += orderEntry_TradeSubmitted;
+        }
+
+        public void LinkOrderEntryForm(OrderEntryForm form)
+        {
+            LinkToOrderEntry(form.OrderEntry);
+            LinkToOrderEntry2(form.OrderEntryControl);
+        }
+
+        private void orderEntry_TradeSubmitted(OrderEntryPanel panel)
+        {
+            orderEntry_TradeSubmitted2(panel.ToModel());
         }
 
         /// <summary>
@@ -971,6 +1020,90 @@ namespace EvvoTia
 
         #endregion
 
+        #region Positions grid and strategy grid requests
+
+        /// <summary>
+        /// A quick button on a position: a percentage size changes the position by that much of
+        /// it, a negative one reducing it (-50 sells half of a long or covers half of a short,
+        /// -100 flattens it); any other size opens a new order as the quick button describes.
+        /// </summary>
+        private void positionsGrid_ModifyPositionQuickButton(Position position, QuickButtonSetup quickButtonSetup, TradeOrderSource source)
+        {
+            if (position == null || quickButtonSetup == null)
+                return;
+            if (quickButtonSetup.OrderQuantityUnits == "Percent")
+            {
+                double percentage = (double)quickButtonSetup.OrderQuantity;
+                positionsGrid_ModifyPosition(position, percentage, source);
+            }
+            else
+            {
+                positionsGrid_CreatePositionQuickButton(position.Symbol, position.Account, quickButtonSetup, source);
+            }
+        }
+
+        /// <summary>
+        /// Cancels the open orders of the position.
+        /// </summary>
+        private void positionsGrid_CancelOrders(Position position, TradeOrderSource source)
+        {
+            if (position == null)
+                return;
+            foreach (TradeOrder order in _orders.ToList().Where(x => x.Symbol == position.Symbol && x.Account == position.Account && x.IsOpen && x.Broker != null))
+                order.Broker.CancelOrder(order, source);
+        }
+
+        /// <summary>
+        /// Closes the position with a limit order at the price on the other side (the bid for a
+        /// long, the ask for a short; the last price when there is no quote), after cancelling its
+        /// open orders.
+        /// </summary>
+        private void positionsGrid_LimitOut(Position position, TradeOrderSource source)
+        {
+            if (position == null || position.Shares == 0 || position.Account == null)
+                return;
+            IBroker broker = position.Broker ?? position.Account.Broker;
+            if (broker == null)
+                return;
+            positionsGrid_CancelOrders(position, source);
+            Instrument instrument = position.Instrument ?? GetInstrument(position.Symbol, "STK");
+            bool buy = position.Shares < 0;
+            decimal price = buy ? instrument.Ask : instrument.Bid;
+            if (price <= 0)
+                price = instrument.Last;
+            if (price <= 0)
+            {
+                AddMessage("Not sending limit out for " + position.Symbol + ": no price.", "Quick Button", true);
+                return;
+            }
+            AddPositionToPendingActionsList(position);
+            broker.SubmitOrder(position.Account, position.Symbol, buy, TradeType.Limit, Math.Abs(position.Shares), price, null, position.Strategy,
+                null, null, null, null, null, source, instrument.SecType, "DAY");
+        }
+
+        private void strategyGrid_MessageSent(string message)
+        {
+            AddMessage(message, "Strategies");
+        }
+
+        /// <summary>
+        /// The user changed a strategy: its account (by name) is looked up again.
+        /// </summary>
+        private void StrategyGrid_TradingStrategyUserChanged(TradingStrategy strategy)
+        {
+            if (strategy == null)
+                return;
+            if (!string.IsNullOrEmpty(strategy.AccountName))
+            {
+                Account account = _accounts.ToList().FirstOrDefault(x => x.Name == strategy.AccountName || x.PrivacyName == strategy.AccountName);
+                strategy.Account = account;
+                strategy.Broker = account == null ? null : account.Broker;
+            }
+            SaveStrategies();
+        }
+
+        #endregion
+
         #region Strategies
 
         private void Strategies_ListChanged(object sender, ListChangedEventArgs e)
@@ -995,6 +1128,15 @@ namespace EvvoTia
         private void Strategy_AlertReceived(RowData rowData, TradingStrategy strategy)
         {
             MiscHelper.BeginInvokeIfRequired(this, delegate { ProcessAlertReceived(rowData, strategy); });
+        }
+
+        /// <summary>
+        /// Keeps the user's strategies for the next session.
+        /// </summary>
+        private void SaveStrategies()
+        {
+            _robotSettings.Strategies = UserStrategies;
+            _robotSettings.Save();
         }
 
         private string GetStrategyDescription(TradingStrategy strategy)

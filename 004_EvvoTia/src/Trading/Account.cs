@@ -10,6 +10,29 @@ namespace EvvoTia
         public string Name { get; set; }
 
         /// <summary>
+        /// The number that names the account in the Money Machine settings and on the charts
+        /// (ChartTradeAccount.UserAccountId). It is worked out from the broker's internal code
+        /// and the account name, so it stays the same from one session to the next.
+        /// </summary>
+        public int UserAccountId
+        {
+            get
+            {
+                string key = (Broker == null ? "" : Broker.InternalCode()) + "|" + (Name ?? "");
+                unchecked
+                {
+                    uint hash = 2166136261;
+                    foreach (char c in key)
+                    {
+                        hash ^= c;
+                        hash *= 16777619;
+                    }
+                    return (int)(hash & 0x7FFFFFFF);
+                }
+            }
+        }
+
+        /// <summary>
         /// The name shown on screen: the account number with all but its last four characters
         /// masked, so a shared screen does not give the account away.
         /// </summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Xml;
+using CyleNia.XML;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
 
@@ -145,6 +147,63 @@ namespace EvvoTia
             if (target.HasValue)
                 parts.Add("target " + target.Value.ToString("0.00##", CultureInfo.InvariantCulture));
             return string.Join(", ", parts);
+        }
+
+        /// <summary>
+        /// Writes the strategy's settings (not what it did today).
+        /// </summary>
+        public void Save(XmlNode description)
+        {
+            description.SetProperty("ID", Id);
+            description.SetProperty("NAME", Name);
+            description.SetProperty("LONG", Long);
+            description.SetProperty("ACCOUNT_NAME", Account != null ? Account.Name : AccountName);
+            description.SetProperty("CHART_LONG", ChartLongStrategy);
+            description.SetProperty("CHART_SHORT", ChartShortStrategy);
+            description.SetProperty("ENTRY_TYPE", TradeEntryType.ToString());
+            description.SetProperty("TIME_IN_FORCE", TimeInForce);
+            description.SetProperty("LIMIT_GOOD_FOR_SECONDS", LimitGoodForSeconds);
+            description.SetProperty("OUTSIDE_RTH", OutsideRth);
+            description.SetProperty("CFD", CfdEnabled);
+            description.SetProperty("ALLOW_DUPLICATE_ORDERS", AllowDuplicateOrders);
+            description.SetProperty("POSITION_SIZE_TYPE", PositionSizeType.ToString());
+            description.SetProperty("POSITION_SIZE_VALUE", PositionSizeValue);
+            description.SetProperty("STOP_LOSS_TYPE", StopLossType.ToString());
+            description.SetProperty("STOP_LOSS_OFFSET", StopLossOffset);
+            description.SetProperty("STOP_LOSS_FILTER", StopLossFilter);
+            description.SetProperty("TARGET_TYPE", TargetType.ToString());
+            description.SetProperty("TARGET_OFFSET", TargetOffset);
+            description.SetProperty("TARGET_FILTER", TargetFilter);
+            description.SetProperty("TRAILING_STOP_TYPE", TrailingStopType.ToString());
+            description.SetProperty("TRAILING_STOP_OFFSET", TrailingStopOffset);
+            description.SetProperty("TRAILING_STOP_FILTER", TrailingStopFilter);
+        }
+
+        public void Restore(XmlNode description)
+        {
+            Id = description.Property("ID", Id);
+            Name = description.Property("NAME", Name);
+            Long = description.Property("LONG", Long);
+            AccountName = description.Property("ACCOUNT_NAME", AccountName);
+            ChartLongStrategy = description.Property("CHART_LONG", ChartLongStrategy);
+            ChartShortStrategy = description.Property("CHART_SHORT", ChartShortStrategy);
+            TradeEntryType = description.PropertyEnum("ENTRY_TYPE", TradeEntryType);
+            TimeInForce = description.Property("TIME_IN_FORCE", TimeInForce);
+            LimitGoodForSeconds = description.Property("LIMIT_GOOD_FOR_SECONDS", LimitGoodForSeconds);
+            OutsideRth = description.Property("OUTSIDE_RTH", OutsideRth);
+            CfdEnabled = description.Property("CFD", CfdEnabled);
+            AllowDuplicateOrders = description.Property("ALLOW_DUPLICATE_ORDERS", AllowDuplicateOrders);
+            PositionSizeType = description.PropertyEnum("POSITION_SIZE_TYPE", PositionSizeType);
+            PositionSizeValue = description.Property("POSITION_SIZE_VALUE", PositionSizeValue);
+            StopLossType = description.PropertyEnum("STOP_LOSS_TYPE", StopLossType);
+            StopLossOffset = description.Property("STOP_LOSS_OFFSET", StopLossOffset);
+            StopLossFilter = description.Property("STOP_LOSS_FILTER", StopLossFilter);
+            TargetType = description.PropertyEnum("TARGET_TYPE", TargetType);
+            TargetOffset = description.Property("TARGET_OFFSET", TargetOffset);
+            TargetFilter = description.Property("TARGET_FILTER", TargetFilter);
+            TrailingStopType = description.PropertyEnum("TRAILING_STOP_TYPE", TrailingStopType);
+            TrailingStopOffset = description.Property("TRAILING_STOP_OFFSET", TrailingStopOffset);
+            TrailingStopFilter = description.Property("TRAILING_STOP_FILTER", TrailingStopFilter);
         }
 
         public override string ToString()
