@@ -16,7 +16,7 @@ using DalneVia.Clients.MarketData;
 using DalneVia.Models;
 
 using CyleNia.MiscSupport;
-using static CyleNia.MiscSupport.TelneMex;
+using static CyleNia.MiscSupport.TIUserSession;
 
 namespace DalneVia.Clients.MarketData
 {

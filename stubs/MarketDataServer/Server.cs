@@ -175,7 +175,7 @@ namespace MarketDataServer
                     {
                         _tokens[token] = key.UserName;
                     }
-                    Respond(stream, 200, JsonConvert.SerializeObject(new { Data = new { Token = token, SessionId = _logons } }));
+                    Respond(stream, 200, JsonConvert.SerializeObject(new { Data = new { Token = token, SessionId = _logons.ToString() } }));
                 }
             }
             else if (request.Method == "GET" && request.Path.EndsWith("/settings/market-hours", StringComparison.OrdinalIgnoreCase))
