@@ -1358,6 +1358,8 @@ namespace CyleNia.TIProGUI
 
         private Dictionary<string, RestoreLayout> _restoreRules = new Dictionary<string, RestoreLayout>();
 
+        public ICollection<string> RestoreRuleTypes { get { return _restoreRules.Keys; } }
+
 
         public void Duplicate(ISaveLayout original, bool dockPanelMode = false, string mainDockPanelName = "", string mainDockPanelTitle = "", string dockPanelID = "")
         {

@@ -1,0 +1,136 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using CyleNia.XML;
+
+namespace CyleNia.TIProGUI
+{
+    /// <summary>
+    /// The main window in layouts (FORM_TYPE MAIN_FORM, restored before every other window),
+    /// its New menu of every registered window type, and the Windows menu's close commands.
+    /// </summary>
+    public partial class MainForm : ISaveLayout
+    {
+        public const string FORM_TYPE = "MAIN_FORM";
+        private const string DOCK_PANEL_FORM = "DOCK_PANEL_FORM";
+
+        private static readonly WindowIconCache _windowIconCache = new WindowIconCache(FORM_TYPE);
+        public WindowIconCache WindowIconCache { get { return _windowIconCache; } }
+
+        /// <summary>The main window is never closed by Close All.</summary>
+        public bool Pinned { get { return true; } set { } }
+
+        public void SaveLayout(XmlNode parent)
+        {
+            LayoutManager.SaveBase(parent, this, FORM_TYPE);
+        }
+
+        /// <summary>
+        /// A layout moves the one main window back to where it was saved; windows restored
+        /// after it keep their place relative to it.
+        /// </summary>
+        public static void RegisterLayout()
+        {
+            LayoutManager.Instance().AddRestoreRule(FORM_TYPE, (XmlNode description, bool ignorePosition, bool cascadePosition, bool dockPanelMode, string mainDockPanelName, string mainDockPanelTitle, string dockPanelID) =>
+            {
+                MainForm mainForm = GuiEnvironment.MAIN_FORM_OBJECT as MainForm;
+                if (null == mainForm || mainForm.IsDisposed)
+                    return;
+                XmlNode baseNode = XmlHelper.Node(description, "BASE");
+                GuiEnvironment.newMainWindowLeft = XmlHelper.Property(baseNode, "Left", mainForm.Left);
+                GuiEnvironment.newMainWindowTop = XmlHelper.Property(baseNode, "Top", mainForm.Top);
+                if (GuiEnvironment.openRelativeToMainWindow)
+                    return;
+                LayoutManager.RestoreBase(description, mainForm, ignorePosition, false);
+            });
+        }
+
+        /// <summary>
+        /// One item per registered window type: "ALERT_WINDOW_V2" is "Alert Window v2". Classic
+        /// types go under Classic. The Next-Gen race and the Welcome screen have items of their
+        /// own.
+        /// </summary>
+        partial void FillNewMenu()
+        {
+            ToolStripMenuItem classic = new ToolStripMenuItem(ToolbarV2.ToolbarNewMenu.ClassicGroupText) { Name = "classicToolStripMenuItem" };
+            int at = newToolStripMenuItem.DropDownItems.IndexOf(upgradeNowSeperatorToolStripMenuItem);
+            foreach (string formType in LayoutManager.Instance().RestoreRuleTypes.OrderBy(t => t).ToList())
+            {
+                if (formType == FORM_TYPE || formType == DOCK_PANEL_FORM)
+                    continue;
+                ToolStripMenuItem item;
+                if (formType == "NEXTGEN_STOCK_RACE_WINDOW")
+                    item = newNextGenStockRaceToolStripMenuItem;
+                else if (formType == "WELCOME_SCREEN_V2")
+                    item = welcomeScreenToolStripMenuItem;
+                else
+                {
+                    item = new ToolStripMenuItem(MenuText(formType));
+                    if (formType.EndsWith("_V2"))
+                        newToolStripMenuItem.DropDownItems.Insert(at++, item);
+                    else
+                        classic.DropDownItems.Add(item);
+                }
+                item.Visible = true;
+                string type = formType;
+                item.Click += delegate { OpenNew(type); };
+            }
+            if (classic.DropDownItems.Count > 0)
+                newToolStripMenuItem.DropDownItems.Insert(at, classic);
+        }
+
+        public static string MenuText(string formType)
+        {
+            string words = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(formType.ToLowerInvariant().Replace('_', ' '));
+            return words.EndsWith(" V2") ? words.Substring(0, words.Length - 3) + " v2" : words;
+        }
+
+        /// <summary>
+        /// Opens a new window of the type the way a layout would, from a description with only
+        /// its FORM_TYPE; its rule places it where new windows open.
+        /// </summary>
+        public void OpenNew(string formType)
+        {
+            XmlDocument document = new XmlDocument();
+            XmlElement all = document.CreateElement("LAYOUT");
+            document.AppendChild(all);
+            XmlHelper.SetProperty(XmlHelper.NewNode(all, "WINDOW"), LayoutManager.FORM_TYPE, formType);
+            GuiEnvironment.CLICKED_MAIN_FORM_MENU = true;
+            try
+            {
+                LayoutManager.Instance().Restore(all, false, false, GuiEnvironment.openInDockWindow, MainDockPanelName, MainDockPanelTitle);
+            }
+            catch (Exception e)
+            {
+                GuiEnvironment.LogMessage("MainForm: a new " + formType + " could not be opened: " + e.Message);
+            }
+            finally
+            {
+                GuiEnvironment.CLICKED_MAIN_FORM_MENU = false;
+            }
+        }
+
+        partial void SetUpWindowsMenu()
+        {
+            closeAllUnpinnedToolStripMenuItem.Click += delegate { CloseAll(false); };
+            closeAllPinnedToolStripMenuItem.Click += delegate { CloseAll(true); };
+        }
+
+        /// <summary>
+        /// Closes the saved windows that are (or are not) pinned, docks included; the main
+        /// window stays.
+        /// </summary>
+        private void CloseAll(bool pinned)
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                ISaveLayout window = form as ISaveLayout;
+                if (form == this || null == window || form.IsDisposed || window.Pinned != pinned)
+                    continue;
+                form.Close();
+            }
+        }
+    }
+}

@@ -1,0 +1,178 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Windows.Forms;
+using CyleNia.Extensions;
+using CyleNia.ZenbeLio.Interfaces;
+
+namespace CyleNia.TIProGUI
+{
+    /// <summary>
+    /// The main window: a menu bar across the top of the screen (New, Tools, Windows, Help) and a
+    /// status strip with the connection lamp and the index tiles. Every other window opens from
+    /// its New menu or from a layout. Extensions reach it as their IMainProgram.
+    ///
+    /// The parts that need the layout manager, the connection lamp and the index tiles are in
+    /// partial files of their own (MainForm.Layout.cs, MainForm.Panels.cs).
+    /// </summary>
+    public partial class MainForm : Form, IMainProgram
+    {
+        public const string FORM_NAME = "MainForm";
+        public const string DEFAULT_DOCK_NAME = "MainDockForm";
+        public const string DEFAULT_DOCK_TITLE = "CyleNia Pro Dock";
+
+        private MenuStrip menuStrip1;
+        private ToolStripMenuItem newToolStripMenuItem;
+        private ToolStripMenuItem newNextGenStockRaceToolStripMenuItem;
+        private ToolStripMenuItem welcomeScreenToolStripMenuItem;
+        private ToolStripSeparator upgradeNowSeperatorToolStripMenuItem;
+        private ToolStripMenuItem upgradeNowToolStripMenuItem;
+        private ToolStripMenuItem toolsToolStripMenuItem;
+        private ToolStripMenuItem windowsToolStripMenuItem;
+        private ToolStripMenuItem closeAllUnpinnedToolStripMenuItem;
+        private ToolStripMenuItem closeAllPinnedToolStripMenuItem;
+        private ToolStripMenuItem helpToolStripMenuItem;
+        private ToolStripMenuItem exitToolStripMenuItem;
+        private StatusStrip statusStrip1;
+
+        public MainForm()
+        {
+            InitializeComponent();
+            Icon = GuiEnvironment.Icon;
+            Text = GuiEnvironment.AppNameInternal;
+            GuiEnvironment.MAIN_FORM_OBJECT = this;
+            LocationChanged += delegate { KeepPositionCurrent(); };
+            GuiEnvironment.OpenNextGenStockRace = () => newNextGenStockRaceToolStripMenuItem.PerformClick();
+            AddTickPanel();
+            AddIndexPanels();
+            SetUpWindowsMenu();
+            // The window types register their layout rules after this window exists, so the
+            // New menu is filled when it is first shown.
+            Load += delegate { FillNewMenu(); };
+        }
+
+        private void InitializeComponent()
+        {
+            menuStrip1 = new MenuStrip { Name = "menuStrip1", Dock = DockStyle.Top };
+            newToolStripMenuItem = new ToolStripMenuItem("&New") { Name = "newToolStripMenuItem" };
+            newNextGenStockRaceToolStripMenuItem = new ToolStripMenuItem("Real-time Stockrace v2") { Name = "newNextGenStockRaceToolStripMenuItem", Visible = false };
+            welcomeScreenToolStripMenuItem = new ToolStripMenuItem("Welcome Screen...") { Name = "welcomeScreenToolStripMenuItem", Visible = false };
+            upgradeNowSeperatorToolStripMenuItem = new ToolStripSeparator { Name = "upgradeNowSeperatorToolStripMenuItem" };
+            upgradeNowToolStripMenuItem = new ToolStripMenuItem("Upgrade Now!") { Name = "upgradeNowToolStripMenuItem" };
+            upgradeNowToolStripMenuItem.Click += delegate { OpenLink(GuiEnvironment.PricingLink); };
+            newToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
+                welcomeScreenToolStripMenuItem, newNextGenStockRaceToolStripMenuItem,
+                upgradeNowSeperatorToolStripMenuItem, upgradeNowToolStripMenuItem });
+
+            toolsToolStripMenuItem = new ToolStripMenuItem("&Tools") { Name = "toolsToolStripMenuItem" };
+
+            windowsToolStripMenuItem = new ToolStripMenuItem("&Windows") { Name = "windowsToolStripMenuItem" };
+            closeAllUnpinnedToolStripMenuItem = new ToolStripMenuItem("Close All Unpinned Windows") { Name = "closeAllUnpinnedToolStripMenuItem" };
+            closeAllPinnedToolStripMenuItem = new ToolStripMenuItem("Close All Pinned Windows") { Name = "closeAllPinnedToolStripMenuItem" };
+            windowsToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { closeAllUnpinnedToolStripMenuItem, closeAllPinnedToolStripMenuItem });
+
+            helpToolStripMenuItem = new ToolStripMenuItem("&Help") { Name = "helpToolStripMenuItem" };
+            exitToolStripMenuItem = new ToolStripMenuItem("E&xit") { Name = "exitToolStripMenuItem" };
+            exitToolStripMenuItem.Click += delegate { Close(); };
+            helpToolStripMenuItem.DropDownItems.Add(exitToolStripMenuItem);
+
+            menuStrip1.Items.AddRange(new ToolStripItem[] { newToolStripMenuItem, toolsToolStripMenuItem, windowsToolStripMenuItem, helpToolStripMenuItem });
+
+            statusStrip1 = new StatusStrip { Name = "statusStrip1", Dock = DockStyle.Bottom, SizingGrip = false };
+
+            SuspendLayout();
+            Name = FORM_NAME;
+            AutoScaleMode = AutoScaleMode.Font;
+            StartPosition = FormStartPosition.Manual;
+            Rectangle area = Screen.PrimaryScreen.WorkingArea;
+            Bounds = new Rectangle(area.Left, area.Top, Math.Min(area.Width, 900), 90);
+            MainMenuStrip = menuStrip1;
+            Controls.Add(statusStrip1);
+            Controls.Add(menuStrip1);
+            ResumeLayout(false);
+            PerformLayout();
+        }
+
+        /// <summary>The menu bar, for the toolbar that can be laid over it.</summary>
+        public MenuStrip MenuStrip { get { return menuStrip1; } }
+        public ToolStripMenuItem ToolsMenu { get { return toolsToolStripMenuItem; } }
+        public StatusStrip StatusStrip { get { return statusStrip1; } }
+
+        /// <summary>
+        /// LayoutManager moves restored windows by how far the main window moved since the
+        /// layout was saved.
+        /// </summary>
+        private void KeepPositionCurrent()
+        {
+            if (WindowState != FormWindowState.Normal)
+                return;
+            GuiEnvironment.currentMainWindowLeft = Left;
+            GuiEnvironment.currentMainWindowTop = Top;
+        }
+
+        private static void OpenLink(string link)
+        {
+            if (string.IsNullOrEmpty(link))
+                return;
+            try { Process.Start(link); }
+            catch (Exception e) { GuiEnvironment.LogMessage("MainForm: could not open " + link + ": " + e.Message); }
+        }
+
+        partial void AddTickPanel();
+        partial void AddIndexPanels();
+        partial void FillNewMenu();
+        partial void SetUpWindowsMenu();
+
+        #region IMainProgram
+        /// <summary>
+        /// Extension windows (Brokerage Plus, the Money Machine) go into the New menu, above
+        /// the upgrade item.
+        /// </summary>
+        public ToolStripMenuItem AddToToolsMenu(string text, Action action)
+        {
+            ToolStripMenuItem item = new ToolStripMenuItem(text);
+            item.Click += delegate { GuiEnvironment.CLICKED_MAIN_FORM_MENU = true; action(); };
+            newToolStripMenuItem.DropDownItems.Insert(newToolStripMenuItem.DropDownItems.IndexOf(upgradeNowSeperatorToolStripMenuItem), item);
+            return item;
+        }
+
+        public ToolStripItem AddToRealToolsMenu(string text, Action action)
+        {
+            ToolStripMenuItem item = new ToolStripMenuItem(text);
+            item.Click += delegate { action(); };
+            toolsToolStripMenuItem.DropDownItems.Add(item);
+            return item;
+        }
+
+        /// <summary>
+        /// The Brokerage Panel on the menu bar: open Brokerage Plus, or connect it to simulated
+        /// trading.
+        /// </summary>
+        public void AddPanelToToolBar(Action showBrokerage, Action connectSimulated)
+        {
+            ToolStripMenuItem panel = new ToolStripMenuItem("Brokerage Panel") { Name = "brokeragePanelToolStripMenuItem", Alignment = ToolStripItemAlignment.Right };
+            ToolStripMenuItem show = new ToolStripMenuItem("Brokerage Plus");
+            show.Click += delegate { showBrokerage(); };
+            ToolStripMenuItem simulated = new ToolStripMenuItem("Connect to Simulated Trading");
+            simulated.Click += delegate { connectSimulated(); };
+            panel.DropDownItems.AddRange(new ToolStripItem[] { show, simulated });
+            menuStrip1.Items.Add(panel);
+        }
+
+        public void AddMonitorControl(Control control)
+        {
+            if (null == control)
+                return;
+            statusStrip1.Items.Add(new ToolStripControlHost(control) { Alignment = ToolStripItemAlignment.Right });
+        }
+
+        public string AppNameInternal { get { return GuiEnvironment.AppNameInternal; } }
+
+        public IConnectionMaster ConnectionMaster { get { return GuiEnvironment.FindConnectionMaster(""); } }
+
+        public string MainDockPanelName { get { return DEFAULT_DOCK_NAME; } }
+
+        public string MainDockPanelTitle { get { return DEFAULT_DOCK_TITLE; } }
+        #endregion
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using CyleNia.Logging;
+
+namespace CyleNia.TIProGUI
+{
+    /// <summary>
+    /// The start's layout steps, through LayoutManager.
+    /// </summary>
+    public static partial class Program
+    {
+        /// <summary>
+        /// Sets the layout folder, then calls the static RegisterLayout() of every window type
+        /// in the program, so a layout file can open any of them. A type whose rule cannot be
+        /// registered here (under Mono, one that needs WPF) is logged and left out.
+        /// </summary>
+        static partial void RegisterLayouts()
+        {
+            LayoutManager.Instance().Directory = GuiEnvironment.DataDirectory;
+            MainDockForm.ConnectionMaster = _connection;
+            foreach (Type type in ProgramTypes())
+            {
+                MethodInfo register;
+                try
+                {
+                    register = type.GetMethod("RegisterLayout", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    if (null == register)
+                        continue;
+                    register.Invoke(null, null);
+                }
+                catch (Exception e)
+                {
+                    TILogger.Warning("No layout rule for " + type.FullName + ": " + (e.InnerException ?? e).Message, "Program.RegisterLayouts");
+                }
+            }
+        }
+
+        private static Type[] ProgramTypes()
+        {
+            try
+            {
+                return typeof(Program).Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => null != t).ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Restores the saved layout, closing nothing. The main window's MAIN_FORM entry comes
+        /// first and moves the main window back to where it was.
+        /// </summary>
+        static partial void RestoreLayout(string fileName)
+        {
+            if (!File.Exists(fileName))
+                return;
+            try
+            {
+                LayoutManager.Instance().Restore(fileName, false);
+            }
+            catch (Exception e)
+            {
+                TILogger.Error("The layout " + fileName + " could not be restored", e, "Program.RestoreLayout");
+            }
+        }
+
+        static partial void SaveLayout(string fileName)
+        {
+            try
+            {
+                LayoutManager.Instance().SaveAll(fileName);
+            }
+            catch (Exception e)
+            {
+                TILogger.Error("The layout " + fileName + " could not be saved", e, "Program.SaveLayout");
+            }
+        }
+    }
+}

@@ -1,0 +1,148 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using CyleNia.Logging;
+using CyleNia.ServerConnection;
+using CyleNia.XML;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Interfaces;
+
+namespace CyleNia.TIProGUI
+{
+    /// <summary>
+    /// The start: settings from the data folder, the connection to the data server, the login,
+    /// the main window, the extensions, the window types' layout rules, the saved layout, and
+    /// the layout saved again on exit.
+    ///
+    /// The steps that need the layout manager or the WPF login window are partial methods
+    /// written in Program.Layout.cs and Program.Login.cs. Nothing here touches a WPF type, so
+    /// the program starts where WPF is missing (Mono); the login window is reached only when
+    /// there is no saved login or the server refuses it.
+    /// </summary>
+    public static partial class Program
+    {
+        public const string DEFAULT_LAYOUT_FILE = "DEFAULT_LAYOUT.LTI";
+        /// <summary>Command-line switch naming the data folder: -data &lt;folder&gt;.</summary>
+        public const string DATA_SWITCH = "-data";
+        public const int DEFAULT_SERVER_PORT = 7100;
+
+        private static IConnectionMaster _connection;
+        private static MainForm _mainForm;
+        private static bool _askingForLogin;
+
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            string programDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            string dataDirectory = DataDirectoryFrom(args) ?? GuiEnvironment.DefaultDataDirectory();
+            GuiEnvironment.LoadSettings(programDirectory, dataDirectory);
+            TILogger.DataFolder = dataDirectory;
+            TILogger.Information("Starting " + GuiEnvironment.GetProgramVersionId() + ", data folder " + dataDirectory, "Program.Main");
+
+            using (ConnectionMaster connection = Connect())
+            {
+                _connection = connection;
+                GuiEnvironment.AddConnectionMaster("", connection);
+                connection.LoginManager.AccountStatusUpdate += OnAccountStatusUpdate;
+                if (!LogInAtLaunch())
+                {
+                    TILogger.Information("No login to try; the program quits.", "Program.Main");
+                    return 1;
+                }
+
+                _mainForm = new MainForm();
+                RegisterLayouts();
+                ExtensionLoader.Load(Directory.GetFiles(programDirectory, "*.dll"), _mainForm);
+                string layoutFile = Path.Combine(dataDirectory, DEFAULT_LAYOUT_FILE);
+                _mainForm.Shown += delegate { RestoreLayout(layoutFile); };
+                _mainForm.FormClosing += delegate { SaveLayout(layoutFile); };
+                Application.Run(_mainForm);
+            }
+            TILogger.Information("Stopped.", "Program.Main");
+            return 0;
+        }
+
+        private static string DataDirectoryFrom(string[] args)
+        {
+            for (int i = 0; i + 1 < args.Length; i++)
+                if (string.Equals(args[i], DATA_SWITCH, StringComparison.OrdinalIgnoreCase))
+                    return Path.GetFullPath(args[i + 1]);
+            return null;
+        }
+
+        /// <summary>
+        /// The connection to the data server named by the SERVER node of the app config
+        /// (HOST and PORT).
+        /// </summary>
+        private static ConnectionMaster Connect()
+        {
+            string host = XmlHelper.Property(XmlHelper.Node(GuiEnvironment.AppConfig, "SERVER"), "HOST", "localhost");
+            int port = XmlHelper.Property(XmlHelper.Node(GuiEnvironment.AppConfig, "SERVER"), "PORT", DEFAULT_SERVER_PORT);
+            TILogger.Information("Data server " + host + ":" + port, "Program.Connect");
+            return new ConnectionMaster(new TcpIpConnection(host, port));
+        }
+
+        /// <summary>
+        /// Hands the saved login to the connection, or asks for one when none is saved.
+        /// False when there is nothing to log in with, and the program quits.
+        /// </summary>
+        private static bool LogInAtLaunch()
+        {
+            SavedLogin saved = SavedLogin.Read(GuiEnvironment.DataDirectory);
+            if (null != saved && saved.CanLogIn)
+            {
+                _connection.LoginManager.Username = saved.UserName;
+                _connection.LoginManager.Password = saved.Password;
+                return true;
+            }
+            bool gotLogin = false;
+            AskForLogin(true, false, "", ref gotLogin);
+            return gotLogin;
+        }
+
+        /// <summary>
+        /// A refused login forgets the saved password and asks again over the main window.
+        /// </summary>
+        private static void OnAccountStatusUpdate(LoginManager source, AccountStatusArgs args)
+        {
+            GuiEnvironment.LogMessage("Account status: " + args.accountStatus);
+            if (args.accountStatus != AccountStatus.BadUserName && args.accountStatus != AccountStatus.BadPassword)
+                return;
+            SavedLogin.Forget(GuiEnvironment.DataDirectory);
+            MainForm mainForm = _mainForm;
+            if (null == mainForm || mainForm.IsDisposed || !mainForm.IsHandleCreated)
+                return;
+            mainForm.BeginInvoke((Action)delegate
+            {
+                if (_askingForLogin)
+                    return;
+                _askingForLogin = true;
+                try
+                {
+                    bool gotLogin = false;
+                    AskForLogin(false, true, args.accountStatus.English(), ref gotLogin);
+                }
+                finally
+                {
+                    _askingForLogin = false;
+                }
+            });
+        }
+
+        /// <summary>
+        /// Shows the login window. gotLogin is set when the user handed over a login; atLaunch
+        /// tells whether cancelling quits the program.
+        /// </summary>
+        static partial void AskForLogin(bool atLaunch, bool displayError, string errorMessage, ref bool gotLogin);
+
+        /// <summary>Every window type's RegisterLayout(), and the layout folder.</summary>
+        static partial void RegisterLayouts();
+
+        static partial void RestoreLayout(string fileName);
+
+        static partial void SaveLayout(string fileName);
+    }
+}
