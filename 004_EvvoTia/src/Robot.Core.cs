@@ -405,6 +405,14 @@ namespace EvvoTia
             }
         }
 
+        /// <summary>
+        /// The accounts the brokers reported.
+        /// </summary>
+        public List<Account> Accounts
+        {
+            get { return _accounts.ToList(); }
+        }
+
         public IEnumerable<IBroker> Brokers
         {
             get { return _brokerInterfaces.Values.ToList(); }
@@ -1273,7 +1281,7 @@ namespace EvvoTia
                 bool moneyMachineAllowed = MoneyMachineAllowed();
                 hollyToolStripMenuItem.Enabled = hollyAllowed;
                 moneyMachineToolStripMenuItem.Enabled = moneyMachineAllowed;
-                _link.Visible = !hollyAllowed && !moneyMachineAllowed;
+                linkLabel.Visible = !hollyAllowed && !moneyMachineAllowed;
             });
         }
 

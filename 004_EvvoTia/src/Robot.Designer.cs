@@ -53,7 +53,8 @@ namespace EvvoTia
             this.statusStrip = new System.Windows.Forms.StatusStrip();
             this.connectionStatusLabel = new System.Windows.Forms.ToolStripStatusLabel();
             this.statusLabel = new System.Windows.Forms.ToolStripStatusLabel();
-            this._link = new System.Windows.Forms.LinkLabel();
+            this.linkLabel = new System.Windows.Forms.LinkLabel();
+            this._link = new System.Windows.Forms.LinkLabel.Link();
             this.formSnapper1 = new Informacija.FormSnapper(this.components);
             this.menuStrip.SuspendLayout();
             this.tableLayoutPanel2.SuspendLayout();
@@ -196,15 +197,19 @@ namespace EvvoTia
             this.statusLabel.Spring = true;
             this.statusLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             //
-            // _link
+            // linkLabel (its one link, _link, gets the marketing address when clicked)
             //
-            this._link.Dock = System.Windows.Forms.DockStyle.Top;
-            this._link.Name = "_link";
-            this._link.Text = "Learn about Holly AI and the Money Machine";
-            this._link.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this._link.Height = 20;
-            this._link.Visible = false;
-            this._link.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel_LinkClicked);
+            this.linkLabel.Dock = System.Windows.Forms.DockStyle.Top;
+            this.linkLabel.Name = "linkLabel";
+            this.linkLabel.Text = "Learn about Holly AI and the Money Machine";
+            this.linkLabel.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.linkLabel.Height = 20;
+            this.linkLabel.Visible = false;
+            this.linkLabel.Links.Clear();
+            this._link.Start = 0;
+            this._link.Length = this.linkLabel.Text.Length;
+            this.linkLabel.Links.Add(this._link);
+            this.linkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel_LinkClicked);
             //
             // formSnapper1
             //
@@ -217,7 +222,7 @@ namespace EvvoTia
             this.ClientSize = new System.Drawing.Size(884, 561);
             this.Controls.Add(this.tableLayoutPanel2);
             this.Controls.Add(this.tabControl1);
-            this.Controls.Add(this._link);
+            this.Controls.Add(this.linkLabel);
             this.Controls.Add(this.statusStrip);
             this.Controls.Add(this.menuStrip);
             this.MainMenuStrip = this.menuStrip;
@@ -260,7 +265,8 @@ namespace EvvoTia
         private System.Windows.Forms.StatusStrip statusStrip;
         private System.Windows.Forms.ToolStripStatusLabel connectionStatusLabel;
         private System.Windows.Forms.ToolStripStatusLabel statusLabel;
-        private System.Windows.Forms.LinkLabel _link;
+        private System.Windows.Forms.LinkLabel linkLabel;
+        private System.Windows.Forms.LinkLabel.Link _link;
         private Informacija.FormSnapper formSnapper1;
     }
 }
