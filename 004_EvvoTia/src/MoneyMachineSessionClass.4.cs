@@ -86,7 +86,7 @@ namespace EvvoTia
                                         // that.
                                         var shares = Math.Truncate(_moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.DollarAmount ? Math.Max(Math.Floor(_moneyMachineSettings.PositionSize / (Decimal) alertPrice), decimal.One) : _moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.Share ? (Decimal)_moneyMachineSettings.PositionSize : 0);
 
-                                        if ((openPosition) && (!HasOpenOrder(alertSymbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, shares)) && (!_enteringSymbolPositions.Contains(alertSymbol)) && (!_haltedSymbols.Contains(alertSymbol)))
+                                        if ((openPosition) && (!HasOpenOrder(alertSymbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, shares, TradeType.Market)) && (!_enteringSymbolPositions.Contains(alertSymbol)) && (!_haltedSymbols.Contains(alertSymbol)))
                                         {
                                             // The symbol is marked as entering before the halt
                                             // check is requested. A later alert for the same
@@ -210,7 +210,7 @@ namespace EvvoTia
 
                                         var shares = Math.Truncate(_moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.DollarAmount ? Math.Max(Math.Floor(_moneyMachineSettings.PositionSize / (Decimal)lastPrice), decimal.One) : _moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.Share ? (Decimal)_moneyMachineSettings.PositionSize : 0);
 
-                                        if ((openPosition) && (!HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, shares)) && (!_enteringSymbolPositions.Contains(symbol)) && (!_haltedSymbols.Contains(symbol)))
+                                        if ((openPosition) && (!HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, shares, TradeType.Market)) && (!_enteringSymbolPositions.Contains(symbol)) && (!_haltedSymbols.Contains(symbol)))
                                         {
                                             _enteringSymbolPositions.Add(symbol);
 
@@ -556,7 +556,7 @@ namespace EvvoTia
                             position.StopLossPrice = (Decimal) momentumTradeWaveStopPrice;
                             // The distance is last price minus stop, rounded to cents, so it is
                             // negative for a short position whose stop is above the price.
-                            position.StopLossDistance = Math.Round(openSymbolPosition.LastPrice - (Decimal)momentumTradeWaveStopPrice, 2);
+                            position.StopLossDistance = Math.Round((Decimal)openSymbolPosition.LastPrice - (Decimal)momentumTradeWaveStopPrice, 2);
                         }
                         else if (minMaxTrailingStopPrice != null)
                         {
@@ -566,18 +566,18 @@ namespace EvvoTia
                             if (forcedStopPrice != null && ((openSymbolPosition.ShortPosition && forcedStopPrice < minMaxTrailingStopPrice) || (!openSymbolPosition.ShortPosition && forcedStopPrice > minMaxTrailingStopPrice)))
                             {
                                 position.StopLossPrice = (Decimal) forcedStopPrice;
-                                position.StopLossDistance = Math.Round(openSymbolPosition.LastPrice - (Decimal)forcedStopPrice, 2);
+                                position.StopLossDistance = Math.Round((Decimal)openSymbolPosition.LastPrice - (Decimal)forcedStopPrice, 2);
                             }
                             else
                             {
                                 position.StopLossPrice = (Decimal) minMaxTrailingStopPrice;
-                                position.StopLossDistance = Math.Round(openSymbolPosition.LastPrice - (Decimal)minMaxTrailingStopPrice, 2);
+                                position.StopLossDistance = Math.Round((Decimal)openSymbolPosition.LastPrice - (Decimal)minMaxTrailingStopPrice, 2);
                             }
                         }
                         else if (forcedStopPrice != null)
                         {
                             position.StopLossPrice = (Decimal) forcedStopPrice;
-                            position.StopLossDistance = Math.Round(openSymbolPosition.LastPrice - (Decimal)forcedStopPrice, 2);
+                            position.StopLossDistance = Math.Round((Decimal)openSymbolPosition.LastPrice - (Decimal)forcedStopPrice, 2);
                         }
                         else
                         {

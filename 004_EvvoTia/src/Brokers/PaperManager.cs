@@ -9,7 +9,7 @@ namespace EvvoTia
 {
     /// <summary>
     /// Simulated trading ("PAP"): a broker inside the Robot that fills orders against the prices
-    /// the Robot knows for a symbol (Robot.GetInstrument), in one paper account. Market orders
+    /// the Robot knows for a symbol (Robot.InstrumentFor), in one paper account. Market orders
     /// fill at the next known last price; limit and stop orders fill when the last price reaches
     /// them. Orders of one OCA group cancel each other when one fills, and the exits that
     /// SubmitOrders places wait until their entry filled. The Money Machine connects it.
@@ -152,7 +152,7 @@ namespace EvvoTia
         private Instrument GetInstrument(string symbol)
         {
             Robot robot = Robot;
-            return robot == null ? new Instrument(symbol, "STK") : robot.GetInstrument(symbol, "STK");
+            return robot == null ? new Instrument(symbol, "STK") : robot.InstrumentFor(symbol, "STK");
         }
 
         private void SendMessage(string message)
@@ -183,13 +183,23 @@ namespace EvvoTia
                 GoodAfterTime = goodAfterTime,
                 GoodUntilTime = goodUntilTime,
                 Source = source,
-                EntryMethod = source.ToString(),
+                EntryMethod = IsMoneyMachineSource(source) ? "Money Machine" : source.ToString(),
                 TimeInForce = timeInForce,
                 IsEntryOrder = isEntryOrder,
                 Status = TradeOrderStatus.Submitted,
                 Created = ServerFormats.Now,
                 Updated = ServerFormats.Now
             };
+        }
+
+        /// <summary>
+        /// Orders the Money Machine sends are marked "Money Machine" (EntryMethod), which is how
+        /// its sessions recognise their own open orders.
+        /// </summary>
+        private static bool IsMoneyMachineSource(TradeOrderSource source)
+        {
+            return source == TradeOrderSource.MoneyMachine || source == TradeOrderSource.MoneyMachineAutoTrade ||
+                source == TradeOrderSource.MoneyMachineReversal || source == TradeOrderSource.TradeSignalAutoTrade;
         }
 
         private void Place(TradeOrder order)

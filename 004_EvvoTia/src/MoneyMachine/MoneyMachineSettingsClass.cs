@@ -16,13 +16,13 @@ namespace EvvoTia
         public string FilterCode { get; set; }
         public int ForcedExitReentryTimeoutMinutes { get; set; }
         public double ForcedPriceDropBufferPercent { get; set; }
-        public double ForcedPriceDropMinimumDollars { get; set; }
+        public decimal ForcedPriceDropMinimumDollars { get; set; }
         public int ManualExitReentryTimeoutMinutes { get; set; }
         public int MaxSymbolPositions { get; set; }
         public decimal PositionSize { get; set; }
         public GuiEnvironment.MMPositionSizing PositionSizingMode { get; set; }
         public double PriceDropBufferPercent { get; set; }
-        public double PriceDropMinimumDollars { get; set; }
+        public decimal PriceDropMinimumDollars { get; set; }
         public bool ProtectiveStopReverse { get; set; }
         public int ProtectiveStopReverseTimes { get; set; }
         public bool RaceDefault { get; set; }
@@ -35,8 +35,8 @@ namespace EvvoTia
         public int TimeDecayExitAfterMinutes { get; set; }
         public int TimeDecayExitPromptTimeoutSeconds { get; set; }
         public int TimeDecayExitReentryTimeoutMinutes { get; set; }
-        public double TimeDecayExitRequiredGainDollars { get; set; }
-        public double TimeDecayExitRequiredGainPercent { get; set; }
+        public decimal TimeDecayExitRequiredGainDollars { get; set; }
+        public decimal TimeDecayExitRequiredGainPercent { get; set; }
         public string TradeDirection { get; set; }
         public bool TradeWaveCloseAboveBottom { get; set; }
         public bool TradeWaveCloseAboveTop { get; set; }
@@ -49,15 +49,15 @@ namespace EvvoTia
         public bool TradeWavePreMarket { get; set; }
         public int TradeWaveReentryTimeoutMinutes { get; set; }
         public string TradeWaveTimeFrame { get; set; }
-        public double TrailingStopInitialPercent { get; set; }
-        public double TrailingStopMinimumPercent { get; set; }
+        public decimal TrailingStopInitialPercent { get; set; }
+        public decimal TrailingStopMinimumPercent { get; set; }
         public double TrailingStopPriceIncreaseActivationPercent { get; set; }
-        public double TrailingStopPriceIncreaseAdjustPercent { get; set; }
+        public decimal TrailingStopPriceIncreaseAdjustPercent { get; set; }
         public double TrailingStopPullbackPercent { get; set; }
         public bool TrailingStopReverse { get; set; }
         public int TrailingStopReverseTimes { get; set; }
         public int TrailingStopSymbolPositions { get; set; }
-        public double TrailingStopTightenPercent { get; set; }
+        public decimal TrailingStopTightenPercent { get; set; }
         public bool UseAlertsForEntry { get; set; }
         public bool UsePriceAlertsForEntry { get; set; }
         public bool UseRaceForEntry { get; set; }

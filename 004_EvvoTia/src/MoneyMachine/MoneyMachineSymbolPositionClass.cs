@@ -7,7 +7,7 @@ namespace EvvoTia
     {
         public double? CurrentHigh { get; set; }
         public double? CurrentLow { get; set; }
-        public double? EntryPrice { get; set; }
+        public double EntryPrice { get; set; }
         public bool EntryPriceUpdated { get; set; }
         public DateTime? EntryTime { get; set; }
         public bool ExitPositionOnStop { get; set; }
@@ -16,11 +16,11 @@ namespace EvvoTia
         public DateTime? ExitTime { get; set; }
         public int ForcedExitReentryTimeoutMinutes { get; set; }
         public double ForcedPriceDropBufferPercent { get; set; }
-        public double ForcedPriceDropMinimumDollars { get; set; }
+        public decimal ForcedPriceDropMinimumDollars { get; set; }
         public bool ForcedStopExit { get; set; }
         public double? ForcedStopPrice { get; set; }
         public bool ForcedStopPriceUpdated { get; set; }
-        public double? LastPrice { get; set; }
+        public double LastPrice { get; set; }
         public bool ManualExit { get; set; }
         public int ManualExitReentryTimeoutMinutes { get; set; }
         public bool Open { get; set; }
@@ -28,7 +28,7 @@ namespace EvvoTia
         public double? PreviousHigh { get; set; }
         public double? PreviousLow { get; set; }
         public double PriceDropBufferPercent { get; set; }
-        public double PriceDropMinimumDollars { get; set; }
+        public decimal PriceDropMinimumDollars { get; set; }
         public bool ProtectiveStopExit { get; set; }
         public bool ProtectiveStopReverse { get; set; }
         public int ProtectiveStopReverseTimes { get; set; }
@@ -46,8 +46,8 @@ namespace EvvoTia
         public bool TimeDecayExit { get; set; }
         public int TimeDecayExitAfterMinutes { get; set; }
         public int TimeDecayExitReentryTimeoutMinutes { get; set; }
-        public double TimeDecayExitRequiredGainDollars { get; set; }
-        public double TimeDecayExitRequiredGainPercent { get; set; }
+        public decimal TimeDecayExitRequiredGainDollars { get; set; }
+        public decimal TimeDecayExitRequiredGainPercent { get; set; }
         public DateTime? TimeDecayExitStayInPositionRespondedTime { get; set; }
         public bool TradeWaveCloseAboveBottom { get; set; }
         public bool TradeWaveCloseAboveTop { get; set; }
@@ -67,18 +67,18 @@ namespace EvvoTia
         public double? TrailingStopAmount { get; set; }
         public bool TrailingStopAmountUpdated { get; set; }
         public bool TrailingStopExit { get; set; }
-        public double TrailingStopInitialPercent { get; set; }
-        public double TrailingStopMinimumPercent { get; set; }
-        public double TrailingStopPercent { get; set; }
+        public decimal TrailingStopInitialPercent { get; set; }
+        public decimal TrailingStopMinimumPercent { get; set; }
+        public decimal? TrailingStopPercent { get; set; }
         public bool TrailingStopPercentRecalculated { get; set; }
         public double TrailingStopPriceIncreaseActivationPercent { get; set; }
-        public double TrailingStopPriceIncreaseAdjustPercent { get; set; }
+        public decimal TrailingStopPriceIncreaseAdjustPercent { get; set; }
         public double TrailingStopPullbackPercent { get; set; }
         public bool TrailingStopReverse { get; set; }
         public int TrailingStopReverseTimes { get; set; }
         public int TrailingStopReversedCount { get; set; }
         public int TrailingStopSymbolPositions { get; set; }
-        public double TrailingStopTightenPercent { get; set; }
+        public decimal TrailingStopTightenPercent { get; set; }
         public bool UseAlertForEntry { get; set; }
         public bool UsePriceAlertForEntry { get; set; }
         public bool UseRaceForEntry { get; set; }

@@ -80,7 +80,7 @@ namespace EvvoTia
             string quoteType = model.QuoteType ?? "";
             if (quoteType.Equals("Dollars", StringComparison.OrdinalIgnoreCase) || quoteType.Equals("dlrs", StringComparison.OrdinalIgnoreCase))
             {
-                decimal price = orderEntryModel.Price ?? orderEntryModel.StopPrice ?? robot.GetInstrument(model.Symbol, "STK").Last;
+                decimal price = orderEntryModel.Price ?? orderEntryModel.StopPrice ?? robot.InstrumentFor(model.Symbol, "STK").Last;
                 if (price <= 0)
                     return null;
                 orderEntryModel.Shares = Math.Floor((decimal)(int)model.QuoteQuantity / price);

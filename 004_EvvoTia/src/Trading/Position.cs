@@ -35,7 +35,7 @@ namespace EvvoTia
         public string Symbol { get { return Instrument?.Symbol; } }
 
         /// <summary>The last trade price of the symbol; 0 while none is known.</summary>
-        public decimal Last { get { return Instrument?.Last ?? 0; } }
+        public double Last { get { return (double)(Instrument?.Last ?? 0); } }
 
         /// <summary>Negative for a short position.</summary>
         public decimal Shares { get; set; }
@@ -71,9 +71,10 @@ namespace EvvoTia
                     return _unrealizedProfit;
                 if (Shares == 0)
                     return 0;
-                if (Last <= 0)
+                decimal last = Instrument?.Last ?? 0;
+                if (last <= 0)
                     return null;
-                return (Last - AverageCost) * Shares;
+                return (last - AverageCost) * Shares;
             }
             set { _unrealizedProfit = value; }
         }
