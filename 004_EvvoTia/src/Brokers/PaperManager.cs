@@ -26,6 +26,8 @@ namespace EvvoTia
         // Exit orders waiting for their entry order to fill, by the entry order.
         private readonly Dictionary<TradeOrder, List<TradeOrder>> _pendingExits = new Dictionary<TradeOrder, List<TradeOrder>>();
         private readonly Dictionary<string, Position> _positions = new Dictionary<string, Position>();
+        // The instruments handed in by InstrumentUpdate, by symbol.
+        private readonly Dictionary<string, Instrument> _quotes = new Dictionary<string, Instrument>();
         private Account _account;
         private bool _connected;
         private int _nextOrderId = 1;
@@ -77,7 +79,20 @@ namespace EvvoTia
         public void SetDefaultAccount(Account account) { }
         public void AddAccount(string name, int value) { }
         public void DeleteAccount(int accountId) { }
-        public void InstrumentUpdate(Instrument instrument) { CheckOrders(); }
+        /// <summary>
+        /// New prices for a symbol: the instrument is the one to fill against from now on, and
+        /// the open orders are checked against it.
+        /// </summary>
+        public void InstrumentUpdate(Instrument instrument)
+        {
+            if (instrument == null)
+                return;
+            lock (_lock)
+            {
+                _quotes[instrument.Symbol] = instrument;
+            }
+            CheckOrders();
+        }
         public void StartMarketFeed(Instrument instrument) { }
         public void StopMarketFeed(Instrument instrument) { }
 
@@ -151,6 +166,12 @@ namespace EvvoTia
 
         private Instrument GetInstrument(string symbol)
         {
+            lock (_lock)
+            {
+                Instrument quoted;
+                if (_quotes.TryGetValue(symbol, out quoted))
+                    return quoted;
+            }
             Robot robot = Robot;
             return robot == null ? new Instrument(symbol, "STK") : robot.InstrumentFor(symbol, "STK");
         }
