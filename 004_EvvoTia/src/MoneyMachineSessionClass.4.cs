@@ -7,6 +7,7 @@ using DalneVia.Clients.MarketData;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
+using Time_Conversion;
 
 
 

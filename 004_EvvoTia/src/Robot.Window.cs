@@ -978,6 +978,14 @@ namespace EvvoTia
             });
         }
 
+        /// <summary>
+        /// A message of the Money Machine's automatic trading.
+        /// </summary>
+        public void AddAutoTradeMessage(Account account, string message)
+        {
+            AddMoneyMachineMessage(account, message);
+        }
+
         public void OpenMoneyMachineMessagesTab()
         {
             StartWidget(BrokerManagerWidget.MoneyMachineMessages, BrokerManagerWidgetStartType.Tab);

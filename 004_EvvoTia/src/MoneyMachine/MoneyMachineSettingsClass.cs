@@ -64,5 +64,6 @@ namespace EvvoTia
         public bool UseRaceForExit { get; set; }
         public bool UseTradeWave { get; set; }
         public int UserAccountId { get; set; }
+        public int MaximumHaltResumeMinutes { get; set; }
     }
 }

@@ -84,5 +84,7 @@ namespace EvvoTia
         public bool UseRaceForEntry { get; set; }
         public bool UseRaceForExit { get; set; }
         public bool UseTradeWave { get; set; }
+        public bool ExitRuleTriggered { get; set; }
+        public bool TimeDecayExitUserPromptEnabled { get; set; }
     }
 }
