@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
@@ -262,6 +263,34 @@ namespace EvvoTia
         }
 
         #endregion
+
+        /// <summary>
+        /// Finds, in the given assembly, the public static GetBrokerExtensions(object) of any type
+        /// and returns what it hands back for this Robot. An assembly without one gives nothing.
+        /// </summary>
+        public static List<object> GetBrokerExtensions(Assembly assembly, object robotProgram)
+        {
+            List<object> result = new List<object>();
+            Type[] types;
+            try
+            {
+                types = assembly.GetExportedTypes();
+            }
+            catch (Exception)
+            {
+                return result;
+            }
+            foreach (Type type in types)
+            {
+                MethodInfo method = type.GetMethod("GetBrokerExtensions", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(object) }, null);
+                if (method == null)
+                    continue;
+                IEnumerable<object> extensions = method.Invoke(null, new[] { robotProgram }) as IEnumerable<object>;
+                if (extensions != null)
+                    result.AddRange(extensions);
+            }
+            return result;
+        }
 
         /// <summary>
         /// The kept instrument for the symbol, kept now if it is new. Unlike GetInstrument it asks

@@ -101,7 +101,7 @@ namespace EvvoTia
             WindowIconCache.SetIcon(this);
             Text = "Brokerage Plus";
 
-            _robotSettings = RobotSettings.Load(Path.Combine(GuiEnvironment.DataDirectory, RobotSettings.FILENAME));
+            _robotSettings = RobotSettings.Load(Path.Combine(GuiEnvironment.DataDirectory ?? "", RobotSettings.FILENAME));
 
             _manualLongStrategy = new TradingStrategy { Id = "1", Name = "Manual Long", Long = true, TimeInForce = "DAY" };
             _manualShortStrategy = new TradingStrategy { Id = "-1", Name = "Manual Short", Long = false, TimeInForce = "DAY" };
@@ -136,34 +136,6 @@ namespace EvvoTia
                 string location = Assembly.GetExecutingAssembly().Location;
                 return string.IsNullOrEmpty(location) ? AppDomain.CurrentDomain.BaseDirectory : Path.GetDirectoryName(location);
             }
-        }
-
-        /// <summary>
-        /// Finds, in the given assembly, the public static GetBrokerExtensions(object) of any type
-        /// and returns what it hands back for this Robot. An assembly without one gives nothing.
-        /// </summary>
-        public static List<object> GetBrokerExtensions(Assembly assembly, object robotProgram)
-        {
-            List<object> result = new List<object>();
-            Type[] types;
-            try
-            {
-                types = assembly.GetExportedTypes();
-            }
-            catch (Exception)
-            {
-                return result;
-            }
-            foreach (Type type in types)
-            {
-                MethodInfo method = type.GetMethod("GetBrokerExtensions", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(object) }, null);
-                if (method == null)
-                    continue;
-                IEnumerable<object> extensions = method.Invoke(null, new[] { robotProgram }) as IEnumerable<object>;
-                if (extensions != null)
-                    result.AddRange(extensions);
-            }
-            return result;
         }
 
         /// <summary>

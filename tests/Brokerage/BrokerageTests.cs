@@ -8,6 +8,22 @@ using Xunit;
 namespace CyleNia.Tests.Brokerage
 {
     /// <summary>
+    /// A broker plug-in as the Robot finds it: a public static GetBrokerExtensions(object). It
+    /// answers only the test's own program, so a real Robot loading this DLL gets nothing.
+    /// </summary>
+    public static class TestBrokerPlugIn
+    {
+        public static readonly object TestProgram = new object();
+
+        public static IList<object> GetBrokerExtensions(object robotProgram)
+        {
+            if (robotProgram != TestProgram)
+                return new List<object>();
+            return new List<object> { PaperManager.GetBrokerExtensions(robotProgram).Single(), "not a broker" };
+        }
+    }
+
+    /// <summary>
     /// Brokerage Plus orders as the simulated broker (PAP) places them. The rows are the ones
     /// RobotInit.ChartTradeInitiated makes from a chart click: ENTRY_ORDER_TYPE "STP" with
     /// EntryStopPrice for a buy above the last price, "LMT" with EntryLimitPrice below it.
@@ -101,6 +117,15 @@ namespace CyleNia.Tests.Brokerage
             paper.InstrumentUpdate(new Instrument("XYZ") { Last = 21.05m });
             Assert.Equal(TradeOrderStatus.Filled, target.Status);
             Assert.Equal(TradeOrderStatus.Cancelled, stop.Status);
+        }
+
+        [Fact]
+        public void TheLoaderHandsTheProgramToEachPlugInsGetBrokerExtensions()
+        {
+            List<object> found = Robot.GetBrokerExtensions(typeof(BrokerageTests).Assembly, TestBrokerPlugIn.TestProgram);
+            Assert.Contains("not a broker", found);
+            Assert.Contains(found.OfType<IBroker>(), b => b.InternalCode() == "PAP");
+            Assert.DoesNotContain("not a broker", Robot.GetBrokerExtensions(typeof(BrokerageTests).Assembly, new object()));
         }
 
         [Fact]
