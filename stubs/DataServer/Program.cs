@@ -5,7 +5,8 @@
 // data file, whose prices it moves once a second. It grants no paid feature.
 //
 // Usage: DataServer.exe [--port N] [--data market.xml] [--state folder] [--seed N]
-// The port comes from --port, else the appSetting "Port" in DataServer.exe.config, else 8747.
+// The port comes from --port, else the appSetting "Port" in DataServer.exe.config, else 7100
+// (the client's default, SERVER@PORT in its AppConfig.xml).
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -21,6 +22,8 @@ namespace DataServerStandIn
     {
         public readonly Market Market;
         public readonly Store Store;
+        public readonly LimitAlerts LimitAlerts;
+        public readonly QuadaRo QuadaRo = new QuadaRo();
         private readonly TcpListener _listener;
         private readonly List<Session> _sessions = new List<Session>();
         private volatile bool _stopped;
@@ -29,6 +32,7 @@ namespace DataServerStandIn
         {
             Market = new Market(dataFile, seed);
             Store = new Store(stateFolder);
+            LimitAlerts = new LimitAlerts(stateFolder);
             _listener = new TcpListener(IPAddress.Loopback, port);
         }
 
@@ -93,8 +97,20 @@ namespace DataServerStandIn
             while (!_stopped)
             {
                 Thread.Sleep(1000);
+                List<Tuple<string, Dictionary<string, string>, string>> changes;
+                List<KeyValuePair<string, string>> brokerMessages;
                 lock (Market.Mutex)
+                {
                     Market.Tick(DateTime.UtcNow);
+                    changes = LimitAlerts.Check(Market, DateTime.UtcNow);
+                    brokerMessages = QuadaRo.Tick(Market, DateTime.UtcNow);
+                }
+                foreach (KeyValuePair<string, string> message in brokerMessages)
+                    foreach (Session session in Sessions())
+                        if (session.UserName == message.Key)
+                            session.QuadaRoMessage(message.Value);
+                foreach (Tuple<string, Dictionary<string, string>, string> change in changes)
+                    TellLimitAlertListeners(change.Item1, change.Item3, change.Item2);
                 foreach (Session session in Sessions())
                 {
                     try
@@ -106,6 +122,16 @@ namespace DataServerStandIn
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Every session of the user that listens for limit alerts gets the message.
+        /// </summary>
+        public void TellLimitAlertListeners(string user, string type, Dictionary<string, string> alert)
+        {
+            foreach (Session session in Sessions())
+                if (session.UserName == user)
+                    session.LimitAlertMessage(LimitAlerts.Message(type, new[] { alert }, false));
         }
 
         public long LastAlertId()
@@ -133,7 +159,7 @@ namespace DataServerStandIn
         public static int Main(string[] args)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            int port = 8747;
+            int port = 7100;
             string setting = ConfigurationManager.AppSettings["Port"];
             if (!string.IsNullOrEmpty(setting))
                 port = int.Parse(setting);
