@@ -100,6 +100,7 @@ namespace CyleNia.TIProGUI
                                 lblChange.Text = addDash + String.Format("{0:0.00}", thisChange);
                                 lblLast.Text = String.Format("{0:0.00}", thisLast);
                                 lblChangePercent.Text = addDash + String.Format("{0:0.00}", thisPercentChange) + "%";
+                                Updated?.Invoke(this, EventArgs.Empty);
                             }
                             catch (Exception)
                             {
@@ -115,6 +116,24 @@ namespace CyleNia.TIProGUI
         public string GetSymbol()
         {
             return _symbol;
+        }
+
+        /// <summary>Raised on the UI thread after a new quote is shown.</summary>
+        public event EventHandler Updated;
+
+        /// <summary>What the tile shows now; the strings are empty before the first quote.</summary>
+        public IndexPanelSnapshot Snapshot()
+        {
+            return new IndexPanelSnapshot
+            {
+                Name = lblSymbol.Text,
+                Arrow = lblArrow.Text,
+                Change = lblChange.Text,
+                Last = lblLast.Text,
+                Percent = lblChangePercent.Text,
+                Back = BackColor,
+                Fore = lblSymbol.ForeColor,
+            };
         }
         /// <summary>
         /// Pairs the gradient used with the colour picked from it; color stays null when no

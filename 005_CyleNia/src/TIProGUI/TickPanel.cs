@@ -612,6 +612,8 @@ namespace CyleNia.TIProGUI
                 // Only a Preview adds a Green or Yellow tick. With no replies the row stays still
                 // and only fades.
                 AddTick(StatusLevel.Green);
+                LastGoodDataUtc = DateTime.UtcNow;
+                GoodDataArrived?.Invoke(this, EventArgs.Empty);
             }
             else
             {
@@ -725,6 +727,37 @@ namespace CyleNia.TIProGUI
         /// The Blue tick goes in before HardReset. The timer then keeps the row Blue, and the orb
         /// shows grey while the account is good.
         /// </summary>
+        /// <summary>The orb's colour now.</summary>
+        public StatusLevel BallStatus { get { return GetBallColor(_ticks.Last().level); } }
+
+        /// <summary>The last round trip to the server, or null before the first.</summary>
+        public double? PingMilliseconds { get { return _ping; } }
+
+        /// <summary>The server this connection talks to.</summary>
+        public string ConnectionName { get { return _connectionMaster?.ConnectionBase.ConnectionFactory?.ToString(); } }
+
+        /// <summary>When the server last answered well; null before that.</summary>
+        public DateTime? LastGoodDataUtc { get; private set; }
+
+        /// <summary>Raised on the UI thread each time the server answers well.</summary>
+        public event EventHandler GoodDataArrived;
+
+        /// <summary>Whether a double click on the orb would reset the connection now.</summary>
+        public bool CanReconnect
+        {
+            get
+            {
+                return null != _connectionMaster && !_lightSpeedEnabled
+                    && (_connectionMaster.LoginManager.AccountStatus != AccountStatus.Lightspeed || _disconnected);
+            }
+        }
+
+        public void Reconnect()
+        {
+            if (CanReconnect)
+                MakeHardReset();
+        }
+
         public void MakeHardReset()
         {
             AddTick(StatusLevel.Blue);
