@@ -6,7 +6,18 @@ namespace CyleNia.TIProGUI
     /// </summary>
     public static partial class GuiEnvironment
     {
-        public static ChartAnnotationCache ChartAnnotationCache = new ChartAnnotationCache();
-        public static BrowserChartDrawingToolsCache BrowserChartDrawingToolsCache = new BrowserChartDrawingToolsCache();
+        private static ChartAnnotationCache _chartAnnotationCache;
+        private static BrowserChartDrawingToolsCache _browserChartDrawingToolsCache;
+
+        /// <summary>Made when first used, so that loading GuiEnvironment builds nothing else.</summary>
+        public static ChartAnnotationCache ChartAnnotationCache
+        {
+            get { return _chartAnnotationCache ?? (_chartAnnotationCache = new ChartAnnotationCache()); }
+        }
+
+        public static BrowserChartDrawingToolsCache BrowserChartDrawingToolsCache
+        {
+            get { return _browserChartDrawingToolsCache ?? (_browserChartDrawingToolsCache = new BrowserChartDrawingToolsCache()); }
+        }
     }
 }

@@ -6,6 +6,11 @@ namespace CyleNia.TIProGUI
     /// </summary>
     public static partial class GuiEnvironment
     {
-        public static CultureManager CultureManager = new CultureManager();
+        private static CultureManager _cultureManager;
+        /// <summary>Made when first used, so that loading GuiEnvironment builds nothing else.</summary>
+        public static CultureManager CultureManager
+        {
+            get { return _cultureManager ?? (_cultureManager = new CultureManager()); }
+        }
     }
 }

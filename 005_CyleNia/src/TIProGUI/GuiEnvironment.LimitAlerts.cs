@@ -31,8 +31,14 @@ namespace CyleNia.TIProGUI
 
         public static List<LimitAlert> LimitAlerts = new List<LimitAlert>();
 
+        private static LimitAlert _oldestLimitAlertForDeletion;
+
         /// <summary>The alert deleted to make room when the user is at MaxLimitAlerts; Id "" for none.</summary>
-        public static LimitAlert oldestLimitAlertForDeletion = new LimitAlert();
+        public static LimitAlert oldestLimitAlertForDeletion
+        {
+            get { return _oldestLimitAlertForDeletion ?? (_oldestLimitAlertForDeletion = new LimitAlert()); }
+            set { _oldestLimitAlertForDeletion = value; }
+        }
 
         public static void UpdateOldestLimitAlertForDeletion()
         {

@@ -38,7 +38,14 @@ namespace CyleNia.TIProGUI
         public static int CurrentExecutionsVersion;
 
         public static BindingList<ChartTradeAccount> ChartTradeAccounts = new BindingList<ChartTradeAccount>();
-        public static TradeRequirementsSettings TradeRequirements = new TradeRequirementsSettings();
+        private static TradeRequirementsSettings _tradeRequirements;
+
+        /// <summary>What a chart trade must meet before it is sent; made when first used.</summary>
+        public static TradeRequirementsSettings TradeRequirements
+        {
+            get { return _tradeRequirements ?? (_tradeRequirements = new TradeRequirementsSettings()); }
+            set { _tradeRequirements = value; }
+        }
         public static string LastPriceAlertMoneyMachineStrategy { get; set; }
 
         /// <summary>Order entry panel defaults.</summary>

@@ -6,6 +6,11 @@ namespace CyleNia.TIProGUI
     /// </summary>
     public static partial class GuiEnvironment
     {
-        public static QuoteFeedManager QuoteFeedManager = new QuoteFeedManager();
+        private static QuoteFeedManager _quoteFeedManager;
+        /// <summary>Made when first used, so that loading GuiEnvironment builds nothing else.</summary>
+        public static QuoteFeedManager QuoteFeedManager
+        {
+            get { return _quoteFeedManager ?? (_quoteFeedManager = new QuoteFeedManager()); }
+        }
     }
 }

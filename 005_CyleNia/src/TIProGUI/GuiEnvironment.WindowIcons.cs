@@ -6,6 +6,11 @@ namespace CyleNia.TIProGUI
     /// </summary>
     public static partial class GuiEnvironment
     {
-        public static WindowIconCache DefaultIcon = new WindowIconCache();
+        private static WindowIconCache _defaultIcon;
+        /// <summary>Made when first used, so that loading GuiEnvironment builds nothing else.</summary>
+        public static WindowIconCache DefaultIcon
+        {
+            get { return _defaultIcon ?? (_defaultIcon = new WindowIconCache()); }
+        }
     }
 }
