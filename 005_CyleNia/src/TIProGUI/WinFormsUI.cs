@@ -171,8 +171,8 @@ namespace CyleNia.TIProGUI
 
 		// The Robot's strategies (Brokerage Plus) name their stop and target kinds these ways.
 		NoStop = None,
-		OffsetPrice = 5,
-		Price = 6,
+		OffsetPrice = 4,
+		Price = 5,
     }
 
 	/// <summary>
