@@ -5,6 +5,7 @@ using System.Xml;
 using System.ComponentModel;
 using System.Drawing;
 using CyleNia.XML;
+using AxCyleNiaGenericConnector3Proj1;
 
 namespace CyleNia.TIProGUI
 {

@@ -9,6 +9,7 @@ using CyleNia.Logging;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using static CyleNia.TIProGUI.GuiEnvironment;
+using CefSharp.DevTools.Page;
 
 namespace CyleNia.TIProGUI.RealTimeStockRace
 {
