@@ -34,6 +34,7 @@ namespace MarketDataServer
         readonly Dictionary<string, Price> _prices = new Dictionary<string, Price>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, string> _tokens = new Dictionary<string, string>();
         readonly List<Stream_> _streams = new List<Stream_>();
+        readonly List<TcpClient> _connections = new List<TcpClient>();
         readonly List<string> _subscriptionLog = new List<string>();
         readonly Random _random = new Random();
         readonly object _lock = new object();
@@ -90,6 +91,14 @@ namespace MarketDataServer
             _heartbeat?.Dispose();
             _listener?.Stop();
             DropStreams();
+            lock (_lock)
+            {
+                foreach (TcpClient client in _connections)
+                {
+                    client.Close();
+                }
+                _connections.Clear();
+            }
         }
 
         /// <summary>Cuts every open stream without a closing handshake, as a lost connection would.</summary>
@@ -126,22 +135,27 @@ namespace MarketDataServer
 
         async Task Serve(TcpClient client)
         {
+            lock (_lock)
+            {
+                _connections.Add(client);
+            }
             try
             {
                 SslStream ssl = new SslStream(client.GetStream(), false);
                 await ssl.AuthenticateAsServerAsync(_certificate, false, SslProtocols.Tls12, false);
+                Reader reader = new Reader(ssl);
                 // One connection carries requests one after another until the client closes it.
                 while (true)
                 {
-                    Request request = ReadRequest(ssl);
+                    Request request = await ReadRequest(reader);
                     if (request == null)
                     {
                         break;
                     }
                     if (request.Path == "/MarketData/throttled-marketdata")
                     {
-                        RunStream(client, ssl, request);
-                        return;
+                        await RunStream(client, reader, request);
+                        break;
                     }
                     Answer(ssl, request);
                 }
@@ -149,6 +163,10 @@ namespace MarketDataServer
             catch (Exception)
             {
                 // A client that goes away mid-request ends only its own connection.
+            }
+            lock (_lock)
+            {
+                _connections.Remove(client);
             }
             client.Close();
         }
@@ -282,8 +300,9 @@ namespace MarketDataServer
             return halt != null && DateTime.UtcNow < _started.AddSeconds(halt.ResumeAfterSeconds);
         }
 
-        void RunStream(TcpClient client, Stream stream, Request request)
+        async Task RunStream(TcpClient client, Reader reader, Request request)
         {
+            Stream stream = reader.Stream;
             string key;
             if (!ValidToken(request.Query("access_token")) || !request.Headers.TryGetValue("sec-websocket-key", out key))
             {
@@ -296,7 +315,7 @@ namespace MarketDataServer
 
             int throttle;
             int.TryParse(request.Query("throttleMS"), out throttle);
-            Stream_ s = new Stream_ { Client = client, Net = stream, Number = Interlocked.Increment(ref _streamsOpened), ThrottleMS = throttle };
+            Stream_ s = new Stream_ { Client = client, Net = stream, In = reader, Number = Interlocked.Increment(ref _streamsOpened), ThrottleMS = throttle };
             lock (_lock)
             {
                 _streams.Add(s);
@@ -307,7 +326,7 @@ namespace MarketDataServer
             {
                 while (true)
                 {
-                    string message = s.Receive();
+                    string message = await s.Receive();
                     if (message == null)
                     {
                         break;
@@ -322,7 +341,6 @@ namespace MarketDataServer
             {
                 _streams.Remove(s);
             }
-            client.Close();
         }
 
         // Subscribe, unsubscribe and type-change messages name symbols and market data types; types pair with
@@ -444,12 +462,13 @@ namespace MarketDataServer
             }
         }
 
-        static Request ReadRequest(Stream stream)
+        static async Task<Request> ReadRequest(Reader reader)
         {
+            Stream stream = reader.Stream;
             StringBuilder head = new StringBuilder();
             while (!head.ToString().EndsWith("\r\n\r\n"))
             {
-                int b = stream.ReadByte();
+                int b = await reader.ReadByte();
                 if (b < 0)
                 {
                     return null;
@@ -479,25 +498,55 @@ namespace MarketDataServer
             string length;
             if (request.Headers.TryGetValue("content-length", out length))
             {
-                request.Body = Encoding.UTF8.GetString(ReadExactly(stream, int.Parse(length)));
+                request.Body = Encoding.UTF8.GetString(await reader.ReadExactly(int.Parse(length)));
             }
             return request;
         }
 
-        static byte[] ReadExactly(Stream stream, int count)
+        /// <summary>Buffered reads that wait without holding a thread.</summary>
+        sealed class Reader
         {
-            byte[] buffer = new byte[count];
-            int read = 0;
-            while (read < count)
+            readonly byte[] _buffer = new byte[8192];
+            int _pos;
+            int _len;
+
+            public Reader(Stream stream)
             {
-                int n = stream.Read(buffer, read, count - read);
-                if (n <= 0)
-                {
-                    throw new EndOfStreamException();
-                }
-                read += n;
+                Stream = stream;
             }
-            return buffer;
+
+            public Stream Stream { get; private set; }
+
+            /// <summary>The next byte, or -1 at the end of the stream.</summary>
+            public async Task<int> ReadByte()
+            {
+                if (_pos == _len)
+                {
+                    _len = await Stream.ReadAsync(_buffer, 0, _buffer.Length);
+                    _pos = 0;
+                    if (_len <= 0)
+                    {
+                        _len = 0;
+                        return -1;
+                    }
+                }
+                return _buffer[_pos++];
+            }
+
+            public async Task<byte[]> ReadExactly(int count)
+            {
+                byte[] result = new byte[count];
+                for (int i = 0; i < count; i++)
+                {
+                    int b = await ReadByte();
+                    if (b < 0)
+                    {
+                        throw new EndOfStreamException();
+                    }
+                    result[i] = (byte)b;
+                }
+                return result;
+            }
         }
 
         static void Respond(Stream stream, int status, string body)
@@ -538,6 +587,7 @@ namespace MarketDataServer
         {
             public TcpClient Client;
             public Stream Net;
+            public Reader In;
             public int Number;
             public int ThrottleMS;
             public readonly Dictionary<string, int> Symbols = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -579,31 +629,31 @@ namespace MarketDataServer
             }
 
             /// <summary>The next text message, or null once the client closes.</summary>
-            public string Receive()
+            public async Task<string> Receive()
             {
                 List<byte> message = new List<byte>();
                 while (true)
                 {
-                    byte[] head = ReadExactly(Net, 2);
+                    byte[] head = await In.ReadExactly(2);
                     bool fin = (head[0] & 0x80) != 0;
                     int opcode = head[0] & 0x0F;
                     long length = head[1] & 0x7F;
                     if (length == 126)
                     {
-                        byte[] l = ReadExactly(Net, 2);
+                        byte[] l = await In.ReadExactly(2);
                         length = (l[0] << 8) | l[1];
                     }
                     else if (length == 127)
                     {
-                        byte[] l = ReadExactly(Net, 8);
+                        byte[] l = await In.ReadExactly(8);
                         length = 0;
                         foreach (byte b in l)
                         {
                             length = (length << 8) | b;
                         }
                     }
-                    byte[] mask = (head[1] & 0x80) != 0 ? ReadExactly(Net, 4) : new byte[4];
-                    byte[] payload = ReadExactly(Net, (int)length);
+                    byte[] mask = (head[1] & 0x80) != 0 ? await In.ReadExactly(4) : new byte[4];
+                    byte[] payload = await In.ReadExactly((int)length);
                     for (int i = 0; i < payload.Length; i++)
                     {
                         payload[i] ^= mask[i % 4];

@@ -10,7 +10,7 @@ mkdir -p "$out"
 crt="$out/marketdata.crt"; key="$out/marketdata.key"; pfx="$out/marketdata.pfx"
 if [ ! -f "$pfx" ] || ! openssl x509 -in "$crt" -noout -checkend 86400 >/dev/null 2>&1; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 30 -sha256 -subj "/CN=127.0.0.1" \
-    -addext "subjectAltName=IP:127.0.0.1,DNS:localhost" \
+    -addext "subjectAltName=IP:127.0.0.1,DNS:127.0.0.1,DNS:localhost" \
     -addext "basicConstraints=critical,CA:TRUE" \
     -addext "keyUsage=critical,digitalSignature,keyEncipherment,keyCertSign" \
     -addext "extendedKeyUsage=serverAuth" \
