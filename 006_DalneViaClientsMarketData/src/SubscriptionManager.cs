@@ -237,10 +237,24 @@ namespace DalneVia.Clients.MarketData
                 {
                     Symbol = s.Symbol,
                     MarketDataType = s.MaxMarketDataType,
-                    Sources = s.Sources.Select(x => x.Key + " (" + x.Value + ")").ToList(),
+                    Sources = s.Sources.Select(x => x.Key + " (" + TypeName(x.Value) + ")").ToList(),
                     LastPrice = (s.LatestTradeQuote ?? s.LastTradeQuote)?.TradePrice,
                     TickCount = s.TickCount
                 }).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The name a type is shown by; the two older spellings of the trade-quote types share
+        /// their values, so ToString alone may give either.
+        /// </summary>
+        public static string TypeName(MarketDataType marketDataType)
+        {
+            switch (marketDataType)
+            {
+                case MarketDataType.TradeQuotes: return "TradeQuotes";
+                case MarketDataType.TradeQuotesPlus: return "TradeQuotesPlus";
+                default: return marketDataType.ToString();
             }
         }
 

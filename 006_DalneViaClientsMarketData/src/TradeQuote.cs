@@ -5,7 +5,7 @@ namespace DalneVia.Clients.MarketData
 {
     /// <summary>
     /// One trade-quote tick of the market-data stream, as the callbacks hand it on. Times without
-    /// "UTC" in their name are in market time (ServerFormats).
+    /// "UTC" in their name are in the program's time zone (ServerFormats).
     /// </summary>
     public class TradeQuote
     {

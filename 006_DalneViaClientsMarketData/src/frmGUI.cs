@@ -72,7 +72,7 @@ namespace DalneVia.Clients.MarketData
                 List<string> cells = new List<string>()
                 {
                     snapshot.Symbol,
-                    snapshot.MarketDataType.ToString(),
+                    SubscriptionManager.TypeName(snapshot.MarketDataType),
                     snapshot.LastPrice.HasValue ? snapshot.LastPrice.Value.ToString("0.00##") : "",
                     snapshot.TickCount.ToString()
                 };
