@@ -3,13 +3,14 @@
 # self-signed, for 127.0.0.1 and localhost, and trusted for Mono through the user's Mono store (cert-sync --user),
 # so the client's own certificate check passes unchanged.
 # Usage: make-cert.sh [outdir]   (default: bin/ of the tree, where the stand-in looks for marketdata.pfx).
+# Each certificate gets its own subject, so that earlier ones left in the Mono store do not shadow it.
 # Writes marketdata.crt, marketdata.key and marketdata.pfx (empty password). A certificate still valid for a day is kept.
 set -euo pipefail
 out="${1:-$(cd "$(dirname "$0")/../.." && pwd)/bin}"
 mkdir -p "$out"
 crt="$out/marketdata.crt"; key="$out/marketdata.key"; pfx="$out/marketdata.pfx"
 if [ ! -f "$pfx" ] || ! openssl x509 -in "$crt" -noout -checkend 86400 >/dev/null 2>&1; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -sha256 -subj "/CN=127.0.0.1" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -sha256 -subj "/O=market-data stand-in $(date +%s%N)/CN=127.0.0.1" \
     -addext "subjectAltName=IP:127.0.0.1,DNS:127.0.0.1,DNS:localhost" \
     -addext "basicConstraints=critical,CA:TRUE" \
     -addext "keyUsage=critical,digitalSignature,keyEncipherment,keyCertSign" \
