@@ -163,5 +163,45 @@ namespace CyleNia.Tests.DataServer
             Assert.NotNull(Wait(() => reply));
             Assert.Contains("WEBSITE=\"https://www.acme.example\"", Encoding.UTF8.GetString(reply));
         }
+        [Fact]
+        public void StreamingAlertArrivesAsThePricesMove()
+        {
+            ConnectionMaster master = Connect(StartServer().Port);
+            LogIn(master, "alice", "alice-pw");
+            List<CyleNia.MiscSupport.RowData> alerts = null;
+            StreamingAlerts stream = master.StreamingAlertsManager.GetAlerts("form=1&show0=D_Symbol&show1=Price&WN=Moves");
+            stream.StreamingAlertsData += (data, source) => { if (data.Count > 0) alerts = data; };
+            stream.Start();
+            Assert.NotNull(Wait(() => alerts, 20));
+            Assert.False(string.IsNullOrEmpty(alerts[0].GetSymbol()));
+            stream.Stop();
+        }
+
+        private class TopListRows : TopListRequest.Listener
+        {
+            public List<CyleNia.MiscSupport.RowData> Rows;
+            public int Deliveries;
+            public void OnRowData(List<CyleNia.MiscSupport.RowData> rows, DateTime? start, DateTime? end, TopListRequest.Token token) { Rows = rows; Deliveries++; }
+            public void OnMetaData(TopListRequest.Token token) { }
+            public void OnDisconnect(TopListRequest.Token token) { }
+        }
+
+        [Fact]
+        public void TopListRequestDeliversItsExtraColumnAndStopsAfterCancel()
+        {
+            ConnectionMaster master = Connect(StartServer().Port);
+            LogIn(master, "alice", "alice-pw");
+            TopListRequest request = new TopListRequest { SingleSymbol = "ACME", Streaming = true, OutsideMarketHours = true };
+            request.AddExtraColumn("Price");
+            TopListRows listener = new TopListRows();
+            TopListRequest.Token token = request.Send(master.SendManager, listener, "client");
+            Assert.NotNull(Wait(() => listener.Rows));
+            Assert.Equal("ACME", listener.Rows[0].GetSymbol());
+            Assert.True(listener.Rows[0].GetAsDouble("c_Price", 0.0) > 0);
+            token.Cancel();
+            int seen = listener.Deliveries;
+            Thread.Sleep(3000);
+            Assert.Equal(seen, listener.Deliveries);
+        }
     }
 }
