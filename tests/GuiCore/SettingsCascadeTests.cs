@@ -25,7 +25,7 @@ namespace CyleNia.Tests.GuiCore
         [Fact]
         public void TheUsersFilesComeFirstAndTheShippedOnesFillTheGaps()
         {
-            Write("program/Settings/AppConfig.xml", "<APP_CONFIG><SERVER HOST='shipped' PORT='7100'/><OPTIMA VALUE='true'/></APP_CONFIG>");
+            Write("program/Settings/AppConfig.xml", "<APP_CONFIG><SERVER HOST='shipped' PORT='8747'/><OPTIMA VALUE='true'/></APP_CONFIG>");
             Write("program/Settings/Common.xml", "<CONFIG><COMMON_PHRASES><OK TEXT='OK'/><CANCEL TEXT='Cancel'/></COMMON_PHRASES></CONFIG>");
             Write("program/Settings/GlobalSettings.xml", "<GLOBAL_SETTINGS><AUTHORIZATIONS ai='true' bplusholly='false'/></GLOBAL_SETTINGS>");
             Write("data/AppConfig.xml", "<APP_CONFIG><SERVER HOST='mine'/></APP_CONFIG>");
@@ -36,7 +36,7 @@ namespace CyleNia.Tests.GuiCore
 
             Assert.Equal(Path.Combine(_root, "data"), GuiEnvironment.DataDirectory);
             Assert.Equal("mine", XmlHelper.Property(XmlHelper.Node(GuiEnvironment.AppConfig, "SERVER"), "HOST", ""));
-            Assert.Equal(7100, XmlHelper.Property(XmlHelper.Node(GuiEnvironment.AppConfig, "SERVER"), "PORT", 0));
+            Assert.Equal(8747, XmlHelper.Property(XmlHelper.Node(GuiEnvironment.AppConfig, "SERVER"), "PORT", 0));
             Assert.Single(GuiEnvironment.XmlConfig);
             Assert.Equal("Cancel", XmlHelper.Property(XmlHelper.Node(XmlHelper.Node(GuiEnvironment.XmlConfig, "COMMON_PHRASES"), "CANCEL"), "TEXT", ""));
             Assert.True(GuiEnvironment.OPTIMA);

@@ -40,9 +40,10 @@ namespace CyleNia.TIProGUI
                         if (null == entry)
                             continue;
                         IEnumerable extensions = entry.Invoke(null, new[] { mainProgram }) as IEnumerable;
-                        if (null != extensions)
-                            found.AddRange(extensions.OfType<IMainInit>());
-                        GuiEnvironment.LogMessage("Extension loaded: " + type.FullName + " from " + Path.GetFileName(file));
+                        List<IMainInit> inits = null == extensions ? new List<IMainInit>() : extensions.OfType<IMainInit>().ToList();
+                        found.AddRange(inits);
+                        if (inits.Count > 0)
+                            GuiEnvironment.LogMessage("Extension loaded: " + type.FullName + " from " + Path.GetFileName(file));
                     }
                 }
                 catch (BadImageFormatException)

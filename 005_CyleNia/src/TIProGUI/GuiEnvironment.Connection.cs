@@ -49,7 +49,7 @@ namespace CyleNia.TIProGUI
             return "";
         }
 
-        public const string USE_CASE_COMMAND = "record_use_case";
+        public const string USE_CASE_COMMAND = "use_case";
 
         /// <summary>
         /// Tells the server what the user just did, for the product's usage counts. Nothing is

@@ -24,7 +24,7 @@ namespace CyleNia.TIProGUI
         public const string DEFAULT_LAYOUT_FILE = "DEFAULT_LAYOUT.LTI";
         /// <summary>Command-line switch naming the data folder: -data &lt;folder&gt;.</summary>
         public const string DATA_SWITCH = "-data";
-        public const int DEFAULT_SERVER_PORT = 7100;
+        public const int DEFAULT_SERVER_PORT = 8747;
 
         private static IConnectionMaster _connection;
         private static MainForm _mainForm;
