@@ -4,7 +4,7 @@ namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// The classic Channel Bar page. Docks look for it by type and by the Name "ChannelBarForm"
-    /// (MainDockForm keeps at most one and reuses it); the dock it sits in is told to Instance.
+    /// (MainDockForm keeps at most one and reuses it); the focused dock's page is the program's one.
     /// </summary>
     public class ChannelBarForm : Form
     {
@@ -19,12 +19,6 @@ namespace CyleNia.TIProGUI
 
         /// <summary>Whether the page sits in a dock rather than floating.</summary>
         public bool Docked { get; set; }
-
-        /// <summary>The page the program shows, the one in the focused dock when there is one.</summary>
-        public static ChannelBarForm Instance
-        {
-            get { return null == _instance || _instance.IsDisposed ? null : _instance; }
-        }
 
         public static void SetInstance(ChannelBarForm channelBarForm)
         {
