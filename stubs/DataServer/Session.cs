@@ -12,7 +12,7 @@ using System.Xml;
 
 namespace DataServerStandIn
 {
-    public class Session
+    public partial class Session
     {
         private class AlertWindow
         {
@@ -261,7 +261,7 @@ namespace DataServerStandIn
                     else
                         root.SetAttribute("CODE", _server.Store.SaveLayout(UserName, request));
                     break;
-                case "use_case":
+                case "record_use_case":
                     _server.Store.LogUseCase(UserName, request.Fields);
                     break;
                 case "ai_feed_command":
@@ -280,6 +280,65 @@ namespace DataServerStandIn
                             return;
                     }
                     break;
+                case "download":
+                    Reply(request.Id, Icons.Get(request.Get("location"), request.Get("file")));
+                    return;
+                case "symbol_count_request":
+                    SymbolCount(request, root);
+                    break;
+                case "notification_command":
+                    Notifications(request, root);
+                    break;
+                case "indices_command":
+                    if (Indices(request))
+                        return;
+                    break;
+                case "heart_command":
+                    Heart(request, root);
+                    break;
+                case "alerts_service_command":
+                    Reply(request.Id, Encoding.UTF8.GetBytes(SupportResistance(request.Get("symbol"))));
+                    return;
+                case "haltresume":
+                case "haltresume_command":
+                    // Trading halts: nothing halts in the stand-in's market, so the listener hears
+                    // nothing until it is cancelled.
+                    if (request.Get("subcommand") == "haltresume_add_listener")
+                        return;
+                    break;
+                case "oddsmaker_listen":
+                    _oddsMakerStreamId = request.Id;
+                    return;
+                case "oddsmaker_new_request":
+                    OddsMakerRefused(request);
+                    break;
+                case "oddsmaker_cancel_request":
+                    break;
+                case "limit_alert_command":
+                    if (LimitAlertCommand(request, root))
+                        return;
+                    break;
+                case "market_explorer":
+                    // Market Explorer is a subscription the stand-in's accounts do not have: no
+                    // windows, and a subscription is told it is unauthorized.
+                    if (request.Get("subcommand") == "me_get_windows")
+                    {
+                        root.SetAttribute("type", "windows");
+                        root.SetAttribute("cnt", "0");
+                    }
+                    else if (request.Get("subcommand") == "me_subscribe_window")
+                    {
+                        root.SetAttribute("type", "unauthorized");
+                        root.SetAttribute("error_msg", "Market Explorer is not included in this account.");
+                        root.SetAttribute("url", "");
+                    }
+                    break;
+                case "quadaro_command":
+                    QuadaRoCommand(request);
+                    return;
+                case "candles_command":
+                    Candles(request);
+                    return;
                 case "traditional_alerts_command":
                     if (request.Get("subcommand") == "subscribe")
                     {
@@ -311,6 +370,14 @@ namespace DataServerStandIn
                     _topListStreamId = -1;
                 foreach (string window in _topWindows.Where(pair => pair.Value.ReplyId == id).Select(pair => pair.Key).ToList())
                     _topWindows.Remove(window);
+                if (_indicesId == id)
+                    _indicesId = -1;
+                if (_limitAlertsId == id)
+                    _limitAlertsId = -1;
+                if (_oddsMakerStreamId == id)
+                    _oddsMakerStreamId = -1;
+                if (_quadaRoStreamId == id)
+                    _quadaRoStreamId = -1;
             }
         }
 
@@ -654,6 +721,7 @@ namespace DataServerStandIn
             PollAlerts(false);
             if (_ticks % 2 == 0)
             {
+                SendIndices();
                 List<KeyValuePair<string, TopWindow>> windows;
                 lock (_mutex)
                     windows = _topWindows.ToList();
