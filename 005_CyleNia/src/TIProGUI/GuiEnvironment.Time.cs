@@ -6,16 +6,19 @@ namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// The market clock: US equities trade on New York time, 9:30 to 16:00, with a pre-market
-    /// from 4:00 and a post-market until 20:00. Weekends and the exchange holidays are closed,
-    /// and three days a year close early at 13:00.
+    /// from 4:00 and a post-market until 20:00 (the hours MarketHoursSettingsModel holds).
+    /// Weekends and the exchange holidays are closed, and three days a year close early at 13:00.
     /// </summary>
     public static partial class GuiEnvironment
     {
-        public static readonly TimeSpan MarketOpenTime = new TimeSpan(9, 30, 0);
-        public static readonly TimeSpan MarketCloseTime = new TimeSpan(16, 0, 0);
-        public static readonly TimeSpan HalfDayCloseTime = new TimeSpan(13, 0, 0);
-        public static readonly TimeSpan PreMarketStartTime = new TimeSpan(4, 0, 0);
-        public static readonly TimeSpan PostMarketEndTime = new TimeSpan(20, 0, 0);
+        // The session's bounds in market time, from MarketHoursSettingsModel (the market-data
+        // service's market hours, 9:30 to 16:00 with 330 minutes before and 240 after until it
+        // answers).
+        public static TimeSpan MarketOpenTime { get { return TimeSpan.FromMinutes(MarketHoursSettingsModel.MINUTES_UNTIL_MARKET_OPEN); } }
+        public static TimeSpan MarketCloseTime { get { return MarketOpenTime + TimeSpan.FromMinutes(MarketHoursSettingsModel.MARKET_OPEN_MINUTES_FULL_DAY); } }
+        public static TimeSpan HalfDayCloseTime { get { return MarketOpenTime + TimeSpan.FromMinutes(MarketHoursSettingsModel.MARKET_OPEN_MINUTES_HALF_DAY); } }
+        public static TimeSpan PreMarketStartTime { get { return MarketOpenTime - TimeSpan.FromMinutes(MarketHoursSettingsModel.PRE_MARKET_MINUTES); } }
+        public static TimeSpan PostMarketEndTime { get { return MarketCloseTime + TimeSpan.FromMinutes(MarketHoursSettingsModel.POST_MARKET_MINUTES); } }
 
         private static TimeZoneInfo _marketTimeZone;
 

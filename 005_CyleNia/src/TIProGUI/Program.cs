@@ -41,6 +41,7 @@ namespace CyleNia.TIProGUI
             GuiEnvironment.LoadSettings(programDirectory, dataDirectory);
             TILogger.DataFolder = dataDirectory;
             TILogger.Information("Starting " + GuiEnvironment.GetProgramVersionId() + ", data folder " + dataDirectory, "Program.Main");
+            ReadMarketHours();
 
             using (ConnectionMaster connection = Connect())
             {
@@ -71,6 +72,25 @@ namespace CyleNia.TIProGUI
                 if (string.Equals(args[i], DATA_SWITCH, StringComparison.OrdinalIgnoreCase))
                     return Path.GetFullPath(args[i + 1]);
             return null;
+        }
+
+        /// <summary>
+        /// The market's hours from the market-data service, when the settings name one
+        /// (MARKET_DATA/SERVICE_ENDPOINT); otherwise, or when it does not answer, the usual US
+        /// hours stay.
+        /// </summary>
+        private static void ReadMarketHours()
+        {
+            if (XmlHelper.Text(XmlHelper.Node(XmlHelper.Node(GuiEnvironment.GlobalSettings, "MARKET_DATA"), "SERVICE_ENDPOINT"), "") == "")
+                return;
+            try
+            {
+                MarketHoursSettingsModel.Initialize();
+            }
+            catch (Exception e)
+            {
+                TILogger.Warning("The market hours could not be read: " + e.Message, "Program.ReadMarketHours");
+            }
         }
 
         /// <summary>
