@@ -5,7 +5,7 @@
 // data file, whose prices it moves once a second. It grants no paid feature.
 //
 // Usage: DataServer.exe [--port N] [--data market.xml] [--state folder] [--seed N]
-// The port comes from --port, else the appSetting "Port" in DataServer.exe.config, else 7100
+// The port comes from --port, else the appSetting "Port" in DataServer.exe.config, else 8747
 // (the client's default, SERVER@PORT in its AppConfig.xml).
 using System;
 using System.Collections.Generic;
@@ -159,7 +159,7 @@ namespace DataServerStandIn
         public static int Main(string[] args)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            int port = 7100;
+            int port = 8747;
             string setting = ConfigurationManager.AppSettings["Port"];
             if (!string.IsNullOrEmpty(setting))
                 port = int.Parse(setting);
