@@ -1,0 +1,22 @@
+using System.Drawing;
+
+namespace BrokerInterfaceQuadaRo.Properties
+{
+    /// <summary>
+    /// The plug-in's images. The first commit has none of the pictures, so each is a blank
+    /// placeholder of the toolbar size.
+    /// </summary>
+    internal static class Resource
+    {
+        internal static Bitmap settings { get { return blank(); } }
+        internal static Bitmap quadaro { get { return blank(); } }
+        internal static Bitmap quadaro_paper { get { return blank(); } }
+        internal static Bitmap connected { get { return blank(); } }
+        internal static Bitmap disconnected { get { return blank(); } }
+
+        private static Bitmap blank()
+        {
+            return new Bitmap(16, 16);
+        }
+    }
+}
