@@ -231,6 +231,11 @@ namespace BrokerServer
                 orderEvent(environment, "NEW", order, null);
                 order.Status = "OPEN";
                 orderEvent(environment, "OPEN", order, null);
+            }
+            // Fills are tried once the whole request is in, so an entry's exits are there to be
+            // released when it fills.
+            foreach (var order in placed.Where(o => o.Status == "OPEN"))
+            {
                 tryFill(environment, order);
             }
             return json(placed.Select(orderJson));
