@@ -47,7 +47,7 @@ namespace CyleNia.MiscSupport
         /// A UTC time in CurrentTimeZone. The Kind of the argument is ignored: it is always read
         /// as UTC.
         /// </summary>
-        public static DateTime FromUtc(DateTime utc)
+        public static DateTime FromUtc(this DateTime utc)
         {
             DateTime result = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), CurrentTimeZone);
             return DateTime.SpecifyKind(result, DateTimeKind.Unspecified);
@@ -56,7 +56,7 @@ namespace CyleNia.MiscSupport
         /// <summary>
         /// A CurrentTimeZone time in UTC. A time already marked UTC is returned as it is.
         /// </summary>
-        public static DateTime ToUtc(DateTime time)
+        public static DateTime ToUtc(this DateTime time)
         {
             if (time.Kind == DateTimeKind.Utc)
                 return time;
@@ -66,6 +66,22 @@ namespace CyleNia.MiscSupport
             if (CurrentTimeZone.IsInvalidTime(unspecified))
                 unspecified = unspecified.AddHours(-1);
             return TimeZoneInfo.ConvertTimeToUtc(unspecified, CurrentTimeZone);
+        }
+
+        /// <summary>
+        /// FromUtc for an optional time; null stays null.
+        /// </summary>
+        public static DateTime? FromUtc(this DateTime? utc)
+        {
+            return utc.HasValue ? FromUtc(utc.Value) : (DateTime?)null;
+        }
+
+        /// <summary>
+        /// ToUtc for an optional time; null stays null.
+        /// </summary>
+        public static DateTime? ToUtc(this DateTime? time)
+        {
+            return time.HasValue ? ToUtc(time.Value) : (DateTime?)null;
         }
 
         /// <summary>
