@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 
 using Newtonsoft.Json;
 
+using CyleNia.MiscSupport;
 using DalneVia.Models;
 
 namespace DalneVia.Clients.Brokerage

@@ -1,20 +1,9 @@
 using System;
 
+using CyleNia.MiscSupport;
+
 namespace BrokerInterfaceMibeVio.Api.Models
 {
-    /// <summary>
-    /// How a locally held order is fired or kept: MARKET at GoodAtDateTime, FLAG when a quote
-    /// crosses its stop or limit price, GTD cancelled at GoodUntilDateTime, OCA for a broker order
-    /// whose group is known only here.
-    /// </summary>
-    public enum LocalOrderType
-    {
-        MARKET,
-        GTD,
-        FLAG,
-        OCA
-    }
-
     /// <summary>
     /// The plug-in's own view of one order, broker-side or held locally. It is what the manager
     /// and the api exchange, and local orders are saved as a JSON list of it in the settings.
