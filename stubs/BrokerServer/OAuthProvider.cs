@@ -99,8 +99,8 @@ namespace BrokerServer
         }
 
         /// <summary>
-        /// Trades a request token with the right verifier for an access token; the request token
-        /// is used up either way.
+        /// Trades a request token with the right verifier for an access token, which uses the
+        /// request token up. A wrong code is refused and the user may try again.
         /// </summary>
         public string IssueAccessToken(string requestToken, string verifier, out string secret)
         {
@@ -112,11 +112,11 @@ namespace BrokerServer
                 {
                     return null;
                 }
-                _tokens.Remove(requestToken);
                 if (token.Verifier == null || !string.Equals(token.Verifier, verifier, StringComparison.OrdinalIgnoreCase))
                 {
                     return null;
                 }
+                _tokens.Remove(requestToken);
                 var key = newId(24);
                 secret = newId(24);
                 _tokens[key] = new Token { Secret = secret, Access = true };
