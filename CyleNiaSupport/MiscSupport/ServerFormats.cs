@@ -69,6 +69,7 @@ namespace CyleNia.MiscSupport
         }
 
         /// <summary>
+<<<<<<< HEAD
         /// FromUtc for an optional time; null stays null.
         /// </summary>
         public static DateTime? FromUtc(this DateTime? utc)
@@ -82,6 +83,15 @@ namespace CyleNia.MiscSupport
         public static DateTime? ToUtc(this DateTime? time)
         {
             return time.HasValue ? ToUtc(time.Value) : (DateTime?)null;
+=======
+        /// As above; null stays null.
+        /// </summary>
+        public static DateTime? ToUtc(DateTime? time)
+        {
+            if (!time.HasValue)
+                return null;
+            return ToUtc(time.Value);
+>>>>>>> foundations
         }
 
         /// <summary>
@@ -93,12 +103,12 @@ namespace CyleNia.MiscSupport
         }
 
         /// <summary>
-        /// The time_t for a CurrentTimeZone time; null stays null.
+        /// The time_t for a CurrentTimeZone time; null gives 0, the server's "no time".
         /// </summary>
-        public static long? ToTimeT(this DateTime? time)
+        public static long ToTimeT(this DateTime? time)
         {
             if (!time.HasValue)
-                return null;
+                return 0;
             return ToTimeT(time.Value);
         }
 
