@@ -54,6 +54,14 @@ namespace CyleNia.MiscSupport
         }
 
         /// <summary>
+        /// As FromUtc; null stays null.
+        /// </summary>
+        public static DateTime? FromUtc(this DateTime? utc)
+        {
+            return utc.HasValue ? FromUtc(utc.Value) : (DateTime?)null;
+        }
+
+        /// <summary>
         /// A CurrentTimeZone time in UTC. A time already marked UTC is returned as it is.
         /// </summary>
         public static DateTime ToUtc(this DateTime time)
@@ -69,29 +77,13 @@ namespace CyleNia.MiscSupport
         }
 
         /// <summary>
-<<<<<<< HEAD
-        /// FromUtc for an optional time; null stays null.
-        /// </summary>
-        public static DateTime? FromUtc(this DateTime? utc)
-        {
-            return utc.HasValue ? FromUtc(utc.Value) : (DateTime?)null;
-        }
-
-        /// <summary>
-        /// ToUtc for an optional time; null stays null.
-        /// </summary>
-        public static DateTime? ToUtc(this DateTime? time)
-        {
-            return time.HasValue ? ToUtc(time.Value) : (DateTime?)null;
-=======
         /// As above; null stays null.
         /// </summary>
-        public static DateTime? ToUtc(DateTime? time)
+        public static DateTime? ToUtc(this DateTime? time)
         {
             if (!time.HasValue)
                 return null;
             return ToUtc(time.Value);
->>>>>>> foundations
         }
 
         /// <summary>
