@@ -16,6 +16,7 @@ using DalneVia.Clients.MarketData;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
 using CyleNia.XML;
+using Settings = BrokerInterfaceMibeVio.Properties.Settings;
 
 namespace BrokerInterfaceMibeVio
 {

@@ -166,9 +166,9 @@ namespace BrokerInterfaceMibeVio.Api
                         Product = new Model.Product { symbol = tradeQuote.Symbol },
                         Intraday = new Intraday
                         {
-                            lastTrade = tradeQuote.TradePrice,
-                            bid = tradeQuote.Bid,
-                            ask = tradeQuote.Ask
+                            lastTrade = (decimal)tradeQuote.TradePrice,
+                            bid = (decimal)tradeQuote.Bid,
+                            ask = (decimal)tradeQuote.Ask
                         }
                     });
                 }
