@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -128,11 +129,11 @@ namespace CyleNia.Tests.Brokers
                 Assert.StartsWith("L", stop.Data.OrderId);
                 Assert.Equal(LocalOrderType.FLAG, stop.Data.LocalOrderTriggerType);
 
-                api.NewTradeQuote(Quote("AAPL", 186m));
+                api.NewTradeQuote(Quote("AAPL", 186));
                 Thread.Sleep(3000);
                 Assert.Equal(before, _standIn.Server.MibeVio.Orders.Count);
 
-                api.NewTradeQuote(Quote("AAPL", 184.5m));
+                api.NewTradeQuote(Quote("AAPL", 184.5));
                 var deadline = DateTime.Now.AddSeconds(15);
                 while (_standIn.Server.MibeVio.Orders.Count == before && DateTime.Now < deadline)
                 {
@@ -149,9 +150,18 @@ namespace CyleNia.Tests.Brokers
             }
         }
 
-        private static TradeQuote Quote(string symbol, decimal price)
+        /// <summary>
+        /// A quote as the market-data client hands it on (its constructor is the client's own).
+        /// </summary>
+        private static TradeQuote Quote(string symbol, double price)
         {
-            return new TradeQuote { Symbol = symbol, TradePrice = price, Bid = price - 0.01m, Ask = price + 0.01m };
+            var dataType = typeof(TradeQuote).Assembly.GetType("DalneVia.Clients.MarketData.TradeQuoteData");
+            var data = Activator.CreateInstance(dataType, true);
+            dataType.GetProperty("Symbol").SetValue(data, symbol);
+            dataType.GetProperty("TradePrice").SetValue(data, Convert.ChangeType(price, dataType.GetProperty("TradePrice").PropertyType));
+            dataType.GetProperty("Bid").SetValue(data, Convert.ChangeType(price - 0.01, dataType.GetProperty("Bid").PropertyType));
+            dataType.GetProperty("Ask").SetValue(data, Convert.ChangeType(price + 0.01, dataType.GetProperty("Ask").PropertyType));
+            return (TradeQuote)Activator.CreateInstance(typeof(TradeQuote), BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { data }, null);
         }
     }
 }

@@ -15,6 +15,7 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using log4net;
+using TimeZoneConverter;
 
 using Newtonsoft.Json;
 
@@ -92,7 +93,7 @@ namespace BrokerInterfaceMibeVio.Api
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             // Order date ranges and "today" checks use US Eastern time through TimeZoneNow,
             // whatever the local machine's time zone is.
-            _timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");      
+            _timeZoneInfo = TZConvert.GetTimeZoneInfo("Eastern Standard Time");      
         }
 
         public bool Connect(bool isProduction, string apiKey, string apiSecret, bool isDumpLogging)

@@ -124,7 +124,9 @@ namespace BrokerInterfaceMibeVio.Api
 
         private string authorizationHeader(HttpRequestMessage request, string token, string tokenSecret, Dictionary<string, string> extra)
         {
-            var uri = request.RequestUri.IsAbsoluteUri ? request.RequestUri : new Uri(new Uri(ApiHost), request.RequestUri);
+            // Mono reads a relative address such as "/v1/accounts/list" as a file path, so any
+            // address that is not http(s) is taken as relative to ApiHost.
+            var uri = request.RequestUri.IsAbsoluteUri && !request.RequestUri.IsFile ? request.RequestUri : new Uri(ApiHost + request.RequestUri.OriginalString);
             var oauth = new SortedDictionary<string, string>(StringComparer.Ordinal)
             {
                 { "oauth_consumer_key", _consumerKey },
