@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
@@ -12,8 +13,21 @@ namespace EvvoTia
     /// A holding of one symbol in one account, as a broker manager reports it. The Robot keeps
     /// one per symbol, account and broker; a flat position has zero shares.
     /// </summary>
-    public class Position
+    public class Position : INotifyPropertyChanged
     {
+        /// <summary>
+        /// Raised by MarkChanged, so the grids bound to the Robot's positions redraw the row.
+        /// </summary>
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// Tells the grids that a value of the position changed (a new quote, a fill).
+        /// </summary>
+        public void MarkChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
         public IBroker Broker { get; set; }
         public Account Account { get; set; }
         public Instrument Instrument { get; set; }
@@ -21,7 +35,7 @@ namespace EvvoTia
         public string Symbol { get { return Instrument?.Symbol; } }
 
         /// <summary>The last trade price of the symbol; 0 while none is known.</summary>
-        public decimal Last { get { return Instrument?.Last ?? 0; } }
+        public double Last { get { return (double)(Instrument?.Last ?? 0); } }
 
         /// <summary>Negative for a short position.</summary>
         public decimal Shares { get; set; }
@@ -57,9 +71,10 @@ namespace EvvoTia
                     return _unrealizedProfit;
                 if (Shares == 0)
                     return 0;
-                if (Last <= 0)
+                decimal last = Instrument?.Last ?? 0;
+                if (last <= 0)
                     return null;
-                return (Last - AverageCost) * Shares;
+                return (last - AverageCost) * Shares;
             }
             set { _unrealizedProfit = value; }
         }
