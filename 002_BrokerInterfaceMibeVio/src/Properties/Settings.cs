@@ -49,7 +49,7 @@ namespace BrokerInterfaceMibeVio.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("")]
+        [DefaultSettingValue("[]")]
         public string localOrders
         {
             get { return (string)this["localOrders"]; }
