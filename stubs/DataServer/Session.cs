@@ -261,7 +261,7 @@ namespace DataServerStandIn
                     else
                         root.SetAttribute("CODE", _server.Store.SaveLayout(UserName, request));
                     break;
-                case "use_case":
+                case "record_use_case":
                     _server.Store.LogUseCase(UserName, request.Fields);
                     break;
                 case "ai_feed_command":
@@ -333,6 +333,9 @@ namespace DataServerStandIn
                         root.SetAttribute("url", "");
                     }
                     break;
+                case "quadaro_command":
+                    QuadaRoCommand(request);
+                    return;
                 case "candles_command":
                     Candles(request);
                     return;
@@ -376,6 +379,8 @@ namespace DataServerStandIn
                     _limitAlertsId = -1;
                 if (_oddsMakerStreamId == id)
                     _oddsMakerStreamId = -1;
+                if (_quadaRoStreamId == id)
+                    _quadaRoStreamId = -1;
             }
         }
 
