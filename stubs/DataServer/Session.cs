@@ -339,9 +339,6 @@ namespace DataServerStandIn
                 case "candles_command":
                     Candles(request);
                     return;
-                case "quadaro_command":
-                    QuadaRo(request);
-                    return;
                 case "traditional_alerts_command":
                     if (request.Get("subcommand") == "subscribe")
                     {
