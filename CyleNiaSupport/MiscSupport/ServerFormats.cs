@@ -47,16 +47,24 @@ namespace CyleNia.MiscSupport
         /// A UTC time in CurrentTimeZone. The Kind of the argument is ignored: it is always read
         /// as UTC.
         /// </summary>
-        public static DateTime FromUtc(DateTime utc)
+        public static DateTime FromUtc(this DateTime utc)
         {
             DateTime result = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), CurrentTimeZone);
             return DateTime.SpecifyKind(result, DateTimeKind.Unspecified);
         }
 
         /// <summary>
+        /// As FromUtc; null stays null.
+        /// </summary>
+        public static DateTime? FromUtc(this DateTime? utc)
+        {
+            return utc.HasValue ? FromUtc(utc.Value) : (DateTime?)null;
+        }
+
+        /// <summary>
         /// A CurrentTimeZone time in UTC. A time already marked UTC is returned as it is.
         /// </summary>
-        public static DateTime ToUtc(DateTime time)
+        public static DateTime ToUtc(this DateTime time)
         {
             if (time.Kind == DateTimeKind.Utc)
                 return time;
@@ -71,7 +79,7 @@ namespace CyleNia.MiscSupport
         /// <summary>
         /// As above; null stays null.
         /// </summary>
-        public static DateTime? ToUtc(DateTime? time)
+        public static DateTime? ToUtc(this DateTime? time)
         {
             if (!time.HasValue)
                 return null;

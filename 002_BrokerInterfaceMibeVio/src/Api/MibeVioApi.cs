@@ -15,6 +15,7 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using log4net;
+using TimeZoneConverter;
 
 using Newtonsoft.Json;
 
@@ -92,7 +93,7 @@ namespace BrokerInterfaceMibeVio.Api
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             // Order date ranges and "today" checks use US Eastern time through TimeZoneNow,
             // whatever the local machine's time zone is.
-            _timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");      
+            _timeZoneInfo = TZConvert.GetTimeZoneInfo("Eastern Standard Time");      
         }
 
         public bool Connect(bool isProduction, string apiKey, string apiSecret, bool isDumpLogging)
@@ -166,9 +167,9 @@ namespace BrokerInterfaceMibeVio.Api
                         Product = new Model.Product { symbol = tradeQuote.Symbol },
                         Intraday = new Intraday
                         {
-                            lastTrade = tradeQuote.TradePrice,
-                            bid = tradeQuote.Bid,
-                            ask = tradeQuote.Ask
+                            lastTrade = (decimal)tradeQuote.TradePrice,
+                            bid = (decimal)tradeQuote.Bid,
+                            ask = (decimal)tradeQuote.Ask
                         }
                     });
                 }
