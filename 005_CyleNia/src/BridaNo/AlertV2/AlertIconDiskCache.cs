@@ -38,7 +38,7 @@ namespace CyleNia.TIProGUI.AlertV2
         {
             // The prefix separates kinds. For example, Add "X.svg" becomes "A-X.svg", with marker
             // "A-X.svg.none".
-            return (kind == AlertIconKind.Add ? "A-" : "F-") + name;
+            return (kind == AlertIconKind.Alert ? "A-" : "F-") + name;
         }
 
         private string PicturePath(AlertIconKind kind, string name)

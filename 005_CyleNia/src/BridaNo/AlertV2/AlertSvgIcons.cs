@@ -150,7 +150,7 @@ namespace CyleNia.TIProGUI.AlertV2
          * the drawings - and the square one, only when asked - arrive later on the UI thread. */
         public VectorIcons Get(AlertIconKind kind, string code)
         {
-            var key = (kind == AlertIconKind.Add ? "A:" : "F:") + code;
+            var key = (kind == AlertIconKind.Alert ? "A:" : "F:") + code;
             lock (_lock)
             {
                 if (_icons.TryGetValue(key, out var icons))
@@ -172,7 +172,7 @@ namespace CyleNia.TIProGUI.AlertV2
         public void WantSquare(VectorIcons icons)
         {
             // Only the Add kind has a square drawing.
-            if (icons == null || icons.Kind != AlertIconKind.Add)
+            if (icons == null || icons.Kind != AlertIconKind.Alert)
                 return;
             lock (_lock)
             {

@@ -1187,7 +1187,7 @@ namespace CyleNia.TIProGUI.CompareCountV2
                 {
                     DockChoices.Children.Add(new TextBlock
                     {
-                        Text = item.Group == DockGroup.Window
+                        Text = item.Group == DockGroup.Move
                             ? "MOVE THIS WINDOW"
                             : "COPY THIS WINDOW",
                         Style = (Style)FindResource("Mc.SectionLabel"),
