@@ -172,7 +172,6 @@ namespace CyleNia.TIProGUI.AlertV2
         private const int MaxRows = 2000;
         private bool _topList;
         private IList<ColumnInfo> _columns;
-        private bool _applyingOrder;
         private AlertSortSpec _sort;
         private AlertRowArranger _arranger;
         private long _sequence;

@@ -66,8 +66,6 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
         private System.Windows.Controls.Primitives.ToggleButton _allChip;
         private TextBlock _allCount;
         private bool _totalCounted;
-        private Action _confirmed;
-        private Action _declined;
         private PriceAlertDraft _draft;
         private bool _editorSyncing;
         private bool _touched;
@@ -126,7 +124,6 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             new List<KeyValuePair<TextBlock, PriceAlertState?>>();
         private readonly List<string> _fitHidden = new List<string>();
         private bool _likedWidths = true;
-        private AlertLineSpacing _lineSpacing = AlertLineSpacing.Normal;
         private readonly System.Windows.Threading.DispatcherTimer _quoteTimer =
             new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
         private readonly List<Button> _presetButtons = new List<Button>();
