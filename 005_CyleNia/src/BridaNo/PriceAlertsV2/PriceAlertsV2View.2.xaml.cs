@@ -85,9 +85,9 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             ViewMode = mode;
         }
 
-        private IList<Command> ViewChoices()
+        private IList<AlertRailMenu.Command> ViewChoices()
         {
-            return new List<Command>
+            return new List<AlertRailMenu.Command>
             {
                 ViewChoice(PriceAlertViewMode.Grid, "Grid", "The alerts in rows and columns", "Mc.Icon.Grid"),
                 ViewChoice(PriceAlertViewMode.Matrix, "Matrix", "A chart of the alerts closest to firing", "Pa.Icon.Matrix")
@@ -98,9 +98,9 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
         /// Each choice is checked against the current mode when the list is built. A list that is
         /// kept after ViewMode changes shows the old mark.
         /// </summary>
-        private Command ViewChoice(PriceAlertViewMode mode, string name, string description, string icon)
+        private AlertRailMenu.Command ViewChoice(PriceAlertViewMode mode, string name, string description, string icon)
         {
-            return new Command
+            return new AlertRailMenu.Command
             {
                 Name = name, Description = description,
                 Icon = (Geometry)FindResource(icon),
