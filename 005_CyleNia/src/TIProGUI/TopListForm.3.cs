@@ -17,7 +17,6 @@ using System.Media;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CyleNia.TIProSpeechManager;
-using static CyleNia.TIProGUI.UserManagementForm;
 using Newtonsoft.Json;
 using System.Web;
 using System.Xml;
