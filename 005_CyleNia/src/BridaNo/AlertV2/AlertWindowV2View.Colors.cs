@@ -124,7 +124,7 @@ namespace CyleNia.TIProGUI.AlertV2 {
             // The smallest size as the choice it is.
             _buildingTreemap = true;
             try {
-                (_treemap.Smallest == TopListV2.TreemapSmallest.Tiny ? treemapOff
+                (_treemap.Smallest == TopListV2.TreemapSmallest.Off ? treemapOff
                     : _treemap.Smallest == TopListV2.TreemapSmallest.Small ? treemapSmall
                     : _treemap.Smallest == TopListV2.TreemapSmallest.Large ? treemapLarge : treemapMedium).IsChecked = true;
             } finally { _buildingTreemap = false; }

@@ -313,7 +313,7 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
 
             MsLinkContents read = MsLink.Parse(text);
 
-            if (read.Kind == MsLinkKind.None)
+            if (read.Kind == MsLinkKind.Empty)
             {
                 ShowProblem(linkProblem, "Paste a link or a configuration first.");
                 return;

@@ -219,7 +219,7 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
                 {
                     Header = state + " (" + counts[state] + ")",
                     IsCheckable = true, IsChecked = _matrixStates.Contains(state), Style = style, StaysOpenOnClick = true,
-                    ToolTip = state == PriceAlertState.Arming ? "Alerts waiting for their price: drawn by how far each is from its level" : "Alerts that are " + state.ToString().ToLowerInvariant() + ": drawn on the line, the newest first"
+                    ToolTip = state == PriceAlertState.Working ? "Alerts waiting for their price: drawn by how far each is from its level" : "Alerts that are " + state.ToString().ToLowerInvariant() + ": drawn on the line, the newest first"
                 };
                 line.Click += delegate
                 {
