@@ -90,7 +90,7 @@ namespace CyleNia.TIProGUI
                             }
                         }
                         columnInfo.UseEmptyColor = false;
-                        var gridColumn = DataCell.DataCell.GetColumn(columnInfo, _connectionMaster, this, null, _isFrozen, null, null, _symbolPlusLayout);
+                        var gridColumn = DataCell.GetColumn(columnInfo, _connectionMaster, this, null, _isFrozen, null, null, _symbolPlusLayout);
                         gridColumn.HeaderCell.ContextMenuStrip = BuildColumnContextMenu(columnInfo);
                         gridColumn.HeaderCell.ContextMenuStrip.Opening += ContextMenuStrip_Opening;
 
@@ -191,7 +191,7 @@ namespace CyleNia.TIProGUI
                 {
                     // A throwaway column, built unfrozen, is used only to read the minimum width
                     // the symbol-plus layout needs.
-                    Column than = DataCell.DataCell.GetColumn(symbolPlusColumn.ColumnInfo, _connectionMaster, this, null, false, null, null, _symbolPlusLayout);
+                    Column than = DataCell.GetColumn(symbolPlusColumn.ColumnInfo, _connectionMaster, this, null, false, null, null, _symbolPlusLayout);
                     dataGridView1.Columns[symbolPlusColumn.Index].MinimumWidth = than.MinimumWidth;
                     // A width adjustment that was asked for sets the width to that minimum once. A
                     // layout restore takes the saved width instead; -1 means no width was saved,
