@@ -1511,8 +1511,8 @@ namespace CyleNia.TIProGUI
             // getNumberSelectedStrategies, the loading view is replaced by every collected alert
             // ordered by alert ID. If a strategy never reports done, the grid keeps the unsorted
             // loading view and the title stays on loading.
-            if (history.HistoryDisposition == HistoryDisposition.DoneNoHistory ||
-                history.HistoryDisposition == HistoryDisposition.DoneWithHistory)
+            if (history.HistoryDisposition == HistoryDisposition.Done ||
+                history.HistoryDisposition == HistoryDisposition.Done)
             {
                 Finished++;
             }
@@ -3779,7 +3779,7 @@ namespace CyleNia.TIProGUI
                         // Stops the request once it reports done, with or without data.
                         if (sender == _initialHistory && _initialHistory != null)
                         {
-                            if (_initialHistory.HistoryDisposition == HistoryDisposition.DoneWithHistory || _initialHistory.HistoryDisposition == HistoryDisposition.DoneNoHistory)
+                            if (_initialHistory.HistoryDisposition == HistoryDisposition.Done || _initialHistory.HistoryDisposition == HistoryDisposition.Done)
                             {
                                 _initialHistory.Stop();
                             }

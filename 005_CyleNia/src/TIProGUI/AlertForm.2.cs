@@ -136,7 +136,7 @@ namespace CyleNia.TIProGUI
             // The tag stores "true" in live mode and "false" in history mode.
             clearToolStripMenuItem.Tag = (null == _history).ToString().ToLower();
             // More is only enabled while the history request reports that more data is available.
-            moreToolStripMenuItem.Enabled = (null != _history) && (_history.HistoryDisposition == HistoryDisposition.MORE_AVAILABLE);
+            moreToolStripMenuItem.Enabled = (null != _history) && (_history.HistoryDisposition == HistoryDisposition.MoreAvailable);
             UpdateWindowName();
         }
 
@@ -164,10 +164,10 @@ namespace CyleNia.TIProGUI
                 }
                 switch (_history.HistoryDisposition)
                 {
-                    case HistoryDisposition.LOADING:
+                    case HistoryDisposition.Working:
                         newName += "  " + XmlHelper.PropertyForCulture(XmlHelper.Node(_phrases, "LOADING"), "TEXT", "***");
                         break;
-                    case HistoryDisposition.MORE_AVAILABLE:
+                    case HistoryDisposition.MoreAvailable:
                         newName += "  " + XmlHelper.PropertyForCulture(XmlHelper.Node(_phrases, "MORE_AVAILABLE"), "TEXT", "***");
                         break;
                     default:

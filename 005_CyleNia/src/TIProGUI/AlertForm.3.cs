@@ -220,8 +220,8 @@ namespace CyleNia.TIProGUI {
         // history thread.
         if (InvokeRequired) { BeginInvoke(new System.Windows.Forms.MethodInvoker(() => _initialHistory_HistoryStatus(sender))); return; }
         if (sender == _initialHistory) {
-          if ((_initialHistory.HistoryDisposition == HistoryDisposition.CANCELLED) ||
-            (_initialHistory.HistoryDisposition == HistoryDisposition.COMPLETED))
+          if ((_initialHistory.HistoryDisposition == HistoryDisposition.MoreAvailable) ||
+            (_initialHistory.HistoryDisposition == HistoryDisposition.Done))
             _initialHistory.Stop();
         }
       }
@@ -238,9 +238,9 @@ namespace CyleNia.TIProGUI {
 
           // Sorting runs only once the replay has finished or been cancelled. Each arriving batch
           // is not sorted, and the saved sort choices are applied then.
-          if (_sortingEnabled && _history.HistoryDisposition != HistoryDisposition.READY) {
-            if ((_history.HistoryDisposition == HistoryDisposition.CANCELLED) ||
-              (_history.HistoryDisposition == HistoryDisposition.COMPLETED)) {
+          if (_sortingEnabled && _history.HistoryDisposition != HistoryDisposition.NotSent) {
+            if ((_history.HistoryDisposition == HistoryDisposition.MoreAvailable) ||
+              (_history.HistoryDisposition == HistoryDisposition.Done)) {
               _selectedGroupType = _groupSortBy.SavedKeepingSymbolEnum;
               _selectedSortColumnInfo = _groupSortBy.SavedSortColumnInfo;
               _selectedSortType = _groupSortBy.SavedSortDirectionEnum;

@@ -146,12 +146,12 @@ namespace CyleNia.TIProGUI
                     else if (_history != null)
                     {
                         //historical column header double click sorting
-                        if (_history.HistoryDisposition != HistoryDisposition.NoData)
+                        if (_history.HistoryDisposition != HistoryDisposition.NotSent)
                         {
                             // Historical data is sorted only when some or all of it has arrived.
-                            // NoData and any other state are ignored.
-                            if (_history.HistoryDisposition == HistoryDisposition.CompleteData ||
-                                _history.HistoryDisposition == HistoryDisposition.PartialData)
+                            // NotSent and any other state are ignored.
+                            if (_history.HistoryDisposition == HistoryDisposition.Done ||
+                                _history.HistoryDisposition == HistoryDisposition.MoreAvailable)
                             {
                                 ignoreCellDoubleClickSortRequest = true;
                                 _selectedSortColumnInfo = column.ColumnInfo;
@@ -198,10 +198,10 @@ namespace CyleNia.TIProGUI
                     else if (_history != null)
                     {
                         HistoryDisposition alertHistoryDisposition = _history.HistoryDisposition;
-                        if (alertHistoryDisposition != HistoryDisposition.NoData)
+                        if (alertHistoryDisposition != HistoryDisposition.NotSent)
                         {
-                            if (alertHistoryDisposition == HistoryDisposition.CompleteData ||
-                                alertHistoryDisposition == HistoryDisposition.PartialData)
+                            if (alertHistoryDisposition == HistoryDisposition.Done ||
+                                alertHistoryDisposition == HistoryDisposition.MoreAvailable)
                             {
 
                                 _selectedSortColumnInfo = column.ColumnInfo;

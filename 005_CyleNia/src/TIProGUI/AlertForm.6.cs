@@ -135,16 +135,16 @@ namespace CyleNia.TIProGUI
                     }
                     else
                     {
-                        // BusyTryAgain, and any disposition not listed, leaves the previous group
+                        // Working (the server is busy), and any disposition not listed, leaves the previous group
                         // and sort fields in place. The dialog's choice is then dropped for this
                         // history request.
                         switch (_history.HistoryDisposition)
                         {
-                            case HistoryDisposition.BusyTryAgain:
+                            case HistoryDisposition.Working:
                                 // Ignore it. The server is busy right now.
                                 break;
-                            case HistoryDisposition.TooBig:
-                            case HistoryDisposition.EmptyNoUpdates:
+                            case HistoryDisposition.MoreAvailable:
+                            case HistoryDisposition.Done:
                                 // We can't do anything about it.  This is just an update.
                                 this._selectedGroupType = _groupSortBy.SavedKeepingSymbolEnum;
                                 // New Sort

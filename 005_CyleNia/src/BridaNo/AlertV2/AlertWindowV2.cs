@@ -381,7 +381,7 @@ namespace CyleNia.TIProGUI.AlertV2
         {
             if (InvokeRequired) { BeginInvoke((MethodInvoker)(() => OnInitialHistoryStatus(source))); return; }
             if (!ReferenceEquals(source, _initialHistory)) return;
-            if (source.HistoryDisposition == HistoryDisposition.Done || source.HistoryDisposition == HistoryDisposition.Partial)
+            if (source.HistoryDisposition == HistoryDisposition.Done || source.HistoryDisposition == HistoryDisposition.MoreAvailable)
             {
                 LogInitialHistory($"answered {_initialRows} rows, {source.HistoryDisposition}");
                 StopInitialHistory();
@@ -807,11 +807,11 @@ namespace CyleNia.TIProGUI.AlertV2
             // While waiting with nothing loaded yet, the status reads "Loading…". Otherwise it
             // shows a count, for example "1 alert" or "37 alerts · older alerts available" when
             // the answer is Partial.
-            var text = status == HistoryDisposition.Waiting && count == 0
+            var text = status == HistoryDisposition.Working && count == 0
                 ? "Loading…"
                 : count + (count == 1 ? " alert" : " alerts")
-                    + (status == HistoryDisposition.Partial ? " · older alerts available" : "");
-            _view.SetHistoryState(_range.Label, text, status == HistoryDisposition.Partial);
+                    + (status == HistoryDisposition.MoreAvailable ? " · older alerts available" : "");
+            _view.SetHistoryState(_range.Label, text, status == HistoryDisposition.MoreAvailable);
         }
 
         private void OnAction(string action)

@@ -195,12 +195,12 @@ namespace CyleNia.TIProGUI.CompareCountV2
 		{
 			if (pending.Cancelled || pending.Finished)
 				return;
-			if (disposition == HistoryDisposition.Finished)
+			if (disposition == HistoryDisposition.Done)
 			{
 				Finish(pending, true, null);
 				return;
 			}
-			if (disposition == HistoryDisposition.NotFinished)
+			if (disposition == HistoryDisposition.MoreAvailable)
 			{
 				// The limit is checked only between pages, so the total can go past MaxRows by up
 				// to one page.
@@ -209,7 +209,7 @@ namespace CyleNia.TIProGUI.CompareCountV2
 					Finish(pending, false, null);
 					return;
 				}
-				// Each NotFinished asks for the next page, so paging continues while data keeps
+				// Each MoreAvailable asks for the next page, so paging continues while data keeps
 				// coming.
 				if (pending.History.CanStart())
 					pending.History.Start();

@@ -140,8 +140,8 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
         {
             if (!ReferenceEquals(source, _initial)) return;
             // Either status ends the pull; any other status leaves it running.
-            if (source.HistoryDisposition == HistoryDisposition.HELPFUL_FUTURE_STATUS ||
-                source.HistoryDisposition == HistoryDisposition.DONE)
+            if (source.HistoryDisposition == HistoryDisposition.MoreAvailable ||
+                source.HistoryDisposition == HistoryDisposition.Done)
             {
                 // The pull is finished; if it found nothing, step the ladder further back.
                 _initial = null;

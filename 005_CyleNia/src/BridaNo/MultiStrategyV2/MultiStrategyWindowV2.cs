@@ -1472,11 +1472,11 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
                 }
                 // The server's name for the strategy, when it sends one.
                 if (!string.IsNullOrWhiteSpace(source.WindowName)) strategy.ServerName = source.WindowName;
-                if (source.HistoryDisposition == HistoryDisposition.Finished)
+                if (source.HistoryDisposition == HistoryDisposition.Done)
                 {
                     _historyFinished.Add(source);
                 }
-                else if (source.HistoryDisposition == HistoryDisposition.Stopped)
+                else if (source.HistoryDisposition == HistoryDisposition.MoreAvailable)
                 {
                     _historyFinished.Add(source);
                     _historyMoreAvailable = true;
@@ -1535,7 +1535,7 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
         {
             if (_range == null) return;
             List<History> more = _histories.Values
-                .Where(h => h.HistoryDisposition == HistoryDisposition.Stopped && h.CanStart()).ToList();
+                .Where(h => h.HistoryDisposition == HistoryDisposition.MoreAvailable && h.CanStart()).ToList();
             if (more.Count == 0) return;
             _historyRows.Clear();
             _historyFinished.Clear();
