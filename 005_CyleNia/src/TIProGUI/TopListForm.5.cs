@@ -170,6 +170,24 @@ namespace CyleNia.TIProGUI
             });
         }
 
+        private void useHistoricalDateToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            // The answer is read when the dialog closes (timeFrame_FormClosing).
+            TopListHistoricalTimeFrame timeFrame = new TopListHistoricalTimeFrame(_lastHistoricalTime);
+            timeFrame.FormClosing += timeFrame_FormClosing;
+            timeFrame.ShowDialog(this);
+            timeFrame.Dispose();
+        }
+
+        private void setRecordCountToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            // The answer is read when the dialog closes (historyRecords_FormClosing).
+            TopListHistoryRecords form = new TopListHistoryRecords(_recordCount);
+            form.FormClosing += historyRecords_FormClosing;
+            form.ShowDialog(this);
+            form.Dispose();
+        }
+
         void ICanRefreshNow.RefreshNow()
         {
             ReRequestData();
