@@ -170,6 +170,31 @@ namespace CyleNia.TIProGUI
             });
         }
 
+        private void liveAlwaysToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            ChooseLive(true);
+        }
+
+        private void liveDuringMarketHoursToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            ChooseLive(false);
+        }
+
+        /// <summary>
+        /// Back to the live list, around the clock or during market hours only; the three
+        /// time-frame items stay mutually exclusive.
+        /// </summary>
+        private void ChooseLive(bool always)
+        {
+            liveAlwaysToolStripMenuItem.Checked = always;
+            liveDuringMarketHoursToolStripMenuItem.Checked = !always;
+            useHistoricalDateToolStripMenuItem.Checked = false;
+            _selectedLiveAlways = always;
+            _lastHistoricalTime = null;
+            _historyErrorOnDemo = false;
+            ReRequestData();
+        }
+
         private void useHistoricalDateToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // The answer is read when the dialog closes (timeFrame_FormClosing).
