@@ -76,7 +76,7 @@ namespace CyleNia.TIProGUI.ModernTheme
         /// Sets the application's palette and accent and keeps them for the next run. A null
         /// palette keeps the current one, a null accent keeps the current accent.
         /// </summary>
-        public static void Set(ModernPalette palette, Color? accent)
+        public static void Set(ModernPalette palette, Color? accent = null)
         {
             if (!Change(palette, accent))
                 return;

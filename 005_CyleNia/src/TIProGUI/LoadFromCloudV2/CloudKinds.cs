@@ -1,0 +1,29 @@
+namespace CyleNia.TIProGUI.LoadFromCloudV2
+{
+    /// <summary>Where the cloud list is in its loading.</summary>
+    public enum CloudPhase
+    {
+        Unloaded,
+        Loading,
+        Ready,
+        Working,
+        Failed
+    }
+
+    /// <summary>The columns of the cloud list, in the order they show.</summary>
+    public enum CloudColumn
+    {
+        Title,
+        Type,
+        Windows,
+        Created
+    }
+
+    /// <summary>What a pasted text turned out to be.</summary>
+    public enum ImportKind
+    {
+        Nothing,
+        CloudLink,
+        CollaborateLink
+    }
+}

@@ -1,0 +1,21 @@
+namespace CyleNia.TIProGUI.ModernCollaborate
+{
+    /// <summary>The tab the Collaborate card opens on; Auto picks one from the clipboard.</summary>
+    public enum CollaborateTab
+    {
+        Auto,
+        Share,
+        Import,
+        Cloud
+    }
+
+    /// <summary>What kind of window a collaborate link configures.</summary>
+    public enum CollaborateTarget
+    {
+        Unreadable,
+        Unrecognized,
+        Alert,
+        TopList,
+        MultiStrategy
+    }
+}
