@@ -66,4 +66,17 @@ namespace CyleNia.TIProGUI.FirstRunV2
         AssistantInput,
         AskBox
     }
+
+    /// <summary>What moves a coach stop on.</summary>
+    public enum CoachGate
+    {
+        /// <summary>Nothing; the stop only shows.</summary>
+        None,
+        /// <summary>The user presses the thing pointed at.</summary>
+        Press,
+        /// <summary>The user clicks the stop's own button, offered after a wait.</summary>
+        Click,
+        /// <summary>The tour moves on by itself.</summary>
+        Automatic
+    }
 }
