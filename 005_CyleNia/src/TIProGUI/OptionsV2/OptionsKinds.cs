@@ -21,6 +21,7 @@ namespace CyleNia.TIProGUI.OptionsV2
     public enum BrokerageTab
     {
         Orders,
+        QuickButtons,
         Connect,
         Calculations
     }
