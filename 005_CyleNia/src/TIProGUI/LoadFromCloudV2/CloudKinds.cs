@@ -26,4 +26,23 @@ namespace CyleNia.TIProGUI.LoadFromCloudV2
         CloudLink,
         CollaborateLink
     }
+
+    /// <summary>What kind of window a collaborate link configures.</summary>
+    public enum CollaborateTarget
+    {
+        Unreadable,
+        Unrecognized,
+        Alert,
+        TopList,
+        MultiStrategy
+    }
+
+    /// <summary>What the detail pane shows: nothing chosen, an import, several items or one.</summary>
+    public enum CloudDetail
+    {
+        Nothing,
+        Import,
+        Many,
+        One
+    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using CyleNia.TIProGUI.ModernCollaborate;
 
 namespace CyleNia.TIProGUI.LoadFromCloudV2
 {

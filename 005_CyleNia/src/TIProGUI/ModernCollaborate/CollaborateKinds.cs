@@ -8,14 +8,4 @@ namespace CyleNia.TIProGUI.ModernCollaborate
         Import,
         Cloud
     }
-
-    /// <summary>What kind of window a collaborate link configures.</summary>
-    public enum CollaborateTarget
-    {
-        Unreadable,
-        Unrecognized,
-        Alert,
-        TopList,
-        MultiStrategy
-    }
 }
