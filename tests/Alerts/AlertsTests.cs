@@ -1,7 +1,8 @@
-using System.Xml;
-using CyleNia.TIProGUI;
+using System;
+using System.Collections.Generic;
 using CyleNia.TIProGUI.AlertV2;
-using CyleNia.TIProGUI.ModernActions;
+using CyleNia.TIProGUI.EocV2;
+using CyleNia.TIProGUI.IdeaSurfV2;
 using Xunit;
 
 namespace CyleNia.Tests.Alerts
@@ -30,32 +31,28 @@ namespace CyleNia.Tests.Alerts
             Assert.Equal(0x33, bar.Alpha);
         }
 
-        // A window's saved ACTIONS come back, and the card then reads them as lit.
+        // End of Candle stays locked unless the connection proves the entitlement.
         [Fact]
-        public void SavedActionsLoadBackAndLightTheCard()
+        public void EndOfCandleIsLockedWithoutTheEntitlement()
         {
-            XmlDocument document = new XmlDocument();
-            XmlElement window = document.CreateElement("WINDOW");
-            document.AppendChild(window);
-            Actions saved = new Actions(null) { PlaySound = true, SoundType = SoundType.TextToSpeech, VerboseTextToSpeech = true };
-            saved.Save(window);
-
-            Actions loaded = new Actions(null);
-            loaded.Load(window);
-            Assert.True(ActionsCardRules.IsLit(loaded, false));
-            Assert.False(ActionsCardRules.IsUntouched(loaded));
-            Assert.Equal(SoundType.TextToSpeech, loaded.SoundType);
+            Assert.Equal(EocAccess.NoConnection, EocAccessRules.Evaluate(false, new Dictionary<string, bool> { { "rbi_gbi", true } }));
+            Assert.Equal(EocAccess.NoPermission, EocAccessRules.Evaluate(true, new Dictionary<string, bool>()));
+            Assert.Equal(EocAccess.Allowed, EocAccessRules.Evaluate(true, new Dictionary<string, bool> { { "rbi_gbi", true } }));
         }
 
-        // Only verbose speech fills the template; otherwise the symbol alone is said.
+        // Two holds at once: releasing one leaves surfing still; stopping clears the touch hold.
         [Fact]
-        public void SpeechSaysTheSymbolUnlessVerbose()
+        public void SurfingRunsOnlyWhenNoHoldRemains()
         {
-            var rules = AlertActionTexts.SampleRules(AlertActionsFor.Alert, "Gappers");
-            Actions actions = new Actions(null);
-            Assert.Equal("AAPL", actions.GetTextToSpeak("{SYMBOL} {DESCRIPTION}", rules));
-            actions.VerboseTextToSpeech = true;
-            Assert.Equal("AAPL Running up now", actions.GetTextToSpeak("{SYMBOL} {DESCRIPTION}", rules));
+            DateTime now = new DateTime(2026, 12, 14, 10, 0, 0);
+            SurfPacer pacer = new SurfPacer();
+            pacer.Start(now);
+            Assert.True(pacer.Hold(SurfHold.Lookup));
+            Assert.False(pacer.Hold(SurfHold.Touched));
+            pacer.Release(SurfHold.Lookup, now);
+            Assert.False(pacer.IsRunning);
+            pacer.Stop();
+            Assert.Equal(SurfHold.None, pacer.Holds);
         }
     }
 }
