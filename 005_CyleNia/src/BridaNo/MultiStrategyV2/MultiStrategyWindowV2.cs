@@ -409,7 +409,7 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
             _strategies.Clear();
             _view.ClearRows();
             _speed.Clear();
-            _view.SetHistoryState(null, null);
+            _view.SetHistoryState(null, null, false);
             _view.SetStatus("No strategies");
             UpdateEmptyText();
         }
@@ -1379,7 +1379,7 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
         {
             StopHistory();
             _range = null;
-            _view.SetHistoryState(null, null);
+            _view.SetHistoryState(null, null, false);
             UpdateEmptyText();
             RestartAll();
         }
@@ -1401,10 +1401,10 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
             List<MsStrategy> enabled = _strategies.Where(s => s.Enabled).ToList();
             if (enabled.Count == 0)
             {
-                _view.SetHistoryState(range.Label, "Every strategy is off");
+                _view.SetHistoryState(range.Label, "Every strategy is off", false);
                 return;
             }
-            _view.SetHistoryState(range.Label, "Loading…");
+            _view.SetHistoryState(range.Label, "Loading…", false);
             int share = MsStatusText.HistoryShare(enabled.Count);
             // Started only once every read exists, so a status that lands
             // before the last one is made sees the right count of them.
@@ -1542,7 +1542,7 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
             foreach (History history in _histories.Values.Where(h => !more.Contains(h))) _historyFinished.Add(history);
             _historyMoreAvailable = false;
             _view.ClearRows();
-            _view.SetHistoryState(_range.Label, "Loading…");
+            _view.SetHistoryState(_range.Label, "Loading…", false);
             foreach (History history in more) history.Start();
         }
 
