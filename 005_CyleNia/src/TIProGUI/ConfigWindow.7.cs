@@ -36,7 +36,6 @@ namespace CyleNia.TIProGUI
         public enum MultiSelectStatus { All, None, Some };
 
         static List<object> _visibleAlertsAndFilters = new List<object>();
-        private delegate void DoUpdate();
 
         private static List<object> _alertTempList = new List<object>();
         private static List<object> _filterTempList = new List<object>();
