@@ -4,6 +4,7 @@ using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.XML;
+using Factory = CyleNia.ZenbeLio.DataNode.Factory;
 
 namespace CyleNia.TIProGUI {
     /// <summary>
