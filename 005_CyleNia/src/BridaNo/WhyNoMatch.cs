@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio.Configuration;
+using CyleNia.ZenbeLio;
 using System.Drawing;
 
 namespace CyleNia.TIProGUI
