@@ -387,7 +387,7 @@ namespace CyleNia.TIProGUI {
         btnColumnShowAll.Visible = false;
       }
       // The advanced check box shows the opposite of the small window setting.
-      chkUseAdvancedConfig.Checked = !SmallConfigWindow;
+      chkUseAdvancedConfig.Checked = !GuiEnvironment.SmallConfigWindow;
 
       // Widths of the All, Only and Exclude captions in the current font; the widest one sets the
       // width of the disposition combo box.

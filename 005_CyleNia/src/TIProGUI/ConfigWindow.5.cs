@@ -467,7 +467,7 @@ namespace CyleNia.TIProGUI
             // [A,D] [B,E] [C] give A,B,C,D,E. This inverts the round-robin fill in
             // loadColumnOrderTab, so the saved order matches what the user sees.
             List<IDisplayColumn> accumulateList = _listBoxes
-                .Select(lb => lb.Items.Cast<IDisplayColumn>().ToList()).TransposeOverhanging(g => g).SelectMany(IDisplayColumn => IDisplayColumn).ToList();
+                .Select(lb => lb.Items.Cast<IDisplayColumn>().ToList()).TransposeOverhanging().SelectMany(IDisplayColumn => IDisplayColumn).ToList();
 
             _topListStrategy.Columns = accumulateList;
         }

@@ -418,7 +418,7 @@ namespace CyleNia.TIProGUI
                 if (loaded && !_strategiesLoaded)
                 {
                     _strategiesLoaded = true;
-                    _strategy = new PrepairedStrategy();
+                    _strategy = new AlertStrategy();
                     showCurrentSettingsOnStartup();
                     PopulateCategories();
                     // Exchanges and symbol lists are merged into _strategy and their status maps
