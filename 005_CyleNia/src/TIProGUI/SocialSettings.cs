@@ -99,5 +99,10 @@ namespace CyleNia.TIProGUI
         public string oAuthRefreshTokenLoginThruGoogle { get { return Get("GOOGLE_REFRESH_TOKEN"); } set { Set("GOOGLE_REFRESH_TOKEN", value); } }
         public string oAuthIdTokenThruGoogle { get { return Get("GOOGLE_ID_TOKEN"); } set { Set("GOOGLE_ID_TOKEN", value); } }
         public string oAuthAccessTokenLoginThruFacebook { get { return Get("FACEBOOK_LOGIN_TOKEN"); } set { Set("FACEBOOK_LOGIN_TOKEN", value); } }
+
+        /// <summary>
+        /// Which sign-in was used last: "0" none, "1" Facebook, "2" Google.
+        /// </summary>
+        public string LoginApp { get { return Get("LOGIN_APP"); } set { Set("LOGIN_APP", value); } }
     }
 }

@@ -29,5 +29,13 @@ namespace CyleNia.TIProGUI
 	        // TILogger.
 	        _bufferedDebugLogger.Value.Log(nameof(SupportUploadLogger), "ERROR: " + message +  (e != null ? " | " + e.Message : "") );
         }
+
+        /// <summary>
+        /// Writes what is buffered to the support file now.
+        /// </summary>
+        public static void Flush()
+        {
+	        _bufferedDebugLogger.Value.Flush();
+        }
     }
 }
