@@ -48,7 +48,7 @@ namespace CyleNia.TIProGUI
             object typeX = input.MetaData;
             // Nodes that are already GUI nodes or constants are returned unwrapped, so they are
             // never marshalled twice.
-            if (typeX is GuiDataNode || typeX is ConstantDataNode)
+            if (typeof(GuiDataNode).Equals(typeX) || typeof(ConstantDataNode).Equals(typeX))
                 return input;
             return new FactoryWithHash(
                 delegate(object args) { return new GuiDataNode(args); },
