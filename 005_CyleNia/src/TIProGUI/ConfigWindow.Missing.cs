@@ -23,10 +23,13 @@ namespace CyleNia.TIProGUI
         #region Fields of this piece
 
         /// <summary>
-        /// What the alert and filter panels show now, so a repeated Layout does not rebuild them.
+        /// What the alert and filter panels show now, and for which strategy, so a repeated Layout
+        /// does not rebuild them.
         /// </summary>
         private List<Alert> _alertsShown = new List<Alert>();
         private List<Filter> _filtersShown = new List<Filter>();
+        private PrepairedStrategy _alertsShownFor;
+        private PrepairedStrategy _filtersShownFor;
 
         /// <summary>
         /// The check boxes of the exchanges tab.
@@ -379,9 +382,10 @@ namespace CyleNia.TIProGUI
             if (null == _configurationWindowManager)
                 return;
             List<Alert> alerts = _visibleAlertsAndFilters.OfType<Alert>().Where(a => null != a).ToList();
-            if (alerts.SequenceEqual(_alertsShown) && alertPanel.Controls.Count > 0)
+            if (alerts.SequenceEqual(_alertsShown) && alertPanel.Controls.Count > 0 && _alertsShownFor == _strategy)
                 return;
             _alertsShown = alerts;
+            _alertsShownFor = _strategy;
             _fillingControls = true;
             alertPanel.SuspendLayout();
             try
@@ -440,9 +444,10 @@ namespace CyleNia.TIProGUI
             if (null == _configurationWindowManager)
                 return;
             List<Filter> filters = _visibleAlertsAndFilters.OfType<Filter>().Where(f => null != f && isFilterValid(f)).ToList();
-            if (filters.SequenceEqual(_filtersShown) && filtersPanel.Controls.Count > 0)
+            if (filters.SequenceEqual(_filtersShown) && filtersPanel.Controls.Count > 0 && _filtersShownFor == _strategy)
                 return;
             _filtersShown = filters;
+            _filtersShownFor = _strategy;
             bool combined = _configurationType == ConfigurationType.Custom || _configurationType == ConfigurationType.Multi;
             _fillingControls = true;
             filtersPanel.SuspendLayout();
