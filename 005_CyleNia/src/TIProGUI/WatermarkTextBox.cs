@@ -1,20 +1,12 @@
-<<<<<<< HEAD
 using System.ComponentModel;
-=======
->>>>>>> refs/heads/configwin
 using System.Drawing;
 using System.Windows.Forms;
 
 namespace CyleNia.TIProGUI
 {
     /// <summary>
-<<<<<<< HEAD
     /// A text box that shows a dimmed hint (the watermark) while it is empty and does not have
     /// the focus. The hint is only painted; Text stays empty.
-=======
-    /// A TextBox that shows a hint (WatermarkText, in WatermarkColor) while it is empty and does not
-    /// have the focus. Text stays the real text, so an empty box reads as "".
->>>>>>> refs/heads/configwin
     /// </summary>
     public class WatermarkTextBox : TextBox
     {
@@ -22,7 +14,6 @@ namespace CyleNia.TIProGUI
         private string _watermarkText = "";
         private Color _watermarkColor = Color.Gray;
 
-<<<<<<< HEAD
         [DefaultValue("")]
         public string WatermarkText
         {
@@ -32,35 +23,16 @@ namespace CyleNia.TIProGUI
                 _watermarkText = value ?? "";
                 Invalidate();
             }
-=======
-        public string WatermarkText
-        {
-            get { return _watermarkText; }
-            set { _watermarkText = value ?? ""; Invalidate(); }
->>>>>>> refs/heads/configwin
         }
 
         public Color WatermarkColor
         {
             get { return _watermarkColor; }
-<<<<<<< HEAD
             set
             {
                 _watermarkColor = value;
                 Invalidate();
             }
-=======
-            set { _watermarkColor = value; Invalidate(); }
-        }
-
-        protected override void WndProc(ref Message m)
-        {
-            base.WndProc(ref m);
-            if (m.Msg == WM_PAINT && Text.Length == 0 && !Focused && _watermarkText.Length > 0)
-                using (Graphics graphics = CreateGraphics())
-                    TextRenderer.DrawText(graphics, _watermarkText, Font, ClientRectangle, _watermarkColor,
-                        TextFormatFlags.NoPrefix | (Multiline ? TextFormatFlags.WordBreak : TextFormatFlags.VerticalCenter));
->>>>>>> refs/heads/configwin
         }
 
         protected override void OnGotFocus(System.EventArgs e)
@@ -74,7 +46,6 @@ namespace CyleNia.TIProGUI
             base.OnLostFocus(e);
             Invalidate();
         }
-<<<<<<< HEAD
 
         protected override void OnTextChanged(System.EventArgs e)
         {
@@ -96,7 +67,5 @@ namespace CyleNia.TIProGUI
                 }
             }
         }
-=======
->>>>>>> refs/heads/configwin
     }
 }
