@@ -1,0 +1,34 @@
+using System;
+using System.Windows.Forms;
+using CyleNia.TIProGUI;
+
+namespace TIProPerformanceMonitorExtension
+{
+    /// <summary>
+    /// The Performance Monitor window: the process's newest sample and the list of open chart windows.
+    /// </summary>
+    public class MonitorForm : Form
+    {
+        public static readonly WindowIconCache WindowIconCache = new WindowIconCache("PERFORMANCE_MONITOR");
+
+        private readonly Label _sample = new Label { Dock = DockStyle.Top, Height = 24, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        private readonly ChartMonitorControl _charts = new ChartMonitorControl { Dock = DockStyle.Fill };
+
+        public MonitorForm()
+        {
+            Text = "Performance Monitor";
+            ClientSize = new System.Drawing.Size(345, 370);
+            Controls.Add(_charts);
+            Controls.Add(_sample);
+            WindowIconCache.SetIcon(this);
+            ShowSample();
+            Monitor.Sampled += ShowSample;
+            FormClosed += (sender, e) => Monitor.Sampled -= ShowSample;
+        }
+
+        private void ShowSample()
+        {
+            _sample.Text = string.Format("CPU {0:0.0}%   Memory {1:0.0} MB", Monitor.CpuPercent, Monitor.MemoryMB);
+        }
+    }
+}
