@@ -181,7 +181,6 @@ namespace CyleNia.TIProGUI.ModernConfig
             Color.FromRgb(0x6A, 0x1B, 0x9A), Color.FromRgb(0xC1, 0x51, 0x00),
             Color.FromRgb(0x2E, 0x7D, 0x32), Color.FromRgb(0xB3, 0x12, 0x17),
         };
-        private enum CellKind { Symbol, Heat, Size, Bar, Text, Plain, AlertIcon }
         private static readonly string[] EasyAlertCodes = { "NHP", "IDH30", "CAR" };
         /// <summary>Easy filter mode's handful: price, volume, relative volume.</summary>
         private static readonly string[] EasyFilterCodes = { "Price", "TV", "RV" };
@@ -283,12 +282,6 @@ namespace CyleNia.TIProGUI.ModernConfig
             public bool Started;
             public double[] Lefts, Widths;
         }
-        private sealed class PreviewCell
-        {
-            public string Text;
-            public double? Value;
-        }
-
         private sealed class PreviewRow
         {
             public string Symbol, Change;

@@ -1,4 +1,5 @@
 using System;
+using CyleNia.TIProGUI.OddsMakerV2;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -109,7 +110,6 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
 
         #region Setup: strategies, settings, run
 
-        public OmSizing Sizing { get; } = new OmSizing();
 
         // The sizing card: the starting equity, an amount, a kind (shares or dollars), the
         // commission and slippage, and the timing choice.
@@ -436,17 +436,6 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
         #endregion
 
         #region Report and search state
-
-        private sealed class BreakdownState
-        {
-            public string Report = "price";
-            public PerformanceMetric Metric;
-            public double? Interval = null;
-            public double? SelectFrom = null;
-            public int HavingAtLeast = 1;
-            public int Top = 20;
-            public string Column = "";
-        }
 
         // The Search options' thresholds.
         private sealed class ScanState

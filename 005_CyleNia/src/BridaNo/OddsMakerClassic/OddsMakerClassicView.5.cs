@@ -1,4 +1,5 @@
 using System;
+using CyleNia.TIProGUI.OddsMakerV2;
 using System.Windows.Controls;
 
 namespace CyleNia.TIProGUI.OddsMakerClassic

@@ -200,6 +200,5 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         }
 
         private enum OmSidePick { Long, Short, Both }
-        private enum StockScreen { None, Chart, Way }
     }
 }

@@ -35,7 +35,6 @@ namespace CyleNia.TIProGUI.OddsMakerV2 {
         private CyleNia.TIProGUI.ChartV2.SlotAxis _stockAxis;
         private Canvas _dotLayer;
         private Ellipse _dotShape;
-        private CyleNia.TIProGUI.ChartV2.IChartDataSource _stockSource;
         private readonly System.Collections.Generic.List<CyleNia.TIProGUI.ChartV2.ChartBar> _stockBars =
             new System.Collections.Generic.List<CyleNia.TIProGUI.ChartV2.ChartBar>();
         private string _stockBarsFor;

@@ -735,7 +735,6 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
             return sizedFont;
         }
 
-        public static Color DarkModeTrackColor = Color.FromArgb(92, 92, 92);
 
         private void SetDarkModeColors()
         {

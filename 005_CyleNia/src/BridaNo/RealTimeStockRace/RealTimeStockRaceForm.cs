@@ -239,7 +239,6 @@ namespace CyleNia.TIProGUI.RealTimeStockRace {
 
         private bool _useBrowserInterface = false;
 
-        public static Color DarkModeTrackColor;
 
         #endregion Constant Variables
 

@@ -18,7 +18,6 @@ namespace CyleNia.TIProGUI.SymbolPlus
 {
     public enum ChangeDirection { Unknown, Up, Down, Flat }
 
-    public enum LogoOutcome { Image, NoLogo, TryAgainLater }
 
     /// <summary>
     /// Remembers logo lookups on disk: a picture per symbol, or a marker that the

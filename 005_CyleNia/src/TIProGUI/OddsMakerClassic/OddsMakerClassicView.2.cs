@@ -1,4 +1,5 @@
 using System;
+using CyleNia.TIProGUI.OddsMakerV2;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;

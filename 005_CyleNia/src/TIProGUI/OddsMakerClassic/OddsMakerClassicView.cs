@@ -1,4 +1,5 @@
 using System;
+using CyleNia.TIProGUI.OddsMakerV2;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Automation;
