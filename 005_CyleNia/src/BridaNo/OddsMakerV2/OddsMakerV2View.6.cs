@@ -236,7 +236,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             b.AppendLine("Best / worst trade: " + Money(_equity.Best, 0, true) + " / " + Money(_equity.Worst, 0, true));
             b.AppendLine("Most buying power needed: " + Money(s.MaxBuyingPower, 0));
             b.AppendLine();
-            b.AppendLine("Sizing: " + (_s.Sizing.Type == OmSizingType.Shares ? _s.Sizing.Value + " shares" :
+            b.AppendLine("Sizing: " + (_s.Sizing.Type == PositionSizingType.Shares ? _s.Sizing.Value + " shares" :
                          "$" + _s.Sizing.Value.ToString("N0", CultureInfo.CurrentCulture)) + " a trade, starting equity " +
                          Money(_s.Sizing.StartingEquity, 0) + ", commission " + Money(_s.Sizing.CommissionPerTrade, 2) +
                          " a side, slippage " + Money(_s.Sizing.SlippagePerShare, 3) + " a share.");

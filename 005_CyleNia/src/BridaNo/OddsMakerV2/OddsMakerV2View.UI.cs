@@ -334,7 +334,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             RefreshRecentMenu();
             // A home screen is only rebuilt when it is showing the handshake screen in pick mode.
             // Other screens pick up the change the next time they are built.
-            if (HandshakeShowing && PickMode && _stockScreen == OmStockScreen.Handshake) BuildHandshake();
+            if (HandshakeShowing && PickMode && _stockScreen == StockScreen.None) BuildHandshake();
         }
 
         // What a strategy carried BESIDE ourselves, so going back puts the whole thing

@@ -333,7 +333,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
       b.AppendLine("Best / worst trade: " + Money(_equity.Best, 0, true) + " / " + Money(_equity.Worst, 0, true));
       b.AppendLine("Most buying power needed: " + Money(o.MaxBuyingPower, 0, false));
       b.AppendLine();
-      b.AppendLine("Sizing: " + (_s.Sizing.Type == OmPositionType.Shares ? _s.Sizing.Value + " shares" : "$" + _s.Sizing.Value.ToString("N0", CultureInfo.CurrentCulture)) +
+      b.AppendLine("Sizing: " + (_s.Sizing.Type == PositionSizingType.Shares ? _s.Sizing.Value + " shares" : "$" + _s.Sizing.Value.ToString("N0", CultureInfo.CurrentCulture)) +
         " a trade, starting equity " + Money(_s.Sizing.StartingEquity, 0, false) + ", commission " + Money(_s.Sizing.CommissionPerTrade, 2, false) +
         " a side, slippage " + Money(_s.Sizing.SlippagePerShare, 3, false) + " a share.");
       if (_s.Mode == OmMode.Quant && _quant != null)

@@ -1,0 +1,9 @@
+namespace CyleNia.TIProGUI.AssistantV2
+{
+    /// <summary>Who wrote a chat message.</summary>
+    public enum AssistantMessageRole
+    {
+        User,
+        Assistant,
+    }
+}

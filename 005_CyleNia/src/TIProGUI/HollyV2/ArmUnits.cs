@@ -1,0 +1,9 @@
+namespace CyleNia.TIProGUI.HollyV2
+{
+    /// <summary>What an arm strip's size is counted in.</summary>
+    public enum ArmUnits
+    {
+        Shares,
+        Dollars,
+    }
+}

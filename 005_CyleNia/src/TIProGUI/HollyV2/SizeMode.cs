@@ -1,0 +1,9 @@
+namespace CyleNia.TIProGUI.HollyV2
+{
+    /// <summary>What a position size is counted in.</summary>
+    public enum SizeMode
+    {
+        Shares,
+        Dollars,
+    }
+}

@@ -1,0 +1,12 @@
+namespace CyleNia.TIProGUI.HollyV2
+{
+    /// <summary>Which strategies are listed.</summary>
+    public enum StrategyFilter
+    {
+        All,
+        Active,
+        Inactive,
+        Long,
+        Short,
+    }
+}

@@ -1,0 +1,9 @@
+namespace CyleNia.TIProGUI.Messaging.Holly
+{
+    /// <summary>How much of a Holly trade a message shows.</summary>
+    public enum TeaserLevel
+    {
+        ResultsOnly,
+        Full,
+    }
+}
