@@ -5,6 +5,7 @@ using CyleNia.ZenbeLio;
 using CyleNia.XML;
 
 namespace CyleNia.TIProGUI.OddsMakerV2 {
+    using OddsMaker = CyleNia.ZenbeLio.OddsMaker;
     /// <summary>One test run, start to finish.
     /// <para>
     /// The page makes one, starts it, and listens to the progress, the trades
