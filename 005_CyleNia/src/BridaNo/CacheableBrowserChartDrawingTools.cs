@@ -34,7 +34,7 @@ namespace CyleNia.TIProGUI
         {
             // A missing or unreadable timeframe falls back to OneMin, which can collide with a
             // real OneMin entry in the cache.
-            ChartTimeframe = description.PropertyEnum("TIMEFRAME", ChartTimeframe.OneMin);
+            ChartTimeframe = description.PropertyEnum("TIMEFRAME", ChartTimeframe.OneMinute);
             Content = description.InnerText;
         }
     }

@@ -249,7 +249,7 @@ namespace CyleNia.TIProGUI
         {
             // Missing attributes fall back to defaults: D1, Trendline, zeros, black, empty strings
             // and a line width of 2.
-            ChartTimeframe = XmlHelper.PropertyEnum<ChartTimeframe>(description, "TIMEFRAME", ChartTimeframe.D1);
+            ChartTimeframe = XmlHelper.PropertyEnum<ChartTimeframe>(description, "TIMEFRAME", ChartTimeframe.Daily);
             AnnotationType = XmlHelper.PropertyEnum<AnnotationType>(description, "TYPE", AnnotationType.Trendline);
             Height = XmlHelper.Property(description, "HEIGHT", 0.0);
             Width = XmlHelper.Property(description, "WIDTH", 0.0);

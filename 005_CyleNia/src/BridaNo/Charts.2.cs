@@ -800,17 +800,17 @@ namespace CyleNia.TIProGUI
         {
             var subMenuButtons = new List<CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton>
             {
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "1m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_1m); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "2m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_2m); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "3m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_3m); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "5m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_5m); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "10m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_10m); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "15m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_15m); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "30m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_30m); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "60m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_60m); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Day", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_D); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Week", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_W); }) },
-                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Month", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Timeframe_M); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "1m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.OneMinute); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "2m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.TwoMinute); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "3m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.ThreeMinute); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "5m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.FiveMinute); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "10m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.TenMinute); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "15m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.FifteenMinute); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "30m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.ThirtyMinute); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "60m", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.SixtyMinute); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Day", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Daily); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Week", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Weekly); }) },
+                new CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar.SubMenuButton { Text = "Month", AutoSize = true, ClickSubscriber = new EventHandler((s, e) => { SetChartTimeFrame(ChartTimeframe.Monthly); }) },
             };
             return subMenuButtons;
         }

@@ -218,35 +218,35 @@ namespace CyleNia.TIProGUI
             {
                 str = "D";
             }
-            else if (timeFrame == ChartTimeframe.Minute1)
+            else if (timeFrame == ChartTimeframe.OneMinute)
             {
                 str = "1";
             }
-            else if (timeFrame == ChartTimeframe.Minute2)
+            else if (timeFrame == ChartTimeframe.TwoMinute)
             {
                 str = "2";
             }
-            else if (timeFrame == ChartTimeframe.Minute3)
+            else if (timeFrame == ChartTimeframe.ThreeMinute)
             {
                 str = "3";
             }
-            else if (timeFrame == ChartTimeframe.Minute5)
+            else if (timeFrame == ChartTimeframe.FiveMinute)
             {
                 str = "5";
             }
-            else if (timeFrame == ChartTimeframe.Minute10)
+            else if (timeFrame == ChartTimeframe.TenMinute)
             {
                 str = "10";
             }
-            else if (timeFrame == ChartTimeframe.Minute15)
+            else if (timeFrame == ChartTimeframe.FifteenMinute)
             {
                 str = "15";
             }
-            else if (timeFrame == ChartTimeframe.Minute30)
+            else if (timeFrame == ChartTimeframe.ThirtyMinute)
             {
                 str = "30";
             }
-            else if (timeFrame == ChartTimeframe.Minute60)
+            else if (timeFrame == ChartTimeframe.SixtyMinute)
             {
                 str = "60";
             }

@@ -85,7 +85,7 @@ namespace CyleNia.TIProGUI
             chart1.Update();
 
             // A missing or unknown timeframe falls back to five minutes.
-            ChartTimeframe = XmlHelper.PropertyEnum<ChartTimeframe>(description, "TIMEFRAME", ChartTimeframe.FiveMinutes);
+            ChartTimeframe = XmlHelper.PropertyEnum<ChartTimeframe>(description, "TIMEFRAME", ChartTimeframe.FiveMinute);
             _showPreMarket = XmlHelper.Property(description, "SHOW_PREMARKET", false);
             _showPostMarket = XmlHelper.Property(description, "SHOW_POSTMARKET", false);
             _showOrders = XmlHelper.Property(description, "SHOWORDERS", true);
@@ -144,7 +144,7 @@ namespace CyleNia.TIProGUI
             {
                 PNPStateModel.Position = XmlHelper.Property(description, "BROWSER_PNP_POSITION", "");
                 PNPStateModel.Expanded = XmlHelper.Property(description, "BROWSER_PNP_EXPANDED", true);
-                PNPStateModel.Timeframe = XmlHelper.PropertyEnum<ChartTimeframe>(description, "BROWSER_PNP_TIMEFRAME", ChartTimeframe.FiveMinutes);
+                PNPStateModel.Timeframe = XmlHelper.PropertyEnum<ChartTimeframe>(description, "BROWSER_PNP_TIMEFRAME", ChartTimeframe.FiveMinute);
 
                 var pnpRange = XmlHelper.PropertyEnum<PnPChartTimeFrameRange>(description, "BROWSER_PNP_RANGE", PnPChartTimeFrameRange.OneMonthRange);
 

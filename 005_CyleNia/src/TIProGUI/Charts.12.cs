@@ -326,14 +326,14 @@ namespace CyleNia.TIProGUI
         /// </summary>
         DateTime GetNextBarStart(DateTime thisBarStart)
         {
-            if(ChartTimeframe == ChartTimeframe.Min1) return thisBarStart.AddMinutes(1);
-            if (ChartTimeframe == ChartTimeframe.Min2) return thisBarStart.AddMinutes(2);
-            if (ChartTimeframe == ChartTimeframe.Min3) return thisBarStart.AddMinutes(3);
-            if (ChartTimeframe == ChartTimeframe.Min5) return thisBarStart.AddMinutes(5);
-            if (ChartTimeframe == ChartTimeframe.Min10) return thisBarStart.AddMinutes(10);
-            if (ChartTimeframe == ChartTimeframe.Min15) return thisBarStart.AddMinutes(15);
-            if (ChartTimeframe == ChartTimeframe.Min30) return thisBarStart.AddMinutes(30);
-            if (ChartTimeframe == ChartTimeframe.Min60) return thisBarStart.AddMinutes(60);
+            if(ChartTimeframe == ChartTimeframe.OneMinute) return thisBarStart.AddMinutes(1);
+            if (ChartTimeframe == ChartTimeframe.TwoMinute) return thisBarStart.AddMinutes(2);
+            if (ChartTimeframe == ChartTimeframe.ThreeMinute) return thisBarStart.AddMinutes(3);
+            if (ChartTimeframe == ChartTimeframe.FiveMinute) return thisBarStart.AddMinutes(5);
+            if (ChartTimeframe == ChartTimeframe.TenMinute) return thisBarStart.AddMinutes(10);
+            if (ChartTimeframe == ChartTimeframe.FifteenMinute) return thisBarStart.AddMinutes(15);
+            if (ChartTimeframe == ChartTimeframe.ThirtyMinute) return thisBarStart.AddMinutes(30);
+            if (ChartTimeframe == ChartTimeframe.SixtyMinute) return thisBarStart.AddMinutes(60);
             if (ChartTimeframe == ChartTimeframe.Monthly) return thisBarStart.AddMonths(1);
             if (ChartTimeframe == ChartTimeframe.Weekly) return thisBarStart.AddDays(7);
             else return thisBarStart.AddDays(1);

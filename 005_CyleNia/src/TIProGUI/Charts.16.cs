@@ -256,11 +256,10 @@ namespace CyleNia.TIProGUI {
         }
 
         /// <summary>
-        /// Any timeframe other than year, month or week counts as intraday, including daily if it
-        /// exists.
+        /// Any timeframe other than daily, month or week counts as intraday.
         /// </summary>
         private bool TimeframeIntraday() {
-            return !(ChartTimeframe == ChartTimeframe.YEAR || ChartTimeframe == ChartTimeframe.MONTH || ChartTimeframe == ChartTimeframe.WEEK);
+            return !(ChartTimeframe == ChartTimeframe.Daily || ChartTimeframe == ChartTimeframe.Monthly || ChartTimeframe == ChartTimeframe.Weekly);
         }
 
         /// <summary>
@@ -269,28 +268,28 @@ namespace CyleNia.TIProGUI {
         /// </summary>
         public static int GetMinutesPerCandle(ChartTimeframe timeframe) {
             switch (timeframe) {
-                case ChartTimeframe.MINUTE:
+                case ChartTimeframe.OneMinute:
                     return 1;
 
-                case ChartTimeframe.TWO_MINUTE:
+                case ChartTimeframe.TwoMinute:
                     return 2;
 
-                case ChartTimeframe.THREE_MINUTE:
+                case ChartTimeframe.ThreeMinute:
                     return 3;
 
-                case ChartTimeframe.FIVE_MINUTE:
+                case ChartTimeframe.FiveMinute:
                     return 5;
 
-                case ChartTimeframe.TEN_MINUTE:
+                case ChartTimeframe.TenMinute:
                     return 10;
 
-                case ChartTimeframe.FIFTEEN_MINUTE:
+                case ChartTimeframe.FifteenMinute:
                     return 15;
 
-                case ChartTimeframe.THIRTY_MINUTE:
+                case ChartTimeframe.ThirtyMinute:
                     return 30;
 
-                case ChartTimeframe.HOUR:
+                case ChartTimeframe.SixtyMinute:
                     return 60;
             }
 

@@ -32,22 +32,6 @@ namespace CyleNia.TIProGUI
     public partial class Charts
         : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont, IAccountStatusChanged, TopListRequest.Listener, IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
     {
-        #region ChromiumBrowser Declarations
-
-        private ChromiumWebBrowser? _webBrowser;
-        private ChartJSBridgeExecuteScript? _chartJSBridgeExcuteScript;
-        private ChartJSBridgeInteractionObject? _chartJSBridgeInteractionObj;
-        private ChartJSBridgeRenderProcessMessageHandler? _chartJSBridgeRenderProcessHandler;
-        private TableLayoutPanel? tableLayoutPanel1;
-        private TableLayoutPanel? tableLayoutPanelWebBrowser;
-        private FlowLayoutPanel? flowLayoutPanelStatusLine;
-        private FlowLayoutPanel? flowLayoutPanelMenuContainer;
-        private string? _webBrowserUrl;
-        private BrowserChartSettings _browserChartSettings;
-        private Dictionary<Annotation, string>? _annotationOrderIds = new();
-        private ChartMenuToolBar? _MenuToolBar { get; set; }
-        #endregion
-
         #region Advanced OEP Popout
 
         private void InitializeAdvancedOEPPopoutMode()
@@ -198,7 +182,6 @@ namespace CyleNia.TIProGUI
             }
         }
 
-        private static BufferedDebugLogger ChartPerfLog { get; } = new(@"Tmp\chart_perf", true);
 
         private void InitializeChromium()
         {

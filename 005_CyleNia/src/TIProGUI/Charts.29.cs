@@ -9,9 +9,6 @@ using WeifenLuo.WinFormsUI.Docking;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting;
-using static CyleNia.TIProGUI.Charts.HistoricalOrder.HistoricalOrderLine;
-using static CyleNia.TIProGUI.Charts.NNLSelectActivityDrawing.PatternData;
-using static CyleNia.TIProGUI.QuickChartMenuControl;
 
 namespace CyleNia.TIProGUI
 {

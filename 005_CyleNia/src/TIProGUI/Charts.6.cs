@@ -172,42 +172,32 @@ namespace CyleNia.TIProGUI
             // session start and not with midnight.
             var timeSpan = dateTime - marketOpenLocalTime;
             int totalMinutes = (int) timeSpan.TotalMinutes;
-            // Volume, renko and update timeframes have no fixed clock length, so the timer never
-            // fires a bar for them.
-            if (ChartTimeframe == ChartTimeframe.update || ChartTimeframe == ChartTimeframe.fixedDisplayVolume || ChartTimeframe == ChartTimeframe.renkoChart)
-            {
-                return false;
-            }
-            if (ChartTimeframe == ChartTimeframe.days1 && totalMinutes % 60 == 0)
+            if (ChartTimeframe == ChartTimeframe.Daily && totalMinutes % 60 == 0)
             {
                 return true;
             }
-            if (ChartTimeframe == ChartTimeframe.hours3 && totalMinutes % BARS_FOR_VOLUME_AVERAGE == 0)
+            if (ChartTimeframe == ChartTimeframe.SixtyMinute && totalMinutes % 15 == 0)
             {
                 return true;
             }
-            if (ChartTimeframe == ChartTimeframe.hours1 && totalMinutes % 15 == 0)
+            if (ChartTimeframe == ChartTimeframe.ThirtyMinute && totalMinutes % 10 == 0)
             {
                 return true;
             }
-            if (ChartTimeframe == ChartTimeframe.minutes30 && totalMinutes % 10 == 0)
+            if (ChartTimeframe == ChartTimeframe.FifteenMinute && totalMinutes % 5 == 0)
             {
                 return true;
             }
-            if (ChartTimeframe == ChartTimeframe.minutes15 && totalMinutes % 5 == 0)
+            if (ChartTimeframe == ChartTimeframe.FiveMinute && totalMinutes % 3 == 0)
             {
                 return true;
             }
-            if (ChartTimeframe == ChartTimeframe.minutes5 && totalMinutes % 3 == 0)
-            {
-                return true;
-            }
-            if (ChartTimeframe == ChartTimeframe.minutes3 && totalMinutes % 2 == 0)
+            if (ChartTimeframe == ChartTimeframe.ThreeMinute && totalMinutes % 2 == 0)
             {
                 return true;
             }
             // On one-minute charts every minute boundary closes a bar.
-            if (ChartTimeframe == ChartTimeframe.minutes1)
+            if (ChartTimeframe == ChartTimeframe.OneMinute)
             {
                 return true;
             }

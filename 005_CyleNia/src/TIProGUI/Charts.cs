@@ -54,7 +54,7 @@ namespace CyleNia.TIProGUI
 
         #endregion
 
-        public ChartTimeframe ChartTimeframe { get; set; } = ChartTimeframe.Yearly;
+        public ChartTimeframe ChartTimeframe { get; set; } = ChartTimeframe.FiveMinute;
         private List<Charting.TiqColumn> _currentChartIndicators { get; set; } = new List<Charting.TiqColumn>();
         private DescriptionFormatter _descriptionFormatter = new DescriptionFormatter();
         List<XmlNode> _phrases = XmlHelper.Node(XmlHelper.Node(GuiEnvironment.XmlConfig, "CHARTS"), "PHRASES"); // phrases

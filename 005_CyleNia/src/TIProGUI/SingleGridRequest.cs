@@ -23,7 +23,8 @@ namespace CyleNia.TIProGUI
         SixtyMinute,
         Daily,
         Weekly,
-        Monthly
+        Monthly,
+        Unspecified
     }
 
     /// <summary>

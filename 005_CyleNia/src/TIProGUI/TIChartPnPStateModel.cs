@@ -15,7 +15,7 @@ namespace CyleNia.TIProGUI
 
         public bool IsBackFillRequest { get; set; }
         public double FirstPnPDataPointXValue { get; set; }
-        public ChartTimeframe Timeframe { get; set; } = ChartTimeframe.day1;
+        public ChartTimeframe Timeframe { get; set; } = ChartTimeframe.Daily;
         public PnPChartTimeFrameRange Range { get; internal set; } = PnPChartTimeFrameRange.OneMonthRange;
         public Charts.TIDataPoint LastDataPoint { get; set; }
 
@@ -35,7 +35,7 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public bool IsTimeframeIntraday()
         {
-            return Timeframe != ChartTimeframe.day1 && Timeframe != ChartTimeframe.week1 && Timeframe != ChartTimeframe.month1;
+            return Timeframe != ChartTimeframe.Daily && Timeframe != ChartTimeframe.Weekly && Timeframe != ChartTimeframe.Monthly;
         }
 
         /// <summary>
@@ -44,14 +44,14 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public int GetMinutesPerCandle()
         {
-            if (Timeframe == ChartTimeframe.min1) return 1;
-            else if (Timeframe == ChartTimeframe.min2) return 2;
-            else if (Timeframe == ChartTimeframe.min3) return 3;
-            else if (Timeframe == ChartTimeframe.min5) return 5;
-            else if (Timeframe == ChartTimeframe.min10) return 10;
-            else if (Timeframe == ChartTimeframe.min15) return 15;
-            else if (Timeframe == ChartTimeframe.min30) return 30;
-            else if (Timeframe == ChartTimeframe.min60) return 60;
+            if (Timeframe == ChartTimeframe.OneMinute) return 1;
+            else if (Timeframe == ChartTimeframe.TwoMinute) return 2;
+            else if (Timeframe == ChartTimeframe.ThreeMinute) return 3;
+            else if (Timeframe == ChartTimeframe.FiveMinute) return 5;
+            else if (Timeframe == ChartTimeframe.TenMinute) return 10;
+            else if (Timeframe == ChartTimeframe.FifteenMinute) return 15;
+            else if (Timeframe == ChartTimeframe.ThirtyMinute) return 30;
+            else if (Timeframe == ChartTimeframe.SixtyMinute) return 60;
             else return 0;
         }
 
@@ -63,23 +63,23 @@ namespace CyleNia.TIProGUI
         {
             if (range == PnPChartTimeFrameRange.OneMonthRange) 
             {
-                Timeframe = ChartTimeframe.day1;
+                Timeframe = ChartTimeframe.Daily;
             }
             else if (range == PnPChartTimeFrameRange.SixMonthRange) 
             {
-                Timeframe = ChartTimeframe.day1;
+                Timeframe = ChartTimeframe.Daily;
             }
             else if (range == PnPChartTimeFrameRange.YearToDateRange) 
             {
-                Timeframe = ChartTimeframe.day1;
+                Timeframe = ChartTimeframe.Daily;
             }
             else if (range == PnPChartTimeFrameRange.OneYearRange) 
             {
-                Timeframe = ChartTimeframe.day1;
+                Timeframe = ChartTimeframe.Daily;
             }
             else if (range == PnPChartTimeFrameRange.FiveYearRange) 
             {
-                Timeframe = ChartTimeframe.month1;
+                Timeframe = ChartTimeframe.Monthly;
             }
 
             Range = range;
