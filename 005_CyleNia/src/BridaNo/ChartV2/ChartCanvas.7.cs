@@ -557,7 +557,7 @@ namespace CyleNia.TIProGUI.ChartV2
             UpdateCursor(p);
             RenderOverlay();
         }
-        private bool CanGrabMarkerAt(Point p) => Controller.Tool == ToolKind.Pointer && !Controller.IsBusy && !Controller.HitsSelectedHandle(p) && Controller.HitTest(p) == null;
+        private bool CanGrabMarkerAt(Point p) => Controller.Tool == DrawingTool.Cursor && !Controller.IsBusy && !Controller.HitsSelectedHandle(p) && Controller.HitTest(p) == null;
         private void UpdateHoverMarker(Point p)
         {
             PriceMarker? hit = CanGrabMarkerAt(p) ? FindMarker(p.Y) : null;

@@ -216,7 +216,7 @@ namespace CyleNia.TIProGUI.ChartV2 {
             Pen basePen = new Pen(BrushOf(style.Color), Math.Max(1, style.Width));
             basePen.LineJoin = PenLineJoin.Round;
             basePen.Freeze();
-            bool perPoint = style.Mode != LineRunMode.SingleColor;
+            bool perPoint = style.Mode != IndicatorColorMode.SingleColor;
             // Non-line kinds get a translucent fill under the line. The fill goes down to 0, or to
             // low when zero is out of range.
             if (s.Kind != IndicatorKind.Line) {

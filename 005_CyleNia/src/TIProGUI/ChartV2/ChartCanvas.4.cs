@@ -88,7 +88,7 @@ namespace CyleNia.TIProGUI.ChartV2
             Point flat = FlatOf(p, false);
             // Drawings are hit-tested only with the default tool, so a right-click while another
             // tool is active never selects one.
-            ChartDrawing hit = _controller.Tool == ChartTool.Default ? _controller.HitTest(flat) : null;
+            ChartDrawing hit = _controller.Tool == DrawingTool.Cursor ? _controller.HitTest(flat) : null;
             if (hit != null)
                 _controller.Select(hit.Id);
             // Snaps to the centre of the slot under the pointer, e.g. slot 12.7 becomes 12.5,
