@@ -29,6 +29,8 @@ using CyleNia.TIProGUI.Charting.Controls;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 using CyleNia.TIProGUI.Properties;
+using DalneVia.Clients.MarketData;
+using DalneVia.Models;
 
 namespace CyleNia.TIProGUI
 {
