@@ -16,7 +16,6 @@ using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 using CyleNia.TIProGUI.Properties;
 using CyleNia.XML;
 using CyleNia.ZenbeLio;
-using WebApi=DalneVia.ApiTiWebClient.ApiTiWebClient;
 
 namespace CyleNia.TIProGUI
 {

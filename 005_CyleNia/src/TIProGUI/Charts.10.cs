@@ -29,11 +29,8 @@ using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CefSharp;
 using CefSharp.WinForms;
 using System.Reflection;
-using ES2_Order = CyleNia.TIProGUI.TradingPanel.ES2_Order;
 using System.Security.Cryptography;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
-using System.Collections.Immutable;
-using ServerConnection;
 
 namespace CyleNia.TIProGUI
 {

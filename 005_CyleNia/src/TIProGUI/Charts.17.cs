@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
-using TIProGUI;
 using CyleNia.TIProSpeechManager;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;

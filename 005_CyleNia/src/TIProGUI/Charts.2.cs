@@ -17,7 +17,6 @@ using CefSharp.WinForms;
 using CefSharp;
 using System.Diagnostics;
 using System.Web;
-using Snapshot = CyleNia.TIProGUI.Charting.JavaScriptBridge.Snapshot;
 using CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;

@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using ChartGlobalSettings = CyleNia.TIProGUI.Charting.ChartGlobalSettings;
 using Color = System.Drawing.Color;
 using Cursor = System.Windows.Forms.Cursor;
 using Label = System.Windows.Forms.Label;

@@ -21,10 +21,6 @@ using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProSpeechManager;
-using static CyleNia.ZenbeLio.ConfigDataManager;
-using static CyleNia.TIProGUI.ColorUtils;
-using static CyleNia.TIProGUI.DefaultColorUtils;
-using static CyleNia.TIProGUI.Guis;
 
 namespace CyleNia.TIProGUI
 {

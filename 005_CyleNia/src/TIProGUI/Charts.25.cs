@@ -10,8 +10,6 @@ using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting;
-using static CyleNia.ZenbeLio.Events.EndpointEvents;
-using static CyleNia.ZenbeLio.TIMessage;
 using Facebook;
 
 namespace CyleNia.TIProGUI

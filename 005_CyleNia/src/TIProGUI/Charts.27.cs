@@ -18,7 +18,6 @@ using Point = System.Drawing.Point;
 using Timer = System.Timers.Timer;
 using Image = System.Drawing.Image;
 using Size = System.Drawing.Size;
-using Series = VTtoTIconverter.Series;
 
 namespace CyleNia.TIProGUI
 {

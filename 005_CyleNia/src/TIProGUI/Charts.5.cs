@@ -7,12 +7,9 @@ using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using CyleNia.XML;
-using static CyleNia.TIProGUI.Charting.Controls.TIPairsControl;
-using static CyleNia.TIProGUI.Charting.Controls.TIJournalControl;
 using Color = System.Drawing.Color;
 using System.Linq;
 using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
-using static CyleNia.TIProGUI.Chart.Controls.TIChartWithCloseButton;
 
 namespace CyleNia.TIProGUI
 {

@@ -7,8 +7,6 @@ using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.SymbolListEditorV2;
 using static CyleNia.TIProGUI.SymbolListEditorV2.SymbolListBook;
 using CyleNia.TIProGUI.WatchlistV2;
-using TLog = CyleNia.TIProGUI.WatchlistV2.WatchlistLog;
-using TFmt = CyleNia.TIProGUI.WatchlistV2.WatchlistFormat;
 
 namespace CyleNia.ZenbeLio
 {

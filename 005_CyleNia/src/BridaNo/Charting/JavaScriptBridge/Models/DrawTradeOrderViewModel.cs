@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Runtime.InteropServices.WindowsRuntime;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
-using static CyleNia.TIProGUI.Charting.OrderEntry.BrokerageOrderEntry2JS;
-using static CyleNia.TIProGUI.TickerTrak.OpenOrdersManagement.OpenOrdersManager;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Enums;
 
 namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models

@@ -1,5 +1,4 @@
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Enums;
-using static CyleNia.TIProGUI.Tabs.AlertsTab.TAStudies;
 
 namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 {
