@@ -49,7 +49,7 @@ namespace CyleNia.TIProGUI
             List<CacheableAnnotation> filteredAnnotation = new List<CacheableAnnotation>();
             foreach (CacheableAnnotation annotation in annotations)
             {
-                if (annotation.AnnotationType == AnnotationType.Cursor)
+                if (annotation.AnnotationType == AnnotationType.HorizontalLine)
                 {
                     // No matter the timeframe we want to show the cursor line.
                     filteredAnnotation.Add(annotation);

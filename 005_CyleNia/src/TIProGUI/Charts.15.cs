@@ -455,7 +455,7 @@ namespace CyleNia.TIProGUI
 
         public bool IsComparisonPercentageMode()
         {
-            return ComparisonSymbolState.Mode == ComparisonSymbolChartMode.Normal && _enableComparisonSymbols.Count > 0;
+            return ComparisonSymbolState.Mode == ComparisonSymbolCompareMode.Percentage && _enableComparisonSymbols.Count > 0;
         }
 
         private void UpdateEnabledComparisonModel()

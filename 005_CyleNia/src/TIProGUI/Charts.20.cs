@@ -292,7 +292,7 @@ namespace CyleNia.TIProGUI {
         /// </summary>
         void RestoreAnnotation(CacheableAnnotation annotation) {
             switch(annotation.AnnotationType) {
-                case AnnotationType.Horizontal:
+                case AnnotationType.HorizontalLine:
                     // A prior-day-close line stored under this id is removed from the cache rather
                     // than redrawn. That line is not restored as a user annotation.
                     if(annotation.Id == "ChartPriorDayCloseAnnotation") {

@@ -226,7 +226,7 @@ namespace CyleNia.TIProGUI
             legendControl.Tag = (object) ("Comparison_" + changeSymbol.Symbol);
           }
           // Clearing the cached CSV forces the data for the new symbol to be fetched again.
-          comparisonSymbol.CsvData = (ComparisonCsvData) null;
+          comparisonSymbol.CsvData = (string) null;
           comparisonSymbol.Symbol = changeSymbol.Symbol;
           comparisonSymbolModel.Symbol = changeSymbol.Symbol;
           HandleInitialOrUpdateComparisonSymbols(false);

@@ -650,7 +650,7 @@ namespace CyleNia.TIProGUI
         {
             // Outside percentage mode any selected anchor is removed first. The code below still
             // sets the default point afterwards.
-            if (ComparisonSymbolState.Mode != ComparisonSymbolCompareMode.PERCENTAGE)
+            if (ComparisonSymbolState.Mode != ComparisonSymbolCompareMode.Percentage)
             {
                 RemoveSelectedComparisonAnchorPoint();
             }
