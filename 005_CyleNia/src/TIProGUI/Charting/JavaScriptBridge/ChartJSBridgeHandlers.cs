@@ -1,0 +1,173 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+using CefSharp;
+
+namespace CyleNia.TIProGUI.Charting.JavaScriptBridge
+{
+    /// <summary>
+    /// Follows the page's script context: scripts can run in the chart page only while
+    /// ContextCreated is true.
+    /// </summary>
+    public class ChartJSBridgeRenderProcessMessageHandler : IRenderProcessMessageHandler
+    {
+        public bool ContextCreated { get; private set; }
+
+        public void OnContextCreated(IWebBrowser browserControl, IBrowser browser, IFrame frame)
+        {
+            if (frame.IsMain)
+                ContextCreated = true;
+        }
+
+        public void OnContextReleased(IWebBrowser browserControl, IBrowser browser, IFrame frame)
+        {
+            if (frame.IsMain)
+                ContextCreated = false;
+        }
+
+        public void OnFocusedNodeChanged(IWebBrowser browserControl, IBrowser browser, IFrame frame, IDomNode node)
+        {
+        }
+
+        public void OnUncaughtException(IWebBrowser browserControl, IBrowser browser, IFrame frame, JavascriptException exception)
+        {
+            GuiEnvironment.LogMessage("[Chart page] uncaught script error: " + exception?.Message);
+        }
+    }
+
+    /// <summary>
+    /// Hands the page's key presses to WinForms first, so the chart window's shortcuts work while
+    /// the browser has the focus. Tab and the arrow keys go straight to the page.
+    /// </summary>
+    public class ChartJSBridgeKeyboardHandler : IKeyboardHandler
+    {
+        private const int WM_KEYDOWN = 0x0100;
+        private const int WM_KEYUP = 0x0101;
+        private const int WM_CHAR = 0x0102;
+        private const int WM_SYSKEYDOWN = 0x0104;
+        private const int WM_SYSKEYUP = 0x0105;
+        private const int WM_SYSCHAR = 0x0106;
+
+        public bool OnPreKeyEvent(IWebBrowser browserControl, IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey, ref bool isKeyboardShortcut)
+        {
+            if (windowsKeyCode == 0x9 || (windowsKeyCode >= 0x25 && windowsKeyCode <= 0x28))
+                return false;
+            Control control = browserControl as Control;
+            if (control == null || control.IsDisposed)
+                return false;
+            int msgType;
+            switch (type)
+            {
+                case KeyType.KeyUp:
+                    msgType = isSystemKey ? WM_SYSKEYUP : WM_KEYUP;
+                    break;
+                case KeyType.RawKeyDown:
+                    msgType = isSystemKey ? WM_SYSKEYDOWN : WM_KEYDOWN;
+                    break;
+                case KeyType.Char:
+                    msgType = isSystemKey ? WM_SYSCHAR : WM_CHAR;
+                    break;
+                default:
+                    return false;
+            }
+
+            PreProcessControlState state = PreProcessControlState.MessageNotNeeded;
+            // Invoke, not BeginInvoke: CEF needs the answer before it gives the key to the page.
+            control.Invoke(new Action(() =>
+            {
+                Message msg = new Message { HWnd = control.Handle, Msg = msgType, WParam = new IntPtr(windowsKeyCode), LParam = new IntPtr(nativeKeyCode) };
+                if (Application.FilterMessage(ref msg))
+                {
+                    state = PreProcessControlState.MessageProcessed;
+                    return;
+                }
+                state = control.PreProcessControlMessage(ref msg);
+            }));
+
+            // A key WinForms also wants is marked as a shortcut, so CEF passes it on after the page.
+            if (state == PreProcessControlState.MessageNeeded)
+                isKeyboardShortcut = true;
+            return state == PreProcessControlState.MessageProcessed;
+        }
+
+        public bool OnKeyEvent(IWebBrowser browserControl, IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Keeps the chart browser on its page: navigations without an address are refused and the
+    /// page may not open new windows. A crashed page process is logged; the chart reloads it on
+    /// its next symbol.
+    /// </summary>
+    public class ChartJSBridgeBrowserRequest : CefSharp.Handler.RequestHandler
+    {
+        protected override bool OnBeforeBrowse(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool userGesture, bool isRedirect)
+        {
+            return request == null || string.IsNullOrEmpty(request.Url);
+        }
+
+        protected override void OnRenderProcessTerminated(IWebBrowser chromiumWebBrowser, IBrowser browser, CefTerminationStatus status, int errorCode, string errorMessage)
+        {
+            GuiEnvironment.LogMessage("[Chart page] render process ended: " + status + " " + errorCode + " " + errorMessage);
+        }
+
+        public bool OnOpenUrlFromTab(IWebBrowser browserControl, IBrowser browser, IFrame frame, string targetUrl, WindowOpenDisposition targetDisposition, bool userGesture)
+        {
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Replaces the browser's own context menu with the chart window's menu strip.
+    /// </summary>
+    public class ChartJSBridgeMenuHandler : IContextMenuHandler
+    {
+        private readonly Charts _charts;
+
+        public ChartJSBridgeMenuHandler(Charts charts)
+        {
+            _charts = charts;
+        }
+
+        public void OnBeforeContextMenu(IWebBrowser browserControl, IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model)
+        {
+            model.Clear();
+            if (_charts == null || _charts.IsDisposed)
+                return;
+            _charts.BeginInvoke((MethodInvoker)(() =>
+            {
+                ContextMenuStrip menu = _charts.MyContextMenuStrip;
+                if (menu != null && !_charts.IsDisposed)
+                    menu.Show(Cursor.Position);
+            }));
+        }
+
+        public bool OnContextMenuCommand(IWebBrowser browserControl, IBrowser browser, IFrame frame, IContextMenuParams parameters, CefMenuCommand commandId, CefEventFlags eventFlags)
+        {
+            return false;
+        }
+
+        public void OnContextMenuDismissed(IWebBrowser browserControl, IBrowser browser, IFrame frame)
+        {
+        }
+
+        public bool RunContextMenu(IWebBrowser browserControl, IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model, IRunContextMenuCallback callback)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The chart page has nothing to download (screenshots are taken through the browser), so
+    /// every download it starts is refused.
+    /// </summary>
+    public class ChartJSBridgeDownloadHandler : IDownloadHandler
+    {
+        public bool CanDownload(IWebBrowser chromiumWebBrowser, IBrowser browser, string url, string requestMethod)
+        {
+            return false;
+        }
+    }
+}
