@@ -17,7 +17,6 @@ using CefSharp.WinForms;
 using CefSharp;
 using System.Diagnostics;
 using System.Web;
-using Snapshot = CyleNia.TIProGUI.Charting.JavaScriptBridge.Snapshot;
 using CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
@@ -32,22 +31,6 @@ namespace CyleNia.TIProGUI
     public partial class Charts
         : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont, IAccountStatusChanged, TopListRequest.Listener, IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
     {
-        #region ChromiumBrowser Declarations
-
-        private ChromiumWebBrowser? _webBrowser;
-        private ChartJSBridgeExecuteScript? _chartJSBridgeExcuteScript;
-        private ChartJSBridgeInteractionObject? _chartJSBridgeInteractionObj;
-        private ChartJSBridgeRenderProcessMessageHandler? _chartJSBridgeRenderProcessHandler;
-        private TableLayoutPanel? tableLayoutPanel1;
-        private TableLayoutPanel? tableLayoutPanelWebBrowser;
-        private FlowLayoutPanel? flowLayoutPanelStatusLine;
-        private FlowLayoutPanel? flowLayoutPanelMenuContainer;
-        private string? _webBrowserUrl;
-        private BrowserChartSettings _browserChartSettings;
-        private Dictionary<Annotation, string>? _annotationOrderIds = new();
-        private ChartMenuToolBar? _MenuToolBar { get; set; }
-        #endregion
-
         #region Advanced OEP Popout
 
         private void InitializeAdvancedOEPPopoutMode()
@@ -198,7 +181,6 @@ namespace CyleNia.TIProGUI
             }
         }
 
-        private static BufferedDebugLogger ChartPerfLog { get; } = new(@"Tmp\chart_perf", true);
 
         private void InitializeChromium()
         {

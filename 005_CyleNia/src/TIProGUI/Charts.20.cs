@@ -16,9 +16,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using TIProGUI.Charting.JavaScriptBridge;
-using TIProGUI.Charting.JavaScriptBridge.Models;
-using TIProGUI.LimitAlerts;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge;
+using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
+using CyleNia.TIProGUI.LimitAlerts;
 using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
@@ -292,7 +292,7 @@ namespace CyleNia.TIProGUI {
         /// </summary>
         void RestoreAnnotation(CacheableAnnotation annotation) {
             switch(annotation.AnnotationType) {
-                case AnnotationType.Horizontal:
+                case AnnotationType.HorizontalLine:
                     // A prior-day-close line stored under this id is removed from the cache rather
                     // than redrawn. That line is not restored as a user annotation.
                     if(annotation.Id == "ChartPriorDayCloseAnnotation") {
