@@ -1,4 +1,4 @@
-namespace CyleNia.TIProGUI.Messaging.Holly
+namespace CyleNia.TIProGUI.Messaging
 {
     /// <summary>How much of a Holly trade a message shows.</summary>
     public enum TeaserLevel
