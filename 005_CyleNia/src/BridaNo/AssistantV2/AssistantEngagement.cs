@@ -106,7 +106,7 @@ namespace CyleNia.TIProGUI.AssistantV2
         /// Records one action: starts or extends the day's streak, adds its XP, counts it,
         /// and awards every badge it has just earned.
         /// </summary>
-        public EngagementReward Record(EngagementAction action, DateTime now, Configuration.ConfigurationType? kind = null, bool aboutGaps = false)
+        public EngagementReward Record(EngagementAction action, DateTime now, ZenbeLio.Configuration.ConfigurationType? kind = null, bool aboutGaps = false)
         {
             var reward = new EngagementReward();
             var today = now.Date;
@@ -136,7 +136,7 @@ namespace CyleNia.TIProGUI.AssistantV2
                     if (WindowsToday == DailyGoal)
                         reward.GoalJustMet = true;
                     // Any kind other than Alerts, null included, counts as a top list.
-                    if (kind == Configuration.ConfigurationType.Alerts)
+                    if (kind == ZenbeLio.Configuration.ConfigurationType.Alerts)
                         Alerts++;
                     else
                         TopLists++;

@@ -86,7 +86,7 @@ namespace CyleNia.TIProGUI.AssistantV2
         }
 
         public EngagementReward Record(EngagementAction action, DateTime now,
-            Configuration.ConfigurationType? kind = null, bool aboutGaps = false)
+            ZenbeLio.Configuration.ConfigurationType? kind = null, bool aboutGaps = false)
         {
             // State is changed before Save, so the reward still comes back and Changed still fires
             // when the write fails.

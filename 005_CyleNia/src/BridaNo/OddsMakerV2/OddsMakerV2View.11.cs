@@ -1,5 +1,5 @@
 namespace CyleNia.TIProGUI.OddsMakerV2 {
-    public partial class OddsMakerV2View : System.Windows.Controls.UserControl, System.IDisposable, System.Windows.Markup.IComponentConnector {
+    public partial class OddsMakerV2View : System.Windows.Controls.UserControl, System.IDisposable {
         private System.Windows.Controls.Border CoachBar() {
             // Warnings are left out of the count, so the "fixes found" text counts only items that
             // are not warnings.

@@ -14,7 +14,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
     /// <summary>
     /// The new Oddsmaker's screen: the one window does everything — setup, run, and results.
     /// </summary>
-    public partial class OddsMakerV2View : UserControl, IDisposable, System.Windows.Markup.IComponentConnector
+    public partial class OddsMakerV2View : UserControl, IDisposable
     {
         // The progress page: the title, the percent, a bar of winners and losers, the stats so far,
         // the money they make, and the equity curve.

@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 
 namespace CyleNia.TIProGUI.OddsMakerV2
 {
-    public partial class OddsMakerV2View : UserControl, IDisposable, System.Windows.Markup.IComponentConnector
+    public partial class OddsMakerV2View : UserControl, IDisposable
     {
         private UIElement FindingDetail(OmScanFinding f)
         {

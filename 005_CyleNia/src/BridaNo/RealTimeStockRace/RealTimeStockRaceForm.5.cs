@@ -2,7 +2,7 @@ using HtmlAgilityPack;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
-using ServerConnection;
+using CyleNia.ServerConnection;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
