@@ -111,7 +111,7 @@ namespace CyleNia.TIProGUI.HollyV2
             // One window, two cells — the state and what HOLLY said about it.
             item.Chips.Add(new RowChip(t.StatusText, t.StatusTone));
             // The cue chip needs both a cue kind and some text; either one alone adds nothing.
-            if (t.Cue != CueKind.None && !string.IsNullOrEmpty(t.CueText))
+            if (t.Cue != PulseCue.None && !string.IsNullOrEmpty(t.CueText))
                 item.Chips.Add(new RowChip(t.CueText, t.CueTone));
             // A finished signal draws its exit at the last mark.
             if (s.Status == TodayStatus.Stopped || s.Status == TodayStatus.Closed ||
