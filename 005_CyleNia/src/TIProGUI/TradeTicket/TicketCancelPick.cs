@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ServerConnection;
+using CyleNia.ServerConnection;
 
 namespace CyleNia.TIProGUI.TradeTicket
 {
