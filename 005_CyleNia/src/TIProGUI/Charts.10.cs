@@ -38,7 +38,7 @@ namespace CyleNia.TIProGUI
     /// Windows which display a chart for a stock.
     /// </summary>
     public partial class Charts : Form,
-        CyleNia.ZenbeLio.TopListRequest.Listener, IAcceptSymbolLinking, ISaveLayout, Themes.ISnapToGrid, IDemoMode, ICultureListener, IFont,
+        CyleNia.ZenbeLio.TopListRequest.Listener, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont,
         IAccountStatusChanged,
         IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
     {

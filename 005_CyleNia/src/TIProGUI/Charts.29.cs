@@ -9,6 +9,7 @@ using WeifenLuo.WinFormsUI.Docking;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting;
+using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
 
 namespace CyleNia.TIProGUI
 {

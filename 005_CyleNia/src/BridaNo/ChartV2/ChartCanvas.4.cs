@@ -2,7 +2,6 @@ namespace CyleNia.TIProGUI.ChartV2
 {
     using System;
     using System.Collections.Generic;
-    using System.Drawing;
     using System.Windows;
     using System.Windows.Input;
     using System.Windows.Media;

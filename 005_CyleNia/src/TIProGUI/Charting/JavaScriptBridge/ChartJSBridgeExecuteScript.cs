@@ -16,6 +16,7 @@ using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting.Controls.CurrentPosition;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Mapper;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
+using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
 
 namespace CyleNia.TIProGUI.Charting.JavaScriptBridge {
     public class ChartJSBridgeExecuteScript {

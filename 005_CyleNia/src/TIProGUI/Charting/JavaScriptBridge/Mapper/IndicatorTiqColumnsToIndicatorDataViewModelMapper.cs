@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms.DataVisualization.Charting;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
+using static CyleNia.TIProGUI.Charts;
 
 namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Mapper
 {
