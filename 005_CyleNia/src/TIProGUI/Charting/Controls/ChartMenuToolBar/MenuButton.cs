@@ -67,5 +67,11 @@ namespace CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar
             // Image becomes null if the image for that theme has not been assigned.
             Image = IsDarkTheme ? DarkImage : LightImage;
         }
+
+        public virtual void SetTheme(bool isDarkTheme)
+        {
+            IsDarkTheme = isDarkTheme;
+            Image = IsDarkTheme ? DarkImage : LightImage;
+        }
     }
 }
