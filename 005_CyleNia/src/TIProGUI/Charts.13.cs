@@ -37,7 +37,7 @@ namespace CyleNia.TIProGUI
 
                
                 double topPaddingRatio = _topPaddingRangeRatio;
-                ChartYAxisRange ChartYAxisRange = new ChartYAxisRange(low, high);
+                ChartYAxisRange ChartYAxisRange = new ChartYAxisRange(low, high, topPaddingRatio, _bottomPaddingRangeRatio);
                 double range = ChartYAxisRange.Range;
                 double chartMin = ChartYAxisRange.ChartMin;
                 double chartMax = ChartYAxisRange.ChartMax;
