@@ -4,11 +4,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public enum OmCoachGrade
     {
-        NoTrades,
-        TooFew,
-        Losing,
-        Effective,
-        Strong
+        Bad,
+        Marginal,
+        Good
     }
     public sealed class OmCoachThresholds
     {
