@@ -14,6 +14,7 @@ using CyleNia.MiscSupport;
 using WeifenLuo.WinFormsUI.Docking;
 using System.Text;
 using DalneVia.Clients.MarketData;
+using InsiderTransactionType = CyleNia.ZenbeLio.InsiderTrade.InsiderTransactionType;
 
 namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {

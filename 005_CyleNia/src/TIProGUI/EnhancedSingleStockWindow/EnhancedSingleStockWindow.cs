@@ -20,6 +20,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Forms.Integration;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
+using InsiderTransactionType = CyleNia.ZenbeLio.InsiderTrade.InsiderTransactionType;
 
 namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {

@@ -16,7 +16,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
         public string OwnershipType { get; set; }
         public double? PriceFrom { get; set; }
         public double? PriceTo { get; set; }
-        public long? Shares { get; set; }
-        public long? TotalSharesOwned { get; set; }
+        public int? Shares { get; set; }
+        public int? TotalSharesOwned { get; set; }
     }
 }

@@ -9,6 +9,7 @@ using System.Windows.Media;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using DataVisualization = System.Windows.Controls.DataVisualization;
+using InsiderTransactionType = CyleNia.ZenbeLio.InsiderTrade.InsiderTransactionType;
 
 namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
