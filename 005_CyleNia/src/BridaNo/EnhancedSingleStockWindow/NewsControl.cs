@@ -14,7 +14,7 @@ using CefSharp.WinForms;
 using System.CodeDom.Compiler;
 using System.Security.Cryptography.X509Certificates;
 using static CyleNia.ZenbeLio.NewsManager;
-using static CyleNia.ZenbeLio.StringExtensions;
+using static CyleNia.TIProGUI.StringExtensions;
 using static CyleNia.ZenbeLio.GoogleNews;
 using TimeZoneConverter;
 using Newtonsoft.Json;
