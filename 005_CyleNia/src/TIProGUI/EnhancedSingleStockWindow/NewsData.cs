@@ -1,4 +1,4 @@
-namespace CyleNia.ZenbeLio
+namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     /// <summary>One headline as the single stock news panes show it (PubDate already formatted for display).</summary>
     public class NewsData
