@@ -19,7 +19,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// A narrow body is used for the new table layout or for any rendered width under 720. An
         /// ActualWidth of 0 (not yet laid out) does not count as narrow.
         /// </summary>
-        bool NarrowBody => NewLayouts && Layout == TALROVEX.OddsMaker.OddsMakerV2Layout.Table ||
+        bool NarrowBody => NewLayouts && Layout == OmLayout.Classic ||
                            ActualWidth > 0 && ActualWidth < 720;
 
         UIElement BuildCalendar(ICollection<DateTime> outliers)
