@@ -10,6 +10,8 @@ using LumenWorks.Framework.IO.Csv;
 
 namespace CyleNia.TIProGUI
 {
+    using OddsMaker = CyleNia.ZenbeLio.OddsMaker;
+
     /// <summary>
     /// The classic OddsMaker results window. It starts the run the config window asked for,
     /// shows its progress, and lists the trades of the CSV the server sends back. Also the
