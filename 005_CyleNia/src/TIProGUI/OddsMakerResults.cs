@@ -10,8 +10,6 @@ using LumenWorks.Framework.IO.Csv;
 
 namespace CyleNia.TIProGUI
 {
-    using OddsMaker = CyleNia.ZenbeLio.OddsMaker;
-
     /// <summary>
     /// The classic OddsMaker results window. It starts the run the config window asked for,
     /// shows its progress, and lists the trades of the CSV the server sends back. Also the
@@ -25,7 +23,7 @@ namespace CyleNia.TIProGUI
         private readonly OddsMakerRequest _request;
         private readonly Form _owner;
         private readonly OddsMakerConfiguration.OddsMakerConfigMemento _settings;
-        private OddsMaker _oddsMaker;
+        private CyleNia.ZenbeLio.OddsMaker _oddsMaker;
         private readonly Label _status = new Label();
         private readonly DataGridView _grid = new DataGridView();
         private List<OddsMakerTradeRecord> _tradeRecords = new List<OddsMakerTradeRecord>();
@@ -52,8 +50,8 @@ namespace CyleNia.TIProGUI
             FormClosed += delegate { StopRun(); };
             if (connectionMaster == null) return;
             _oddsMaker = connectionMaster.OddsMakerManager.GetOddsMaker(request);
-            _oddsMaker.OddsMakerProgress += delegate(string progress, OddsMaker sender) { Post(() => _status.Text = progress); };
-            _oddsMaker.OddsMakerCSV += delegate(string csv, OddsMaker sender) { Post(() => { SetCSV(csv); Show(); }); };
+            _oddsMaker.OddsMakerProgress += delegate(string progress, CyleNia.ZenbeLio.OddsMaker sender) { Post(() => _status.Text = progress); };
+            _oddsMaker.OddsMakerCSV += delegate(string csv, CyleNia.ZenbeLio.OddsMaker sender) { Post(() => { SetCSV(csv); Show(); }); };
             _oddsMaker.Start();
         }
 

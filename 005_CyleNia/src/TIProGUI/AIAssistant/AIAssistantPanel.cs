@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using CefSharp;
 using CefSharp.WinForms;
+using CyleNia.MiscSupport;
 using CyleNia.XML;
 
 namespace CyleNia.TIProGUI.AIAssistant
