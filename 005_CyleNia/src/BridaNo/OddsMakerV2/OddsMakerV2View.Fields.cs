@@ -114,5 +114,23 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         internal Button MoreButton;
         internal StackPanel ModeBar;
         internal TextBlock DockStatus;
+        // The coach, the pick-a-direction handshake, auto-work and the Money Machine sheet.
+        private OmCoachResult _coach;
+        private OmDirectionSelection _pick;
+        private bool _pickTuning;
+        private OmAutoWork _work;
+        private OmAutoWork _workDone;
+        private OmRunResult _workBaseline;
+        private bool _autoAll;
+        private Grid _handshake;
+        private Grid _whyLayer;
+        private Border _setupTabLine;
+        private Button _retryButton;
+        private OmMmAccounts _mmAccounts;
+        private OmMmDefaults _mmDraft;
+        private OmMmLaunchResult _mmResult;
+        private Grid _mmSheetLayer;
+        private bool _mmSending;
+        private string _mmPick;
     }
 }
