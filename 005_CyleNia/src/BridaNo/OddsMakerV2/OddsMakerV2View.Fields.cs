@@ -132,5 +132,51 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private Grid _mmSheetLayer;
         private bool _mmSending;
         private string _mmPick;
+
+        // Flags, texts and parts of the results, past-runs, simulator and explore cards.
+        private bool _simOfferOpen;
+        private bool _inlineRunning;
+        private int _autoPass;
+        private bool _simStarting;
+        private bool _simOfferHidden;
+        private string _mmSaveError;
+        private bool _handshakeIntro;
+        private WrapPanel _chipRow;
+        private string _autoLeft;
+        private Popup _sizingPopup;
+        private bool _pastStarred;
+        private RadioButton _lensClassic;
+        private DateTime _runStartedAt;
+        private TextBlock _progressMoney;
+        private string _pastSearch;
+        private Border _mmSheet;
+        private RadioButton _layoutToday;
+        private UniformGrid _exploreCards;
+        private int _autoKeptTotal;
+        private bool _autoAfterRun;
+        private bool _workSetsStrategy;
+        private ScrollViewer _mmSheetScroll;
+        private bool _mmOpen;
+        private DispatcherTimer _marketTimer;
+        private RadioButton _lensQuant;
+        private RadioButton _layoutAuto;
+        private bool _exploreAll;
+        private string _autoSummary;
+        private bool _shipReached;
+        private bool _serverAnswered;
+        private bool _resultsStale;
+        private bool _pickTuneStopped;
+        private bool _pastOpen;
+        private bool _mmSaving;
+        private bool _mmLoading;
+        private bool _mmHidden;
+        private bool _mmEditing;
+        private bool _autoAnyKept;
+        private bool _appliedPending;
+        private bool _fittingHeader;
+        private bool _exploreClassic;
+        private string _linkError;
+        private bool _linkBusy;
+        private string _linkText;
     }
 }
