@@ -29,11 +29,8 @@ using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CefSharp;
 using CefSharp.WinForms;
 using System.Reflection;
-using ES2_Order = CyleNia.TIProGUI.TradingPanel.ES2_Order;
 using System.Security.Cryptography;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
-using System.Collections.Immutable;
-using ServerConnection;
 
 namespace CyleNia.TIProGUI
 {
@@ -41,7 +38,7 @@ namespace CyleNia.TIProGUI
     /// Windows which display a chart for a stock.
     /// </summary>
     public partial class Charts : Form,
-        CyleNia.ZenbeLio.TopListRequest.Listener, IAcceptSymbolLinking, ISaveLayout, Themes.ISnapToGrid, IDemoMode, ICultureListener, IFont,
+        CyleNia.ZenbeLio.TopListRequest.Listener, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont,
         IAccountStatusChanged,
         IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
     {

@@ -9,9 +9,7 @@ using WeifenLuo.WinFormsUI.Docking;
 using CyleNia.MiscSupport;
 using CyleNia.ZenbeLio;
 using CyleNia.TIProGUI.Charting;
-using static CyleNia.TIProGUI.Charts.HistoricalOrder.HistoricalOrderLine;
-using static CyleNia.TIProGUI.Charts.NNLSelectActivityDrawing.PatternData;
-using static CyleNia.TIProGUI.QuickChartMenuControl;
+using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
 
 namespace CyleNia.TIProGUI
 {

@@ -7,12 +7,9 @@ using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using CyleNia.XML;
-using static CyleNia.TIProGUI.Charting.Controls.TIPairsControl;
-using static CyleNia.TIProGUI.Charting.Controls.TIJournalControl;
 using Color = System.Drawing.Color;
 using System.Linq;
 using CyleNia.TIProGUI.Charting.Controls.ComparisonSymbol;
-using static CyleNia.TIProGUI.Chart.Controls.TIChartWithCloseButton;
 
 namespace CyleNia.TIProGUI
 {
@@ -653,7 +650,7 @@ namespace CyleNia.TIProGUI
         {
             // Outside percentage mode any selected anchor is removed first. The code below still
             // sets the default point afterwards.
-            if (ComparisonSymbolState.Mode != ComparisonSymbolCompareMode.PERCENTAGE)
+            if (ComparisonSymbolState.Mode != ComparisonSymbolCompareMode.Percentage)
             {
                 RemoveSelectedComparisonAnchorPoint();
             }

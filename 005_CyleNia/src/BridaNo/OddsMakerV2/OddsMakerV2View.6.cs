@@ -19,7 +19,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// A narrow body is used for the new table layout or for any rendered width under 720. An
         /// ActualWidth of 0 (not yet laid out) does not count as narrow.
         /// </summary>
-        bool NarrowBody => NewLayouts && Layout == TALROVEX.OddsMaker.OddsMakerV2Layout.Table ||
+        bool NarrowBody => NewLayouts && Layout == OmLayout.Classic ||
                            ActualWidth > 0 && ActualWidth < 720;
 
         UIElement BuildCalendar(ICollection<DateTime> outliers)
@@ -236,7 +236,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             b.AppendLine("Best / worst trade: " + Money(_equity.Best, 0, true) + " / " + Money(_equity.Worst, 0, true));
             b.AppendLine("Most buying power needed: " + Money(s.MaxBuyingPower, 0));
             b.AppendLine();
-            b.AppendLine("Sizing: " + (_s.Sizing.Type == OmSizingType.Shares ? _s.Sizing.Value + " shares" :
+            b.AppendLine("Sizing: " + (_s.Sizing.Type == PositionSizingType.Shares ? _s.Sizing.Value + " shares" :
                          "$" + _s.Sizing.Value.ToString("N0", CultureInfo.CurrentCulture)) + " a trade, starting equity " +
                          Money(_s.Sizing.StartingEquity, 0) + ", commission " + Money(_s.Sizing.CommissionPerTrade, 2) +
                          " a side, slippage " + Money(_s.Sizing.SlippagePerShare, 3) + " a share.");
