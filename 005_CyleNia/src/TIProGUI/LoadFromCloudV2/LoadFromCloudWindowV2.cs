@@ -32,7 +32,7 @@ namespace CyleNia.TIProGUI.LoadFromCloudV2
             Text = _model.Caption;
             StartPosition = FormStartPosition.CenterParent;
             ShowInTaskbar = true;
-            WindowIconCache.SetIcon(this, false);
+            LoadFromCloud.WindowIconCache.SetIcon(this, false);
             MinimizeBox = false;
 
             // Size the window from the working area and the screen scale.
