@@ -43,7 +43,7 @@ namespace CyleNia.TIProGUI.ModernCard
             string directory = null;
             try
             {
-                directory = CyleNia.TIMiscSupport.LayoutManager.Instance()?.Directory;
+                directory = CyleNia.TIProGUI.LayoutManager.Instance()?.Directory;
             }
             catch (Exception) { /* no layout manager, or not here yet */ }
             // Without a layout directory every caller shares one in-memory store, so spots live
