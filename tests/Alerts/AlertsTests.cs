@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.EocV2;
+using CyleNia.TIProGUI.IdeaSurfV2;
+using Xunit;
+
+namespace CyleNia.Tests.Alerts
+{
+    public class AlertsTests
+    {
+        // The %R reading: a value past the high end is pinned there and counts as bullish.
+        [Fact]
+        public void PositionInRangeMarkPinsAValueBeyondTheHighEnd()
+        {
+            RangeMark mark = PositionInRange.Mark(130);
+            Assert.True(mark.HasValue);
+            Assert.Equal(1.0, mark.Position);
+            Assert.True(mark.BeyondHigh);
+            Assert.Equal(RangeZone.Bull, mark.Zone);
+        }
+
+        // The classic bar grows from the middle toward the low end, faint close to the middle.
+        [Fact]
+        public void PositionInRangeClassicBarGrowsTowardTheLowEnd()
+        {
+            ClassicBar bar = PositionInRange.Classic(45);
+            Assert.Equal(RangeSide.Low, bar.Side);
+            Assert.False(bar.Solid);
+            Assert.Equal(0.1, bar.Fraction, 6);
+            Assert.Equal(0x33, bar.Alpha);
+        }
+
+        // End of Candle stays locked unless the connection proves the entitlement.
+        [Fact]
+        public void EndOfCandleIsLockedWithoutTheEntitlement()
+        {
+            Assert.Equal(EocAccess.NoConnection, EocAccessRules.Evaluate(false, new Dictionary<string, bool> { { "rbi_gbi", true } }));
+            Assert.Equal(EocAccess.NoPermission, EocAccessRules.Evaluate(true, new Dictionary<string, bool>()));
+            Assert.Equal(EocAccess.Allowed, EocAccessRules.Evaluate(true, new Dictionary<string, bool> { { "rbi_gbi", true } }));
+        }
+
+        // Two holds at once: releasing one leaves surfing still; stopping clears the touch hold.
+        [Fact]
+        public void SurfingRunsOnlyWhenNoHoldRemains()
+        {
+            DateTime now = new DateTime(2026, 12, 14, 10, 0, 0);
+            SurfPacer pacer = new SurfPacer();
+            pacer.Start(now);
+            Assert.True(pacer.Hold(SurfHold.Lookup));
+            Assert.False(pacer.Hold(SurfHold.Touched));
+            pacer.Release(SurfHold.Lookup, now);
+            Assert.False(pacer.IsRunning);
+            pacer.Stop();
+            Assert.Equal(SurfHold.None, pacer.Holds);
+        }
+    }
+}
