@@ -195,6 +195,77 @@ namespace CyleNia.TIProGUI.OptionsV2
             _values.HashtagsText = string.Join(Environment.NewLine, defaults);
         }
 
+        // -------- Trade sizes, applied at once --------
+
+        /// <summary>Puts the AI trade size back to what the program starts with.</summary>
+        public void RestoreAiDefaults()
+        {
+            OptionsValues fresh = new OptionsValues();
+            _values.AiSizing = fresh.AiSizing;
+            _values.AiDollars = fresh.AiDollars;
+            _values.AiShares = fresh.AiShares;
+            _values.AiRisk = fresh.AiRisk;
+            _values.HollyDollars = fresh.HollyDollars;
+        }
+
+        /// <summary>
+        /// Writes the AI trade size to the program now, leaving every other change for Save.
+        /// </summary>
+        public void ApplyAiTradeSize()
+        {
+            ApplyNow("The AI trade size is saved.", kept =>
+            {
+                kept.AiSizing = _values.AiSizing;
+                kept.AiDollars = _values.AiDollars;
+                kept.AiShares = _values.AiShares;
+                kept.AiRisk = _values.AiRisk;
+                kept.HollyDollars = _values.HollyDollars;
+                kept.ChartFollowsAiSignal = _values.ChartFollowsAiSignal;
+            });
+        }
+
+        /// <summary>Puts the Money Machine size back to what the program starts with.</summary>
+        public void RestoreMoneyMachineDefault()
+        {
+            OptionsValues fresh = new OptionsValues();
+            _values.MmSize = fresh.MmSize;
+            _values.MmMode = fresh.MmMode;
+        }
+
+        /// <summary>
+        /// Writes the Money Machine size to the program now, leaving every other change for Save.
+        /// </summary>
+        public void ApplyMoneyMachineSize()
+        {
+            ApplyNow("The Money Machine size is saved.", kept =>
+            {
+                kept.MmSize = _values.MmSize;
+                kept.MmMode = _values.MmMode;
+            });
+        }
+
+        // The settings the dialog opened with, with only some values taken from the edit, are
+        // written; those values then count as unchanged.
+        private void ApplyNow(string done, Action<OptionsValues> take)
+        {
+            OptionsValues kept = _original.Clone();
+            take(kept);
+            try
+            {
+                _world.Write(kept.Clone());
+            }
+            catch (Exception ex)
+            {
+                _world.Log("OptionsV2 - a size could not be saved: " + ex.GetType().Name + ": " + ex.Message);
+                if (Notice != null) Notice("It could not be saved: " + ex.Message, true);
+                return;
+            }
+            SettingsWereWritten = true;
+            _original = kept;
+            SetHasChanges(!_values.SameAs(_original));
+            if (Notice != null) Notice(done, false);
+        }
+
         // -------- Quick buttons --------
 
         /// <summary>The buttons that come with the application, read once.</summary>
