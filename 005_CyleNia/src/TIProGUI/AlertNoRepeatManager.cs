@@ -13,7 +13,7 @@ namespace CyleNia.TIProGUI
         public bool NoRepeatEnabled { get; set; }
         /// <summary>Minutes during which a second alert of the same type for the same symbol is dropped.</summary>
         public int RepeatInterval { get; set; }
-        public HistoryRequest StreamingAlertHistory { get; set; }
+        public HistoryRequest? StreamingAlertHistory { get; set; }
     }
 
     /// <summary>
@@ -54,7 +54,7 @@ namespace CyleNia.TIProGUI
         {
             if (_history != null || _connectionMaster == null || _settings.StreamingAlertHistory == null)
                 return;
-            _history = _connectionMaster.HistoryManager.GetHistory(_settings.StreamingAlertHistory);
+            _history = _connectionMaster.HistoryManager.GetHistory(_settings.StreamingAlertHistory.Value);
             _history.HistoryData += OnHistoryData;
             _history.Start();
         }

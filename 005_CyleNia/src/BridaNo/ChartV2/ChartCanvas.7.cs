@@ -176,7 +176,7 @@ namespace CyleNia.TIProGUI.ChartV2
             foreach (DrawingAnchor a in d.Anchors)
             {
                 if (d.Kind == DrawingKind.HorizontalLine) continue;
-                int slot = _axis.SlotOf(a.TimeT);
+                double slot = _axis.SlotOf(a.TimeT);
                 double x = _view.SlotToX(slot);
                 if (x < 0 || x > _view.PlotWidth) continue;
                 // On a non-flat plane the x position is mapped through the plane so the time tag
@@ -544,7 +544,7 @@ namespace CyleNia.TIProGUI.ChartV2
                 default:
                     if (IsInPlot(p))
                     {
-                        _controller.PointerMove(State(flat));
+                        _controller.PointerMove(State(flat), left);
                         UpdateHoverMarker(flat);
                     }
                     // A point far off the plot clears the flag and trade hover when the pointer is

@@ -393,7 +393,7 @@ namespace CyleNia.TIProGUI.ChartV2
             double maxHeight = plotHeight * 0.16 * 0.6;
             double bodyWidth = Math.Max(1, Math.Floor(_view.SlotWidth * 0.7));
             var depth = Plane3D.DepthOf(_view.SlotWidth);
-            var upColor = ChartTheme.ColorOf(_paint.UpBody), downColor = ChartTheme.ColorOf(_paint.DownBody);
+            Color upColor = ChartTheme.ColorOf(_paint.UpBody), downColor = ChartTheme.ColorOf(_paint.DownBody);
             int drawn = 0;
             // All volume is drawn at 18% opacity, as one layer under the price.
             dc.PushOpacity(0.18);

@@ -188,7 +188,7 @@ namespace CyleNia.TIProGUI.ChartV2
             return (brush as SolidColorBrush)?.Color ?? Colors.Gray;
         }
 
-        public static Pen MakePen(Brush brush, double width, DashStyle dash)
+        public static Pen MakePen(Brush brush, double width, DashStyle dash = null)
         {
             Pen p = new Pen(brush, width);
             if (dash != null) p.DashStyle = dash;

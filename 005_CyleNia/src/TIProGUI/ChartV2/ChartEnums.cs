@@ -20,8 +20,6 @@ namespace CyleNia.TIProGUI.ChartV2
 
     public enum RsLegState { Working, PartlyFilled, Filled, Canceled, Rejected }
 
-    public enum RsOcoAction { ProtectBuy, ProtectShort, CancelBuy, CancelShort, BothFilled, Done }
-
     public enum ExitArm { None, Target, Stop }
 
     public enum FlagKind { Buy, FillBuy, FillSell, AiEntry, AiExit }

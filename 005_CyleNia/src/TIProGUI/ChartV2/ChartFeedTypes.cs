@@ -3,7 +3,7 @@ namespace CyleNia.TIProGUI.ChartV2
     /// <summary>One live trade print.</summary>
     public sealed class ChartTrade
     {
-        public long TimeT;
+        public double TimeT;
         public double Price;
         public int Size;
     }
@@ -12,7 +12,7 @@ namespace CyleNia.TIProGUI.ChartV2
     public sealed class ChartQuote
     {
         public double Last;
-        public long TimeT;
+        public double TimeT;
         public double PreviousClose;
         public double Change;
         public double PercentChange;

@@ -13,9 +13,24 @@ namespace CyleNia.TIProGUI.ChartV2
     /// <summary>A tick of the time axis at a slot; major ticks start a day.</summary>
     public sealed class TimeTick
     {
-        public long Slot;
+        public double Slot;
         public bool IsMajor;
         public string Label;
+    }
+
+    /// <summary>
+    /// What the RS plan does after a fill change of its buy and short legs (see
+    /// RsTradePlan.Decide): cancel the other working leg, protect a filled leg with its exits,
+    /// and whether both filled or the pair is done.
+    /// </summary>
+    public struct RsOcoAction
+    {
+        public bool ProtectBuy;
+        public bool ProtectShort;
+        public bool CancelBuy;
+        public bool CancelShort;
+        public bool BothFilled;
+        public bool Done;
     }
 
     /// <summary>A TI Wave buy or sell marker at a bar.</summary>

@@ -3,5 +3,5 @@ namespace CyleNia.TIProGUI.ChartV2
     /// <summary>
     /// Side of the chart where the panel docks.
     /// </summary>
-    public enum StockPanelDock { Left, Above, Right, Bottom }
+    public enum StockPanelDock { Left, Top, Right, Bottom }
 }

@@ -3,5 +3,5 @@ namespace CyleNia.TIProGUI.ChartV2
     /// <summary>
     /// Which code list the panel shows.
     /// </summary>
-    public enum StockPanelSet { Wanted, Options }
+    public enum StockPanelSet { Fundamentals, Options }
 }

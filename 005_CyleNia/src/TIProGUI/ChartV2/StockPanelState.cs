@@ -85,7 +85,7 @@ namespace CyleNia.TIProGUI.ChartV2
                 { "dock", Dock.ToString() }
             };
             if (Collapsed) j["collapsed"] = true;
-            if (Set != StockPanelSet.Wanted) j["view"] = Set.ToString();
+            if (Set != StockPanelSet.Fundamentals) j["view"] = Set.ToString();
             if (Codes.Count > 0) j["codes"] = new JArray(Codes);
             if (OptionCodes.Count > 0) j["optionCodes"] = new JArray(OptionCodes);
             if (Math.Abs(SideWidth - 290) > 0.5) j["width"] = Math.Round(SideWidth);

@@ -31,7 +31,7 @@ namespace CyleNia.TIProGUI.Charting.JavaScriptBridge
 
         public void OnUncaughtException(IWebBrowser browserControl, IBrowser browser, IFrame frame, JavascriptException exception)
         {
-            GuiEnvironment.LogMessage("[Chart page] uncaught script error: " + exception?.Message);
+            GuiEnvironment.LogMessage("[Chart page] uncaught script error in " + frame?.Url);
         }
     }
 

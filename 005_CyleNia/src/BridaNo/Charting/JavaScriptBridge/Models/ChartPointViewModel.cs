@@ -18,7 +18,7 @@ namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Models
 		public double Close { get; set; }
 		public double Volume { get; set; }
 		public double VolumeAvg { get; set; }
-		public double? GoLevel { get; set; }
+		public decimal? GoLevel { get; set; }
 		public double XValue { get; set; }
 		public string Symbol { get; set; }
 
