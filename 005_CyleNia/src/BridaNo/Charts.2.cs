@@ -745,11 +745,11 @@ namespace CyleNia.TIProGUI
                 {
                     _realTimeChartCreatingNewBar = true;
 
-                    UpdateRecentBars(recentRecords, isRealTime: true);
+                    UpdateRecentBars(recentRecords, fromRealTime: true);
                 }
 
                 UpdatePointColors();
-                SetLastPriceAnnotation(isRealTime: true);
+                SetLastPriceAnnotation();
 
                 CheckAnchorPointForNewBarCreated();
 
@@ -766,7 +766,7 @@ namespace CyleNia.TIProGUI
             try
             {
                 UpdatePointColors();
-                SetLastPriceAnnotation(isRealTime: true);
+                SetLastPriceAnnotation();
             }
             catch (Exception ex)
             {

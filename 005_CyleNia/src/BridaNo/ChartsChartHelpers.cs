@@ -181,7 +181,7 @@ namespace CyleNia.TIProGUI
         private void _toolStripMenuItemInsertTextAnnotation_Click(object sender, EventArgs e)
         {
             // Annotations don't support pop out so we can get the values directly from the mouse location menu
-            AddUserTextAnnotation(_lastContextMenuLocationX, _lastContextMenuLocationY, 30, GetTextAnnotationHeight(_lastContextMenuLocationY));
+            AddUserTextAnnotation(_lastContextMenuLocationX, _lastContextMenuLocationY, 30, GetTextAnnotationHeight(_lastContextMenuLocationY), SelectedPriceTextColor, "");
         }
 
         /// <summary>
@@ -448,7 +448,7 @@ namespace CyleNia.TIProGUI
 
         }
 
-        public void SetTheSymbol( string symbol, RowData rowData )
+        public void SetTheSymbol( string symbol, RowData rowData = null )
         {
             if ( symbol != null )
             {

@@ -38,7 +38,7 @@ namespace CyleNia.TIProGUI
         /// <summary>
         /// Read the settings saved in a layout description and apply them to this window.
         /// </summary>
-        public void Restore(XmlNode description, bool ignorePosition, bool cascadePosition, bool dockPanelMode = false, string mainDockPanelName = "", string mainDockPanelTitle = "", string dockPanelID = "")
+        public void Restore(XmlNode description, bool ignorePosition, bool cascadePosition = false, bool dockPanelMode = false, string mainDockPanelName = "", string mainDockPanelTitle = "", string dockPanelID = "")
         {
             // Only the last segment of the layout's base URI is kept, split on '/', so the stored
             // file name always points into the data directory whatever folder the layout came

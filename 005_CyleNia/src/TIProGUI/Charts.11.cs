@@ -151,7 +151,7 @@ namespace CyleNia.TIProGUI
             // Without an entry time the previous alert annotation is left as it was.
             if (entryTime != null)
             {
-                _alertAnnotation = new TIAnnotation(entryTime.Value, _descriptionFormatter.FormatAltDescription(tradeData), 0, isLong, isHorizontalText: false);
+                _alertAnnotation = new TIAnnotation(entryTime.Value, _descriptionFormatter.FormatAltDescription(tradeData), 0, isLong, isPriceSpecific: false);
             }
         }
         #region Update Methods
@@ -461,11 +461,11 @@ namespace CyleNia.TIProGUI
                         // one.
                         if (previous.Start.ToString("yyyy") != point.Start.ToString("yyyy"))
                         {
-                            label = point.Start.ToString(DateLabelFormat(isMajorMilestone: true));
+                            label = point.Start.ToString(DateLabelFormat(yearIncluded: true));
                         }
                         else if (ChartTimeframe != ChartTimeframe.Daily && previous != null && previous.Start.ToString("yyyy-MM") != point.Start.ToString("yyyy-MM"))
                         {
-                            label = point.Start.ToString(DateLabelFormat(isMajorMilestone: false));
+                            label = point.Start.ToString(DateLabelFormat(yearIncluded: false));
                         }
 
                     }
@@ -505,12 +505,12 @@ namespace CyleNia.TIProGUI
                     {
                         if (previous.Start.ToString("yyyy") != point.Start.ToString("yyyy"))
                         {
-                            label = point.Start.ToString(DateLabelFormat(isMajorMilestone: true));
+                            label = point.Start.ToString(DateLabelFormat(yearIncluded: true));
                             gridLineAlpha = MAJOR_DATE_MILESTONE_ALPHA;
                         }
                         else if (previous != null && previous.Start.ToString("yyyy-MM-dd") != point.Start.ToString("yyyy-MM-dd"))
                         {
-                            label = point.Start.ToString(DateLabelFormat(isMajorMilestone: false));
+                            label = point.Start.ToString(DateLabelFormat(yearIncluded: false));
                             gridLineAlpha = MAJOR_DATE_MILESTONE_ALPHA;
                         }
                         else if (showAllHours && point.Start.Minute == 0)

@@ -731,11 +731,11 @@ namespace CyleNia.TIProGUI {
             // The modes are checked in this order: All, Live, Today, and Recent when no child is
             // checked.
             _showOrdersMode =
-                !_toolStripMenuItemShowOrders.Checked ? ShowOrdersMode.Unspecific :
+                !_toolStripMenuItemShowOrders.Checked ? ShowOrdersMode.None :
                 _toolStripMenuItemShowOrdersAll.Checked ? ShowOrdersMode.All :
                 _toolStripMenuItemShowOrdersLive.Checked ? ShowOrdersMode.Live :
                 _toolStripMenuItemShowOrdersToday.Checked ? ShowOrdersMode.Today :
-                ShowOrdersMode.Recent;
+                ShowOrdersMode.MostRecent;
 
             ResetData();
             DisplayChart();

@@ -67,7 +67,7 @@ public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGr
         // is used.
         return profitRiskOn > profit;
     }
-    string GetHistoricalAiTradeTooltip(RowData trade, double x, double entryPrice, bool entry)
+    string GetHistoricalAiTradeTooltip(RowData trade, double x, double entryPrice, bool entry = true)
     {
         double profit = trade.GetAsDouble("PROFIT", 0);
         double profitRiskOn = trade.GetAsDouble("NONEXIT_PROFIT", 0);
@@ -134,7 +134,7 @@ public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGr
         }
     }
 
-    string GetNamedImageForHistoricalAiTrade(bool isLong, double x, double entryPrice, bool entry, string prefix = "AI_ARROW")
+    string GetNamedImageForHistoricalAiTrade(bool isLong, double x, double entryPrice, bool entry = true, string prefix = "AI_ARROW")
     {
         // The image name is built as prefix_ACTION_THEME. Short exits use BUY_TO_COVER, and long
         // exits use SELL.

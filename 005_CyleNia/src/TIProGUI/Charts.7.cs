@@ -238,7 +238,7 @@ namespace CyleNia.TIProGUI
 				LineWidth = 1,
 				FormType = formType,
 				TimeFrame = "Daily",
-				ChartType = (int)TIChartType.CANDLESTICK,
+				ChartType = (int)TIChartType.Candlestick,
 				SelectedChartBackgroundColor = ColorTranslator.FromHtml("#ff0a8cff").ToArgb(),
 				SelectedChartGradientColor = ColorTranslator.FromHtml("#ffd7ffff").ToArgb(),
 				ShowPreMarget = false,

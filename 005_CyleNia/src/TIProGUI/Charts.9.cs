@@ -462,7 +462,7 @@ namespace CyleNia.TIProGUI
                         }
                     }
 
-                    SetLastPriceAnnotation(adjustOnly: false);
+                    SetLastPriceAnnotation();
 
                     SetIndicatorAnnotations();
 

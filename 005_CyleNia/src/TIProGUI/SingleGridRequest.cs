@@ -155,7 +155,7 @@ namespace CyleNia.TIProGUI
         /// <summary>
         /// Cancels the listener only once, because the token is cleared after the first cancel.
         /// </summary>
-        private void CancelListenerCallback()
+        public void CancelListenerCallback()
         {
             if (_cancelTokenForMessageRequests != null)
             {

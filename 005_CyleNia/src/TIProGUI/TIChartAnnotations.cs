@@ -143,7 +143,20 @@ namespace CyleNia.TIProGUI
     /// </summary>
     public class YAxisLabelAnnotation : RectangleAnnotation
     {
+        private ChartArea _chartArea;
+
         public bool Arrangeable { get; set; } = true;
         public double PreferredYValue { get; set; }
+
+        /// <summary>The pane the label belongs to; the label is clipped to it.</summary>
+        public ChartArea ChartArea
+        {
+            get { return _chartArea; }
+            set
+            {
+                _chartArea = value;
+                ClipToChartArea = value == null ? "NotSet" : value.Name;
+            }
+        }
     }
 }
