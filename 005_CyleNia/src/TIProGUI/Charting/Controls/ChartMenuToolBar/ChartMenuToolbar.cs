@@ -40,6 +40,22 @@ namespace CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar
         public ChartMenuToolBar() { }
 
         /// <summary>
+        /// Closes every open menu of the toolbar, so the one about to open is the only one.
+        /// </summary>
+        public void CollapseAll()
+        {
+            foreach (Control control in MenuControlItems)
+            {
+                if (control is ResizableAnnotationsMenu resizable)
+                    resizable.ToggleCollapse();
+                else if (control is ExpandableMenu expandable)
+                    expandable.ToggleCollapse();
+                else if (control is PopperMenuButton popper)
+                    popper.CloseSubmenu();
+            }
+        }
+
+        /// <summary>
         /// Every listed menu is optional, so null ones are skipped.
         /// </summary>
         public void SetTheme(Color backColor)

@@ -827,9 +827,7 @@ namespace CyleNia.TIProGUI.Charting.Controls.ColorHexagonPicker
 
                 currentComparisonSymbolControl.ColorPicker.ddlLabelSelectedColor.BackColor = defaulColor;
                 currentComparisonSymbolControl.ColorPicker.SetColorSliderColor(defaulColor);
-                // Collapses without animation so the layout is settled before the values below
-                // change.
-                currentComparisonSymbolControl.ColorPicker.Collapse(negateAnimation: true);
+                currentComparisonSymbolControl.ColorPicker.Collapse(true);
                 currentComparisonSymbolControl.SetTheSymbol(String.Empty);
                 currentComparisonSymbolControl.SetEnable(false);
                 currentComparisonSymbolControl.SetHasAlreadySelectedCheckbox(false);
@@ -909,7 +907,7 @@ namespace CyleNia.TIProGUI.Charting.Controls.ColorHexagonPicker
         {
             foreach (var c in ColorPickers)
             {
-                c.Collapse(negateAnimation: true);
+                c.Collapse();
             }
             SetButtonsLocation();
             ToggleThemeActionsLinkLabels();
