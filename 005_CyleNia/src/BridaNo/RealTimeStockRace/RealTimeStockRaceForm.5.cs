@@ -2,7 +2,7 @@ using HtmlAgilityPack;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
-using ServerConnection;
+using CyleNia.ServerConnection;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -735,7 +735,6 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
             return sizedFont;
         }
 
-        public static Color DarkModeTrackColor = Color.FromArgb(92, 92, 92);
 
         private void SetDarkModeColors()
         {
