@@ -609,7 +609,7 @@ namespace EvvoTia
         /// </summary>
         private void CancelOpenEntryOrders(Instrument instrument)
         {
-            foreach (TradeOrder order in _orders.ToList().Where(x => x.Symbol == instrument.Symbol && x.IsEntryOrder && x.IsOpen && x.Broker != null))
+            foreach (TradeOrder order in _orders.ToList().Where(x => x.Symbol == instrument.Symbol && x.IsEntryOrder == true && x.IsOpen && x.Broker != null))
             {
                 order.Broker.CancelOrder(order, TradeOrderSource.auto);
             }

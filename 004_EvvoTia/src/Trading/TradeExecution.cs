@@ -18,7 +18,7 @@ namespace EvvoTia
         public decimal Shares { get; set; }
         public double Price { get; set; }
         public double Commission { get; set; }
-        public double RealizedPnl { get; set; }
+        public double? RealizedPnl { get; set; }
         public DateTime FillTime { get; set; }
         public TradingStrategy Strategy { get; set; }
     }

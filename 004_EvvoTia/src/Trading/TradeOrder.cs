@@ -36,8 +36,8 @@ namespace EvvoTia
         public DateTime? GoodAfterTime { get; set; }
         public DateTime? GoodUntilTime { get; set; }
         public OcaGroup OcaGroup { get; set; }
-        /// <summary>True for the order that opens a position, false for its exits.</summary>
-        public bool IsEntryOrder { get; set; }
+        /// <summary>True for the order that opens a position, false for its exits, null when the broker does not say.</summary>
+        public bool? IsEntryOrder { get; set; }
 
         public TradeOrderStatus Status { get; set; }
         public TradeOrderSource Source { get; set; }

@@ -196,7 +196,7 @@ namespace EvvoTia
             List<TradeExecution> executions = Robot.SharedExecutions.Where(x => x.FillTime.Date == day).OrderBy(x => x.FillTime).ToList();
             foreach (TradeExecution execution in executions)
                 _list.Items.Add(execution.FillTime.ToString("HH:mm:ss") + "  " + (execution.IsBuy ? "BOT " : "SLD ") + execution.Shares + " " + execution.Symbol + " @ " + execution.Price);
-            _list.Items.Add("Realized: " + executions.Sum(x => x.RealizedPnl).ToString("N2"));
+            _list.Items.Add("Realized: " + executions.Sum(x => x.RealizedPnl ?? 0).ToString("N2"));
         }
 
         public void Save(XmlNode destination)
@@ -237,7 +237,7 @@ namespace EvvoTia
             _rows.RaiseListChangedEvents = false;
             _rows.Clear();
             foreach (var group in Robot.SharedExecutions.GroupBy(x => x.Strategy == null ? "(none)" : x.Strategy.Name))
-                _rows.Add(new PerformanceRow { Strategy = group.Key, Fills = group.Count(), Shares = group.Sum(x => x.Shares), RealizedProfit = group.Sum(x => x.RealizedPnl) });
+                _rows.Add(new PerformanceRow { Strategy = group.Key, Fills = group.Count(), Shares = group.Sum(x => x.Shares), RealizedProfit = group.Sum(x => x.RealizedPnl ?? 0) });
             _rows.RaiseListChangedEvents = true;
             _rows.ResetBindings();
         }

@@ -119,7 +119,7 @@ namespace CyleNia.TIProGUI
         #endregion
 
         #region Social networks
-        public static string[] TwitterHashtags = new string[0];
+        public static System.Collections.Generic.List<string> TwitterHashtags = new System.Collections.Generic.List<string>();
         public static bool TwitterUseExternalComposer;
         public static bool isFacebookInintialized { get; set; }
         public static bool isStocktwitsInintialized { get; set; }
