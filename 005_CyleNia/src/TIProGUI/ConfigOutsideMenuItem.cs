@@ -4,7 +4,7 @@ using System.Speech.AudioFormat;	//  for the SpeechAudioFormatInfo class
 
 using CyleNia.ZenbeLio;
 using CyleNia.MiscSupport;
-using TIProGUI.Properties;
+using CyleNia.TIProGUI.Properties;
 
 namespace CyleNia.TIProGUI
 {
