@@ -29,7 +29,7 @@ namespace DalneVia.Clients.MarketData
     /// A web call's outcome. On success the service's body supplies Data (and Message); the
     /// status is the HTTP status, or InternalServerError when the call itself failed.
     /// </summary>
-    internal class WebResult<T>
+    public class WebResult<T>
     {
         public T Data { get; set; }
 

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 using CyleNia.MiscSupport;
+using DalneVia.Clients.MarketData;
 using DalneVia.Models;
 
 namespace DalneVia.Clients.Brokerage
