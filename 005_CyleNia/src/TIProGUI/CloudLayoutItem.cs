@@ -4,7 +4,6 @@ using CyleNia.MiscSupport;
 using CyleNia.XML;
 using System.Windows.Forms;
 using System.Xml;
-using static CyleNia.TIProGUI.LayoutControl;
 
 namespace CyleNia.TIProGUI
 {

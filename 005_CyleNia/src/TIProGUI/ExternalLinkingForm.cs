@@ -321,7 +321,7 @@ namespace CyleNia.TIProGUI
             }
 
             ExternalLinkItem item = Links.Add(ListName, "");
-            string tranSym = SymbolTranslation.TranslateSymbol(item.SymbolTranslationName, Symbol, Exchange);
+            string tranSym = SymbolTranslation.TranslateSymbol(item.SymbolTranslationName, Symbol, Exchange, item.Connector.AlternateMethod);
             item.Symbols.Add(tranSym);
         }
 

@@ -1,3 +1,5 @@
+using CyleNia.MiscSupport;
+
 namespace CyleNia.TIProGUI
 {
     /// <summary>

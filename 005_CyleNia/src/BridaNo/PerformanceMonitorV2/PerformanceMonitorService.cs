@@ -208,7 +208,7 @@ namespace CyleNia.TIProGUI.PerformanceMonitorV2
             TimeSpan since = client.SinceLastMessage;
             // Connected but with no message for 60 seconds or more counts as stale; 59.9 seconds
             // is still healthy.
-            return new MarketDataInfo(since.TotalSeconds < 60 ? MarketDataState.Healthy : MarketDataState.Stale,
+            return new MarketDataInfo(since.TotalSeconds < 60 ? MarketDataState.Live : MarketDataState.Quiet,
                 client.SubscriptionCount, client.MessageCount, client.Status, since);
         }
 

@@ -506,7 +506,7 @@ namespace CyleNia.TIProGUI.PerformanceMonitorV2
         private void PaintMarket(MarketDataInfo info)
         {
             string brush;
-            // Only NoSubscriptions and unknown states fall to the dim brush; the market cell never
+            // Only NotInUse and unknown states fall to the dim brush; the market cell never
             // shows a dot, only a coloured number.
             switch (info.State)
             {
@@ -527,7 +527,7 @@ namespace CyleNia.TIProGUI.PerformanceMonitorV2
 
             // The row click handler opens the market data window in every state; cursor and
             // tooltip only hint that it is worth clicking while subscriptions exist.
-            bool open = info.State != MarketDataState.NoSubscriptions;
+            bool open = info.State != MarketDataState.NotInUse;
             _marketRow.Cursor = open ? Cursors.Hand : Cursors.Arrow;
             _marketRow.ToolTip = open ? "Open the market data window" : null;
         }
