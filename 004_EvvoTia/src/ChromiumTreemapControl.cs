@@ -363,30 +363,30 @@ namespace EvvoTia
                 foreach (RowData row in rowDataList)
                 {
                     string name = EncodeJsString(CommonAlertFields.GetSymbol(row, ""));
-                    string val = Math.Abs(row.GetAsDouble(_filterCode)).ToJavascriptString();
+                    string val = Math.Abs(row.GetAsDouble(_filterCode, 0)).ToJavascriptString();
                     // Each leaf gets a placeholder colour token "color-code-NN" that the second
                     // pass replaces once the FCP range is known.
                     treemapData += "{name: '" + name + "', value: " + val + ", color: 'color-code-" + count.ToString("D2") + "', parent: '" + (row.GetAsDouble(_filterCode) > 0 ? "gainers" : "losers") + "', fcp: " + row.GetAsDouble(FCPCode).ToJavascriptString() + "},";
                     // Zero counts as a loser.
                     if (row.GetAsDouble(_filterCode) > 0)
                     {
-                        profitSum += row.GetAsDouble(_filterCode);
+                        profitSum += row.GetAsDouble(_filterCode, 0);
                         gainerCount++;
                     }
                     else
                     {
-                        lossSum += Math.Abs(row.GetAsDouble(_filterCode));
+                        lossSum += Math.Abs(row.GetAsDouble(_filterCode, 0));
                         loserCount++;
                     }
 
                     // fcpMax starts at 0 and fcpMin at 0, so the range always includes zero.
                     if (row.GetAsDouble(FCPCode) > 0)
                     {
-                        fcpMax = Math.Max(fcpMax, row.GetAsDouble(FCPCode));
+                        fcpMax = Math.Max(fcpMax, row.GetAsDouble(FCPCode, 0));
                     }
                     else
                     {
-                        fcpMin = Math.Min(fcpMin, row.GetAsDouble(FCPCode));
+                        fcpMin = Math.Min(fcpMin, row.GetAsDouble(FCPCode, 0));
                     }
 
                     count++;
@@ -401,7 +401,7 @@ namespace EvvoTia
                     {
                         // Positive FCP shades green from 100 at the maximum (percent 0) to 255
                         // near zero; e.g. fcp 2 with max 8 gives percent 0.75 and green 216.
-                        double percent = 1 - (row.GetAsDouble(FCPCode) / fcpMax);
+                        double percent = 1 - (row.GetAsDouble(FCPCode, 0) / fcpMax);
                         // "D2" token width: from row 10 on, "color-code-1" is also a prefix of
                         // "color-code-10".."19" only for rows under 10, which are replaced first
                         // in order.
@@ -411,7 +411,7 @@ namespace EvvoTia
                     {
                         // Non-positive FCP shades red the same way against fcpMin; when every FCP
                         // is 0, fcpMin is 0 and the division gives NaN.
-                        double percent = 1 - (row.GetAsDouble(FCPCode) / fcpMin);
+                        double percent = 1 - (row.GetAsDouble(FCPCode, 0) / fcpMin);
                         treemapData = treemapData.Replace("color-code-" + count.ToString("D2"), generateColorCode(100, 255, 0, 0, 0, 0, percent, 0, 0));
                     }
                     count++;

@@ -60,7 +60,7 @@ namespace EvvoTia
                 // A timeout of zero never reopens the symbol. The else branch blocks it, so zero
                 // means no re-entry after this exit kind, not "no wait". A missing ExitTime also
                 // blocks.
-                if (symbolPosition2.ExitTime != null && this._moneyMachineSettings.ForcedExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition2.ExitTime, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.ForcedExitReentryTimeoutMinutes)
+                if (symbolPosition2.ExitTime != null && this._moneyMachineSettings.ForcedExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition2.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.ForcedExitReentryTimeoutMinutes)
                 {
                     allowReEntry = true;
                     symbolPosition2.ReEntryBlocked = false;
@@ -77,7 +77,7 @@ namespace EvvoTia
             {
                 // Same rule as the forced-stop check: zero minutes or no exit time keeps the
                 // symbol blocked.
-                if (symbolPosition3.ExitTime != null && this._moneyMachineSettings.ManualExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition3.ExitTime, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.ManualExitReentryTimeoutMinutes)
+                if (symbolPosition3.ExitTime != null && this._moneyMachineSettings.ManualExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition3.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.ManualExitReentryTimeoutMinutes)
                 {
                     allowReEntry = true;
                     symbolPosition3.ReEntryBlocked = false;
@@ -93,7 +93,7 @@ namespace EvvoTia
             if (symbolPosition4 != null)
             {
                 // Same timeout rule, applied to positions that were run by trade wave.
-                if (symbolPosition4.ExitTime != null && this._moneyMachineSettings.TradeWaveReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition4.ExitTime, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.TradeWaveReentryTimeoutMinutes)
+                if (symbolPosition4.ExitTime != null && this._moneyMachineSettings.TradeWaveReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition4.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.TradeWaveReentryTimeoutMinutes)
                 {
                     allowReEntry = true;
                     symbolPosition4.ReEntryBlocked = false;
@@ -109,7 +109,7 @@ namespace EvvoTia
             if (symbolPosition5 != null)
             {
                 // Same timeout rule, applied to positions closed by time decay.
-                if (symbolPosition5.ExitTime != null && this._moneyMachineSettings.TimeDecayExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition5.ExitTime, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.TimeDecayExitReentryTimeoutMinutes)
+                if (symbolPosition5.ExitTime != null && this._moneyMachineSettings.TimeDecayExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition5.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.TimeDecayExitReentryTimeoutMinutes)
                 {
                     allowReEntry = true;
                     symbolPosition5.ReEntryBlocked = false;
@@ -495,7 +495,7 @@ namespace EvvoTia
                                     // Only alerts triggered after auto trading started are used.
                                     // An alert whose trigger time is already in the used list is
                                     // ignored.
-                                    if (limitAlert.CurrentPrice != null && limitAlert.Triggered != null && this._autoTradingStartTime != null && limitAlert.Triggered >= this._autoTradingStartTime && _alertsUsedForMoneyMachinePositions.Find(x => x.TriggerTime == limitAlert.TriggeredTime) == null)
+                                    if (limitAlert.CurrentPrice != null && limitAlert.Triggered != null && this._autoTradingStartTime != null && limitAlert.Triggered >= this._autoTradingStartTime && _alertsUsedForMoneyMachinePositions.Find(x => x.TriggerTime == limitAlert.Triggered) == null)
                                     {
                                         int openPriceAlertSymbolPositionCount = _moneyMachineSymbolPositions.Count(x => x != null && x.Open == true && x.UsePriceAlertForEntry == true);
                                         MoneyMachineSymbolPositionClass symbolPosition = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == limitAlert.Symbol);

@@ -287,7 +287,7 @@ namespace EvvoTia
 
 				//Determine shorting direction.
 				TradeWaveDirection direction =
-					openSymbolPosition.ShortPosition ? TradeWaveDirection.SHORT : TradeWaveDirection.LONG;
+					openSymbolPosition.ShortPosition ? TradeWaveDirection.Short : TradeWaveDirection.Long;
 
 				GetTradeWaveData(symbol, direction).ContinueWith(t =>
 				{

@@ -22,7 +22,6 @@ using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.Properties;
 using CyleNia.TIProGUI.RealTimeStockRace;
 using static CyleNia.ZenbeLio.TopListRequest;
-using static CyleNia.XmlGen;
 
 namespace EvvoTia
 {

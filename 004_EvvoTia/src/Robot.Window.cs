@@ -1034,9 +1034,14 @@ namespace EvvoTia
                 (GuiEnvironment.Authorizations.TryGetValue("ai", out allowed) && allowed);
         }
 
+        /// <summary>
+        /// True once every connected broker has sent the end of its executions.
+        /// </summary>
+        public bool ExecutionsReceived { get; private set; }
+
         private void UpdateReceivedExecutionsEnd(bool received)
         {
-            GuiEnvironment.TradeRequirements.ExecutionsReceived = received;
+            ExecutionsReceived = received;
             if (GuiEnvironment.ChartTradeRequirementsUpdated != null)
                 GuiEnvironment.ChartTradeRequirementsUpdated();
         }

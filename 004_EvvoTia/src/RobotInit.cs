@@ -678,7 +678,7 @@ namespace EvvoTia
                     // The default-risk item gets the first set of AI data and the custom-risk item
                     // gets the data from GetAiTradeData(rowData, false). Both carry the row's ID
                     // as the order reference.
-                    RowData longRowData = AiUtils.GetAiTradeData(rowData);
+                    RowData longRowData = AiUtils.GetAiTradeData(rowData, true);
                     longRowData.Data["ORDER_REFERENCE"] = rowData.GetAsString("ID", "");
                     bool? isLong = longRowData.GetAsBool("IsLong");
 
@@ -699,7 +699,7 @@ namespace EvvoTia
                             {
                                 //AI using default demo amount trade
                                 StrategyMenuItem itemAiDefaultDemo = new StrategyMenuItem(robot.HollyLongStrategy, symbol, source, longRowData);
-                                itemAiDefaultDemo.Text = "BUY " + AiUtils.GetAiRiskModeLabel(AiUtils.AiRiskMode.Default) + " using Holly AI: " + robot.HollyLongStrategy.GetSummary(longRowData, instrument);
+                                itemAiDefaultDemo.Text = "BUY " + AiUtils.GetAiRiskModeLabel(AiUtils.AiRiskMode.RiskOff) + " using Holly AI: " + robot.HollyLongStrategy.GetSummary(longRowData, instrument);
                                 itemAiDefaultDemo.ForeColor = System.Drawing.Color.Green;
                                 // The handler is removed before it is added so that it is attached
                                 // exactly once.
@@ -711,7 +711,7 @@ namespace EvvoTia
 
                                 //AI using same amount as currently opened trade
                                 StrategyMenuItem itemAiSameAmount = new StrategyMenuItem(robot.HollyLongStrategy, symbol, source, shortRowData);
-                                itemAiSameAmount.Text = "BUY " + AiUtils.GetAiRiskModeLabel(AiUtils.AiRiskMode.Custom) + " using Holly AI: " + robot.HollyLongStrategy.GetSummary(shortRowData, instrument);
+                                itemAiSameAmount.Text = "BUY " + AiUtils.GetAiRiskModeLabel(AiUtils.AiRiskMode.RiskOn) + " using Holly AI: " + robot.HollyLongStrategy.GetSummary(shortRowData, instrument);
                                 itemAiSameAmount.ForeColor = System.Drawing.Color.Green;
                                 itemAiSameAmount.Click -= HollyStrategyMenuItem_Click;
                                 itemAiSameAmount.Click += HollyStrategyMenuItem_Click;
@@ -722,7 +722,7 @@ namespace EvvoTia
                             {
                                 //AI using demo amount trade
                                 StrategyMenuItem itemAiDefaultDemo = new StrategyMenuItem(robot.HollyShortStrategy, symbol, source, longRowData);
-                                itemAiDefaultDemo.Text = "SHORT " + AiUtils.GetAiRiskModeLabel(AiUtils.AiRiskMode.Default) + " using Holly AI: " + robot.HollyShortStrategy.GetSummary(longRowData, instrument);
+                                itemAiDefaultDemo.Text = "SHORT " + AiUtils.GetAiRiskModeLabel(AiUtils.AiRiskMode.RiskOff) + " using Holly AI: " + robot.HollyShortStrategy.GetSummary(longRowData, instrument);
                                 itemAiDefaultDemo.ForeColor = System.Drawing.Color.Red;
                                 itemAiDefaultDemo.Click -= HollyStrategyMenuItem_Click;
                                 itemAiDefaultDemo.Click += HollyStrategyMenuItem_Click;
@@ -731,7 +731,7 @@ namespace EvvoTia
 
                                 //AI using same amount as currently opened trade
                                 StrategyMenuItem itemAiSameAmount = new StrategyMenuItem(robot.HollyShortStrategy, symbol, source, shortRowData);
-                                itemAiSameAmount.Text = "SHORT " + AiUtils.GetAiRiskModeLabel(AiUtils.AiRiskMode.Custom) + " using Holly AI: " + robot.HollyShortStrategy.GetSummary(shortRowData, instrument);
+                                itemAiSameAmount.Text = "SHORT " + AiUtils.GetAiRiskModeLabel(AiUtils.AiRiskMode.RiskOn) + " using Holly AI: " + robot.HollyShortStrategy.GetSummary(shortRowData, instrument);
                                 itemAiSameAmount.ForeColor = System.Drawing.Color.Red;
                                 itemAiSameAmount.Click -= HollyStrategyMenuItem_Click;
                                 itemAiSameAmount.Click += HollyStrategyMenuItem_Click;

@@ -9,7 +9,7 @@ namespace EvvoTia
         public double? CurrentLow { get; set; }
         public double EntryPrice { get; set; }
         public bool EntryPriceUpdated { get; set; }
-        public DateTime? EntryTime { get; set; }
+        public DateTime EntryTime { get; set; }
         public bool ExitPositionOnStop { get; set; }
         public double? ExitPrice { get; set; }
         public bool ExitPriceUpdated { get; set; }
