@@ -278,25 +278,25 @@ namespace EvvoTia
 
         /// <summary>
         /// Returns the stop price for one stop type, or null when that type does not apply. A
-        /// Momentum stop needs UseTradeWave, and a FiftyMinMax stop needs an activated trailing
+        /// TradeWave stop needs UseTradeWave, and a Trailing stop needs an activated trailing
         /// stop.
         /// </summary>
         private Double? GetStopPrice(MoneyMachineSymbolPositionClass moneyMachineSymbolPosition, MoneyMachineChartPositionStopType moneyMachineChartPositionStopType)
         {
             Double? resultStopPrice = null;
 
-            if ((moneyMachineChartPositionStopType == MoneyMachineChartPositionStopType.Momentum) && ((moneyMachineSymbolPosition.UseTradeWave)))
+            if ((moneyMachineChartPositionStopType == MoneyMachineChartPositionStopType.TradeWave) && ((moneyMachineSymbolPosition.UseTradeWave)))
             {
                 resultStopPrice = moneyMachineSymbolPosition.TradeWaveStopPrice;
             }
-            else if (moneyMachineChartPositionStopType == MoneyMachineChartPositionStopType.FiftyMinMax)
+            else if (moneyMachineChartPositionStopType == MoneyMachineChartPositionStopType.Trailing)
             {
                 if (moneyMachineSymbolPosition.TrailingStopActivated)
                 {
                     resultStopPrice = moneyMachineSymbolPosition.TrailingStopAmount;
                 }
             }
-            else if (moneyMachineChartPositionStopType == MoneyMachineChartPositionStopType.Time)
+            else if (moneyMachineChartPositionStopType == MoneyMachineChartPositionStopType.Forced)
             {
                 resultStopPrice = moneyMachineSymbolPosition.ForcedStopPrice;
             }
@@ -306,20 +306,20 @@ namespace EvvoTia
 
 
         /// <summary>
-        /// Keeps the Momentum chart entry for this symbol and account in step with the trade-wave
+        /// Keeps the TradeWave chart entry for this symbol and account in step with the trade-wave
         /// stop, and adds an entry if there is none. When entry is true, only entries with source
-        /// AddMinMax are changed, so a stop the user moved on the chart is not overwritten.
+        /// MoneyMachine are changed, so a stop the user moved on the chart is not overwritten.
         /// </summary>
         private void UpdateChartPositionTradeWaveStopPrice(MoneyMachineSymbolPositionClass openSymbolPosition, Double? tradeWaveStopPrice, Boolean entry)
         {
 
-            var moneyMachineChartPositionDataIndex = GuiEnvironment.MoneyMachineChartPositionDataList.ToList().FindIndex(x => x != null && x.Symbol == openSymbolPosition.Symbol && x.AccountName == _account.Name && x.StopType == MoneyMachineChartPositionStopType.Momentum);
+            var moneyMachineChartPositionDataIndex = GuiEnvironment.MoneyMachineChartPositionDataList.ToList().FindIndex(x => x != null && x.Symbol == openSymbolPosition.Symbol && x.AccountName == _account.Name && x.StopType == MoneyMachineChartPositionStopType.TradeWave);
 
             if (moneyMachineChartPositionDataIndex >= 0)
             {
                 var moneyMachineChartPositionData = GuiEnvironment.MoneyMachineChartPositionDataList[moneyMachineChartPositionDataIndex];
 
-                if ((!entry) || (moneyMachineChartPositionData.Source == MoneyMachineChartPositionSource.AddMinMax))
+                if ((!entry) || (moneyMachineChartPositionData.Source == MoneyMachineChartPositionSource.MoneyMachine))
                 {
 
                     var changedOccurred = false;
@@ -330,7 +330,7 @@ namespace EvvoTia
                         changedOccurred = true;
                     }
 
-                    if ((moneyMachineChartPositionData.Source == MoneyMachineChartPositionSource.AddMinMax) && (moneyMachineChartPositionData.MinMaxStopPrice != tradeWaveStopPrice))
+                    if ((moneyMachineChartPositionData.Source == MoneyMachineChartPositionSource.MoneyMachine) && (moneyMachineChartPositionData.MinMaxStopPrice != tradeWaveStopPrice))
                     {
                         moneyMachineChartPositionData.MinMaxStopPrice = tradeWaveStopPrice;
                         changedOccurred = true;
@@ -355,8 +355,8 @@ namespace EvvoTia
                     AccountName = _account.Name,
                     StopPrice = tradeWaveStopPrice,
                     MinMaxStopPrice = tradeWaveStopPrice,
-                    StopType = MoneyMachineChartPositionStopType.Momentum,
-                    Source = MoneyMachineChartPositionSource.AddMinMax
+                    StopType = MoneyMachineChartPositionStopType.TradeWave,
+                    Source = MoneyMachineChartPositionSource.MoneyMachine
                 });
             }
 
@@ -364,7 +364,7 @@ namespace EvvoTia
 
         /// <summary>
         /// Syncs this account's chart stop entries with its open positions. The stop priority is
-        /// Momentum, then FiftyMinMax, then Time. Entries for symbols with no open position are
+        /// TradeWave, then Trailing, then Forced. Entries for symbols with no open position are
         /// removed. If the session has no positions at all, nothing is removed.
         /// </summary>
         private void UpdateChartPositionData()
@@ -380,10 +380,10 @@ namespace EvvoTia
                 foreach (var openSymbolPosition in openSymbolPositionList)
                 {
 
-                    var momentumTradeWaveStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.Momentum);
+                    var momentumTradeWaveStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.TradeWave);
 
-                    var fiftyMinMaxTrailingStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.FiftyMinMax);
-                    var forcedStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.Time);
+                    var fiftyMinMaxTrailingStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.Trailing);
+                    var forcedStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.Forced);
 
 
                     if (momentumTradeWaveStopPrice != null)
@@ -393,22 +393,22 @@ namespace EvvoTia
                     else if (fiftyMinMaxTrailingStopPrice != null)
                     {
 
-                        var moneyMachineChartPositionDataIndex = GuiEnvironment.MoneyMachineChartPositionDataList.ToList().FindIndex(x => x != null && x.Symbol == openSymbolPosition.Symbol && x.AccountName == _account.Name && x.StopType == MoneyMachineChartPositionStopType.FiftyMinMax);
+                        var moneyMachineChartPositionDataIndex = GuiEnvironment.MoneyMachineChartPositionDataList.ToList().FindIndex(x => x != null && x.Symbol == openSymbolPosition.Symbol && x.AccountName == _account.Name && x.StopType == MoneyMachineChartPositionStopType.Trailing);
 
 
                         if (moneyMachineChartPositionDataIndex >= 0)
                         {
                             var moneyMachineChartPositionData = GuiEnvironment.MoneyMachineChartPositionDataList[moneyMachineChartPositionDataIndex];
 
-                            if (moneyMachineChartPositionData.Source == MoneyMachineChartPositionSource.AddMinMax)
+                            if (moneyMachineChartPositionData.Source == MoneyMachineChartPositionSource.MoneyMachine)
                             {
                                 var changedOccurred = false;
 
-                                if (moneyMachineChartPositionData.StopPrice != fiftyMinMaxTrailingStopPrice || moneyMachineChartPositionData.MinMaxStopPrice != fiftyMinMaxTrailingStopPrice || moneyMachineChartPositionData.StopType != MoneyMachineChartPositionStopType.FiftyMinMax)
+                                if (moneyMachineChartPositionData.StopPrice != fiftyMinMaxTrailingStopPrice || moneyMachineChartPositionData.MinMaxStopPrice != fiftyMinMaxTrailingStopPrice || moneyMachineChartPositionData.StopType != MoneyMachineChartPositionStopType.Trailing)
                                 {
                                     moneyMachineChartPositionData.StopPrice = fiftyMinMaxTrailingStopPrice;
                                     moneyMachineChartPositionData.MinMaxStopPrice = fiftyMinMaxTrailingStopPrice;
-                                    moneyMachineChartPositionData.StopType = MoneyMachineChartPositionStopType.FiftyMinMax;
+                                    moneyMachineChartPositionData.StopType = MoneyMachineChartPositionStopType.Trailing;
 
                                     changedOccurred = true;
 
@@ -427,7 +427,7 @@ namespace EvvoTia
                                 if (moneyMachineChartPositionData.StopPrice != fiftyMinMaxTrailingStopPrice)
                                 {
                                     moneyMachineChartPositionData.StopPrice = fiftyMinMaxTrailingStopPrice;
-                                    moneyMachineChartPositionData.Source = MoneyMachineChartPositionSource.AddMinMax;
+                                    moneyMachineChartPositionData.Source = MoneyMachineChartPositionSource.MoneyMachine;
 
                                     changedOccurred = true;
                                 }
@@ -450,14 +450,14 @@ namespace EvvoTia
                                 AccountName = _account.Name,
                                 StopPrice = fiftyMinMaxTrailingStopPrice,
                                 MinMaxStopPrice = fiftyMinMaxTrailingStopPrice,
-                                StopType = MoneyMachineChartPositionStopType.FiftyMinMax,
-                                Source = MoneyMachineChartPositionSource.AddMinMax
+                                StopType = MoneyMachineChartPositionStopType.Trailing,
+                                Source = MoneyMachineChartPositionSource.MoneyMachine
                             });
                         }
 
                         // Once a trailing stop is in use, any Time chart entry for the symbol is
                         // queued for removal so only one stop line is shown.
-                        var removeMoneyMachineChartPositionData = GuiEnvironment.MoneyMachineChartPositionDataList.FirstOrDefault(x => x != null && x.Symbol == openSymbolPosition.Symbol && x.AccountName == _account.Name && x.StopType == MoneyMachineChartPositionStopType.Time);
+                        var removeMoneyMachineChartPositionData = GuiEnvironment.MoneyMachineChartPositionDataList.FirstOrDefault(x => x != null && x.Symbol == openSymbolPosition.Symbol && x.AccountName == _account.Name && x.StopType == MoneyMachineChartPositionStopType.Forced);
 
                         if (removeMoneyMachineChartPositionData != null)
                         {
@@ -469,22 +469,22 @@ namespace EvvoTia
                     {
 
 
-                        var moneyMachineChartPositionDataIndex = GuiEnvironment.MoneyMachineChartPositionDataList.ToList().FindIndex(x => x != null && x.Symbol == openSymbolPosition.Symbol && x.AccountName == _account.Name && x.StopType == MoneyMachineChartPositionStopType.Time);
+                        var moneyMachineChartPositionDataIndex = GuiEnvironment.MoneyMachineChartPositionDataList.ToList().FindIndex(x => x != null && x.Symbol == openSymbolPosition.Symbol && x.AccountName == _account.Name && x.StopType == MoneyMachineChartPositionStopType.Forced);
 
 
                         if (moneyMachineChartPositionDataIndex >= 0)
                         {
                             var moneyMachineChartPositionData = GuiEnvironment.MoneyMachineChartPositionDataList[moneyMachineChartPositionDataIndex];
 
-                            if (moneyMachineChartPositionData.Source == MoneyMachineChartPositionSource.AddMinMax)
+                            if (moneyMachineChartPositionData.Source == MoneyMachineChartPositionSource.MoneyMachine)
                             {
                                 var changedOccurred = false;
 
-                                if (moneyMachineChartPositionData.StopPrice != forcedStopPrice || moneyMachineChartPositionData.MinMaxStopPrice != forcedStopPrice || moneyMachineChartPositionData.StopType != MoneyMachineChartPositionStopType.Time)
+                                if (moneyMachineChartPositionData.StopPrice != forcedStopPrice || moneyMachineChartPositionData.MinMaxStopPrice != forcedStopPrice || moneyMachineChartPositionData.StopType != MoneyMachineChartPositionStopType.Forced)
                                 {
                                     moneyMachineChartPositionData.StopPrice = forcedStopPrice;
                                     moneyMachineChartPositionData.MinMaxStopPrice = forcedStopPrice;
-                                    moneyMachineChartPositionData.StopType = MoneyMachineChartPositionStopType.Time;
+                                    moneyMachineChartPositionData.StopType = MoneyMachineChartPositionStopType.Forced;
 
                                     changedOccurred = true;
 
@@ -509,8 +509,8 @@ namespace EvvoTia
                                 AccountName = _account.Name,
                                 StopPrice = forcedStopPrice,
                                 MinMaxStopPrice = forcedStopPrice,
-                                StopType = MoneyMachineChartPositionStopType.Time,
-                                Source = MoneyMachineChartPositionSource.AddMinMax
+                                StopType = MoneyMachineChartPositionStopType.Forced,
+                                Source = MoneyMachineChartPositionSource.MoneyMachine
                             });
                         }
                     }
@@ -548,9 +548,9 @@ namespace EvvoTia
 
                     if (openSymbolPosition != null)
                     {
-                        var momentumTradeWaveStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.Momentum);
-                        var minMaxTrailingStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.FiftyMinMax);
-                        var forcedStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.Time);
+                        var momentumTradeWaveStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.TradeWave);
+                        var minMaxTrailingStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.Trailing);
+                        var forcedStopPrice = GetStopPrice(openSymbolPosition, MoneyMachineChartPositionStopType.Forced);
 
                         if (momentumTradeWaveStopPrice != null)
                         {
@@ -612,19 +612,19 @@ namespace EvvoTia
 
                 if (openSymbolPosition != null)
                 {
-                    if(moneyMachineChartPositionData.StopType == MoneyMachineChartPositionStopType.Momentum)
+                    if(moneyMachineChartPositionData.StopType == MoneyMachineChartPositionStopType.TradeWave)
                     { 
                         openSymbolPosition.TradeWaveStopPrice = moneyMachineChartPositionData.StopPrice;
                         openSymbolPosition.TradeWaveStopPriceUpdated = true;
                     }
-                    else if (moneyMachineChartPositionData.StopType == MoneyMachineChartPositionStopType.FiftyMinMax)
+                    else if (moneyMachineChartPositionData.StopType == MoneyMachineChartPositionStopType.Trailing)
                     {
                         openSymbolPosition.TrailingStopAmount = moneyMachineChartPositionData.StopPrice;
                         openSymbolPosition.TrailingStopAmountUpdated = true;
                         // The trailing percent is recalculated from the new amount.
                         openSymbolPosition.TrailingStopPercentRecalculated = false;
                     }
-                    else if (moneyMachineChartPositionData.StopType == MoneyMachineChartPositionStopType.Time)
+                    else if (moneyMachineChartPositionData.StopType == MoneyMachineChartPositionStopType.Forced)
                     {
                         openSymbolPosition.ForcedStopPrice = moneyMachineChartPositionData.StopPrice;
                         openSymbolPosition.ForcedStopPriceUpdated = true;

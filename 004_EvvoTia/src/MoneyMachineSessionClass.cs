@@ -164,7 +164,7 @@ namespace EvvoTia
                     }
 
                     // Stop changes from other accounts or non-position sources are ignored here.
-                    if (mmcpData.Source == CyleNia.TIProGUI.MoneyMachineChartPositionSource.Position && mmcpData.AccountName == _account.Name)
+                    if (mmcpData.Source == CyleNia.TIProGUI.MoneyMachineChartPositionSource.Chart && mmcpData.AccountName == _account.Name)
                     {
                         UpdateMoneyMachineOpenSymbolPositionStopPrice(mmcpData);
                     }
@@ -189,7 +189,7 @@ namespace EvvoTia
 
                     // Only entries sourced from positions of this session's account act on trades.
                     // Other entries are only logged.
-                    if (mmcpData.Source == CyleNia.TIProGUI.MoneyMachineChartPositionSource.Position && mmcpData.AccountName == _account.Name)
+                    if (mmcpData.Source == CyleNia.TIProGUI.MoneyMachineChartPositionSource.Chart && mmcpData.AccountName == _account.Name)
                     {
                         // A position entry being removed closes the session position only when no
                         // Manual_Position entry for the same symbol and account remains. While one
