@@ -75,7 +75,7 @@ namespace CyleNia.Tests.Brokerage
             Assert.Equal(10.25m, orders[0].StopPrice);
             Assert.Equal(TradeType.Limit, orders[1].TradeType);
             Assert.Equal(9.80m, orders[1].LimitPrice);
-            Assert.All(orders, o => Assert.True(o.Buy && o.IsEntryOrder));
+            Assert.All(orders, o => Assert.True(o.Buy && o.IsEntryOrder == true));
         }
 
         [Fact]
@@ -108,7 +108,7 @@ namespace CyleNia.Tests.Brokerage
 
             paper.InstrumentUpdate(new Instrument("XYZ") { Last = 19.95m });
             TradeOrder stop = orders.Single(o => o.TradeType == TradeType.Stop);
-            TradeOrder target = orders.Single(o => o.TradeType == TradeType.Limit && !o.IsEntryOrder);
+            TradeOrder target = orders.Single(o => o.TradeType == TradeType.Limit && o.IsEntryOrder != true);
             Assert.Equal(19.50m, stop.StopPrice);
             Assert.Equal(21.00m, target.LimitPrice);
             Assert.False(stop.Buy);
