@@ -163,7 +163,7 @@ namespace EvvoTia
                         _robot.AddMoneyMachineMessage(_account, $"MoneyMachineChartPositionDataList-CHANGED Symbol: {mmcpData.Symbol}, AccountName: {mmcpData.AccountName}, StopPrice: {mmcpData.StopPrice}, MinMaxStopPrice: {mmcpData.MinMaxStopPrice}, StopType: {mmcpData.StopType}, Source: {mmcpData.Source}");
                     }
 
-                    // Stop changes from other accounts or non-position sources are ignored here.
+                    // Stop changes from other accounts or sources other than the chart are ignored here.
                     if (mmcpData.Source == CyleNia.TIProGUI.MoneyMachineChartPositionSource.Chart && mmcpData.AccountName == _account.Name)
                     {
                         UpdateMoneyMachineOpenSymbolPositionStopPrice(mmcpData);
@@ -187,11 +187,11 @@ namespace EvvoTia
                         _robot.AddMoneyMachineMessage(_account, $"MoneyMachineChartPositionDataList-REMOVED Symbol: {mmcpData.Symbol}, AccountName: {mmcpData.AccountName}, StopPrice: {mmcpData.StopPrice}, MinMaxStopPrice: {mmcpData.MinMaxStopPrice}, StopType: {mmcpData.StopType}, Source: {mmcpData.Source}");
                     }
 
-                    // Only entries sourced from positions of this session's account act on trades.
+                    // Only entries the chart changed for this session's account act on trades.
                     // Other entries are only logged.
                     if (mmcpData.Source == CyleNia.TIProGUI.MoneyMachineChartPositionSource.Chart && mmcpData.AccountName == _account.Name)
                     {
-                        // A position entry being removed closes the session position only when no
+                        // A chart entry being removed closes the session position only when no
                         // Manual_Position entry for the same symbol and account remains. While one
                         // remains, the position stays open.
                         if (CyleNia.TIProGUI.GuiEnvironment.MoneyMachineChartPositionDataList.FirstOrDefault(x => x != null && x.Symbol == mmcpData.Symbol && x.AccountName == _account.Name && x.Source == CyleNia.TIProGUI.MoneyMachineChartPositionSource.Manual_Position) == null)
