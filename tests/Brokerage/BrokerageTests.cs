@@ -1,7 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
+using CyleNia.Tests.DataModel;
 using EvvoTia;
 using Xunit;
 
@@ -151,6 +155,26 @@ namespace CyleNia.Tests.Brokerage
             TradeDecision duplicate = BrokerManager.ShouldTakeTrade(rowData, strategy, new List<Position>());
             Assert.False(duplicate.TakeTrade);
             Assert.Equal(TradeDecisionReason.Undefined, duplicate.ReasonCode);
+        }
+
+        [Fact]
+        public void TheYesterdayCloseReplyTakesTheLastCloseBeforeToday()
+        {
+            // One reply of the "candles_command"/"make_and_show" request: the daily candles as CSV
+            // inside the reply element. Today's row is skipped, so the close is the day before.
+            long earlier = DateTime.UtcNow.Date.AddDays(-2).AddHours(12).ToTimeT();
+            long today = DateTime.UtcNow.Date.AddHours(12).ToTimeT();
+            string reply = "<API type=\"result\" symbol=\"ABC\">START,CLOSE,adjCLOSE\n" +
+                earlier + ",12.34,12.34\n" + today + ",13.00,13.00\n</API>";
+            using (Robot robot = new Robot(new FakeServer(m => null)))
+            {
+                typeof(Robot).GetMethod("GetYesterdayCloseResponse", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(robot, new object[] { Encoding.UTF8.GetBytes(reply), null });
+                Instrument abc = robot.GetInstrument("ABC", "STK");
+                Assert.Equal(12.34m, abc.YesterdayClose);
+                // With no quote yet, the close stands in for the last price.
+                Assert.Equal(12.34m, abc.Last);
+            }
         }
     }
 }
