@@ -675,7 +675,7 @@ namespace EvvoTia
                 //Only AI right clicks will have this rowData value of 1
                 if (rowData != null && rowData.GetAsDouble("IS_AI_TRADE", 0) == 1)
                 {
-                    // The default-risk item gets the first set of AI data and the custom-risk item
+                    // The risk-off item gets GetAiTradeData(rowData, true) and the risk-on item
                     // gets the data from GetAiTradeData(rowData, false). Both carry the row's ID
                     // as the order reference.
                     RowData longRowData = AiUtils.GetAiTradeData(rowData, true);
