@@ -626,7 +626,7 @@ namespace CyleNia.TIProGUI.ChartV2
             // The alert may no longer be in the service even though its marker is shown. In that
             // case the rows are shown but disabled.
             menu.Items.Add(Item("Edit price alert…", alert != null, () => EditAlert(alert, openAt)));
-            if (alert != null && ChartPriceAlertRules.StateOf(alert.Status) != AlertState.Active)
+            if (alert != null && ChartPriceAlertRules.StateOf(alert.Status) != ChartPriceAlertState.Working)
                 menu.Items.Add(Item("Put price alert back to work", true, () => PriceAlertService.Rearm(alert)));
             menu.Items.Add(Item("Delete price alert at " + AxisTicks.FormatPrice(args.Marker.Price, 2),
                 alert != null, () => PriceAlertService.Delete(alert, true)));

@@ -18,6 +18,7 @@ using ContextMenu = System.Windows.Controls.ContextMenu;
 using ToolTip = System.Windows.Controls.ToolTip;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Binding = System.Windows.Data.Binding;
+using RelativeSource = System.Windows.Data.RelativeSource;
 
 namespace CyleNia.TIProGUI.ChartV2
 {

@@ -135,7 +135,7 @@ namespace CyleNia.TIProGUI.ChartV2
         private System.Windows.Controls.CheckBox _tradeBox;
         private System.Windows.Controls.RadioButton _scopeAll;
         private System.Windows.Controls.RadioButton _scopeOwn;
-        private System.Windows.Controls.Primitives.ToggleButton _lockToggle;
+        private CyleNia.TIProGUI.ModernTheme.ColorLockButton _lockToggle;
         private IDisposable _colorLock;
         private IDisposable _fillFeed;
         private IDisposable _aiFeed;
