@@ -63,7 +63,7 @@ namespace CyleNia.TIProGUI
 
         public void Cache(Annotation annotation, double startTime, CacheableAnnotation cache = null)
         {
-            UserAnnotationCache.Cache(annotation, Id, Symbol, ChartTimeframe, AnnotationType.HorizontalLine,
+            UserAnnotationCache.Cache(annotation, Id, Symbol, ChartTimeframe, CyleNia.TIProGUI.AnnotationType.HorizontalLine,
                 annotation.LineColor, annotation.LineWidth, null, startTime, cache);
         }
 
@@ -84,7 +84,7 @@ namespace CyleNia.TIProGUI
 
         public void Cache(Annotation annotation, double startTime, CacheableAnnotation cache = null)
         {
-            UserAnnotationCache.Cache(annotation, Id, Symbol, ChartTimeframe, AnnotationType.Trendline,
+            UserAnnotationCache.Cache(annotation, Id, Symbol, ChartTimeframe, CyleNia.TIProGUI.AnnotationType.Trendline,
                 annotation.LineColor, annotation.LineWidth, null, startTime, cache);
         }
 
@@ -105,7 +105,7 @@ namespace CyleNia.TIProGUI
 
         public void Cache(Annotation annotation, double startTime, CacheableAnnotation cache = null)
         {
-            UserAnnotationCache.Cache(annotation, Id, Symbol, ChartTimeframe, AnnotationType.Arrow,
+            UserAnnotationCache.Cache(annotation, Id, Symbol, ChartTimeframe, CyleNia.TIProGUI.AnnotationType.Arrow,
                 annotation.LineColor, annotation.LineWidth, null, startTime, cache);
         }
 
@@ -126,8 +126,8 @@ namespace CyleNia.TIProGUI
 
         public void Cache(Annotation annotation, double startTime, CacheableAnnotation cache = null)
         {
-            UserAnnotationCache.Cache(annotation, Id, Symbol, ChartTimeframe, AnnotationType.Text,
-                annotation.ForeColor, annotation.LineWidth, annotation.Text, startTime, cache);
+            UserAnnotationCache.Cache(annotation, Id, Symbol, ChartTimeframe, CyleNia.TIProGUI.AnnotationType.Text,
+                annotation.ForeColor, annotation.LineWidth, (annotation as TextAnnotation)?.Text, startTime, cache);
         }
 
         public void UpdateCache(Annotation annotation, double startTime)

@@ -268,7 +268,11 @@ namespace CyleNia.TIProGUI
 		/// <summary>
 		/// Forced stop.
 		/// </summary>
-		Forced
+		Forced,
+		/// <summary>
+		/// Plain stop.
+		/// </summary>
+		Stop
 	};
 
     /// <summary>
@@ -312,6 +316,7 @@ namespace CyleNia.TIProGUI
     /// </summary>
     public enum PnPChartTimeFrameRange
     {
+        OneHourRange = 20,
         OneMonthRange = 21,
         SixMonthRange,
         YearToDateRange,

@@ -72,7 +72,7 @@ namespace CyleNia.TIProGUI.ChartV2
         public static List<KeyValuePair<string, string>> Strategies()
         {
             var list = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("None", "") };
-            foreach (var rule in GlobalDataSettings.MoneyMachineTradingRules.FindAll(x => x.UsePriceAlertsForEntry))
+            foreach (var rule in CyleNia.ZenbeLio.GlobalDataSettings.MoneyMachineTradingRules.FindAll(x => x.UsePriceAlertsForEntry))
             {
                 list.Add(new KeyValuePair<string, string>(rule.RuleTitle, rule.RuleName));
             }

@@ -20,7 +20,10 @@ namespace CyleNia.TIProGUI.Charting
     {
         One,
         UpDown,
-        Gradient
+        Gradient,
+        // Other names for a single colour, as the indicator manager and the chart read it.
+        SingleColor = One,
+        Custom = One
     }
 
     /// <summary>
