@@ -581,7 +581,7 @@ namespace CyleNia.TIProGUI {
             // A selected annotation survives the clear, so a drawing being edited is not dropped
             // mid-edit.
             ClearUserAnnotationsNotSelected();
-            DataTable.TimeframeClass timeframeClass = ChartTimeframe;
+            ChartTimeframe timeframeClass = ChartTimeframe;
             List<CacheableAnnotation> annotations = GuiEnvironment.ChartAnnotationCache.GetAnnotations(_symbol, timeframeClass);
             _toolStripMenuItemRemoveAllMarkups.Enabled = annotations.Any();
             foreach (var annotation in annotations) {

@@ -81,7 +81,7 @@ namespace CyleNia.TIProGUI
         /// Checks the arguments, then asks the browser chart to draw a temporary stop-loss marker
         /// for one account.
         /// </summary>
-        private void AddTemporaryStopLoss(string symbol, string account, double? price, MoneyMachineChartPositionStopType? stopType, double? minMaxStopPrice, DateTime? entryTime)
+        private void AddTemporaryStopLoss(string symbol, string account, double? price, MoneyMachineChartPositionStopType? stopType = null, double? minMaxStopPrice = null, DateTime? entryTime = null)
         {
             if (AdvancedOEPPopoutMode)
             {

@@ -589,7 +589,7 @@ namespace CyleNia.TIProGUI
         void CompanyNameCallback(CyleNia.ZenbeLio.SymbolDetailsCacheManager.Info info)
         {
             // The callback can run off the UI thread, and the title must be set on it.
-            CyleNia.MiscSupport.MiscHelper.BeginInvokeIfRequired(this, () =>
+            CyleNia.TIProGUI.MiscHelper.BeginInvokeIfRequired(this, () =>
             {
                 // The reply may arrive after the symbol has changed, so a stale company name is
                 // ignored.

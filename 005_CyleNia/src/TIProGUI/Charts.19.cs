@@ -635,7 +635,7 @@ namespace CyleNia.TIProGUI {
                 {
                     // Every window node is copied into the new layout, but only chart windows get
                     // the new browser settings.
-                    var isFormTypeChart = CyleNia.ZenbeLio.StringExtensions.EqualsIgnoreCase(CyleNia.XML.XmlHelper.Property(node, "FORM_TYPE", ""), FORM_TYPE);
+                    var isFormTypeChart = CyleNia.TIProGUI.StringExtensions.EqualsIgnoreCase(CyleNia.XML.XmlHelper.Property(node, "FORM_TYPE", ""), FORM_TYPE);
                     if (isFormTypeChart)
                     {
                         CyleNia.XML.XmlHelper.SetProperty(node, "BROWSER_CHART_SETTINGS", browserChartSettings);

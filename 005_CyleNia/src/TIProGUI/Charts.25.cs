@@ -377,7 +377,7 @@ namespace CyleNia.TIProGUI
                         flowLayoutPanelStatusLine.Controls.Add(statusLabel);
 
                         // A NaN value is shown as empty text rather than "NaN".
-                        double rowValue = point.RowData.GetAsDouble(extraPoint.RowDataKey);
+                        double rowValue = point.RowData.GetAsDouble(extraPoint.RowDataKey, double.NaN);
                         string text = "";
                         if (!double.IsNaN(rowValue))
                         {
@@ -410,7 +410,7 @@ namespace CyleNia.TIProGUI
 
                 foreach (var extraPoint in _extraDataPoints.ToList())
                 {
-                    double rowValue = point.RowData.GetAsDouble(extraPoint.RowDataKey);
+                    double rowValue = point.RowData.GetAsDouble(extraPoint.RowDataKey, double.NaN);
                     string text = "";
                     if (!double.IsNaN(rowValue))
                     {

@@ -104,8 +104,8 @@ namespace CyleNia.TIProGUI
                         // factor so the aspect ratio is kept. For a height of 400 and a 200x100
                         // image: height 80, scale 0.8, width 160.
                         float logoHeightRatio = rect.Height * 0.20f;
-                        float adjustingScale = logoHeightRatio / _logo_JALRATO.Height;
-                        float logoWidthRatio = _logo_JALRATO.Width * adjustingScale;
+                        float adjustingScale = logoHeightRatio / _logo_SPC.Height;
+                        float logoWidthRatio = _logo_SPC.Width * adjustingScale;
                         float desiredLogoHeight = logoHeightRatio;
                         // The 1.1 factor leaves a gap of 10% of the logo width between the logo
                         // and the right edge. With a width of 160 the logo starts 176 pixels

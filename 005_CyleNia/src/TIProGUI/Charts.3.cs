@@ -491,7 +491,7 @@ namespace CyleNia.TIProGUI
             sender.TargetOrderPrice = (double) num;
           }
         }
-        GuiEnvironment.ChartBracketOrderTradeInitiated?.Invoke((object) sender);
+        GuiEnvironment.ChartBracketOrderTradeInitiated?.Invoke(sender);
       }
       catch (Exception ex)
       {
@@ -640,7 +640,7 @@ namespace CyleNia.TIProGUI
           {
             Action<double, string, string> defaultTradeSizeUpdated = GuiEnvironment.OnDefaultTradeSizeUpdated;
             if (defaultTradeSizeUpdated != null)
-              defaultTradeSizeUpdated(_browserChartSettings.DefaultQuoteQuantity, _browserChartSettings.DefaultQuoteType, "Charts");
+              defaultTradeSizeUpdated((double) _browserChartSettings.DefaultQuoteQuantity, _browserChartSettings.DefaultQuoteType, "Charts");
           }
           if (applyToAllChart)
             UpdateOtherChartsBrowserChartSettings(browserChartSettings);

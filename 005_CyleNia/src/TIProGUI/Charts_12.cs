@@ -618,9 +618,9 @@ namespace CyleNia.TIProGUI
                     if (series.ProfitRectangleAnnotation == null)
                     {
                         series.SetUpProfitAnnotation(
-                            fontFamily: Font.FontFamily,
-                            axisX: _chartArea.AxisX,
-                            axisY: _chartArea.AxisY2);
+                            font: Font.FontFamily,
+                            x: _chartArea.AxisX,
+                            y2: _chartArea.AxisY2);
                     }
 
                     var profitsText = "";
@@ -688,9 +688,9 @@ namespace CyleNia.TIProGUI
                 if (series.LossRectangleAnnotation == null)
                 {
                     series.SetUpLossAnnotation(
-                        fontFamily: Font.FontFamily,
-                        axisX: _chartArea.AxisX,
-                        axisY: _chartArea.AxisY2);
+                        font: Font.FontFamily,
+                        x: _chartArea.AxisX,
+                        y2: _chartArea.AxisY2);
                 }
 
                 string rightSideLossText, lossText;

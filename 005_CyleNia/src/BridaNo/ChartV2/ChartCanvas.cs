@@ -531,10 +531,10 @@ namespace CyleNia.TIProGUI.ChartV2 {
                         AiOnlyView ? null : "$" + o.Entry.ToString("0.00##", CultureInfo.InvariantCulture),
                         null,
                         fromX + half + gap, o.IsLong ? entryY - h - 2 : entryY + 2, tip, true,
-                        band: entryY, anchorX: fromX,
-                        walk: ChipRole.EntryTag, ride: o.IsLong,
-                        rightEdge: Math.Max(fromX + half, toX),
-                        trailX: double.NaN, badge: BadgeBox(fromX, entryY, trade.IsOpen, !o.IsLong));
+                        anchorY: entryY, anchorX: fromX,
+                        role: ChipRole.EntryTag, above: o.IsLong,
+                        lineEndX: Math.Max(fromX + half, toX),
+                        marginLeft: double.NaN, signalBox: BadgeBox(fromX, entryY, trade.IsOpen, !o.IsLong));
                 }
 
                 if (o.Stopped) {
@@ -557,8 +557,8 @@ namespace CyleNia.TIProGUI.ChartV2 {
                         // The chip's own edge clears the dot.
                         hit.Saved = DrawAiChip(dc, TargetColor, "Saved", saved, AiGainInk,
                                                savedX - chipW / 2, o.IsLong ? savedY + gap : savedY - gap - h, tip,
-                                               true, band: savedY, anchorX: savedX, walk: ChipRole.Point,
-                                               ride: !o.IsLong, rightEdge: double.NaN, trailX: double.NaN);
+                                               true, anchorY: savedY, anchorX: savedX, role: ChipRole.Point,
+                                               above: !o.IsLong, lineEndX: double.NaN, marginLeft: double.NaN);
                     }
 
                     // In the AI-only view the stop chip is dropped when a saved chip is already
@@ -566,8 +566,8 @@ namespace CyleNia.TIProGUI.ChartV2 {
                     if (!AiOnlyView || !o.ShowsSaved)
                         hit.Stop = DrawAiChip(dc, StopColor, "Stop", AiSignalMath.Signed(-3), AiLossInk,
                             toStop + gap, o.IsLong ? stopY + 2 : stopY - h - 2, tip, true,
-                            band: stopY, anchorX: toStop, walk: ChipRole.Point, ride: !o.IsLong,
-                            rightEdge: double.NaN, trailX: double.NaN);
+                            anchorY: stopY, anchorX: toStop, role: ChipRole.Point, above: !o.IsLong,
+                            lineEndX: double.NaN, marginLeft: double.NaN);
                 } else {
                     // The best price reached after the entry, marked at the bar it printed on.
                     if (o.PeakIndex >= 0 && o.MaxGainPercent >= 0.05) {
@@ -581,8 +581,8 @@ namespace CyleNia.TIProGUI.ChartV2 {
                         // The chip's own edge clears the dot.
                         hit.Max = DrawAiChip(dc, TargetColor, "Max", gain, AiGainInk,
                             peakX - AiChipWidth("Max", gain, scale) / 2, o.IsLong ? peakY - gap - h : peakY + gap, tip, true,
-                            band: peakY, anchorX: peakX, walk: ChipRole.Point, ride: o.IsLong,
-                            rightEdge: double.NaN, trailX: double.NaN);
+                            anchorY: peakY, anchorX: peakX, role: ChipRole.Point, above: o.IsLong,
+                            lineEndX: double.NaN, marginLeft: double.NaN);
                     }
 
                     // Open calls are collected here so their "Now" chips can be laid out together
@@ -606,9 +606,9 @@ namespace CyleNia.TIProGUI.ChartV2 {
                     "Now", pct, o.NowPercent > 0 ? AiGainInk : AiLossInk,
                     Math.Min(chip.Value.X + gap, plotWidth - AiChipWidth("Now", pct, scale) - 2), ny,
                     SignalTip(chip.Key.Trade, o, null), true,
-                    band: chip.Value.Y, anchorX: chip.Value.X,
-                    walk: ChipRole.Newest, ride: true,
-                    rightEdge: double.NaN, trailX: chip.Value.X + gap);
+                    anchorY: chip.Value.Y, anchorX: chip.Value.X,
+                    role: ChipRole.Newest, above: true,
+                    lineEndX: double.NaN, marginLeft: chip.Value.X + gap);
                 chip.Key.Now = rect;
                 // An empty rect means the chip was not drawn, and then it does not push the next
                 // one down.
@@ -630,9 +630,9 @@ namespace CyleNia.TIProGUI.ChartV2 {
                 AiOnlyView ? null : "$" + o.Entry.ToString("0.00##", CultureInfo.InvariantCulture),
                 null,
                 toX + gap, entryY - h / 2, tip, true,
-                band: entryY, anchorX: toX,
-                walk: ChipRole.Newest, ride: true,
-                rightEdge: double.NaN, trailX: toX + gap);
+                anchorY: entryY, anchorX: toX,
+                role: ChipRole.Newest, above: true,
+                lineEndX: double.NaN, marginLeft: toX + gap);
         }
         // Call numbers in entry-time order — the linked call counts as one when it is not
         // already among the outcomes; its number comes back in linkedNumber, else -1.
@@ -667,10 +667,10 @@ namespace CyleNia.TIProGUI.ChartV2 {
                 AiSignalMath.Label(_linked.IsLong, linkedNumber),
                 "$" + _linked.EntryPrice.ToString("0.00##", CultureInfo.InvariantCulture), null,
                 x0 + gap, _linked.IsLong ? entryY - h - 2 : entryY + 2, tip, false,
-                band: entryY, anchorX: x0,
-                walk: ChipRole.EntryTag, ride: _linked.IsLong,
-                rightEdge: double.NaN, trailX: double.NaN,
-                badge: new Rect(x0 - 5.5, entryY - 5.5, 11, 11));               // the entry mark
+                anchorY: entryY, anchorX: x0,
+                role: ChipRole.EntryTag, above: _linked.IsLong,
+                lineEndX: double.NaN, marginLeft: double.NaN,
+                signalBox: new Rect(x0 - 5.5, entryY - 5.5, 11, 11));               // the entry mark
 
             dc.Pop();
             return rect;
