@@ -580,16 +580,20 @@ namespace CyleNia.TIProGUI.ChartV2
 
         /// <summary>
         /// Gathers what the chart shows for the AI Assistant's briefing: the quote, the bars, the
-        /// PIP bars, the levels, VWAP, and the AI trades when the user's plan allows them.
+        /// PIP bars, the levels, VWAP, the signals, and the AI trades when the user's plan allows
+        /// them. The daily bars and the company figures are asked for, and the briefing goes out
+        /// when both are in or after <see cref="BriefingWaitSeconds"/>, whichever is first. A
+        /// symbol changed or a view closed meanwhile hands over null.
         /// </summary>
         public void GatherBriefing(bool premium, Action<ChartBriefingInput> done)
         {
             if (done == null) return;
             if (_disposed || string.IsNullOrEmpty(_symbol)) { done(null); return; }
+            string symbol = _symbol;
             double previousClose = _quotePreviousClose > 0 ? _quotePreviousClose : _fallbackPreviousClose;
             var input = new ChartBriefingInput
             {
-                Symbol = _symbol,
+                Symbol = symbol,
                 CompanyName = NameText.Text ?? "",
                 Last = LastPriceNow() ?? 0,
                 PreviousClose = previousClose,
@@ -600,13 +604,59 @@ namespace CyleNia.TIProGUI.ChartV2
                 Levels = _canvas.OuterLevelsShown ?? _canvas.LevelsShown ?? _canvas.MeasureLevels(),
                 InnerLevels = _canvas.InnerLevelsShown,
                 Vwap = _canvas.VwapShown,
+                Alerts = _alertList.Visible(),
                 AiTrades = premium ? _aiTrades.Where(t => t != null).ToArray() : new AiTrade[0],
                 AiAllowed = premium,
                 MarketZone = _calendar.Zone,
                 Delayed = _source.IsDelayed,
                 NowTimeT = ChartBar.ToTimeT(DateTime.UtcNow),
             };
-            done(input);
+
+            // A daily chart already holds the daily bars.
+            bool haveDaily = _minutes == 0, haveMetrics = false, finished = false;
+            if (haveDaily) input.DailyBars = input.Bars;
+            IDisposable metrics = null;
+            var wait = new DispatcherTimer { Interval = TimeSpan.FromSeconds(BriefingWaitSeconds) };
+            Action finish = () =>
+            {
+                if (finished) return;
+                finished = true;
+                wait.Stop();
+                if (metrics != null) metrics.Dispose();
+                done(_disposed || symbol != _symbol ? null : input);
+            };
+            wait.Tick += (s, e) => finish();
+            wait.Start();
+
+            if (!haveDaily)
+                _source.RequestBars(new BarsRequest { Symbol = symbol, Minutes = 0, RowCount = 260 }, result =>
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (result != null && !result.Failed) input.DailyBars = result.Bars.ToArray();
+                        haveDaily = true;
+                        if (haveMetrics) finish();
+                    })));
+            metrics = _source.SubscribeMetrics(symbol, BriefingCodes, update =>
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (update == null || haveMetrics) return;
+                    input.Metrics = update.Metrics.Select(m => new BriefingMetric
+                    {
+                        Code = m.Code,
+                        Description = m.Description,
+                        Value = BriefingNumber(m.Raw),
+                        Text = StockPanelNumbers.Format(m.Raw, m.Format, m.Units, update.Price),
+                    }).ToArray();
+                    haveMetrics = true;
+                    if (haveDaily) finish();
+                })));
+        }
+
+        // A figure's number, or null when its raw text is not one.
+        private static double? BriefingNumber(string raw)
+        {
+            double value;
+            return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : (double?)null;
         }
         #endregion
 
