@@ -35,6 +35,12 @@ namespace CefSharp.WinForms
             get { return _isBrowserInitialized; }
         }
 
+        /// <summary>Always false: every page here loads at once.</summary>
+        public bool IsLoading
+        {
+            get { return false; }
+        }
+
         public bool CanExecuteJavascriptInMainFrame
         {
             get { return _isBrowserInitialized && !IsDisposed; }
