@@ -470,7 +470,7 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
 
                 EditorSave.IsEnabled = problems.Count == 0 && !_saving;
                 EditorSave.Content = _draft.IsEdit ? "Save changes" : "Save alert";
-                EditorNote.Text = _draft.IsEdit && _draft.OriginalState != AlertState.Active
+                EditorNote.Text = _draft.IsEdit && _draft.OriginalState != PriceAlertState.Working
                     ? "This alert is " + _draft.OriginalState.ToString().ToLowerInvariant() + ". Saving it puts it back to work."
                     : "";
             }

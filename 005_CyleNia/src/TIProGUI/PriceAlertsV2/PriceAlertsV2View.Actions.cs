@@ -53,7 +53,7 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             actionsCard.Show(request);
             // The card is filled before it tries to float; if it floats, the overlay stays hidden,
             // otherwise it is shown in place.
-            if (ActionsFloating.TryOpen("Actions" + (string.IsNullOrEmpty(request.WindowName) ? "" : " - " + request.WindowName), new Size(480, 560), new Size(380, 340)))
+            if (ActionsFloating.TryOpen("Actions" + (string.IsNullOrEmpty(request.WindowName) ? "" : " - " + request.WindowName), new Size(480, 560), new Size(380, 340), null))
             {
                 ActionsLayer.Visibility = Visibility.Collapsed;
                 return;

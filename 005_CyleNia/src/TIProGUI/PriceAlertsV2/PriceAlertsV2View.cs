@@ -37,7 +37,7 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             ColumnRows.Children.Clear();
             // In automatic mode there are no rows to pick; only the note is shown, and the
             // too-narrow note never applies.
-            if (_columnMode == ColumnMode.Auto)
+            if (_columnMode == PriceAlertColumnMode.Auto)
             {
                 ColumnsAutoNote.Text = AutoColumnsNote();
                 ColumnsFitNote.Visibility = Visibility.Collapsed;

@@ -149,15 +149,15 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             InitializeComponent();
             OverlayCard.AttachScrimmed("IconPanel", railOverlay, "Icon panel");
             OverlayCard.AttachScrimmed("PriceAlertEditor", EditorLayer, "Price alert", CloseEditor,
-                onPreviewKey: e => { EditorLayer_PreviewKeyDown(EditorLayer, e); });
-            OverlayCard.AttachScrimmed("PriceAlertConfirm", ConfirmLayer, "Confirm", left: true);
+                keys: e => { EditorLayer_PreviewKeyDown(EditorLayer, e); });
+            OverlayCard.AttachScrimmed("PriceAlertConfirm", ConfirmLayer, "Confirm", modal: true);
             OverlayCard.AttachScrimmed("PriceAlertRearm", RearmLayer, "Re-arm");
             OverlayCard.AttachScrimmed("PriceAlertColumns", ColumnsLayer, "Columns");
             OverlayCard.AttachScrimmed("Dock", DockLayer, "Dock");
             OverlayCard.AttachScrimmed("PriceAlertColors", ColorsLayer, "Colors");
             OverlayCard.AttachScrimmed("PriceAlertView", ViewLayer, "View");
             OverlayCard.AttachScrimmed("SymbolPlus", plusOverlay, "Symbol Plus",
-                onPreviewKey: e => { if (TryEnterAppliesPlus(e)) e.Handled = true; });
+                keys: e => { if (TryEnterAppliesPlus(e)) e.Handled = true; });
             InitActions();
             ModernThemeService.Register(Resources);
             ModernFontService.Register(Resources);

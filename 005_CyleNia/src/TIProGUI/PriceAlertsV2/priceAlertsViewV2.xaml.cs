@@ -26,12 +26,12 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
     /// </summary>
     private static readonly SymbolPlus.SymbolPlusLayout[] PlusChoicesInOrder =
     {
-      SymbolPlus.SymbolPlusLayout.Off,
-      SymbolPlus.SymbolPlusLayout.Normal,
-      SymbolPlus.SymbolPlusLayout.NoLogo,
-      SymbolPlus.SymbolPlusLayout.SymbolLogo,
-      SymbolPlus.SymbolPlusLayout.SymbolLogoSmall,
-      SymbolPlus.SymbolPlusLayout.LogoOnly
+      global::CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.Off,
+      global::CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.Normal,
+      global::CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.NoLogo,
+      global::CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.SymbolLogo,
+      global::CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.SymbolLogoSmall,
+      global::CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.LogoOnly
     };
   }
 }
