@@ -312,7 +312,7 @@ namespace CyleNia.TIProGUI.LimitAlerts
             _connectionMaster = connectionMaster;
             InitializeComponent();
 
-            GuiEnvironment.QuoteFeedManager.QuoteFeedDataReceived += new QuoteFeedDataReceivedHandler(QuoteFeedManager_QuoteFeedDataReceived);
+            GuiEnvironment.QuoteFeedManager.QuoteFeedDataReceived += QuoteFeedManager_QuoteFeedDataReceived;
             InstallColumns();
             if (GuiEnvironment.autosizeColumns)
             {
