@@ -390,7 +390,7 @@ namespace CyleNia.TIProGUI.CBT
                 case "server":
                     // The reply arrives later through InitResponse. Until then, no creators are
                     // registered.
-                    sendManager.SendMessage(TalkWithServer.CreateMessage("command", "download", "location", "/Misc/", "file", configFilterFile), InitResponse, false, sendManager);
+                    sendManager.SendMessage(TalkWithServer.CreateMessage("command", "download", "location", "/Misc/", "file", configFilterFile), (body, clientId) => InitResponse(XmlHelper.Get(body), clientId), false, sendManager);
                     break;
             }
         }
@@ -465,10 +465,10 @@ namespace CyleNia.TIProGUI.CBT
         private void InitializeComponent()
         {
             this.label2 = new System.Windows.Forms.Label();
-            this.maxTextBox = new CyleNia.TIProGUI.CBT.DelayTextBox();
+            this.maxTextBox = new CyleNia.TIProGUI.DelayTextBox();
             this.maxPictureBox = new System.Windows.Forms.PictureBox();
             this.label1 = new System.Windows.Forms.Label();
-            this.minTextBox = new CyleNia.TIProGUI.CBT.DelayTextBox();
+            this.minTextBox = new CyleNia.TIProGUI.DelayTextBox();
             this.minPictureBox = new System.Windows.Forms.PictureBox();
             this.viewsTabControl = new System.Windows.Forms.TabControl();
             ((System.ComponentModel.ISupportInitialize)(this.maxPictureBox)).BeginInit();
