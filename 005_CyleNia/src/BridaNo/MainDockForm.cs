@@ -14,7 +14,7 @@ using CyleNia.ZenbeLio.Interfaces;
 
 namespace CyleNia.TIProGUI
 {
-    public class MainDockForm : Form, ISnapToGrid
+    public partial class MainDockForm : Form, ISnapToGrid
     {
         private const int _leftDockWidth = 175;
 
@@ -243,6 +243,7 @@ namespace CyleNia.TIProGUI
                     }
                 }
             }
+            OnChildFormAdded(childForm);
         }
 
         public void SaveLayout(string fileName)
@@ -670,7 +671,7 @@ namespace CyleNia.TIProGUI
         /// on already exist in the copy. Non-disposed children are then passed IDs counted from 0
         /// in _childForms order.
         /// </summary>
-        private void Duplicate()
+        protected void Duplicate()
         {
             MainDockForm newForm = LayoutManager.Instance().CreateDockPanelForm(this.Name, this.Text + "-Copy");
             newForm.Width = this.Width;
@@ -759,7 +760,7 @@ namespace CyleNia.TIProGUI
             return true;
         }
 
-        private void SaveToCloud()
+        public void SaveToCloud()
         {
             // The shared static ConnectionMaster must be assigned before this command is used.
             CyleNia.TIProGUI.SaveToCloud.DoIt(_connectionMaster.SendManager, this, false);

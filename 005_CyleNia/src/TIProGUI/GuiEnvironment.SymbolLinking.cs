@@ -15,10 +15,11 @@ namespace CyleNia.TIProGUI
         /// <summary>
         /// Sends a symbol from a window (sourceForm, or none) to every other open window that
         /// accepts symbol linking on the channel. sourceTitle, when given, names the source for
-        /// the receivers; otherwise the source window's title does.
+        /// the receivers; otherwise the source window's title does. Without a channel the symbol
+        /// goes on the default channel.
         /// </summary>
         public static void sendSymbolToExternalConnector(string symbol, string exchange, string listName, Form sourceForm, RowData rowData,
-            bool fromSurfing, string sourceTitle, bool ignoreLinkEnabled, string linkChannel, string dockWindowId)
+            bool fromSurfing = false, string sourceTitle = "", bool ignoreLinkEnabled = false, string linkChannel = null, string dockWindowId = null)
         {
             if (string.IsNullOrEmpty(symbol))
                 return;

@@ -201,11 +201,8 @@ namespace CyleNia.TIProGUI.FirstRunV2 {
                         lock (rows) rows.AddRange(data);
                     };
                     history.HistoryStatus += delegate(History sender) {
-                        // Only a final disposition counts. A Failed window still counts as
-                        // answered, with whatever rows arrived, so one bad window does not hold up
-                        // the card.
-                        if (sender.HistoryDisposition != HistoryDisposition.Succeed &&
-                            sender.HistoryDisposition != HistoryDisposition.Failed) {
+                        // Only the final disposition (Done) counts.
+                        if (sender.HistoryDisposition != HistoryDisposition.Done) {
                             return;
                         }
                         List<RowData> got;

@@ -513,11 +513,12 @@ namespace CyleNia.TIProGUI.ModernConfig
             Notice(notice);
         }
 
-        private void Notice(string text, bool error = false)
+        private void Notice(string text, bool bad = false, bool persistent = true)
         {
             txtNotice.SetResourceReference(TextBlock.ForegroundProperty,
-                error ? "LossBrush" : "WorkingBrush");
+                bad ? "LossBrush" : "WorkingBrush");
             txtNotice.Text = text ?? "";
+            if (!persistent) ClearNoticeLater(txtNotice.Text);
         }
 
         private void Undo_Click(object sender, RoutedEventArgs e)

@@ -31,7 +31,7 @@ namespace CyleNia.TIProGUI.ToolbarV2
                 if (!(form is IThreeDWindow window)) continue;
                 // A window whose state getter throws is left out and logged, so one faulty window
                 // never stops the button for the rest.
-                try { if (window.ThreeDNow != ThreeDState.Unavailable) candidates.Add(window); }
+                try { if (window.ThreeDNow != ThreeDState.None) candidates.Add(window); }
                 catch (Exception e)
                 {
                     ToolbarLog.Error("reading a window's 3D state failed (the button leaves it out)", e);

@@ -25,6 +25,23 @@ namespace CyleNia.TIProGUI.ChannelBarV2
         // The icon drawn for a channel whose glyph is not one of the vector icons.
         private const string FallbackIcon = "layers";
 
+        // Glyphs drawn from a path of their own (24-grid path data) rather than from the shared
+        // vector table; every glyph offered today is in that table, so this is empty.
+        private static readonly IDictionary<string, string> OwnPaths = new Dictionary<string, string>();
+
+        /// <summary>True for a glyph name drawn from its own stored path.</summary>
+        public static bool IsIconName(string name)
+        {
+            return !string.IsNullOrEmpty(name) && OwnPaths.ContainsKey(name);
+        }
+
+        /// <summary>The stored path data of an own glyph, or "" for any other name.</summary>
+        public static string PathOf(string name)
+        {
+            string path;
+            return name != null && OwnPaths.TryGetValue(name, out path) ? path : "";
+        }
+
         public static bool IsGlyph(string glyph)
         {
             return !string.IsNullOrEmpty(glyph) && GlyphNames.Contains(glyph);

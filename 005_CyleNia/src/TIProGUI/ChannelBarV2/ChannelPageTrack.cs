@@ -51,6 +51,9 @@ namespace CyleNia.TIProGUI.ChannelBarV2
         /// <summary>The timer asks when the list is older than this.</summary>
         public static readonly TimeSpan OnTimer = TimeSpan.FromMinutes(30);
 
+        /// <summary>How often the bar's timer looks whether the list is due again.</summary>
+        public static readonly TimeSpan TickEvery = TimeSpan.FromMinutes(1);
+
         public static bool ShouldAsk(ChannelRefreshReason reason, DateTime? lastAskedUtc, DateTime nowUtc)
         {
             // Never asked: ask now.

@@ -62,6 +62,18 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public bool HideShowAlert { get; set; }
 
+        /// <summary>
+        /// The default sound file: the Sounds folder beside the program plus the DEFAULT_SOUND
+        /// named in the SOUNDS settings, as SoundConfig picks it. Empty when none is named.
+        /// </summary>
+        public string GetDefaultSoundParameter()
+        {
+            string name = XmlHelper.Property(XmlHelper.Node(XmlHelper.Node(GuiEnvironment.XmlConfig, "SOUNDS"), "DEFAULT_SOUND"), "TEXT", "");
+            if (string.IsNullOrEmpty(name))
+                return "";
+            return System.IO.Path.Combine(System.IO.Path.Combine(Application.StartupPath, "Sounds"), name);
+        }
+
         public void SetOwner(Form form)
         {
             _owner = form;

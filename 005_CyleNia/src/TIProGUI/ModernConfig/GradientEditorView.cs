@@ -899,7 +899,7 @@ namespace CyleNia.TIProGUI.ModernConfig
                 var swatch = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
                 var palette = preset.Exact != null
                     ? GradientModel.StopsOf(preset.Exact).Select(s => s.Color).ToList()
-                    : preset.Colors;
+                    : preset.Colors.ToList();
                 for (int i = 0; i < palette.Count; i++)
                     swatch.GradientStops.Add(new System.Windows.Media.GradientStop(M(palette[i]), palette.Count == 1 ? 0 : i / (double)(palette.Count - 1)));
                 row.Children.Add(new Border

@@ -125,13 +125,17 @@ namespace CyleNia.TIProGUI.ModernConfig
             return words;
         }
 
-        private TextBox Chip(string value, string code, bool? isMin, bool isFilter)
+        private TextBox Chip(string value, string code, bool? isMin = null, bool? isFilter = null, bool withLabel = false)
         {
+            // A limit chip (with a Min or Max side) belongs to a filter; the count chip has no side.
+            bool filter = isFilter ?? isMin.HasValue;
             TextBox chip = new TextBox { Text = NumberEntry.Display(value), Style = (Style)FindResource("Mc.SmallInput"),
                 MinWidth = 62, Margin = ChipGap, VerticalContentAlignment = VerticalAlignment.Center,
                 HorizontalContentAlignment = HorizontalAlignment.Center, FontWeight = FontWeights.SemiBold,
                 ToolTip = "Click to change. 25k, 1.5m and 2b work. Empty takes this limit away.",
-                Tag = new object[] { code, isMin, isFilter } };
+                Tag = new object[] { code, isMin, filter } };
+            // A chip shown behind its own Min / Max word is named by it for screen readers.
+            if (withLabel && isMin.HasValue) System.Windows.Automation.AutomationProperties.SetName(chip, isMin.Value ? "Min" : "Max");
             chip.SetResourceReference(Control.BorderBrushProperty, "AccentBrush");
             McNumberBox.SetEnabled(chip, true);
             McHint.SetText(chip, "any");

@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using CyleNia.TIProGUI.ModernTheme;
 
 namespace CyleNia.TIProGUI.ToolbarV2 {
 	/// <summary>

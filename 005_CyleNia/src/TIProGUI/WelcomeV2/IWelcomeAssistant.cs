@@ -34,6 +34,8 @@ namespace CyleNia.TIProGUI.WelcomeV2
         Cloud,
         Help,
         Link,
+        /// <summary>A shelf with no tiles yet: sized like a plain list of contents.</summary>
+        Contents,
     }
 
     /// <summary>
