@@ -126,7 +126,7 @@ namespace CyleNia.TIProGUI
 
             // The URL from the settings node wins. The built-in URL is used only when the setting
             // is absent.
-            _chartURL = Property(Node(GuiEnvironment.GlobalSettings, "TREEMAP_SETTINGS"), "CHART_URL", _chartURL);
+            _chartURL = GuiEnvironment.GlobalSettings.Node("TREEMAP_SETTINGS").Property("CHART_URL", _chartURL);
 
             InitializeChromium();
 

@@ -63,7 +63,7 @@ namespace CyleNia.TIProGUI
         /// Places a window the user just opened: next to the window it came from, or else just
         /// below the main window, and always on a screen.
         /// </summary>
-        public static void SetWindowOpeningPosition(Form form, Form parent)
+        public static void SetWindowOpeningPosition(Form form, Form parent = null)
         {
             if (null == form)
                 return;

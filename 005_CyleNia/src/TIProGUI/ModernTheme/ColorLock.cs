@@ -83,13 +83,13 @@ namespace CyleNia.TIProGUI.ModernTheme
         /// The padlock follows the window; pressing it calls setScope with whether the window
         /// should now wear its own colors.
         /// </summary>
-        public static IDisposable Attach(ColorLockButton button, ResourceDictionary resources, Action<bool> setScope)
+        public static IDisposable Attach(ToggleButton button, ResourceDictionary resources, Action<bool> setScope)
         {
             return AttachCard(button, resources, setScope, null);
         }
 
         /// <summary>As Attach; afterChange also runs whenever the padlock changed.</summary>
-        public static IDisposable AttachCard(ColorLockButton button, ResourceDictionary resources, Action<bool> setScope,
+        public static IDisposable AttachCard(ToggleButton button, ResourceDictionary resources, Action<bool> setScope,
             Action afterChange)
         {
             if (button == null) throw new ArgumentNullException("button");
@@ -98,13 +98,13 @@ namespace CyleNia.TIProGUI.ModernTheme
             {
                 if (button.Dispatcher.CheckAccess())
                 {
-                    button.Show(IsLocked(resources));
+                    Show(button, IsLocked(resources));
                     if (afterChange != null) afterChange();
                 }
                 else
                     button.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        button.Show(IsLocked(resources));
+                        Show(button, IsLocked(resources));
                         if (afterChange != null) afterChange();
                     }));
             };
@@ -114,7 +114,7 @@ namespace CyleNia.TIProGUI.ModernTheme
                 if (setScope != null) setScope(wanted);
                 sync();
             };
-            button.Show(IsLocked(resources));
+            Show(button, IsLocked(resources));
             button.Click += click;
             IDisposable watch = Watch(resources, sync);
             return new Unhook(() =>
@@ -122,6 +122,24 @@ namespace CyleNia.TIProGUI.ModernTheme
                 button.Click -= click;
                 watch.Dispose();
             });
+        }
+
+        /// <summary>
+        /// Shows a padlock closed or open without raising a click; a plain toggle from a view's
+        /// own markup gets the same glyph, tip and name as the ColorLockButton.
+        /// </summary>
+        static void Show(ToggleButton button, bool locked)
+        {
+            ColorLockButton own = button as ColorLockButton;
+            if (own != null)
+            {
+                own.Show(locked);
+                return;
+            }
+            button.IsChecked = locked;
+            button.Content = Glyph(locked);
+            button.ToolTip = Description(locked);
+            System.Windows.Automation.AutomationProperties.SetName(button, Label(locked));
         }
 
         sealed class Unhook : IDisposable
