@@ -33,9 +33,9 @@ namespace CyleNia.TIProGUI
             {
                 DataCell gridCell = cell as DataCell;
 
-                // Only symbolplus cells that show a logo are reset; None and NoLogo layouts have
+                // Only symbolplus cells that show a logo are reset; Off and NoLogo layouts have
                 // no logo to clear.
-                if (gridCell != null && gridCell.ColumnInfo.Format == "symbolplus" && gridCell.SymbolPlusLayout != DataCell.SymbolPlusLayoutType.None && gridCell.SymbolPlusLayout != DataCell.SymbolPlusLayoutType.NoLogo)
+                if (gridCell != null && gridCell.ColumnInfo.Format == "symbolplus" && gridCell.SymbolPlusLayout != DataCell.SymbolPlusLayoutType.Off && gridCell.SymbolPlusLayout != DataCell.SymbolPlusLayoutType.NoLogo)
                 {
                     gridCell.ResetCompanyLogo();
                 }
@@ -54,7 +54,7 @@ namespace CyleNia.TIProGUI
         {
             // Rows showing a symbol-plus layout get 2.5 text lines of fixed height; for example, a
             // 13 px "X" gives (13 + 3) * 2.5 = 40 px.
-            if (symbolPlusLayout != DataCell.SymbolPlusLayoutType.None)
+            if (symbolPlusLayout != DataCell.SymbolPlusLayoutType.Off)
             {
                 dataGridView.RowTemplate.MinimumHeight = System.Convert.ToInt32(((double)System.Windows.Forms.TextRenderer.MeasureText("X", dataGridView.Font).Height + 3) * 2.5);
                 dataGridView.RowTemplate.Height = dataGridView.RowTemplate.MinimumHeight;

@@ -28,5 +28,21 @@ namespace CyleNia.TIProGUI
             }
             return result;
         }
+
+        private static SymbolListForm _symbolListForm;
+
+        /// <summary>
+        /// The "Manage Symbol Lists" window of the default connection, made on first use and
+        /// kept (closing it only hides it).
+        /// </summary>
+        public static SymbolListForm symbolListForm
+        {
+            get
+            {
+                if (null == _symbolListForm || _symbolListForm.IsDisposed)
+                    _symbolListForm = new SymbolListForm(GetSymbolListsCacheManager(FindConnectionMaster("")));
+                return _symbolListForm;
+            }
+        }
     }
 }

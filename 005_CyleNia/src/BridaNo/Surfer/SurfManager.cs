@@ -256,7 +256,7 @@ namespace CyleNia.TIProGUI.Surfer
                             this._lastWindowIndex = _currentWindowIndex;
                         }
                         RowData surfItem = surfItems[_currentItemIndex];
-                        if (surfable != null && surfable.SurfStatus() == Surfable.SurfStatusEnum.Normal)
+                        if (surfable != null && surfable.SurfStatus() == Surfer.SurfStatus.Available)
                         {
                             // All grid changes and the symbol send are marshalled to the owner's
                             // UI thread; the timer tick only chooses which row to show.
@@ -329,7 +329,7 @@ namespace CyleNia.TIProGUI.Surfer
                 {
                     Surfable surfable = _surfableWindows[i];
                     int itemCount = _surfItems[surfable].ToList().Count;
-                    bool isSurfing = surfable.SurfStatus() == Surfable.SurfStatusEnum.Normal;
+                    bool isSurfing = surfable.SurfStatus() == Surfer.SurfStatus.Available;
                     if (itemCount == 0 || !isSurfing)
                     {
                         newWindowIndex++;
