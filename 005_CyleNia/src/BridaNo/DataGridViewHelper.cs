@@ -2,13 +2,13 @@ using System.Windows.Forms;
 
 namespace CyleNia.TIProGUI
 {
-    public class DataGridViewHelper
+    public static class DataGridViewHelper
     {
         /// <summary>
         /// Applies one layout to every DataCell in the grid; other cell types are skipped, and the
         /// grid is invalidated so it repaints with the new layout.
         /// </summary>
-        public static void SetSymbolPlusLayout(DataGridView dataGridView, DataCell.SymbolPlusLayoutType symbolPlusLayoutType)
+        public static void SetSymbolPlusLayout(this DataGridView dataGridView, DataCell.SymbolPlusLayoutType symbolPlusLayoutType)
         { 
             foreach (DataGridViewRow row in dataGridView.Rows)
             { 
