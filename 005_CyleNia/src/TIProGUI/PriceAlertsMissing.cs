@@ -7,9 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using System.Xml;
 using CyleNia.MiscSupport;
-using CyleNia.XML;
 using CyleNia.ZenbeLio;
 
 namespace CyleNia.ZenbeLio
@@ -33,52 +31,6 @@ namespace CyleNia.ZenbeLio
     public static partial class GlobalDataSettings
     {
         public static List<MoneyMachineTradingRule> MoneyMachineTradingRules = new List<MoneyMachineTradingRule>();
-
-        /// <summary>
-        /// How the service wants one column of one kind of window drawn, from the
-        /// DATA_GRID_SETTINGS node of GuiEnvironment.GlobalSettings, e.g.
-        /// &lt;DATA_GRID_SETTINGS&gt;&lt;GRID FORM_TYPE="LIMIT_ALERTS"&gt;&lt;COLUMN CODE="Symbol" FORMAT="symbolplus"/&gt;&lt;/GRID&gt;&lt;/DATA_GRID_SETTINGS&gt;.
-        /// A column the service says nothing about gets an empty setting (no format, no name, no
-        /// widths), never null.
-        /// </summary>
-        public static DataGridColumnSetting GetDataGridColumnSetting(string formType, string code)
-        {
-            XmlNode settings = XmlHelper.Select(XmlHelper.Node(CyleNia.TIProGUI.GuiEnvironment.GlobalSettings, "DATA_GRID_SETTINGS"));
-            if (null != settings)
-                foreach (XmlNode grid in XmlHelper.Enum(settings))
-                {
-                    if (grid.Name != "GRID" || XmlHelper.Property(grid, "FORM_TYPE", "") != formType)
-                        continue;
-                    foreach (XmlNode column in XmlHelper.Enum(grid))
-                        if (column.Name == "COLUMN" && XmlHelper.Property(column, "CODE", "") == code)
-                            return new DataGridColumnSetting
-                            {
-                                Code = code,
-                                Format = XmlHelper.Property(column, "FORMAT", (string)null),
-                                DisplayName = XmlHelper.Property(column, "DISPLAY_NAME", (string)null),
-                                PreferredWidth = XmlHelper.Property(column, "PREFERRED_WIDTH", 0),
-                                MinimumWidth = XmlHelper.Property(column, "MINIMUM_WIDTH", 0),
-                                MaximumWidth = XmlHelper.Property(column, "MAXIMUM_WIDTH", 0),
-                                FillMode = XmlHelper.Property(column, "FILL_MODE", false)
-                            };
-                }
-            return new DataGridColumnSetting { Code = code };
-        }
-    }
-
-    /// <summary>
-    /// The service's word on one grid column: its format ("symbolplus" draws the symbol with its
-    /// logo), its name and its widths. Null texts and zero widths leave the column's own.
-    /// </summary>
-    public class DataGridColumnSetting
-    {
-        public string Code { get; set; }
-        public string Format { get; set; }
-        public string DisplayName { get; set; }
-        public int PreferredWidth { get; set; }
-        public int MinimumWidth { get; set; }
-        public int MaximumWidth { get; set; }
-        public bool FillMode { get; set; }
     }
 }
 
@@ -89,7 +41,7 @@ namespace CyleNia.TIProGUI
     /// the class's [ColumnInfo] properties, and their rows, each a RowData keyed by property name,
     /// sorted in place by one column.
     /// </summary>
-    public static class RowDataHelper
+    public static partial class RowDataHelper
     {
         /// <summary>
         /// One column per public property that carries a [ColumnInfo] attribute and is not
