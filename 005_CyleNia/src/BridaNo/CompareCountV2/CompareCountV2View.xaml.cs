@@ -968,7 +968,7 @@ namespace CyleNia.TIProGUI.CompareCountV2
 
         public bool ColorsLocked => ColorLock.IsLocked(Resources);
 
-        private ColorLockButton _lockToggle;
+        private System.Windows.Controls.Primitives.ToggleButton _lockToggle;
         private IDisposable _colorLock;
 
         private void AttachColorLock()

@@ -75,7 +75,7 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
         private RadioButton _scopeAll;
         private RadioButton _scopeOwn;
         private PriceAlertColumnLayout _choosing;
-        private ColorLockButton _cardLockToggle;
+        private System.Windows.Controls.Primitives.ToggleButton _cardLockToggle;
         private IDisposable _cardLock;
         private IDisposable _railLock;
         private IList<PriceAlertRow> _rearming;
