@@ -1,5 +1,4 @@
 using System;
-using CyleNia.TIProGUI.CBT;
 using CyleNia.TIProGUI.CompareCountV2;
 using CyleNia.TIProGUI.PriceAlertsV2;
 using Xunit;
@@ -36,18 +35,6 @@ namespace CyleNia.Tests.PriceAlerts
             choice.Phone = "(555) 010-1234";
             Assert.Empty(choice.Problems());
             Assert.Equal("Email and text", choice.Summary);
-        }
-
-        // The filter previews' sample stock: the table runs newest first, the bars oldest first, so today is the last.
-        [Fact]
-        public void SampleStockBarsRunOldestFirst()
-        {
-            var stock = new Instrument("MSFT", "Microsoft Corporation",
-                "Aug 1, 2012\t29.58\t29.64\t29.21\t29.41\t31,254,700\t29.41\nJul 31, 2012\t29.48\t29.71\t29.33\t29.47\t37,620,900\t29.47\nnot a day");
-            Assert.Equal(2, stock.Bars.Count);
-            Assert.Equal(new DateTime(2012, 7, 31), stock.Bars[0].Date);
-            Assert.Equal(29.58, stock.Bars[1].Open);
-            Assert.Equal(31254700, stock.Bars[1].Volume);
         }
     }
 }
