@@ -18,6 +18,9 @@ namespace CyleNia.TIProGUI
     /// </summary>
     public static class SaveToCloud
     {
+        /// <summary>The icon of Save to Cloud, for the menu items that open it.</summary>
+        public static readonly WindowIconCache WindowIconCache = new WindowIconCache("SAVE_TO_CLOUD");
+
         /// <summary>How long the server has to answer.</summary>
         public static TimeSpan ReplyTimeout = TimeSpan.FromSeconds(20);
 
