@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.CompilerServices;
 using WeifenLuo.WinFormsUI.Docking;
 
@@ -25,6 +26,45 @@ namespace CyleNia.TIProGUI
                     if (value) ShrunkPanels.Add(panel, true);
                 }
             }
+        }
+
+        /// <summary>
+        /// A number as the charts show it in tips: thousands, millions and billions shortened
+        /// ("1.2M"), smaller numbers with up to two decimals.
+        /// </summary>
+        public static string ToFriendlyString(this double value)
+        {
+            GuiEnvironment.DoubleFriendlyStringType type = GuiEnvironment.GetDoubleFriendlyStringType(value);
+            return GuiEnvironment.ToFriendlyString(value, type, type == GuiEnvironment.DoubleFriendlyStringType.Units ? "0.##" : "N1");
+        }
+
+        /// <summary>As for a number; no value reads as "".</summary>
+        public static string ToFriendlyString(this double? value)
+        {
+            return value.HasValue ? value.Value.ToFriendlyString() : "";
+        }
+
+        /// <summary>
+        /// The number rounded to the given decimals, or null when it is not a number at all
+        /// (NaN or infinite), as the chart's page can send.
+        /// </summary>
+        public static double? ToValidDoubleValue(this double value, int decimals)
+        {
+            if (double.IsNaN(value) || double.IsInfinity(value))
+                return null;
+            return Math.Round(value, decimals);
+        }
+
+        /// <summary>The Sunday that starts the date's week (the date itself on a Sunday), at midnight.</summary>
+        public static DateTime SundayOfWeek(this DateTime date)
+        {
+            return date.Date.AddDays(-(int)date.DayOfWeek);
+        }
+
+        /// <summary>The Saturday that ends the date's week (the date itself on a Saturday), at midnight.</summary>
+        public static DateTime SaturdayOfWeek(this DateTime date)
+        {
+            return date.Date.AddDays(6 - (int)date.DayOfWeek);
         }
 
         extension(CyleNia.ZenbeLio.Configuration.Exchange exchange)

@@ -10,6 +10,12 @@ namespace CyleNia.TIProGUI
             return !string.IsNullOrEmpty(value);
         }
 
+        /// <summary>Null or "": the opposite of HasValue.</summary>
+        public static bool DoesNotHaveValue(this string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
+
         public static bool EqualsIgnoreCase(this string value, string toCompare)
         {
             return string.Equals(value, toCompare, StringComparison.OrdinalIgnoreCase);
