@@ -35,16 +35,16 @@ namespace CyleNia.TIProGUI.ModernConfig
             W(@"\b(?:head and shoulders|double (?:top|bottom)s?|triangles?|broadening|rectangles?|flags?|pennants?|wedges?|check marks?|chart patterns?)\b", "Chart Patterns"),
             W(@"\bopening range\b|\borb\b", "Opening Range"),
             W(@"\bgap(?:s|ped|ping)?\b", "Gaps"),
+            W(@"\bnew (?:highs?|lows?)\b|\b(?:highs|lows)\b|\bintraday (?:high|low)\b|\b52[- ]week (?:high|low)s?\b", "Highs & Lows"),
             W(@"\bvwap\b", "VWAP"),
             W(@"\b(?:macd|stochastics?|rsi|bollinger|bb)\b", "Indicators (MACD & Stochastic)"),
             W(@"\b(?:moving averages?|sma|ema|\d+\s*(?:period|day)\s*ma)\b", "Moving Averages"),
             W(@"\b(?:level (?:2|ii)|bid|ask|market makers?|spread|imbalance)\b", "Level 2 & Market Makers"),
             W(@"\b(?:volume|prints?|block trades?|shares)\b", "Volume & Prints"),
-            W(@"\b(?:sectors?|market|spy|qqq|index)\b", "Sector & Market"),
+            W(@"\b(?:sectors?|(?<!-)market|spy|qqq|index)\b", "Sector & Market"),
             W(@"\b(?:crossed (?:above|below) (?:the )?(?:open|close)|(?:above|below) (?:the )?(?:open|close)|open|close)\b", "Open & Close"),
             W(@"\b(?:pull ?backs?|reversals?|retrace(?:ment)?s?|bounces?|fades?|turns? (?:up|down)|false (?:gap|break)s?)\b", "Pullbacks & Reversals"),
             W(@"\b(?:breakouts?|breakdowns?|consolidation|channel|range|resistance|support)\b", "Breakouts & Consolidation"),
-            W(@"\b(?:new highs?|new lows?|highs?|lows?)\b", "Highs & Lows"),
             W(@"\b(?:running|momentum|thrust|trend(?:ing)?|fast|spikes?)\b", "Momentum"),
         };
 
