@@ -72,13 +72,21 @@ namespace CyleNia.TIProGUI
 	{
 		KeepNewest,
 		KeepOldest,
-		KeepAll
+		KeepAll,
+		/// <summary>The classic alert window's name for KeepNewest.</summary>
+		KeepLatest = KeepNewest,
+		/// <summary>No grouping chosen yet (the classic alert window's starting value).</summary>
+		Ungroup
 	}
 
 	public enum SortType
 	{
 		Descending,
-		Ascending
+		Ascending,
+		/// <summary>Largest first: the classic alert window's name for Descending.</summary>
+		Largest = Descending,
+		/// <summary>Not sorted yet; the first click sorts ascending.</summary>
+		None
 	}
 
 	/// <summary>
@@ -144,6 +152,9 @@ namespace CyleNia.TIProGUI
 		/// Position size is expressed in dollar amounts
 		/// </summary>
 		Dollars,
+		/// <summary>The Odds Maker's names for Shares: a fixed number of shares.</summary>
+		FixedSize = Shares,
+		FixedNumberOfShares = Shares,
 	}
 
 	/// <summary>
