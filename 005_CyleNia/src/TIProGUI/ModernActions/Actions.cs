@@ -66,6 +66,16 @@ namespace CyleNia.TIProGUI
         /// The default sound file: the Sounds folder beside the program plus the DEFAULT_SOUND
         /// named in the SOUNDS settings, as SoundConfig picks it. Empty when none is named.
         /// </summary>
+        private bool _allowed = true;
+
+        /// <summary>
+        /// Whether the window may act on its alerts at all; a locked window (no access) does not.
+        /// </summary>
+        public void setAllowed(bool allowed)
+        {
+            _allowed = allowed;
+        }
+
         public string GetDefaultSoundParameter()
         {
             string name = XmlHelper.Property(XmlHelper.Node(XmlHelper.Node(GuiEnvironment.XmlConfig, "SOUNDS"), "DEFAULT_SOUND"), "TEXT", "");
@@ -118,6 +128,9 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public void Perform(List<string> symbols)
         {
+            // A window that may not show its alerts (locked) makes no sound and stays put.
+            if (!_allowed)
+                return;
             if (PlaySound)
                 PlaySoundNow(symbols);
             if (ShowWindow)
