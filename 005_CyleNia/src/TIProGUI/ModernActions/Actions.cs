@@ -62,10 +62,6 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public bool HideShowAlert { get; set; }
 
-        /// <summary>
-        /// The default sound file: the Sounds folder beside the program plus the DEFAULT_SOUND
-        /// named in the SOUNDS settings, as SoundConfig picks it. Empty when none is named.
-        /// </summary>
         private bool _allowed = true;
 
         /// <summary>
@@ -76,6 +72,10 @@ namespace CyleNia.TIProGUI
             _allowed = allowed;
         }
 
+        /// <summary>
+        /// The default sound file: the Sounds folder beside the program plus the DEFAULT_SOUND
+        /// named in the SOUNDS settings, as SoundConfig picks it. Empty when none is named.
+        /// </summary>
         public string GetDefaultSoundParameter()
         {
             string name = XmlHelper.Property(XmlHelper.Node(XmlHelper.Node(GuiEnvironment.XmlConfig, "SOUNDS"), "DEFAULT_SOUND"), "TEXT", "");
