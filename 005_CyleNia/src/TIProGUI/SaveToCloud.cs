@@ -24,9 +24,6 @@ namespace CyleNia.TIProGUI
         /// <summary>How long the server has to answer.</summary>
         public static TimeSpan ReplyTimeout = TimeSpan.FromSeconds(20);
 
-        /// <summary>The Save to Cloud icon, for the windows and menu items that save to the cloud.</summary>
-        public static readonly WindowIconCache WindowIconCache = new WindowIconCache("SAVE_TO_CLOUD");
-
         /// <summary>
         /// The link, or "" when the user cancelled or the server did not save it.
         /// </summary>

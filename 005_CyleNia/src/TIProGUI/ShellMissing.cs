@@ -55,18 +55,6 @@ namespace CyleNia.TIProGUI
             return Math.Round(value, decimals);
         }
 
-        /// <summary>The Sunday that starts the date's week (the date itself on a Sunday), at midnight.</summary>
-        public static DateTime SundayOfWeek(this DateTime date)
-        {
-            return date.Date.AddDays(-(int)date.DayOfWeek);
-        }
-
-        /// <summary>The Saturday that ends the date's week (the date itself on a Saturday), at midnight.</summary>
-        public static DateTime SaturdayOfWeek(this DateTime date)
-        {
-            return date.Date.AddDays(6 - (int)date.DayOfWeek);
-        }
-
         extension(CyleNia.ZenbeLio.Configuration.Exchange exchange)
         {
             /// <summary>
