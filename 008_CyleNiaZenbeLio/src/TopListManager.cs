@@ -154,6 +154,16 @@ namespace CyleNia.ZenbeLio
             return new TopListImpl(request, this);
         }
         /// <summary>
+        /// As GetTopList(request); a history list asks the server for a past moment, so "hist=1"
+        /// is added when the request does not already carry it.
+        /// </summary>
+        public TopList GetTopList(string request, bool history)
+        {
+            if (history && !request.Contains("hist=1"))
+                request += "&hist=1";
+            return GetTopList(request);
+        }
+        /// <summary>
         /// One window on the server, addressed by a generated id of the form "TL1", "TL2", ...
         /// </summary>
         class TopListImpl : TopList

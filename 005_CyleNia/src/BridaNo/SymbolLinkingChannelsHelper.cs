@@ -45,5 +45,18 @@ namespace CyleNia.TIProGUI
                 }
             }
         }
+
+        /// <summary>Shows an icon already drawn (the chart v2 title icon) on the form and its dock host.</summary>
+        public static void SetFormIcon(Form form, Icon icon)
+        {
+            form.Icon = icon;
+            var windowDocumentDock = form.ParentForm as WindowDocumentDock;
+            if (windowDocumentDock != null)
+            {
+                windowDocumentDock.Icon = icon;
+                windowDocumentDock.DockHandler.Pane.Refresh();
+                (windowDocumentDock.ParentForm as MainDockForm)?.SetLinkChannelIcon();
+            }
+        }
     }
 }

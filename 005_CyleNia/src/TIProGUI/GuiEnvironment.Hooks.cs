@@ -30,7 +30,7 @@ namespace CyleNia.TIProGUI
         public static Action<bool> ChartEditDefaultStrategy;
         public static Action ChartTradeRequirementsUpdated;
         public static Action<double, string, string> OnDefaultTradeSizeUpdated;
-        public static Action<string, string, string> MoneyMachineChartAction;
+        public static Func<string, string, string, string> MoneyMachineChartAction;
 
         public static Func<Form, bool> HasMoneyMachineStrip;
         public static Action<Form> ToggleMoneyMachineStrip;

@@ -37,7 +37,7 @@ namespace CyleNia.TIProGUI
         public static int CurrentOrdersVersion;
         public static int CurrentExecutionsVersion;
 
-        public static BindingList<ChartTradeAccount> ChartTradeAccounts = new BindingList<ChartTradeAccount>();
+        public static BindingListWithRemoving<ChartTradeAccount> ChartTradeAccounts = new BindingListWithRemoving<ChartTradeAccount>();
         private static TradeRequirementsSettings _tradeRequirements;
 
         /// <summary>What a chart trade must meet before it is sent; made when first used.</summary>

@@ -147,7 +147,7 @@ namespace CyleNia.TIProGUI
         public static bool SPC;
         public static bool JALRATO;
         /// <summary>What the account may use, by feature name. Filled from the settings; an absent name is not allowed.</summary>
-        public static IDictionary<string, bool> Authorizations = new Dictionary<string, bool>();
+        public static Dictionary<string, bool> Authorizations = new Dictionary<string, bool>();
         /// <summary>The number of OddsMaker trials that marks a subscription (LayoutManager.OddsMakerTrials equal to this).</summary>
         public static int SUBSCRIBED_ODDSMAKER_TRIALS = -1;
         public static bool LimitedMode;
