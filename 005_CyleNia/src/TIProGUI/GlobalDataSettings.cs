@@ -86,3 +86,24 @@ namespace CyleNia.ZenbeLio
         }
     }
 }
+
+namespace CyleNia.ZenbeLio
+{
+    /// <summary>
+    /// The Money Machine's settings, from the MONEY_MACHINE node of the program's settings:
+    /// TRADE_WAVE_LABEL, the name its messages give the TradeWave signals, and ONE_SESSION_ONLY,
+    /// whether an account runs one session at a time.
+    /// </summary>
+    public static partial class GlobalDataSettings
+    {
+        public static string TradeWaveLabel
+        {
+            get { return GuiEnvironment.GlobalSettings.Node("MONEY_MACHINE").Property("TRADE_WAVE_LABEL", "TradeWave"); }
+        }
+
+        public static bool MoneyMachineOneSessionOnly
+        {
+            get { return GuiEnvironment.GlobalSettings.Node("MONEY_MACHINE").Property("ONE_SESSION_ONLY", false); }
+        }
+    }
+}

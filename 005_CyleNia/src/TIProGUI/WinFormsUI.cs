@@ -261,6 +261,10 @@ namespace CyleNia.TIProGUI
 		/// Chart position source.
 		/// </summary>
 		Chart,
+		/// <summary>
+		/// A position the user entered by hand.
+		/// </summary>
+		Manual_Position,
 	};
 
 	/// <summary>
