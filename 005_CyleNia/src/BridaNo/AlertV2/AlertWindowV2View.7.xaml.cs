@@ -503,7 +503,7 @@ namespace CyleNia.TIProGUI.AlertV2
                 var brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
                 // 61 stops along the same value axis the cells use: the bar is a continuum, not a sample.
                 for (var i = 0; i <= 60; i++)
-                    brush.GradientStops.Add(new GradientStop(ToMedia(gradient.GetColor(fraction(i / 60d))), i / 60d));
+                    brush.GradientStops.Add(new System.Windows.Media.GradientStop(ToMedia(gradient.GetColor(fraction(i / 60d))), i / 60d));
                 brush.Freeze();
                 bar.Background = brush;
             }

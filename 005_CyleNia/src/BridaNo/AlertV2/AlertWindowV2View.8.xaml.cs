@@ -395,7 +395,7 @@ namespace CyleNia.TIProGUI.AlertV2
                     continue;
                 }
                 bool right = AlertCellFormatter.IsRightAligned(col);
-                var align = AlertColumnAlignment.For(col);
+                var align = AlertColumnAlignment.For(col, false);
                 var head = HeaderBlock(full, align);
                 bool wrapping = col.InternalCode == "D_Time";
                 var textCol = new DataGridTextColumn
@@ -562,7 +562,7 @@ namespace CyleNia.TIProGUI.AlertV2
         private void AddArranged(AlertRowV2 row, List<AlertRowV2> shown)
         {
             // Rows with no symbol are never grouped and always get a place of their own.
-            if (_arranger.Grouping != AlertGrouping.None && !string.IsNullOrEmpty(row.Symbol))
+            if (_arranger.Grouping != SortGrouping.None && !string.IsNullOrEmpty(row.Symbol))
             {
                 if (_bySymbol.TryGetValue(row.Symbol, out var existing))
                 {

@@ -104,7 +104,7 @@ namespace CyleNia.TIProGUI.AlertV2
                 // the logo with a gap that depends on the side.
                 default: // Centered
                     width = logo
-                          + (_plus.Side == SymbolPlusSide.Left ? 12 : 16)
+                          + (_plus.Side == LogoSide.Left ? 12 : 16)
                           + watched.SymbolWidth;
                     break;
             }
