@@ -2,13 +2,13 @@ using System.Windows.Forms;
 
 namespace CyleNia.TIProGUI
 {
-    public class DataGridViewHelper
+    public static class DataGridViewHelper
     {
         /// <summary>
         /// Applies one layout to every DataCell in the grid; other cell types are skipped, and the
         /// grid is invalidated so it repaints with the new layout.
         /// </summary>
-        public static void SetSymbolPlusLayout(DataGridView dataGridView, DataCell.SymbolPlusLayoutType symbolPlusLayoutType)
+        public static void SetSymbolPlusLayout(this DataGridView dataGridView, DataCell.SymbolPlusLayoutType symbolPlusLayoutType)
         { 
             foreach (DataGridViewRow row in dataGridView.Rows)
             { 
@@ -50,7 +50,7 @@ namespace CyleNia.TIProGUI
             }
         }
 
-        public static void SetRowHeight(DataGridView dataGridView, DataCell.SymbolPlusLayoutType symbolPlusLayout)
+        public static void SetRowHeight(this DataGridView dataGridView, DataCell.SymbolPlusLayoutType symbolPlusLayout)
         {
             // Rows showing a symbol-plus layout get 2.5 text lines of fixed height; for example, a
             // 13 px "X" gives (13 + 3) * 2.5 = 40 px.

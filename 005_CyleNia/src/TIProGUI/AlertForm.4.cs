@@ -447,11 +447,11 @@ namespace CyleNia.TIProGUI
                         // new one goes after the existing one.
                         comparison = String.Compare(elem1, elem2, true);
 
-                        if (sortType == SortType.Largest)
+                        if (sortType == SortType.Descending)
                         {
                             if (comparison <= 0)
                             {
-                                // With Largest, the list runs from large to small. The new row
+                                // With Descending, the list runs from large to small. The new row
                                 // goes after every element that is greater than or equal to it.
                                 index = sortedList.IndexOf(element) + 1;
                             }
@@ -491,7 +491,7 @@ namespace CyleNia.TIProGUI
                             double elementValue;
                             ServerFormats.TryParse(element.GetAsString(sortColumnInfo.WireName, ""), out elementValue);
 
-                            if (sortType == SortType.Largest)
+                            if (sortType == SortType.Descending)
                             {
                                 if (rowValue <= elementValue)
                                 {
@@ -530,7 +530,7 @@ namespace CyleNia.TIProGUI
             if (sortColumnInfo == null)
             {
 
-                if (sortType == SortType.Largest)
+                if (sortType == SortType.Descending)
                 {
                     return rows.OrderByDescending(x => CommonAlertFields.GetTime(x, DateTime.MinValue)).ToList();
                 }
@@ -543,7 +543,7 @@ namespace CyleNia.TIProGUI
             {
                 if (sortColumnInfo.InternalCode != "D_Quality")
                 {
-                    if (sortType == SortType.Largest)
+                    if (sortType == SortType.Descending)
                     {
                         return rows.OrderByDescending(x => x.GetAsString(sortColumnInfo.WireName, "")).ToList();
                     }
@@ -555,7 +555,7 @@ namespace CyleNia.TIProGUI
                     }
                 }
             }
-            if (sortType == SortType.Largest)
+            if (sortType == SortType.Descending)
             {
                 // Rows whose value is missing are given infinity on the far side, so they sort
                 // last in both directions.

@@ -709,7 +709,7 @@ namespace CyleNia.TIProGUI
 
                         if (timeT > tempTimeT)
                         {
-                            if (_selectedGroupType == GroupType.KeepLatest)
+                            if (_selectedGroupType == GroupType.KeepNewest)
                             {
                                 deletionIndexList.Add(rows.IndexOf(temp));
                             }
@@ -720,7 +720,7 @@ namespace CyleNia.TIProGUI
                         }
                         else
                         {
-                            if (_selectedGroupType == GroupType.KeepLatest)
+                            if (_selectedGroupType == GroupType.KeepNewest)
                             {
                                 deletionIndexList.Add(rows.IndexOf(rowData));
                             }
@@ -793,15 +793,15 @@ namespace CyleNia.TIProGUI
                         } //row has older timeframe
                         else if (rowDataTimeT > rowTimeT)
                         {
-                            // With KeepLatest, an older shown row is dropped. In no-repeat mode
+                            // With KeepNewest, an older shown row is dropped. In no-repeat mode
                             // this happens only when processNewlyArrivedData accepts the new row.
                             // Otherwise the older row stays, and foundOlderAlert is set.
-                            if (_selectedGroupType == GroupType.KeepLatest && _inNoRepeatMode == true
+                            if (_selectedGroupType == GroupType.KeepNewest && _inNoRepeatMode == true
                                     && this.processNewlyArrivedData(rowData) == true)
                             {
                                 deletionIndexList.Add(rows.IndexOf(row));
                             }
-                            else if (_selectedGroupType == GroupType.KeepLatest && _inNoRepeatMode == false)
+                            else if (_selectedGroupType == GroupType.KeepNewest && _inNoRepeatMode == false)
                             {
                                 deletionIndexList.Add(rows.IndexOf(row));
                             }
@@ -813,12 +813,12 @@ namespace CyleNia.TIProGUI
                             // row has newer timeFrame
                         else
                         {
-                            if (_selectedGroupType == GroupType.KeepLatest && _inNoRepeatMode == true
+                            if (_selectedGroupType == GroupType.KeepNewest && _inNoRepeatMode == true
                                 && this.processNewlyArrivedData(rowData) == true)
                             {
                                 foundOlderAlert = true;
                             }
-                            else if (_selectedGroupType == GroupType.KeepLatest && _inNoRepeatMode == false)
+                            else if (_selectedGroupType == GroupType.KeepNewest && _inNoRepeatMode == false)
                             {
                                 foundOlderAlert = true;
                             }

@@ -92,7 +92,7 @@ namespace CyleNia.TIProGUI
         private bool _wasSortingEnabled = false;
         private string _importSortBy;
         private bool _needToRestoreSortBy;
-        private GroupType _selectedGroupType = GroupType.Ungroup;
+        private GroupType _selectedGroupType = GroupType.KeepAll;
         public event AlertFormWindowNameChanged onWindowNameChanged;
         private bool _sortingEnabled;
         private bool _initialSortDataAvailable = false;

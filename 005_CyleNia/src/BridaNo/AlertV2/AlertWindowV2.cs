@@ -97,7 +97,7 @@ namespace CyleNia.TIProGUI.AlertV2
             _view.LinkChosen += OnLinkChosen;
             _view.LinkManageRequested += ManageLinkChannels;
             _view.CollaborateImported += text => ApplyConfig(text);
-            _view.CloudLinkRequested += link => LoadFromCloud.DoIt(_connectionMaster.SendManager, false, false, link);
+            _view.CloudLinkRequested += link => LoadFromCloudV2.LoadFromCloudWindowV2.DoIt(_connectionMaster.SendManager, false, false, link);
             _view.RowActivated += OnRowActivated;
             _view.HistoryRangeChosen += OnHistoryRangeChosen;
             _view.SortSpecChosen += OnSortSpecChosen;

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
+using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.TIProGUI.AlertV2;
 using CyleNia.TIProGUI.ModernActions;

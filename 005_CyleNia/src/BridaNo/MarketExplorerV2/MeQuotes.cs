@@ -16,8 +16,8 @@ namespace CyleNia.TIProGUI.MarketExplorerV2
 
         public event QuoteFeedDataReceivedHandler QuoteFeedDataReceived
         {
-            add { _feed.QuoteFeedDataReceived += value; }
-            remove { _feed.QuoteFeedDataReceived -= value; }
+            add { _feed.QuoteFeedDataReceived += new QuoteFeedManager.QuoteFeedDataReceivedHandler(value); }
+            remove { _feed.QuoteFeedDataReceived -= new QuoteFeedManager.QuoteFeedDataReceivedHandler(value); }
         }
 
         public void AddQuoteFeed(string symbol) { _feed.AddQuoteFeed(symbol); }

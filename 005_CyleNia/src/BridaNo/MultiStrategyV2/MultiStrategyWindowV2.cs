@@ -1234,7 +1234,7 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
             if (live && _speed.IsPaced &&
                 _speed.TryHold(kept.Select(row => new MsQueued(strategy, row)).ToList())) return;
             if (live) strategy.AlertCount += kept.Count;
-            _view.AddRows(kept.Select(row => BuildRow(strategy, row)).ToList(), announce: live);
+            _view.AddRows(kept.Select(row => BuildRow(strategy, row)).ToList(), live: live);
         }
 
         /// <summary>
@@ -1598,7 +1598,7 @@ namespace CyleNia.TIProGUI.MultiStrategyV2
         /// </summary>
         void IMsAddServices.BrowseCloud(Action<MsCloudResult> done)
         {
-            using (LoadFromCloud card = new LoadFromCloud(_connectionMaster.SendManager, false, false, null) { CreateLayoutOnLoad = false })
+            using (LoadFromCloud card = new LoadFromCloud(_connectionMaster.SendManager, false, false) { CreateLayoutOnLoad = false })
             {
                 card.StartPosition = FormStartPosition.CenterParent;
                 if (card.ShowDialog(this) != DialogResult.OK || card.ItemDefinition == null)

@@ -144,7 +144,7 @@ namespace CyleNia.TIProGUI.TopListV2
             _view.LinkChosen += OnLinkChosen;
             _view.LinkManageRequested += ManageLinkChannels;
             _view.CollaborateImported += imported => SetConfiguration(imported);
-            _view.CloudLinkRequested += link => LoadFromCloud.DoIt(_connectionMaster.SendManager,
+            _view.CloudLinkRequested += link => LoadFromCloudV2.LoadFromCloudWindowV2.DoIt(_connectionMaster.SendManager,
                 false, false, link);
             _view.RowActivated += OnRowActivated;
             // A picked order keeps running as new lists arrive.
@@ -394,7 +394,7 @@ namespace CyleNia.TIProGUI.TopListV2
             try
             {
                 ConfigurationWindowManager reader = new ConfigurationWindowManager();
-                reader.LoadFromServer(_connectionMaster, Configuration.ConfigurationType.ALERTS,
+                reader.LoadFromServer(_connectionMaster, ConfigurationType.ALERTS,
                     m => _view.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         // A later call to ShowExclusions has raised _exclusionsAsked since this
@@ -404,7 +404,7 @@ namespace CyleNia.TIProGUI.TopListV2
                         var s = reader.CurrentSettings;
                         _view.SetExclusions(s == null
                             || s.SymbolListDisposition != SymbolListDisposition.ShowSymbolsExceptSymbolLists
-                            ? (IEnumerable<string>)null
+                            ? (IReadOnlyList<string>)null
                             : s.SymbolLists.Select(l => l.ListName).Where(n => !string.IsNullOrWhiteSpace(n))
                                 .OrderBy(n => n).ToList());
                     })),
@@ -473,7 +473,7 @@ namespace CyleNia.TIProGUI.TopListV2
             _view.SetHistoryState(_timeFrame.Describe(), "Loading…", false);
             _history = _connectionMaster.TopListManager.GetTopList(
                 AlertConfigColumns.AddShows(_config,
-                    AlertConfigColumns.MissingSymbolPlusCodes(_config)), true);
+                    AlertConfigColumns.MissingSymbolPlusCodes(_config)));
             _history.TopListData += OnHistoryData;
             _history.TopListStatus += OnHistoryStatus;
             _history.Start();
@@ -895,7 +895,7 @@ namespace CyleNia.TIProGUI.TopListV2
                 }.ApplyTo(_config);
                 _lastClose = _connectionMaster.TopListManager.GetTopList(
                     AlertConfigColumns.AddShows(closeConfig,
-                        AlertConfigColumns.MissingSymbolPlusCodes(_config)), false);
+                        AlertConfigColumns.MissingSymbolPlusCodes(_config)));
                 _lastClose.TopListData += OnLastCloseData;
                 _lastClose.TopListStatus += OnLastCloseStatus;
                 _lastClose.Start();
@@ -1304,7 +1304,7 @@ namespace CyleNia.TIProGUI.TopListV2
         public void ShowConfiguration()
         {
             ModernConfigWindowWrapper dialog = new ModernConfigWindowWrapper(
-                Configuration.ConfigurationType.ALERTS, _connectionMaster)
+                ConfigurationType.ALERTS, _connectionMaster)
             {
                 OwnerWindow = this,
                 InitialConfig = _config,
@@ -1408,7 +1408,7 @@ namespace CyleNia.TIProGUI.TopListV2
             var tl = XmlHelper.Node(XmlHelper.Node(GuiEnvironment.XmlConfig, "TOPLIST_WINDOW"), "CONFIG_PREFIX");
             return new CollaborateRequest
             {
-                Type = Configuration.ConfigurationType.ALERTS,
+                Type = ConfigurationType.ALERTS,
                 Connection = _connectionMaster,
                 Host = this,
                 Name = OwnName,

@@ -168,7 +168,10 @@ namespace CyleNia.TIProGUI.WatchlistV2
                 var request = new TopListRequest { SingleSymbol = symbol, Streaming = true, OutsideMarketHours = true };
                 request.AddStandardRowDataColumns();
                 foreach (string code in codes)
-                    sub.Asked.Add(request.AddExtraColumn(code));
+                {
+                    request.AddExtraColumn(code);
+                    sub.Asked.Add(code);
+                }
                 // sub is the client info, so a reply can be matched to this exact Sub.
                 token = request.Send(_connection.SendManager, this, sub);
             }

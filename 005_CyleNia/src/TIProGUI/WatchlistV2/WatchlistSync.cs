@@ -154,7 +154,7 @@ namespace CyleNia.TIProGUI.WatchlistV2
         {
             if (!CanEdit)
                 return null;
-            var parsed = SymbolListText.Parse(text, rejectLower: true);
+            var parsed = SymbolListText.Parse(text);
             // Only symbols the model does not already hold count as fresh, so pasting the same
             // text twice previews nothing new the second time.
             var fresh = parsed.Symbols.Where(s => !_model.Contains(s)).ToList();
@@ -168,7 +168,7 @@ namespace CyleNia.TIProGUI.WatchlistV2
         {
             if (!CanEdit)
                 return null;
-            var parsed = SymbolListText.Parse(text, rejectLower: true);
+            var parsed = SymbolListText.Parse(text);
             // Rejected input gets its first three rejected items in the message; anything else
             // gets "Nothing to add".
             if (parsed.Symbols.Count == 0)

@@ -126,7 +126,7 @@ namespace CyleNia.TIProGUI.WatchlistV2
             _reconnectDelay = reconnectDelay ?? ReconnectDelay;
             _connectionMaster = connectionMaster;
             _config = string.IsNullOrWhiteSpace(config)
-                ? WatchlistConfig.Build(listId)
+                ? WatchlistConfig.Build(listId, null, null)
                 : config;
 
             Name = "WatchlistWindowV2";
@@ -1339,7 +1339,7 @@ namespace CyleNia.TIProGUI.WatchlistV2
             // true.
             if (!string.IsNullOrEmpty(savedSortColumn))
                 _view.SetArrangement(new AlertSortSpec(savedSortColumn,
-                    XmlHelper.Property(description, "SORT_DESCENDING", true)));
+                    XmlHelper.Property(description, "SORT_DESCENDING", true), SortGrouping.None));
             // Last: the chosen view.
             ApplyChosenView(WatchlistViews.FromSaved(XmlHelper.Property(description, "VIEW", null)));
         }
