@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Xml;
 using System;
 using Informacija;
+using CyleNia.TIProGUI.ChannelBarV2;
 using CyleNia.TIProGUI.DockV2;
 using CyleNia.TIProGUI.ModernTheme;
 using CyleNia.TIProGUI.OptionsV2;
