@@ -1014,7 +1014,7 @@ namespace CyleNia.TIProGUI
                 StyleRow((DataGridViewRow)item);
             }
             // Setting each row's heights the fastest way
-            if (!isVerboseColumnWidthMinimum() && _symbolPlusLayout == SymbolPlusStringLayout.SidebySide)
+            if (!isVerboseColumnWidthMinimum() && _symbolPlusLayout == DataCell.SymbolPlusLayoutType.Off)
                 dataGridView1.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells;
         }
         #endregion

@@ -477,13 +477,13 @@ namespace CyleNia.TIProGUI
                     // Update the _boundList
                     //
                     // First remove any that are not in the TopList
-                    List<RowData> toRemove = _boundList.Where(row => !rows.Any(newRow => newRow.Get(CommonAlertFields.FieldSymbol, "") == row.Get(CommonAlertFields.FieldSymbol, ""))).ToList();
+                    List<RowData> toRemove = _boundList.Where(row => !rows.Any(newRow => newRow.GetAsString(CommonAlertFields.FieldSymbol, "") == row.GetAsString(CommonAlertFields.FieldSymbol, ""))).ToList();
                     foreach (var row in toRemove)
                     {                        
                         _boundList.Remove(row);
                     }
 
-                    var tokensToRemove = _tokenStoreList.Where(token => toRemove.Any(row => row.Get(CommonAlertFields.FieldSymbol, "") == token.GetRequest().SingleSymbol)).ToList();
+                    var tokensToRemove = _tokenStoreList.Where(token => toRemove.Any(row => row.GetAsString(CommonAlertFields.FieldSymbol, "") == token.GetRequest().SingleSymbol)).ToList();
 
                     foreach (Token token in tokensToRemove)
                     {
@@ -555,12 +555,12 @@ namespace CyleNia.TIProGUI
 
                 // List converted to not change _boundList when it's updated
                 List<RowData> updatedBoundList = _boundList.ToList();
-                var index = updatedBoundList.FindIndex(d => d.Get(CommonAlertFields.FieldSymbol, "") == row.Get(CommonAlertFields.FieldSymbol, ""));
+                var index = updatedBoundList.FindIndex(d => d.GetAsString(CommonAlertFields.FieldSymbol, "") == row.GetAsString(CommonAlertFields.FieldSymbol, ""));
                 // key no longer found in TopList.  delete subscription
 
                 if(index < 0)
                 {
-                    var tokensToRemove = _tokenStoreList.Where(token => token.GetRequest().SingleSymbol == row.Get(CommonAlertFields.FieldSymbol, "")).ToList();
+                    var tokensToRemove = _tokenStoreList.Where(token => token.GetRequest().SingleSymbol == row.GetAsString(CommonAlertFields.FieldSymbol, "")).ToList();
 
                     foreach (Token token in tokensToRemove)
                     {
