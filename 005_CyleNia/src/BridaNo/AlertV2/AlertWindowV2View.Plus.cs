@@ -320,6 +320,9 @@ namespace CyleNia.TIProGUI.AlertV2
             TimeFrameChosen?.Invoke(chosen);
         }
 
+        private void TimeFrameCancel_Click(object sender, RoutedEventArgs e) { CloseTimeFramePicker(); }
+        private void TimeFrameScrim_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) { CloseTimeFramePicker(); }
+
         private void ShowTimeFrameError(string text)
         {
             txtTfError.Text = text;
