@@ -43,6 +43,32 @@ namespace CyleNia.TIProGUI
                 listName, this, rowData, false, "", promptUserIfEmpty, _linkChannel, GuiEnvironment.GetDockWindowID(this))));
         }
 
+        /// <summary>
+        /// The sort chosen in the strip over the grid: a column sorts the rows here, largest first,
+        /// and choosing the same column again turns the order over; no column goes back to the
+        /// server's order.
+        /// </summary>
+        public void SortRows(Column column)
+        {
+            if (column?.ColumnInfo == null)
+            {
+                GuiEnvironment.RecordUseCase("TopList.Strip.UseServerSort", _sendManager);
+                _localSortEnabled = false;
+                _localSortType = TopListSortType.ServerSort;
+            }
+            else
+            {
+                GuiEnvironment.RecordUseCase("TopList.Strip.Sort", _sendManager);
+                bool again = _localSortEnabled && _selectedSortColumnInfo != null
+                    && _selectedSortColumnInfo.InternalCode == column.ColumnInfo.InternalCode;
+                _localSortType = again && _localSortType == TopListSortType.Descending
+                    ? TopListSortType.Ascending : TopListSortType.Descending;
+                _localSortEnabled = true;
+                _selectedSortColumnInfo = column.ColumnInfo;
+            }
+            DoSorting();
+        }
+
         /// <summary>Puts the saved column colors on the columns now in the grid.</summary>
         private void ApplyColumnColors()
         {
