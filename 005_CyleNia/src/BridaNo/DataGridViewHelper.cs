@@ -50,7 +50,7 @@ namespace CyleNia.TIProGUI
             }
         }
 
-        public static void SetRowHeight(DataGridView dataGridView, DataCell.SymbolPlusLayoutType symbolPlusLayout)
+        public static void SetRowHeight(this DataGridView dataGridView, DataCell.SymbolPlusLayoutType symbolPlusLayout)
         {
             // Rows showing a symbol-plus layout get 2.5 text lines of fixed height; for example, a
             // 13 px "X" gives (13 + 3) * 2.5 = 40 px.
