@@ -118,6 +118,15 @@ namespace CyleNia.TIProGUI
 
         public MainDockForm CreateDockPanelForm(string mainFormName, string mainFormTitle)
         {
+            return CreateDockPanelForm(mainFormName, mainFormTitle, DockLook.Classic);
+        }
+
+        /// <summary>
+        /// A new dock window of the given look: the modern one is the v2 dock (DockWindowV2),
+        /// which opens at the size last saved for its kind when there is one.
+        /// </summary>
+        public MainDockForm CreateDockPanelForm(string mainFormName, string mainFormTitle, DockLook look, DockV2.NewDockKind kind = DockV2.NewDockKind.Plain)
+        {
             //ensure that all mainDockForms are unique by looking if a current mainDockForm exists with the same name
             string tempFormName = mainFormName;
             bool flag = true;
@@ -138,10 +147,13 @@ namespace CyleNia.TIProGUI
             } while (flag);
             mainFormName = tempFormName;
 
-            MainDockForm currentMainDockForm = new MainDockForm();
+            MainDockForm currentMainDockForm = look == DockLook.Modern ? new DockV2.DockWindowV2() : new MainDockForm();
             currentMainDockForm.Name = mainFormName;
             currentMainDockForm.Text = mainFormTitle;
             SetFormDefaultSizeAndLocation(currentMainDockForm);
+            Size? savedSize = look == DockLook.Modern ? DockV2.NewDockSizeStore.ForUser().Load(kind) : null;
+            if (savedSize.HasValue)
+                currentMainDockForm.Size = savedSize.Value;
 
             currentMainDockForm.Show();
             _mainDockFormList.Add(currentMainDockForm);
