@@ -270,7 +270,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                 FontWeight = FontWeights.SemiBold
             };
             sure.SetResourceReference(TextBlock.ForegroundProperty,
-                story.HowSure == OmHowSure.Confident ? "GainBrush" : "TextBrush");
+                story.HowSure == OmHowSure.Solid ? "GainBrush" : "TextBrush");
             AutomationProperties.SetAutomationId(sure, "SummaryHowSure");
             // The how-sure line appears only in the advanced view, though it is always built.
             if (PhD)

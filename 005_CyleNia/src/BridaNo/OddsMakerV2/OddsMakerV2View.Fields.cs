@@ -59,7 +59,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private RadioButton _scopeAll;
         private double _scanProgress;
         private readonly HashSet<string> _replicationRunning = new HashSet<string>();
-        private OmChart _progressChart;
+        private OmEquityCurve _progressChart;
         private TextBox _commissionBox;
         private Button _cancelButton;
         private ColumnDefinition _winnersColumn;

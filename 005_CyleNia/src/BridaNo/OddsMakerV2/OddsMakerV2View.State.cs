@@ -32,14 +32,13 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private ScrollViewer _pastScroll;
         private OmPastDays _pastDays = OmPastDays.All;
         private readonly string _pastGroup = "OmPastRuns" + Guid.NewGuid().ToString("N");
-        private List<OmStrategySnapshot> PastRunsShown = new List<OmStrategySnapshot>();
 
         // The inline run on the setup page.
         private FrameworkElement _inlineRun;
         private OmEquityCurve _inlineCurve;
         private TextBlock _inlineMoney;
         private TextBlock _inlineStatus;
-        private FrameworkElement _picture;
+        private OmSetupPicture _picture;
         private FrameworkElement _pictureCard;
         private Panel _pillRows;
         private TextBlock _estimateText;

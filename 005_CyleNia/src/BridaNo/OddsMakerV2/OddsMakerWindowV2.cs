@@ -348,7 +348,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private void ImportStrategy(string text)
         {
             MsLinkKind kind = MsLink.Classify(text);
-            if (kind == MsLinkKind.None)
+            if (kind == MsLinkKind.Empty)
             {
                 _view.LinkFailed("Paste a Cloud link or a Collaborate link.");
                 return;

@@ -493,7 +493,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         {
             // A fixed size, or an entry price of zero or less, takes Value as the share count. The
             // result is at least one share.
-            if (Type == PositionSizingType.FixedSize || entryPrice <= 0) return Math.Max(1, Value);
+            if (Type == PositionSizingType.Shares || entryPrice <= 0) return Math.Max(1, Value);
             // Otherwise Value is treated as dollars and rounded up to whole shares. Example: 100
             // at a price of 30.00 gives ceil(3.33) = 4 shares.
             return Math.Max(1, (int)Math.Ceiling(Value / entryPrice));

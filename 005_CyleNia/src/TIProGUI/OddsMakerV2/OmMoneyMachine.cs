@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using CyleNia.TIProGUI.OddsMaker;
+using CyleNia.TIProGUI.AlertV2;
 
 namespace CyleNia.TIProGUI.OddsMakerV2
 {

@@ -83,6 +83,12 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         }
 
         /// <summary>Save and announce after a caller changed rows of <see cref="All"/> directly.</summary>
+        /// <summary>The kept runs a search, a day range and the favourites flag leave, newest first.</summary>
+        public static OmStrategySnapshot[] Search(string search, OmPastDays days, bool starredOnly)
+        {
+            return OmHistoryShelf.Filter(All, search ?? "", starredOnly, days, DateTime.Now).ToArray();
+        }
+
         public static void Touched()
         {
             Load();
