@@ -243,26 +243,26 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             concentrationCard.Children.Add(Label("HOW MUCH OF THE PROFIT MAY COME FROM ONE THING"));
             concentrationCard.Children.Add(ThresholdRow(
                 "One trade: warn at, fail at",
-                () => t.SingleTradeWarnShare, v => t.SingleTradeWarnShare = v,
-                () => t.SingleTradeFailShare, v => t.SingleTradeFailShare = v, true));
+                () => t.TopTradeShareWarn, v => t.TopTradeShareWarn = v,
+                () => t.TopTradeShareFail, v => t.TopTradeShareFail = v, true));
             concentrationCard.Children.Add(ThresholdRow(
                 "One day: warn at, fail at",
-                () => t.SingleDayWarnShare, v => t.SingleDayWarnShare = v,
-                () => t.SingleDayFailShare, v => t.SingleDayFailShare = v, true));
+                () => t.TopDayShareWarn, v => t.TopDayShareWarn = v,
+                () => t.TopDayShareFail, v => t.TopDayShareFail = v, true));
             concentrationCard.Children.Add(ThresholdRow(
                 "One name on one day: warn at, fail at",
-                () => t.NameDayWarnShare, v => t.NameDayWarnShare = v,
-                () => t.NameDayFailShare, v => t.NameDayFailShare = v, true));
+                () => t.TopSymbolDayShareWarn, v => t.TopSymbolDayShareWarn = v,
+                () => t.TopSymbolDayShareFail, v => t.TopSymbolDayShareFail = v, true));
             concentrationCard.Children.Add(SingleThreshold("An outlier day holds at least this many times the equal share",
-                () => t.DayOutlierMultiple, v => t.DayOutlierMultiple = v, "×"));
+                () => t.OutlierDayMultiple, v => t.OutlierDayMultiple = v, "×"));
             root.Children.Add(Card(concentrationCard, null));
 
             StackPanel winsorCard = new StackPanel();
             winsorCard.Children.Add(Label("CAPPING THE BIG MOVES (WINSORIZING)"));
             winsorCard.Children.Add(SingleThreshold("Cap each move at this many dollars a share",
-                () => t.WinsorDollarsPerShare, v => t.WinsorDollarsPerShare = v, "$"));
+                () => t.WinsorCapPerShare, v => t.WinsorCapPerShare = v, "$"));
             winsorCard.Children.Add(SingleThreshold("Cap each move at this percent of its price",
-                () => t.WinsorPercentOfPrice, v => t.WinsorPercentOfPrice = v, "%"));
+                () => t.WinsorCapPercent, v => t.WinsorCapPercent = v, "%"));
             winsorCard.Children.Add(new TextBlock
             {
                 Style = S("Om.Note"), Margin = new Thickness(0, 4, 0, 0),
@@ -275,11 +275,11 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             healthCard.Children.Add(Label("SURVIVING A SHORTER LOOK-BACK AND ENOUGH OF EVERYTHING"));
             healthCard.Children.Add(ThresholdRow(
                 "A shorter window's profit factor under this share of the long one: warn, fail",
-                () => t.ShorterWindowWarnShare, v => t.ShorterWindowWarnShare = v,
-                () => t.ShorterWindowFailShare, v => t.ShorterWindowFailShare = v, false));
+                () => t.CollapseWarnRatio, v => t.CollapseWarnRatio = v,
+                () => t.CollapseFailRatio, v => t.CollapseFailRatio = v, false));
             healthCard.Children.Add(SingleThreshold("At least this many trades",
-                () => t.MinTradesForEvidence,
-                v => t.MinTradesForEvidence = (int)v, ""));
+                () => t.MinTrades,
+                v => t.MinTrades = (int)v, ""));
             Button startingNumbers = new Button
             {
                 Content = "Back to the starting numbers", Style = S("Mc.Button"),

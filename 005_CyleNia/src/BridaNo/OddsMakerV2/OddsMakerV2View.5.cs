@@ -193,7 +193,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 			_sizingBar.Children.Add(dollars);
 			// The size, commission and slippage setters only clamp at 0. SizingBox's commit calls
 			// SizingChanged after any setter, so recomputing is left to it.
-			_sizeBox = SizingBox(() => _s.Sizing.Value, v => _s.Sizing.Value = Math.Max(0, v), "size");
+			_sizeBox = SizingBox(() => _s.Sizing.Value, v => _s.Sizing.Value = (int)Math.Max(0, Math.Round(v)), "size");
 			_sizingBar.Children.Add(_sizeBox);
 			_sizingBar.Children.Add(SizingLabel("Commission $ per side"));
 			_commissionBox = SizingBox(() => _s.Sizing.CommissionPerTrade, v => _s.Sizing.CommissionPerTrade = Math.Max(0, v), "commission");

@@ -201,7 +201,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             return g;
         }
 
-        DataGridTextColumn TextColumn(string header, string path, double width, string format, bool right = false, bool result = false)
+        DataGridTextColumn TextColumn(string header, string path, double width, string format = null, bool right = false, bool result = false, bool sign = false, bool center = false)
         {
             System.Windows.Data.Binding b = new System.Windows.Data.Binding(path) { Mode = System.Windows.Data.BindingMode.OneWay };
             if (format != null) b.StringFormat = format;
@@ -211,7 +211,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             };
             // Result columns take the result style, which is listed first, so it wins over right
             // alignment when both flags are set. Plain columns get an unbased style.
-            Style st = new Style(typeof(TextBlock), result ? S("Om.CellResult") : right ? S("Om.CellRight") : null);
+            Style st = new Style(typeof(TextBlock), result || sign ? S("Om.CellResult") : right ? S("Om.CellRight") : center ? S("Om.CellCenter") : null);
             c.ElementStyle = st;
             if (right) c.HeaderStyle = S("Om.HeaderRight");
             return c;

@@ -177,8 +177,8 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             // A missing profit factor counts as 0 for the heat scale.
             var pfs = rows.Select(r => r.ProfitFactor.GetValueOrDefault()).ToArray();
             var wins = rows.Select(r => r.WinRate).ToArray();
-            var gains = rows.Select(r => r.AverageGain).ToArray();
-            var totals = rows.Select(r => r.TotalGain).ToArray();
+            var gains = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.AvgGain, percentRun)).ToArray();
+            var totals = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.TotalGain, percentRun)).ToArray();
             var trades = rows.Select(r => (double)r.NumTrades).ToArray();
             var shares = rows.Select(r => r.PercentOfTotal).ToArray();
             /* Each column's heat is judged against its own range, so a dollar gain and a
@@ -236,7 +236,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             grid.Columns.Add(HeatColumn("% Total", "Share", "ShareHeat", 62, "0.#"));
             var tableCard = new Border { Style = S("Om.Card"), Padding = new Thickness(0), Child = grid, ClipToBounds = true, VerticalAlignment = VerticalAlignment.Top };
             bool isPf = st.Metric == PerformanceMetric.PF;
-            var values = rows.Select(r => Value(st.Metric, r)).ToArray();
+            var values = rows.Select(r => OmBreakdown.MetricValue(r, st.Metric, percentRun)).ToArray();
             string unitText = percentRun && (st.Metric == PerformanceMetric.AvgGain || st.Metric == PerformanceMetric.TotalGain) ? "%" : "";
             // The chosen metric must be one of the five in metrics, otherwise IndexOf returns -1
             // and the lookup throws.
@@ -274,7 +274,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                         Text = "Use " + row.Group + "?", FontSize = 12, FontWeight = FontWeights.SemiBold,
                         Margin = new Thickness(6, 0, 6, 4),
                     });
-                    foreach (OmRangeChoice choice in Enum.GetValues(typeof(OmRangeChoice)))
+                    foreach (OmRangeUse choice in Enum.GetValues(typeof(OmRangeUse)))
                     {
                         // Copied into a local so each menu line's handler keeps its own choice.
                         var c = choice;
@@ -290,7 +290,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                 menu.Placement = placement;
                 menu.IsOpen = true;
             };
-            Action<OmRangeChoice> request = c =>
+            Action<OmRangeUse> request = c =>
             {
                 var row = current();
                 if (row?.Range == null) return;
@@ -306,7 +306,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             // The bar index is the row index, since the chart labels and the table list come from
             // the same rows in the same order.
             chart.CategoryClicked += i => { if (i >= 0 && i < list.Count) { grid.SelectedItem = list[i]; grid.ScrollIntoView(list[i]); } };
-            useRange.Click += (s, e) => request(OmRangeChoice.Between);
+            useRange.Click += (s, e) => request(OmRangeUse.Between);
             more.Click += (s, e) => openMenu(more, PlacementMode.Bottom);
             // A right-click on a row that is already selected and has a range applies it straight
             // away; any other right-click only selects the row, so the first right-click never
@@ -321,7 +321,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                     // or opening a context menu after the range is applied.
                     grid.Focus();
                     e.Handled = true;
-                    request(OmRangeChoice.Between);
+                    request(OmRangeUse.Between);
                 }
                 else
                     grid.SelectedItem = item;
@@ -329,7 +329,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             grid.MouseDoubleClick += (s, e) =>
             {
                 var row = Ancestor<DataGridRow>(e.OriginalSource as DependencyObject);
-                if (row?.Item is OmReportRow) request(OmRangeChoice.Between);
+                if (row?.Item is OmReportRow) request(OmRangeUse.Between);
             };
             selectedText.Text = canRange ? "Click a row to use its range in the strategy." : "";
             /* "Filter by this" in a filter's own report highlights the answer it chose. */
@@ -342,7 +342,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                 // The row is matched on the low end of its range with a 1e-5 tolerance, since the
                 // stored value and the recomputed bound are doubles that need not be exactly
                 // equal.
-                int at = list.FindIndex(r => r.Range != null && Math.Abs(r.Range.Low.GetValueOrDefault() - from) < 1e-5);
+                int at = list.FindIndex(r => r.Range != null && Math.Abs(r.Range.Min.GetValueOrDefault() - from) < 1e-5);
                 if (at >= 0)
                     grid.Loaded += (s, e) =>
                     {

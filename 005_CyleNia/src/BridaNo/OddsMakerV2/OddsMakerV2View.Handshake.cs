@@ -39,7 +39,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private bool PhD => _s != null && _s.PhD;
 
         /// <summary>The gap above a group of cards, and the gutter of the compact layout.</summary>
-        private const double ExploreTop = 12;
+        private const int ExploreTop = 12;
 
         /// <summary>The other open windows' strategies, answering OpenStrategiesRequested.</summary>
         public void SetOpenStrategies(List<OmOpenStrategy> open)

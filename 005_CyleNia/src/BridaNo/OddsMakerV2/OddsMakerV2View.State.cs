@@ -61,6 +61,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private object _profilesFor;
         private string _exploreSearch = "";
 
+        /// <summary>The user has read the verdict's warnings, so keeping the strategy is allowed.</summary>
+        private bool _acknowledged;
+
         // The handshake.
         private OmSidePick _handshakeSide = OmSidePick.Long;
         private bool _handshakeOptimize;

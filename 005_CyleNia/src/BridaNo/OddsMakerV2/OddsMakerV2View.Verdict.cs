@@ -13,6 +13,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 	/// </summary>
 	public partial class OddsMakerV2View
 	{
+		/// <summary>Whole dollars with a sign, as the verdict's cards show a result.</summary>
+		private static string Money(double v) => Money(v, 0, true);
+
 		// ---------- The verdict ------------------------------------------------
 
 		private UIElement BuildVerdictTab()

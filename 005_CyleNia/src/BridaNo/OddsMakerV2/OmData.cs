@@ -40,6 +40,15 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         public bool IsLong { get { return Record.Long; } }
         public string ExitReason { get { return Record.ExitReason ?? ""; } }
 
+        /// <summary>Minutes after midnight the trade entered, in the time its entry is shown in.</summary>
+        public double EntryMinutes { get { return EntryTime.TimeOfDay.TotalMinutes; } }
+
+        /// <summary>The trade's value in an added column (by its header), or null when it has none.</summary>
+        public double? Value(string header)
+        {
+            return Record.GetFilterValueAsDouble(header);
+        }
+
         /// <summary>Shares per trade. Set by the sizing method.</summary>
         public int Shares
         {
@@ -509,6 +518,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
     {
         public OmTrade Trade;
         public int Index;            // 1-based position of the trade on the curve
+        public int Shares { get { return Trade.Shares; } }   // the shares the sizing gave the trade
 
         public double Gross;            // running equity, before costs
         public double AfterCommission;  // running equity, after commission

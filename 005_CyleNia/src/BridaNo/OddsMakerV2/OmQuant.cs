@@ -62,6 +62,18 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// </summary>
         public double QuietShareWarn = 0.5;
 
+        /// <summary>
+        /// Puts every number back to its starting value, in this same object (so holders of it
+        /// see the change), and marks them as guesses again.
+        /// </summary>
+        public void ResetToPlaceholders()
+        {
+            var fresh = new OmQuantThresholds();
+            foreach (var field in typeof(OmQuantThresholds).GetFields())
+                field.SetValue(this, field.GetValue(fresh));
+            IsPlaceholder = true;
+        }
+
         public OmQuantThresholds Clone()
         {
             // MemberwiseClone would share the array, so WindowDays is copied separately.

@@ -452,34 +452,34 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             var conc = new StackPanel();
             conc.Children.Add(Label("HOW MUCH OF THE PROFIT MAY COME FROM ONE THING"));
             conc.Children.Add(ThresholdRow("One trade: warn at, fail at",
-                () => t.ProfitFactorImpactWarningTradeShare,
-                v => t.ProfitFactorImpactWarningTradeShare = v,
-                () => t.ProfitFactorImpactFailureTradeShare,
-                v => t.ProfitFactorImpactFailureTradeShare = v, percent: true));
+                () => t.TopTradeShareWarn,
+                v => t.TopTradeShareWarn = v,
+                () => t.TopTradeShareFail,
+                v => t.TopTradeShareFail = v, percent: true));
             conc.Children.Add(ThresholdRow("One day: warn at, fail at",
-                () => t.ProfitFactorImpactWarningDayShare,
-                v => t.ProfitFactorImpactWarningDayShare = v,
-                () => t.ProfitFactorImpactFailureDayShare,
-                v => t.ProfitFactorImpactFailureDayShare = v, percent: true));
+                () => t.TopDayShareWarn,
+                v => t.TopDayShareWarn = v,
+                () => t.TopDayShareFail,
+                v => t.TopDayShareFail = v, percent: true));
             conc.Children.Add(ThresholdRow("One name on one day: warn at, fail at",
-                () => t.ProfitFactorImpactWarningDayNameShare,
-                v => t.ProfitFactorImpactWarningDayNameShare = v,
-                () => t.ProfitFactorImpactFailureDayNameShare,
-                v => t.ProfitFactorImpactFailureDayNameShare = v, percent: true));
+                () => t.TopSymbolDayShareWarn,
+                v => t.TopSymbolDayShareWarn = v,
+                () => t.TopSymbolDayShareFail,
+                v => t.TopSymbolDayShareFail = v, percent: true));
             conc.Children.Add(SingleThreshold("An outlier day holds at least this many times the equal share",
-                () => t.SingleDateConcentrationFactor,
-                v => t.SingleDateConcentrationFactor = v, unit: "×"));
+                () => t.OutlierDayMultiple,
+                v => t.OutlierDayMultiple = v, unit: "×"));
             stack.Children.Add(Card(conc));
 
             // Capping.
             var cap = new StackPanel();
             cap.Children.Add(Label("CAPPING THE BIG MOVES (WINSORIZING)"));
             cap.Children.Add(SingleThreshold("Cap each move at this many dollars a share",
-                () => t.WinsoriseDollarPerShare,
-                v => t.WinsoriseDollarPerShare = v, unit: "$"));
+                () => t.WinsorCapPerShare,
+                v => t.WinsorCapPerShare = v, unit: "$"));
             cap.Children.Add(SingleThreshold("Cap each move at this percent of its price",
-                () => t.WinsorisePercentOfEntry,
-                v => t.WinsorisePercentOfEntry = v, unit: "%"));
+                () => t.WinsorCapPercent,
+                v => t.WinsorCapPercent = v, unit: "%"));
             cap.Children.Add(new TextBlock
             {
                 Style = S("Om.Note"), Margin = new Thickness(0, 4, 0, 0),
@@ -495,14 +495,14 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             // Ratios are shown as stored fractions, not as percents.
             robust.Children.Add(ThresholdRow(
                 "A shorter window's profit factor under this share of the long one: warn, fail",
-                () => t.WindowRatioWarning,
-                v => t.WindowRatioWarning = v,
-                () => t.WindowRatioFailure,
-                v => t.WindowRatioFailure = v, percent: false));
+                () => t.CollapseWarnRatio,
+                v => t.CollapseWarnRatio = v,
+                () => t.CollapseFailRatio,
+                v => t.CollapseFailRatio = v, percent: false));
             // An empty unit keeps the unit column but shows nothing in it.
             robust.Children.Add(SingleThreshold("At least this many trades",
-                () => t.MinimumQualifyingOccurrences,
-                v => t.MinimumQualifyingOccurrences = v, unit: ""));
+                () => t.MinTrades,
+                v => t.MinTrades = (int)v, unit: ""));
             var reset = new Button
             {
                 Content = "Back to the starting numbers", Style = S("Mc.Button"),

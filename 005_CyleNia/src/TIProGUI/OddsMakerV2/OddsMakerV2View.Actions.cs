@@ -21,7 +21,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View
     {
-        private Border StatTile(string label, string value, string sub, string brush, double fill,
+        private Border StatTile(string label, string value, string sub, string brush = null, double fill = -1,
             bool ring = false)
         {
             var stack = new StackPanel();

@@ -81,6 +81,15 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         public string Code = "";
         public string Description = "";
 
+        public OmFilterChoice() { }
+
+        /// <summary>A choice shown by its description, with its code.</summary>
+        public OmFilterChoice(string description, string code)
+        {
+            Description = description ?? "";
+            Code = code ?? "";
+        }
+
         /// <summary>
         /// Returns the description, so a list showing this item shows that text and not the code.
         /// </summary>

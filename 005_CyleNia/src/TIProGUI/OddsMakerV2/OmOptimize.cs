@@ -290,6 +290,18 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                 + " and Max Value to " + Format(r.Max.Value);
         }
 
+        /// <summary>The menu line for a way to use a range, without its numbers.</summary>
+        public static string Phrase(OmRangeUse use)
+        {
+            switch (use)
+            {
+                case OmRangeUse.MinOnly: return "Set only its minimum in the strategy";
+                case OmRangeUse.MaxOnly: return "Set only its maximum in the strategy";
+                case OmRangeUse.Edit: return "Edit the filter in the strategy";
+                default: return "Set its minimum and maximum in the strategy";
+            }
+        }
+
         /// <summary>The menu line for editing the filter in the strategy.</summary>
         public static string EditText(OmRangeChoice r)
         {
