@@ -513,7 +513,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
                 {
                     DockChoices.Children.Add(new TextBlock
                     {
-                        Text = item.Group == DockGroup.MoveTarget ? "MOVE THIS WINDOW" : "COPY THIS WINDOW",
+                        Text = item.Group == DockGroup.Move ? "MOVE THIS WINDOW" : "COPY THIS WINDOW",
                         Style = (Style)FindResource("Mc.SectionLabel"),
                         Margin = new Thickness(0, group == null ? 0 : 12, 0, 6)
                     });
