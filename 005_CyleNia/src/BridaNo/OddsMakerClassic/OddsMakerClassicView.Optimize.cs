@@ -26,7 +26,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             public string Report = "price";   // "price", "time", "symbol", "column" or "all"
             public string Column;             // the filter the column report is over
             public double? Interval;          // null: pick a sensible width for the data
-            public double HavingAtLeast = 30; // smallest group worth showing, in trades
+            public int HavingAtLeast = 30; // smallest group worth showing, in trades
             public PerformanceMetric Metric = PerformanceMetric.PF;
             public int Top = 30;              // symbol report only
             public double? SelectFrom;        // the last report's range, selected once on return
@@ -101,14 +101,14 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
                 // With no typed interval, a width is picked from the price list. The chosen value
                 // is also what the interval box shows, so the user edits from it rather than from
                 // blank.
-                var chosen = st.Interval ?? OmBreakdown.AutoInterval(trades.Select(t => t.Price).ToList(), OmBreakdown.PriceIntervals);
+                var chosen = st.Interval ?? OmBreakdown.AutoInterval(trades.Select(t => t.EntryPrice).ToList(), OmBreakdown.PriceIntervals);
                 interval = chosen;
                 rows = OmBreakdown.ByPrice(trades, chosen, st.HavingAtLeast, "$");
                 groupHeader = "Price"; choiceHeader = "Price";
             }
             else if (st.Report == "time")
             {
-                var chosen = st.Interval ?? OmBreakdown.AutoInterval(trades.Select(t => t.EntryTime).ToList(), OmBreakdown.MinuteIntervals);
+                var chosen = st.Interval ?? OmBreakdown.AutoInterval(trades.Select(t => t.EntryMinutes).ToList(), OmBreakdown.MinuteIntervals);
                 interval = chosen;
                 rows = OmBreakdown.ByTimeOfDay(trades, chosen, st.HavingAtLeast, null, "h:mm");
                 groupHeader = "Entry time";
@@ -227,14 +227,14 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             var middles = HeatMiddles();
 
             var pfs = rows.Select(r => r.ProfitFactor.Value).ToArray();
-            var winRates = rows.Select(r => r.WinRate.Value).ToArray();
-            var averages = rows.Select(r => r.Metric(PerformanceMetric.AvgGain)).ToArray();
-            var totals = rows.Select(r => r.Metric(PerformanceMetric.TotalGain)).ToArray();
+            var winRates = rows.Select(r => r.WinRate).ToArray();
+            var averages = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.AvgGain, percentRun)).ToArray();
+            var totals = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.TotalGain, percentRun)).ToArray();
             // Trade counts and shares are heated from zero up to their largest value, not from
             // their smallest. A group with the fewest trades is then pale only if it is small in
             // absolute terms.
             var tradeCounts = rows.Select(r => (double)r.NumTrades).ToArray();
-            var shares = rows.Select(r => r.Metric(PerformanceMetric.PercentOfTotal)).ToArray();
+            var shares = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.PercentOfTotal, percentRun)).ToArray();
             // The empty case returns (0, 0), so a heat range never asks Min or Max of nothing.
             Func<double[], double[]> range = a => a.Length == 0 ? new double[] { 0, 0 } : new[] { a.Min(), a.Max() };
             var rPf = range(pfs); var rWr = range(winRates); var rAv = range(averages);
@@ -318,7 +318,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
 
             // Only the profit factor is drawn against 1. Every other metric is drawn against 0.
             var profitable = st.Metric == PerformanceMetric.PF;
-            var values = rows.Select(r => r.Metric(st.Metric)).ToArray();
+            var values = rows.Select(r => OmBreakdown.MetricValue(r, st.Metric, percentRun)).ToArray();
             var unitText = percentRun && (st.Metric == PerformanceMetric.AvgGain || st.Metric == PerformanceMetric.TotalGain) ? "%" : "";
             // st.Metric is only ever set from the metrics array, and its default is PF, which is
             // in it. The name lookup therefore always finds an index.
@@ -346,11 +346,11 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             // The variable is declared before request so the lambda can capture it. It is assigned
             // just below, before any button can call request.
             Func<OmReportRow> current = null;
-            Action<OmRangeChoice> request = state =>
+            Action<OmRangePick> request = state =>
             {
                 // Here uses the selected row. The other choices combine every row the user has
                 // ticked into a single range.
-                var picked = state == OmRangeChoice.Here ? current() : new OmOptimize().Combined(checked(list.Where(r => r.Checked).ToList()));
+                var picked = state == OmRangePick.Here ? current() : OmOptimize.Combined(list.Where(r => r.Checked).ToList());
                 if (picked != null && OmOptimize.Ask(picked, AddWindow) == OmUseResult.Rejected)
                     ShowToast("Those values could not be prepared for a strategy.");
             };
@@ -370,15 +370,15 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             // The bars and the table are one control each: a click on a bar picks that row in
             // the table, which carries the selection through to the button below.
             chart.CategoryClicked += i => grid.SelectedIndex = i;
-            useRange.Click += (s, e) => request(OmRangeChoice.Here);
+            useRange.Click += (s, e) => request(OmRangePick.Here);
             // The menu's content is built fresh each time it opens, and each item closes the popup
             // before acting on its choice.
             Action<UIElement, PlacementMode> openMenu = (over, placement) =>
             {
                 menu.Child = OmOptimize.Menu(
-                    () => { menu.IsOpen = false; request(OmRangeChoice.Best); },
-                    () => { menu.IsOpen = false; request(OmRangeChoice.Here); },
-                    () => { menu.IsOpen = false; request(OmRangeChoice.Tightest); });
+                    () => { menu.IsOpen = false; request(OmRangePick.Best); },
+                    () => { menu.IsOpen = false; request(OmRangePick.Here); },
+                    () => { menu.IsOpen = false; request(OmRangePick.Tightest); });
                 menu.PlacementTarget = over;
                 menu.Placement = placement;
                 menu.IsOpen = true;
@@ -404,7 +404,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             };
             grid.MouseDoubleClick += (s, e) =>
             {
-                if (canRange) request(OmRangeChoice.Here);
+                if (canRange) request(OmRangePick.Here);
             };
 
             selectedText.Text = canRange ? "Click a row to use its range in the strategy." : "";

@@ -92,6 +92,12 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 
         /// <summary>The code inside the brackets.</summary>
         public string InternalCode { get; set; }
+
+        /// <summary>The column as a filter picker's choice: shown by its description, picked by its header.</summary>
+        public OmFilterChoice ToFilterChoice()
+        {
+            return new OmFilterChoice(Description, Header);
+        }
     }
 
     /// <summary>

@@ -74,6 +74,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         public System.Windows.Media.Brush ShareHeat { get; set; }
 
         public OmRangeChoice Range { get; set; }
+
+        /// <summary>Ticked by the user, to be combined with the other ticked rows into one range.</summary>
+        public bool Checked { get; set; }
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using CyleNia.TIProGUI.OddsMakerClassic;
 
 namespace CyleNia.TIProGUI.OddsMakerV2
@@ -70,6 +71,15 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         {
             return new OmRangeChoice { Code = Code, Description = Description, Min = null, Max = Max };
         }
+
+        /// <summary>True when the range names a filter and has a bound a strategy can take.</summary>
+        public bool CanUse { get { return !string.IsNullOrEmpty(Code) && (Min.HasValue || Max.HasValue); } }
+
+        /// <summary>The lower bound as a number; no bound is minus infinity.</summary>
+        public double From { get { return Min ?? double.NegativeInfinity; } }
+
+        /// <summary>The upper bound as a number; no bound is infinity.</summary>
+        public double To { get { return Max ?? double.PositiveInfinity; } }
 
         /// <summary>The same choice with both bounds off.</summary>
         public OmRangeChoice WithNeither()
@@ -288,6 +298,71 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         {
             return "Set Strategy Min Value of " + r.Description + " to " + Format(r.Min.Value)
                 + " and Max Value to " + Format(r.Max.Value);
+        }
+
+        /// <summary>
+        /// The ticked rows as one row: its range runs from the lowest bound to the highest of
+        /// rows over the same filter. Null when no row is ticked or the rows are over different filters.
+        /// </summary>
+        public static OmReportRow Combined(System.Collections.Generic.List<OmReportRow> rows)
+        {
+            var usable = rows == null ? new System.Collections.Generic.List<OmReportRow>()
+                : rows.FindAll(r => r != null && r.Range != null && r.Range.CanUse);
+            if (usable.Count == 0) return null;
+            string code = usable[0].Range.Code;
+            if (usable.Exists(r => r.Range.Code != code)) return null;
+            // An open end on any row leaves that end open for the whole.
+            bool openLow = usable.Exists(r => !r.Range.Min.HasValue);
+            bool openHigh = usable.Exists(r => !r.Range.Max.HasValue);
+            var range = new OmRangeChoice
+            {
+                Code = code,
+                Description = usable[0].Range.Description,
+                Min = openLow ? (double?)null : usable.Min(r => r.Range.Min.Value),
+                Max = openHigh ? (double?)null : usable.Max(r => r.Range.Max.Value),
+            };
+            return new OmReportRow
+            {
+                Group = string.Join(", ", usable.ConvertAll(r => r.Group)),
+                Trades = usable.Sum(r => r.Trades),
+                Range = range,
+            };
+        }
+
+        /// <summary>
+        /// Puts a row's range to use through <paramref name="use"/>; a row whose range a strategy
+        /// cannot take is rejected.
+        /// </summary>
+        public static OmUseResult Ask(OmReportRow row, Action<OmRangeChoice> use)
+        {
+            if (row == null || row.Range == null || !row.Range.CanUse || use == null) return OmUseResult.Rejected;
+            use(row.Range);
+            return OmUseResult.Accepted;
+        }
+
+        /// <summary>The More menu of the breakdown: the ticked rows together, this row, or the ticked rows' tightest range.</summary>
+        public static System.Windows.UIElement Menu(Action best, Action here, Action tightest)
+        {
+            var items = new System.Windows.Controls.StackPanel { MinWidth = 240 };
+            Action<string, string, Action> add = (text, id, click) =>
+            {
+                var b = new System.Windows.Controls.Button
+                {
+                    Content = text, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
+                    Padding = new System.Windows.Thickness(12, 5, 12, 5), Focusable = false,
+                    Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new System.Windows.Thickness(0),
+                };
+                System.Windows.Automation.AutomationProperties.SetAutomationId(b, id);
+                b.Click += (s, e) => click();
+                items.Children.Add(b);
+            };
+            add("Use this row's range", "OptimizeMenuHere", here);
+            add("Use the ticked rows together", "OptimizeMenuBest", best);
+            add("Use the ticked rows' tightest range", "OptimizeMenuTightest", tightest);
+            var menu = new System.Windows.Controls.Border { Child = items, CornerRadius = new System.Windows.CornerRadius(8), BorderThickness = new System.Windows.Thickness(1), Padding = new System.Windows.Thickness(0, 4, 0, 4) };
+            menu.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "SurfaceBrush");
+            menu.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LineHoverBrush");
+            return menu;
         }
 
         /// <summary>The menu line for a way to use a range, without its numbers.</summary>
