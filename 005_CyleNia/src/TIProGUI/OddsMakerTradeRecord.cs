@@ -27,6 +27,21 @@ namespace CyleNia.TIProGUI
         /// <summary>Shares traded; set by the sizing method.</summary>
         public int Shares = 1;
 
+        /// <summary>Dollars the trade made over all its shares: exit less entry, the other way round for a short.</summary>
+        public double ProfitDollars()
+        {
+            double perShare = Long ? ExitPrice - EntryPrice : EntryPrice - ExitPrice;
+            return perShare * Shares;
+        }
+
+        /// <summary>The trade's move as a percent of its entry price, in its own direction; 0 with no entry price.</summary>
+        public double ProfitPercent()
+        {
+            if (EntryPrice == 0) return 0;
+            double perShare = Long ? ExitPrice - EntryPrice : EntryPrice - ExitPrice;
+            return perShare / EntryPrice * 100.0;
+        }
+
         /// <summary>Keeps a column's text. A later value for the same header replaces the first.</summary>
         public void AddFilter(string header, string value)
         {
