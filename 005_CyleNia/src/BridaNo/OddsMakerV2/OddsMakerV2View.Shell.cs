@@ -17,6 +17,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         public OddsMakerV2View()
         {
             InitializeComponent();
+            Resources.MergedDictionaries.Add(new ModernControlStyles());
             _s = OddsMakerV2Settings.Defaults();
             _scanState = new ScanState();
             _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
