@@ -19,6 +19,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             InitializeComponent();
             Resources.MergedDictionaries.Add(new ModernControlStyles());
             _s = OddsMakerV2Settings.Defaults();
+            // No strategy yet; the texts the pieces read start empty rather than null.
+            _config = _name = _exitAlertName = _symbolFilter = _progressNote = "";
+            _autoLeft = _pastSearch = _linkError = _linkText = "";
             _scanState = new ScanState();
             _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
             _toastTimer.Tick += ToastTimer_Tick;
