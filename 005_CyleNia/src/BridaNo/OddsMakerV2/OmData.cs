@@ -40,6 +40,15 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         public bool IsLong { get { return Record.Long; } }
         public string ExitReason { get { return Record.ExitReason ?? ""; } }
 
+        /// <summary>Minutes after midnight the trade entered, in the time its entry is shown in.</summary>
+        public double EntryMinutes { get { return EntryTime.TimeOfDay.TotalMinutes; } }
+
+        /// <summary>The trade's value in an added column (by its header), or null when it has none.</summary>
+        public double? Value(string header)
+        {
+            return Record.GetFilterValueAsDouble(header);
+        }
+
         /// <summary>Shares per trade. Set by the sizing method.</summary>
         public int Shares
         {
@@ -83,6 +92,12 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 
         /// <summary>The code inside the brackets.</summary>
         public string InternalCode { get; set; }
+
+        /// <summary>The column as a filter picker's choice: shown by its description, picked by its header.</summary>
+        public OmFilterChoice ToFilterChoice()
+        {
+            return new OmFilterChoice(Description, Header);
+        }
     }
 
     /// <summary>
@@ -493,7 +508,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         {
             // A fixed size, or an entry price of zero or less, takes Value as the share count. The
             // result is at least one share.
-            if (Type == PositionSizingType.FixedSize || entryPrice <= 0) return Math.Max(1, Value);
+            if (Type == PositionSizingType.Shares || entryPrice <= 0) return Math.Max(1, Value);
             // Otherwise Value is treated as dollars and rounded up to whole shares. Example: 100
             // at a price of 30.00 gives ceil(3.33) = 4 shares.
             return Math.Max(1, (int)Math.Ceiling(Value / entryPrice));
@@ -509,6 +524,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
     {
         public OmTrade Trade;
         public int Index;            // 1-based position of the trade on the curve
+        public int Shares { get { return Trade.Shares; } }   // the shares the sizing gave the trade
 
         public double Gross;            // running equity, before costs
         public double AfterCommission;  // running equity, after commission
