@@ -46,6 +46,17 @@ namespace CyleNia.TIProGUI
             }
         }
 
+        /// <summary>
+        /// As SetFormIcon, for a window in a dock of its own link colour: on the dock's channel the
+        /// icon takes that colour's name instead of the fixed PINK.
+        /// </summary>
+        public static void SetFormIcon(Form form, string iconPrefix, string linkChannel, string dockColorName)
+        {
+            if (linkChannel == SymbolLinkChannels.DockWindowChannel && !string.IsNullOrEmpty(dockColorName))
+                linkChannel = dockColorName;
+            SetFormIcon(form, iconPrefix, linkChannel);
+        }
+
         /// <summary>Shows an icon already drawn (the chart v2 title icon) on the form and its dock host.</summary>
         public static void SetFormIcon(Form form, Icon icon)
         {

@@ -15,6 +15,5 @@ namespace CyleNia.TIProGUI
         public static Func<OmMmDefaults, string> SaveMoneyMachineDefaults;
         public static Action<Action<OmMmAccounts>> ListMoneyMachineAccounts;
         public static Action<Action<OmSimAccounts>> ListSimAccounts;
-
     }
 }
