@@ -39,6 +39,17 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
+        /// The address of a symbol's logo, from the same source LoadCompanyLogo reads.
+        /// </summary>
+        public static string GetLogoUrl(string symbol)
+        {
+            _companyLogosWebResource = XmlHelper.Property(
+                XmlHelper.Node(
+                XmlHelper.Node(GuiEnvironment.GlobalSettings, "SINGLE_STOCK_WINDOW"), "SINGLE_STOCK_WINDOW_COMPANYLOGOS"), "SOURCE", _companyLogosWebResource);
+            return _companyLogosWebResource + WebUtility.UrlEncode(symbol) + ".png";
+        }
+
+        /// <summary>
         /// Colors from symbol.
         /// </summary>
         /// <param name="symbol">The symbol.</param>

@@ -249,7 +249,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             }
             set
             {
-                _symbolLookup.SetSymbol(value, updateSymbolSelected: false);
+                _symbolLookup.SetSymbol(value, update: false);
                 // The logo reloads only when the symbol actually changes.
                 if (_oldSymbol != value)
                     LoadCompanyLogo(value);
@@ -1502,7 +1502,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 
             if (_symbolLookup.GetSymbol() != symbol)
             {
-                _symbolLookup.SetSymbol(symbol, updateSymbolSelected: false);
+                _symbolLookup.SetSymbol(symbol, update: false);
             }
         }
 

@@ -628,15 +628,15 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             DataGridViewColumnCollection dgvCols = dgvSimilar.Columns;
 
             // In server sort only the server's sort field shows as pressed, drawn as ascending.
-            if (_localSortType == CyleNia.ZenbeLio.TopListSortType.ServerSort)
+            if (_localSortType == CyleNia.TIProGUI.TopListSortType.ServerSort)
             {
                 foreach (var col in dgvCols)
                 {
                     string intCode = ((Column)col).ColumnInfo.InternalCode;
                     if (_serverSortField == intCode)
-                        FixCellHeader(intCode, CyleNia.ZenbeLio.TopListSortType.Ascending);
+                        FixCellHeader(intCode, CyleNia.TIProGUI.TopListSortType.Ascending);
                     else
-                        FixCellHeader(intCode, CyleNia.ZenbeLio.TopListSortType.ServerSort);
+                        FixCellHeader(intCode, CyleNia.TIProGUI.TopListSortType.ServerSort);
 
                 }
             }
@@ -649,7 +649,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                     if (_selectedSortColumnInfo != null && columnName == _selectedSortColumnInfo.InternalCode)
                         FixCellHeader(columnName, _localSortType);
                     else
-                        FixCellHeader(columnName, CyleNia.ZenbeLio.TopListSortType.ServerSort);
+                        FixCellHeader(columnName, CyleNia.TIProGUI.TopListSortType.ServerSort);
                 }
             }
 

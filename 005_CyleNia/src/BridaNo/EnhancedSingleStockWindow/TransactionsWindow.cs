@@ -10,13 +10,13 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     public class TransactionsWindow : Form
     {
-        EnhancedSingleStockDockWindow _eWinDock;
+        IInsiderFilterHost _eWinDock;
 
         private IContainer components;
         private CustomCheckedListBox customCheckedListBox1;
         private Button btnOK;
 
-        public TransactionsWindow(EnhancedSingleStockDockWindow eWin)
+        public TransactionsWindow(IInsiderFilterHost eWin)
         {
             _eWinDock = eWin;
             StartPosition = FormStartPosition.CenterParent;

@@ -722,7 +722,7 @@ namespace CyleNia.TIProGUI.HollyV2
         private bool _scopeOwnChoice = true;
         private RadioButton _scopeAll;
         private RadioButton _scopeOwn;
-        private ToggleButton _lockToggle;
+        private ColorLockButton _lockToggle;
         private IDisposable _colorLock;
         private TextBlock _themeHint;
 

@@ -473,7 +473,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                     // In replay mode the history request carries the extra columns, the current
                     // replay time and the record count.
                     string historyConfig = AddAdditionalFieldsToConfig(config, _additionalComplimentColumns) + "&hist=1&exact_time=" + ServerFormats.ToTimeT(_lastHistoricalTime) + "&count=" + _recordCount;
-                    _historyRequest = _connectionMaster.TopListManager.GetTopList(historyConfig, true);
+                    _historyRequest = _connectionMaster.TopListManager.GetTopList(historyConfig);
                     if (null == _historyRequest)
                     {
                         return;

@@ -1006,7 +1006,7 @@ namespace CyleNia.TIProGUI.SingleStockV2
                 int i = selArrangement.SelectedIndex;
                 if (i >= 0 && i < SingleStockDockPresets.All.Count) ApplyDockPreset(SingleStockDockPresets.All[i]);
             }
-            else if (sender == selDensity) Density = selDensity.SelectedIndex == 0 ? SingleStockDensity.Compressed : selDensity.SelectedIndex == 1 ? SingleStockDensity.Normal : SingleStockDensity.Comfortable;
+            else if (sender == selDensity) Density = selDensity.SelectedIndex == 0 ? SingleStockDensity.Compressed : selDensity.SelectedIndex == 1 ? SingleStockDensity.Normal : SingleStockDensity.Expanded;
             else if (sender == selColumns)
             {
                 int i = selColumns.SelectedIndex;

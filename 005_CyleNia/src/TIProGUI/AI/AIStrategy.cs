@@ -645,7 +645,7 @@ namespace CyleNia.TIProGUI.AI
         public StrategyTrade GetStrategyTrade(RowData rowData)
         {
             var symbol = CommonAlertFields.GetSymbol(rowData, "");
-            var entryTimeT = rowData.GetAsInt("ENTRY_TIME", 0);
+            var entryTimeT = rowData.GetAsInt("ENTRY_TIME");
             var entryTime = CommonAlertFields.GetTime(rowData);
             // Falls back to ENTRY_TIME, given in time_t, when the common time field is missing.
             if (entryTimeT != null && entryTime == null)
@@ -724,7 +724,7 @@ namespace CyleNia.TIProGUI.AI
                 strategyTrade.TimeStop = GetTimeStop(entryTime);
             }
 
-            var zone = rowData.GetAsInt("TRADE_ZONE", 0);
+            var zone = rowData.GetAsInt("TRADE_ZONE");
             if (zone != null)
             {
                 strategyTrade.TradeZone = zone.Value;
@@ -803,7 +803,7 @@ namespace CyleNia.TIProGUI.AI
                     timeStop = timeStop.Value.AddDays(2);
                 }
 
-                if (CyleNia.ZenbeLio.HolidayManager.Instance().IsMarketClosed(timeStop))
+                if (HolidayManager.Instance().IsMarketClosed(timeStop.Value))
                 {
                     timeStop = GuiEnvironment.AddBusinessDays(timeStop.Value, 1);
                 }
@@ -817,7 +817,7 @@ namespace CyleNia.TIProGUI.AI
                     timeStop = timeStop.Value.AddDays(2);
                 }
 
-                if (CyleNia.ZenbeLio.HolidayManager.Instance().IsMarketClosed(timeStop))
+                if (HolidayManager.Instance().IsMarketClosed(timeStop.Value))
                 {
                     timeStop = GuiEnvironment.AddBusinessDays(timeStop.Value, 1);
                 }
@@ -1019,15 +1019,15 @@ namespace CyleNia.TIProGUI.AI
         /// </summary>
         private void _history_HistoryStatus(History sender)
         {
-            _historyRunning = sender.HistoryDisposition != HistoryDisposition.Finished && sender.HistoryDisposition != HistoryDisposition.Failed;
+            _historyRunning = sender.HistoryDisposition != HistoryDisposition.Done;
             
-            if (sender.HistoryDisposition == HistoryDisposition.Backoff)
+            if (sender.HistoryDisposition == HistoryDisposition.MoreAvailable)
             {
                 _history!.Start();
 
             }
 
-            if (sender.HistoryDisposition == HistoryDisposition.Finished)
+            if (sender.HistoryDisposition == HistoryDisposition.Done)
             {
                 LoadHistoryQueue();
             }
@@ -1445,7 +1445,7 @@ namespace CyleNia.TIProGUI.AI
             }
 
 
-            var zone = rowData.GetAsInt("TRADE_ZONE", 0);
+            var zone = rowData.GetAsInt("TRADE_ZONE");
             if (zone != null)
             {
                 strategyTrade.TradeZone = zone.Value;

@@ -685,7 +685,7 @@ namespace CyleNia.TIProGUI.AIAssistant
             };
             
             DockPanel.Theme.ColorPalette.MainWindowActive.Background = Color.Black;
-            DockPanel.ShrinkTabs = true;
+            // DockPanelSuite 3.1.1 has no ShrinkTabs setting.
             DockPanel.ShowDocumentIcon = true;
             
             _splitContainer = new SplitContainer

@@ -76,7 +76,7 @@ namespace CyleNia.TIProGUI.AIAssistant
         /// Parse the AI Assistant's request payload - a JSON object whose field names match the URL's
         /// <c>link</c>, <c>target</c> and <c>dockFirstWindowPercent</c> params: <c>{"link":"<i>url</i>"}</c>,
         /// optionally <c>"target":"assistantDock"</c> and <c>"dockFirstWindowPercent":33</c>. Anything
-        /// unrecognised defaults to <see cref="AiAssistantCloudLinkTarget.Generic"/> and the 33% split; a
+        /// unrecognised defaults to <see cref="AiAssistantCloudLinkTarget.NewWindow"/> and the 33% split; a
         /// payload without a usable <c>link</c>, or one that isn't valid JSON, yields null.
         /// </summary>
         public static AiAssistantCloudLinkRequest ParseRequest(string json)
@@ -95,14 +95,14 @@ namespace CyleNia.TIProGUI.AIAssistant
 
                 var targetText = request["target"] is { Type: JTokenType.String } targetToken ? (string)targetToken : null;
                 // Trimmed and case-insensitive, so " AssistantDock " still selects the docked
-                // pane; any other text, or a non-string target, gives Generic.
+                // pane; any other text, or a non-string target, gives NewWindow.
                 var openInDockedPane = string.Equals(targetText?.Trim(), "assistantDock",
                     StringComparison.OrdinalIgnoreCase);
 
                 return new AiAssistantCloudLinkRequest
                 {
                     Link = link.Trim(),
-                    Target = openInDockedPane ? AiAssistantCloudLinkTarget.CloudLinkPane : AiAssistantCloudLinkTarget.Generic,
+                    Target = openInDockedPane ? AiAssistantCloudLinkTarget.AssistantDock : AiAssistantCloudLinkTarget.NewWindow,
                     DockFirstWindowPercent = NormalizeDockFirstWindowPercent(request["dockFirstWindowPercent"])
                 };
             }

@@ -103,7 +103,7 @@ namespace CyleNia.TIProGUI.AssistantV2
             // recorded nor announced.
             _controller.MessageAdded += message =>
             {
-                if (message.Role != AssistantMessageRole.User)
+                if (message.Role != AssistantRole.User)
                     return;
                 GuiEnvironment.RecordUseCase("AssistantV2.Ask", _connectionMaster.SendManager);
                 AnnounceQuestion(message);
@@ -207,7 +207,7 @@ namespace CyleNia.TIProGUI.AssistantV2
         }
 
         private void ShowSparkle()
-            => SymbolLinkingChannelsHelper.SetFormIcon(this, AssistantTitleIcon.Current());
+            => Icon = AssistantTitleIcon.Current();
 
         private void OnThemeChanged(object sender, EventArgs e)
         {

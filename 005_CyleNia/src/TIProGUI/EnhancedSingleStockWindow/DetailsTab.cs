@@ -1624,7 +1624,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
         private void GetHeaderAbbreviationRules()
         {
 
-            XmlElement headerAbbreviationElements   = (XmlElement)XmlHelper.Node(GuiEnvironment.XmlConfig, "HEADER_ABBREVIATION_RULES");
+            var headerAbbreviationElements   = XmlHelper.Node(GuiEnvironment.XmlConfig, "HEADER_ABBREVIATION_RULES");
             foreach (XmlElement currentElement in XmlHelper.Enum(headerAbbreviationElements))
             {
                 string pattern = XmlHelper.Property(currentElement, "PATTERN", null);

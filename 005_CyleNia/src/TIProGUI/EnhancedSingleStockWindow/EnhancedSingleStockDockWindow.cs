@@ -19,7 +19,7 @@ using InsiderTransactionType = CyleNia.ZenbeLio.InsiderTrade.InsiderTransactionT
 namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
     public class EnhancedSingleStockDockWindow : Form,
-        IDemoMode, ISnapToGrid, IAcceptSymbolLinking, ISupportLimitedMode, ISaveLayout, IContextMenuStrip, IFont, IRowSelect, TopListRequest.Listener, IHaveGrids, ISymbolLinkingChannel
+        IDemoMode, ISnapToGrid, IAcceptSymbolLinking, ISupportLimitedMode, ISaveLayout, IContextMenuStrip, IFont, IRowSelect, TopListRequest.Listener, IHaveGrids, ISymbolLinkingChannel, IInsiderFilterHost
     {
         #region Definitions
 

@@ -24,7 +24,7 @@ using InsiderTransactionType = CyleNia.ZenbeLio.InsiderTrade.InsiderTransactionT
 
 namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 {
-    public partial class EnhancedSingleStockWindow : System.Windows.Forms.Form, IDemoMode, ISnapToGrid, IAcceptSymbolLinking, ISupportLimitedMode, ISaveLayout, IContextMenuStrip, IFont, IRowSelect
+    public partial class EnhancedSingleStockWindow : System.Windows.Forms.Form, IDemoMode, ISnapToGrid, IAcceptSymbolLinking, ISupportLimitedMode, ISaveLayout, IContextMenuStrip, IFont, IRowSelect, IInsiderFilterHost
     {
         private List<XmlNode> _phrases;
         private String _id = "";

@@ -203,7 +203,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                 case "NYSE":
                     return GoogleNews.Exchange.NYSE;
                 case "NASD":
-                    return GoogleNews.Exchange.NASD;
+                    return GoogleNews.Exchange.NASDAQ;
                 case "OTC":
                     return GoogleNews.Exchange.OTC;
             }

@@ -945,7 +945,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             }
             var symbol = CommonAlertFields.GetSymbol(rowData, "");
             var exchange = CommonAlertFields.GetExchange(rowData, "");
-            BeginInvoke(new MethodInvoker(() => GuiEnvironment.sendSymbolToExternalConnector(symbol, exchange, "", null, rowData, false, "", promptUserIfEmpty)));
+            BeginInvoke(new MethodInvoker(() => GuiEnvironment.sendSymbolToExternalConnector(symbol, exchange, "", null, rowData, false, "", promptUserIfEmpty, null, null)));
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace CyleNia.TIProGUI.FormulaEditor
             this.formSnapper1 = new Informacija.FormSnapper(this.components);
             this.flowLayoutPanel1 = new System.Windows.Forms.FlowLayoutPanel();
             this.statePictureBox = new System.Windows.Forms.PictureBox();
-            this.sourceDelayTextBox = new CyleNia.TIProGUI.FormulaEditor.DelayTextBox();
+            this.sourceDelayTextBox = new CyleNia.TIProGUI.DelayTextBox();
             ((System.ComponentModel.ISupportInitialize)(this.whichToSavePictureBox)).BeginInit();
             this.flowLayoutPanel1.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.statePictureBox)).BeginInit();

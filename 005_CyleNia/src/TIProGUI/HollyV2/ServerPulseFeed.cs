@@ -32,6 +32,9 @@ namespace CyleNia.TIProGUI.HollyV2
 
         public event Action Changed;
 
+        private readonly IConnectionMaster _connection;
+        private readonly Control _ui;
+
         private readonly Timer _timer = new Timer();
         private readonly PulseRibbon _ribbon = new PulseRibbon(24);
         private string _status = "Connecting…";

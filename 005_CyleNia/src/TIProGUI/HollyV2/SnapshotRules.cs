@@ -91,7 +91,7 @@ namespace CyleNia.TIProGUI.HollyV2
                 // Unspecified kind makes ConvertTimeToUtc read the wall time as Eastern, whatever
                 // the machine's own zone; a missing zone or an invalid local time throws and lands
                 // in the catch.
-                beforeTimeT = ChartBar.ToTimeT(TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(end, DateTimeKind.Unspecified), zone));
+                beforeTimeT = (long)ChartBar.ToTimeT(TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(end, DateTimeKind.Unspecified), zone));
                 return true;
             }
             catch (Exception) { return false; }

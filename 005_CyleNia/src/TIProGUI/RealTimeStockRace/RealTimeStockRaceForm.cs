@@ -229,7 +229,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                         raceLaneControl.SetTop(startTop, raceLaneThreholdExceeded);
                     }
                     else
-                        raceLaneControl.SetBorderColor();
+                        raceLaneControl.SetBorderColor(null);
                 }
                 else
                 {
@@ -331,7 +331,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                     RaceLaneControl raceLaneControlItem = raceLaneControl as RaceLaneControl;
                     if (raceLaneControlItem != null)
                     {
-                        raceLaneControlItem.SetBorderColor();
+                        raceLaneControlItem.SetBorderColor(null);
                     }
                 }
             }

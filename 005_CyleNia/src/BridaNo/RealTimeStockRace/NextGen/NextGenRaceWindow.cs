@@ -919,7 +919,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
                 Streaming = true,
                 SkipMetaData = false,
                 ResultCount = rows,
-                OutsideMarketHours = extendedHours ? (bool?)true : null,
+                OutsideMarketHours = extendedHours,
             };
         }
 
@@ -1022,7 +1022,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
                 // Each moment is the same list asked at one exact past time, with as many rows as
                 // the live race would use.
                 string config = _config + "&hist=1&exact_time=" + ServerFormats.ToTimeT(at) + "&count=" + Pool();
-                TopList fetch = _connectionMaster.TopListManager.GetTopList(config, true);
+                TopList fetch = _connectionMaster.TopListManager.GetTopList(config);
                 // A fetch the manager refuses ends the asking for this round. _fetchAt is not
                 // moved on, so the same minute is asked for next time.
                 if (fetch == null)
