@@ -62,6 +62,28 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public bool HideShowAlert { get; set; }
 
+        private bool _allowed = true;
+
+        /// <summary>
+        /// Whether the window may act on its alerts at all; a locked window (no access) does not.
+        /// </summary>
+        public void setAllowed(bool allowed)
+        {
+            _allowed = allowed;
+        }
+
+        /// <summary>
+        /// The default sound file: the Sounds folder beside the program plus the DEFAULT_SOUND
+        /// named in the SOUNDS settings, as SoundConfig picks it. Empty when none is named.
+        /// </summary>
+        public string GetDefaultSoundParameter()
+        {
+            string name = XmlHelper.Property(XmlHelper.Node(XmlHelper.Node(GuiEnvironment.XmlConfig, "SOUNDS"), "DEFAULT_SOUND"), "TEXT", "");
+            if (string.IsNullOrEmpty(name))
+                return "";
+            return System.IO.Path.Combine(System.IO.Path.Combine(Application.StartupPath, "Sounds"), name);
+        }
+
         public void SetOwner(Form form)
         {
             _owner = form;
@@ -106,6 +128,9 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public void Perform(List<string> symbols)
         {
+            // A window that may not show its alerts (locked) makes no sound and stays put.
+            if (!_allowed)
+                return;
             if (PlaySound)
                 PlaySoundNow(symbols);
             if (ShowWindow)
