@@ -1,35 +1,13 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using CefSharp;
-using CyleNia.TIProGUI.ModernTheme;
 
 namespace CyleNia.TIProGUI
 {
-    /// <summary>
-    /// The stock-race settings the server and the race windows share: the ready-made races the
-    /// launchers offer, the page the browser race loads, whether a race opens in the browser, and
-    /// how many lanes a race may show before it moves them at once rather than gliding.
-    /// </summary>
-    public static partial class GlobalDataSettings
-    {
-        /// <summary>The ready-made races, as the server lists them. Never null.</summary>
-        public static List<RaceSetup> RaceSetups = new List<RaceSetup>();
-
-        /// <summary>The browser race's page; empty keeps the race's own address.</summary>
-        public static string RaceURL = "";
-
-        /// <summary>The last choice of the browser interface, the default of a new race.</summary>
-        public static bool RaceBrowserMode;
-
-        /// <summary>Above this many lanes the lanes jump to their places; 0 means no limit.</summary>
-        public static int RaceLaneThreshold;
-    }
-
     /// <summary>
     /// What the windows that run strategies ask of a strategy's config.
     /// </summary>
@@ -74,69 +52,6 @@ namespace CyleNia.TIProGUI
         {
             string code = c.ColumnInfo.InternalCode;
             return sectorColumns.Contains(code) ? code : "";
-        }
-    }
-
-    /// <summary>
-    /// Reading row data the server sends as text.
-    /// </summary>
-    public static partial class RowDataHelper
-    {
-        /// <summary>
-        /// A thermograph from a list of values (one a minute) sent as text, separated by commas,
-        /// semicolons or spaces; each value is scaled by shares times multiplier. The limits
-        /// start at the values' own range around a middle of 0.
-        /// </summary>
-        public static Thermograph GetThermograph(string values, int shares, double multiplier)
-        {
-            List<double> parsed = new List<double>();
-            foreach (string text in (values ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                double value;
-                if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
-                    parsed.Add(value * shares * multiplier);
-            }
-            Thermograph thermograph = new Thermograph { Values = parsed, Mid = 0, LastValueApplied = DateTime.Now };
-            if (parsed.Count > 0)
-            {
-                thermograph.Max = Math.Max(0, parsed.Max());
-                thermograph.Min = Math.Min(0, parsed.Min());
-            }
-            return thermograph;
-        }
-    }
-
-    /// <summary>
-    /// Title-bar glyphs drawn rather than carried as files, kept per kind, colour and size so a
-    /// theme change draws them once.
-    /// </summary>
-    public static class LinkGlyphIcon
-    {
-        private static readonly ConcurrentDictionary<string, Icon> _icons = new ConcurrentDictionary<string, Icon>();
-
-        /// <summary>
-        /// The glyph of one kind: in its link channel's colour when linked, otherwise in the
-        /// theme's text colour (the live theme, or the palette given).
-        /// </summary>
-        public static Icon For(string kind, Func<Color, int, Bitmap> draw, string linkChannel = null, bool linked = false, ModernPalette palette = null)
-        {
-            Color color;
-            if (!linked || string.IsNullOrEmpty(linkChannel) || !SymbolLinkChannels.Channels.TryGetValue(linkChannel, out color))
-                color = TextColor(palette ?? ModernThemeService.Current);
-            string key = kind + "|" + color.ToArgb().ToString(CultureInfo.InvariantCulture);
-            return _icons.GetOrAdd(key, unused =>
-            {
-                using (Bitmap bitmap = draw(color, 32))
-                    return Icon.FromHandle(bitmap.GetHicon());
-            });
-        }
-
-        private static Color TextColor(ModernPalette palette)
-        {
-            System.Windows.Media.SolidColorBrush brush = palette["TextBrush"] as System.Windows.Media.SolidColorBrush;
-            if (null == brush)
-                return palette.IsLight ? Color.Black : Color.White;
-            return Color.FromArgb(brush.Color.A, brush.Color.R, brush.Color.G, brush.Color.B);
         }
     }
 
@@ -189,5 +104,67 @@ namespace CyleNia.TIProGUI
         {
             _done = true;
         }
+    }
+}
+
+namespace CyleNia.ZenbeLio
+{
+    using System.Collections.Generic;
+    using System.Xml;
+    using CyleNia.TIProGUI;
+    using CyleNia.XML;
+
+    /// <summary>
+    /// The stock race's settings, from the STOCK_RACE node of GuiEnvironment.GlobalSettings, e.g.
+    /// &lt;STOCK_RACE URL="..." LANE_THRESHOLD="20"&gt;
+    ///   &lt;SETUP NAME="Gappers" CONFIG="form=1&amp;..." CLOUD_LINK="..." /&gt;
+    /// &lt;/STOCK_RACE&gt;
+    /// RaceBrowserMode is the user's last choice of the browser race, kept for this run.
+    /// </summary>
+    public static partial class GlobalDataSettings
+    {
+        private static List<XmlNode> StockRaceNode
+        {
+            get { return XmlHelper.Node(GuiEnvironment.GlobalSettings, "STOCK_RACE"); }
+        }
+
+        /// <summary>The ready-made races the launchers offer, in the settings' order. Never null.</summary>
+        public static List<RaceSetup> RaceSetups
+        {
+            get
+            {
+                List<RaceSetup> setups = new List<RaceSetup>();
+                XmlNode race = XmlHelper.Select(StockRaceNode);
+                if (null == race)
+                    return setups;
+                foreach (XmlNode node in XmlHelper.Enum(race))
+                {
+                    if (node.Name != "SETUP")
+                        continue;
+                    setups.Add(new RaceSetup
+                    {
+                        Name = XmlHelper.Property(node, "NAME", ""),
+                        Config = XmlHelper.Property(node, "CONFIG", ""),
+                        CloudLink = XmlHelper.Property(node, "CLOUD_LINK", ""),
+                    });
+                }
+                return setups;
+            }
+        }
+
+        /// <summary>The browser race's page; empty keeps the race's own address.</summary>
+        public static string RaceURL
+        {
+            get { return XmlHelper.Property(StockRaceNode, "URL", ""); }
+        }
+
+        /// <summary>Above this many lanes the lanes jump to their places instead of gliding; 0 means no limit.</summary>
+        public static int RaceLaneThreshold
+        {
+            get { return XmlHelper.Property(StockRaceNode, "LANE_THRESHOLD", 0); }
+        }
+
+        /// <summary>Whether the last race the user set up ran in the browser; a new race starts that way.</summary>
+        public static bool RaceBrowserMode;
     }
 }
