@@ -51,6 +51,7 @@ namespace CyleNia.TIProGUI.HollyV2
             ModernFontService.Register(Resources);
             HollyTheme.Apply(Resources);
             HollyTheme.ApplyFonts(Resources);
+            Resources.MergedDictionaries.Add(new HollyStyles());
             // Loaded can fire again after Unloaded, for example when the control is re-parented.
             // Each registration is dropped before it is made again, so the same resources are
             // never registered twice.
