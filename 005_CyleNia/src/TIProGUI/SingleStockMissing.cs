@@ -9,53 +9,6 @@ using CefSharp;
 namespace CyleNia.TIProGUI
 {
     /// <summary>
-    /// What the windows that run strategies ask of a strategy's config.
-    /// </summary>
-    public static class HandlesStrategyUtils
-    {
-        /// <summary>
-        /// True when the config limits its symbols to one of the user's own symbol lists
-        /// (SL_0_&lt;id&gt;=on), which others opening a shared copy cannot see. With no lists known
-        /// every such reference counts; otherwise only ids among the lists given.
-        /// </summary>
-        public static bool StrategyConfigContainsPrivateList(string config, List<SymbolListsCacheManager.SymbolListInfo> lists)
-        {
-            if (string.IsNullOrEmpty(config))
-                return false;
-            foreach (string pair in config.Split('&'))
-            {
-                int equals = pair.IndexOf('=');
-                string key = equals < 0 ? pair : pair.Substring(0, equals);
-                string value = equals < 0 ? "" : pair.Substring(equals + 1);
-                if (!key.StartsWith("SL_0_", StringComparison.Ordinal) || !string.Equals(value, "on", StringComparison.OrdinalIgnoreCase))
-                    continue;
-                if (null == lists)
-                    return true;
-                int id;
-                if (int.TryParse(key.Substring(5), NumberStyles.Integer, CultureInfo.InvariantCulture, out id) && lists.Any(list => list.Id == id))
-                    return true;
-            }
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// The sector columns of the top list and the grids built like it.
-    /// </summary>
-    public partial class TopListForm
-    {
-        /// <summary>The internal codes of the classification columns, which may be narrowed to nothing.</summary>
-        public static readonly string[] sectorColumns = { "D_Sector", "D_SubSector", "D_IndGrp", "D_Industry", "D_SubIndustry" };
-
-        /// <summary>The column's internal code when it is a sector column, otherwise "".</summary>
-        public static string getSectorColumn(Column c)
-        {
-            string code = c.ColumnInfo.InternalCode;
-            return sectorColumns.Contains(code) ? code : "";
-        }
-    }
-
-    /// <summary>
     /// The embedded pages' keyboard handler: the page gets every key as it is typed, none is
     /// taken for the program's own shortcuts.
     /// </summary>
