@@ -468,7 +468,7 @@ namespace EvvoTia
         /// async void, so it is fire-and-forget from the race form. Exceptions after the first
         /// await are not seen by the caller.
         /// </summary>
-        private async void LaunchMoneyMachineFromRace(RealTimeStockRaceForm realTimeStockRaceForm)
+        private async void LaunchMoneyMachineFromRace(IMoneyMachineRace realTimeStockRaceForm)
         {
             if (GuiEnvironment.Authorizations.Count > 0 && ((GuiEnvironment.Authorizations.ContainsKey("bplusholly") && GuiEnvironment.Authorizations["bplusholly"]) || (GuiEnvironment.Authorizations.ContainsKey("ai") && GuiEnvironment.Authorizations["ai"])))
             {

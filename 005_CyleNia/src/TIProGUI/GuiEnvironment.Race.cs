@@ -9,7 +9,7 @@ namespace CyleNia.TIProGUI
     /// </summary>
     public static partial class GuiEnvironment
     {
-        public static Action<RealTimeStockRaceForm> LaunchMoneyMachineFromRace;
+        public static Action<IMoneyMachineRace> LaunchMoneyMachineFromRace;
 
         /// <summary>
         /// Opens a stock race on the top list strategy config, beside the window it came from.
