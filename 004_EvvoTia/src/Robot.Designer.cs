@@ -54,7 +54,6 @@ namespace EvvoTia
             this.connectionStatusLabel = new System.Windows.Forms.ToolStripStatusLabel();
             this.statusLabel = new System.Windows.Forms.ToolStripStatusLabel();
             this.linkLabel = new System.Windows.Forms.LinkLabel();
-            this._link = new System.Windows.Forms.LinkLabel.Link();
             this.formSnapper1 = new Informacija.FormSnapper(this.components);
             this.menuStrip.SuspendLayout();
             this.tableLayoutPanel2.SuspendLayout();
@@ -206,8 +205,7 @@ namespace EvvoTia
             this.linkLabel.Height = 20;
             this.linkLabel.Visible = false;
             this.linkLabel.Links.Clear();
-            this._link.Start = 0;
-            this._link.Length = this.linkLabel.Text.Length;
+            this._link = new System.Windows.Forms.LinkLabel.Link(0, this.linkLabel.Text.Length);
             this.linkLabel.Links.Add(this._link);
             this.linkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel_LinkClicked);
             //

@@ -475,7 +475,7 @@ namespace EvvoTia
                 ShowRobotInstance();
                 if (!_theRobot.SimulatedTradingConnected)
                     _theRobot.ConnectToSimulatedTrading();
-                var positionsGrid = _theRobot.GetPositionsGridWithDefaultRaceMoneyMachineSettings(realTimeStockRaceForm);
+                var positionsGrid = _theRobot.GetPositionsGridWithDefaultRaceMoneyMachineSettings(realTimeStockRaceForm as RealTimeStockRaceForm);
                 // A null grid ends the method with no message.
                 if (positionsGrid != null)
                 {
@@ -497,7 +497,7 @@ namespace EvvoTia
                             // true.
                             realTimeStockRaceForm.CanAttachToMoneyMachine = true;
                             realTimeStockRaceForm.AttachedToMoneyMachine = true;
-                            var result = positionsGrid.StartStopMoneyMachineButtonClick(realTimeStockRaceForm);
+                            var result = positionsGrid.StartStopMoneyMachineButtonClick(realTimeStockRaceForm as RealTimeStockRaceForm);
                             if (result)
                             {
                                 realTimeStockRaceForm.EnableDisableLaunchMoneyMachineButton(false);
