@@ -7,7 +7,7 @@ dotnet build CyleNia.sln -nologo -v q -clp:NoSummary
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 wrap=(); [ -n "${DISPLAY:-}" ] || wrap=(xvfb-run -a)
 set +e
-"${wrap[@]}" mono "$runner" bin/CyleNia.Tests.dll -noshadow -xml bin/test-results.xml
+"${wrap[@]}" mono "$runner" bin/CyleNia.Tests.dll -noshadow -parallel none -xml bin/test-results.xml
 rc=$?
 set -e
 python3 - <<'PY'
