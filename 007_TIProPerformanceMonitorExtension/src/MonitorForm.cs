@@ -16,10 +16,16 @@ namespace TIProPerformanceMonitorExtension
 
         public MonitorForm()
         {
+            // Sized in the 6x13 font units of the chart list's designer, so both scale alike with
+            // the system font and the list's Refresh button stays inside the window.
+            SuspendLayout();
+            AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            AutoScaleMode = AutoScaleMode.Font;
             Text = "Performance Monitor";
             ClientSize = new System.Drawing.Size(345, 370);
             Controls.Add(_charts);
             Controls.Add(_sample);
+            ResumeLayout(false);
             WindowIconCache.SetIcon(this);
             ShowSample();
             Monitor.Sampled += ShowSample;
