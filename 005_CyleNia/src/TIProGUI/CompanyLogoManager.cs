@@ -35,7 +35,9 @@ namespace CyleNia.TIProGUI
             var query = _companyLogosWebResource + WebUtility.UrlEncode(symbol) + ".png";
             // Cleared first so a failed load leaves no previous ticker's logo behind.
             pictureBox.Image = null;
-            pictureBox.LoadAsync(query);
+            // A box still loading keeps that load, as .NET does; Mono's PictureBox throws instead.
+            try { pictureBox.LoadAsync(query); }
+            catch (System.NotSupportedException) { }
         }
 
         /// <summary>
