@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml;
 using CyleNia.MiscSupport;
+using CyleNia.XML;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using LumenWorks.Framework.IO.Csv;
@@ -24,7 +26,7 @@ namespace CyleNia.TIProGUI
         private readonly Form _owner;
         private readonly OddsMakerConfiguration.OddsMakerConfigMemento _settings;
         private CyleNia.ZenbeLio.OddsMaker _oddsMaker;
-        private readonly Label _status = new Label();
+        private readonly RichTextBox _status = new RichTextBox();
         private readonly DataGridView _grid = new DataGridView();
         private List<OddsMakerTradeRecord> _tradeRecords = new List<OddsMakerTradeRecord>();
 
@@ -40,6 +42,8 @@ namespace CyleNia.TIProGUI
             Height = 480;
             _status.Dock = DockStyle.Top;
             _status.Height = 24;
+            _status.ReadOnly = true;
+            _status.BorderStyle = BorderStyle.None;
             _grid.Dock = DockStyle.Fill;
             _grid.ReadOnly = true;
             _grid.AllowUserToAddRows = false;
@@ -49,10 +53,23 @@ namespace CyleNia.TIProGUI
             WindowIconCache.SetIcon(this);
             FormClosed += delegate { StopRun(); };
             if (connectionMaster == null) return;
+            // Made here, on the caller's thread, so the server's replies can be posted to it.
+            CreateHandle();
             _oddsMaker = connectionMaster.OddsMakerManager.GetOddsMaker(request);
-            _oddsMaker.OddsMakerProgress += delegate(string progress, CyleNia.ZenbeLio.OddsMaker sender) { Post(() => _status.Text = progress); };
+            _oddsMaker.OddsMakerProgress += delegate(string progress, CyleNia.ZenbeLio.OddsMaker sender) { Post(() => { _status.Rtf = progress; Show(); }); };
+            _oddsMaker.OddsMakerProgressXml += delegate(XmlNode progress, CyleNia.ZenbeLio.OddsMaker sender) { Post(() => { _status.Text = ProgressText(progress); Show(); }); };
             _oddsMaker.OddsMakerCSV += delegate(string csv, CyleNia.ZenbeLio.OddsMaker sender) { Post(() => { SetCSV(csv); Show(); }); };
             _oddsMaker.Start();
+        }
+
+        /// <summary>
+        /// The words of a progress message sent in XML mode: an ERROR's MESSAGE, else the text.
+        /// </summary>
+        public static string ProgressText(XmlNode progress)
+        {
+            if (progress == null) return "";
+            if (progress.Name == "ERROR") return XmlHelper.Property(progress, "MESSAGE", "");
+            return progress.InnerText.Trim();
         }
 
         /// <summary>The trades of the results shown, one record per CSV row, in file order.</summary>
