@@ -75,8 +75,7 @@ namespace CyleNia.TIProGUI
             lblMessage = new Label();
             tableLayoutPanel1 = new TableLayoutPanel();
             tableLayoutPanelStrategies = new TableLayoutPanel();
-            elementHost1 = new ElementHost();
-            comboMenu = new ComboMenu();
+            elementHost1 = ComboMenuHost.Create(out comboMenu);
             pnlHider = new Panel();
             picBoxHide = new PictureBox();
             dataGridView1 = new DataGridView();
@@ -576,7 +575,6 @@ namespace CyleNia.TIProGUI
             elementHost1.Size = new Size(1004, 26);
             elementHost1.TabIndex = 3;
             elementHost1.Text = "elementHost1";
-            elementHost1.Child = comboMenu;
             //
             // pnlHider
             //

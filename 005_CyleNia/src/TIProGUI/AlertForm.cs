@@ -178,8 +178,8 @@ namespace CyleNia.TIProGUI
         private ToolStripMenuItem fastestToolStripMenuItem;
         private TableLayoutPanel tableLayoutPanel1;
         private TableLayoutPanel tableLayoutPanelStrategies;
-        private System.Windows.Forms.Integration.ElementHost elementHost1;
-        private ComboMenu comboMenu;
+        private System.Windows.Forms.Control elementHost1;
+        private IComboMenu comboMenu;
         private Panel pnlHider;
         private PictureBox picBoxHide;
         private DataGridView dataGridView1;

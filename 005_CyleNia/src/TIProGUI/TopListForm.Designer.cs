@@ -52,10 +52,8 @@ namespace CyleNia.TIProGUI
             formSnapper1 = new FormSnapper(components);
             tableLayoutPanel1 = new TableLayoutPanel();
             tableLayoutPanelStrategies = new TableLayoutPanel();
-            elementHost1 = new System.Windows.Forms.Integration.ElementHost();
-            comboMenu = new ComboMenu();
-            elementHost2 = new System.Windows.Forms.Integration.ElementHost();
-            cbmColumns = new ComboMenu();
+            elementHost1 = ComboMenuHost.Create(out comboMenu);
+            elementHost2 = ComboMenuHost.Create(out cbmColumns);
             pnlHider = new Panel();
             picBoxHide = new PictureBox();
             chart1 = new Chart();
@@ -256,12 +254,10 @@ namespace CyleNia.TIProGUI
             elementHost1.Margin = new Padding(0);
             elementHost1.Name = "elementHost1";
             elementHost1.TabIndex = 3;
-            elementHost1.Child = comboMenu;
             elementHost2.Dock = DockStyle.Fill;
             elementHost2.Margin = new Padding(0);
             elementHost2.Name = "elementHost2";
             elementHost2.TabIndex = 4;
-            elementHost2.Child = cbmColumns;
             //
             // pnlHider, picBoxHide
             //

@@ -153,8 +153,8 @@ namespace CyleNia.TIProGUI
         private ToolStripMenuItem sendSymbolToToolStripMenuItem;
         private ToolStripMenuItem dummyToolStripMenuItem;
         private Informacija.FormSnapper formSnapper1;
-        private System.Windows.Forms.Integration.ElementHost elementHost1;
-        private ComboMenu comboMenu;
+        private System.Windows.Forms.Control elementHost1;
+        private IComboMenu comboMenu;
         private Panel pnlHider;
         private PictureBox picBoxHide;
         private TableLayoutPanel tableLayoutPanel1;
@@ -181,8 +181,8 @@ namespace CyleNia.TIProGUI
         private ToolStripMenuItem realTimeStockRaceToolStripMenuItem;
         private ToolStripSeparator toolStripSeparator3;
         private ToolStripMenuItem showTreemapToolStripMenuItem;
-        private System.Windows.Forms.Integration.ElementHost elementHost2;
-        private ComboMenu cbmColumns;
+        private System.Windows.Forms.Control elementHost2;
+        private IComboMenu cbmColumns;
         private ToolStripMenuItem showTreemapSortMenu;
 
         public void GetColors(out GradientInfo main, out Dictionary<String, GradientInfo> columns)
