@@ -195,7 +195,9 @@ namespace CyleNia.TIProGUI
             {
                 // Clearing DisplayIndex before Add lets the grid give columns positions in the
                 // order they are added.
-                c.DisplayIndex = -1;
+                // (Mono's Clear leaves the column claiming its old grid, where -1 is refused; its Add numbers them anyway.)
+                if (null == c.DataGridView)
+                    c.DisplayIndex = -1;
                 if (c.Frozen)
                 {
                     // A frozen Symbol column is unfrozen unless it comes first, since freezing it

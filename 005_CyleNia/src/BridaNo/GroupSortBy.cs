@@ -84,8 +84,8 @@ namespace CyleNia.TIProGUI
         public void Load(XmlNode source)
         {
             XmlNode settings = XmlHelper.Node(source, "GROUP_SORT_BY");
-            _savedKeepingSymbolEnum = (GroupType)Enum.Parse(typeof(GroupType), XmlHelper.Property(settings, "GROUPTYPE", ""));
-            _savedSortDirectionEnum = (SortType)Enum.Parse(typeof(SortType), XmlHelper.Property(settings, "SORTTYPE", ""));            
+            _savedKeepingSymbolEnum = (GroupType)Enum.Parse(typeof(GroupType), XmlHelper.Property(settings, "GROUPTYPE", _savedKeepingSymbolEnum.ToString()));
+            _savedSortDirectionEnum = (SortType)Enum.Parse(typeof(SortType), XmlHelper.Property(settings, "SORTTYPE", _savedSortDirectionEnum.ToString()));            
             _savedSortColumnInfo = null;
         }
 

@@ -3270,7 +3270,7 @@ namespace CyleNia.TIProGUI
                         {
                             if (dataGridView1.Focused)
                             {
-                                if (Keyboard.IsKeyDown(Key.Down) || Keyboard.IsKeyDown(Key.Up))
+                                if (UpDownKeys.IsHeld())
                                 {
                                     SendToExternalLinking(_mostRecentRowData);
                                 }

@@ -522,8 +522,8 @@ namespace CyleNia.TIProGUI
 
             _groupSortBy.Load(description);
             XmlNode groupSortByNode = XmlHelper.Node(description, "GROUP_SORT_BY");
-            _selectedGroupType = (GroupType)Enum.Parse(typeof(GroupType), XmlHelper.Property(groupSortByNode, "GROUPTYPE", ""));
-            _selectedSortType = (SortType)Enum.Parse(typeof(SortType), XmlHelper.Property(groupSortByNode, "SORTTYPE", ""));
+            _selectedGroupType = (GroupType)Enum.Parse(typeof(GroupType), XmlHelper.Property(groupSortByNode, "GROUPTYPE", _selectedGroupType.ToString()));
+            _selectedSortType = (SortType)Enum.Parse(typeof(SortType), XmlHelper.Property(groupSortByNode, "SORTTYPE", _selectedSortType.ToString()));
             this._importSortBy = XmlHelper.Property(groupSortByNode, "SORTBY", "");
             // A saved sort column can only be matched once columns exist, so it is only marked for
             // restoring later.

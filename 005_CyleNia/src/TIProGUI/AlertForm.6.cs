@@ -763,7 +763,7 @@ namespace CyleNia.TIProGUI
                 // windows from here.
                 if ((GuiEnvironment.IntegrationSupportUpDownKeys) && (dataGridView1.Focused))
                 {
-                    if ((Keyboard.IsKeyDown(Key.Down)) || (Keyboard.IsKeyDown(Key.Up)))
+                    if (UpDownKeys.IsHeld())
                     {
                         SendToExternalLinking(_mostRecentRowData);
                     }

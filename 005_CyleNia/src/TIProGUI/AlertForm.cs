@@ -308,7 +308,8 @@ namespace CyleNia.TIProGUI
             // This is a process-wide WPF setting, not a per-form one. It keeps data binding trace
             // output from the hosted WPF element down to critical messages, so every form that
             // runs this shares the setting.
-            PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Critical;
+            try { PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Critical; }
+            catch (NotImplementedException) { } // Mono's WindowsBase has no trace sources
 
             elementHost1.AutoSize = true;
             saveToCloudStripMenuItem.Image = SaveToCloud.WindowIconCache.MenuImage;

@@ -69,7 +69,7 @@ namespace CyleNia.TIProGUI
 				// of entering a row are not sent by this handler.
 				if (GuiEnvironment.IntegrationSupportUpDownKeys && dataGridView1.Focused)
 				{
-					if ((System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.Down) || System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.Up)))
+					if (UpDownKeys.IsHeld())
 					{
 						SendToExternalLinking(_mostRecentRowData, false);
 					}

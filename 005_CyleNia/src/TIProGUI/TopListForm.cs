@@ -256,7 +256,8 @@ namespace CyleNia.TIProGUI
             tableLayoutPanel1.Controls.Add(_chromiumTreemapControl, 0, 1);
 
             dataGridView1.DoubleBufferedDatagrid(true);
-            PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Critical;
+            try { PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Critical; }
+            catch (NotImplementedException) { } // Mono's WindowsBase has no trace sources
 
             config = InitializeTimeFrameSettings(config, initialOmh, initialHistoryTime, initialCount);
             saveToCloudToolStripMenuItem.Image = SaveToCloud.WindowIconCache.MenuImage;

@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using CyleNia.TIProGUI;
+using Xunit;
+
+namespace CyleNia.Tests.Alerts
+{
+    // WinForms under Mono is not safe from parallel test threads: these run one at a time.
+    [Collection("WinForms")]
+    public class ClassicWindowsTests
+    {
+        private static IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control inner in All(child))
+                    yield return inner;
+            }
+        }
+
+        /// <summary>Runs the window's message loop until the test holds or the time is up.</summary>
+        private static bool PumpUntil(Func<bool> done, int seconds = 15)
+        {
+            DateTime until = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            return done();
+        }
+
+        private static string[] Column(DataGridView grid, int column)
+        {
+            return grid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[column].FormattedValue)).ToArray();
+        }
+
+        // The classic alert window shows, in its own grid, the alerts the server found for its config.
+        [Fact]
+        public void AlertWindowShowsTheServersAlertsInItsGrid()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (AlertForm form = new AlertForm(standIn.Master, "form=1&show0=D_Symbol&show1=Price&show2=&col_ver=1&WN=Everything"))
+            {
+                form.Show();
+                DataGridView grid = All(form).OfType<DataGridView>().First();
+                Assert.True(PumpUntil(() => grid.Rows.Count > 0));
+                Assert.All(Column(grid, 0), symbol => Assert.False(string.IsNullOrEmpty(symbol)));
+                Assert.All(Column(grid, 1), price => Assert.True(double.Parse(price) > 0));
+            }
+        }
+    }
+}
