@@ -77,6 +77,13 @@ namespace CyleNia.TIProGUI
                 string type = formType;
                 item.Click += delegate { OpenNew(type); };
             }
+            // Dock windows have no restore rule of their own: a new one is an empty dock group.
+            ToolStripMenuItem dock = new ToolStripMenuItem("New Docked Window v2") { Name = "newDockedWindowV2ToolStripMenuItem" };
+            dock.Click += delegate { NewDock(DockLook.Modern); };
+            newToolStripMenuItem.DropDownItems.Insert(at++, dock);
+            ToolStripMenuItem classicDock = new ToolStripMenuItem("New Docked Window") { Name = "newDockedWindowToolStripMenuItem" };
+            classicDock.Click += delegate { NewDock(DockLook.Classic); };
+            classic.DropDownItems.Add(classicDock);
             if (classic.DropDownItems.Count > 0)
                 newToolStripMenuItem.DropDownItems.Insert(at, classic);
         }
@@ -109,6 +116,18 @@ namespace CyleNia.TIProGUI
             finally
             {
                 GuiEnvironment.CLICKED_MAIN_FORM_MENU = false;
+            }
+        }
+
+        private void NewDock(DockLook look)
+        {
+            try
+            {
+                LayoutManager.Instance().CreateDockPanelForm(MainDockPanelName, MainDockPanelTitle, look);
+            }
+            catch (Exception e)
+            {
+                GuiEnvironment.LogMessage("MainForm: a new dock window could not be opened: " + e);
             }
         }
 

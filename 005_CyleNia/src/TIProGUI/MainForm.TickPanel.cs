@@ -13,10 +13,12 @@ namespace CyleNia.TIProGUI
 
         partial void AddTickPanel()
         {
-            tickPanel1 = new TickPanel { Name = "tickPanel1" };
+            // Sized to the strip: Mono's strip otherwise shrinks a hosted panel to its (empty)
+            // preferred size.
+            tickPanel1 = new TickPanel { Name = "tickPanel1", Size = new System.Drawing.Size(120, 18) };
             if (null != ConnectionMaster)
                 tickPanel1.InitializeConnection(ConnectionMaster);
-            statusStrip1.Items.Insert(0, new ToolStripControlHost(tickPanel1) { Name = "tickPanelHost" });
+            statusStrip1.Items.Insert(0, new ToolStripControlHost(tickPanel1) { Name = "tickPanelHost", AutoSize = false, Size = tickPanel1.Size });
         }
     }
 }

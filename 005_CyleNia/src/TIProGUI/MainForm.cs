@@ -145,25 +145,24 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// The Brokerage Panel on the menu bar: open Brokerage Plus, or connect it to simulated
-        /// trading.
+        /// The Brokerage Plus panel on the menu bar (open Brokerage Plus, or connect it to
+        /// simulated trading); the New menu's Brokerage Panel item shows or hides it.
         /// </summary>
         public void AddPanelToToolBar(Action showBrokerage, Action connectSimulated)
         {
-            ToolStripMenuItem panel = new ToolStripMenuItem("Brokerage Panel") { Name = "brokeragePanelToolStripMenuItem", Alignment = ToolStripItemAlignment.Right };
-            ToolStripMenuItem show = new ToolStripMenuItem("Brokerage Plus");
-            show.Click += delegate { showBrokerage(); };
-            ToolStripMenuItem simulated = new ToolStripMenuItem("Connect to Simulated Trading");
-            simulated.Click += delegate { connectSimulated(); };
-            panel.DropDownItems.AddRange(new ToolStripItem[] { show, simulated });
-            menuStrip1.Items.Add(panel);
+            BrokeragePlusStartPanel panel = new BrokeragePlusStartPanel(showBrokerage, connectSimulated);
+            ToolStripControlHost host = new ToolStripControlHost(panel) { Name = "brokeragePlusStartPanelHost", Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = panel.PreferredSize };
+            menuStrip1.Items.Add(host);
+            ToolStripMenuItem toggle = new ToolStripMenuItem(ToolbarV2.ToolbarNewMenu.BrokeragePanelText) { Name = "brokeragePanelToolStripMenuItem", Checked = true, CheckOnClick = true };
+            toggle.CheckedChanged += delegate { host.Visible = toggle.Checked; };
+            newToolStripMenuItem.DropDownItems.Insert(newToolStripMenuItem.DropDownItems.IndexOf(upgradeNowSeperatorToolStripMenuItem), toggle);
         }
 
         public void AddMonitorControl(Control control)
         {
             if (null == control)
                 return;
-            statusStrip1.Items.Add(new ToolStripControlHost(control) { Alignment = ToolStripItemAlignment.Right });
+            statusStrip1.Items.Add(new ToolStripControlHost(control) { Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = control.Size });
         }
 
         public string AppNameInternal { get { return GuiEnvironment.AppNameInternal; } }
