@@ -405,6 +405,8 @@ namespace CyleNia.TIProGUI
 
                 if (!ignorePosition)
                 {
+                    // Without Manual, the first Show puts the window at the system's default spot.
+                    toRestore.StartPosition = FormStartPosition.Manual;
                     if (cascadePosition)
                     {
                         // A cascaded window sits 20 px right and 20 px down of the saved spot. The

@@ -1,26 +1,51 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
-using CyleNia.XML;
 
 namespace CyleNia.TIProGUI
 {
     /// <summary>
-    /// The index tiles on the right of the menu bar, one per symbol of the INDEX_PANELS setting,
-    /// fed by the server's index feed.
+    /// The index tiles on the right of the menu bar: one per index of the server's index feed
+    /// that the feed does not mark hidden, in the feed's order. Each tile then follows its own
+    /// index in the feed.
     /// </summary>
     public partial class MainForm
     {
-        public const string DEFAULT_INDEX_SYMBOLS = "$COMPQ $INDU $SPX";
+        private bool _indexPanelsAdded;
 
         partial void AddIndexPanels()
         {
-            string symbols = XmlHelper.Property(XmlHelper.Node(GuiEnvironment.GlobalSettings, "INDEX_PANELS"), "SYMBOLS", DEFAULT_INDEX_SYMBOLS);
-            foreach (string symbol in symbols.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries))
-                menuStrip1.Items.Add(new ToolStripControlHost(new IndexPanel(symbol)) { Name = "indexPanel" + symbol, Alignment = ToolStripItemAlignment.Right });
             if (null == ConnectionMaster)
                 return;
-            IndexManager.Instance.setConnectionMaster(ConnectionMaster);
-            IndexManager.Instance.SubscribeToUpdates();
+            // The tiles are added on this window's thread, so the feed is asked for once the
+            // window has a handle to post to.
+            HandleCreated += delegate
+            {
+                IndexManager.Instance.receiveIndexEvent += OnFirstIndices;
+                IndexManager.Instance.setConnectionMaster(ConnectionMaster);
+                IndexManager.Instance.SubscribeToUpdates();
+            };
+        }
+
+        private void OnFirstIndices(List<GuiEnvironment.IndicesData> data)
+        {
+            List<string> symbols = data.Where(index => !index.Hidden && !string.IsNullOrEmpty(index.Symbol))
+                .OrderBy(index => index.Order).Select(index => index.Symbol).ToList();
+            if (IsDisposed)
+                return;
+            BeginInvoke((Action)delegate
+            {
+                if (_indexPanelsAdded)
+                    return;
+                _indexPanelsAdded = true;
+                IndexManager.Instance.receiveIndexEvent -= OnFirstIndices;
+                foreach (string symbol in symbols)
+                {
+                    IndexPanel panel = new IndexPanel(symbol);
+                    menuStrip1.Items.Add(new ToolStripControlHost(panel) { Name = "indexPanel" + symbol, Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = panel.Size });
+                }
+            });
         }
     }
 }

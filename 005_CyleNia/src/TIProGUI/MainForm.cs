@@ -85,7 +85,7 @@ namespace CyleNia.TIProGUI
             AutoScaleMode = AutoScaleMode.Font;
             StartPosition = FormStartPosition.Manual;
             Rectangle area = Screen.PrimaryScreen.WorkingArea;
-            Bounds = new Rectangle(area.Left, area.Top, Math.Min(area.Width, 900), 90);
+            Bounds = new Rectangle(area.Left, area.Top, Math.Min(area.Width, 1100), 90);
             MainMenuStrip = menuStrip1;
             Controls.Add(statusStrip1);
             Controls.Add(menuStrip1);
@@ -150,7 +150,8 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public void AddPanelToToolBar(Action showBrokerage, Action connectSimulated)
         {
-            BrokeragePlusStartPanel panel = new BrokeragePlusStartPanel(showBrokerage, connectSimulated);
+            // In the bar's colour: Mono draws a transparent panel over a copy of the bar's items.
+            BrokeragePlusStartPanel panel = new BrokeragePlusStartPanel(showBrokerage, connectSimulated) { BackColor = menuStrip1.BackColor };
             ToolStripControlHost host = new ToolStripControlHost(panel) { Name = "brokeragePlusStartPanelHost", Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = panel.PreferredSize };
             menuStrip1.Items.Add(host);
             ToolStripMenuItem toggle = new ToolStripMenuItem(ToolbarV2.ToolbarNewMenu.BrokeragePanelText) { Name = "brokeragePanelToolStripMenuItem", Checked = true, CheckOnClick = true };

@@ -16,11 +16,17 @@ namespace CyleNia.TIProGUI
         /// in the program, so a layout file can open any of them. A type whose rule cannot be
         /// registered here (under Mono, one that needs WPF) is logged and left out.
         /// </summary>
+        private const string FIRST_TO_REGISTER = "CyleNia.TIProGUI.EnhancedSingleStockWindow.EnhancedSingleStockDockWindow";
+
         static partial void RegisterLayouts()
         {
             LayoutManager.Instance().Directory = GuiEnvironment.DataDirectory;
             MainDockForm.ConnectionMaster = _connection;
-            foreach (Type type in ProgramTypes())
+            // EnhancedSingleStockWindow and EnhancedSingleStockDockWindow both register
+            // SINGLE_STOCK_WINDOW, and a second rule for a type throws. The dock window, the one
+            // the program opens and saves, goes first so its SINGLE_STOCK_DOCK_WINDOW rule is
+            // registered too; the older window is then left out, logged.
+            foreach (Type type in ProgramTypes().OrderBy(t => t.FullName == FIRST_TO_REGISTER ? 0 : 1))
             {
                 MethodInfo register;
                 try
