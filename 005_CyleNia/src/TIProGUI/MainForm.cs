@@ -163,7 +163,10 @@ namespace CyleNia.TIProGUI
         {
             if (null == control)
                 return;
-            statusStrip1.Items.Add(new ToolStripControlHost(control) { Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = control.Size });
+            // Sized by hand as the read-out changes: Mono's strip does not size a hosted control.
+            ToolStripControlHost host = new ToolStripControlHost(control) { Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = control.PreferredSize };
+            control.TextChanged += delegate { host.Size = control.PreferredSize; };
+            statusStrip1.Items.Add(host);
         }
 
         public string AppNameInternal { get { return GuiEnvironment.AppNameInternal; } }
