@@ -42,6 +42,7 @@ namespace CyleNia.TIProGUI
             TILogger.DataFolder = dataDirectory;
             TILogger.Information("Starting " + GuiEnvironment.GetProgramVersionId() + ", data folder " + dataDirectory, "Program.Main");
             ReadMarketHours();
+            ShellStep("The while-away recap", BeginWhileAway);
 
             using (ConnectionMaster connection = Connect())
             {
@@ -57,9 +58,15 @@ namespace CyleNia.TIProGUI
                 _mainForm = new MainForm();
                 RegisterLayouts();
                 ExtensionLoader.Load(Directory.GetFiles(programDirectory, "*.dll"), _mainForm);
+                ShellStep("The v2 toolbar", AttachToolbar);
                 string layoutFile = Path.Combine(dataDirectory, DEFAULT_LAYOUT_FILE);
-                _mainForm.Shown += delegate { RestoreLayout(layoutFile); };
-                _mainForm.FormClosing += delegate { SaveLayout(layoutFile); };
+                bool hasLayout = File.Exists(layoutFile);
+                _mainForm.Shown += delegate
+                {
+                    RestoreLayout(layoutFile);
+                    ShellStep("The first-run welcome", () => OfferFirstRun(hasLayout));
+                };
+                _mainForm.FormClosing += (sender, e) => OnMainFormClosing(e, layoutFile);
                 Application.Run(_mainForm);
             }
             TILogger.Information("Stopped.", "Program.Main");
