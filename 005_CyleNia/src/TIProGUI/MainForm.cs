@@ -22,6 +22,8 @@ namespace CyleNia.TIProGUI
         public const string DEFAULT_DOCK_TITLE = "CyleNia Pro Dock";
 
         private MenuStrip menuStrip1;
+        private ToolStripMenuItem fileToolStripMenuItem;
+        private ToolStripMenuItem loadFromCloudToolStripMenuItem;
         private ToolStripMenuItem newToolStripMenuItem;
         private ToolStripMenuItem newNextGenStockRaceToolStripMenuItem;
         private ToolStripMenuItem welcomeScreenToolStripMenuItem;
@@ -76,7 +78,13 @@ namespace CyleNia.TIProGUI
             exitToolStripMenuItem.Click += delegate { Close(); };
             helpToolStripMenuItem.DropDownItems.Add(exitToolStripMenuItem);
 
-            menuStrip1.Items.AddRange(new ToolStripItem[] { newToolStripMenuItem, toolsToolStripMenuItem, windowsToolStripMenuItem, helpToolStripMenuItem });
+            // File > Load from Cloud, where the collaborate card sends a cloud link.
+            fileToolStripMenuItem = new ToolStripMenuItem("&File") { Name = "fileToolStripMenuItem" };
+            loadFromCloudToolStripMenuItem = new ToolStripMenuItem("Load from Cloud...") { Name = "loadFromCloudToolStripMenuItem" };
+            loadFromCloudToolStripMenuItem.Click += delegate { LoadFromCloud(); };
+            fileToolStripMenuItem.DropDownItems.Add(loadFromCloudToolStripMenuItem);
+
+            menuStrip1.Items.AddRange(new ToolStripItem[] { fileToolStripMenuItem, newToolStripMenuItem, toolsToolStripMenuItem, windowsToolStripMenuItem, helpToolStripMenuItem });
 
             statusStrip1 = new StatusStrip { Name = "statusStrip1", Dock = DockStyle.Bottom, SizingGrip = false };
 
@@ -108,6 +116,25 @@ namespace CyleNia.TIProGUI
                 return;
             GuiEnvironment.currentMainWindowLeft = Left;
             GuiEnvironment.currentMainWindowTop = Top;
+        }
+
+        /// <summary>The v2 Load from Cloud window (WPF: where WPF is missing, this is logged).</summary>
+        private void LoadFromCloud()
+        {
+            try
+            {
+                ShowLoadFromCloud();
+            }
+            catch (Exception e)
+            {
+                GuiEnvironment.LogMessage("MainForm: Load from Cloud could not be opened: " + e.Message);
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ShowLoadFromCloud()
+        {
+            LoadFromCloudV2.LoadFromCloudWindowV2.DoIt(ConnectionMaster.SendManager, owner: this);
         }
 
         private static void OpenLink(string link)
