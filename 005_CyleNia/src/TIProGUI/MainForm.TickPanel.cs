@@ -17,7 +17,7 @@ namespace CyleNia.TIProGUI
         {
             // Sized to the strip: Mono's strip otherwise shrinks a hosted panel to its (empty)
             // preferred size.
-            tickPanel1 = new TickPanel { Name = "tickPanel1", Size = new System.Drawing.Size(120, 18) };
+            tickPanel1 = new TickPanel { Name = "tickPanel1", AutoScaleMode = AutoScaleMode.None, Size = new System.Drawing.Size(120, 18) };
             if (null != ConnectionMaster)
             {
                 tickPanel1.InitializeConnection(ConnectionMaster);
