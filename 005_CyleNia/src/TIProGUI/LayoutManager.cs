@@ -147,7 +147,7 @@ namespace CyleNia.TIProGUI
             } while (flag);
             mainFormName = tempFormName;
 
-            MainDockForm currentMainDockForm = look == DockLook.Modern ? new DockV2.DockWindowV2() : new MainDockForm();
+            MainDockForm currentMainDockForm = look == DockLook.Modern ? NewDockWindowV2() : new MainDockForm();
             currentMainDockForm.Name = mainFormName;
             currentMainDockForm.Text = mainFormTitle;
             SetFormDefaultSizeAndLocation(currentMainDockForm);
@@ -158,6 +158,15 @@ namespace CyleNia.TIProGUI
             currentMainDockForm.Show();
             _mainDockFormList.Add(currentMainDockForm);
             return currentMainDockForm;
+        }
+
+        /// <summary>
+        /// Apart, so a classic dock opens where the v2 dock's WPF types cannot load (Mono).
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static MainDockForm NewDockWindowV2()
+        {
+            return new DockV2.DockWindowV2();
         }
 
         private void SetFormDefaultSizeAndLocation(MainDockForm mainDockForm)
