@@ -176,6 +176,7 @@ namespace EvvoTia
             this._tabControl.Dock = System.Windows.Forms.DockStyle.Fill;
             this._tabControl.DocumentStyle = WeifenLuo.WinFormsUI.Docking.DocumentStyle.DockingWindow;
             this._tabControl.Name = "_tabControl";
+            this._tabControl.Theme = new WeifenLuo.WinFormsUI.Docking.VS2015BlueTheme();
             //
             // tabControl1 (the tabs of TabPageWithSingleControl widgets; hidden until one is added)
             //

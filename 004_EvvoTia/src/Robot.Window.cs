@@ -1000,7 +1000,9 @@ namespace EvvoTia
 
         private void UpdateConnectedStatus()
         {
-            Connected = _brokerConnected.Values.Any(x => x);
+            // _broker_onConnected calls this before it marks the broker in _brokerConnected, so
+            // the brokers are asked, as the title and the Brokers menu do.
+            Connected = _brokerInterfaces.Values.Any(x => x.IsConnected());
             MiscHelper.InvokeIfRequired(this, delegate
             {
                 connectionStatusLabel.Text = Connected ? "Connected" : "Not connected";
