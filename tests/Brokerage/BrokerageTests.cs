@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.IO;
+using System.Windows.Forms;
+using CyleNia.Extensions;
+using CyleNia.ZenbeLio.Interfaces;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
 using CyleNia.Tests.DataModel;
@@ -34,45 +38,77 @@ namespace CyleNia.Tests.Brokerage
     /// </summary>
     public class BrokerageTests
     {
-        private static PaperManager ConnectedPaper(out Account account, List<TradeOrder> orders)
+        /// <summary>
+        /// The main program as RobotInit.MainInit uses it, over the test's server.
+        /// </summary>
+        private class TestMainProgram : IMainProgram
         {
-            PaperManager paper = (PaperManager)PaperManager.GetBrokerExtensions(null).Single();
-            Account received = null;
-            paper.AccountReceived += (broker, a) => received = a;
-            paper.OrderCreated += (broker, order) => orders.Add(order);
-            paper.Connect();
-            account = received;
-            return paper;
+            private readonly FakeServer _server;
+            public TestMainProgram(FakeServer server) { _server = server; }
+            public ToolStripMenuItem AddToToolsMenu(string text, Action action) { return new ToolStripMenuItem(text); }
+            public ToolStripItem AddToRealToolsMenu(string text, Action action) { return new ToolStripMenuItem(text); }
+            public void AddPanelToToolBar(Action showBrokerage, Action connectSimulated) { }
+            public void AddMonitorControl(Control control) { }
+            public string AppNameInternal { get { return "test"; } }
+            public IConnectionMaster ConnectionMaster { get { return _server; } }
+            public string MainDockPanelName { get { return ""; } }
+            public string MainDockPanelTitle { get { return ""; } }
         }
 
-        private static RowData ChartClickRow(string symbol, double orderPrice, double lastPrice)
+        /// <summary>
+        /// The extension is started once, as the program does (its layout rules register once).
+        /// </summary>
+        private static readonly Lazy<FakeServer> ExtensionServer = new Lazy<FakeServer>(() =>
         {
-            RowData rowData = new RowData();
-            rowData.Data["SYMBOL"] = symbol;
-            rowData.Data["c_Price"] = lastPrice;
-            rowData.Data["MANUALLY_INITIATED"] = "1";
-            if (orderPrice > lastPrice)
+            FakeServer server = new FakeServer(m => null);
+            ((IMainInit)RobotInit.GetExtensions(new TestMainProgram(server)).Single()).MainInit();
+            return server;
+        });
+
+        /// <summary>
+        /// Brokerage Plus open and connected to simulated trading (PAP), with the user's
+        /// strategies read from its settings, and the extension's hooks set in GuiEnvironment.
+        /// Each order the broker creates is added to orders.
+        /// </summary>
+        private static void WithConnectedRobot(IEnumerable<TradingStrategy> strategies, List<TradeOrder> orders, Action<Robot> test)
+        {
+            string oldDataDirectory = GuiEnvironment.DataDirectory;
+            string dataDirectory = Path.Combine(Path.GetTempPath(), "robot-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dataDirectory);
+            try
             {
-                rowData.Data["ENTRY_ORDER_TYPE"] = "STP";
-                rowData.Data["EntryStopPrice"] = orderPrice;
+                GuiEnvironment.DataDirectory = dataDirectory;
+                RobotSettings settings = RobotSettings.Load(Path.Combine(dataDirectory, RobotSettings.FILENAME));
+                settings.Strategies.AddRange(strategies);
+                settings.Save();
+                FakeServer server = ExtensionServer.Value;
+                using (Robot robot = new Robot(server))
+                {
+                    robot.Show();
+                    robot.ConnectToSimulatedTrading();
+                    IBroker paper = robot.GetBroker(PaperManager.ACCOUNT_NAME);
+                    paper.OrderCreated += (broker, order) => orders.Add(order);
+                    test(robot);
+                }
             }
-            else
+            finally
             {
-                rowData.Data["ENTRY_ORDER_TYPE"] = "LMT";
-                rowData.Data["EntryLimitPrice"] = orderPrice;
+                GuiEnvironment.DataDirectory = oldDataDirectory;
+                Directory.Delete(dataDirectory, true);
             }
-            return rowData;
         }
 
         [Fact]
         public void ChartClickAboveTheLastPriceIsAStopAndBelowItALimit()
         {
             var orders = new List<TradeOrder>();
-            PaperManager paper = ConnectedPaper(out Account account, orders);
-            TradingStrategy chartBuy = new TradingStrategy { Name = "Chart Buy", Long = true, ChartLongStrategy = true };
-
-            paper.SubmitOrders(account, new Instrument("ABC"), ChartClickRow("ABC", 10.25, 10.00), chartBuy);
-            paper.SubmitOrders(account, new Instrument("ABC"), ChartClickRow("ABC", 9.80, 10.00), chartBuy);
+            TradingStrategy chartBuy = new TradingStrategy { Name = "Chart Buy", Long = true, ChartLongStrategy = true, AccountName = PaperManager.ACCOUNT_NAME };
+            WithConnectedRobot(new[] { chartBuy }, orders, robot =>
+            {
+                // Last 10.00: a click at 10.25 is a breakout stop, one at 9.80 a resting limit.
+                GuiEnvironment.ChartTradeInitiated("ABC", 10.25, 10.00, true, null, null, null);
+                GuiEnvironment.ChartTradeInitiated("XYZ", 9.80, 10.00, true, null, null, null);
+            });
 
             Assert.Equal(2, orders.Count);
             Assert.Equal(TradeType.Stop, orders[0].TradeType);
@@ -83,44 +119,61 @@ namespace CyleNia.Tests.Brokerage
         }
 
         [Fact]
+        public void TradeSymbolFromAnAlertMenuGoesThroughTheStrategyToAnOrder()
+        {
+            var orders = new List<TradeOrder>();
+            TradingStrategy breakout = new TradingStrategy { Name = "Breakout", Long = true, AccountName = PaperManager.ACCOUNT_NAME, TradeEntryType = TradeEntryType.Market };
+            WithConnectedRobot(new[] { breakout }, orders, robot =>
+            {
+                // As AlertForm's context menu does for the row under the mouse.
+                ContextMenuStrip menu = new ContextMenuStrip();
+                RowData alertRow = new RowData();
+                alertRow.Data["SYMBOL"] = "ABC";
+                alertRow.Data["c_Price"] = 10.0;
+                GuiEnvironment.RobotStrategyMenuCode(menu, "ABC", "ALERTS", alertRow);
+
+                ToolStripMenuItem trade = (ToolStripMenuItem)menu.Items[0];
+                Assert.Equal("Trade ABC", trade.Text);
+                ToolStripItem buy = trade.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "BUY using Breakout");
+                Assert.True(buy.Enabled);
+                buy.PerformClick();
+                Application.DoEvents();
+            });
+
+            TradeOrder order = Assert.Single(orders);
+            Assert.Equal("ABC", order.Symbol);
+            Assert.True(order.Buy);
+            Assert.Equal("Breakout", order.TradingStrategy.Name);
+        }
+
+        [Fact]
         public void ABracketOrderCarriesItsStopAndTargetAndOneExitCancelsTheOther()
         {
             var orders = new List<TradeOrder>();
-            PaperManager paper = ConnectedPaper(out Account account, orders);
-            OrderEntryModel model = OrderEntryModel.CreateFrom(new ChartBracketOrderEntryModel
+            WithConnectedRobot(new TradingStrategy[0], orders, robot =>
             {
-                Symbol = "XYZ", IsBuy = true, OrderType = "limit", Tif = "day", Price = 20.00,
-                QuoteType = "shares", QuoteQuantity = 100, StopLossStopPrice = 19.50, TargetOrderPrice = 21.00
-            }, null, account);
-            Assert.Equal(19.50m, model.StopLossPrice);
-            Assert.Equal(21.00m, model.TargetPrice);
+                // A bracket order from a chart's order line, sent without confirming.
+                GuiEnvironment.ChartBracketOrderTradeInitiated(new ChartBracketOrderEntryModel
+                {
+                    Symbol = "XYZ", IsBuy = true, OrderType = "limit", Tif = "day", Price = 20.00, AutoSend = true,
+                    AccountName = PaperManager.ACCOUNT_NAME, QuoteType = "shares", QuoteQuantity = 100,
+                    StopLossStopPrice = 19.50, TargetOrderPrice = 21.00
+                });
+                Assert.Single(orders);
 
-            // The Robot trades a model with exits as a strategy whose stop and target are prices.
-            TradingStrategy strategy = new TradingStrategy
-            {
-                Long = true, TradeEntryType = TradeEntryType.Limit,
-                StopLossType = TradeStopLossType.Price, StopLossOffset = model.StopLossPrice.Value,
-                TargetType = TradeStopLossType.Price, TargetOffset = model.TargetPrice.Value
-            };
-            RowData rowData = new RowData();
-            rowData.Data["SYMBOL"] = "XYZ";
-            rowData.Data["TradeDirection"] = "1";
-            rowData.Data["EntryLimitPrice"] = model.Price.Value;
-            rowData.Data["TotalShares"] = model.Shares.Value;
-            paper.SubmitOrders(account, new Instrument("XYZ"), rowData, strategy);
-            Assert.Single(orders);
+                PaperManager paper = (PaperManager)robot.GetBroker(PaperManager.ACCOUNT_NAME);
+                paper.InstrumentUpdate(new Instrument("XYZ") { Last = 19.95m });
+                TradeOrder stop = orders.Single(o => o.TradeType == TradeType.Stop);
+                TradeOrder target = orders.Single(o => o.TradeType == TradeType.Limit && o.IsEntryOrder != true);
+                Assert.Equal(19.50m, stop.StopPrice);
+                Assert.Equal(21.00m, target.LimitPrice);
+                Assert.False(stop.Buy);
+                Assert.Same(stop.OcaGroup, target.OcaGroup);
 
-            paper.InstrumentUpdate(new Instrument("XYZ") { Last = 19.95m });
-            TradeOrder stop = orders.Single(o => o.TradeType == TradeType.Stop);
-            TradeOrder target = orders.Single(o => o.TradeType == TradeType.Limit && o.IsEntryOrder != true);
-            Assert.Equal(19.50m, stop.StopPrice);
-            Assert.Equal(21.00m, target.LimitPrice);
-            Assert.False(stop.Buy);
-            Assert.Same(stop.OcaGroup, target.OcaGroup);
-
-            paper.InstrumentUpdate(new Instrument("XYZ") { Last = 21.05m });
-            Assert.Equal(TradeOrderStatus.Filled, target.Status);
-            Assert.Equal(TradeOrderStatus.Cancelled, stop.Status);
+                paper.InstrumentUpdate(new Instrument("XYZ") { Last = 21.05m });
+                Assert.Equal(TradeOrderStatus.Filled, target.Status);
+                Assert.Equal(TradeOrderStatus.Cancelled, stop.Status);
+            });
         }
 
         [Fact]
