@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
 
 namespace EvvoTia
 {
@@ -13,7 +12,7 @@ namespace EvvoTia
     /// line per symbol (DETAIL). The profit is sampled every few seconds into
     /// ProfitLossSummaryDataPoint / ProfitLossDetailDataPoint; LoadChartURL draws the points
     /// again (the browser page of the first commit is not in the tree, so the chart is drawn
-    /// here).
+    /// here, with plain GDI+ because Mono's chart control is not implemented).
     /// </summary>
     public class ChromiumProfitLossControl : UserControl
     {
@@ -25,7 +24,7 @@ namespace EvvoTia
 
         private const int SAMPLE_INTERVAL_MS = 10000;
 
-        private readonly Chart _chart = new Chart { Dock = DockStyle.Fill };
+        private static readonly Color[] LINE_COLORS = { Color.Blue, Color.Green, Color.Red, Color.Orange, Color.Purple, Color.Teal, Color.Brown, Color.Magenta };
         private readonly Timer _timer = new Timer { Interval = SAMPLE_INTERVAL_MS };
         private readonly List<ProfitLossSummaryDataPoint> _summaryDataPoints = new List<ProfitLossSummaryDataPoint>();
         private readonly List<ProfitLossDetailDataPoint> _detailDataPoints = new List<ProfitLossDetailDataPoint>();
@@ -36,12 +35,8 @@ namespace EvvoTia
         {
             ProfitLossTypeSetting = profitLossType;
             Text = profitLossType == ProfitLossType.SUMMARY ? "Daily Profit/Loss Summary" : "Daily Profit/Loss Detail";
-            ChartArea area = new ChartArea("main");
-            area.AxisX.LabelStyle.Format = "HH:mm";
-            area.AxisY.LabelStyle.Format = "N0";
-            _chart.ChartAreas.Add(area);
-            _chart.Legends.Add(new Legend("legend") { Docking = Docking.Bottom });
-            Controls.Add(_chart);
+            BackColor = Color.White;
+            DoubleBuffered = true;
             _timer.Tick += delegate { Sample(); LoadChartURL(); };
             if (startSampling)
                 _timer.Start();
@@ -112,37 +107,82 @@ namespace EvvoTia
         /// </summary>
         public void LoadChartURL()
         {
-            _chart.Series.Clear();
             if (ProfitLossTypeSetting == ProfitLossType.SUMMARY)
             {
-                Series series = new Series("Total") { ChartType = SeriesChartType.Line, XValueType = ChartValueType.DateTime, Color = Color.Blue };
                 lock (_summaryDataPoints)
                 {
                     foreach (ProfitLossSummaryDataPoint point in _summaryDataPoints)
-                    {
-                        series.Points.AddXY(point.Time, point.Profit);
                         point.Shown = true;
-                    }
                 }
-                _chart.Series.Add(series);
                 _summaryChartShown = true;
             }
             else
             {
                 lock (_detailDataPoints)
                 {
-                    foreach (var group in _detailDataPoints.GroupBy(x => x.AccountName + " " + x.Symbol))
-                    {
-                        Series series = new Series(group.Key) { ChartType = SeriesChartType.Line, XValueType = ChartValueType.DateTime };
-                        foreach (ProfitLossDetailDataPoint point in group)
-                        {
-                            series.Points.AddXY(point.Time, point.Profit);
-                            point.Shown = true;
-                        }
-                        _chart.Series.Add(series);
-                    }
+                    foreach (ProfitLossDetailDataPoint point in _detailDataPoints)
+                        point.Shown = true;
                 }
                 _detailChartShown = true;
+            }
+            Invalidate();
+        }
+
+        /// <summary>
+        /// The lines to draw: the total, or one per account and symbol.
+        /// </summary>
+        private List<KeyValuePair<string, List<Tuple<DateTime, double>>>> ChartLines()
+        {
+            var lines = new List<KeyValuePair<string, List<Tuple<DateTime, double>>>>();
+            if (ProfitLossTypeSetting == ProfitLossType.SUMMARY)
+            {
+                lock (_summaryDataPoints)
+                    lines.Add(new KeyValuePair<string, List<Tuple<DateTime, double>>>("Total",
+                        _summaryDataPoints.Where(x => x.Shown).Select(x => Tuple.Create(x.Time, x.Profit)).ToList()));
+            }
+            else
+            {
+                lock (_detailDataPoints)
+                {
+                    foreach (var group in _detailDataPoints.Where(x => x.Shown).GroupBy(x => x.AccountName + " " + x.Symbol))
+                        lines.Add(new KeyValuePair<string, List<Tuple<DateTime, double>>>(group.Key, group.Select(x => Tuple.Create(x.Time, x.Profit)).ToList()));
+                }
+            }
+            return lines;
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            var lines = ChartLines();
+            var points = lines.SelectMany(x => x.Value).ToList();
+            Rectangle plot = new Rectangle(60, 10, Math.Max(1, Width - 80), Math.Max(1, Height - 50));
+            e.Graphics.DrawRectangle(Pens.Gray, plot);
+            if (points.Count == 0)
+                return;
+            DateTime first = points.Min(x => x.Item1), last = points.Max(x => x.Item1);
+            double low = Math.Min(0, points.Min(x => x.Item2)), high = Math.Max(0, points.Max(x => x.Item2));
+            double seconds = Math.Max(1, (last - first).TotalSeconds), range = Math.Max(1, high - low);
+            Func<Tuple<DateTime, double>, PointF> toScreen = p => new PointF(
+                plot.Left + (float)((p.Item1 - first).TotalSeconds / seconds * plot.Width),
+                plot.Bottom - (float)((p.Item2 - low) / range * plot.Height));
+            e.Graphics.DrawString(high.ToString("N0"), Font, Brushes.Black, 2, plot.Top);
+            e.Graphics.DrawString(low.ToString("N0"), Font, Brushes.Black, 2, plot.Bottom - Font.Height);
+            e.Graphics.DrawString(first.ToString("HH:mm"), Font, Brushes.Black, plot.Left, plot.Bottom + 2);
+            e.Graphics.DrawString(last.ToString("HH:mm"), Font, Brushes.Black, plot.Right - 35, plot.Bottom + 2);
+            for (int i = 0; i < lines.Count; i++)
+            {
+                Color color = LINE_COLORS[i % LINE_COLORS.Length];
+                PointF[] screen = lines[i].Value.OrderBy(x => x.Item1).Select(toScreen).ToArray();
+                using (Pen pen = new Pen(color, 2))
+                using (Brush brush = new SolidBrush(color))
+                {
+                    if (screen.Length > 1)
+                        e.Graphics.DrawLines(pen, screen);
+                    else if (screen.Length == 1)
+                        e.Graphics.FillEllipse(brush, screen[0].X - 2, screen[0].Y - 2, 4, 4);
+                    e.Graphics.DrawString(lines[i].Key, Font, brush, plot.Left + 5 + 110 * i, plot.Bottom + 2 + Font.Height);
+                }
             }
         }
 
