@@ -58,7 +58,8 @@ namespace CyleNia.TIProGUI
             int at = newToolStripMenuItem.DropDownItems.IndexOf(upgradeNowSeperatorToolStripMenuItem);
             foreach (string formType in LayoutManager.Instance().RestoreRuleTypes.OrderBy(t => t).ToList())
             {
-                if (formType == FORM_TYPE || formType == DOCK_PANEL_FORM)
+                // LIMIT_ALERTS is no window: its rule imports shared price alerts from a layout.
+                if (formType == FORM_TYPE || formType == DOCK_PANEL_FORM || formType == "LIMIT_ALERTS")
                     continue;
                 ToolStripMenuItem item;
                 if (formType == "NEXTGEN_STOCK_RACE_WINDOW")

@@ -42,6 +42,7 @@ namespace CyleNia.TIProGUI
             TILogger.DataFolder = dataDirectory;
             TILogger.Information("Starting " + GuiEnvironment.GetProgramVersionId() + ", data folder " + dataDirectory, "Program.Main");
             ReadMarketHours();
+            StartMarketData();
             ShellStep("The while-away recap", BeginWhileAway);
 
             using (ConnectionMaster connection = Connect())
@@ -98,6 +99,20 @@ namespace CyleNia.TIProGUI
             {
                 TILogger.Warning("The market hours could not be read: " + e.Message, "Program.ReadMarketHours");
             }
+        }
+
+        /// <summary>
+        /// The market-data client (live prices for races, watchlists, charts and the brokers), when
+        /// the settings name its server and key (MARKET_DATA: SERVER, TARGET_GROUP, API_KEY).
+        /// </summary>
+        private static void StartMarketData()
+        {
+            var marketData = XmlHelper.Node(GuiEnvironment.GlobalSettings, "MARKET_DATA");
+            string server = XmlHelper.Property(marketData, "SERVER", "");
+            string apiKey = XmlHelper.Property(marketData, "API_KEY", "");
+            if (server == "" || apiKey == "")
+                return;
+            DalneVia.Clients.MarketData.MarketDataClient.Create(server, XmlHelper.Property(marketData, "TARGET_GROUP", ""), apiKey, 0, 0, false, false);
         }
 
         /// <summary>
