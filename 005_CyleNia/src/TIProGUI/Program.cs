@@ -103,11 +103,11 @@ namespace CyleNia.TIProGUI
 
         /// <summary>
         /// The market-data client (live prices for races, watchlists, charts and the brokers), when
-        /// the settings name its server and key (MARKET_DATA: SERVER, TARGET_GROUP, API_KEY).
+        /// the app config names its server and key (MARKET_DATA: SERVER, TARGET_GROUP, API_KEY).
         /// </summary>
         private static void StartMarketData()
         {
-            var marketData = XmlHelper.Node(GuiEnvironment.GlobalSettings, "MARKET_DATA");
+            var marketData = XmlHelper.Node(GuiEnvironment.AppConfig, "MARKET_DATA");
             string server = XmlHelper.Property(marketData, "SERVER", "");
             string apiKey = XmlHelper.Property(marketData, "API_KEY", "");
             if (server == "" || apiKey == "")
