@@ -75,7 +75,7 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
         private RadioButton _scopeAll;
         private RadioButton _scopeOwn;
         private PriceAlertColumnLayout _choosing;
-        private System.Windows.Controls.Primitives.ToggleButton _cardLockToggle;
+        private ColorLockButton _cardLockToggle;
         private IDisposable _cardLock;
         private IDisposable _railLock;
         private IList<PriceAlertRow> _rearming;
@@ -149,15 +149,15 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             InitializeComponent();
             OverlayCard.AttachScrimmed("IconPanel", railOverlay, "Icon panel");
             OverlayCard.AttachScrimmed("PriceAlertEditor", EditorLayer, "Price alert", CloseEditor,
-                onPreviewKey: e => { EditorLayer_PreviewKeyDown(EditorLayer, e); });
-            OverlayCard.AttachScrimmed("PriceAlertConfirm", ConfirmLayer, "Confirm", left: true);
+                keys: e => { EditorLayer_PreviewKeyDown(EditorLayer, e); });
+            OverlayCard.AttachScrimmed("PriceAlertConfirm", ConfirmLayer, "Confirm", modal: true);
             OverlayCard.AttachScrimmed("PriceAlertRearm", RearmLayer, "Re-arm");
             OverlayCard.AttachScrimmed("PriceAlertColumns", ColumnsLayer, "Columns");
             OverlayCard.AttachScrimmed("Dock", DockLayer, "Dock");
             OverlayCard.AttachScrimmed("PriceAlertColors", ColorsLayer, "Colors");
             OverlayCard.AttachScrimmed("PriceAlertView", ViewLayer, "View");
             OverlayCard.AttachScrimmed("SymbolPlus", plusOverlay, "Symbol Plus",
-                onPreviewKey: e => { if (TryEnterAppliesPlus(e)) e.Handled = true; });
+                keys: e => { if (TryEnterAppliesPlus(e)) e.Handled = true; });
             InitActions();
             ModernThemeService.Register(Resources);
             ModernFontService.Register(Resources);
