@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.TopListV2;
+using CyleNia.ZenbeLio;
+using Xunit;
+
+namespace CyleNia.Tests.Alerts
+{
+    public class GridRulesTests
+    {
+        private static XmlElement Read(string xml)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(xml);
+            return doc.DocumentElement;
+        }
+
+        private static Column NewColumn(string code, bool defaultVisible)
+        {
+            Column column = new Column(new ColumnInfo { InternalCode = code, DefaultVisible = defaultVisible }, null, null);
+            column.CellTemplate = new DataGridViewTextBoxCell();
+            return column;
+        }
+
+        // A saved column order finds a renamed column by its old code, the saved width and
+        // visibility win over the defaults, and columns the order never named go last.
+        [Fact]
+        public void ColumnStateRestoresTheSavedOrderAndWidthsAndSavesThemBack()
+        {
+            ColumnListState state = new ColumnListState();
+            state.LoadFrom(Read("<GRID><ORDER><COLUMN CODE=\"Symbol\" /><COLUMN CODE=\"Price\" /></ORDER>"
+                + "<STATE><COLUMN CODE=\"Price\" WIDTH=\"80\" VISIBLE=\"1\" ISNEW=\"1\" /><COLUMN CODE=\"Gone\" WIDTH=\"9\" /></STATE></GRID>"));
+            Assert.Equal(80, state.GetColumnStateWidth("Price"));
+            Assert.Equal(-1, state.GetColumnStateWidth("Gone"));
+
+            Column volume = NewColumn("Volume", true), price = NewColumn("Price", false), symbol = NewColumn("D_Symbol", true);
+            using (DataGridView grid = new DataGridView())
+            {
+                state.SaveTo(grid, new List<Column> { volume, price, symbol }, "ALERT_WINDOW");
+                Assert.Equal(new DataGridViewColumn[] { symbol, price, volume }, grid.Columns.Cast<DataGridViewColumn>());
+                Assert.Equal(80, price.Width);
+                Assert.True(price.Visible);
+            }
+
+            XmlElement saved = Read("<GRID />");
+            state.SaveTo(saved);
+            Assert.Equal(new[] { "Symbol", "Price" }, saved["ORDER"].ChildNodes.Cast<XmlElement>().Select(c => c.GetAttribute("CODE")));
+            XmlElement priceState = saved["STATE"].ChildNodes.Cast<XmlElement>().Single();
+            Assert.Equal("80", priceState.GetAttribute("WIDTH"));
+            Assert.Equal("1", priceState.GetAttribute("ISNEW"));
+        }
+
+        // Grouping and sort direction survive a save and load; the sort column is not read back.
+        [Fact]
+        public void GroupAndSortChoicesComeBackWithoutTheSortColumn()
+        {
+            GroupSortBy chosen = new GroupSortBy(null);
+            chosen.SavedKeepingSymbolEnum = GroupType.KeepAll;
+            chosen.SavedSortDirectionEnum = SortType.Descending;
+            chosen.SavedSortColumnInfo = new ColumnInfo { InternalCode = "Price" };
+            XmlElement layout = Read("<WINDOW />");
+            chosen.Save(layout);
+            Assert.Equal("Price", layout["GROUP_SORT_BY"].GetAttribute("SORTBY"));
+
+            GroupSortBy restored = new GroupSortBy(null);
+            restored.Load(layout);
+            Assert.Equal(GroupType.KeepAll, restored.SavedKeepingSymbolEnum);
+            Assert.Equal(SortType.Descending, restored.SavedSortDirectionEnum);
+            Assert.Null(restored.SavedSortColumnInfo);
+        }
+
+        // A historical time frame is written over the config to the whole minute, with at least
+        // one row, and reads back the same; a saved live-always list runs in market hours on a
+        // closed day unless the user chose it.
+        [Fact]
+        public void TimeFrameChoiceIsWrittenToTheConfigAndReadBack()
+        {
+            TopListTimeFrame frame = new TopListTimeFrame { Kind = TimeFrameKind.Historical, Time = new DateTime(2026, 12, 10, 10, 32, 47, 250), Count = 0 };
+            string config = frame.ApplyTo("form=1&omh=1&count=25&sort=MaxPrice");
+            Assert.StartsWith("form=1&sort=MaxPrice&hist=1&exact_time=", config);
+            Assert.EndsWith("&count=1", config);
+
+            TopListTimeFrame read = TopListTimeFrame.FromConfig(config);
+            Assert.True(read.IsHistorical);
+            Assert.Equal(new DateTime(2026, 12, 10, 10, 32, 0), read.Time);
+            Assert.Equal(1, read.Count);
+            Assert.Equal(TimeFrameKind.LiveMarketHours, TopListTimeFrame.RunKind(TimeFrameKind.LiveAlways, true, false));
+            Assert.Equal(TimeFrameKind.LiveAlways, TopListTimeFrame.RunKind(TimeFrameKind.LiveAlways, true, true));
+        }
+    }
+}

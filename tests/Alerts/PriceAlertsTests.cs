@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using CyleNia.MiscSupport;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.LimitAlerts;
+using Xunit;
+
+namespace CyleNia.Tests.Alerts
+{
+    public class PriceAlertsTests
+    {
+        // A price alert made through the manager is echoed as working, fires on the stand-in's
+        // next tick once the price is past it, and the fired alert lands in the program's list.
+        [Fact]
+        public void ACreatedPriceAlertFiresWhenThePriceIsPastItAndJoinsTheList()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            {
+                LimitAlertsManager manager = new LimitAlertsManager(standIn.Master);
+                List<KeyValuePair<string, XmlNode>> messages = new List<KeyValuePair<string, XmlNode>>();
+                Func<string, XmlNode> first = type =>
+                {
+                    lock (messages)
+                        return messages.Where(m => m.Key == type).Select(m => m.Value).FirstOrDefault();
+                };
+                manager.MessageReceived += (type, message) => { lock (messages) messages.Add(new KeyValuePair<string, XmlNode>(type, message)); };
+                manager.StartListening();
+                Assert.NotNull(RunningStandIn.Wait(() => first("status")));
+
+                // Short (from below): it fires when the price rises to it, as ACME already has.
+                manager.CreateNewLimitAlert(new LimitAlert { Symbol = "acme", Price = 1.5, IsLong = false });
+                XmlNode working = RunningStandIn.Wait(() => first("update"));
+                Assert.NotNull(working);
+                Assert.Equal("ACME", working.Attributes["SYMBOL"].Value);
+                Assert.Equal("WORKING", working.Attributes["STATUS"].Value);
+
+                XmlNode fired = RunningStandIn.Wait(() => first("alert"));
+                Assert.NotNull(fired);
+                try
+                {
+                    GuiEnvironment.LimitAlerts.Clear();
+                    manager.HandleMessage("alert", fired);
+                    LimitAlert alert = GuiEnvironment.LimitAlerts.Single();
+                    Assert.Equal("ACME", alert.Symbol);
+                    Assert.Equal(1.5, alert.Price);
+                    Assert.False(alert.IsLong);
+                    Assert.Equal("TRIGGERED", alert.Status);
+                    Assert.NotNull(alert.Triggered);
+                }
+                finally
+                {
+                    GuiEnvironment.LimitAlerts.Clear();
+                    manager.StopListening();
+                }
+            }
+        }
+    }
+}
