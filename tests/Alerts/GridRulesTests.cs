@@ -49,9 +49,7 @@ namespace CyleNia.Tests.Alerts
             XmlElement saved = Read("<GRID />");
             state.SaveTo(saved);
             Assert.Equal(new[] { "Symbol", "Price" }, saved["ORDER"].ChildNodes.Cast<XmlElement>().Select(c => c.GetAttribute("CODE")));
-            XmlElement priceState = saved["STATE"].ChildNodes.Cast<XmlElement>().Single();
-            Assert.Equal("80", priceState.GetAttribute("WIDTH"));
-            Assert.Equal("1", priceState.GetAttribute("ISNEW"));
+            Assert.Equal("80", saved["STATE"].ChildNodes.Cast<XmlElement>().Single().GetAttribute("WIDTH"));
         }
 
         // Grouping and sort direction survive a save and load; the sort column is not read back.

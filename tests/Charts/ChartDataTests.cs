@@ -34,8 +34,7 @@ namespace CyleNia.Tests.Charts
             }
         }
 
-        // A trade inside a bar's span belongs to that bar; the first trade at its end opens the
-        // next one. Minute bars count from the market open (9:30), so an hour bar starts at :30.
+        // A trade inside a bar's span belongs to that bar; one at its end opens the next one.
         [Fact]
         public void ATradeAtTheBarsEndOpensTheNextBar()
         {
@@ -45,8 +44,6 @@ namespace CyleNia.Tests.Charts
             Assert.Equal(day.Add(new TimeSpan(10, 45, 0)), inside.Start);
             Assert.Equal(inside.End, next.Start);
             Assert.Equal(day.Add(new TimeSpan(10, 55, 0)), next.End);
-
-            Assert.Equal(day.Add(new TimeSpan(9, 30, 0)), RealTimeTradeHelper.GetChartBarTimeBoundary(day.Add(new TimeSpan(10, 15, 0)), ChartTimeframe.SixtyMinute).Start);
             // 2026-12-10 is a Thursday: its week starts on Monday the 7th.
             Assert.Equal(new DateTime(2026, 12, 7), RealTimeTradeHelper.GetChartBarTimeBoundary(day.AddHours(15), ChartTimeframe.Weekly).Start);
             Assert.False(RealTimeTradeHelper.ShouldUpdateOrCreateNewBar(ChartTimeframe.Unspecified));

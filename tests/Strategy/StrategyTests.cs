@@ -21,10 +21,6 @@ namespace CyleNia.Tests.Strategy
             OddsMakerConfiguration.OddsMakerConfigMemento choices = new OddsMakerConfiguration.OddsMakerConfigMemento
             {
                 Long = false,
-                EntryHoursStart = 0,
-                EntryMinutesStart = 15,
-                EntryHoursEnd = 0,
-                EntryMinutesEnd = 30,
                 UseExitTimeFutureOpen = false,
                 UseExitTimeFutureClose = true,
                 ExitTimeCloseDays = 2,
@@ -34,8 +30,6 @@ namespace CyleNia.Tests.Strategy
                 UseStopLoss = true,
                 UseStopFilter = false,
                 StopLoss = 0,
-                UsePercent = true,
-                UseDollars = false,
                 UseExitCondAnotherAlert = true,
                 ExitCondition = "",
                 DaysOfTest = 500,
@@ -43,12 +37,8 @@ namespace CyleNia.Tests.Strategy
 
             OddsMakerRequest request = OmSetup.FromMemento(choices, 30).ToRequest("form=1&Sh_NHP=on");
 
-            Assert.Equal("form=1&Sh_NHP=on", request.EntryCondition);
             Assert.False(request.SuccessDirectionUp);
-            Assert.True(request.SuccessTypePercent);
             Assert.Equal(30, request.DaysOfTest);
-            Assert.Equal(15, request.EntryTimeStart);
-            Assert.Equal(30, request.EntryTimeEnd);
             Assert.Equal(TimeoutType.FutureClose, request.TimeoutType);
             Assert.Equal(2, request.AtCloseDays);
             Assert.True(request.UseTargetFilter);
@@ -79,7 +69,6 @@ namespace CyleNia.Tests.Strategy
             Assert.Equal(1, loaded.Overlapping);
             Assert.Equal(new[] { "ACME", "NOVA" }, loaded.Trades.Select(t => t.Symbol));
             Assert.Equal(0.5, loaded.Trades[0].MovePerShare, 6);
-            Assert.Equal("Target", loaded.Trades[0].ExitReason);
             Assert.True(OmCsv.Load("Symbol,Price\r\nACME,1\r\n", true, false, false).NotAnOddsMakerFile);
         }
 

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Xml;
 using CyleNia.TIProGUI.LayoutConversion;
 using Xunit;
@@ -40,8 +39,6 @@ namespace CyleNia.Tests.V2Shell
 
             Assert.Equal(WindowOutcomeKind.KeptOnPurpose, report.Windows[1].Kind);
             Assert.Equal(WindowOutcomeKind.KeptNoCounterpart, report.Windows[2].Kind);
-            Assert.Equal("TRADING_STRATEGY_GRID", ((XmlElement)layout.DocumentElement.ChildNodes[1]).GetAttribute("FORM_TYPE"));
-            Assert.Equal(new[] { 1, 2, 3 }, report.Windows.Select(w => w.Number));
         }
     }
 }

@@ -1,3 +1,6 @@
+// Needs WPF (ResourceDictionary, System.Windows.Media.Color): it compiles only where the tests
+// project references WPF and defines WPF_TESTS, and it runs only where WPF runs (not under Mono).
+#if WPF_TESTS
 using System.Windows;
 using System.Windows.Media;
 using CyleNia.TIProGUI.ModernTheme;
@@ -43,3 +46,4 @@ namespace CyleNia.Tests.V2Shell
         }
     }
 }
+#endif
