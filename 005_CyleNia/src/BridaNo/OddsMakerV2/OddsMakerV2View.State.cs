@@ -32,14 +32,13 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private ScrollViewer _pastScroll;
         private OmPastDays _pastDays = OmPastDays.All;
         private readonly string _pastGroup = "OmPastRuns" + Guid.NewGuid().ToString("N");
-        private List<OmStrategySnapshot> PastRunsShown = new List<OmStrategySnapshot>();
 
         // The inline run on the setup page.
         private FrameworkElement _inlineRun;
         private OmEquityCurve _inlineCurve;
         private TextBlock _inlineMoney;
         private TextBlock _inlineStatus;
-        private FrameworkElement _picture;
+        private OmSetupPicture _picture;
         private FrameworkElement _pictureCard;
         private Panel _pillRows;
         private TextBlock _estimateText;
@@ -61,6 +60,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private List<OmFilterProfile> _profiles;
         private object _profilesFor;
         private string _exploreSearch = "";
+
+        /// <summary>The user has read the verdict's warnings, so keeping the strategy is allowed.</summary>
+        private bool _acknowledged;
 
         // The handshake.
         private OmSidePick _handshakeSide = OmSidePick.Long;
