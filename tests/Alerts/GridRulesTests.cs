@@ -10,6 +10,8 @@ using Xunit;
 
 namespace CyleNia.Tests.Alerts
 {
+    // WinForms under Mono is not safe from parallel test threads: these run one at a time.
+    [Collection("WinForms")]
     public class GridRulesTests
     {
         private static XmlElement Read(string xml)

@@ -9,6 +9,8 @@ using Xunit;
 
 namespace CyleNia.Tests.Alerts
 {
+    // WinForms under Mono is not safe from parallel test threads: these run one at a time.
+    [Collection("WinForms")]
     public class PriceAlertsTests
     {
         // A price alert made through the manager is echoed as working, fires on the stand-in's

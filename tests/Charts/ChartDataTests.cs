@@ -12,6 +12,8 @@ using Xunit;
 
 namespace CyleNia.Tests.Charts
 {
+    // WinForms under Mono is not safe from parallel test threads: these run one at a time.
+    [Collection("WinForms")]
     public class ChartDataTests
     {
         // Daily bars asked of the stand-in come back oldest first, the last being today's.

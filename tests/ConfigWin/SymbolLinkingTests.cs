@@ -6,6 +6,8 @@ using Xunit;
 
 namespace CyleNia.Tests.ConfigWin
 {
+    // WinForms under Mono is not safe from parallel test threads: these run one at a time.
+    [Collection("WinForms")]
     public class SymbolLinkingTests
     {
         /// <summary>A window that takes linked symbols, on a channel.</summary>
