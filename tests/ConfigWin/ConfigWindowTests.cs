@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using CyleNia.ServerConnection;
+using CyleNia.TIProGUI;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Configuration;
+using DataServerStandIn;
+using Xunit;
+
+namespace CyleNia.Tests.ConfigWin
+{
+    /// <summary>
+    /// The classic config window against the data server stand-in, started in-process: the
+    /// window loads its alerts and filters from the server and returns the config string.
+    /// </summary>
+    [Collection("WinForms")]
+    public class ConfigWindowTests : IDisposable
+    {
+        private readonly string _state = Path.Combine(Path.GetTempPath(), "configwin-test-" + Guid.NewGuid().ToString("N"));
+        private readonly Server _server;
+        private readonly ConnectionMaster _master;
+
+        public ConfigWindowTests()
+        {
+            _server = new Server(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataServerData", "market.xml"), _state);
+            _server.Start();
+            _master = new ConnectionMaster(new TcpIpConnection("127.0.0.1", _server.Port));
+            _master.LoginManager.Username = "alice";
+            _master.LoginManager.Password = "alice-pw";
+        }
+
+        public void Dispose()
+        {
+            _master.Dispose();
+            _server.Stop();
+            try { Directory.Delete(_state, true); } catch { }
+        }
+
+        private static T Find<T>(Control parent, string name) where T : Control
+        {
+            foreach (Control found in parent.Controls.Find(name, true))
+                if (found is T)
+                    return (T)found;
+            return null;
+        }
+
+        /// <summary>
+        /// Pumps messages until the server's answer has filled the alert panel.
+        /// </summary>
+        private static T WaitFor<T>(Func<T> poll) where T : class
+        {
+            DateTime until = DateTime.Now.AddSeconds(20);
+            T result;
+            while (null == (result = poll()) && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return result;
+        }
+
+        // Ticking an alert and typing a minimum in the filter tab give a config string with that
+        // alert and that filter, beside the settings the window came with.
+        [Fact]
+        public void AChosenAlertAndFilterAreInTheConfigString()
+        {
+            using (ConfigWindow window = new ConfigWindow(ConfigurationType.Alert, _master, "form=1&show0=D_Symbol&show1=Price&col_ver=1&WN=Mine"))
+            {
+                window.Show();
+                CheckBox newHigh = WaitFor(() => Find<CheckBox>(window, "NHP"));
+                Assert.NotNull(newHigh);
+                newHigh.Checked = true;
+                typeof(CheckBox).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(newHigh, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+                window.configFromOutside("Price", 5, null);
+                TextBox minPrice = WaitFor(() => Find<TextBox>(window, "MinPrice"));
+                Assert.NotNull(minPrice);
+                minPrice.Text = "7";
+
+                string config = window.Strategy.MakeConfigString();
+
+                Assert.Contains("Sh_NHP=on", config);
+                Assert.Contains("MinPrice=7", config);
+                Assert.Contains("WN=Mine", config);
+                Assert.DoesNotContain("Sh_NLP", config);
+            }
+        }
+    }
+}
