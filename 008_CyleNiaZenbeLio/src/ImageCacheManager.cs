@@ -320,8 +320,10 @@ namespace CyleNia.ZenbeLio
                 Status = Status.Ready;
                 try
                 {
+                    // Mono makes an unusable Bitmap of no bytes where .NET throws; either way there is no image.
                     var memoryStream = new MemoryStream(body);
-                    Bitmap = new System.Drawing.Bitmap(memoryStream);
+                    if (body.Length > 0)
+                        Bitmap = new System.Drawing.Bitmap(memoryStream);
                 }
                 catch
                 {

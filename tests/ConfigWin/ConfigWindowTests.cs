@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -7,7 +8,7 @@ using CyleNia.ServerConnection;
 using CyleNia.TIProGUI;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using DataServerStandIn;
+using Server = DataServerStandIn.Server;
 using Xunit;
 
 namespace CyleNia.Tests.ConfigWin
@@ -48,7 +49,7 @@ namespace CyleNia.Tests.ConfigWin
         }
 
         /// <summary>
-        /// Pumps messages until the server's answer has filled the alert panel.
+        /// Pumps messages until poll gives something.
         /// </summary>
         private static T WaitFor<T>(Func<T> poll) where T : class
         {
@@ -62,23 +63,30 @@ namespace CyleNia.Tests.ConfigWin
             return result;
         }
 
-        // Ticking an alert and typing a minimum in the filter tab give a config string with that
+        // Typing a minimum in the filter tab and ticking an alert found by a search give a config string with that
         // alert and that filter, beside the settings the window came with.
         [Fact]
         public void AChosenAlertAndFilterAreInTheConfigString()
         {
             using (ConfigWindow window = new ConfigWindow(ConfigurationType.Alert, _master, "form=1&show0=D_Symbol&show1=Price&col_ver=1&WN=Mine"))
             {
+                // As the alert window's "configure this filter" does, then as a user: type the
+                // minimum, search for the alert, pick it, Find puts it on its tab, tick it.
+                window.configFromOutside("Price");
                 window.Show();
+                TextBox minPrice = WaitFor(() => Find<TextBox>(window, "MinPrice"));
+                Assert.NotNull(minPrice);
+                minPrice.Text = "7";
+                Find<TabControl>(window, "tabStrategies").SelectedTab = Find<TabPage>(window, "tabSearch");
+                ListBox results = Find<ListBox>(window, "lstSearchResults");
+                Find<TextBox>(window, "txtSearchTerms").Text = "new high";
+                results.SelectedItem = WaitFor(() => results.Items.OfType<Alert>().FirstOrDefault(alert => alert.InternalCode == "NHP"));
+                Find<Button>(window, "btnFind").PerformClick();
                 CheckBox newHigh = WaitFor(() => Find<CheckBox>(window, "NHP"));
                 Assert.NotNull(newHigh);
                 newHigh.Checked = true;
                 typeof(CheckBox).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(newHigh, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
-                window.configFromOutside("Price", 5, null);
-                TextBox minPrice = WaitFor(() => Find<TextBox>(window, "MinPrice"));
-                Assert.NotNull(minPrice);
-                minPrice.Text = "7";
 
                 string config = window.Strategy.MakeConfigString();
 
