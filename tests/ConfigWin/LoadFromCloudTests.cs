@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using CyleNia.ServerConnection;
+using CyleNia.TIProGUI;
+using CyleNia.XML;
+using CyleNia.ZenbeLio;
+using Xunit;
+using Server = DataServerStandIn.Server;
+
+namespace CyleNia.Tests.ConfigWin
+{
+    /// <summary>
+    /// The classic cloud: a window saved with SaveToCloud on the data server stand-in (started
+    /// in-process) is listed by Load from Cloud and restored through the layout manager.
+    /// </summary>
+    [Collection("WinForms")]
+    public class LoadFromCloudTests : IDisposable
+    {
+        private const string FORM_TYPE = "CONFIGWIN_CLOUD_TEST";
+        private static readonly List<string> Restored = new List<string>();
+
+        /// <summary>A window that saves its title, and a rule that records what is restored.</summary>
+        private sealed class Saved : Form, ISaveLayout
+        {
+            static Saved()
+            {
+                LayoutManager.Instance().AddRestoreRule(FORM_TYPE, delegate (XmlNode description, bool ignorePosition, bool cascadePosition, bool dockPanelMode, string mainDockPanelName, string mainDockPanelTitle, string dockPanelID)
+                {
+                    Restored.Add(XmlHelper.Property(description, "TITLE", ""));
+                });
+            }
+            public void SaveLayout(XmlNode parent)
+            {
+                XmlHelper.SetProperty(LayoutManager.SaveBase(parent, this, FORM_TYPE), "TITLE", Text);
+            }
+            public WindowIconCache WindowIconCache { get { return null; } }
+            public bool Pinned { get; set; }
+        }
+
+        private readonly string _state = Path.Combine(Path.GetTempPath(), "configwin-cloud-" + Guid.NewGuid().ToString("N"));
+        private readonly Server _server;
+        private readonly ConnectionMaster _master;
+
+        public LoadFromCloudTests()
+        {
+            _server = new Server(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataServerData", "market.xml"), _state);
+            _server.Start();
+            _master = new ConnectionMaster(new TcpIpConnection("127.0.0.1", _server.Port));
+            _master.LoginManager.Username = "alice";
+            _master.LoginManager.Password = "alice-pw";
+        }
+
+        public void Dispose()
+        {
+            _master.Dispose();
+            _server.Stop();
+            try { Directory.Delete(_state, true); } catch { }
+        }
+
+        private static T WaitFor<T>(Func<T> poll) where T : class
+        {
+            DateTime until = DateTime.Now.AddSeconds(20);
+            T result;
+            while (null == (result = poll()) && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return result;
+        }
+
+        [Fact]
+        public void ALayoutSavedOnTheServerIsListedAndRestored()
+        {
+            string link;
+            using (Saved window = new Saved { Text = "Morning gappers", ShowInTaskbar = false })
+            {
+                window.Show();
+                link = SaveToCloud.DoIt(_master.SendManager, window, true);
+            }
+            Assert.NotEqual("", link);
+            Restored.Clear();
+
+            using (LoadFromCloud load = new LoadFromCloud(_master.SendManager))
+            {
+                load.Show();
+                ListView list = (ListView)load.Controls.Find("listView1", true)[0];
+                ListViewItem item = WaitFor(() => list.Items.Cast<ListViewItem>().FirstOrDefault(row => row.Text == "Morning gappers"));
+                Assert.NotNull(item);
+                item.Selected = true;
+                ((Button)load.Controls.Find("loadButton", true)[0]).PerformClick();
+                WaitFor(() => Restored.Count > 0 ? Restored : null);
+            }
+
+            Assert.Equal(new[] { "Morning gappers" }, Restored);
+        }
+    }
+}
