@@ -30,6 +30,8 @@ namespace CyleNia.TIProGUI
         private List<Filter> _filtersShown = new List<Filter>();
         private PrepairedStrategy _alertsShownFor;
         private PrepairedStrategy _filtersShownFor;
+        // The boxes are placed from the panel's width, which a hidden tab page may not have yet.
+        private int _filtersShownWidth;
 
         /// <summary>
         /// The check boxes of the exchanges tab.
@@ -387,6 +389,7 @@ namespace CyleNia.TIProGUI
             _alertsShown = alerts;
             _alertsShownFor = _strategy;
             _fillingControls = true;
+            FitInPage(alertPanel);
             alertPanel.SuspendLayout();
             try
             {
@@ -444,12 +447,14 @@ namespace CyleNia.TIProGUI
             if (null == _configurationWindowManager)
                 return;
             List<Filter> filters = _visibleAlertsAndFilters.OfType<Filter>().Where(f => null != f && isFilterValid(f)).ToList();
-            if (filters.SequenceEqual(_filtersShown) && filtersPanel.Controls.Count > 0 && _filtersShownFor == _strategy)
+            if (filters.SequenceEqual(_filtersShown) && filtersPanel.Controls.Count > 0 && _filtersShownFor == _strategy && _filtersShownWidth == filtersPanel.ClientSize.Width)
                 return;
             _filtersShown = filters;
             _filtersShownFor = _strategy;
+            _filtersShownWidth = filtersPanel.ClientSize.Width;
             bool combined = _configurationType == ConfigurationType.Custom || _configurationType == ConfigurationType.Multi;
             _fillingControls = true;
+            FitInPage(filtersPanel);
             filtersPanel.SuspendLayout();
             try
             {
@@ -548,6 +553,22 @@ namespace CyleNia.TIProGUI
             picbox.MouseClick += pictureBox_MouseClick;
             toolTip.SetToolTip(picbox, toolTipText);
             return picbox;
+        }
+
+        /// <summary>
+        /// Mono lays out the designer's panels, anchored on all sides, before their tab page has
+        /// its size, and they end up far wider and taller than the page; the boxes placed at their
+        /// right edge are then out of sight. This keeps such a panel inside its page.
+        /// </summary>
+        private static void FitInPage(Panel panel)
+        {
+            Control page = panel.Parent;
+            if (null == page)
+                return;
+            if (panel.Right > page.ClientSize.Width)
+                panel.Width = Math.Max(100, page.ClientSize.Width - panel.Left - panel.Margin.Right);
+            if (panel.Bottom > page.ClientSize.Height)
+                panel.Height = Math.Max(50, page.ClientSize.Height - panel.Top - panel.Margin.Bottom);
         }
 
         private static void ClearPanel(Panel panel)
@@ -652,7 +673,8 @@ namespace CyleNia.TIProGUI
 
         private void tabWindowsSpecificFilters_Enter(object sender, EventArgs e)
         {
-            if (_needToInitializeFilterPanel || filtersPanel.Controls.Count == 0)
+            // Also when the panel got its real width since the rows were placed.
+            if (_needToInitializeFilterPanel || filtersPanel.Controls.Count == 0 || _filtersShownWidth != filtersPanel.ClientSize.Width)
             {
                 _needToInitializeFilterPanel = false;
                 searchFilters();
