@@ -45,7 +45,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
                     throw new ArgumentException("No " + _namePrefix + " named '" + name + "' in the collection.", "name");
                 return item;
             }
-            set { this[IndexOf(name)] = value; }
         }
 
         /// <summary>The item of that name, or null.</summary>
@@ -55,14 +54,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
                 if (item.Name == name)
                     return item;
             return null;
-        }
-
-        public int IndexOf(string name)
-        {
-            for (int i = 0; i < Count; i++)
-                if (this[i].Name == name)
-                    return i;
-            return -1;
         }
 
         protected override void InsertItem(int index, T item)
