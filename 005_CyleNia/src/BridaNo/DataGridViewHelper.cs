@@ -64,9 +64,11 @@ namespace CyleNia.TIProGUI
             else
             {
                 // Without a layout, rows are one text line plus 3 px, for example 16 px for a 13
-                // px font, and auto-size to their content.
-                dataGridView.RowTemplate.MinimumHeight = System.Windows.Forms.TextRenderer.MeasureText("X", dataGridView.Font).Height + 3;
-                dataGridView.RowTemplate.Height = System.Windows.Forms.TextRenderer.MeasureText("X", dataGridView.Font).Height + 3;
+                // px font, and auto-size to their content. Mono's text cell draws its text 3 px
+                // inside the border and drops a line that does not fit whole, so there it needs 4.
+                int textMargin = System.Type.GetType("Mono.Runtime") != null ? 4 : 3;
+                dataGridView.RowTemplate.MinimumHeight = System.Windows.Forms.TextRenderer.MeasureText("X", dataGridView.Font).Height + textMargin;
+                dataGridView.RowTemplate.Height = System.Windows.Forms.TextRenderer.MeasureText("X", dataGridView.Font).Height + textMargin;
                 dataGridView.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells;
             }
 
