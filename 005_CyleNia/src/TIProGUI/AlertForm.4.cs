@@ -317,6 +317,15 @@ namespace CyleNia.TIProGUI
                 dataGridView1.FirstDisplayedCell =
                     dataGridView1.Rows[firstDisplayedScrollingRowIndex].Cells[firstDisplayedScrollingColumnIndex];
             }
+            // Mono's grid does not scroll on FirstDisplayedCell, and follows the current row down
+            // as rows go in above it. There the saved first cell is made current, which scrolls it
+            // back into view from above.
+            if (Type.GetType("Mono.Runtime") != null && dataGridView1.FirstDisplayedCell != null)
+            {
+                dataGridView1.CurrentCell = dataGridView1.FirstDisplayedCell;
+                if (!hasSelectedRow)
+                    dataGridView1.ClearSelection();
+            }
 
             this.ResumeLayout();
             // Set only after layout resumes. The early return above also sets it, so the flag is
