@@ -85,7 +85,7 @@ namespace DataServerStandIn
                 foreach (JObject request in (wrapper["Orders"] as JArray ?? new JArray()).OfType<JObject>())
                     created.Add(Build(account, request, wrapper, null));
                 if (created.Count == 0)
-                    return Message("order_response", new Order { Status = "REJ", ErrorMessage = "No order." });
+                    return Message("order_response", new Order { LocalOrderId = "", Status = "REJ", ErrorMessage = "No order." });
                 return Message("order_response", created[0]);
             }
         }
@@ -101,13 +101,13 @@ namespace DataServerStandIn
                 Status = null == parent ? "ACK" : "OPN",
                 OrderType = (string)request["OrderType"] ?? "Market",
                 TradeAction = ((string)request["TradeAction"] ?? "BUY").ToUpperInvariant(),
-                TimeInForce = (string)request["TimeInForce"]?["Duration"] ?? "DAY",
+                TimeInForce = (string)Child(request, "TimeInForce")?["Duration"] ?? "DAY",
                 QuantityOrdered = (decimal?)request["Quantity"] ?? 0,
                 LimitPrice = (decimal?)request["LimitPrice"],
                 StopPrice = (decimal?)request["StopPrice"],
-                OffsetValue = (decimal?)request["AdvancedOptions"]?["TrailingStop"]?["Amount"],
-                GoodAfterTime = (DateTime?)request["AdvancedOptions"]?["TimeActivationRules"]?.FirstOrDefault()?["TimeUtc"],
-                GoodTillTime = (DateTime?)request["TimeInForce"]?["Expiration"],
+                OffsetValue = (decimal?)(Child(Child(request, "AdvancedOptions"), "TrailingStop"))?["Amount"],
+                GoodAfterTime = ActivationTime(request),
+                GoodTillTime = (DateTime?)Child(request, "TimeInForce")?["Expiration"],
                 CreatedAt = now,
                 UpdatedAt = now,
                 ParentOrderId = null == parent ? null : parent.OrderNumber,
@@ -116,7 +116,8 @@ namespace DataServerStandIn
                 EntryMethod = (string)wrapper["EntryMethod"]
             };
             order.OrderId = order.OrderNumber;
-            order.LocalOrderId = (string)request["OrderID"];
+            // The plug-in reads LocalOrderId on every order response, so it is never left empty.
+            order.LocalOrderId = (string)request["OrderID"] ?? order.OrderNumber;
             foreach (JObject oso in (request["OSOs"] as JArray ?? new JArray()).OfType<JObject>())
             {
                 List<Order> group = new List<Order>();
@@ -134,13 +135,27 @@ namespace DataServerStandIn
             return order;
         }
 
+        /// <summary>
+        /// A member that is an object; the plug-in sends absent options as null.
+        /// </summary>
+        private static JObject Child(JToken parent, string name)
+        {
+            return (parent as JObject)?[name] as JObject;
+        }
+
+        private static DateTime? ActivationTime(JObject request)
+        {
+            JArray rules = Child(request, "AdvancedOptions")?["TimeActivationRules"] as JArray;
+            return (DateTime?)(rules?.FirstOrDefault() as JObject)?["TimeUtc"];
+        }
+
         public string Cancel(string user, string orderId)
         {
             lock (_mutex)
             {
                 Order order = AccountOf(user).BrokerOrders.FirstOrDefault(o => o.OrderNumber == orderId || o.OrderId == orderId);
                 if (null == order)
-                    return Message("order_response", new Order { OrderNumber = orderId, OrderId = orderId, Status = "REJ", ErrorMessage = "Unknown order." });
+                    return Message("order_response", new Order { OrderNumber = orderId, OrderId = orderId, LocalOrderId = orderId, Status = "REJ", ErrorMessage = "Unknown order." });
                 if (IsWorking(order))
                 {
                     order.Status = "CAN";
@@ -161,12 +176,12 @@ namespace DataServerStandIn
                 string id = (string)request["OrderID"];
                 Order order = AccountOf(user).BrokerOrders.FirstOrDefault(o => o.OrderNumber == id || o.OrderId == id);
                 if (null == order || !IsWorking(order))
-                    return Message("order_response", new Order { OrderNumber = id, OrderId = id, Status = "REJ", ErrorMessage = "The order is not working." });
+                    return Message("order_response", new Order { OrderNumber = id, OrderId = id, LocalOrderId = id, Status = "REJ", ErrorMessage = "The order is not working." });
                 order.QuantityOrdered = (decimal?)request["Quantity"] ?? order.QuantityOrdered;
                 order.OrderType = (string)request["OrderType"] ?? order.OrderType;
                 order.LimitPrice = (decimal?)request["LimitPrice"];
                 order.StopPrice = (decimal?)request["StopPrice"];
-                order.GoodAfterTime = (DateTime?)request["AdvancedOptions"]?["TimeActivationRules"]?.FirstOrDefault()?["TimeUtc"] ?? order.GoodAfterTime;
+                order.GoodAfterTime = ActivationTime(request) ?? order.GoodAfterTime;
                 order.Status = "UCH";
                 order.UpdatedAt = DateTime.UtcNow;
                 return Message("order_response", order);

@@ -1,46 +1,112 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
-using System.Windows.Forms;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 
-using BrokerInterfaceQuadaRo;
-using CyleNia.Extensions;
-using CyleNia.ZenbeLio.Interfaces;
+using CyleNia.ServerConnection;
+using CyleNia.TIProGUI;
+using CyleNia.ZenbeLio;
+using DataServerStandIn;
+using EvvoTia;
 using Xunit;
+using Account = EvvoTia.Account;
 
 namespace CyleNia.Tests.Brokers
 {
     /// <summary>
-    /// The QuadaRo plug-in's own order rules.
+    /// The QuadaRo plug-in, loaded by the Brokerage Plus window, trading through the data server
+    /// stand-in (quadaro_command).
     /// </summary>
-    public class QuadaRoTests
+    public class QuadaRoTests : IDisposable
     {
-        /// <summary>
-        /// The Brokerage Plus window as the plug-in sees it, without a data server.
-        /// </summary>
-        private class NoServerProgram : IMainProgram
+        private readonly string _state = Path.Combine(Path.GetTempPath(), "quadaro-test-" + Guid.NewGuid().ToString("N"));
+        private readonly Server _server;
+        private readonly ConnectionMaster _master;
+
+        public QuadaRoTests()
         {
-            public ToolStripMenuItem AddToToolsMenu(string text, Action action) { return null; }
-            public ToolStripItem AddToRealToolsMenu(string text, Action action) { return null; }
-            public void AddPanelToToolBar(Action showBrokerage, Action connectSimulated) { }
-            public void AddMonitorControl(Control control) { }
-            public string AppNameInternal { get { return "test"; } }
-            public IConnectionMaster ConnectionMaster { get { return null; } }
-            public string MainDockPanelName { get { return ""; } }
-            public string MainDockPanelTitle { get { return ""; } }
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            _server = new Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataServerData", "market.xml"), _state);
+            _server.Start();
+            _master = new ConnectionMaster(new TcpIpConnection("127.0.0.1", port));
+            var loggedIn = new ManualResetEvent(false);
+            _master.LoginManager.AccountStatusUpdate += (source, args) => { if (args.accountStatus == AccountStatus.Good) loggedIn.Set(); };
+            _master.LoginManager.Username = "alice";
+            _master.LoginManager.Password = "alice-pw";
+            Assert.True(loggedIn.WaitOne(10000));
+        }
+
+        public void Dispose()
+        {
+            _master.Dispose();
+            _server.Stop();
+            try { Directory.Delete(_state, true); } catch { }
+        }
+
+        private static T WaitFor<T>(BlockingCollection<T> seen, Func<T, bool> wanted)
+        {
+            T item;
+            while (seen.TryTake(out item, 15000))
+            {
+                if (wanted(item))
+                    return item;
+            }
+            throw new TimeoutException();
+        }
+
+        private void SetPrice(string symbol, decimal price)
+        {
+            lock (_server.Market.Mutex)
+                _server.Market.BySymbol[symbol].Price = (double)price;
         }
 
         [Fact]
-        public void GetTradeActions_AFlipClosesToFlatThenOpensTheOtherSide()
+        public void LimitOrders_FillWhenThePriceCrossesAndCancelThroughTheManager()
         {
-            var manager = (QuadaRoManager)QuadaRoManager.GetBrokerExtensions(new NoServerProgram())[0];
+            using (Robot robot = new Robot(_master))
+            {
+                var brokers = (Dictionary<string, IBroker>)typeof(Robot).GetField("_brokerInterfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(robot);
+                var manager = brokers["TSS"];
+                var updates = new BlockingCollection<TradeOrder>();
+                var fills = new BlockingCollection<TradeExecution>();
+                var accounts = new BlockingCollection<Account>();
+                manager.OrderUpdated += (broker, order) => updates.Add(order);
+                manager.ExecutionReported += (broker, execution, order) => fills.Add(execution);
+                manager.AccountReceived += (broker, account) => accounts.Add(account);
 
-            var flip = manager.GetTradeActions(100, false, 150);
-            Assert.Equal(new[] { "SELL", "SELLSHORT" }, flip.Select(a => a.TradeAction));
-            Assert.Equal(new[] { 100m, 50m }, flip.Select(a => a.Quantity));
+                manager.Connect();
+                var account = WaitFor(accounts, a => true);
+                decimal price;
+                lock (_server.Market.Mutex)
+                    price = (decimal)_server.Market.BySymbol["ACME"].Price;
+                var buyLimit = Math.Round(price * 0.8m, 2);
 
-            var cover = manager.GetTradeActions(-100, true, 60).Single();
-            Assert.Equal("BUYTOCOVER", cover.TradeAction);
-            Assert.Equal(60m, cover.Quantity);
+                manager.SubmitOrder(account, "ACME", true, TradeType.Limit, 100, buyLimit);
+                var working = WaitFor(updates, o => o.Symbol == "ACME" && o.LimitPrice == buyLimit);
+                manager.SubmitOrder(account, "ACME", true, TradeType.Limit, 50, Math.Round(price * 0.5m, 2));
+                var other = WaitFor(updates, o => o.Symbol == "ACME" && o.Shares == 50);
+                Thread.Sleep(1500);
+                Assert.Equal(0, fills.Count);
+
+                SetPrice("ACME", buyLimit * 0.95m);
+                var fill = WaitFor(fills, e => e.OrderId == working.OrderId);
+                Assert.True(fill.IsBuy);
+                Assert.Equal(100m, fill.Shares);
+                Assert.True((decimal)fill.Price <= buyLimit);
+
+                manager.CancelOrder(other, TradeOrderSource.Unknown);
+                WaitFor(updates, o => o.OrderId == other.OrderId && o.Status == TradeOrderStatus.Cancelled);
+                Assert.Equal(100m, robot.GetPosition("ACME", manager, account, "STK").Shares);
+                manager.Disconnect();
+            }
         }
     }
 }
