@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+
+using CyleNia.MiscSupport;
+using CyleNia.TIProGUI;
+using DalneVia.Clients.MarketData;
+using EvvoTia;
+
+namespace CyleNia.Tests.Brokers
+{
+    /// <summary>
+    /// What the Alpaca and MibeVio plug-ins need around them in a test: the Brokerage Plus window
+    /// (with a window handle, so the plug-ins' BeginInvoke calls run while the test waits), the
+    /// market-data client logged on to its stand-in, and the broker stand-in's address in the
+    /// global settings.
+    /// </summary>
+    public class BrokerHost : IDisposable
+    {
+        private readonly MarketDataServer.Server _marketData = new MarketDataServer.Server();
+        private readonly List<XmlNode> _globalSettings = GuiEnvironment.GlobalSettings;
+
+        public BrokerHost(BrokerStandIn standIn)
+        {
+            var settings = new XmlDocument();
+            settings.LoadXml("<GLOBAL_SETTINGS><BROKER_SERVICES><SERVICE_ENDPOINT>" + standIn.Server.BaseAddress + "</SERVICE_ENDPOINT></BROKER_SERVICES></GLOBAL_SETTINGS>");
+            GuiEnvironment.GlobalSettings = new List<XmlNode> { settings.DocumentElement };
+            TIUserSession.UserName = "tester";
+
+            _marketData.Start(0);
+            if (MarketDataClient.Created)
+                MarketDataClient.Instance.Disconnect();
+            typeof(MarketDataClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            TIUserSession.TokenDateTime = null;
+            MarketDataClient.Create("127.0.0.1:" + _marketData.Port, "", "md-demo-key", 0, 0, false, false);
+            Assert(WaitFor(() => MarketDataClient.Instance.AccessToken != null), "market-data logon");
+
+            Robot = new Robot(new DataModel.FakeServer(m => null));
+            IntPtr handle = Robot.Handle;
+        }
+
+        public Robot Robot { get; }
+
+        public IBroker Broker(string internalCode)
+        {
+            var brokers = (Dictionary<string, IBroker>)typeof(Robot).GetField("_brokerInterfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Robot);
+            return brokers[internalCode];
+        }
+
+        /// <summary>
+        /// Runs the window's messages until the condition holds or the time is up.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int seconds = 15)
+        {
+            DateTime until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > until)
+                    return false;
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        private static void Assert(bool condition, string what)
+        {
+            if (!condition)
+                throw new TimeoutException(what);
+        }
+
+        public void Dispose()
+        {
+            // Events the plug-ins' workers are handing to the window still get through.
+            WaitFor(() => false, 1);
+            Robot.Dispose();
+            MarketDataClient.Instance.Disconnect();
+            _marketData.Stop();
+            GuiEnvironment.GlobalSettings = _globalSettings;
+        }
+    }
+}
