@@ -53,7 +53,6 @@ namespace CyleNia.Tests.Brokers
                 manager.CancelOrder(order(7), TradeOrderSource.manual);
                 Assert.True(BrokerHost.WaitFor(() => order(7).Status == TradeOrderStatus.Cancelled));
                 Assert.Equal(5m, host.Robot.GetPosition("MSFT", manager, account, "STK").Shares);
-                manager.Disconnect();
             }
         }
     }

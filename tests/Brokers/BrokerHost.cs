@@ -44,10 +44,14 @@ namespace CyleNia.Tests.Brokers
 
         public Robot Robot { get; }
 
+        private Dictionary<string, IBroker> Brokers
+        {
+            get { return (Dictionary<string, IBroker>)typeof(Robot).GetField("_brokerInterfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Robot); }
+        }
+
         public IBroker Broker(string internalCode)
         {
-            var brokers = (Dictionary<string, IBroker>)typeof(Robot).GetField("_brokerInterfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Robot);
-            return brokers[internalCode];
+            return Brokers[internalCode];
         }
 
         /// <summary>
@@ -74,6 +78,11 @@ namespace CyleNia.Tests.Brokers
 
         public void Dispose()
         {
+            foreach (IBroker broker in Brokers.Values)
+            {
+                if (broker.IsConnected())
+                    broker.Disconnect();
+            }
             // Events the plug-ins' workers are handing to the window still get through.
             WaitFor(() => false, 1);
             Robot.Dispose();

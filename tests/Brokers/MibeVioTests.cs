@@ -1,14 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 
 using BrokerInterfaceMibeVio.Api;
 using BrokerInterfaceMibeVio.Api.Models;
 using CyleNia.MiscSupport;
+using CyleNia.TIProGUI;
 using DalneVia.Clients.MarketData;
+using EvvoTia;
 using Xunit;
 
 namespace CyleNia.Tests.Brokers
@@ -62,17 +66,24 @@ namespace CyleNia.Tests.Brokers
         }
 
         /// <summary>
-        /// Signs in as the user would have on an earlier run (a saved access token), then loads
-        /// the portfolio, which starts the api's workers.
+        /// The access token the user got on an earlier run, kept in the plug-in's settings.
         /// </summary>
-        private MibeVioApi ConnectedApi()
+        private void SaveAccessToken()
         {
             var session = NewSession();
             var verifier = ReadVerifier(session.GetRequestToken());
             Assert.True(session.Authorize(verifier));
             BrokerStandIn.SetSetting(typeof(MibeVioApi), "accessToken", session.AccessToken);
             BrokerStandIn.SetSetting(typeof(MibeVioApi), "accessTokenSecret", session.AccessTokenSecret);
+        }
 
+        /// <summary>
+        /// Signs in as the user would have on an earlier run (a saved access token), then loads
+        /// the portfolio, which starts the api's workers.
+        /// </summary>
+        private MibeVioApi ConnectedApi()
+        {
+            SaveAccessToken();
             var api = new MibeVioApi("tester", "1.0");
             api.OnOrderAction((status, order) => { }).OnMessage(m => { }).OnAccountUpdate(a => { }).OnQuote(q => { }).OnTokenExpired(m => { });
             Assert.True(api.Connect(true, _standIn.Server.MibeVio.ConsumerKey, _standIn.Server.MibeVio.ConsumerSecret, false));
@@ -96,22 +107,47 @@ namespace CyleNia.Tests.Brokers
         }
 
         [Fact]
-        public void PlaceOrder_MarketBuyIsPreviewedPlacedAndFilledAtTheBroker()
+        public void LimitOrders_FillWhenThePriceCrossesAndCancelThroughTheManager()
         {
-            var api = ConnectedApi();
-            try
+            SaveAccessToken();
+            using (var host = new BrokerHost(_standIn))
             {
-                var account = api.GetUserPortfolio().First().Id;
-                var response = api.PlaceOrder(Order(account, "BUY", "MARKET"), false);
+                var settings = new XmlDocument();
+                settings.LoadXml("<CONFIG><MIBEVIO_BROKERAGE_PLUS API_KEY=\"" + _standIn.Server.MibeVio.ConsumerKey + "\" API_SECRET=\"" + _standIn.Server.MibeVio.ConsumerSecret + "\" /></CONFIG>");
+                var xmlConfig = GuiEnvironment.XmlConfig;
+                GuiEnvironment.XmlConfig = new List<XmlNode> { settings.DocumentElement };
+                try
+                {
+                    var manager = host.Broker("ETR");
+                    var orders = new List<TradeOrder>();
+                    var fills = new List<TradeExecution>();
+                    var accounts = new List<EvvoTia.Account>();
+                    manager.OrderUpdated += (broker, order) => { lock (orders) orders.Add(order); };
+                    manager.ExecutionReported += (broker, execution, order) => { lock (fills) fills.Add(execution); };
+                    manager.AccountReceived += (broker, a) => accounts.Add(a);
 
-                Assert.True(response.IsSuccess, response.ErrorMessage);
-                var placed = _standIn.Server.MibeVio.Orders.Single(o => o.Id.ToString() == response.Data.OrderId);
-                Assert.Equal("EXECUTED", placed.Status);
-                Assert.Equal("BUY", placed.Action);
-            }
-            finally
-            {
-                api.Disconnect();
+                    Assert.True(manager.Connect());
+                    Assert.True(BrokerHost.WaitFor(() => accounts.Count > 0));
+                    var account = accounts.First();
+                    _standIn.Server.Market.SetPrice("IBM", 160m);
+                    manager.SubmitOrder(account, "IBM", true, TradeType.Limit, 10, 150m, timeInForce: "DAY");
+                    manager.SubmitOrder(account, "IBM", true, TradeType.Limit, 20, 100m, timeInForce: "DAY");
+                    Func<decimal, TradeOrder> order = shares => { lock (orders) return orders.LastOrDefault(o => o.Shares == shares && o.OrderId != null); };
+                    Assert.True(BrokerHost.WaitFor(() => order(10) != null && order(20) != null));
+                    Assert.DoesNotContain(fills, f => f.Symbol == "IBM");
+
+                    _standIn.Server.Market.SetPrice("IBM", 149m);
+                    Func<TradeExecution> fill = () => { lock (fills) return fills.FirstOrDefault(f => f.OrderId == order(10).OrderId); };
+                    Assert.True(BrokerHost.WaitFor(() => fill() != null, 30));
+                    Assert.Equal(150d, fill().Price);
+
+                    manager.CancelOrder(order(20), TradeOrderSource.manual);
+                    Assert.True(BrokerHost.WaitFor(() => order(20).Status == TradeOrderStatus.Cancelled, 30));
+                }
+                finally
+                {
+                    GuiEnvironment.XmlConfig = xmlConfig;
+                }
             }
         }
 
