@@ -42,7 +42,7 @@ namespace CyleNia.Tests.Brokers
                 _standIn.Server.Market.SetPrice("MSFT", 410m);
                 manager.SubmitOrder(account, "MSFT", true, TradeType.Limit, 5, 400m);
                 manager.SubmitOrder(account, "MSFT", true, TradeType.Limit, 7, 300m);
-                Func<decimal, TradeOrder> order = shares => { lock (orders) return orders.LastOrDefault(o => o.Shares == shares && o.OrderId != null); };
+                Func<decimal, TradeOrder> order = shares => { lock (orders) return orders.LastOrDefault(o => o.Symbol == "MSFT" && o.Shares == shares && o.OrderId != null); };
                 Assert.True(BrokerHost.WaitFor(() => order(5) != null && order(7) != null));
                 Assert.Empty(fills);
 

@@ -34,6 +34,12 @@ namespace CyleNia.Tests.Brokers
             settings[name] = value;
         }
 
+        public static object GetSetting(Type typeInPlugin, string name)
+        {
+            var settingsType = typeInPlugin.Assembly.GetType(typeInPlugin.Assembly.GetName().Name + ".Properties.Settings");
+            return ((SettingsBase)settingsType.GetProperty("Default").GetValue(null))[name];
+        }
+
         public void Dispose()
         {
             Server.Dispose();

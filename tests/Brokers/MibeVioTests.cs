@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
@@ -18,22 +20,28 @@ using Xunit;
 namespace CyleNia.Tests.Brokers
 {
     /// <summary>
-    /// The MibeVio plug-in's api against the broker stand-in: OAuth sign-in, an order placed at
-    /// the broker, and a local FLAG stop fired by a market-data quote.
+    /// The MibeVio plug-in against the broker stand-in: a refused verifier code, limit orders
+    /// through the Robot's MibeVio manager, and a local FLAG stop fired by a market-data quote.
     /// </summary>
-    public class MibeVioTests : IClassFixture<BrokerStandIn>
+    public class MibeVioTests : IDisposable
     {
         private readonly BrokerStandIn _standIn;
 
-        public MibeVioTests(BrokerStandIn standIn)
+        public MibeVioTests()
         {
-            _standIn = standIn;
+            // Each test has a broker of its own: no orders or positions left from another.
+            var standIn = _standIn = new BrokerStandIn();
             var t = typeof(MibeVioApi);
             BrokerStandIn.SetSetting(t, "productionApiHost", standIn.Server.BaseAddress);
             BrokerStandIn.SetSetting(t, "accessToken", "");
             BrokerStandIn.SetSetting(t, "accessTokenSecret", "");
             BrokerStandIn.SetSetting(t, "linkedAccounts", "");
             BrokerStandIn.SetSetting(t, "localOrders", "");
+        }
+
+        public void Dispose()
+        {
+            _standIn.Dispose();
         }
 
         private MibeVioOAuthSession NewSession()
@@ -50,19 +58,71 @@ namespace CyleNia.Tests.Brokers
             return Regex.Match(page, "id=\"verifier\">([^<]+)<").Groups[1].Value;
         }
 
-        [Fact]
-        public void OAuth_RefusesAWrongVerifierAndTradesTheRightOneForARenewableToken()
+        /// <summary>
+        /// The plug-in's key and secret (those the stand-in knows) in the program's config while
+        /// the action runs.
+        /// </summary>
+        private void WithApiKey(Action action)
         {
-            var session = NewSession();
-            Assert.False(session.Renew("no-such-token", "secret"));
+            var settings = new XmlDocument();
+            settings.LoadXml("<CONFIG><MIBEVIO_BROKERAGE_PLUS API_KEY=\"" + _standIn.Server.MibeVio.ConsumerKey + "\" API_SECRET=\"" + _standIn.Server.MibeVio.ConsumerSecret + "\" /></CONFIG>");
+            var xmlConfig = GuiEnvironment.XmlConfig;
+            GuiEnvironment.XmlConfig = new List<XmlNode> { settings.DocumentElement };
+            try
+            {
+                action();
+            }
+            finally
+            {
+                GuiEnvironment.XmlConfig = xmlConfig;
+            }
+        }
 
-            var url = session.GetRequestToken();
-            var verifier = ReadVerifier(url);
+        [Fact]
+        public void Connect_WithARefusedVerifierCodeFailsAndKeepsNoToken()
+        {
+            // The user's browser opens the broker's page (a program that only accepts the address).
+            var browserFolder = Path.Combine(Path.GetTempPath(), "mibevio-browser-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(browserFolder);
+            File.WriteAllText(Path.Combine(browserFolder, "xdg-open"), "#!/bin/sh\nexit 0\n");
+            Process.Start("chmod", "+x " + Path.Combine(browserFolder, "xdg-open")).WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", browserFolder + ":" + path);
+            // The user types a wrong code into the plug-in's prompt.
+            var typist = new System.Windows.Forms.Timer { Interval = 200 };
+            typist.Tick += (sender, e) =>
+            {
+                var prompt = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == "Connect to E*TRADE");
+                if (prompt == null)
+                    return;
+                typist.Stop();
+                prompt.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = "WRONG";
+                prompt.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Connect").PerformClick();
+            };
+            try
+            {
+                using (var host = new BrokerHost(_standIn))
+                {
+                    WithApiKey(() =>
+                    {
+                        var manager = host.Broker("ETR");
+                        var messages = new List<string>();
+                        manager.MessageSent += (broker, message, source, alert) => messages.Add(message);
+                        typist.Start();
 
-            Assert.False(session.Authorize("WRONG"));
-            Assert.Null(session.AccessToken);
-            Assert.True(session.Authorize(verifier));
-            Assert.True(NewSession().Renew(session.AccessToken, session.AccessTokenSecret));
+                        Assert.False(manager.Connect());
+                        Assert.False(manager.IsConnected());
+                        Assert.Contains("Could not connect.", messages);
+                        Assert.Equal("", (string)BrokerStandIn.GetSetting(typeof(MibeVioApi), "accessToken"));
+                    });
+                }
+            }
+            finally
+            {
+                typist.Dispose();
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(browserFolder, true);
+            }
         }
 
         /// <summary>
@@ -112,11 +172,7 @@ namespace CyleNia.Tests.Brokers
             SaveAccessToken();
             using (var host = new BrokerHost(_standIn))
             {
-                var settings = new XmlDocument();
-                settings.LoadXml("<CONFIG><MIBEVIO_BROKERAGE_PLUS API_KEY=\"" + _standIn.Server.MibeVio.ConsumerKey + "\" API_SECRET=\"" + _standIn.Server.MibeVio.ConsumerSecret + "\" /></CONFIG>");
-                var xmlConfig = GuiEnvironment.XmlConfig;
-                GuiEnvironment.XmlConfig = new List<XmlNode> { settings.DocumentElement };
-                try
+                WithApiKey(() =>
                 {
                     var manager = host.Broker("ETR");
                     var orders = new List<TradeOrder>();
@@ -127,27 +183,23 @@ namespace CyleNia.Tests.Brokers
                     manager.AccountReceived += (broker, a) => accounts.Add(a);
 
                     Assert.True(manager.Connect());
-                    Assert.True(BrokerHost.WaitFor(() => accounts.Count > 0));
+                    Assert.True(BrokerHost.WaitFor(() => accounts.Count > 0), "accounts");
                     var account = accounts.First();
                     _standIn.Server.Market.SetPrice("IBM", 160m);
                     manager.SubmitOrder(account, "IBM", true, TradeType.Limit, 10, 150m, timeInForce: "DAY");
                     manager.SubmitOrder(account, "IBM", true, TradeType.Limit, 20, 100m, timeInForce: "DAY");
-                    Func<decimal, TradeOrder> order = shares => { lock (orders) return orders.LastOrDefault(o => o.Shares == shares && o.OrderId != null); };
-                    Assert.True(BrokerHost.WaitFor(() => order(10) != null && order(20) != null));
+                    Func<decimal, TradeOrder> order = shares => { lock (orders) return orders.LastOrDefault(o => o.Symbol == "IBM" && o.Shares == shares && o.OrderId != null); };
+                    Assert.True(BrokerHost.WaitFor(() => order(10) != null && order(20) != null), "orders working");
                     Assert.DoesNotContain(fills, f => f.Symbol == "IBM");
 
                     _standIn.Server.Market.SetPrice("IBM", 149m);
                     Func<TradeExecution> fill = () => { lock (fills) return fills.FirstOrDefault(f => f.OrderId == order(10).OrderId); };
-                    Assert.True(BrokerHost.WaitFor(() => fill() != null, 30));
+                    Assert.True(BrokerHost.WaitFor(() => fill() != null, 30), "limit filled");
                     Assert.Equal(150d, fill().Price);
 
                     manager.CancelOrder(order(20), TradeOrderSource.manual);
-                    Assert.True(BrokerHost.WaitFor(() => order(20).Status == TradeOrderStatus.Cancelled, 30));
-                }
-                finally
-                {
-                    GuiEnvironment.XmlConfig = xmlConfig;
-                }
+                    Assert.True(BrokerHost.WaitFor(() => order(20).Status == TradeOrderStatus.Cancelled, 30), "cancelled");
+                });
             }
         }
 
