@@ -58,7 +58,8 @@ namespace CyleNia.TIProGUI
             int at = newToolStripMenuItem.DropDownItems.IndexOf(upgradeNowSeperatorToolStripMenuItem);
             foreach (string formType in LayoutManager.Instance().RestoreRuleTypes.OrderBy(t => t).ToList())
             {
-                if (formType == FORM_TYPE || formType == DOCK_PANEL_FORM)
+                // LIMIT_ALERTS is no window: its rule imports shared price alerts from a layout.
+                if (formType == FORM_TYPE || formType == DOCK_PANEL_FORM || formType == "LIMIT_ALERTS")
                     continue;
                 ToolStripMenuItem item;
                 if (formType == "NEXTGEN_STOCK_RACE_WINDOW")
@@ -77,6 +78,13 @@ namespace CyleNia.TIProGUI
                 string type = formType;
                 item.Click += delegate { OpenNew(type); };
             }
+            // Dock windows have no restore rule of their own: a new one is an empty dock group.
+            ToolStripMenuItem dock = new ToolStripMenuItem("New Docked Window v2") { Name = "newDockedWindowV2ToolStripMenuItem" };
+            dock.Click += delegate { NewDock(DockLook.Modern); };
+            newToolStripMenuItem.DropDownItems.Insert(at++, dock);
+            ToolStripMenuItem classicDock = new ToolStripMenuItem("New Docked Window") { Name = "newDockedWindowToolStripMenuItem" };
+            classicDock.Click += delegate { NewDock(DockLook.Classic); };
+            classic.DropDownItems.Add(classicDock);
             if (classic.DropDownItems.Count > 0)
                 newToolStripMenuItem.DropDownItems.Insert(at, classic);
         }
@@ -109,6 +117,18 @@ namespace CyleNia.TIProGUI
             finally
             {
                 GuiEnvironment.CLICKED_MAIN_FORM_MENU = false;
+            }
+        }
+
+        private void NewDock(DockLook look)
+        {
+            try
+            {
+                LayoutManager.Instance().CreateDockPanelForm(MainDockPanelName, MainDockPanelTitle, look);
+            }
+            catch (Exception e)
+            {
+                GuiEnvironment.LogMessage("MainForm: a new dock window could not be opened: " + e);
             }
         }
 

@@ -22,6 +22,8 @@ namespace CyleNia.TIProGUI
         public const string DEFAULT_DOCK_TITLE = "CyleNia Pro Dock";
 
         private MenuStrip menuStrip1;
+        private ToolStripMenuItem fileToolStripMenuItem;
+        private ToolStripMenuItem loadFromCloudToolStripMenuItem;
         private ToolStripMenuItem newToolStripMenuItem;
         private ToolStripMenuItem newNextGenStockRaceToolStripMenuItem;
         private ToolStripMenuItem welcomeScreenToolStripMenuItem;
@@ -76,7 +78,13 @@ namespace CyleNia.TIProGUI
             exitToolStripMenuItem.Click += delegate { Close(); };
             helpToolStripMenuItem.DropDownItems.Add(exitToolStripMenuItem);
 
-            menuStrip1.Items.AddRange(new ToolStripItem[] { newToolStripMenuItem, toolsToolStripMenuItem, windowsToolStripMenuItem, helpToolStripMenuItem });
+            // File > Load from Cloud, where the collaborate card sends a cloud link.
+            fileToolStripMenuItem = new ToolStripMenuItem("&File") { Name = "fileToolStripMenuItem" };
+            loadFromCloudToolStripMenuItem = new ToolStripMenuItem("Load from Cloud...") { Name = "loadFromCloudToolStripMenuItem" };
+            loadFromCloudToolStripMenuItem.Click += delegate { LoadFromCloud(); };
+            fileToolStripMenuItem.DropDownItems.Add(loadFromCloudToolStripMenuItem);
+
+            menuStrip1.Items.AddRange(new ToolStripItem[] { fileToolStripMenuItem, newToolStripMenuItem, toolsToolStripMenuItem, windowsToolStripMenuItem, helpToolStripMenuItem });
 
             statusStrip1 = new StatusStrip { Name = "statusStrip1", Dock = DockStyle.Bottom, SizingGrip = false };
 
@@ -85,7 +93,7 @@ namespace CyleNia.TIProGUI
             AutoScaleMode = AutoScaleMode.Font;
             StartPosition = FormStartPosition.Manual;
             Rectangle area = Screen.PrimaryScreen.WorkingArea;
-            Bounds = new Rectangle(area.Left, area.Top, Math.Min(area.Width, 900), 90);
+            Bounds = new Rectangle(area.Left, area.Top, Math.Min(area.Width, 1100), 90);
             MainMenuStrip = menuStrip1;
             Controls.Add(statusStrip1);
             Controls.Add(menuStrip1);
@@ -108,6 +116,25 @@ namespace CyleNia.TIProGUI
                 return;
             GuiEnvironment.currentMainWindowLeft = Left;
             GuiEnvironment.currentMainWindowTop = Top;
+        }
+
+        /// <summary>The v2 Load from Cloud window (WPF: where WPF is missing, this is logged).</summary>
+        private void LoadFromCloud()
+        {
+            try
+            {
+                ShowLoadFromCloud();
+            }
+            catch (Exception e)
+            {
+                GuiEnvironment.LogMessage("MainForm: Load from Cloud could not be opened: " + e.Message);
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ShowLoadFromCloud()
+        {
+            LoadFromCloudV2.LoadFromCloudWindowV2.DoIt(ConnectionMaster.SendManager, owner: this);
         }
 
         private static void OpenLink(string link)
@@ -145,25 +172,28 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// The Brokerage Panel on the menu bar: open Brokerage Plus, or connect it to simulated
-        /// trading.
+        /// The Brokerage Plus panel on the menu bar (open Brokerage Plus, or connect it to
+        /// simulated trading); the New menu's Brokerage Panel item shows or hides it.
         /// </summary>
         public void AddPanelToToolBar(Action showBrokerage, Action connectSimulated)
         {
-            ToolStripMenuItem panel = new ToolStripMenuItem("Brokerage Panel") { Name = "brokeragePanelToolStripMenuItem", Alignment = ToolStripItemAlignment.Right };
-            ToolStripMenuItem show = new ToolStripMenuItem("Brokerage Plus");
-            show.Click += delegate { showBrokerage(); };
-            ToolStripMenuItem simulated = new ToolStripMenuItem("Connect to Simulated Trading");
-            simulated.Click += delegate { connectSimulated(); };
-            panel.DropDownItems.AddRange(new ToolStripItem[] { show, simulated });
-            menuStrip1.Items.Add(panel);
+            // In the bar's colour: Mono draws a transparent panel over a copy of the bar's items.
+            BrokeragePlusStartPanel panel = new BrokeragePlusStartPanel(showBrokerage, connectSimulated) { BackColor = menuStrip1.BackColor };
+            ToolStripControlHost host = new ToolStripControlHost(panel) { Name = "brokeragePlusStartPanelHost", Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = panel.PreferredSize };
+            menuStrip1.Items.Add(host);
+            ToolStripMenuItem toggle = new ToolStripMenuItem(ToolbarV2.ToolbarNewMenu.BrokeragePanelText) { Name = "brokeragePanelToolStripMenuItem", Checked = true, CheckOnClick = true };
+            toggle.CheckedChanged += delegate { host.Visible = toggle.Checked; };
+            newToolStripMenuItem.DropDownItems.Insert(newToolStripMenuItem.DropDownItems.IndexOf(upgradeNowSeperatorToolStripMenuItem), toggle);
         }
 
         public void AddMonitorControl(Control control)
         {
             if (null == control)
                 return;
-            statusStrip1.Items.Add(new ToolStripControlHost(control) { Alignment = ToolStripItemAlignment.Right });
+            // Sized by hand as the read-out changes: Mono's strip does not size a hosted control.
+            ToolStripControlHost host = new ToolStripControlHost(control) { Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = control.PreferredSize };
+            control.TextChanged += delegate { host.Size = control.PreferredSize; };
+            statusStrip1.Items.Add(host);
         }
 
         public string AppNameInternal { get { return GuiEnvironment.AppNameInternal; } }

@@ -42,6 +42,8 @@ namespace CyleNia.TIProGUI
             TILogger.DataFolder = dataDirectory;
             TILogger.Information("Starting " + GuiEnvironment.GetProgramVersionId() + ", data folder " + dataDirectory, "Program.Main");
             ReadMarketHours();
+            StartMarketData();
+            ShellStep("The while-away recap", BeginWhileAway);
 
             using (ConnectionMaster connection = Connect())
             {
@@ -57,9 +59,15 @@ namespace CyleNia.TIProGUI
                 _mainForm = new MainForm();
                 RegisterLayouts();
                 ExtensionLoader.Load(Directory.GetFiles(programDirectory, "*.dll"), _mainForm);
+                ShellStep("The v2 toolbar", AttachToolbar);
                 string layoutFile = Path.Combine(dataDirectory, DEFAULT_LAYOUT_FILE);
-                _mainForm.Shown += delegate { RestoreLayout(layoutFile); };
-                _mainForm.FormClosing += delegate { SaveLayout(layoutFile); };
+                bool hasLayout = File.Exists(layoutFile);
+                _mainForm.Shown += delegate
+                {
+                    RestoreLayout(layoutFile);
+                    ShellStep("The first-run welcome", () => OfferFirstRun(hasLayout));
+                };
+                _mainForm.FormClosing += (sender, e) => OnMainFormClosing(e, layoutFile);
                 Application.Run(_mainForm);
             }
             TILogger.Information("Stopped.", "Program.Main");
@@ -91,6 +99,20 @@ namespace CyleNia.TIProGUI
             {
                 TILogger.Warning("The market hours could not be read: " + e.Message, "Program.ReadMarketHours");
             }
+        }
+
+        /// <summary>
+        /// The market-data client (live prices for races, watchlists, charts and the brokers), when
+        /// the app config names its server and key (MARKET_DATA: SERVER, TARGET_GROUP, API_KEY).
+        /// </summary>
+        private static void StartMarketData()
+        {
+            var marketData = XmlHelper.Node(GuiEnvironment.AppConfig, "MARKET_DATA");
+            string server = XmlHelper.Property(marketData, "SERVER", "");
+            string apiKey = XmlHelper.Property(marketData, "API_KEY", "");
+            if (server == "" || apiKey == "")
+                return;
+            DalneVia.Clients.MarketData.MarketDataClient.Create(server, XmlHelper.Property(marketData, "TARGET_GROUP", ""), apiKey, 0, 0, false, false);
         }
 
         /// <summary>

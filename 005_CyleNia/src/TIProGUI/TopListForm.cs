@@ -153,8 +153,8 @@ namespace CyleNia.TIProGUI
         private ToolStripMenuItem sendSymbolToToolStripMenuItem;
         private ToolStripMenuItem dummyToolStripMenuItem;
         private Informacija.FormSnapper formSnapper1;
-        private System.Windows.Forms.Integration.ElementHost elementHost1;
-        private ComboMenu comboMenu;
+        private System.Windows.Forms.Control elementHost1;
+        private IComboMenu comboMenu;
         private Panel pnlHider;
         private PictureBox picBoxHide;
         private TableLayoutPanel tableLayoutPanel1;
@@ -181,8 +181,8 @@ namespace CyleNia.TIProGUI
         private ToolStripMenuItem realTimeStockRaceToolStripMenuItem;
         private ToolStripSeparator toolStripSeparator3;
         private ToolStripMenuItem showTreemapToolStripMenuItem;
-        private System.Windows.Forms.Integration.ElementHost elementHost2;
-        private ComboMenu cbmColumns;
+        private System.Windows.Forms.Control elementHost2;
+        private IComboMenu cbmColumns;
         private ToolStripMenuItem showTreemapSortMenu;
 
         public void GetColors(out GradientInfo main, out Dictionary<String, GradientInfo> columns)
@@ -256,7 +256,8 @@ namespace CyleNia.TIProGUI
             tableLayoutPanel1.Controls.Add(_chromiumTreemapControl, 0, 1);
 
             dataGridView1.DoubleBufferedDatagrid(true);
-            PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Critical;
+            try { PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Critical; }
+            catch (NotImplementedException) { } // Mono's WindowsBase has no trace sources
 
             config = InitializeTimeFrameSettings(config, initialOmh, initialHistoryTime, initialCount);
             saveToCloudToolStripMenuItem.Image = SaveToCloud.WindowIconCache.MenuImage;
