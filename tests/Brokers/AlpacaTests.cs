@@ -25,7 +25,7 @@ namespace CyleNia.Tests.Brokers
         [Fact]
         public void LimitOrders_FillWhenThePriceCrossesAndCancelThroughTheManager()
         {
-            using (var host = new BrokerHost(_standIn))
+            using (var host = new BrokerHost(_standIn, true))
             {
                 var manager = host.Broker("APS");
                 var orders = new List<TradeOrder>();

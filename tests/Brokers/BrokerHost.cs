@@ -20,26 +20,34 @@ namespace CyleNia.Tests.Brokers
     /// </summary>
     public class BrokerHost : IDisposable
     {
-        private readonly MarketDataServer.Server _marketData = new MarketDataServer.Server();
+        private static MarketDataServer.Server _marketDataServer;
         private readonly List<XmlNode> _globalSettings = GuiEnvironment.GlobalSettings;
 
-        public BrokerHost(BrokerStandIn standIn)
+        /// <param name="logOn">Whether the market-data client must have logged on (Alpaca takes
+        /// its access token); MibeVio only listens to its quotes.</param>
+        public BrokerHost(BrokerStandIn standIn, bool logOn = false)
         {
-            var settings = new XmlDocument();
-            settings.LoadXml("<GLOBAL_SETTINGS><BROKER_SERVICES><SERVICE_ENDPOINT>" + standIn.Server.BaseAddress + "</SERVICE_ENDPOINT></BROKER_SERVICES></GLOBAL_SETTINGS>");
-            GuiEnvironment.GlobalSettings = new List<XmlNode> { settings.DocumentElement };
             TIUserSession.UserName = "tester";
 
-            _marketData.Start(0);
-            if (MarketDataClient.Created)
-                MarketDataClient.Instance.Disconnect();
-            typeof(MarketDataClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            TIUserSession.TokenDateTime = null;
-            MarketDataClient.Create("127.0.0.1:" + _marketData.Port, "", "md-demo-key", 0, 0, false, false);
-            Assert(WaitFor(() => MarketDataClient.Instance.AccessToken != null), "market-data logon");
+            // The market-data client is one for the program's life, made once; it logs on by itself.
+            if (!MarketDataClient.Created)
+            {
+                _marketDataServer = new MarketDataServer.Server();
+                _marketDataServer.Start(0);
+                TIUserSession.TokenDateTime = null;
+                MarketDataClient.Create("127.0.0.1:" + _marketDataServer.Port, "", "md-demo-key", 0, 0, false, false);
+            }
+            // The data server's login (another test) sets the shared token time the client takes as
+            // its own logon's; cleared, the client logs on.
+            if (logOn && string.IsNullOrEmpty(MarketDataClient.Instance.AccessToken))
+                TIUserSession.TokenDateTime = null;
+            Assert(!logOn || WaitFor(() => !string.IsNullOrEmpty(MarketDataClient.Instance.AccessToken)), "market-data logon");
 
             Robot = new Robot(new DataModel.FakeServer(m => null));
             IntPtr handle = Robot.Handle;
+            var settings = new XmlDocument();
+            settings.LoadXml("<GLOBAL_SETTINGS><BROKER_SERVICES><SERVICE_ENDPOINT>" + standIn.Server.BaseAddress + "</SERVICE_ENDPOINT></BROKER_SERVICES></GLOBAL_SETTINGS>");
+            GuiEnvironment.GlobalSettings = new List<XmlNode> { settings.DocumentElement };
         }
 
         public Robot Robot { get; }
@@ -86,8 +94,6 @@ namespace CyleNia.Tests.Brokers
             // Events the plug-ins' workers are handing to the window still get through.
             WaitFor(() => false, 1);
             Robot.Dispose();
-            MarketDataClient.Instance.Disconnect();
-            _marketData.Stop();
             GuiEnvironment.GlobalSettings = _globalSettings;
         }
     }
