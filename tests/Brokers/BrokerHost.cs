@@ -20,7 +20,7 @@ namespace CyleNia.Tests.Brokers
     /// </summary>
     public class BrokerHost : IDisposable
     {
-        private static MarketDataServer.Server _marketDataServer;
+        private MarketDataServer.Server _marketDataServer;
         private readonly List<XmlNode> _globalSettings = GuiEnvironment.GlobalSettings;
 
         /// <param name="logOn">Whether the market-data client must have logged on (Alpaca takes
@@ -95,6 +95,14 @@ namespace CyleNia.Tests.Brokers
             WaitFor(() => false, 1);
             Robot.Dispose();
             GuiEnvironment.GlobalSettings = _globalSettings;
+            if (_marketDataServer != null)
+            {
+                // The client made here goes, so other tests make their own.
+                MarketDataClient.Instance.Disconnect();
+                Thread.Sleep(500);
+                typeof(MarketDataClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                _marketDataServer.Stop();
+            }
         }
     }
 }
