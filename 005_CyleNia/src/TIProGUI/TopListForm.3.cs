@@ -343,7 +343,8 @@ namespace CyleNia.TIProGUI
         private void OnRowData(List<RowData> rows, DateTime? start, DateTime? end)
         {
             // With no visible columns there is nothing to bind, so the update is dropped.
-            if (dataGridView1.Columns.GetFirstColumn(DataGridViewElementStates.Visible) == null)
+            // Mono's GetFirstColumn does not see the Visible state, so the columns are asked.
+            if (!dataGridView1.Columns.Cast<DataGridViewColumn>().Any(column => column.Visible))
             {
                 return;
             }
