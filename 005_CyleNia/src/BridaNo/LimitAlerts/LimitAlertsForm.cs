@@ -69,6 +69,7 @@ namespace CyleNia.TIProGUI.LimitAlerts
             Text = "Price Alerts";
             _limitAlertsGrid = new LimitAlertsGrid(_connectionMaster);
             AttachLimitAlertsManagerListening();
+            GuiEnvironment.LimitAlertsMessageManager?.StartListening();
             _limitAlertsGrid.Dock = DockStyle.Fill;
             _limitAlertsGrid.Margin = new Padding(0);
             _statusFilterCheckedListBox.Font = this.Font;
@@ -118,6 +119,8 @@ namespace CyleNia.TIProGUI.LimitAlerts
                 // StatusProcessed callbacks.
                 GuiEnvironment.LimitAlertsMessageManager.StatusProcessed -= LimitAlertsMessageManager_StatusProcessed;
                 GuiEnvironment.LimitAlertsMessageManager.StatusProcessed += LimitAlertsMessageManager_StatusProcessed;
+                GuiEnvironment.LimitAlertsMessageManager.MessageReceived -= GuiEnvironment.LimitAlertsMessageManager.HandleMessage;
+                GuiEnvironment.LimitAlertsMessageManager.MessageReceived += GuiEnvironment.LimitAlertsMessageManager.HandleMessage;
             }
         }
 
