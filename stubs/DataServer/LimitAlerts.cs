@@ -14,8 +14,8 @@ namespace DataServerStandIn
     /// <summary>
     /// Fields of one alert by their reply names: SYMBOL, ID, CLIENT_ID, PRICE, IS_LONG, LONG_AFTER,
     /// AFTER_HOURS, EXPIRES, INVALID_PRICE, NOTES, MONEY_MACHINE_STRATEGY, TRIGGERED, STATUS,
-    /// CREATED, UPDATED. A long alert triggers when the price falls to its price, a short one when
-    /// it rises to it; one past EXPIRES becomes EXPIRED, one whose price passes INVALID_PRICE
+    /// CREATED, UPDATED. A long alert triggers when the price rises to its price, a short one when
+    /// it falls to it (as the create form says); one past EXPIRES becomes EXPIRED, one whose price passes INVALID_PRICE
     /// (below it for a long, above for a short) becomes INVALID.
     /// </summary>
     public class LimitAlerts
@@ -203,7 +203,7 @@ namespace DataServerStandIn
                             alert["STATUS"] = "INVALID";
                             type = "update";
                         }
-                        else if (!double.IsNaN(price) && (isLong ? stock.Price <= price : stock.Price >= price))
+                        else if (!double.IsNaN(price) && (isLong ? stock.Price >= price : stock.Price <= price))
                         {
                             alert["STATUS"] = "TRIGGERED";
                             alert["TRIGGERED"] = now.ToString(CultureInfo.InvariantCulture);

@@ -31,8 +31,8 @@ namespace CyleNia.Tests.Alerts
                 manager.StartListening();
                 Assert.NotNull(RunningStandIn.Wait(() => first("status")));
 
-                // Short (from below): it fires when the price rises to it, as ACME already has.
-                manager.CreateNewLimitAlert(new LimitAlert { Symbol = "acme", Price = 1.5, IsLong = false });
+                // Short: it fires when the price falls to it, as ACME already has.
+                manager.CreateNewLimitAlert(new LimitAlert { Symbol = "acme", Price = 1000, IsLong = false });
                 XmlNode working = RunningStandIn.Wait(() => first("update"));
                 Assert.NotNull(working);
                 Assert.Equal("ACME", working.Attributes["SYMBOL"].Value);
@@ -46,7 +46,7 @@ namespace CyleNia.Tests.Alerts
                     manager.HandleMessage("alert", fired);
                     LimitAlert alert = GuiEnvironment.LimitAlerts.Single();
                     Assert.Equal("ACME", alert.Symbol);
-                    Assert.Equal(1.5, alert.Price);
+                    Assert.Equal(1000, alert.Price);
                     Assert.False(alert.IsLong);
                     Assert.Equal("TRIGGERED", alert.Status);
                     Assert.NotNull(alert.Triggered);
