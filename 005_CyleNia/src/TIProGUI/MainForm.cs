@@ -30,6 +30,7 @@ namespace CyleNia.TIProGUI
         private ToolStripSeparator upgradeNowSeperatorToolStripMenuItem;
         private ToolStripMenuItem upgradeNowToolStripMenuItem;
         private ToolStripMenuItem toolsToolStripMenuItem;
+        private ToolStripMenuItem optionsToolStripMenuItem;
         private ToolStripMenuItem windowsToolStripMenuItem;
         private ToolStripMenuItem closeAllUnpinnedToolStripMenuItem;
         private ToolStripMenuItem closeAllPinnedToolStripMenuItem;
@@ -67,6 +68,9 @@ namespace CyleNia.TIProGUI
                 upgradeNowSeperatorToolStripMenuItem, upgradeNowToolStripMenuItem });
 
             toolsToolStripMenuItem = new ToolStripMenuItem("&Tools") { Name = "toolsToolStripMenuItem" };
+            optionsToolStripMenuItem = new ToolStripMenuItem("Options...") { Name = "optionsToolStripMenuItem" };
+            optionsToolStripMenuItem.Click += delegate { OpenOptions(); };
+            toolsToolStripMenuItem.DropDownItems.Add(optionsToolStripMenuItem);
 
             windowsToolStripMenuItem = new ToolStripMenuItem("&Windows") { Name = "windowsToolStripMenuItem" };
             closeAllUnpinnedToolStripMenuItem = new ToolStripMenuItem("Close All Unpinned Windows") { Name = "closeAllUnpinnedToolStripMenuItem" };
@@ -135,6 +139,25 @@ namespace CyleNia.TIProGUI
         private void ShowLoadFromCloud()
         {
             LoadFromCloudV2.LoadFromCloudWindowV2.DoIt(ConnectionMaster.SendManager, owner: this);
+        }
+
+        /// <summary>The v2 Options dialog over the program's settings (WPF: where WPF is missing, this is logged).</summary>
+        private void OpenOptions()
+        {
+            try
+            {
+                ShowOptions();
+            }
+            catch (Exception e)
+            {
+                GuiEnvironment.LogMessage("MainForm: Options could not be opened: " + e.Message);
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ShowOptions()
+        {
+            OptionsV2.OptionsWindowV2.DoIt(new OptionsV2.OptionsWorld(), this);
         }
 
         private static void OpenLink(string link)

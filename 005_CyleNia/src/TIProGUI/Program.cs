@@ -39,6 +39,7 @@ namespace CyleNia.TIProGUI
             string programDirectory = AppDomain.CurrentDomain.BaseDirectory;
             string dataDirectory = DataDirectoryFrom(args) ?? GuiEnvironment.DefaultDataDirectory();
             GuiEnvironment.LoadSettings(programDirectory, dataDirectory);
+            OptionsV2.OptionsWorld.Apply();
             TILogger.DataFolder = dataDirectory;
             TILogger.Information("Starting " + GuiEnvironment.GetProgramVersionId() + ", data folder " + dataDirectory, "Program.Main");
             ReadMarketHours();
