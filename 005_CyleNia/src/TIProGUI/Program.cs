@@ -39,9 +39,9 @@ namespace CyleNia.TIProGUI
             string programDirectory = AppDomain.CurrentDomain.BaseDirectory;
             string dataDirectory = DataDirectoryFrom(args) ?? GuiEnvironment.DefaultDataDirectory();
             GuiEnvironment.LoadSettings(programDirectory, dataDirectory);
-            OptionsV2.OptionsWorld.Apply();
             TILogger.DataFolder = dataDirectory;
             TILogger.Information("Starting " + GuiEnvironment.GetProgramVersionId() + ", data folder " + dataDirectory, "Program.Main");
+            OptionsV2.OptionsWorld.Apply();
             ReadMarketHours();
             StartMarketData();
             ShellStep("The while-away recap", BeginWhileAway);
@@ -59,6 +59,7 @@ namespace CyleNia.TIProGUI
 
                 _mainForm = new MainForm();
                 RegisterLayouts();
+                RegisterWelcomeWindows();
                 ExtensionLoader.Load(Directory.GetFiles(programDirectory, "*.dll"), _mainForm);
                 ShellStep("The v2 toolbar", AttachToolbar);
                 string layoutFile = Path.Combine(dataDirectory, DEFAULT_LAYOUT_FILE);
@@ -173,6 +174,27 @@ namespace CyleNia.TIProGUI
                     _askingForLogin = false;
                 }
             });
+        }
+
+        /// <summary>The Welcome screen's window types, by layout type; it opens them as the New menu does.</summary>
+        private static readonly string[,] WelcomeWindowTypes =
+        {
+            { "alert", "ALERT_WINDOW_V2" }, { "toplist", "TOP_LIST_WINDOW_V2" }, { "multistrategy", "MULTI_STRATEGY_WINDOW_V2" },
+            { "comparecount", "COMPARE_COUNT_WINDOW_V2" }, { "marketexplorer", "MARKET_EXPLORER_WINDOW_V2" }, { "singlestock", "SINGLE_STOCK_WINDOW_V2" },
+            { "chart", "CHART_WINDOW_V2" }, { "watchlist", "WATCHLIST_WINDOW_V2" }, { "pricealerts", "PRICE_ALERTS_WINDOW_V2" },
+            { "symbollists", "SYMBOL_LIST_EDITOR_WINDOW_V2" }, { "oddsmaker", "ODDSMAKER_WINDOW_V2" }, { "formula", "FORMULA_EDITOR_V2" },
+            { "assistant", "AI_ASSISTANT_WINDOW_V2" }
+        };
+
+        /// <summary>A window type whose layout rule could not be registered stays off the Welcome screen.</summary>
+        private static void RegisterWelcomeWindows()
+        {
+            for (int i = 0; i < WelcomeWindowTypes.GetLength(0); i++)
+            {
+                string formType = WelcomeWindowTypes[i, 1];
+                if (LayoutManager.Instance().RestoreRuleTypes.Contains(formType))
+                    WelcomeV2.WelcomeWindows.Register(WelcomeWindowTypes[i, 0], () => _mainForm.OpenNew(formType));
+            }
         }
 
         /// <summary>

@@ -98,6 +98,28 @@ namespace CyleNia.TIProGUI.OptionsV2
             GuiEnvironment.LogMessage(message);
         }
 
+        /// <summary>
+        /// The settings the windows read from a GuiEnvironment field (or property) of their own:
+        /// the setting's name, then the field's. Numbers are converted between the two types.
+        /// </summary>
+        private static readonly string[,] ProgramFields =
+        {
+            { "ShowGridLines", "ShowGridLines" }, { "HighlightRows", "HighlightGridRow" }, { "SnapWindows", "SnapToGrid" },
+            { "SendSymbolOnSingleClick", "IntegrationSupportSingleClick" }, { "UseUpDownKeys", "IntegrationSupportUpDownKeys" },
+            { "LiveQuotesInLists", "LiveQuotesInLists" }, { "OpenRelativeToMainWindow", "openRelativeToMainWindow" },
+            { "OpenInDockWindow", "openInDockWindow" }, { "AutosizeColumns", "autosizeColumns" }, { "IgnoreMinColumnSizes", "ignoreMinColumnSizes" },
+            { "WarnOnPrivateList", "WarnOnPrivateList" }, { "OpenClassicWindowsAsV2", "OpenClassicWindowsAsV2" },
+            { "ShowLayoutConversionSummary", "ShowLayoutConversionSummary" }, { "BeakerOpensOddsMakerClassic", "BeakerOpensOddsMakerClassic" },
+            { "MilitaryTime", "ShowMilitaryTime" },
+            { "AiSizing", "AiPositionSizingType" }, { "AiDollars", "AiDollarsPerTrade" }, { "AiShares", "AiSharesPerTrade" },
+            { "AiRisk", "AiRiskDollars" }, { "HollyDollars", "HollyDefaultDollars" }, { "ChartFollowsAiSignal", "ChartFollowsAiSignalTimeframe" },
+            { "MmSize", "MMPositionSize" }, { "MmMode", "MMPositionSizingMode" },
+            { "DefaultQuantity", "OEPDefaultOrderQuantity" }, { "QuantityUnits", "OEPDefaultOrderQuantityUnits" },
+            { "StopLoss", "OEPStopLoss" }, { "StopLossValue", "OEPDefaultStopLossValue" }, { "StopLossType", "OEPDefaultStopLossType" },
+            { "ProfitTarget", "OEPProfitTarget" }, { "ProfitTargetValue", "OEPDefaultProfitTargetValue" }, { "ProfitTargetType", "OEPDefaultProfitTargetType" },
+            { "MaxDollars", "OEPOrderMaximumDollars" }, { "MaxShares", "OEPOrderMaximumShares" }
+        };
+
         /// <summary>The settings as the windows read them.</summary>
         private static void FromProgram(OptionsValues values)
         {
@@ -105,41 +127,15 @@ namespace CyleNia.TIProGUI.OptionsV2
             values.FontName = font.Name;
             values.FontSize = (int)Math.Round(font.SizeInPoints);
             values.FontBold = font.Bold;
-            values.ShowGridLines = GuiEnvironment.ShowGridLines;
-            values.HighlightRows = GuiEnvironment.HighlightGridRow;
-            values.SnapWindows = GuiEnvironment.SnapToGrid;
-            values.SendSymbolOnSingleClick = GuiEnvironment.IntegrationSupportSingleClick;
-            values.UseUpDownKeys = GuiEnvironment.IntegrationSupportUpDownKeys;
-            values.LiveQuotesInLists = GuiEnvironment.LiveQuotesInLists;
-            values.OpenRelativeToMainWindow = GuiEnvironment.openRelativeToMainWindow;
-            values.OpenInDockWindow = GuiEnvironment.openInDockWindow;
-            values.AutosizeColumns = GuiEnvironment.autosizeColumns;
-            values.IgnoreMinColumnSizes = GuiEnvironment.ignoreMinColumnSizes;
-            values.WarnOnPrivateList = GuiEnvironment.WarnOnPrivateList;
-            values.OpenClassicWindowsAsV2 = GuiEnvironment.OpenClassicWindowsAsV2;
-            values.ShowLayoutConversionSummary = GuiEnvironment.ShowLayoutConversionSummary;
-            values.BeakerOpensOddsMakerClassic = GuiEnvironment.BeakerOpensOddsMakerClassic;
             values.TimeZoneId = ServerFormats.CurrentTimeZone.Equals(TimeZoneInfo.Local) ? "" : ServerFormats.CurrentTimeZone.Id;
-            values.MilitaryTime = GuiEnvironment.ShowMilitaryTime;
             values.HashtagsText = string.Join(Environment.NewLine, GuiEnvironment.TwitterHashtags);
-            values.AiSizing = GuiEnvironment.AiPositionSizingType;
-            values.AiDollars = GuiEnvironment.AiDollarsPerTrade;
-            values.AiShares = GuiEnvironment.AiSharesPerTrade;
-            values.AiRisk = GuiEnvironment.AiRiskDollars;
-            values.HollyDollars = GuiEnvironment.HollyDefaultDollars;
-            values.ChartFollowsAiSignal = GuiEnvironment.ChartFollowsAiSignalTimeframe;
-            values.MmSize = GuiEnvironment.MMPositionSize;
-            values.MmMode = GuiEnvironment.MMPositionSizingMode;
-            values.DefaultQuantity = (double)GuiEnvironment.OEPDefaultOrderQuantity;
-            values.QuantityUnits = GuiEnvironment.OEPDefaultOrderQuantityUnits;
-            values.StopLoss = GuiEnvironment.OEPStopLoss;
-            values.StopLossValue = (double)GuiEnvironment.OEPDefaultStopLossValue;
-            values.StopLossType = GuiEnvironment.OEPDefaultStopLossType;
-            values.ProfitTarget = GuiEnvironment.OEPProfitTarget;
-            values.ProfitTargetValue = (double)GuiEnvironment.OEPDefaultProfitTargetValue;
-            values.ProfitTargetType = GuiEnvironment.OEPDefaultProfitTargetType;
-            values.MaxDollars = (double)GuiEnvironment.OEPOrderMaximumDollars;
-            values.MaxShares = (int)GuiEnvironment.OEPOrderMaximumShares;
+            for (int i = 0; i < ProgramFields.GetLength(0); i++)
+            {
+                PropertyInfo setting = typeof(OptionsValues).GetProperty(ProgramFields[i, 0]);
+                FieldInfo field = typeof(GuiEnvironment).GetField(ProgramFields[i, 1]);
+                object value = null != field ? field.GetValue(null) : typeof(GuiEnvironment).GetProperty(ProgramFields[i, 1]).GetValue(null, null);
+                setting.SetValue(values, As(value, setting.PropertyType), null);
+            }
         }
 
         private static void ToProgram(OptionsValues values)
@@ -149,41 +145,25 @@ namespace CyleNia.TIProGUI.OptionsV2
             float size = values.FontSize == (int)Math.Round(font.SizeInPoints) ? font.SizeInPoints : values.FontSize;
             if (values.FontName != font.Name || size != font.SizeInPoints || values.FontBold != font.Bold)
                 GuiEnvironment.FontSettings = new Font(values.FontName, size, values.FontBold ? FontStyle.Bold : FontStyle.Regular);
-            GuiEnvironment.ShowGridLines = values.ShowGridLines;
-            GuiEnvironment.HighlightGridRow = values.HighlightRows;
-            GuiEnvironment.SnapToGrid = values.SnapWindows;
-            GuiEnvironment.IntegrationSupportSingleClick = values.SendSymbolOnSingleClick;
-            GuiEnvironment.IntegrationSupportUpDownKeys = values.UseUpDownKeys;
-            GuiEnvironment.LiveQuotesInLists = values.LiveQuotesInLists;
-            GuiEnvironment.openRelativeToMainWindow = values.OpenRelativeToMainWindow;
-            GuiEnvironment.openInDockWindow = values.OpenInDockWindow;
-            GuiEnvironment.autosizeColumns = values.AutosizeColumns;
-            GuiEnvironment.ignoreMinColumnSizes = values.IgnoreMinColumnSizes;
-            GuiEnvironment.WarnOnPrivateList = values.WarnOnPrivateList;
-            GuiEnvironment.OpenClassicWindowsAsV2 = values.OpenClassicWindowsAsV2;
-            GuiEnvironment.ShowLayoutConversionSummary = values.ShowLayoutConversionSummary;
-            GuiEnvironment.BeakerOpensOddsMakerClassic = values.BeakerOpensOddsMakerClassic;
             ServerFormats.CurrentTimeZone = values.TimeZoneId == "" ? TimeZoneInfo.Local : TZConvert.GetTimeZoneInfo(values.TimeZoneId);
-            GuiEnvironment.ShowMilitaryTime = values.MilitaryTime;
             GuiEnvironment.TwitterHashtags = values.Hashtags();
-            GuiEnvironment.AiPositionSizingType = values.AiSizing;
-            GuiEnvironment.AiDollarsPerTrade = values.AiDollars;
-            GuiEnvironment.AiSharesPerTrade = values.AiShares;
-            GuiEnvironment.AiRiskDollars = values.AiRisk;
-            GuiEnvironment.HollyDefaultDollars = values.HollyDollars;
-            GuiEnvironment.ChartFollowsAiSignalTimeframe = values.ChartFollowsAiSignal;
-            GuiEnvironment.MMPositionSize = values.MmSize;
-            GuiEnvironment.MMPositionSizingMode = values.MmMode;
-            GuiEnvironment.OEPDefaultOrderQuantity = (decimal)values.DefaultQuantity;
-            GuiEnvironment.OEPDefaultOrderQuantityUnits = values.QuantityUnits;
-            GuiEnvironment.OEPStopLoss = values.StopLoss;
-            GuiEnvironment.OEPDefaultStopLossValue = (decimal)values.StopLossValue;
-            GuiEnvironment.OEPDefaultStopLossType = values.StopLossType;
-            GuiEnvironment.OEPProfitTarget = values.ProfitTarget;
-            GuiEnvironment.OEPDefaultProfitTargetValue = (decimal)values.ProfitTargetValue;
-            GuiEnvironment.OEPDefaultProfitTargetType = values.ProfitTargetType;
-            GuiEnvironment.OEPOrderMaximumDollars = (decimal)values.MaxDollars;
-            GuiEnvironment.OEPOrderMaximumShares = values.MaxShares;
+            for (int i = 0; i < ProgramFields.GetLength(0); i++)
+            {
+                object value = typeof(OptionsValues).GetProperty(ProgramFields[i, 0]).GetValue(values, null);
+                FieldInfo field = typeof(GuiEnvironment).GetField(ProgramFields[i, 1]);
+                if (null != field)
+                    field.SetValue(null, As(value, field.FieldType));
+                else
+                {
+                    PropertyInfo property = typeof(GuiEnvironment).GetProperty(ProgramFields[i, 1]);
+                    property.SetValue(null, As(value, property.PropertyType), null);
+                }
+            }
+        }
+
+        private static object As(object value, Type type)
+        {
+            return value.GetType() == type ? value : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
 
         #region The OPTIONS node of Custom4.xml
