@@ -4,15 +4,55 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Automation;
+using System.Collections.Generic;
 using System.Windows.Controls;
 
 namespace CyleNia.TIProGUI.OddsMakerClassic
 {
-	public partial class OddsMakerClassicView : UserControl, IDisposable
+	/// <summary>
+	/// The Quant lens's verdict and look-back windows tabs, drawn for the classic view and for
+	/// OddsMakerV2View alike: the run, its figures and the acknowledgment tick are the view's, and
+	/// so are the card helpers, the day pick and the slice checks the tabs use.
+	/// </summary>
+	internal sealed class OmVerdictTabs
 	{
+		private readonly OmQuantResult _quant;
+		private readonly OmRunResult _run;
+		private readonly OddsMakerV2Settings _s;
+		private readonly Func<bool> _getAcknowledged;
+		private readonly Action<bool> _setAcknowledged;
+		private readonly Action<string> ActionRequested;
+		private readonly Func<string, Style> S;
+		private readonly Func<string, double, TextBlock> Muted;
+		private readonly Func<string, TextBlock> Label;
+		private readonly Func<UIElement, Border> Card;
+		private readonly Action<DateTime> SelectDay;
+		private readonly Func<List<OmWindow>, OmWindow, UIElement> BuildSliceChecks;
+
+		internal OmVerdictTabs(OmQuantResult quant, OmRunResult run, OddsMakerV2Settings s, Func<bool> getAcknowledged,
+			Action<bool> setAcknowledged, Action<string> actionRequested, Func<string, Style> style, Func<string, double, TextBlock> muted,
+			Func<string, TextBlock> label, Func<UIElement, Border> card, Action<DateTime> selectDay,
+			Func<List<OmWindow>, OmWindow, UIElement> buildSliceChecks)
+		{
+			_quant = quant; _run = run; _s = s;
+			_getAcknowledged = getAcknowledged; _setAcknowledged = setAcknowledged; ActionRequested = actionRequested;
+			S = style; Muted = muted; Label = label; Card = card; SelectDay = selectDay; BuildSliceChecks = buildSliceChecks;
+		}
+
+		private bool _acknowledged
+		{
+			get { return _getAcknowledged(); }
+			set { _setAcknowledged(value); }
+		}
+
+		/// <summary>Whole dollars with a sign, as the verdict's cards show a result.</summary>
+		private static string Money(double v) => OddsMakerV2View.Money(v, 0, true);
+
+		private static string Signed(double v, string format) => OddsMakerV2View.Signed(v, format);
+
 		// ---------- The verdict ------------------------------------------------
 
-		private UIElement BuildVerdictTab()
+		internal UIElement BuildVerdictTab()
 		{
 			var root = new StackPanel();
 			// Longest is null when the run has no trades; every later step reads it, so return
@@ -209,7 +249,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
 
 		// ---------- The windows compared --------------------------------------
 
-		private UIElement BuildWindowsTab()
+		internal UIElement BuildWindowsTab()
 		{
 			var root = new StackPanel();
 			// Same guard as the verdict tab: with no longest window there is no column to bold and

@@ -141,7 +141,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 			return new Border { Style = S("Om.Card"), Child = panel, Padding = new Thickness(16, 12, 16, 12) };
 		}
 
-		private static string Money(double v, int decimals, bool sign = false)
+		internal static string Money(double v, int decimals, bool sign = false)
 		{
 			// The sign is placed before the dollar sign, so -1234.5 with 0 decimals gives
 			// "-$1,235". The + appears only when asked for, and zero never gets a sign.
@@ -150,7 +150,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 		}
 
 		/// <summary>A number with a sign in front, as Profit and Max drawdown are prefixed in the classic page.</summary>
-		private static string Signed(double v, string format) =>
+		internal static string Signed(double v, string format) =>
 			(v > 0 ? "+" : "") + v.ToString(format, CultureInfo.CurrentCulture);
 
 		/// <summary>A percentage on a curve that grows past anything an account will meet, so it is worded rather than printed as one.</summary>
