@@ -33,7 +33,7 @@ Jul 6, 2012	12.58	12.63	12.35	12.56	15,414,700	12.56
 Jul 5, 2012	12.67	12.73	12.55	12.63	11,150,400	12.63
 Jul 3, 2012	12.42	12.69	12.35	12.68	10,696,800	12.68");
 
-        private static readonly Instrument MSFT =
+        internal static readonly Instrument MSFT =
 new Instrument("MSFT", "Microsoft Corporation", @"Aug 1, 2012	29.58	29.64	29.21	29.41	31,254,700	29.41
 Jul 31, 2012	29.48	29.71	29.33	29.47	37,620,900	29.47
 Jul 30, 2012	29.75	29.82	29.46	29.64	28,905,000	29.64

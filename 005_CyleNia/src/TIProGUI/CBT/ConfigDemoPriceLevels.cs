@@ -18,34 +18,6 @@ namespace CyleNia.TIProGUI.CBT
     [ToolboxItem(false)]
     public abstract class ConfigDemoPriceLevels : UserControl, IChild
     {
-        #region The sample stock
-
-        internal static readonly Instrument Sample =
-new Instrument("MSFT", "Microsoft Corporation", @"Aug 1, 2012	29.58	29.64	29.21	29.41	31,254,700	29.41
-Jul 31, 2012	29.48	29.71	29.33	29.47	37,620,900	29.47
-Jul 30, 2012	29.75	29.82	29.46	29.64	28,905,000	29.64
-Jul 27, 2012	29.48	29.85	29.18	29.76	44,242,600	29.76
-Jul 26, 2012	29.23	29.50	29.09	29.16	45,301,400	29.16
-Jul 25, 2012	29.24	29.33	28.78	28.83	45,579,500	28.83
-Jul 24, 2012	29.24	29.36	28.90	29.15	47,723,300	29.15
-Jul 23, 2012	29.57	29.58	29.01	29.28	55,151,900	29.28
-Jul 20, 2012	31.00	31.05	30.05	30.12	64,021,700	30.12
-Jul 19, 2012	30.51	30.80	30.38	30.67	46,663,200	30.67
-Jul 18, 2012	29.60	30.45	29.46	30.45	41,090,400	30.45
-Jul 17, 2012	29.64	29.86	29.20	29.66	33,771,300	29.66
-Jul 16, 2012	29.48	29.53	29.04	29.44	27,900,600	29.44
-Jul 13, 2012	28.76	29.48	28.72	29.39	39,085,000	29.39
-Jul 12, 2012	29.15	29.18	28.54	28.63	63,523,600	28.63
-Jul 11, 2012	29.71	29.74	29.11	29.30	39,184,900	29.30
-Jul 10, 2012	30.08	30.22	29.51	29.74	37,534,100	29.74
-Jul 9, 2012	30.12	30.23	29.78	30.00	30,680,800	30.00
-Jul 6, 2012	30.61	30.70	29.95	30.19	38,294,800	30.19
-Jul 5, 2012	30.59	30.78	30.38	30.70	28,801,900	30.70");
-
-
-
-        #endregion
-
         private readonly IContainer _container;
         private readonly Chart _chart;
         private readonly Series _bars;
@@ -56,7 +28,8 @@ Jul 5, 2012	30.59	30.78	30.38	30.70	28,801,900	30.70");
         protected ConfigDemoPriceLevels(IContainer container)
         {
             _container = container;
-            Stock = Sample;
+            // The sample stock is the Microsoft one the dollar up-from-the-open chart also draws.
+            Stock = ConfigDemoUpFromTheOpenDollar.MSFT;
 
             _chart = new Chart { Dock = DockStyle.Fill, BackColor = Color.White };
             ChartArea area = new ChartArea("Bars");
