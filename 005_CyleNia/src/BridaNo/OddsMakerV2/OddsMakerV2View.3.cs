@@ -389,7 +389,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         }
 
         // caption above and value to its right, the slider beneath
-        private Grid SliderRow(string caption, Slider slider, out TextBlock value)
+        internal static Grid SliderRow(string caption, Slider slider, out TextBlock value)
         {
             Grid row = new Grid { Margin = new Thickness(0, 0, 0, 6) };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -409,7 +409,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 
         // a number a person would type: any "$" is dropped and the user's culture is
         // tried first, then the invariant one
-        private static bool TryNumber(string text, out double value)
+        internal static bool TryNumber(string text, out double value)
         {
             // First pass uses the user's culture, with "$" removed and thousands separators
             // allowed.

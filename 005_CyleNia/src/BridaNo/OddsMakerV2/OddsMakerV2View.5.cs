@@ -272,7 +272,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 			}
 		}
 
-		private TextBlock SizingLabel(string text)
+		internal static TextBlock SizingLabel(string text)
 		{
 			var label = new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0), FontSize = 11 };
 			label.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");

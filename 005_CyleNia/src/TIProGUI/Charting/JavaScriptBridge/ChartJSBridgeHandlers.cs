@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Windows.Forms;
 using CefSharp;
 
@@ -37,63 +36,11 @@ namespace CyleNia.TIProGUI.Charting.JavaScriptBridge
 
     /// <summary>
     /// Hands the page's key presses to WinForms first, so the chart window's shortcuts work while
-    /// the browser has the focus. Tab and the arrow keys go straight to the page.
+    /// the browser has the focus. Tab and the arrow keys go straight to the page. The embedded
+    /// pages' handler does this.
     /// </summary>
-    public class ChartJSBridgeKeyboardHandler : IKeyboardHandler
+    public class ChartJSBridgeKeyboardHandler : WelcomeScreen.MyKeyboardHandler
     {
-        private const int WM_KEYDOWN = 0x0100;
-        private const int WM_KEYUP = 0x0101;
-        private const int WM_CHAR = 0x0102;
-        private const int WM_SYSKEYDOWN = 0x0104;
-        private const int WM_SYSKEYUP = 0x0105;
-        private const int WM_SYSCHAR = 0x0106;
-
-        public bool OnPreKeyEvent(IWebBrowser browserControl, IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey, ref bool isKeyboardShortcut)
-        {
-            if (windowsKeyCode == 0x9 || (windowsKeyCode >= 0x25 && windowsKeyCode <= 0x28))
-                return false;
-            Control control = browserControl as Control;
-            if (control == null || control.IsDisposed)
-                return false;
-            int msgType;
-            switch (type)
-            {
-                case KeyType.KeyUp:
-                    msgType = isSystemKey ? WM_SYSKEYUP : WM_KEYUP;
-                    break;
-                case KeyType.RawKeyDown:
-                    msgType = isSystemKey ? WM_SYSKEYDOWN : WM_KEYDOWN;
-                    break;
-                case KeyType.Char:
-                    msgType = isSystemKey ? WM_SYSCHAR : WM_CHAR;
-                    break;
-                default:
-                    return false;
-            }
-
-            PreProcessControlState state = PreProcessControlState.MessageNotNeeded;
-            // Invoke, not BeginInvoke: CEF needs the answer before it gives the key to the page.
-            control.Invoke(new Action(() =>
-            {
-                Message msg = new Message { HWnd = control.Handle, Msg = msgType, WParam = new IntPtr(windowsKeyCode), LParam = new IntPtr(nativeKeyCode) };
-                if (Application.FilterMessage(ref msg))
-                {
-                    state = PreProcessControlState.MessageProcessed;
-                    return;
-                }
-                state = control.PreProcessControlMessage(ref msg);
-            }));
-
-            // A key WinForms also wants is marked as a shortcut, so CEF passes it on after the page.
-            if (state == PreProcessControlState.MessageNeeded)
-                isKeyboardShortcut = true;
-            return state == PreProcessControlState.MessageProcessed;
-        }
-
-        public bool OnKeyEvent(IWebBrowser browserControl, IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey)
-        {
-            return false;
-        }
     }
 
     /// <summary>
