@@ -154,20 +154,7 @@ namespace CyleNia.TIProGUI.AlertV2
         /// </summary>
         private Style SymbolPlusCellStyle(Style baseCellStyle)
         {
-            if (!_plus.IsOn || !SymbolPlusPlates.HasPlate(_plus.Background)) return null;
-            var style = new Style(typeof(DataGridCell), baseCellStyle);
-            if (_plus.Background == SymbolPlusBackground.Black)
-            {
-                style.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Black));
-                style.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
-                style.Setters.Add(new Setter(PlusInk.BackdropProperty, Brushes.Black));
-            }
-            else
-            {
-                style.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("SymbolPlusBgBrush")));
-                style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("TextBrush")));
-            }
-            return style;
+            return PriceAlertsV2.PriceAlertsV2View.SymbolCellStyle(_plus, baseCellStyle);
         }
 
         /// <summary>The Symbol Plus rail item shows whether it is on.</summary>

@@ -432,8 +432,15 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             if (!_plus.IsOn || !SymbolPlusPlates.HasPlate(_plus.Background)) return null;
             // Based on the grid's implicit cell style, so only the plate background and foreground
             // differ.
-            var style = new Style(typeof(DataGridCell), (Style)FindResource(typeof(DataGridCell)));
-            if (_plus.Background == SymbolPlusBackground.Black)
+            return SymbolCellStyle(_plus, (Style)FindResource(typeof(DataGridCell)));
+        }
+
+        /// <summary>The symbol cell's style for these Symbol+ settings, based on baseCellStyle (the alert window's too).</summary>
+        internal static Style SymbolCellStyle(SymbolPlusSettings plus, Style baseCellStyle)
+        {
+            if (!plus.IsOn || !SymbolPlusPlates.HasPlate(plus.Background)) return null;
+            var style = new Style(typeof(DataGridCell), baseCellStyle);
+            if (plus.Background == SymbolPlusBackground.Black)
             {
                 style.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Black));
                 style.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
