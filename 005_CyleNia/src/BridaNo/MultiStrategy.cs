@@ -300,6 +300,8 @@ namespace CyleNia.TIProGUI
 
             // All row changes go through _boundList, the list the grid is bound to.
             dataGridView1.DataSource = _boundList;
+            // Mono raises no RowsAdded for the bound list's rows: a row takes its strategy's style when it is painted.
+            dataGridView1.RowPrePaint += (sender, e) => { DataGridViewRow row = dataGridView1.Rows[e.RowIndex]; if ((row.DataBoundItem as RowData)?.GetAsObject(typeof(DataWatcher)) is DataWatcher watcher && row.DefaultCellStyle != watcher.Style) StyleRow(row); };
             dataGridView1.ColumnHeadersHeight = DEFAULT_ROW_HEIGHT;
             dataGridView1.ClearSelection();
 
