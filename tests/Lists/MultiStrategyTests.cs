@@ -33,12 +33,12 @@ namespace CyleNia.Tests.Lists
                 Assert.All(grid.Rows.Cast<DataGridViewRow>().Where(row => Strategy(row) == "Dear"),
                     row => Assert.True(((RowData)row.DataBoundItem).GetAsDouble("c_Price", 0.0) >= 50));
 
-                // Every row painted shows its strategy's colour.
+                // The newest row (the top one) stays in view, and every row painted shows its strategy's colour.
                 List<int> painted = new List<int>();
                 grid.RowPrePaint += (sender, e) => painted.Add(e.RowIndex);
                 using (Bitmap screen = new Bitmap(grid.Width, grid.Height))
                     grid.DrawToBitmap(screen, new Rectangle(Point.Empty, grid.Size));
-                Assert.NotEmpty(painted);
+                Assert.Contains(0, painted);
                 Assert.All(painted.Select(index => grid.Rows[index]), row => Assert.Equal(
                     (Strategy(row) == "Dear" ? Color.Orange : Color.LightGreen).ToArgb(), row.Cells[0].InheritedStyle.BackColor.ToArgb()));
             }

@@ -1486,6 +1486,15 @@ namespace CyleNia.TIProGUI
                     dataGridView1.FirstDisplayedCell = dataGridView1.Rows[topRowIndexBeforeRefresh].Cells[leftColumnIndexBeforeRefresh];
                 }
             }
+            // As in the alert window: Mono's grid ignores FirstDisplayedCell and follows the current
+            // row down, so there the saved first cell is made current, which scrolls it into view.
+            if (Type.GetType("Mono.Runtime") != null && dataGridView1.FirstDisplayedCell != null)
+            {
+                bool hasSelectedRow = dataGridView1.SelectedCells.Count > 0;
+                dataGridView1.CurrentCell = dataGridView1.FirstDisplayedCell;
+                if (!hasSelectedRow)
+                    dataGridView1.ClearSelection();
+            }
         }
 
         private int _lastContextMenuNeededColumnIndex;
