@@ -57,6 +57,9 @@ namespace CyleNia.TIProGUI.UserNotifications
                 _userNotificationsControl.UserName.Length > 0)
                     this.Text = "User Notifications - UserName: " + _userNotificationsControl.UserName;
             }
+            // The reply is handed over with BeginInvoke, which needs the window handle: a quick
+            // reply can come before the window is shown.
+            if (!IsHandleCreated) CreateHandle();
             GetNotifications();
         }
 
