@@ -1,0 +1,38 @@
+using System.Linq;
+using CyleNia.Tests.Alerts;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.SymbolListEditorV2;
+using Xunit;
+
+namespace CyleNia.Tests.Lists
+{
+    public class SymbolListEditorTests
+    {
+        // The Symbol Lists v2 model makes a list on the server, refuses a second one of the same
+        // name, and saves what was typed into and taken out of the open list; a fresh read of the
+        // server's lists finds it.
+        [Fact]
+        public void AListMadeAndEditedInTheEditorIsOnTheServer()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (CacheSymbolListServer server = new CacheSymbolListServer(GuiEnvironment.GetSymbolListsCacheManager(standIn.Master)))
+            using (SymbolListEditorModel model = new SymbolListEditorModel(server))
+            {
+                Assert.NotNull(RunningStandIn.Wait(() => model.Ready ? model : null));
+                EditorResult made = model.CreateList("Tech", new[] { "ACME", "BOLT" });
+                Assert.True(made.Ok, made.Message);
+                Assert.False(model.CreateList(" tech ").Ok);
+
+                Assert.True(model.Select(new[] { made.Id }));
+                model.AddText("ZEPH, acme");
+                Assert.Equal(1, model.RemoveSymbols(new[] { "BOLT" }));
+                Assert.True(model.SaveDraft().Ok);
+
+                SymbolListsCacheManager reread = new SymbolListsCacheManager(standIn.Master);
+                Assert.NotNull(RunningStandIn.Wait(() => reread.Ready ? reread : null));
+                Assert.Equal("Tech", reread.GetListName(made.Id, null));
+                Assert.Equal(new[] { "ACME", "ZEPH" }, reread.GetSymbols(made.Id).OrderBy(symbol => symbol));
+            }
+        }
+    }
+}
