@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
+using CyleNia.MiscSupport;
+using CyleNia.Tests.Lists;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.TopListV2;
 using CyleNia.ZenbeLio;
@@ -71,6 +73,27 @@ namespace CyleNia.Tests.Alerts
             Assert.Equal(GroupType.KeepAll, restored.SavedKeepingSymbolEnum);
             Assert.Equal(SortType.Descending, restored.SavedSortDirectionEnum);
             Assert.Null(restored.SavedSortColumnInfo);
+        }
+
+        // An alert window restored with grouping on shows the stand-in's alerts one row per symbol
+        // (the newest), in the saved sort: price, largest first.
+        [Fact]
+        public void AGroupedAlertWindowKeepsOneRowPerSymbolInItsSortOrder()
+        {
+            XmlElement layout = Read("<WINDOW SORTING_ENABLED=\"1\"><GROUP_SORT_BY GROUPTYPE=\"KeepNewest\" SORTTYPE=\"Descending\" SORTBY=\"Price\" /></WINDOW>");
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (AlertForm form = new AlertForm(standIn.Master, "form=1&show0=D_Symbol&show1=Price&show2=&col_ver=1&WN=Everything"))
+            {
+                form.Restore(layout, true, false);
+                form.Show();
+                DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
+                Func<RowData[]> rows = () => grid.Rows.Cast<DataGridViewRow>().Select(row => (RowData)row.DataBoundItem).ToArray();
+                Assert.True(Pump.Until(() => rows().Length >= 6, 30));
+                RowData[] shown = rows();
+                Assert.Equal(shown.Length, shown.Select(row => CommonAlertFields.GetSymbol(row)).Distinct().Count());
+                double[] prices = shown.Select(row => row.GetAsDouble("c_Price", 0.0)).ToArray();
+                Assert.Equal(prices.OrderByDescending(price => price), prices);
+            }
         }
 
         // A historical time frame is written over the config to the whole minute, with at least
