@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using CyleNia.Tests.Lists;
 using CyleNia.TIProGUI;
 using Xunit;
 
@@ -21,18 +22,6 @@ namespace CyleNia.Tests.Alerts
             }
         }
 
-        /// <summary>Runs the window's message loop until the test holds or the time is up.</summary>
-        private static bool PumpUntil(Func<bool> done, int seconds = 15)
-        {
-            DateTime until = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < until)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
-            }
-            return done();
-        }
-
         private static string[] Column(DataGridView grid, int column)
         {
             return grid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[column].FormattedValue)).ToArray();
@@ -47,7 +36,7 @@ namespace CyleNia.Tests.Alerts
             {
                 form.Show();
                 DataGridView grid = All(form).OfType<DataGridView>().First();
-                Assert.True(PumpUntil(() => grid.Rows.Count > 0));
+                Assert.True(Pump.Until(() => grid.Rows.Count > 0));
                 Assert.All(Column(grid, 0), symbol => Assert.False(string.IsNullOrEmpty(symbol)));
                 Assert.All(Column(grid, 1), price => Assert.True(double.Parse(price) > 0));
             }

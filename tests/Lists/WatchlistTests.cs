@@ -29,6 +29,10 @@ namespace CyleNia.Tests.Lists
                 List<RowData> rows = null;
                 feed.ColumnsKnown += known => columns = known;
                 feed.RowsArrived += arrived => rows = arrived;
+                // As the window does after a list change: the list is asked back before the rows.
+                object listed = null;
+                feed.WhenServerHasList(id, () => listed = id);
+                Assert.NotNull(RunningStandIn.Wait(() => listed));
                 string config = WatchlistConfig.Build(id, "Watch", null);
                 feed.Start(config, TopListTimeFrame.FromConfig(config).Count);
 
