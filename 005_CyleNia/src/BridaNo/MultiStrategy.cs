@@ -300,6 +300,8 @@ namespace CyleNia.TIProGUI
 
             // All row changes go through _boundList, the list the grid is bound to.
             dataGridView1.DataSource = _boundList;
+            // Mono raises no RowsAdded for the bound list's rows: a row takes its strategy's style when it is painted.
+            dataGridView1.RowPrePaint += (sender, e) => { DataGridViewRow row = dataGridView1.Rows[e.RowIndex]; if ((row.DataBoundItem as RowData)?.GetAsObject(typeof(DataWatcher)) is DataWatcher watcher && row.DefaultCellStyle != watcher.Style) StyleRow(row); };
             dataGridView1.ColumnHeadersHeight = DEFAULT_ROW_HEIGHT;
             dataGridView1.ClearSelection();
 
@@ -1483,6 +1485,15 @@ namespace CyleNia.TIProGUI
                 {
                     dataGridView1.FirstDisplayedCell = dataGridView1.Rows[topRowIndexBeforeRefresh].Cells[leftColumnIndexBeforeRefresh];
                 }
+            }
+            // As in the alert window: Mono's grid ignores FirstDisplayedCell and follows the current
+            // row down, so there the saved first cell is made current, which scrolls it into view.
+            if (Type.GetType("Mono.Runtime") != null && dataGridView1.FirstDisplayedCell != null)
+            {
+                bool hasSelectedRow = dataGridView1.SelectedCells.Count > 0;
+                dataGridView1.CurrentCell = dataGridView1.FirstDisplayedCell;
+                if (!hasSelectedRow)
+                    dataGridView1.ClearSelection();
             }
         }
 
