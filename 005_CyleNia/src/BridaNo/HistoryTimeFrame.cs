@@ -535,7 +535,9 @@ namespace CyleNia.TIProGUI
         /// </summary>
         private int extractDays(Object obj)
         {
-            return Convert.ToInt32(System.Text.RegularExpressions.Regex.Replace((string)obj, "[^0-9]", ""));
+            string digits = System.Text.RegularExpressions.Regex.Replace((string)obj, "[^0-9]", "");
+            // Today and Yesterday (or a phrase without its number) hold no digits: the chosen place in the list is the count.
+            return digits == "" ? cboEndDays.SelectedIndex : Convert.ToInt32(digits);
         }
         #endregion
     }
