@@ -467,7 +467,8 @@ namespace CyleNia.TIProGUI
             // being applied.
             ClickOK = true;
             LoadSettings();
-            Hide();
+            // Shown modal, the button's DialogResult ends the dialog; Mono leaves every other window disabled after a modal Hide.
+            if (!Modal) Hide();
         }
         /// <summary>
         /// A demo login returns before anything is applied, and ClickOK stays true.
@@ -492,7 +493,7 @@ namespace CyleNia.TIProGUI
         private void btnCancel_Click(object sender, EventArgs e) 
         {
             ClickOK = false;
-            Hide();
+            if (!Modal) Hide();
         }
 
         /// <summary>
@@ -501,6 +502,8 @@ namespace CyleNia.TIProGUI
         /// </summary>
         private void HistoryTimeFrame_FormClosing(object sender, FormClosingEventArgs e)
         {
+            // A modal dialog is only hidden by closing anyway.
+            if (Modal) return;
             this.Hide();
             e.Cancel = true;
         }
