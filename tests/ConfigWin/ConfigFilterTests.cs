@@ -1,0 +1,60 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using CyleNia.MiscSupport;
+using CyleNia.TIProGUI;
+using CyleNia.Tests.Alerts;
+using CyleNia.ZenbeLio.Configuration;
+using Xunit;
+
+namespace CyleNia.Tests.ConfigWin
+{
+    [Collection("WinForms")]
+    public class ConfigFilterTests
+    {
+        private static T WaitFor<T>(Func<T> poll) where T : class
+        {
+            DateTime until = DateTime.Now.AddSeconds(20);
+            T result;
+            while (null == (result = poll()) && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return result;
+        }
+
+        private static double[] Prices(DataGridView grid, Func<double, bool> wanted)
+        {
+            double[] prices = grid.Rows.Cast<DataGridViewRow>()
+                .Select(row => ((RowData)row.DataBoundItem).GetAsDouble("c_Price", 0.0)).ToArray();
+            return prices.Length > 0 && prices.All(wanted) ? prices : null;
+        }
+
+        // A maximum price typed in the config window reaches the top list's request (as its
+        // Configure... does after OK): the rows above it drop out.
+        [Fact]
+        public void AMaximumPriceFromTheConfigWindowDropsTheDearerRows()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (TopListForm form = new TopListForm(standIn.Master, "form=1&sort=MaxPrice&count=50&show0=D_Symbol&show1=Price&WN=Dear"))
+            {
+                form.Show();
+                DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
+                Assert.NotNull(WaitFor(() => Prices(grid, price => true)?.Max() > 100 ? grid : null));
+                using (ConfigWindow window = new ConfigWindow(ConfigurationType.TopList, standIn.Master, form.GetConfigString()))
+                {
+                    window.configFromOutside("Price");
+                    window.Show();
+                    TextBox maxPrice = WaitFor(() => window.Controls.Find("MaxPrice", true).OfType<TextBox>().FirstOrDefault());
+                    Assert.NotNull(maxPrice);
+                    maxPrice.Text = "100";
+                    form.SetConfiguration(window.Strategy.MakeConfigString());
+                }
+                Assert.Contains("MaxPrice=100", form.GetConfigString());
+                Assert.NotNull(WaitFor(() => Prices(grid, price => price <= 100)));
+            }
+        }
+    }
+}
