@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
@@ -13,18 +12,6 @@ namespace CyleNia.Tests.ConfigWin
     [Collection("WinForms")]
     public class ConfigFilterTests
     {
-        private static T WaitFor<T>(Func<T> poll) where T : class
-        {
-            DateTime until = DateTime.Now.AddSeconds(20);
-            T result;
-            while (null == (result = poll()) && DateTime.Now < until)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return result;
-        }
-
         private static double[] Prices(DataGridView grid, Func<double, bool> wanted)
         {
             double[] prices = grid.Rows.Cast<DataGridViewRow>()
@@ -42,18 +29,18 @@ namespace CyleNia.Tests.ConfigWin
             {
                 form.Show();
                 DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
-                Assert.NotNull(WaitFor(() => Prices(grid, price => true)?.Max() > 100 ? grid : null));
+                Assert.NotNull(ConfigWindowTests.WaitFor(() => Prices(grid, price => true)?.Max() > 100 ? grid : null));
                 using (ConfigWindow window = new ConfigWindow(ConfigurationType.TopList, standIn.Master, form.GetConfigString()))
                 {
                     window.configFromOutside("Price");
                     window.Show();
-                    TextBox maxPrice = WaitFor(() => window.Controls.Find("MaxPrice", true).OfType<TextBox>().FirstOrDefault());
+                    TextBox maxPrice = ConfigWindowTests.WaitFor(() => window.Controls.Find("MaxPrice", true).OfType<TextBox>().FirstOrDefault());
                     Assert.NotNull(maxPrice);
                     maxPrice.Text = "100";
                     form.SetConfiguration(window.Strategy.MakeConfigString());
                 }
                 Assert.Contains("MaxPrice=100", form.GetConfigString());
-                Assert.NotNull(WaitFor(() => Prices(grid, price => price <= 100)));
+                Assert.NotNull(ConfigWindowTests.WaitFor(() => Prices(grid, price => price <= 100)));
             }
         }
     }

@@ -51,7 +51,7 @@ namespace CyleNia.Tests.ConfigWin
         /// <summary>
         /// Pumps messages until poll gives something.
         /// </summary>
-        private static T WaitFor<T>(Func<T> poll) where T : class
+        internal static T WaitFor<T>(Func<T> poll) where T : class
         {
             DateTime until = DateTime.Now.AddSeconds(20);
             T result;
