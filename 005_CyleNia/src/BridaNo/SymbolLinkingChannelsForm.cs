@@ -180,7 +180,8 @@ namespace CyleNia.TIProGUI
         private void cboLinkChannels_DrawItem(object sender, DrawItemEventArgs e)
         {
             // Owner-drawn: every item is painted in its channel colour, and the selected one in
-            // bold.
+            // bold. The box with no item chosen is drawn with index -1 (Mono does so at once).
+            if (e.Index < 0) return;
             var text = ((ComboBox)sender).Items[e.Index].ToString();
             Color backColor;
             SymbolLinkChannels.Channels.TryGetValue(text, out backColor);
