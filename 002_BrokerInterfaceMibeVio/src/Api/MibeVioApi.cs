@@ -67,7 +67,7 @@ namespace BrokerInterfaceMibeVio.Api
         /// </summary>
         private BlockingCollection<QuoteData> _bcqQuotes = new BlockingCollection<QuoteData>(new ConcurrentQueue<QuoteData>());
 
-        private Dictionary<string, Symbol> _activeSymbols = new Dictionary<string, Symbol>();
+        private ConcurrentDictionary<string, Symbol> _activeSymbols = new ConcurrentDictionary<string, Symbol>();
         private List<string> _cancelOrderRequests = new List<string>(0);
 
         private string _userName = string.Empty;
@@ -711,7 +711,7 @@ namespace BrokerInterfaceMibeVio.Api
                 // for quotes.
                 if (!symbol.Contains("/"))
                 {
-                    _activeSymbols.Add(symbol, new Symbol(symbol));
+                    _activeSymbols.TryAdd(symbol, new Symbol(symbol));
                 }
 
                 return true;
@@ -727,7 +727,7 @@ namespace BrokerInterfaceMibeVio.Api
         {
             try
             {
-                _activeSymbols.Remove(symbol);
+                _activeSymbols.TryRemove(symbol, out _);
                 return true;
             }
             catch (Exception e)
