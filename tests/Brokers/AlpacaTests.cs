@@ -1,18 +1,17 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
 
-using DalneVia.Clients.Brokerage;
-using DalneVia.Models;
+using CyleNia.TIProGUI;
+using EvvoTia;
 using Xunit;
 
 namespace CyleNia.Tests.Brokers
 {
     /// <summary>
-    /// Alpaca's broker-services client against the broker stand-in.
+    /// The Alpaca plug-in, loaded by the Brokerage Plus window, trading with the broker-services
+    /// stand-in.
     /// </summary>
     public class AlpacaTests : IClassFixture<BrokerStandIn>
     {
@@ -24,43 +23,36 @@ namespace CyleNia.Tests.Brokers
         }
 
         [Fact]
-        public void PlacedBracket_FillsTheEntryAndReleasesItsExitsThroughTheEventStream()
+        public void LimitOrders_FillWhenThePriceCrossesAndCancelThroughTheManager()
         {
-            var orderMessages = new BlockingCollection<OrderMessage>();
-            var client = new BrokerClient("Alpaca", _standIn.Server.BaseAddress, "", "tester", "1.0", a => { }, orderMessages.Add, null, "access-token");
-            // The user allows access on the broker's page.
-            new HttpClient().GetStringAsync(_standIn.Server.BaseAddress + "/brokerage/alpaca/paper/authorize").GetAwaiter().GetResult();
-
-            Assert.True(client.Connect(true));
-            Assert.True(client.ConnectStreaming().GetAwaiter().GetResult());
-            try
+            using (var host = new BrokerHost(_standIn, logOn: true))
             {
-                var account = client.GetPortfolioLinkedAccounts().GetAwaiter().GetResult().Data.Single().account_identifier;
-                var placed = client.PlaceOrders(new BrokerOrderRequest
-                {
-                    Macro = "ENTER_POSITION",
-                    Orders = new List<BrokerOrder>
-                    {
-                        new BrokerOrder { brokerAccountIdentifier = account, symbol = "MSFT", orderAction = "BUY", orderedQuantity = 5, priceType = "market", orderType = "bracket" },
-                        new BrokerOrder { brokerAccountIdentifier = account, symbol = "MSFT", orderAction = "SELL", orderedQuantity = 5, priceType = "stop", stopPrice = 400m, isEntry = false, ocaGroup = "MSFT-OCA" }
-                    }
-                }).GetAwaiter().GetResult();
-                Assert.True(placed.IsSuccess);
+                var manager = host.Broker("APS");
+                var orders = new List<TradeOrder>();
+                var fills = new List<TradeExecution>();
+                Account account = null;
+                manager.OrderUpdated += (broker, order) => { lock (orders) orders.Add(order); };
+                manager.ExecutionReported += (broker, execution, order) => { lock (fills) fills.Add(execution); };
+                manager.AccountReceived += (broker, a) => account = a;
+                // The user allows access on the broker's page.
+                new HttpClient().GetStringAsync(_standIn.Server.BaseAddress + "/brokerage/alpaca/paper/authorize").GetAwaiter().GetResult();
 
-                var seen = new List<OrderMessage>();
-                OrderMessage message;
-                while (!seen.Any(m => m.Action == "OPEN" && m.Order.orderAction == "SELL") && orderMessages.TryTake(out message, 5000))
-                {
-                    seen.Add(message);
-                }
-                var fill = seen.Single(m => m.Action == "FILLED");
-                Assert.Equal("BUY", fill.Order.orderAction);
-                Assert.Equal(5m, fill.Order.executionQuantity);
-                Assert.Contains(seen, m => m.Action == "OPEN" && m.Order.orderAction == "SELL" && m.Order.brokerParentOrderId == fill.Order.brokerOrderId);
-            }
-            finally
-            {
-                client.Disconnect();
+                manager.Connect();
+                Assert.True(BrokerHost.WaitFor(() => manager.IsConnected() && account != null), "connected");
+                _standIn.Server.Market.SetPrice("MSFT", 410m);
+                manager.SubmitOrder(account, "MSFT", true, TradeType.Limit, 5, 400m);
+                manager.SubmitOrder(account, "MSFT", true, TradeType.Limit, 7, 300m);
+                Func<decimal, TradeOrder> order = shares => { lock (orders) return orders.LastOrDefault(o => o.Shares == shares && o.OrderId != null); };
+                Assert.True(BrokerHost.WaitFor(() => order(5) != null && order(7) != null), "orders working");
+                Assert.Empty(fills);
+
+                _standIn.Server.Market.SetPrice("MSFT", 399m);
+                Assert.True(BrokerHost.WaitFor(() => { lock (fills) return fills.Any(f => f.OrderId == order(5).OrderId); }), "limit filled");
+                Assert.Equal(400d, fills.Single().Price);
+
+                manager.CancelOrder(order(7), TradeOrderSource.manual);
+                Assert.True(BrokerHost.WaitFor(() => order(7).Status == TradeOrderStatus.Cancelled), "cancelled");
+                Assert.Equal(5m, host.Robot.GetPosition("MSFT", manager, account, "STK").Shares);
             }
         }
     }

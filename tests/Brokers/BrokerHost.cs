@@ -20,7 +20,7 @@ namespace CyleNia.Tests.Brokers
     /// </summary>
     public class BrokerHost : IDisposable
     {
-        private MarketDataServer.Server _marketDataServer;
+        private readonly MarketDataServer.Server _marketDataServer;
         private readonly List<XmlNode> _globalSettings = GuiEnvironment.GlobalSettings;
 
         /// <param name="logOn">Whether the market-data client must have logged on (Alpaca takes
@@ -29,18 +29,16 @@ namespace CyleNia.Tests.Brokers
         {
             TIUserSession.UserName = "tester";
 
-            // The market-data client is one for the program's life, made once; it logs on by itself.
-            if (!MarketDataClient.Created)
-            {
-                _marketDataServer = new MarketDataServer.Server();
-                _marketDataServer.Start(0);
-                TIUserSession.TokenDateTime = null;
-                MarketDataClient.Create("127.0.0.1:" + _marketDataServer.Port, "", "md-demo-key", 0, 0, false, false);
-            }
-            // The data server's login (another test) sets the shared token time the client takes as
-            // its own logon's; cleared, the client logs on.
-            if (logOn && string.IsNullOrEmpty(MarketDataClient.Instance.AccessToken))
-                TIUserSession.TokenDateTime = null;
+            // The market-data client is one for the program's life; each host puts its own in
+            // place of one another test left, and it logs on afresh (the shared token time it
+            // checks was the other client's).
+            if (MarketDataClient.Created)
+                MarketDataClient.Instance.Disconnect();
+            _marketDataServer = new MarketDataServer.Server();
+            _marketDataServer.Start(0);
+            typeof(MarketDataClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            TIUserSession.TokenDateTime = null;
+            MarketDataClient.Create("127.0.0.1:" + _marketDataServer.Port, "", "md-demo-key", 0, 0, false, false);
             Assert(!logOn || WaitFor(() => !string.IsNullOrEmpty(MarketDataClient.Instance.AccessToken)), "market-data logon");
 
             Robot = new Robot(new DataModel.FakeServer(m => null));
@@ -95,14 +93,11 @@ namespace CyleNia.Tests.Brokers
             WaitFor(() => false, 1);
             Robot.Dispose();
             GuiEnvironment.GlobalSettings = _globalSettings;
-            if (_marketDataServer != null)
-            {
-                // The client made here goes, so other tests make their own.
-                MarketDataClient.Instance.Disconnect();
-                Thread.Sleep(500);
-                typeof(MarketDataClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-                _marketDataServer.Stop();
-            }
+            // The client made here goes, so other tests make their own.
+            MarketDataClient.Instance.Disconnect();
+            Thread.Sleep(500);
+            typeof(MarketDataClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            _marketDataServer.Stop();
         }
     }
 }

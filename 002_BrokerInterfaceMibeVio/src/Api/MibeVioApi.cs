@@ -492,12 +492,11 @@ namespace BrokerInterfaceMibeVio.Api
                 // push local orders to the settings bag just in case
                 saveLocalOrdersDetails();
 
-                // The workers start before _running is set. If a worker checks the flag before
-                // then, its loop ends at once.
+                // _running is set before the workers start, so their loops see it.
+                _running = true;
+
                 ThreadPool.QueueUserWorkItem(portfolioWorker);
                 ThreadPool.QueueUserWorkItem(executionWorker);
-
-                _running = true;
 
                 sw.Stop();
                 return _mibeVioAccounts.AsReadOnly();
