@@ -262,7 +262,7 @@ namespace EvvoTia
 
         /// <summary>
         /// What the "Connection" item does: connect a disconnected broker, disconnect a connected
-        /// one. A connect that is already under way is not started twice.
+        /// one. A connect call that is still running is not started twice.
         /// </summary>
         private void ToggleConnection(IBroker broker)
         {
@@ -277,6 +277,8 @@ namespace EvvoTia
                     _brokerConnecting[broker] = true;
                     AddMessage("Connecting to " + broker.Name() + "...", "N/A");
                     broker.Connect();
+                    // A connect that ended without connecting (e.g. access not yet allowed) may be tried again.
+                    _brokerConnecting[broker] = false;
                 }
             }
             catch (Exception e)

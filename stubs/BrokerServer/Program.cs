@@ -5,6 +5,7 @@
 //
 // Usage: BrokerServer.exe [port]   (default 5820). The plug-ins find it through their settings:
 // MibeVio productionApiHost/sandboxApiHost, and GlobalSettings BROKER_SERVICES/SERVICE_ENDPOINT.
+// A line "SYMBOL PRICE" on its input moves that symbol's price (resting orders then fill).
 using System;
 using System.Threading;
 
@@ -22,6 +23,20 @@ namespace BrokerServer
                 Console.WriteLine("MibeVio consumer key " + server.MibeVio.ConsumerKey + ", secret " + server.MibeVio.ConsumerSecret);
                 var stop = new ManualResetEvent(false);
                 Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+                new Thread(() =>
+                {
+                    string line;
+                    while ((line = Console.In.ReadLine()) != null)
+                    {
+                        var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        decimal price;
+                        if (parts.Length == 2 && decimal.TryParse(parts[1], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out price))
+                        {
+                            server.Market.SetPrice(parts[0], price);
+                            Console.WriteLine(parts[0] + " now " + price);
+                        }
+                    }
+                }) { IsBackground = true }.Start();
                 stop.WaitOne();
             }
             return 0;

@@ -100,7 +100,14 @@ namespace DalneVia.Clients.Brokerage
             if (Uri.TryCreate(result.Data.authorizationUrl, UriKind.Absolute, out authorizationUri) &&
                 (authorizationUri.Scheme == Uri.UriSchemeHttps || authorizationUri.Scheme == Uri.UriSchemeHttp))
             {
-                Process.Start(authorizationUri.AbsoluteUri);
+                try
+                {
+                    Process.Start(authorizationUri.AbsoluteUri);
+                }
+                catch (Exception)
+                {
+                    // No browser to open it: the connect fails as while access is not yet allowed.
+                }
             }
             return false;
         }
