@@ -41,6 +41,7 @@ namespace CyleNia.Tests.Brokers
 
         public void Dispose()
         {
+            ServerFormats.CurrentTimeZone = null;
             _standIn.Dispose();
         }
 
@@ -170,6 +171,8 @@ namespace CyleNia.Tests.Brokers
         public void LimitOrders_FillWhenThePriceCrossesAndCancelThroughTheManager()
         {
             SaveAccessToken();
+            // A user far from the broker's Eastern time: the user's day and the broker's differ.
+            ServerFormats.CurrentTimeZone = TimeZoneConverter.TZConvert.GetTimeZoneInfo("Asia/Tokyo");
             using (var host = new BrokerHost(_standIn))
             {
                 WithApiKey(() =>

@@ -1291,6 +1291,15 @@ namespace BrokerInterfaceMibeVio.Api
             get { return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _timeZoneInfo); }
         }
 
+        /// <summary>
+        /// A broker time (milliseconds since 1970, UTC) in US Eastern time, to compare with
+        /// TimeZoneNow. Example: 1700000000000 ms is 2023-11-14 17:13:20 Eastern.
+        /// </summary>
+        private DateTime easternTime(long? brokerMs)
+        {
+            return TimeZoneInfo.ConvertTimeFromUtc(DateTimeOffset.FromUnixTimeMilliseconds(brokerMs.GetValueOrDefault()).UtcDateTime, _timeZoneInfo);
+        }
+
         private Response<T> SendRequest<T>(MibeVioOAuthSession session, HttpMethod method, string endpoint, string acceptType = null, string contentType = null, string content = null)
         {
             var response = new Response<T>();
@@ -1537,10 +1546,9 @@ namespace BrokerInterfaceMibeVio.Api
                 var ordersToToss = new List<string>();
                 foreach (var order in orders)
                 {
-                    // Broker times are in milliseconds, so dividing by 1000 gives the seconds
-                    // expected by FromTimeT. Example: 1700000000000 ms becomes 1700000000 s.
-                    var placedTime = ServerFormats.FromTimeT(order.OrderDetail[0].placedTime.GetValueOrDefault() / 1000).Value;
-                    var executedTime = order.OrderDetail[0].executedTime.HasValue ? ServerFormats.FromTimeT(order.OrderDetail[0].executedTime.Value / 1000).Value : (DateTime?)null;
+                    // Broker times in Eastern time, as the filter.
+                    var placedTime = easternTime(order.OrderDetail[0].placedTime);
+                    var executedTime = order.OrderDetail[0].executedTime.HasValue ? easternTime(order.OrderDetail[0].executedTime) : (DateTime?)null;
 
                     if (order.OrderDetail[0].status.Contains("EXECUTED"))
                     {
@@ -1637,7 +1645,7 @@ namespace BrokerInterfaceMibeVio.Api
                         if (i == orderTasks.Count - 1)
                         {
                             // only today's orders that are not already known as past open orders
-                            taskOrders = taskOrders.Where(o => ServerFormats.FromTimeT(o.OrderDetail[0].placedTime.GetValueOrDefault() / 1000).Value.Date == ordersTimeFrameEnd
+                            taskOrders = taskOrders.Where(o => easternTime(o.OrderDetail[0].placedTime).Date == ordersTimeFrameEnd
                                 && !pastOpenOrders.Any(po => po.OrderId == o.orderId)).ToList();
 
                             ret.AddRange(taskOrders);
@@ -1768,7 +1776,7 @@ namespace BrokerInterfaceMibeVio.Api
                                         // new executions.
                                         if (orderWrapper.ExecutedTime != null )
                                         {
-                                            if (orderWrapper.ExecutedTime < TimeZoneNow.AddMinutes(-60) && !_phantomOrders.Contains(order.orderId))
+                                            if (orderWrapper.ExecutedTime < ServerFormats.Now.AddMinutes(-60) && !_phantomOrders.Contains(order.orderId))
                                             { 
                                                 _phantomOrders.Add(order.orderId);
                                                 logit(LogType.Warn, getApiLogHeader("Phantom Order " + order.orderId + " Received", scrubObject(order)));
