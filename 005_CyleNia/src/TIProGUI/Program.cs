@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using CyleNia.Logging;
+using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
 using CyleNia.ZenbeLio;
@@ -153,6 +154,12 @@ namespace CyleNia.TIProGUI
         private static void OnAccountStatusUpdate(LoginManager source, AccountStatusArgs args)
         {
             GuiEnvironment.LogMessage("Account status: " + args.accountStatus);
+            if (args.accountStatus == AccountStatus.Good)
+            {
+                // Who is signed in, for the web services and the broker plug-ins.
+                TIUserSession.UserName = source.Username;
+                TIUserSession.Password = source.Password;
+            }
             if (args.accountStatus != AccountStatus.BadUserName && args.accountStatus != AccountStatus.BadPassword)
                 return;
             SavedLogin.Forget(GuiEnvironment.DataDirectory);
