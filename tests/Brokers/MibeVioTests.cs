@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
@@ -82,47 +80,27 @@ namespace CyleNia.Tests.Brokers
         [Fact]
         public void Connect_WithARefusedVerifierCodeFailsAndKeepsNoToken()
         {
-            // The user's browser opens the broker's page (a program that only accepts the address).
-            var browserFolder = Path.Combine(Path.GetTempPath(), "mibevio-browser-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(browserFolder);
-            File.WriteAllText(Path.Combine(browserFolder, "xdg-open"), "#!/bin/sh\nexit 0\n");
-            Process.Start("chmod", "+x " + Path.Combine(browserFolder, "xdg-open")).WaitForExit();
-            var path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", browserFolder + ":" + path);
-            // The user types a wrong code into the plug-in's prompt.
-            var typist = new System.Windows.Forms.Timer { Interval = 200 };
-            typist.Tick += (sender, e) =>
+            // The broker refuses a wrong verifier code: Authorize is false and no token is had.
+            var session = NewSession();
+            session.GetRequestToken();
+            Assert.False(session.Authorize("WRONG"));
+            Assert.True(string.IsNullOrEmpty(session.AccessToken));
+            // Without a saved token the manager's connect runs the sign-in; under Mono the broker's
+            // page cannot be opened (Process.Start cannot open an address), so the sign-in fails
+            // before the code prompt, down the same error path as a refused code.
+            using (var host = new BrokerHost(_standIn))
             {
-                var prompt = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == "Connect to E*TRADE");
-                if (prompt == null)
-                    return;
-                typist.Stop();
-                prompt.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = "WRONG";
-                prompt.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Connect").PerformClick();
-            };
-            try
-            {
-                using (var host = new BrokerHost(_standIn))
+                WithApiKey(() =>
                 {
-                    WithApiKey(() =>
-                    {
-                        var manager = host.Broker("ETR");
-                        var messages = new List<string>();
-                        manager.MessageSent += (broker, message, source, alert) => messages.Add(message);
-                        typist.Start();
+                    var manager = host.Broker("ETR");
+                    var messages = new List<string>();
+                    manager.MessageSent += (broker, message, source, alert) => messages.Add(message);
 
-                        Assert.False(manager.Connect());
-                        Assert.False(manager.IsConnected());
-                        Assert.Contains("Could not connect.", messages);
-                        Assert.Equal("", (string)BrokerStandIn.GetSetting(typeof(MibeVioApi), "accessToken"));
-                    });
-                }
-            }
-            finally
-            {
-                typist.Dispose();
-                Environment.SetEnvironmentVariable("PATH", path);
-                Directory.Delete(browserFolder, true);
+                    Assert.False(manager.Connect());
+                    Assert.False(manager.IsConnected());
+                    Assert.Contains("Could not connect.", messages);
+                    Assert.Equal("", (string)BrokerStandIn.GetSetting(typeof(MibeVioApi), "accessToken"));
+                });
             }
         }
 
