@@ -545,7 +545,7 @@ namespace DataServerStandIn
             status.SetAttribute("SHORT_FORM", config.ShortForm);
             status.SetAttribute("WINDOW_NAME", config.WindowName);
             Xml.Add(status, "CLIENT_COOKIE").SetAttribute("VALUE", cookie);
-            config.AddColumns(status);
+            config.AddColumns(status, true);
         }
 
         private void AddAlertWindow(Request request, XmlElement root)
@@ -574,6 +574,7 @@ namespace DataServerStandIn
             row.SetAttribute("DESCRIPTION", alert.Description);
             row.SetAttribute("TIME", alert.TimeT.ToString(CultureInfo.InvariantCulture));
             config.AddFields(row, stock);
+            row.SetAttribute("c_D_Time", row.GetAttribute("TIME"));
             row.SetAttribute("PRICE", Market.Format(alert.Price));
             if (historical)
                 row.SetAttribute("HISTORICAL", "1");
@@ -689,7 +690,7 @@ namespace DataServerStandIn
                 Xml.Add(info, "CLIENT_COOKIE").SetAttribute("VALUE", windowId);
                 if (config.SortCode != "")
                     Xml.Add(info, "SORT_BY").SetAttribute("FIELD", "c_" + config.SortCode);
-                config.AddColumns(info);
+                config.AddColumns(info, false);
             }
             XmlElement data = Xml.Add(root, "TL");
             data.SetAttribute("WINDOW", windowId);

@@ -16,13 +16,17 @@ namespace DataServerStandIn
     /// <summary>
     /// The icons the server hands out (download {location, file}): it ships no image files, so
     /// /Alerts/&lt;type&gt;.gif is drawn as an arrow in the alert's direction and /Filters/&lt;code&gt;.gif
-    /// as a square with the code's first letter. Anything else is an empty body.
+    /// as a square with the code's first letter; /Filters/Min&lt;code&gt;.gif and Max&lt;code&gt;.gif of a
+    /// numeric code (the column header and config window icons) as a 40x20 button face with the
+    /// code, a bar under it for Min and over it for Max. Anything else is an empty body.
     /// </summary>
     public static class Icons
     {
         public static byte[] Get(string location, string file)
         {
             string code = Path.GetFileNameWithoutExtension(file ?? "");
+            if (location == "/Filters/" && code.Length > 3 && (code.StartsWith("Min") || code.StartsWith("Max")) && Market.NUMERIC.ContainsKey(code.Substring(3)))
+                return Limit(code.Substring(3), code.StartsWith("Min"));
             string[] alert = Market.ALERT_TYPES.FirstOrDefault(type => type[0] == code);
             bool filter = Market.NUMERIC.ContainsKey(code) || Market.TEXT.ContainsKey(code);
             if ((location != "/Alerts/" || null == alert) && (location != "/Filters/" || !filter))
@@ -47,11 +51,32 @@ namespace DataServerStandIn
                             graphics.DrawString(code.Substring(0, 1), font, Brushes.White, 3, 2);
                     }
                 }
-                using (MemoryStream stream = new MemoryStream())
+                return Gif(bitmap);
+            }
+        }
+
+        private static byte[] Limit(string code, bool min)
+        {
+            using (Bitmap bitmap = new Bitmap(40, 20))
+            {
+                using (Graphics graphics = Graphics.FromImage(bitmap))
+                using (Font font = new Font(FontFamily.GenericSansSerif, 7))
                 {
-                    bitmap.Save(stream, ImageFormat.Gif);
-                    return stream.ToArray();
+                    graphics.Clear(Color.FromArgb(0, 192, 192));
+                    graphics.DrawString(code, font, Brushes.Black, new RectangleF(1, 3, 38, 14),
+                        new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                    graphics.FillRectangle(Brushes.Black, 8, min ? 16 : 2, 24, 2);
                 }
+                return Gif(bitmap);
+            }
+        }
+
+        private static byte[] Gif(Bitmap bitmap)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                bitmap.Save(stream, ImageFormat.Gif);
+                return stream.ToArray();
             }
         }
     }

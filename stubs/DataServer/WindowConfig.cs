@@ -164,15 +164,30 @@ namespace DataServerStandIn
         }
 
         /// <summary>
-        /// COLUMNS with one element per shown code, named by its wire name c_&lt;code&gt;.
+        /// The alert's own fields an alert window may show beside a stock's: the time, sent as
+        /// c_D_Time in time_t like the row's TIME.
         /// </summary>
-        public void AddColumns(XmlElement parent)
+        public static readonly Dictionary<string, string> ALERT_TEXT = new Dictionary<string, string> { { "D_Time", "Time" } };
+
+        /// <summary>
+        /// Whether the server has the column: codes it does not know (the client's own columns, such
+        /// as Multi-Strategy's StrategyName) are left out of COLUMNS and the rows.
+        /// </summary>
+        public static bool Known(string code, bool alerts)
+        {
+            return Market.NUMERIC.ContainsKey(code) || Market.TEXT.ContainsKey(code) || (alerts && ALERT_TEXT.ContainsKey(code));
+        }
+
+        /// <summary>
+        /// COLUMNS with one element per shown code the server knows, named by its wire name
+        /// c_&lt;code&gt;. TEXT_HEADER is a flag: text columns have no icon and show their
+        /// description; numeric ones show the filter icon (download Min&lt;code&gt;.gif).
+        /// </summary>
+        public void AddColumns(XmlElement parent, bool alerts)
         {
             XmlElement columns = Xml.Add(parent, "COLUMNS");
-            foreach (string code in Shown)
+            foreach (string code in Shown.Where(code => Known(code, alerts)).Distinct())
             {
-                if (!System.Text.RegularExpressions.Regex.IsMatch(code, "^[A-Za-z_][A-Za-z0-9_]*$"))
-                    continue;
                 XmlElement column = Xml.Add(columns, "c_" + code);
                 column.SetAttribute("CODE", code);
                 string[] numeric;
@@ -180,21 +195,19 @@ namespace DataServerStandIn
                 if (Market.NUMERIC.TryGetValue(code, out numeric))
                 {
                     column.SetAttribute("DESCRIPTION", numeric[0]);
-                    column.SetAttribute("TEXT_HEADER", numeric[0]);
                     column.SetAttribute("FORMAT", code == "Price" ? "p" : numeric[1]);
                     column.SetAttribute("UNITS", numeric[2]);
                 }
                 else
                 {
-                    text = Market.TEXT.TryGetValue(code, out text) ? text : code;
-                    column.SetAttribute("DESCRIPTION", text);
-                    column.SetAttribute("TEXT_HEADER", text);
+                    column.SetAttribute("DESCRIPTION", Market.TEXT.TryGetValue(code, out text) ? text : ALERT_TEXT[code]);
+                    column.SetAttribute("TEXT_HEADER", "1");
                 }
             }
         }
 
         /// <summary>
-        /// The fields every row carries, then c_&lt;code&gt; for each shown column.
+        /// The fields every row carries, then c_&lt;code&gt; for each shown stock column.
         /// </summary>
         public void AddFields(XmlElement row, Stock stock)
         {
@@ -204,7 +217,7 @@ namespace DataServerStandIn
             row.SetAttribute("c_D_Name", stock.Name);
             row.SetAttribute("c_Price", Market.Text(stock, "Price"));
             foreach (string code in Shown)
-                if (System.Text.RegularExpressions.Regex.IsMatch(code, "^[A-Za-z_][A-Za-z0-9_]*$"))
+                if (Known(code, false))
                     row.SetAttribute("c_" + code, Market.Text(stock, code));
             foreach (KeyValuePair<string, string> extra in ExtraColumns)
                 row.SetAttribute(extra.Key, Market.Text(stock, extra.Value));

@@ -150,9 +150,10 @@ namespace System.Windows.Forms.DataVisualization.Charting
                     }
                     else
                     {
-                        int used = Math.Min(point.YValues.Length, ValuesDrawn(series.ChartType));
+                        // 100% stacked columns fill 0 to 100.
+                        int used = series.ChartType == SeriesChartType.StackedColumn100 ? 2 : Math.Min(point.YValues.Length, ValuesDrawn(series.ChartType));
                         for (int k = 0; k < used; k++)
-                            Include(point.YValues[k], ref min, ref max);
+                            Include(series.ChartType == SeriesChartType.StackedColumn100 ? 100 * k : point.YValues[k], ref min, ref max);
                     }
                 }
             }
@@ -240,10 +241,11 @@ namespace System.Windows.Forms.DataVisualization.Charting
             if (!InnerPlotPosition.Auto)
                 return new RectangleF(area.X + InnerPlotPosition.X * area.Width / 100f, area.Y + InnerPlotPosition.Y * area.Height / 100f,
                     InnerPlotPosition.Width * area.Width / 100f, InnerPlotPosition.Height * area.Height / 100f);
-            float left = IsShown(AxisY) ? 45 : 5;
-            float right = IsShown(AxisY2) ? 55 : 5;
-            float top = IsShown(AxisX2) ? 20 : 5;
-            float bottom = IsShown(AxisX) ? 20 : 5;
+            // Room for the labels, and for a title beside them.
+            float left = IsShown(AxisY) ? 45 + (AxisY.Title == "" ? 0 : 14) : 5;
+            float right = IsShown(AxisY2) ? 55 + (AxisY2.Title == "" ? 0 : 14) : 5;
+            float top = IsShown(AxisX2) ? 20 + (AxisX2.Title == "" ? 0 : 14) : 5;
+            float bottom = IsShown(AxisX) ? 20 + (AxisX.Title == "" ? 0 : 14) : 5;
             RectangleF plot = new RectangleF(area.X + left, area.Y + top, Math.Max(1, area.Width - left - right), Math.Max(1, area.Height - top - bottom));
             if (area.Width > 0 && area.Height > 0)
                 InnerPlotPosition.SetAuto(left * 100f / area.Width, top * 100f / area.Height, plot.Width * 100f / area.Width, plot.Height * 100f / area.Height);
