@@ -81,7 +81,7 @@ namespace CyleNia.TIProGUI
                     unBind = true;
                     FixImage();
                     //force redraw
-                    Value = this;
+                    DataGridView?.InvalidateColumn(ColumnIndex);
                 }
 
                 if (unBind)
