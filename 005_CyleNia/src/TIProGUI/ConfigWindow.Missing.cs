@@ -873,8 +873,8 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// Shows the filter in the "show me" demo with its current min and max; OK copies the
-        /// demo's values back into the filter boxes.
+        /// Shows the filter in the "show me" demo (its in-words, histogram and registered views)
+        /// with its current min and max; OK copies the demo's values back into the filter boxes.
         /// </summary>
         private void LaunchConfigDemo(Filter filter)
         {
@@ -882,13 +882,30 @@ namespace CyleNia.TIProGUI
                 return;
             loadAlertAndFilterList(filter);
             searchFilters();
-            using (ConfigDemo demo = new ConfigDemo(filter.InternalCode, filter.Description, _imageCacheManager))
+            using (Form demo = new Form())
             {
-                demo.MinText = getFilterInfoFromConfig(filter.InternalCode, true);
-                demo.MaxText = getFilterInfoFromConfig(filter.InternalCode, false);
+                // The views read the bounds as they are built, so the boxes are filled first.
+                ConfigDemoUserControl control = new ConfigDemoUserControl();
+                control.MinText = getFilterInfoFromConfig(filter.InternalCode, true);
+                control.MaxText = getFilterInfoFromConfig(filter.InternalCode, false);
+                control.Initialize(new Initializer { Filter = filter, ConnectionMaster = _connectionMaster,
+                    ConfigurationWindowManager = _configurationWindowManager, CurrentStrategy = _strategy, WindowPrefix = _windowPrefix });
+                FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 32 };
+                Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
+                Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
+                buttons.Controls.AddRange(new Control[] { ok, cancel });
+                demo.ClientSize = new Size(control.Width, control.Height + buttons.Height);
+                control.Dock = DockStyle.Fill;
+                demo.Controls.Add(control);
+                demo.Controls.Add(buttons);
+                demo.Text = filter.Description;
+                demo.Icon = GuiEnvironment.DefaultIcon.Icon;
+                demo.AcceptButton = ok;
+                demo.CancelButton = cancel;
+                demo.StartPosition = FormStartPosition.CenterParent;
                 if (demo.ShowDialog(this) == DialogResult.OK)
                 {
-                    putFilterInfoToConfig(filter.InternalCode, demo.MinText, demo.MaxText);
+                    putFilterInfoToConfig(filter.InternalCode, control.MinText, control.MaxText);
                     tabStrategies.SelectedTab = tabWindowsSpecificFilters;
                 }
             }

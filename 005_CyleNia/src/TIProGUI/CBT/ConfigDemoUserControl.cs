@@ -29,8 +29,8 @@ namespace CyleNia.TIProGUI.CBT
             //Store args for later use
             _args = args;
 
-            //Check if inwords available.
-            if (ConfigDemoInWords.WordsAvailable(args.Filter.InternalCode))
+            //Check if inwords available (its words are drawn with WPF, which Mono lacks).
+            if (ConfigDemoInWords.WordsAvailable(args.Filter.InternalCode) && Type.GetType("Mono.Runtime") == null)
             {
                 AddChildWindow(new ConfigDemoInWords(this));
             }
