@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.CBT;
+using CyleNia.Tests.Alerts;
+using CyleNia.ZenbeLio.Configuration;
+using Xunit;
+
+namespace CyleNia.Tests.ConfigWin
+{
+    [Collection("WinForms")]
+    public class ConfigDemoTests
+    {
+        private static int Count(Control demo)
+        {
+            int count;
+            return int.TryParse(demo.Controls.Find("histogramTotalLabel", true)[0].Text.Replace("Count:", ""), out count) ? count : -1;
+        }
+
+        // The search tab's Show me on a filter opens its demo with the filter's min and max, the
+        // demo's histogram counting the stocks between them; a min changed there and OK come back
+        // into the window's config string.
+        [Fact]
+        public void ShowMeShowsTheFiltersBoundsAndOkBringsTheDemosBack()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (ConfigWindow window = new ConfigWindow(ConfigurationType.TopList, standIn.Master, "form=1&sort=MaxFCD&MinFCD=0.5&MaxFCD=2&show0=D_Symbol&WN=Mine"))
+            {
+                window.Show();
+                Assert.NotNull(ConfigWindowTests.WaitFor(() => window.Controls.Find("MinFCD", true).OfType<TextBox>().FirstOrDefault()));
+                string min = null, max = null;
+                int between = -1, all = -1;
+                DateTime until = DateTime.Now.AddSeconds(20);
+                Timer user = new Timer { Interval = 200 };
+                user.Tick += delegate
+                {
+                    Form demo = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Visible && f.Controls.OfType<ConfigDemoUserControl>().Any());
+                    if (demo == null || (Count(demo) < 0 && DateTime.Now < until))
+                        return;
+                    user.Stop();
+                    TextBox minBox = (TextBox)demo.Controls.Find("minTextBox", true)[0];
+                    TextBox maxBox = (TextBox)demo.Controls.Find("maxTextBox", true)[0];
+                    min = minBox.Text;
+                    max = maxBox.Text;
+                    between = Count(demo);
+                    minBox.Text = "";
+                    maxBox.Text = "";
+                    all = Count(demo);
+                    minBox.Text = "1";
+                    maxBox.Text = "2";
+                    ((Button)demo.AcceptButton).PerformClick();
+                };
+                user.Start();
+                window.Controls.Find("tabStrategies", true).OfType<TabControl>().First().SelectedTab = window.Controls.Find("tabSearch", true).OfType<TabPage>().First();
+                ListBox results = window.Controls.Find("lstSearchResults", true).OfType<ListBox>().First();
+                results.SelectedItem = ConfigWindowTests.WaitFor(() => results.Items.OfType<Filter>().FirstOrDefault(filter => filter.InternalCode == "FCD"));
+                window.Controls.Find("showMeButton", true).OfType<Button>().First().PerformClick();
+                user.Dispose();
+
+                Assert.Equal("0.5", min);
+                Assert.Equal("2", max);
+                Assert.InRange(between, 0, all - 1);
+                string config = window.Strategy.MakeConfigString();
+                Assert.Contains("MinFCD=1", config);
+                Assert.Contains("MaxFCD=2", config);
+            }
+        }
+    }
+}
