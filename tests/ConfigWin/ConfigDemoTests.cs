@@ -25,10 +25,13 @@ namespace CyleNia.Tests.ConfigWin
         public void ShowMeShowsTheFiltersBoundsAndOkBringsTheDemosBack()
         {
             using (RunningStandIn standIn = new RunningStandIn())
-            using (ConfigWindow window = new ConfigWindow(ConfigurationType.TopList, standIn.Master, "form=1&sort=MaxFCD&MinFCD=0.5&MaxFCD=2&show0=D_Symbol&WN=Mine"))
+            using (ConfigWindow window = new ConfigWindow(ConfigurationType.Alert, standIn.Master, "form=1&MinFCD=0.5&MaxFCD=2&show0=D_Symbol&WN=Mine"))
             {
                 window.Show();
                 Assert.NotNull(ConfigWindowTests.WaitFor(() => window.Controls.Find("MinFCD", true).OfType<TextBox>().FirstOrDefault()));
+                // The stand-in's prices first move a second after it starts; until then every
+                // stock is at its close and the histogram has a single bar.
+                System.Threading.Thread.Sleep(1500);
                 string min = null, max = null;
                 int between = -1, all = -1;
                 DateTime until = DateTime.Now.AddSeconds(20);
