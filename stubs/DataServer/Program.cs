@@ -27,13 +27,25 @@ namespace DataServerStandIn
         private readonly TcpListener _listener;
         private readonly List<Session> _sessions = new List<Session>();
         private volatile bool _stopped;
+        private readonly string _dataFolder;
 
         public Server(int port, string dataFile, string stateFolder, int seed = 1)
         {
+            _dataFolder = Path.GetDirectoryName(Path.GetFullPath(dataFile));
             Market = new Market(dataFile, seed);
             Store = new Store(stateFolder);
             LimitAlerts = new LimitAlerts(stateFolder);
             _listener = new TcpListener(IPAddress.Loopback, port);
+        }
+
+        /// <summary>
+        /// A file the server hands out (download {location, file}): the data folder's own copy under
+        /// the location's folder (Misc/ConfigDemo.xml beside market.xml), else the drawn icons.
+        /// </summary>
+        public byte[] Download(string location, string file)
+        {
+            string path = Path.Combine(_dataFolder, Path.GetFileName((location ?? "").Trim('/')), Path.GetFileName(file ?? ""));
+            return File.Exists(path) ? File.ReadAllBytes(path) : Icons.Get(location, file);
         }
 
         /// <summary>

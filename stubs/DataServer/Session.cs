@@ -281,7 +281,7 @@ namespace DataServerStandIn
                     }
                     break;
                 case "download":
-                    Reply(request.Id, Icons.Get(request.Get("location"), request.Get("file")));
+                    Reply(request.Id, _server.Download(request.Get("location"), request.Get("file")));
                     return;
                 case "symbol_count_request":
                     SymbolCount(request, root);
