@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.CBT;
 using CyleNia.Tests.Alerts;
@@ -20,9 +23,27 @@ namespace CyleNia.Tests.ConfigWin
 
         // The search tab's Show me on a filter opens its demo with the filter's min and max, the
         // demo's histogram counting the stocks between them; a min changed there and OK come back
-        // into the window's config string.
+        // into the window's config string. With the shipped settings the demo also has its Chart
+        // tab (the config demo file comes from the stand-in; the demo reads it once per process, at
+        // the first config window, which this test's window is).
         [Fact]
         public void ShowMeShowsTheFiltersBoundsAndOkBringsTheDemosBack()
+        {
+            XmlDocument shipped = new XmlDocument();
+            shipped.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GuiEnvironment.SETTINGS_FOLDER, GuiEnvironment.COMMON_CONFIG_FILE));
+            List<XmlNode> xmlConfig = GuiEnvironment.XmlConfig;
+            GuiEnvironment.XmlConfig = new List<XmlNode> { shipped.DocumentElement };
+            try
+            {
+                ShowMe();
+            }
+            finally
+            {
+                GuiEnvironment.XmlConfig = xmlConfig;
+            }
+        }
+
+        private static void ShowMe()
         {
             using (RunningStandIn standIn = new RunningStandIn())
             using (ConfigWindow window = new ConfigWindow(ConfigurationType.Alert, standIn.Master, "form=1&MinFCD=0.5&MaxFCD=2&show0=D_Symbol&WN=Mine"))
@@ -34,6 +55,7 @@ namespace CyleNia.Tests.ConfigWin
                 System.Threading.Thread.Sleep(1500);
                 string min = null, max = null;
                 int between = -1, all = -1;
+                bool chart = false;
                 DateTime until = DateTime.Now.AddSeconds(20);
                 Timer user = new Timer { Interval = 200 };
                 user.Tick += delegate
@@ -42,6 +64,7 @@ namespace CyleNia.Tests.ConfigWin
                     if (demo == null || (Count(demo) < 0 && DateTime.Now < until))
                         return;
                     user.Stop();
+                    chart = demo.Controls.Find("viewsTabControl", true).OfType<TabControl>().First().TabPages.Cast<TabPage>().Any(page => page.Text == "Chart");
                     TextBox minBox = (TextBox)demo.Controls.Find("minTextBox", true)[0];
                     TextBox maxBox = (TextBox)demo.Controls.Find("maxTextBox", true)[0];
                     min = minBox.Text;
@@ -64,6 +87,7 @@ namespace CyleNia.Tests.ConfigWin
                 Assert.Equal("0.5", min);
                 Assert.Equal("2", max);
                 Assert.InRange(between, 0, all - 1);
+                Assert.True(chart);
                 string config = window.Strategy.MakeConfigString();
                 Assert.Contains("MinFCD=1", config);
                 Assert.Contains("MaxFCD=2", config);
