@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using CyleNia.Tests.Lists;
+using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
+using CyleNia.ZenbeLio;
 using Xunit;
 
 namespace CyleNia.Tests.Alerts
@@ -39,6 +41,26 @@ namespace CyleNia.Tests.Alerts
                 Assert.True(Pump.Until(() => grid.Rows.Count > 0));
                 Assert.All(Column(grid, 0), symbol => Assert.False(string.IsNullOrEmpty(symbol)));
                 Assert.All(Column(grid, 1), price => Assert.True(double.Parse(price) > 0));
+            }
+        }
+
+        // Each row is coloured by its own alert's direction (general_info), also once later rows
+        // have gone in above it; Mono's grid raises no RowsAdded for them.
+        [Fact]
+        public void AlertWindowRowsTakeTheirOwnAlertsColour()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (AlertForm form = new AlertForm(standIn.Master, "form=1&show0=D_Symbol&col_ver=1&WN=Everything"))
+            {
+                form.Show();
+                DataGridView grid = All(form).OfType<DataGridView>().First();
+                int first = 0;
+                Assert.True(Pump.Until(() => (first = first > 0 ? first : grid.Rows.Count) > 0 && grid.Rows.Count > first));
+                GeneralInfo info = GuiEnvironment.GetGeneralInfo(standIn.Master.SendManager);
+                Assert.All(grid.Rows.Cast<DataGridViewRow>(), row => Assert.Equal(
+                    info.GetAlertColor(CommonAlertFields.GetAlertType((RowData)row.DataBoundItem, "")) == AlertColorType.Bullish
+                        ? AlertColors.Default.BullishBg : AlertColors.Default.BearishBg,
+                    row.DefaultCellStyle.BackColor));
             }
         }
     }

@@ -273,6 +273,8 @@ namespace CyleNia.TIProGUI {
               _boundList.Add(alert);
             }
           }
+          if (Type.GetType("Mono.Runtime") != null)
+            StyleAllRows(); // Mono's grid raises no RowsAdded for rows the bound list adds
           dataGridView1.ResumeLayout();
         }
       }

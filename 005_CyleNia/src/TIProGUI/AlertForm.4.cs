@@ -171,6 +171,8 @@ namespace CyleNia.TIProGUI
                             row.setRecent(false);
                             dataGridViewRow.DefaultCellStyle = _highlightStyle;
                         }
+                        else
+                            StyleRow(dataGridViewRow); // Mono's grid raises no RowsAdded to do this
                     }
                 }
                 else
@@ -263,6 +265,10 @@ namespace CyleNia.TIProGUI
                         ++firstDisplayedScrollingRowIndex;
                     }
                 }
+                // Mono's grid raises no RowsAdded for rows the bound list adds, and its rows keep
+                // their styles by place, so there every row is styled again by its own alert.
+                if (Type.GetType("Mono.Runtime") != null)
+                    StyleAllRows();
 
                 // With the symbolplus format the symbol column width depends on its content, so
                 // the layout is applied again after the new rows are added.
