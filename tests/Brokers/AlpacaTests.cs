@@ -5,6 +5,7 @@ using System.Net.Http;
 
 using CyleNia.TIProGUI;
 using EvvoTia;
+using CyleNia.Tests.Lists;
 using Xunit;
 
 namespace CyleNia.Tests.Brokers
@@ -38,20 +39,20 @@ namespace CyleNia.Tests.Brokers
                 new HttpClient().GetStringAsync(_standIn.Server.BaseAddress + "/brokerage/alpaca/paper/authorize").GetAwaiter().GetResult();
 
                 manager.Connect();
-                Assert.True(BrokerHost.WaitFor(() => manager.IsConnected() && account != null), "connected");
+                Assert.True(Pump.Until(() => manager.IsConnected() && account != null), "connected");
                 _standIn.Server.Market.SetPrice("MSFT", 410m);
                 manager.SubmitOrder(account, "MSFT", true, TradeType.Limit, 5, 400m);
                 manager.SubmitOrder(account, "MSFT", true, TradeType.Limit, 7, 300m);
                 Func<decimal, TradeOrder> order = shares => { lock (orders) return orders.LastOrDefault(o => o.Shares == shares && o.OrderId != null); };
-                Assert.True(BrokerHost.WaitFor(() => order(5) != null && order(7) != null), "orders working");
+                Assert.True(Pump.Until(() => order(5) != null && order(7) != null), "orders working");
                 Assert.Empty(fills);
 
                 _standIn.Server.Market.SetPrice("MSFT", 399m);
-                Assert.True(BrokerHost.WaitFor(() => { lock (fills) return fills.Any(f => f.OrderId == order(5).OrderId); }), "limit filled");
+                Assert.True(Pump.Until(() => { lock (fills) return fills.Any(f => f.OrderId == order(5).OrderId); }), "limit filled");
                 Assert.Equal(400d, fills.Single().Price);
 
                 manager.CancelOrder(order(7), TradeOrderSource.manual);
-                Assert.True(BrokerHost.WaitFor(() => order(7).Status == TradeOrderStatus.Cancelled), "cancelled");
+                Assert.True(Pump.Until(() => order(7).Status == TradeOrderStatus.Cancelled), "cancelled");
                 Assert.Equal(5m, host.Robot.GetPosition("MSFT", manager, account, "STK").Shares);
             }
         }

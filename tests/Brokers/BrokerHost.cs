@@ -10,6 +10,7 @@ using CyleNia.TIProGUI;
 using DalneVia.Clients.MarketData;
 using EvvoTia;
 
+using CyleNia.Tests.Lists;
 namespace CyleNia.Tests.Brokers
 {
     /// <summary>
@@ -39,7 +40,7 @@ namespace CyleNia.Tests.Brokers
             typeof(MarketDataClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             TIUserSession.TokenDateTime = null;
             MarketDataClient.Create("127.0.0.1:" + _marketDataServer.Port, "", "md-demo-key", 0, 0, false, false);
-            Assert(!logOn || WaitFor(() => !string.IsNullOrEmpty(MarketDataClient.Instance.AccessToken)), "market-data logon");
+            Assert(!logOn || Pump.Until(() => !string.IsNullOrEmpty(MarketDataClient.Instance.AccessToken)), "market-data logon");
 
             Robot = new Robot(new DataModel.FakeServer(m => null));
             IntPtr handle = Robot.Handle;
@@ -60,22 +61,6 @@ namespace CyleNia.Tests.Brokers
             return Brokers[internalCode];
         }
 
-        /// <summary>
-        /// Runs the window's messages until the condition holds or the time is up.
-        /// </summary>
-        public static bool WaitFor(Func<bool> condition, int seconds = 15)
-        {
-            DateTime until = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.Now > until)
-                    return false;
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return true;
-        }
-
         private static void Assert(bool condition, string what)
         {
             if (!condition)
@@ -90,7 +75,7 @@ namespace CyleNia.Tests.Brokers
                     broker.Disconnect();
             }
             // Events the plug-ins' workers are handing to the window still get through.
-            WaitFor(() => false, 1);
+            Pump.Until(() => false, 1);
             Robot.Dispose();
             GuiEnvironment.GlobalSettings = _globalSettings;
             // The client made here goes, so other tests make their own.

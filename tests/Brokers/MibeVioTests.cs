@@ -13,6 +13,7 @@ using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
 using DalneVia.Clients.MarketData;
 using EvvoTia;
+using CyleNia.Tests.Lists;
 using Xunit;
 
 namespace CyleNia.Tests.Brokers
@@ -164,23 +165,23 @@ namespace CyleNia.Tests.Brokers
                     manager.AccountReceived += (broker, a) => accounts.Add(a);
 
                     Assert.True(manager.Connect());
-                    Assert.True(BrokerHost.WaitFor(() => accounts.Count > 0), "accounts");
+                    Assert.True(Pump.Until(() => accounts.Count > 0), "accounts");
                     var account = accounts.First();
                     _standIn.Server.Market.SetPrice("IBM", 160m);
                     // Two orders on a symbol new to the plug-in go out at once (each on its own task).
                     manager.SubmitOrder(account, "IBM", true, TradeType.Limit, 10, 150m, timeInForce: "DAY");
                     manager.SubmitOrder(account, "IBM", true, TradeType.Limit, 20, 100m, timeInForce: "DAY");
                     Func<decimal, TradeOrder> order = shares => { lock (orders) return orders.LastOrDefault(o => o.Symbol == "IBM" && o.Shares == shares && o.OrderId != null); };
-                    Assert.True(BrokerHost.WaitFor(() => order(10) != null && order(20) != null), "orders working");
+                    Assert.True(Pump.Until(() => order(10) != null && order(20) != null), "orders working");
                     Assert.DoesNotContain(fills, f => f.Symbol == "IBM");
 
                     _standIn.Server.Market.SetPrice("IBM", 149m);
                     Func<TradeExecution> fill = () => { lock (fills) return fills.FirstOrDefault(f => f.OrderId == order(10).OrderId); };
-                    Assert.True(BrokerHost.WaitFor(() => fill() != null, 30), "limit filled");
+                    Assert.True(Pump.Until(() => fill() != null, 30), "limit filled");
                     Assert.Equal(150d, fill().Price);
 
                     manager.CancelOrder(order(20), TradeOrderSource.manual);
-                    Assert.True(BrokerHost.WaitFor(() => order(20).Status == TradeOrderStatus.Cancelled, 30), "cancelled");
+                    Assert.True(Pump.Until(() => order(20).Status == TradeOrderStatus.Cancelled, 30), "cancelled");
                 });
             }
         }

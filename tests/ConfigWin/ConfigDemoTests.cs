@@ -8,6 +8,7 @@ using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.CBT;
 using CyleNia.Tests.Alerts;
 using CyleNia.ZenbeLio.Configuration;
+using CyleNia.Tests.Lists;
 using Xunit;
 
 namespace CyleNia.Tests.ConfigWin
@@ -49,7 +50,7 @@ namespace CyleNia.Tests.ConfigWin
             using (ConfigWindow window = new ConfigWindow(ConfigurationType.Alert, standIn.Master, "form=1&MinFCD=0.5&MaxFCD=2&show0=D_Symbol&WN=Mine"))
             {
                 window.Show();
-                Assert.NotNull(ConfigWindowTests.WaitFor(() => window.Controls.Find("MinFCD", true).OfType<TextBox>().FirstOrDefault()));
+                Assert.NotNull(Pump.For(() => window.Controls.Find("MinFCD", true).OfType<TextBox>().FirstOrDefault()));
                 // The stand-in's prices first move a second after it starts; until then every
                 // stock is at its close and the histogram has a single bar.
                 System.Threading.Thread.Sleep(1500);
@@ -80,7 +81,7 @@ namespace CyleNia.Tests.ConfigWin
                 user.Start();
                 window.Controls.Find("tabStrategies", true).OfType<TabControl>().First().SelectedTab = window.Controls.Find("tabSearch", true).OfType<TabPage>().First();
                 ListBox results = window.Controls.Find("lstSearchResults", true).OfType<ListBox>().First();
-                results.SelectedItem = ConfigWindowTests.WaitFor(() => results.Items.OfType<Filter>().FirstOrDefault(filter => filter.InternalCode == "FCD"));
+                results.SelectedItem = Pump.For(() => results.Items.OfType<Filter>().FirstOrDefault(filter => filter.InternalCode == "FCD"));
                 window.Controls.Find("showMeButton", true).OfType<Button>().First().PerformClick();
                 user.Dispose();
 

@@ -5,6 +5,7 @@ using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
 using CyleNia.Tests.Alerts;
 using CyleNia.ZenbeLio.Configuration;
+using CyleNia.Tests.Lists;
 using Xunit;
 
 namespace CyleNia.Tests.ConfigWin
@@ -29,18 +30,18 @@ namespace CyleNia.Tests.ConfigWin
             {
                 form.Show();
                 DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
-                Assert.NotNull(ConfigWindowTests.WaitFor(() => Prices(grid, price => true)?.Max() > 100 ? grid : null));
+                Assert.NotNull(Pump.For(() => Prices(grid, price => true)?.Max() > 100 ? grid : null));
                 using (ConfigWindow window = new ConfigWindow(ConfigurationType.TopList, standIn.Master, form.GetConfigString()))
                 {
                     window.configFromOutside("Price");
                     window.Show();
-                    TextBox maxPrice = ConfigWindowTests.WaitFor(() => window.Controls.Find("MaxPrice", true).OfType<TextBox>().FirstOrDefault());
+                    TextBox maxPrice = Pump.For(() => window.Controls.Find("MaxPrice", true).OfType<TextBox>().FirstOrDefault());
                     Assert.NotNull(maxPrice);
                     maxPrice.Text = "100";
                     form.SetConfiguration(window.Strategy.MakeConfigString());
                 }
                 Assert.Contains("MaxPrice=100", form.GetConfigString());
-                Assert.NotNull(ConfigWindowTests.WaitFor(() => Prices(grid, price => price <= 100)));
+                Assert.NotNull(Pump.For(() => Prices(grid, price => price <= 100)));
             }
         }
     }

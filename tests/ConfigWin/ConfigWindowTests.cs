@@ -8,7 +8,8 @@ using CyleNia.ServerConnection;
 using CyleNia.TIProGUI;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
-using Server = DataServerStandIn.Server;
+using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
 using Xunit;
 
 namespace CyleNia.Tests.ConfigWin
@@ -20,24 +21,17 @@ namespace CyleNia.Tests.ConfigWin
     [Collection("WinForms")]
     public class ConfigWindowTests : IDisposable
     {
-        private readonly string _state = Path.Combine(Path.GetTempPath(), "configwin-test-" + Guid.NewGuid().ToString("N"));
-        private readonly Server _server;
+        private readonly RunningStandIn _standIn = new RunningStandIn();
         private readonly ConnectionMaster _master;
 
         public ConfigWindowTests()
         {
-            _server = new Server(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataServerData", "market.xml"), _state);
-            _server.Start();
-            _master = new ConnectionMaster(new TcpIpConnection("127.0.0.1", _server.Port));
-            _master.LoginManager.Username = "alice";
-            _master.LoginManager.Password = "alice-pw";
+            _master = _standIn.Master;
         }
 
         public void Dispose()
         {
-            _master.Dispose();
-            _server.Stop();
-            try { Directory.Delete(_state, true); } catch { }
+            _standIn.Dispose();
         }
 
         private static T Find<T>(Control parent, string name) where T : Control
@@ -46,21 +40,6 @@ namespace CyleNia.Tests.ConfigWin
                 if (found is T)
                     return (T)found;
             return null;
-        }
-
-        /// <summary>
-        /// Pumps messages until poll gives something.
-        /// </summary>
-        internal static T WaitFor<T>(Func<T> poll) where T : class
-        {
-            DateTime until = DateTime.Now.AddSeconds(20);
-            T result;
-            while (null == (result = poll()) && DateTime.Now < until)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return result;
         }
 
         // Typing a minimum in the filter tab and ticking an alert found by a search give a config string with that
@@ -74,15 +53,15 @@ namespace CyleNia.Tests.ConfigWin
                 // minimum, search for the alert, pick it, Find puts it on its tab, tick it.
                 window.configFromOutside("Price");
                 window.Show();
-                TextBox minPrice = WaitFor(() => Find<TextBox>(window, "MinPrice"));
+                TextBox minPrice = Pump.For(() => Find<TextBox>(window, "MinPrice"));
                 Assert.NotNull(minPrice);
                 minPrice.Text = "7";
                 Find<TabControl>(window, "tabStrategies").SelectedTab = Find<TabPage>(window, "tabSearch");
                 ListBox results = Find<ListBox>(window, "lstSearchResults");
                 Find<TextBox>(window, "txtSearchTerms").Text = "new high";
-                results.SelectedItem = WaitFor(() => results.Items.OfType<Alert>().FirstOrDefault(alert => alert.InternalCode == "NHP"));
+                results.SelectedItem = Pump.For(() => results.Items.OfType<Alert>().FirstOrDefault(alert => alert.InternalCode == "NHP"));
                 Find<Button>(window, "btnFind").PerformClick();
-                CheckBox newHigh = WaitFor(() => Find<CheckBox>(window, "NHP"));
+                CheckBox newHigh = Pump.For(() => Find<CheckBox>(window, "NHP"));
                 Assert.NotNull(newHigh);
                 newHigh.Checked = true;
                 typeof(CheckBox).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)

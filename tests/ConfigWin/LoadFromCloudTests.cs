@@ -9,8 +9,9 @@ using CyleNia.ServerConnection;
 using CyleNia.TIProGUI;
 using CyleNia.XML;
 using CyleNia.ZenbeLio;
+using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
 using Xunit;
-using Server = DataServerStandIn.Server;
 
 namespace CyleNia.Tests.ConfigWin
 {
@@ -42,36 +43,17 @@ namespace CyleNia.Tests.ConfigWin
             public bool Pinned { get; set; }
         }
 
-        private readonly string _state = Path.Combine(Path.GetTempPath(), "configwin-cloud-" + Guid.NewGuid().ToString("N"));
-        private readonly Server _server;
+        private readonly RunningStandIn _standIn = new RunningStandIn();
         private readonly ConnectionMaster _master;
 
         public LoadFromCloudTests()
         {
-            _server = new Server(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataServerData", "market.xml"), _state);
-            _server.Start();
-            _master = new ConnectionMaster(new TcpIpConnection("127.0.0.1", _server.Port));
-            _master.LoginManager.Username = "alice";
-            _master.LoginManager.Password = "alice-pw";
+            _master = _standIn.Master;
         }
 
         public void Dispose()
         {
-            _master.Dispose();
-            _server.Stop();
-            try { Directory.Delete(_state, true); } catch { }
-        }
-
-        private static T WaitFor<T>(Func<T> poll) where T : class
-        {
-            DateTime until = DateTime.Now.AddSeconds(20);
-            T result;
-            while (null == (result = poll()) && DateTime.Now < until)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return result;
+            _standIn.Dispose();
         }
 
         [Fact]
@@ -90,11 +72,11 @@ namespace CyleNia.Tests.ConfigWin
             {
                 load.Show();
                 ListView list = (ListView)load.Controls.Find("listView1", true)[0];
-                ListViewItem item = WaitFor(() => list.Items.Cast<ListViewItem>().FirstOrDefault(row => row.Text == "Morning gappers"));
+                ListViewItem item = Pump.For(() => list.Items.Cast<ListViewItem>().FirstOrDefault(row => row.Text == "Morning gappers"));
                 Assert.NotNull(item);
                 item.Selected = true;
                 ((Button)load.Controls.Find("loadButton", true)[0]).PerformClick();
-                WaitFor(() => Restored.Count > 0 ? Restored : null);
+                Pump.For(() => Restored.Count > 0 ? Restored : null);
             }
 
             Assert.Equal(new[] { "Morning gappers" }, Restored);

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows.Forms;
 using CyleNia.TIProGUI;
 using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
 using Xunit;
 
 namespace CyleNia.Tests.ConfigWin
@@ -23,7 +24,7 @@ namespace CyleNia.Tests.ConfigWin
                 try
                 {
                     new WhyNoMatch(form, "CRST", false);
-                    AlertForm opened = ConfigWindowTests.WaitFor(() => Application.OpenForms.OfType<AlertForm>().FirstOrDefault(f => f != form));
+                    AlertForm opened = Pump.For(() => Application.OpenForms.OfType<AlertForm>().FirstOrDefault(f => f != form));
                     Assert.NotNull(opened);
                     using (opened)
                     {

@@ -8,6 +8,7 @@ using System.Threading;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using DataServerStandIn;
+using CyleNia.Tests.Alerts;
 using Xunit;
 
 namespace CyleNia.Tests.DataServer
@@ -46,15 +47,6 @@ namespace CyleNia.Tests.DataServer
             return master;
         }
 
-        private static T Wait<T>(Func<T> poll, int seconds = 10) where T : class
-        {
-            DateTime until = DateTime.Now.AddSeconds(seconds);
-            T result;
-            while (null == (result = poll()) && DateTime.Now < until)
-                Thread.Sleep(50);
-            return result;
-        }
-
         public void Dispose()
         {
             foreach (IDisposable item in _toDispose)
@@ -70,7 +62,7 @@ namespace CyleNia.Tests.DataServer
             master.LoginManager.AccountStatusUpdate += (source, args) => status = args.accountStatus;
             master.LoginManager.Username = user;
             master.LoginManager.Password = password;
-            object seen = Wait(() => status.HasValue && status != AccountStatus.Waiting ? (object)status : null);
+            object seen = RunningStandIn.Wait(() => status.HasValue && status != AccountStatus.Waiting ? (object)status : null);
             return status;
         }
 
@@ -100,7 +92,7 @@ namespace CyleNia.Tests.DataServer
             TimeSpan? latency = null;
             master.PingManager.PingUpdate += time => latency = time;
             LogIn(master, "bob", "bob-pw");
-            Assert.NotNull(Wait(() => latency.HasValue ? (object)latency : null));
+            Assert.NotNull(RunningStandIn.Wait(() => latency.HasValue ? (object)latency : null));
         }
 
         private class Listener : TalkWithServer.IListener
@@ -123,7 +115,7 @@ namespace CyleNia.Tests.DataServer
             bool cancelledAnswered = false;
             TalkWithServer.CancelToken token = new TalkWithServer.CancelToken();
             link.SendMessage(TalkWithServer.CreateMessage("command", "get_alerts"), (body, id) => cancelledAnswered = true, false, null, token);
-            Assert.NotNull(Wait(() => details));
+            Assert.NotNull(RunningStandIn.Wait(() => details));
             Assert.Equal("mine", clientId);
             Assert.Contains("COMPANY_NAME=\"Nova Semiconductor\"", Encoding.UTF8.GetString(details));
             link.CancelMessage(token);
@@ -142,7 +134,7 @@ namespace CyleNia.Tests.DataServer
             TopList topList = master.TopListManager.GetTopList("form=1&sort=MaxPrice&count=3&X_NASDAQ=on&show0=D_Symbol&show1=Price&WN=Dear");
             topList.TopListData += (data, start, end, sender) => rows = data;
             topList.Start();
-            Assert.NotNull(Wait(() => rows));
+            Assert.NotNull(RunningStandIn.Wait(() => rows));
             Assert.Equal(3, rows.Count);
             Assert.All(rows, row => Assert.Equal("NASDAQ", row.GetAsString("EXCHANGE")));
             double[] prices = rows.ConvertAll(row => row.GetAsDouble("c_Price", 0.0)).ToArray();
@@ -160,7 +152,7 @@ namespace CyleNia.Tests.DataServer
             byte[] reply = null;
             master.SendManager.SendMessage(TalkWithServer.CreateMessage("command", "get_profile", "symbol", "ACME"), (body, id) => reply = body);
             StartServer(port);
-            Assert.NotNull(Wait(() => reply));
+            Assert.NotNull(RunningStandIn.Wait(() => reply));
             Assert.Contains("WEBSITE=\"https://www.acme.example\"", Encoding.UTF8.GetString(reply));
         }
         [Fact]
@@ -172,7 +164,7 @@ namespace CyleNia.Tests.DataServer
             StreamingAlerts stream = master.StreamingAlertsManager.GetAlerts("form=1&show0=D_Symbol&show1=Price&WN=Moves");
             stream.StreamingAlertsData += (data, source) => { if (data.Count > 0) alerts = data; };
             stream.Start();
-            Assert.NotNull(Wait(() => alerts, 20));
+            Assert.NotNull(RunningStandIn.Wait(() => alerts, 20));
             Assert.False(string.IsNullOrEmpty(alerts[0].GetSymbol()));
             stream.Stop();
         }
@@ -195,7 +187,7 @@ namespace CyleNia.Tests.DataServer
             request.AddExtraColumn("Price");
             TopListRows listener = new TopListRows();
             TopListRequest.Token token = request.Send(master.SendManager, listener, "client");
-            Assert.NotNull(Wait(() => listener.Rows));
+            Assert.NotNull(RunningStandIn.Wait(() => listener.Rows));
             Assert.Equal("ACME", listener.Rows[0].GetSymbol());
             Assert.True(listener.Rows[0].GetAsDouble("c_Price", 0.0) > 0);
             token.Cancel();

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using CyleNia.TIProGUI;
 using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
 using Xunit;
 
 namespace CyleNia.Tests.Grid
@@ -21,12 +22,7 @@ namespace CyleNia.Tests.Grid
             {
                 form.Show();
                 DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
-                DateTime until = DateTime.Now.AddSeconds(40);
-                while (grid.Rows.Count <= grid.DisplayedRowCount(false) + 5 && DateTime.Now < until)
-                {
-                    Application.DoEvents();
-                    System.Threading.Thread.Sleep(20);
-                }
+                Pump.Until(() => grid.Rows.Count > grid.DisplayedRowCount(false) + 5, 40);
                 Assert.True(grid.Rows.Count > grid.DisplayedRowCount(false) + 5);
                 Assert.True(grid.GetRowDisplayRectangle(0, false).Height > 0);
                 Assert.True(grid.Rows[0].Height - 4 >= TextRenderer.MeasureText("X", grid.Font).Height);

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
 using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
 using Xunit;
 
 namespace CyleNia.Tests.Grid
@@ -21,12 +22,7 @@ namespace CyleNia.Tests.Grid
             {
                 form.Show();
                 DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
-                DateTime until = DateTime.Now.AddSeconds(20);
-                while (grid.Rows.Count < 5 && DateTime.Now < until)
-                {
-                    Application.DoEvents();
-                    System.Threading.Thread.Sleep(20);
-                }
+                Pump.Until(() => grid.Rows.Count >= 5);
                 double[] prices = grid.Rows.Cast<DataGridViewRow>()
                     .Select(row => ((RowData)row.DataBoundItem).GetAsDouble("c_Price", 0.0)).ToArray();
                 Assert.Equal(5, prices.Length);
