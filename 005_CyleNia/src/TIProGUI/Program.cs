@@ -44,6 +44,7 @@ namespace CyleNia.TIProGUI
             TILogger.Information("Starting " + GuiEnvironment.GetProgramVersionId() + ", data folder " + dataDirectory, "Program.Main");
             OptionsV2.OptionsWorld.Apply();
             ReadMarketHours();
+            ChartGlobalSettings.Initialize();
             StartMarketData();
             ShellStep("The while-away recap", BeginWhileAway);
 
