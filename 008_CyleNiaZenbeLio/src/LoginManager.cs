@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using CyleNia.XML;
 using CyleNia.ServerConnection;
@@ -85,6 +87,7 @@ namespace CyleNia.ZenbeLio
         AccountStatus _accountStatus;
         DateTime? _nextPayment;
         int _oddsMakerAvailable;
+        Dictionary<string, bool> _authorizations = new Dictionary<string, bool>();
 
         public event AccountStatusUpdate AccountStatusUpdate;
 
@@ -220,18 +223,22 @@ namespace CyleNia.ZenbeLio
         private void SetAccountStatus(
             AccountStatus newDisposition, 
             DateTime? newNextPayment=default(DateTime?), 
-            int newOddsMaker=0)
+            int newOddsMaker=0,
+            Dictionary<string, bool> newAuthorizations=null)
         {
+            newAuthorizations = newAuthorizations ?? new Dictionary<string, bool>();
             // Handlers fire only on a real change, so repeated identical replies are silent.
             if (newDisposition == _accountStatus && 
                 newNextPayment == _nextPayment &&
-                newOddsMaker == _oddsMakerAvailable)
+                newOddsMaker == _oddsMakerAvailable &&
+                newAuthorizations.Count == _authorizations.Count && !newAuthorizations.Except(_authorizations).Any())
             {
                 return;
             }
             _accountStatus=newDisposition;
             _nextPayment=newNextPayment;
             _oddsMakerAvailable=newOddsMaker;
+            _authorizations=newAuthorizations;
             AccountStatusUpdate accountStatusUpdate=AccountStatusUpdate;
             if (null!=accountStatusUpdate) {
                 // Exceptions from handlers are swallowed so they cannot stop the reply processing.
@@ -240,7 +247,8 @@ namespace CyleNia.ZenbeLio
                     {
                         accountStatus = _accountStatus,
                         nextPayment = _nextPayment,
-                        oddsmakerAvailable = _oddsMakerAvailable
+                        oddsmakerAvailable = _oddsMakerAvailable,
+                        authorizations = _authorizations
                     });
                 } catch { }
             }
@@ -254,6 +262,12 @@ namespace CyleNia.ZenbeLio
                 // A missing NEXT_PAYMENT is read as 0 and passed on as time_t 0.
                 DateTime? newNextPayment = ServerFormats.FromTimeT((long)XmlHelper.Property(accountStatus, "NEXT_PAYMENT", 0));
                 int newOddsMaker = XmlHelper.Property(accountStatus, "ODDSMAKER", 0);
+                // The paid features of the account, each an attribute named for the feature.
+                Dictionary<string, bool> newAuthorizations = new Dictionary<string, bool>();
+                XmlNode authorizations = XmlHelper.Node(accountStatus, "AUTHORIZATIONS");
+                if (null != authorizations)
+                    foreach (XmlAttribute attribute in authorizations.Attributes)
+                        newAuthorizations[attribute.Name] = XmlHelper.Property(authorizations, attribute.Name, false);
                 String state=XmlHelper.Property(accountStatus, "STATE", "");
                 switch (state)
                 {
@@ -270,7 +284,7 @@ namespace CyleNia.ZenbeLio
                         SetAccountStatus(AccountStatus.AnotherUser);
                         break;
                     case "good":
-                        SetAccountStatus(AccountStatus.Good, newNextPayment, newOddsMaker);
+                        SetAccountStatus(AccountStatus.Good, newNextPayment, newOddsMaker, newAuthorizations);
                         break;
                 }
             }

@@ -383,8 +383,9 @@ namespace DataServerStandIn
 
         /// <summary>
         /// An account from the data file with its password is "good" (with no OddsMaker and no
-        /// other paid feature); an unknown name is "bad username", a wrong password "bad
-        /// password". A good login tells the user's older session "another user".
+        /// other paid feature unless a test granted them, Store.Grant); an unknown name is "bad
+        /// username", a wrong password "bad password". A good login tells the user's older session
+        /// "another user".
         /// </summary>
         private void Login(Request request, XmlElement root)
         {
@@ -404,7 +405,7 @@ namespace DataServerStandIn
             }
             status.SetAttribute("STATE", "good");
             status.SetAttribute("NEXT_PAYMENT", account.NextPayment);
-            status.SetAttribute("ODDSMAKER", "0");
+            _server.Store.AddGrants(user, status);
             UserName = user;
             LoggedIn = true;
             XmlElement restart = Xml.Add(root, "RESTART");

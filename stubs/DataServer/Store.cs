@@ -1,6 +1,7 @@
 // Stand-in for the data server (see Program.cs): what the server keeps for its users, as files
 // in its state folder: cloud layouts (cloud.xml), each user's symbol lists (lists_<user>.xml),
-// notifications and chart likes, and the use-case log (use_cases.log).
+// notifications and chart likes, and the use-case log (use_cases.log); and, in memory, the paid
+// features a test grants to a user (Grant).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,6 +40,35 @@ namespace DataServerStandIn
         private static string SafeUser(string user)
         {
             return new string((user ?? "").Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
+        }
+
+        // ---- paid features: none unless a test's own call grants them; kept in memory only, never in a file
+
+        private readonly Dictionary<string, KeyValuePair<int, string[]>> _grants = new Dictionary<string, KeyValuePair<int, string[]>>();
+
+        /// <summary>
+        /// For tests only: the user's login reply carries ODDSMAKER=oddsMaker and these
+        /// authorizations until the server stops.
+        /// </summary>
+        public void Grant(string user, int oddsMaker, params string[] authorizations)
+        {
+            lock (_mutex)
+                _grants[user] = new KeyValuePair<int, string[]>(oddsMaker, authorizations);
+        }
+
+        /// <summary>
+        /// The user's account status: ODDSMAKER and an AUTHORIZATIONS child naming each feature
+        /// granted ("1"); 0 and none when nothing was granted.
+        /// </summary>
+        public void AddGrants(string user, XmlElement status)
+        {
+            KeyValuePair<int, string[]> grant;
+            lock (_mutex)
+                _grants.TryGetValue(user, out grant);
+            status.SetAttribute("ODDSMAKER", grant.Key.ToString());
+            XmlElement authorizations = Xml.Add(status, "AUTHORIZATIONS");
+            foreach (string feature in grant.Value ?? new string[0])
+                authorizations.SetAttribute(feature, "1");
         }
 
         public void LogUseCase(string user, Dictionary<string, string> fields)

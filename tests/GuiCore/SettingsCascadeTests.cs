@@ -40,8 +40,8 @@ namespace CyleNia.Tests.GuiCore
             Assert.Single(GuiEnvironment.XmlConfig);
             Assert.Equal("Cancel", XmlHelper.Property(XmlHelper.Node(XmlHelper.Node(GuiEnvironment.XmlConfig, "COMMON_PHRASES"), "CANCEL"), "TEXT", ""));
             Assert.True(GuiEnvironment.OPTIMA);
-            Assert.True(GuiEnvironment.HollyAIAllowed());
-            Assert.False(GuiEnvironment.Authorizations["bplusholly"]);
+            // A settings file grants no paid feature; the account's status does (Program.OnAccountStatusUpdate).
+            Assert.False(GuiEnvironment.HollyAIAllowed());
             Assert.True(GuiEnvironment.ReceivedGlobalSettings);
         }
     }

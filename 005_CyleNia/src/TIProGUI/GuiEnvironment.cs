@@ -123,13 +123,6 @@ namespace CyleNia.TIProGUI
             WarnOnPrivateListMessage = Setting(GlobalSettings, "WARN_ON_PRIVATE_LIST", "MESSAGE", WarnOnPrivateListMessage);
             BeakerOpensOddsMakerClassic = SettingBool(GlobalSettings, "BEAKER_OPENS_ODDSMAKER_CLASSIC", BeakerOpensOddsMakerClassic);
             AllowStrategyMenus = SettingBool(GlobalSettings, "ALLOW_STRATEGY_MENUS", AllowStrategyMenus);
-            SUBSCRIBED_ODDSMAKER_TRIALS = XmlHelper.Property(XmlHelper.Node(GlobalSettings, "SUBSCRIBED_ODDSMAKER_TRIALS"), "VALUE", SUBSCRIBED_ODDSMAKER_TRIALS);
-            // The first file that names a feature decides it.
-            Authorizations = new Dictionary<string, bool>();
-            foreach (XmlNode authorizations in XmlHelper.Node(GlobalSettings, "AUTHORIZATIONS"))
-                foreach (XmlAttribute attribute in authorizations.Attributes)
-                    if (!Authorizations.ContainsKey(attribute.Name))
-                        Authorizations[attribute.Name] = attribute.Value.Equals("true", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -146,9 +139,9 @@ namespace CyleNia.TIProGUI
         public static bool MIBEVIO;
         public static bool SPC;
         public static bool JALRATO;
-        /// <summary>What the account may use, by feature name. Filled from the settings; an absent name is not allowed.</summary>
+        /// <summary>What the account may use, by feature name, as the login reply's account status says (Program.OnAccountStatusUpdate); an absent name is not allowed. No setting fills it.</summary>
         public static Dictionary<string, bool> Authorizations = new Dictionary<string, bool>();
-        /// <summary>The number of OddsMaker trials that marks a subscription (LayoutManager.OddsMakerTrials equal to this).</summary>
+        /// <summary>The number of OddsMaker trials that marks a subscription (LayoutManager.OddsMakerTrials equal to this). Not a setting, so no file turns a trial into a subscription.</summary>
         public static int SUBSCRIBED_ODDSMAKER_TRIALS = -1;
         public static bool LimitedMode;
         public static bool InHostedEnvironment;

@@ -30,6 +30,8 @@ namespace CyleNia.TIProGUI
         private static IConnectionMaster _connection;
         private static MainForm _mainForm;
         private static bool _askingForLogin;
+        /// <summary>A refusal not yet offered to the user: the login window waits for the main window.</summary>
+        private static AccountStatus? _refusal;
 
         [STAThread]
         public static int Main(string[] args)
@@ -69,6 +71,7 @@ namespace CyleNia.TIProGUI
                 _mainForm.Shown += delegate
                 {
                     RestoreLayout(layoutFile);
+                    OfferLogin();
                     ShellStep("The first-run welcome", () => OfferFirstRun(hasLayout));
                 };
                 _mainForm.FormClosing += (sender, e) => OnMainFormClosing(e, layoutFile);
@@ -150,11 +153,16 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// A refused login forgets the saved password and asks again over the main window.
+        /// The account's paid features as the server says with each status (none unless good).
+        /// A refused login forgets the saved password and asks again over the main window, at
+        /// once when it is up, else when it is shown.
         /// </summary>
         private static void OnAccountStatusUpdate(LoginManager source, AccountStatusArgs args)
         {
             GuiEnvironment.LogMessage("Account status: " + args.accountStatus);
+            LayoutManager.OddsMakerAvailable = args.oddsmakerAvailable != 0;
+            LayoutManager.OddsMakerTrials = args.oddsmakerAvailable;
+            GuiEnvironment.Authorizations = args.authorizations;
             if (args.accountStatus == AccountStatus.Good)
             {
                 // Who is signed in, for the web services and the broker plug-ins.
@@ -164,24 +172,32 @@ namespace CyleNia.TIProGUI
             if (args.accountStatus != AccountStatus.BadUserName && args.accountStatus != AccountStatus.BadPassword)
                 return;
             SavedLogin.Forget(GuiEnvironment.DataDirectory);
+            _refusal = args.accountStatus;
             MainForm mainForm = _mainForm;
             if (null == mainForm || mainForm.IsDisposed || !mainForm.IsHandleCreated)
                 return;
-            mainForm.BeginInvoke((Action)delegate
+            mainForm.BeginInvoke((Action)OfferLogin);
+        }
+
+        /// <summary>
+        /// On the main window's thread: the login window for the refusal not yet offered, once.
+        /// </summary>
+        private static void OfferLogin()
+        {
+            AccountStatus? refusal = _refusal;
+            _refusal = null;
+            if (null == refusal || _askingForLogin)
+                return;
+            _askingForLogin = true;
+            try
             {
-                if (_askingForLogin)
-                    return;
-                _askingForLogin = true;
-                try
-                {
-                    bool gotLogin = false;
-                    AskForLogin(false, true, args.accountStatus.English(), ref gotLogin);
-                }
-                finally
-                {
-                    _askingForLogin = false;
-                }
-            });
+                bool gotLogin = false;
+                AskForLogin(false, true, refusal.Value.English(), ref gotLogin);
+            }
+            finally
+            {
+                _askingForLogin = false;
+            }
         }
 
         /// <summary>The Welcome screen's window types, by layout type; it opens them as the New menu does.</summary>
