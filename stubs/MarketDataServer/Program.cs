@@ -1,5 +1,6 @@
 // Stands in for the market-data web service (logon, snapshots, halts, the throttled trade-quote stream and the
-// market-hours settings) that DalneVia.Clients.MarketData talks to. Starts the server on 127.0.0.1.
+// market-hours settings) that DalneVia.Clients.MarketData talks to. Starts the server on 127.0.0.1, port 8748 (the
+// program's shipped setting) unless told otherwise.
 // Usage: MarketDataServer.exe [--port N] [--data MarketDataServer.json] [--cert marketdata.pfx]
 using System;
 using System.Threading;
@@ -10,7 +11,7 @@ namespace MarketDataServer
     {
         public static int Main(string[] args)
         {
-            int port = 0;
+            int port = 8748;
             string data = null;
             string cert = null;
             for (int i = 0; i + 1 < args.Length; i += 2)

@@ -1,10 +1,13 @@
 // Stands in for the market-data web service that DalneVia.Clients.MarketData.MarketDataClient and SettingsClient
 // call: POST /Administration/logon, GET /MarketData/snapshot, GET /MarketData/halts, the web socket
 // /MarketData/throttled-marketdata and GET .../settings/market-hours. It listens on 127.0.0.1 only and speaks
-// HTTPS and WSS (TLS with the certificate make-cert.sh makes). Keys, symbols, halts and market hours come from its
-// data file; prices move by a random walk, and every stream gets a trade quote for each symbol it subscribed.
+// HTTPS and WSS (TLS with the certificate make-cert.sh makes). Keys, halts and market hours come from its data file;
+// the symbols are the data server stand-in's (its market.xml, copied beside this program as DataServerData/market.xml),
+// each starting at its last daily close. Prices move by a random walk, and every stream gets a trade quote for each
+// symbol it subscribed.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,6 +20,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -57,9 +61,15 @@ namespace MarketDataServer
                 throw new FileNotFoundException("No certificate: run stubs/MarketDataServer/make-cert.sh first", pfx);
             }
             _certificate = new X509Certificate2(pfx, "");
-            foreach (SymbolEntry s in _data.Symbols)
+            XmlDocument market = new XmlDocument();
+            market.Load(Path.Combine(dir, "DataServerData", "market.xml"));
+            foreach (XmlElement s in market.SelectNodes("/MARKET/SYMBOLS/SYMBOL"))
             {
-                _prices[s.Symbol] = new Price { Symbol = s.Symbol, PreviousClose = s.PreviousClose, Last = s.Last, Open = s.Last, High = s.Last, Low = s.Last, Volume = s.Volume };
+                string symbol = s.GetAttribute("SYMBOL");
+                // The previous close is the last daily bar's close, as the data server has it.
+                XmlElement bar = market.SelectNodes("/MARKET/BARS/BAR[@SYMBOL='" + symbol + "']").Cast<XmlElement>().OrderBy(b => b.GetAttribute("DATE")).LastOrDefault();
+                decimal close = bar == null ? 10m : decimal.Parse(bar.GetAttribute("CLOSE"), CultureInfo.InvariantCulture);
+                _prices[symbol] = new Price { Symbol = symbol, PreviousClose = close, Last = close, Open = close, High = close, Low = close };
             }
         }
 
@@ -708,7 +718,6 @@ namespace MarketDataServer
             public List<ApiKeyEntry> ApiKeys = new List<ApiKeyEntry>();
             public int TickMilliseconds = 250;
             public int HeartbeatSeconds = 10;
-            public List<SymbolEntry> Symbols = new List<SymbolEntry>();
             public List<HaltEntry> Halts = new List<HaltEntry>();
             public List<JObject> MarketHours = new List<JObject>();
         }
@@ -718,14 +727,6 @@ namespace MarketDataServer
             public string Key;
             public string UserName;
             public bool MarketData;
-        }
-
-        sealed class SymbolEntry
-        {
-            public string Symbol;
-            public decimal PreviousClose;
-            public decimal Last;
-            public long Volume;
         }
 
         sealed class HaltEntry

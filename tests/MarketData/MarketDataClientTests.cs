@@ -1,9 +1,17 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using CyleNia.MiscSupport;
+using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.RealTimeStockRace;
+using CyleNia.ZenbeLio;
 using DalneVia.Clients.MarketData;
 using log4net.Appender;
 using Xunit;
@@ -67,19 +75,60 @@ namespace CyleNia.Tests.MarketData
             return true;
         }
 
+        // A symbol of the data server's market is quoted, its previous close the last daily
+        // close the data server has for it (one market for both stand-ins).
         [Fact]
         public void LogsOnAndSubscribedQuotesReachTheCaller()
         {
             MarketDataClient client = NewClient(GOOD_KEY);
             TaskCompletionSource<TradeQuote> got = new TaskCompletionSource<TradeQuote>();
-            client.OnTradeQuoteAdd(q => { if (q.Symbol == "AAPL") got.TrySetResult(q); });
+            client.OnTradeQuoteAdd(q => { if (q.Symbol == "ACME") got.TrySetResult(q); });
 
-            Assert.True(client.SubscribeTradeQuote("test", "AAPL"));
+            Assert.True(client.SubscribeTradeQuote("test", "ACME"));
 
-            Assert.True(got.Task.Wait(15000), "no AAPL quote arrived");
+            Assert.True(got.Task.Wait(15000), "no ACME quote arrived");
             Assert.True(got.Task.Result.TradePrice > 0);
+            var market = new DataServerStandIn.Market(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataServerData", "market.xml"), 0);
+            Assert.Equal((decimal)market.BySymbol["ACME"].PreviousClose, got.Task.Result.PreviousClosePrice);
             Assert.Equal("Connected", client.Status);
             Assert.False(string.IsNullOrEmpty(client.AccessToken));
+        }
+
+        // A classic race opened from a top list (two of the data server's symbols) and started
+        // takes its lanes' prices from the market-data client's trade quotes.
+        [Fact]
+        public void RaceTakesItsPricesFromTheMarketDataClient()
+        {
+            MarketDataClient client = NewClient(GOOD_KEY);
+            var quoted = new System.Collections.Concurrent.ConcurrentDictionary<string, double>();
+            client.OnTradeQuoteAdd(q => quoted[q.Symbol] = q.TradePrice);
+            using (RunningStandIn standIn = new RunningStandIn())
+            {
+                GuiEnvironment.AddConnectionMaster("", standIn.Master);
+                RealTimeStockRaceForm race = GuiEnvironment.OpenRealTimeStockRace(true, false, false,
+                    "form=1&sort=MaxPrice&count=2&show0=D_Symbol&show1=Price&WN=Dear", TopListSortType.DeltaValue, null, null, null);
+                try
+                {
+                    Func<string, object> field = name => typeof(RealTimeStockRaceForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(race);
+                    Assert.True(Pump.Until(() => ((ComboBox)field("cboBasedOn")).SelectedItem != null), "top list metadata");
+                    ((Button)field("btnStartStop")).PerformClick();
+                    var rows = (List<RowData>)field("_historicalDataList");
+                    // Each lane's symbol has the last trade the market-data client quoted for it as its price.
+                    Func<RowData, bool> fromQuote = r =>
+                    {
+                        double price;
+                        object value;
+                        return quoted.TryGetValue(CommonAlertFields.GetSymbol(r), out price) && r.Data.TryGetValue("c_Price", out value) && Convert.ToDouble(value) == price;
+                    };
+                    Assert.True(Pump.Until(() => rows.Count >= 2 && rows.GroupBy(r => CommonAlertFields.GetSymbol(r)).All(lane => lane.Any(fromQuote))),
+                        "race prices from the market-data client");
+                }
+                finally
+                {
+                    race.Dispose();
+                    GuiEnvironment.AddConnectionMaster("", null);
+                }
+            }
         }
 
         [Fact]
@@ -109,22 +158,22 @@ namespace CyleNia.Tests.MarketData
         public void DroppedStreamReconnectsAndReplaysSubscriptions()
         {
             MarketDataClient client = NewClient(GOOD_KEY);
-            int msftAfterDrop = 0;
+            int brklAfterDrop = 0;
             bool dropped = false;
-            client.OnTradeQuoteAdd(q => { if (dropped && q.Symbol == "MSFT") Interlocked.Increment(ref msftAfterDrop); });
-            client.SubscribeTradeQuote("chart", "MSFT");
-            client.SubscribeTradeQuote("race", "SPY", DalneVia.Models.MarketDataType.Trade);
+            client.OnTradeQuoteAdd(q => { if (dropped && q.Symbol == "BRKL") Interlocked.Increment(ref brklAfterDrop); });
+            client.SubscribeTradeQuote("chart", "BRKL");
+            client.SubscribeTradeQuote("race", "CNDR", DalneVia.Models.MarketDataType.Trade);
             Assert.True(WaitFor(() => client.Connected && _server.SubscriptionLog.Count >= 2, 15000));
 
             dropped = true;
             _server.DropStreams();
 
-            Assert.True(WaitFor(() => msftAfterDrop > 0, 20000), "no quote after the reconnect");
+            Assert.True(WaitFor(() => brklAfterDrop > 0, 20000), "no quote after the reconnect");
             Assert.Equal(2, _server.StreamsOpened);
             // The replay is one message on the second stream naming every symbol with its type.
             string replay = _server.SubscriptionLog.Single(m => m.StartsWith("2: "));
-            Assert.Contains("\"MSFT\"", replay);
-            Assert.Contains("\"SPY\"", replay);
+            Assert.Contains("\"BRKL\"", replay);
+            Assert.Contains("\"CNDR\"", replay);
             Assert.NotEqual(DateTime.MinValue, client.LastReconnectionMadeWhen);
         }
     }
