@@ -573,6 +573,9 @@ namespace CyleNia.TIProGUI
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
+            // Mono has no Win32 system menu (user32): its commands are left to Windows.
+            if (Type.GetType("Mono.Runtime") != null)
+                return;
 
             // Five custom items go at the top of the system menu, positions 0 to 4, followed by a
             // separator at 5. AddChannelBarMenuItems inserts at 6 and 7, so it relies on this
@@ -593,9 +596,12 @@ namespace CyleNia.TIProGUI
             // GetSystemMenu with false returns the live menu of this window. Calling this twice
             // would add the two channel items twice, which is why AddChildForm checks
             // _channelBarMenuItemsAdded when it reuses a document.
-            IntPtr hSysMenu = GetSystemMenu(Handle, false);
-            InsertMenu(hSysMenu, 6, MF_BYPOSITION, EDITCHANNEL_ID, "&Edit Custom Channels");
-            InsertMenu(hSysMenu, 7, MF_BYPOSITION, HELPCHANNEL_ID, "&Channel Descriptions");
+            if (Type.GetType("Mono.Runtime") == null)
+            {
+                IntPtr hSysMenu = GetSystemMenu(Handle, false);
+                InsertMenu(hSysMenu, 6, MF_BYPOSITION, EDITCHANNEL_ID, "&Edit Custom Channels");
+                InsertMenu(hSysMenu, 7, MF_BYPOSITION, HELPCHANNEL_ID, "&Channel Descriptions");
+            }
             _channelBarMenuItemsAdded = true;
         }
 
@@ -654,6 +660,8 @@ namespace CyleNia.TIProGUI
         {
             // The check state is tracked by command ID, so it follows the Pinned item wherever
             // that item sits in the menu.
+            if (Type.GetType("Mono.Runtime") != null)
+                return;
             IntPtr hSysMenu = GetSystemMenu(Handle, false);
             if (Pinned)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -40,11 +41,19 @@ namespace CyleNia.TIProGUI
                     return;
                 _indexPanelsAdded = true;
                 IndexManager.Instance.receiveIndexEvent -= OnFirstIndices;
+                int stripHeight = menuStrip1.Height;
                 foreach (string symbol in symbols)
                 {
+                    // The whole tile (name and arrow, then last and change): Mono's strip shrinks a
+                    // hosted control to its preferred size and keeps its own height, so the tile
+                    // keeps its size and the bar, and the window with it, grow to hold it.
                     IndexPanel panel = new IndexPanel(symbol);
-                    menuStrip1.Items.Add(new ToolStripControlHost(panel) { Name = "indexPanel" + symbol, Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = panel.Size });
+                    panel.MinimumSize = panel.Size;
+                    ToolStripControlHost host = new ToolStripControlHost(panel) { Name = "indexPanel" + symbol, Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = panel.Size };
+                    menuStrip1.MinimumSize = new Size(0, panel.Height + menuStrip1.Padding.Vertical + host.Margin.Vertical);
+                    menuStrip1.Items.Add(host);
                 }
+                Height += menuStrip1.Height - stripHeight;
             });
         }
     }

@@ -1,0 +1,62 @@
+using System.Linq;
+using System.Windows.Forms;
+using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
+using CyleNia.TIProGUI;
+using Xunit;
+
+namespace CyleNia.Tests.Shell
+{
+    [Collection("WinForms")]
+    public class ClassicDockTests
+    {
+        private static ToolStripMenuItem Find(ToolStripItemCollection items, string name)
+        {
+            return items.Find(name, false).OfType<ToolStripMenuItem>().Single();
+        }
+
+        // New > Classic > New Docked Window opens the classic dock under Mono (its Win32 system
+        // menu is left to Windows), a classic window docks in it as a layout docks one, and the
+        // dock's own commands (Pinned) go on working.
+        [Fact]
+        public void ClassicDockOpensFromTheNewMenuAndHoldsAClassicWindow()
+        {
+            LayoutManager layout = LayoutManager.Instance();
+            MainDockForm dock = null;
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (MainForm main = new MainForm())
+            using (AlertForm alert = new AlertForm(standIn.Master, "form=1&show0=D_Symbol&col_ver=1&WN=Everything"))
+            {
+                try
+                {
+                    main.Show();
+                    ToolStripMenuItem classic = Find(Find(main.MenuStrip.Items, "newToolStripMenuItem").DropDownItems, "classicToolStripMenuItem");
+                    int before = layout.MainDockFormList.Count;
+                    Find(classic.DropDownItems, "newDockedWindowToolStripMenuItem").PerformClick();
+                    Assert.Equal(before + 1, layout.MainDockFormList.Count);
+                    dock = layout.MainDockFormList.Last();
+                    Assert.Equal(DockLook.Classic, dock.Look);
+
+                    layout.DockPanelFormFocused = dock;
+                    LayoutManager.AddFormToDockPanelForm(alert, alert.Name, dock.Name, dock.Text, "");
+                    dock.Pinned = true;
+                    Pump.Until(() => false, 1);
+                    Assert.Contains(alert, dock.ChildForms);
+                    Assert.Same(dock, alert.TopLevelControl);
+                    Assert.True(dock.Visible && !dock.IsDisposed && alert.Visible);
+                }
+                finally
+                {
+                    layout.DockPanelFormFocused = null;
+                    if (null != dock)
+                    {
+                        layout.MainDockFormList.Remove(dock);
+                        dock.Dispose();
+                    }
+                    GuiEnvironment.MAIN_FORM_OBJECT = null;
+                    GuiEnvironment.OpenNextGenStockRace = null;
+                }
+            }
+        }
+    }
+}
