@@ -123,7 +123,7 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>The v2 Load from Cloud window (WPF: where WPF is missing, this is logged).</summary>
-        private void LoadFromCloud()
+        internal void LoadFromCloud()
         {
             try
             {
