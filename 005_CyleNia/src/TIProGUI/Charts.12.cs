@@ -592,12 +592,12 @@ namespace CyleNia.TIProGUI
             CyleNia.TIProGUI.MiscHelper.BeginInvokeIfRequired(this, () =>
             {
                 // The reply may arrive after the symbol has changed, so a stale company name is
-                // ignored.
-                if (_symbol != info.Symbol)
+                // ignored. An unknown symbol comes back as no info: its title names no company.
+                if (info != null && _symbol != info.Symbol)
                     return;
 
                 // A missing company name becomes empty so the title builder never gets null.
-                _companyName = info.CompanyName ?? "";
+                _companyName = info?.CompanyName ?? "";
                 Text = GenerateWindowTitle();
                 _shortWindowName = Text;
             });

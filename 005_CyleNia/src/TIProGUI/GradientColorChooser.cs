@@ -63,12 +63,12 @@ namespace CyleNia.TIProGUI
         private IList<ColumnInfo> _columns = new List<ColumnInfo>();
         /// <summary>
         /// The columns the server sends; the field is looked up among them to find its key in the
-        /// rows.
+        /// rows. Not a change of the field or the gradient, so OnChange is not raised: the owners
+        /// answer OnChange with a new request, whose metadata comes back here.
         /// </summary>
         public void SetColumnInfo(IList<ColumnInfo> columns)
         {
             _columns = columns ?? new List<ColumnInfo>();
-            Changed();
         }
 
         /// <summary>

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
+using System.Xml;
+using CyleNia.TIProGUI;
+using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
+using CyleNia.XML;
+using Xunit;
+using ClassicChart = CyleNia.TIProGUI.Charts;
+
+namespace CyleNia.Tests.Charts
+{
+    // WinForms under Mono is not safe from parallel test threads: these run one at a time.
+    [Collection("WinForms")]
+    public class ClassicChartTests
+    {
+        private static Chart DrawnChart(ClassicChart chart)
+        {
+            return (Chart)typeof(ClassicChart).GetField("chart1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(chart);
+        }
+
+        /// <summary>
+        /// The shipped CHARTS settings read as the start reads them, and the program's default
+        /// connection on the stand-in.
+        /// </summary>
+        private static void WithShippedChartSettings(Action<RunningStandIn> test)
+        {
+            XmlDocument shipped = new XmlDocument();
+            shipped.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GuiEnvironment.SETTINGS_FOLDER, "GlobalSettings.xml"));
+            List<XmlNode> globalSettings = GuiEnvironment.GlobalSettings;
+            GuiEnvironment.GlobalSettings = new List<XmlNode> { shipped.DocumentElement };
+            ChartGlobalSettings.Initialize();
+            using (RunningStandIn standIn = new RunningStandIn())
+            {
+                GuiEnvironment.AddConnectionMaster("", standIn.Master);
+                try
+                {
+                    test(standIn);
+                }
+                finally
+                {
+                    foreach (ClassicChart chart in Application.OpenForms.OfType<ClassicChart>().ToList())
+                        chart.Dispose();
+                    GuiEnvironment.AddConnectionMaster("", null);
+                    GuiEnvironment.GlobalSettings = globalSettings;
+                    ChartGlobalSettings.Initialize();
+                }
+            }
+        }
+
+        // With the shipped settings a chart opened from the New menu (its layout rule, with only
+        // its FORM_TYPE) and one from Send to > Chart are drawn by the program, not left to the
+        // browser view, and draw the stand-in's candles for their symbol.
+        [Fact]
+        public void NewAndSendToChartsDrawTheSymbolsCandles()
+        {
+            WithShippedChartSettings(standIn =>
+            {
+                if (!LayoutManager.Instance().RestoreRuleTypes.Contains("CHART"))
+                    ClassicChart.RegisterLayout();
+                XmlDocument document = new XmlDocument();
+                XmlElement all = document.CreateElement("LAYOUT");
+                document.AppendChild(all);
+                XmlHelper.SetProperty(XmlHelper.NewNode(all, "WINDOW"), LayoutManager.FORM_TYPE, "CHART");
+                LayoutManager.Instance().Restore(all, false);
+                ClassicChart fromMenu = Application.OpenForms.OfType<ClassicChart>().Single();
+                ClassicChart.OpenNewCharts("ACME", null);
+                ClassicChart sentTo = Application.OpenForms.OfType<ClassicChart>().Single(c => c != fromMenu);
+                fromMenu.SetTheSymbol("CRST");
+
+                foreach (ClassicChart chart in new[] { fromMenu, sentTo })
+                {
+                    Assert.True(Pump.Until(() => chart._priceSeries.Points.Count > 0));
+                    Assert.True(DrawnChart(chart).Visible);
+                }
+                Assert.StartsWith("CRST - ", fromMenu.Text);
+                Assert.StartsWith("ACME - Acme Tools Inc.", sentTo.Text);
+            });
+        }
+
+        // A symbol the server does not know gets no candles, and its title names no company,
+        // also after a known symbol's (the symbol details come back empty for it).
+        [Fact]
+        public void AnUnknownSymbolsTitleNamesNoCompany()
+        {
+            WithShippedChartSettings(standIn =>
+            {
+                ClassicChart.OpenNewCharts("ACME", null);
+                ClassicChart chart = Application.OpenForms.OfType<ClassicChart>().Single();
+                Assert.True(Pump.Until(() => chart.Text.StartsWith("ACME - Acme Tools Inc.")));
+                chart.SetTheSymbol("NOPE");
+                Assert.True(Pump.Until(() => chart.Text.StartsWith("NOPE (")));
+                Assert.Equal(0, chart._priceSeries.Points.Count);
+            });
+        }
+    }
+}
