@@ -119,6 +119,8 @@ namespace EvvoTia
             LayoutManager.Instance().LayoutRestoreComplete += Robot_LayoutRestoreComplete;
 
             LoadBrokers();
+            // The trade ticket trades through Brokerage Plus' brokers.
+            CyleNia.TIProGUI.TradeTicket.TradingBackend.Current = new RobotTradingBackend(this);
             SetAuthorizedStatus();
             UpdateConnectMenuText();
             UpdateWindowTitle();
