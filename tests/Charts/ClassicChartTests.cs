@@ -61,6 +61,9 @@ namespace CyleNia.Tests.Charts
         {
             WithShippedChartSettings(standIn =>
             {
+                // Five-minute candles come from the stand-in's live minutes, the first of which
+                // starts with its first price move, a second after it starts.
+                System.Threading.Thread.Sleep(1500);
                 if (!LayoutManager.Instance().RestoreRuleTypes.Contains("CHART"))
                     ClassicChart.RegisterLayout();
                 XmlDocument document = new XmlDocument();
