@@ -1487,8 +1487,9 @@ namespace CyleNia.TIProGUI
                 }
             }
             // As in the alert window: Mono's grid ignores FirstDisplayedCell and follows the current
-            // row down, so there the saved first cell is made current, which scrolls it into view.
-            if (Type.GetType("Mono.Runtime") != null && dataGridView1.FirstDisplayedCell != null)
+            // row down, so there the saved first cell is made current, which scrolls it into view
+            // (not while a row's menu is open, which acts on the row it was opened for).
+            if (Type.GetType("Mono.Runtime") != null && dataGridView1.FirstDisplayedCell != null && !symbolSpecificContextMenuOpen)
             {
                 bool hasSelectedRow = dataGridView1.SelectedCells.Count > 0;
                 dataGridView1.CurrentCell = dataGridView1.FirstDisplayedCell;

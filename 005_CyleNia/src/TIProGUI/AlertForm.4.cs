@@ -325,8 +325,9 @@ namespace CyleNia.TIProGUI
             }
             // Mono's grid does not scroll on FirstDisplayedCell, and follows the current row down
             // as rows go in above it. There the saved first cell is made current, which scrolls it
-            // back into view from above.
-            if (Type.GetType("Mono.Runtime") != null && dataGridView1.FirstDisplayedCell != null)
+            // back into view from above. Not while a row's menu is open: the current row's RowEnter
+            // would move that menu onto the new first row.
+            if (Type.GetType("Mono.Runtime") != null && dataGridView1.FirstDisplayedCell != null && !_symbolSpecificContextMenuOpen)
             {
                 dataGridView1.CurrentCell = dataGridView1.FirstDisplayedCell;
                 if (!hasSelectedRow)
