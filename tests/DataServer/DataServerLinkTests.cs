@@ -152,7 +152,7 @@ namespace CyleNia.Tests.DataServer
             byte[] reply = null;
             master.SendManager.SendMessage(TalkWithServer.CreateMessage("command", "get_profile", "symbol", "ACME"), (body, id) => reply = body);
             StartServer(port);
-            Assert.NotNull(RunningStandIn.Wait(() => reply));
+            Assert.NotNull(RunningStandIn.Wait(() => reply, 30));
             Assert.Contains("WEBSITE=\"https://www.acme.example\"", Encoding.UTF8.GetString(reply));
         }
         [Fact]
