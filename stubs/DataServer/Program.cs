@@ -4,9 +4,10 @@
 // company profiles, insiders, symbol lists, cloud layouts, the use-case log) from its own market
 // data file, whose prices it moves once a second. It grants no paid feature.
 //
-// Usage: DataServer.exe [--port N] [--data market.xml] [--state folder] [--seed N]
+// Usage: DataServer.exe [--port N] [--data market.xml] [--state folder] [--seed N] [--lookup-port N]
 // The port comes from --port, else the appSetting "Port" in DataServer.exe.config, else 8747
-// (the client's default, SERVER@PORT in its AppConfig.xml).
+// (the client's default, SERVER@PORT in its AppConfig.xml). The symbol lookup service
+// (SymbolLookup.cs) listens on --lookup-port, else 8749 (the client's SYMBOL_LOOKUP API_URL).
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -178,6 +179,7 @@ namespace DataServerStandIn
             string dataFile = Path.Combine(folder, "DataServerData", "market.xml");
             string state = Path.Combine(folder, "DataServerState");
             int seed = 1;
+            int lookupPort = 8749;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -186,14 +188,17 @@ namespace DataServerStandIn
                     case "--data": dataFile = args[i + 1]; break;
                     case "--state": state = args[i + 1]; break;
                     case "--seed": seed = int.Parse(args[i + 1]); break;
+                    case "--lookup-port": lookupPort = int.Parse(args[i + 1]); break;
                     default:
-                        Console.Error.WriteLine("Usage: DataServer.exe [--port N] [--data market.xml] [--state folder] [--seed N]");
+                        Console.Error.WriteLine("Usage: DataServer.exe [--port N] [--data market.xml] [--state folder] [--seed N] [--lookup-port N]");
                         return 2;
                 }
             }
             Server server = new Server(port, dataFile, state, seed);
             server.Start();
             Console.WriteLine("Data server stand-in listening on 127.0.0.1:" + server.Port);
+            new SymbolLookup(server.Market, lookupPort).Start();
+            Console.WriteLine("Symbol lookup listening on http://127.0.0.1:" + lookupPort + "/symbols");
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }

@@ -1,8 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
+using CyleNia.TIProGUI.AlertV2;
+using CyleNia.TIProGUI.EocV2;
+using CyleNia.TIProGUI.MarketExplorerV2;
+using CyleNia.TIProGUI.MultiStrategyV2;
+using CyleNia.TIProGUI.PriceAlertsV2;
+using CyleNia.TIProGUI.SingleStockV2;
+using CyleNia.TIProGUI.SymbolListEditorV2;
+using CyleNia.TIProGUI.TopListV2;
+using CyleNia.TIProGUI.WatchlistV2;
 using CyleNia.XML;
 
 namespace CyleNia.TIProGUI
@@ -96,19 +107,59 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// Opens a new window of the type the way a layout would, from a description with only
-        /// its FORM_TYPE; its rule places it where new windows open.
+        /// The file each window's Save As Default writes in the layout directory, by window type.
+        /// </summary>
+        private static readonly Dictionary<string, string> DefaultFiles = new Dictionary<string, string>
+        {
+            { "ALERT_WINDOW", "DEFAULT_ALERT.WTI" },
+            { "TOP_LIST_WINDOW", "DEFAULT_TOPLIST.WTI" },
+            { "MULTI_STRATEGY_WINDOW", "DEFAULT_MULTI.WTI" },
+            { "REAL_TIME_STOCK_RACE_WINDOW", "DEFAULT_REAL_TIME_STOCK_RACE.WTI" },
+            { "LIMIT_ALERTS_FORM", "DEFAULT_LIMITALERTS.WTI" },
+            { "CHART", "DEFAULT_CHART.WTI" },
+            { "COMPARE_COUNT_WINDOW", "DEFAULT_CompareCount.WTI" },
+            { "SINGLE_STOCK_WINDOW", "DEFAULT_SINGLE_STOCK.WTI" },
+            { AlertWindowV2.FORM_TYPE, AlertWindowV2.DefaultFileName },
+            { TopListWindowV2.FORM_TYPE, TopListWindowV2.DefaultFileName },
+            { MultiStrategyWindowV2.FORM_TYPE, MultiStrategyWindowV2.DefaultFileName },
+            { PriceAlertsWindowV2.FORM_TYPE, PriceAlertsWindowV2.DefaultFileName },
+            { SymbolListEditorWindowV2.FORM_TYPE, SymbolListEditorWindowV2.DefaultFileName },
+            { EocWindowV2.FORM_TYPE, EocWindowV2.DefaultFileName },
+            { MarketExplorerWindowV2.FORM_TYPE, MarketExplorerWindowV2.DefaultFileName },
+            { WatchlistWindowV2.FORM_TYPE, WatchlistWindowV2.DefaultFileName },
+            { "SINGLE_STOCK_WINDOW_V2", SingleStockWindowV2.DefaultFileName }
+        };
+
+        /// <summary>
+        /// Opens a new window of the type as the windows open new ones: from the user's default file
+        /// in the layout directory, else the shared default under ProductIdentity.SharedDefaultsRoot,
+        /// else from a description with only its FORM_TYPE; its rule places it where new windows open.
         /// </summary>
         public void OpenNew(string formType)
         {
-            XmlDocument document = new XmlDocument();
-            XmlElement all = document.CreateElement("LAYOUT");
-            document.AppendChild(all);
-            XmlHelper.SetProperty(XmlHelper.NewNode(all, "WINDOW"), LayoutManager.FORM_TYPE, formType);
+            LayoutManager layoutManager = LayoutManager.Instance();
+            XmlNode all = null;
+            string fileName;
+            if (DefaultFiles.TryGetValue(formType, out fileName))
+            {
+                string mine = layoutManager.Directory + "\\" + fileName;
+                string shared = ProductIdentity.Current.SharedDefaultsRoot + "\\" + GuiEnvironment.AppNameInternal + "\\" + fileName;
+                if (File.Exists(mine))
+                    all = layoutManager.GetXmlFromFile(mine);
+                else if (File.Exists(shared))
+                    all = layoutManager.GetXmlFromFile(shared);
+            }
+            if (null == all)
+            {
+                XmlDocument document = new XmlDocument();
+                all = document.CreateElement("LAYOUT");
+                document.AppendChild(all);
+                XmlHelper.SetProperty(XmlHelper.NewNode(all, "WINDOW"), LayoutManager.FORM_TYPE, formType);
+            }
             GuiEnvironment.CLICKED_MAIN_FORM_MENU = true;
             try
             {
-                LayoutManager.Instance().Restore(all, false, false, GuiEnvironment.openInDockWindow, MainDockPanelName, MainDockPanelTitle);
+                layoutManager.Restore(all, false, false, GuiEnvironment.openInDockWindow, MainDockPanelName, MainDockPanelTitle, -200);
             }
             catch (Exception e)
             {

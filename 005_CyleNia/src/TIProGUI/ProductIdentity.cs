@@ -4,8 +4,8 @@ namespace CyleNia.TIProGUI
 {
     /// <summary>
     /// Where this product keeps its files: the folder name under the user's documents (the
-    /// internal application name, or the classic name when none is set) and the machine-wide root
-    /// of the shared default files.
+    /// internal application name, or the classic name when none is set) and the root of the shared
+    /// default files, SharedDefaults beside the program (bin/SharedDefaults).
     /// </summary>
     public sealed class ProductIdentity
     {
@@ -34,7 +34,7 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public string SharedDefaultsRoot
         {
-            get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData); }
+            get { return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(ProductIdentity).Assembly.Location), "SharedDefaults"); }
         }
     }
 }
