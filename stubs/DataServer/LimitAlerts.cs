@@ -68,13 +68,24 @@ namespace DataServerStandIn
         }
 
         /// <summary>
+        /// The option names of la_add_alert (the fields above, in lower case).
+        /// </summary>
+        private static readonly HashSet<string> OPTIONS = new HashSet<string>
+        {
+            "symbol", "id", "client_id", "price", "is_long", "long_after", "after_hours", "expires", "invalid_price",
+            "notes", "money_machine_strategy", "triggered", "status", "created", "updated"
+        };
+
+        /// <summary>
         /// The options of la_add_alert: "key value" pairs, a value in braces being taken whole
-        /// (with \{ and \} for braces inside).
+        /// (with \{ and \} for braces inside). A name followed at once by another name has an
+        /// empty value (the client writes "symbol  price 10" for an empty symbol).
         /// </summary>
         public static Dictionary<string, string> ParseOptions(string options)
         {
             Dictionary<string, string> result = new Dictionary<string, string>();
             List<string> words = new List<string>();
+            List<bool> braced = new List<bool>();
             int i = 0;
             while (i < options.Length)
             {
@@ -84,6 +95,7 @@ namespace DataServerStandIn
                     continue;
                 }
                 StringBuilder word = new StringBuilder();
+                braced.Add(options[i] == '{');
                 if (options[i] == '{')
                 {
                     int depth = 1;
@@ -109,8 +121,16 @@ namespace DataServerStandIn
                 }
                 words.Add(word.ToString());
             }
-            for (int w = 0; w + 1 < words.Count; w += 2)
-                result[words[w]] = words[w + 1];
+            for (int w = 0; w < words.Count; w += 2)
+            {
+                if (w + 1 < words.Count && !braced[w + 1] && OPTIONS.Contains(words[w]) && OPTIONS.Contains(words[w + 1]))
+                {
+                    result[words[w--]] = "";
+                    continue;
+                }
+                if (w + 1 < words.Count)
+                    result[words[w]] = words[w + 1];
+            }
             return result;
         }
 

@@ -268,6 +268,8 @@ namespace CyleNia.TIProGUI.LimitAlerts
             _symbolLookup.Margin = new Padding(3, 3, 3, 3);
             _symbolLookup.AutoSetHeight();
             _symbolLookup.symbolSelected += SetSymbol;
+            // An emptied or retyped symbol box is checked again (Save stays off without a symbol).
+            _symbolLookup.symbolTextValidated += isMatch => _textBoxSymbol_TextChanged(_symbolLookup, EventArgs.Empty);
 
 
             if (initialSymbol != null)
