@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Xml;
+using CyleNia.MiscSupport;
+using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
+using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.LimitAlerts;
+using CyleNia.TIProGUI.RealTimeStockRace;
+using DataServerStandIn;
+using Xunit;
+
+namespace CyleNia.Tests.NewWindows
+{
+    [Collection("WinForms")]
+    public class NewWindowsTests
+    {
+        /// <summary>
+        /// New > (type) as the main window runs it, with the stand-in as the default connection and
+        /// an empty data folder, so the shared default shipped in bin/SharedDefaults is the one used.
+        /// </summary>
+        private static T OpenNew<T>(RunningStandIn standIn, string formType, Action registerLayout) where T : Form
+        {
+            GuiEnvironment.AddConnectionMaster("", standIn.Master);
+            LayoutManager.Instance().Directory = Path.Combine(Path.GetTempPath(), "newwin-" + Guid.NewGuid().ToString("N"));
+            if (!LayoutManager.Instance().RestoreRuleTypes.Contains(formType))
+                registerLayout();
+            using (MainForm main = new MainForm())
+            {
+                main.OpenNew(formType);
+                GuiEnvironment.MAIN_FORM_OBJECT = null;
+            }
+            return Application.OpenForms.OfType<T>().LastOrDefault();
+        }
+
+        // A new race opens (its bare description had no config) and its Configure opens the small
+        // config wizard.
+        [Fact]
+        public void ANewRaceOpensAndItsConfigureOpensTheSmallWizard()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (RealTimeStockRaceForm race = OpenNew<RealTimeStockRaceForm>(standIn, "REAL_TIME_STOCK_RACE_WINDOW", RealTimeStockRaceForm.RegisterLayout))
+            {
+                Assert.NotNull(race);
+                bool shown = false;
+                Timer cancel = new Timer { Interval = 300 };
+                cancel.Tick += delegate
+                {
+                    SmallConfigWindow wizard = Application.OpenForms.OfType<SmallConfigWindow>().FirstOrDefault(f => f.Visible);
+                    if (wizard == null)
+                        return;
+                    cancel.Stop();
+                    shown = true;
+                    wizard.Close();
+                };
+                cancel.Start();
+                ((ToolStripMenuItem)typeof(RealTimeStockRaceForm).GetField("configureToolStripMenuItem", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(race)).PerformClick();
+                cancel.Stop();
+                Assert.True(shown);
+            }
+        }
+
+        // A new Multi-Strategy window with two strategies shows the symbol and the default columns,
+        // and saved and restored (Exit, new start) it keeps the strategies' names as typed.
+        [Fact]
+        public void ANewMultiStrategyWindowShowsSymbolAndKeepsTheStrategyNames()
+        {
+            // The shipped settings name the strategy-name column, which saving needs.
+            XmlDocument shipped = new XmlDocument();
+            shipped.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GuiEnvironment.SETTINGS_FOLDER, GuiEnvironment.COMMON_CONFIG_FILE));
+            List<XmlNode> xmlConfig = GuiEnvironment.XmlConfig;
+            GuiEnvironment.XmlConfig = new List<XmlNode> { shipped.DocumentElement };
+            try
+            {
+                NewMultiStrategyWindow();
+            }
+            finally
+            {
+                GuiEnvironment.XmlConfig = xmlConfig;
+            }
+        }
+
+        private static void NewMultiStrategyWindow()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (MultiStrategy form = OpenNew<MultiStrategy>(standIn, "MULTI_STRATEGY_WINDOW", MultiStrategy.RegisterLayout))
+            {
+                foreach (string name in new[] { "Highs and lows", "Crossing the close" })
+                {
+                    form.MultiStrategyConfiguration.add();
+                    MultiStrategy.DataWatcher strategy = form.MultiStrategyConfiguration.Strategies.Last();
+                    strategy.Name = name;
+                    strategy.Config = "form=1&WN=" + Uri.EscapeDataString(name);
+                }
+                form.RefreshColumns();
+                DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
+                Assert.True(Pump.Until(() => grid.Rows.Count > 1));
+                List<string> codes = grid.Columns.OfType<Column>().Select(c => c.ColumnInfo.InternalCode).ToList();
+                Assert.Contains("D_Symbol", codes);
+                Assert.Contains("Price", codes);
+
+                XmlDocument saved = new XmlDocument();
+                saved.AppendChild(saved.CreateElement("LAYOUT"));
+                form.SaveLayout(saved.DocumentElement);
+                using (MultiStrategy again = new MultiStrategy(standIn.Master))
+                {
+                    again.Restore(saved.DocumentElement.FirstChild, true, false);
+                    again.RefreshColumns();
+                    Assert.Equal(new[] { "Highs and lows", "Crossing the close" },
+                        again.MultiStrategyConfiguration.Strategies.Where(s => s.ConfigValid()).Select(s => System.Web.HttpUtility.ParseQueryString(s.Config)["WN"]));
+                }
+            }
+        }
+
+        // A new price-alert window lists the alerts made, shows one the stand-in's price crosses as
+        // triggered, follows an edit and a delete.
+        [Fact]
+        public void ANewPriceAlertWindowListsEditsDeletesAndShowsATrigger()
+        {
+            typeof(GuiEnvironment).GetField("_limitAlertsMessageManager", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (LimitAlertsForm form = OpenNew<LimitAlertsForm>(standIn, LimitAlertsForm.FORM_TYPE, LimitAlertsForm.RegisterLayout))
+            {
+                try
+                {
+                    DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
+                    Assert.Contains(grid.Columns.Cast<DataGridViewColumn>(), c => c.Visible);
+                    Func<LimitAlert[]> rows = () => grid.Rows.Cast<DataGridViewRow>().Select(r => (LimitAlert)((RowData)r.DataBoundItem).GetAsObject("object")).ToArray();
+                    LimitAlertsManager manager = GuiEnvironment.LimitAlertsMessageManager;
+                    manager.CreateNewLimitAlert(new LimitAlert { Symbol = "ZEPH", Price = 100000, IsLong = true });
+                    manager.CreateNewLimitAlert(new LimitAlert { Symbol = "ACME", Price = 100000, IsLong = false });
+                    Assert.True(Pump.Until(() => rows().Length == 2 && rows().Any(a => a.Symbol == "ACME" && a.Status == "TRIGGERED")));
+
+                    string id = rows().Single(a => a.Symbol == "ZEPH").Id;
+                    manager.CreateNewLimitAlert(new LimitAlert { Id = id, Symbol = "ZEPH", Price = 200000, IsLong = true });
+                    Assert.True(Pump.Until(() => rows().Any(a => a.Id == id && a.Price == 200000)));
+                    manager.DeleteAlert(id);
+                    Assert.True(Pump.Until(() => rows().Length == 1));
+                }
+                finally
+                {
+                    GuiEnvironment.LimitAlerts.Clear();
+                }
+            }
+        }
+
+        // Emptying the symbol box of a new price alert turns Save off: nothing is sent.
+        [Fact]
+        public void AnEmptiedSymbolIsRefused()
+        {
+            using (LimitAlertCreateForm create = new LimitAlertCreateForm("ZEPH"))
+            {
+                create.Price = 10;
+                create.Show();
+                Button save = create.Controls.Find("buttonSave", true).OfType<Button>().First();
+                Assert.True(save.Enabled);
+                create.Controls.Find("txtSymbol", true).Single().Text = "";
+                Assert.False(save.Enabled);
+            }
+        }
+
+        // "ZEP" typed in a symbol box lists ZEPH, from the stand-in's symbol lookup route.
+        [Fact]
+        public void ZepTypedInASymbolBoxListsZeph()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            SymbolLookup lookup = new SymbolLookup(new Market(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataServerData", "market.xml"), 1), port);
+            lookup.Start();
+            try
+            {
+                using (Form form = new Form())
+                {
+                    SymbolLookupTextBox box = new SymbolLookupTextBox { ApiUrl = "http://127.0.0.1:" + port + "/symbols", KeyStrokePause = 100 };
+                    form.Controls.Add(box);
+                    form.Show();
+                    box.Controls.Find("txtSymbol", true).Single().Text = "ZEP";
+                    ListBox list = (ListBox)typeof(SymbolLookupB).GetField("_lstSymbolLookup", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+                    Assert.True(Pump.Until(() => list.Items.Cast<SymbolLookupData>().Any(s => s.Symbol == "ZEPH")));
+                }
+            }
+            finally
+            {
+                lookup.Stop();
+            }
+        }
+    }
+}
