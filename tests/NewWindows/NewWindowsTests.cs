@@ -19,8 +19,23 @@ using Xunit;
 namespace CyleNia.Tests.NewWindows
 {
     [Collection("WinForms")]
-    public class NewWindowsTests
+    public class NewWindowsTests : IDisposable
     {
+        private readonly string _directory = LayoutManager.Instance().Directory;
+
+        // Each test starts and ends with no default connection and no price-alert link to it.
+        public NewWindowsTests()
+        {
+            Dispose();
+        }
+
+        public void Dispose()
+        {
+            GuiEnvironment.AddConnectionMaster("", null);
+            LayoutManager.Instance().Directory = _directory;
+            typeof(GuiEnvironment).GetField("_limitAlertsMessageManager", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        }
+
         /// <summary>
         /// New > (type) as the main window runs it, with the stand-in as the default connection and
         /// an empty data folder, so the shared default shipped in bin/SharedDefaults is the one used.
@@ -123,7 +138,6 @@ namespace CyleNia.Tests.NewWindows
         [Fact]
         public void ANewPriceAlertWindowListsEditsDeletesAndShowsATrigger()
         {
-            typeof(GuiEnvironment).GetField("_limitAlertsMessageManager", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             using (RunningStandIn standIn = new RunningStandIn())
             using (LimitAlertsForm form = OpenNew<LimitAlertsForm>(standIn, LimitAlertsForm.FORM_TYPE, LimitAlertsForm.RegisterLayout))
             {
@@ -135,13 +149,13 @@ namespace CyleNia.Tests.NewWindows
                     LimitAlertsManager manager = GuiEnvironment.LimitAlertsMessageManager;
                     manager.CreateNewLimitAlert(new LimitAlert { Symbol = "ZEPH", Price = 100000, IsLong = true });
                     manager.CreateNewLimitAlert(new LimitAlert { Symbol = "ACME", Price = 100000, IsLong = false });
-                    Assert.True(Pump.Until(() => rows().Length == 2 && rows().Any(a => a.Symbol == "ACME" && a.Status == "TRIGGERED")));
+                    Assert.True(Pump.Until(() => rows().Length == 2 && rows().Any(a => a.Symbol == "ACME" && a.Status == "TRIGGERED")), "listed and triggered");
 
                     string id = rows().Single(a => a.Symbol == "ZEPH").Id;
                     manager.CreateNewLimitAlert(new LimitAlert { Id = id, Symbol = "ZEPH", Price = 200000, IsLong = true });
-                    Assert.True(Pump.Until(() => rows().Any(a => a.Id == id && a.Price == 200000)));
+                    Assert.True(Pump.Until(() => rows().Any(a => a.Id == id && a.Price == 200000)), "edited");
                     manager.DeleteAlert(id);
-                    Assert.True(Pump.Until(() => rows().Length == 1));
+                    Assert.True(Pump.Until(() => rows().Length == 1), "deleted");
                 }
                 finally
                 {
@@ -154,14 +168,17 @@ namespace CyleNia.Tests.NewWindows
         [Fact]
         public void AnEmptiedSymbolIsRefused()
         {
-            using (LimitAlertCreateForm create = new LimitAlertCreateForm("ZEPH"))
+            using (RunningStandIn standIn = new RunningStandIn())
             {
+                GuiEnvironment.AddConnectionMaster("", standIn.Master);
+                LimitAlertCreateForm create = new LimitAlertCreateForm("ZEPH");
                 create.Price = 10;
                 create.Show();
                 Button save = create.Controls.Find("buttonSave", true).OfType<Button>().First();
                 Assert.True(save.Enabled);
                 create.Controls.Find("txtSymbol", true).Single().Text = "";
                 Assert.False(save.Enabled);
+                create.Dispose();
             }
         }
 

@@ -240,14 +240,16 @@ namespace CyleNia.TIProGUI.LimitAlerts
             SurfManager.Instance().Remove(this);
         }
 
+        // Server messages come on the connection's thread; the grid's lists are changed on the
+        // window's, as MergeAlerts does, so the two never add the same alert twice.
         internal void AddLimitAlert(LimitAlert limitAlert, bool bringToFront)
         {
-            _limitAlertsGrid.AddLimitAlert(limitAlert, bringToFront);
+            MiscHelper.InvokeIfRequired(this, () => _limitAlertsGrid.AddLimitAlert(limitAlert, bringToFront));
         }
 
         internal void RemoveLimitAlert(LimitAlert limitAlert)
         {
-            _limitAlertsGrid.RemoveLimitAlert(limitAlert);
+            MiscHelper.InvokeIfRequired(this, () => _limitAlertsGrid.RemoveLimitAlert(limitAlert));
         }
 
         internal void ClearAlerts()
