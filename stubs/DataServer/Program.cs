@@ -197,8 +197,16 @@ namespace DataServerStandIn
             Server server = new Server(port, dataFile, state, seed);
             server.Start();
             Console.WriteLine("Data server stand-in listening on 127.0.0.1:" + server.Port);
-            new SymbolLookup(server.Market, lookupPort).Start();
-            Console.WriteLine("Symbol lookup listening on http://127.0.0.1:" + lookupPort + "/symbols");
+            try
+            {
+                new SymbolLookup(server.Market, lookupPort).Start();
+                Console.WriteLine("Symbol lookup listening on http://127.0.0.1:" + lookupPort + "/symbols");
+            }
+            catch (Exception e)
+            {
+                // Another stand-in on this machine may hold the port: the data server runs on.
+                Console.Error.WriteLine("Symbol lookup not started on port " + lookupPort + ": " + e.Message);
+            }
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
