@@ -178,7 +178,7 @@ namespace CyleNia.Tests.NewWindows
                 Assert.True(save.Enabled);
                 create.Controls.Find("txtSymbol", true).Single().Text = "";
                 Assert.False(save.Enabled);
-                create.Dispose();
+                create.Close();
             }
         }
 
@@ -202,6 +202,7 @@ namespace CyleNia.Tests.NewWindows
                     box.Controls.Find("txtSymbol", true).Single().Text = "ZEP";
                     ListBox list = (ListBox)typeof(SymbolLookupB).GetField("_lstSymbolLookup", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
                     Assert.True(Pump.Until(() => list.Items.Cast<SymbolLookupData>().Any(s => s.Symbol == "ZEPH")));
+                    box.UnsubscribeEvents();
                 }
             }
             finally
