@@ -16,7 +16,7 @@ namespace CyleNia.ZenbeLio
     /// Treat a column that a TopListInfo or a window already holds as immutable; the GUI only sets
     /// its display settings (GradientInfo, DefaultVisible, ...) on columns it owns.
     /// </summary>
-    public class ColumnInfo
+    public class ColumnInfo : CyleNia.ZenbeLio.Configuration.IDisplayColumn
     {
         /// <summary>
         /// The server's code for the field, for example "Price" or "FCP".

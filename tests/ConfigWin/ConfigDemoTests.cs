@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 using CyleNia.TIProGUI;
@@ -26,7 +27,7 @@ namespace CyleNia.Tests.ConfigWin
         // demo's histogram counting the stocks between them; a min changed there and OK come back
         // into the window's config string. With the shipped settings the demo also has its Chart
         // tab (the config demo file comes from the stand-in; the demo reads it once per process, at
-        // the first config window, which this test's window is).
+        // the first config window: it is read again here, as it is at the program's first one).
         [Fact]
         public void ShowMeShowsTheFiltersBoundsAndOkBringsTheDemosBack()
         {
@@ -34,6 +35,8 @@ namespace CyleNia.Tests.ConfigWin
             shipped.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GuiEnvironment.SETTINGS_FOLDER, GuiEnvironment.COMMON_CONFIG_FILE));
             List<XmlNode> xmlConfig = GuiEnvironment.XmlConfig;
             GuiEnvironment.XmlConfig = new List<XmlNode> { shipped.DocumentElement };
+            FieldInfo initState = typeof(ConfigDemoUserControl).GetField("CurrentInitState", BindingFlags.NonPublic | BindingFlags.Static);
+            initState.SetValue(null, Enum.ToObject(initState.FieldType, 0));
             try
             {
                 ShowMe();

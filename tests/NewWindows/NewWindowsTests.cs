@@ -133,6 +133,33 @@ namespace CyleNia.Tests.NewWindows
             }
         }
 
+        // Columns... in a new price-alert window opens the column chooser with the grid's shown
+        // columns (not the wait panel), and Cancel leaves them.
+        [Fact]
+        public void PriceAlertColumnsOpensTheColumnChooser()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (LimitAlertsForm form = OpenNew<LimitAlertsForm>(standIn, LimitAlertsForm.FORM_TYPE, LimitAlertsForm.RegisterLayout))
+            {
+                int listed = -1;
+                Timer cancel = new Timer { Interval = 300 };
+                cancel.Tick += delegate
+                {
+                    ConfigWindow chooser = Application.OpenForms.OfType<ConfigWindow>().FirstOrDefault(f => f.Visible);
+                    if (chooser == null || chooser.Controls.Find("pnlWait", true).Single().Visible)
+                        return;
+                    cancel.Stop();
+                    listed = ((ListBox)chooser.Controls.Find("lstCurrentColumns", true).Single()).Items.Count;
+                    chooser.Controls.Find("btnCancel", true).OfType<Button>().Single().PerformClick();
+                };
+                cancel.Start();
+                object grid = typeof(LimitAlertsForm).GetField("_limitAlertsGrid", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                ((ToolStripMenuItem)typeof(LimitAlertsGrid).GetField("_toolStripMenuItemColumns", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid)).PerformClick();
+                cancel.Stop();
+                Assert.Equal(5, listed);
+            }
+        }
+
         // A new price-alert window lists the alerts made, shows one the stand-in's price crosses as
         // triggered, follows an edit and a delete.
         [Fact]

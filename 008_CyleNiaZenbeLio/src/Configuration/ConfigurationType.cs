@@ -15,11 +15,8 @@ namespace CyleNia.ZenbeLio.Configuration
         GuiToolsToBeCreatedFromColumns,
         AdjustableStrategy,
         SortStrategy,
-        AIConfig,
         Custom,
         HighlightColor,
-        BUTTON,
-        LIMIT_ALERTS,
         Classic,
         Scanner,
         Chart,
@@ -53,6 +50,10 @@ namespace CyleNia.ZenbeLio.Configuration
         Screening = TopList,
         Multi = MultiStrategy,
         MultiConfig = MultiStrategy,
-        FilterColumnChooser = Columns
+        FilterColumnChooser = Columns,
+        // The custom-column chooser (a grid's own columns): one mode under these names.
+        AIConfig = GuiToolsToBeCreatedFromColumns,
+        BUTTON = GuiToolsToBeCreatedFromColumns,
+        LIMIT_ALERTS = GuiToolsToBeCreatedFromColumns
     }
 }
