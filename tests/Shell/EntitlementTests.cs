@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Windows.Forms;
 using CyleNia.Logging;
 using CyleNia.ServerConnection;
 using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Lists;
 using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.LimitAlerts;
 using CyleNia.ZenbeLio;
 using DataServerStandIn;
 using Xunit;
@@ -90,6 +93,39 @@ namespace CyleNia.Tests.Shell
             finally
             {
                 TILogger.SetForwarder(null);
+            }
+        }
+
+        // A status that comes while windows are open reaches them as the start joins it: the
+        // price-alert window of an account the server now refuses says "No Connection".
+        [Fact]
+        public void OpenWindowsLookAtTheAccountAgainWhenItsStatusChanges()
+        {
+            FieldInfo mainFormField = typeof(Program).GetField("_mainForm", BindingFlags.NonPublic | BindingFlags.Static);
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (MainForm main = new MainForm())
+            {
+                IntPtr handle = main.Handle;
+                mainFormField.SetValue(null, main);
+                GuiEnvironment.AddConnectionMaster("", standIn.Master);
+                try
+                {
+                    using (LimitAlertsForm window = new LimitAlertsForm(standIn.Master))
+                    {
+                        window.Show();
+                        Label message = (Label)window.Controls.Find("lblMessage", true)[0];
+                        Assert.NotEqual("No Connection", message.Text);
+                        standIn.Master.LoginManager.AccountStatusUpdate += OnAccountStatusUpdate;
+                        standIn.Master.LoginManager.Password = "wrong-pw";
+                        Assert.True(Pump.Until(() => message.Text == "No Connection"));
+                    }
+                }
+                finally
+                {
+                    mainFormField.SetValue(null, null);
+                    GuiEnvironment.AddConnectionMaster("", null);
+                    typeof(GuiEnvironment).GetField("_limitAlertsMessageManager", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+                }
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
@@ -153,7 +154,8 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// The account's paid features as the server says with each status (none unless good).
+        /// The account's paid features as the server says with each status (none unless good),
+        /// told to the open windows.
         /// A refused login forgets the saved password and asks again over the main window, at
         /// once when it is up, else when it is shown.
         /// </summary>
@@ -169,14 +171,26 @@ namespace CyleNia.TIProGUI
                 TIUserSession.UserName = source.Username;
                 TIUserSession.Password = source.Password;
             }
+            MainForm mainForm = _mainForm;
+            bool mainFormUp = null != mainForm && !mainForm.IsDisposed && mainForm.IsHandleCreated;
+            if (mainFormUp)
+                mainForm.BeginInvoke((Action)TellOpenWindows);
             if (args.accountStatus != AccountStatus.BadUserName && args.accountStatus != AccountStatus.BadPassword)
                 return;
             SavedLogin.Forget(GuiEnvironment.DataDirectory);
             _refusal = args.accountStatus;
-            MainForm mainForm = _mainForm;
-            if (null == mainForm || mainForm.IsDisposed || !mainForm.IsHandleCreated)
-                return;
-            mainForm.BeginInvoke((Action)OfferLogin);
+            if (mainFormUp)
+                mainForm.BeginInvoke((Action)OfferLogin);
+        }
+
+        /// <summary>
+        /// On the main window's thread: each open window that shows or locks parts by the account
+        /// looks at it again.
+        /// </summary>
+        private static void TellOpenWindows()
+        {
+            foreach (IAccountStatusChanged window in Application.OpenForms.OfType<IAccountStatusChanged>().ToList())
+                window.onAccountStatusChanged();
         }
 
         /// <summary>
