@@ -471,6 +471,7 @@ namespace DataServerStandIn
                 alert.SetAttribute("DESCRIPTION", type[2]);
                 alert.SetAttribute("DIRECTION", type[1]);
                 alert.SetAttribute("FLIP", Flip(type[0]));
+                alert.SetAttribute("KEYWORDS", ".alert.");
             }
             XmlElement filters = Xml.Add(config, "WINDOW_SPECIFIC_FILTERS");
             foreach (KeyValuePair<string, string[]> numeric in Market.NUMERIC)
@@ -479,6 +480,7 @@ namespace DataServerStandIn
                 filter.SetAttribute("CODE", numeric.Key);
                 filter.SetAttribute("DESCRIPTION", numeric.Value[0]);
                 filter.SetAttribute("UNITS", numeric.Value[2]);
+                filter.SetAttribute("KEYWORDS", ".filter.");
             }
             XmlElement fields = Xml.Add(config, "DISPLAY_ONLY_FIELDS");
             foreach (KeyValuePair<string, string> text in Market.TEXT)

@@ -178,6 +178,7 @@ namespace CyleNia.TIProGUI
             setSymbolListVisibilities();
 
             showCurrentSettingsOnStartup();
+            FitInPage(lstSearchResults);
             searchAlerts();
             searchFilters();
             if (null != _topListStrategy)
@@ -558,13 +559,20 @@ namespace CyleNia.TIProGUI
         /// <summary>
         /// Mono lays out the designer's panels, anchored on all sides, before their tab page has
         /// its size, and they end up far wider and taller than the page; the boxes placed at their
-        /// right edge are then out of sight. This keeps such a panel inside its page.
+        /// right edge are then out of sight. The page's buttons anchored to its bottom are pushed
+        /// below it as far, so the whole tab looks empty. This keeps such a panel and its buttons
+        /// inside their page.
         /// </summary>
-        private static void FitInPage(Panel panel)
+        private static void FitInPage(Control panel)
         {
             Control page = panel.Parent;
             if (null == page)
                 return;
+            List<Control> below = page.Controls.Cast<Control>().Where(c => (c.Anchor & (AnchorStyles.Top | AnchorStyles.Bottom)) == AnchorStyles.Bottom && c.Bottom > page.ClientSize.Height).ToList();
+            int over = below.Count == 0 ? 0 : below.Max(c => c.Bottom) - page.ClientSize.Height + panel.Margin.Bottom;
+            foreach (Control control in below)
+                control.Top -= over;
+            panel.Height -= over;
             if (panel.Right > page.ClientSize.Width)
                 panel.Width = Math.Max(100, page.ClientSize.Width - panel.Left - panel.Margin.Right);
             if (panel.Bottom > page.ClientSize.Height)
