@@ -8,6 +8,7 @@ using System.Xml;
 using CyleNia.Tests.Lists;
 using CyleNia.TIProGUI;
 using CyleNia.XML;
+using CyleNia.Tests.Support;
 using Xunit;
 
 namespace CyleNia.Tests.Alerts
@@ -33,10 +34,11 @@ namespace CyleNia.Tests.Alerts
         [Fact]
         public void ClassicAlertWindowShowsNoMissingPhrase()
         {
-            XmlDocument shipped = new XmlDocument();
-            shipped.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GuiEnvironment.SETTINGS_FOLDER, GuiEnvironment.COMMON_CONFIG_FILE));
-            List<XmlNode> xmlConfig = GuiEnvironment.XmlConfig;
-            GuiEnvironment.XmlConfig = new List<XmlNode> { shipped.DocumentElement };
+            ShippedSettings.With(OpenClassicAlertWindow);
+        }
+
+        private static void OpenClassicAlertWindow()
+        {
             List<AlertForm> before = Application.OpenForms.OfType<AlertForm>().ToList();
             using (RunningStandIn standIn = new RunningStandIn())
             {
@@ -66,7 +68,6 @@ namespace CyleNia.Tests.Alerts
                 finally
                 {
                     GuiEnvironment.AddConnectionMaster("", null);
-                    GuiEnvironment.XmlConfig = xmlConfig;
                 }
             }
         }

@@ -10,6 +10,7 @@ using CyleNia.TIProGUI.CBT;
 using CyleNia.Tests.Alerts;
 using CyleNia.ZenbeLio.Configuration;
 using CyleNia.Tests.Lists;
+using CyleNia.Tests.Support;
 using Xunit;
 
 namespace CyleNia.Tests.ConfigWin
@@ -31,20 +32,9 @@ namespace CyleNia.Tests.ConfigWin
         [Fact]
         public void ShowMeShowsTheFiltersBoundsAndOkBringsTheDemosBack()
         {
-            XmlDocument shipped = new XmlDocument();
-            shipped.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GuiEnvironment.SETTINGS_FOLDER, GuiEnvironment.COMMON_CONFIG_FILE));
-            List<XmlNode> xmlConfig = GuiEnvironment.XmlConfig;
-            GuiEnvironment.XmlConfig = new List<XmlNode> { shipped.DocumentElement };
             FieldInfo initState = typeof(ConfigDemoUserControl).GetField("CurrentInitState", BindingFlags.NonPublic | BindingFlags.Static);
             initState.SetValue(null, Enum.ToObject(initState.FieldType, 0));
-            try
-            {
-                ShowMe();
-            }
-            finally
-            {
-                GuiEnvironment.XmlConfig = xmlConfig;
-            }
+            ShippedSettings.With(ShowMe);
         }
 
         private static void ShowMe()

@@ -14,6 +14,7 @@ using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.LimitAlerts;
 using CyleNia.TIProGUI.RealTimeStockRace;
 using DataServerStandIn;
+using CyleNia.Tests.Support;
 using Xunit;
 
 namespace CyleNia.Tests.NewWindows
@@ -87,18 +88,7 @@ namespace CyleNia.Tests.NewWindows
         public void ANewMultiStrategyWindowShowsSymbolAndKeepsTheStrategyNames()
         {
             // The shipped settings name the strategy-name column, which saving needs.
-            XmlDocument shipped = new XmlDocument();
-            shipped.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GuiEnvironment.SETTINGS_FOLDER, GuiEnvironment.COMMON_CONFIG_FILE));
-            List<XmlNode> xmlConfig = GuiEnvironment.XmlConfig;
-            GuiEnvironment.XmlConfig = new List<XmlNode> { shipped.DocumentElement };
-            try
-            {
-                NewMultiStrategyWindow();
-            }
-            finally
-            {
-                GuiEnvironment.XmlConfig = xmlConfig;
-            }
+            ShippedSettings.With(NewMultiStrategyWindow);
         }
 
         private static void NewMultiStrategyWindow()
