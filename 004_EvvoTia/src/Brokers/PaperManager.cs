@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
+using DalneVia.Clients.MarketData;
 
 namespace EvvoTia
 {
@@ -13,6 +14,8 @@ namespace EvvoTia
     /// fill at the next known last price; limit and stop orders fill when the last price reaches
     /// them. Orders of one OCA group cancel each other when one fills, and the exits that
     /// SubmitOrders places wait until their entry filled. The Money Machine connects it.
+    /// Its market feed is the program's market-data client (MARKET_DATA), when there is one:
+    /// each trade of a symbol it was asked for, or has orders in, ticks the Robot's last price.
     /// </summary>
     public class PaperManager : BrokerManager, IBroker, IBrokerInit
     {
@@ -46,6 +49,7 @@ namespace EvvoTia
         public event PositionsEndHandler PositionsEnd;
         public event ExecutionsEndHandler ExecutionsEnd;
         public event AccountUpdatedHandler AccountUpdated;
+        public new event PriceTickHandler PriceTick;
 
         public static IList<object> GetBrokerExtensions(object robotProgram)
         {
@@ -93,8 +97,23 @@ namespace EvvoTia
             }
             CheckOrders();
         }
-        public void StartMarketFeed(Instrument instrument) { }
-        public void StopMarketFeed(Instrument instrument) { }
+        public void StartMarketFeed(Instrument instrument)
+        {
+            if (MarketDataClient.Created)
+                MarketDataClient.Instance.SubscribeTradeQuote(INTERNAL_CODE, instrument.Symbol);
+        }
+
+        public void StopMarketFeed(Instrument instrument)
+        {
+            if (MarketDataClient.Created)
+                MarketDataClient.Instance.UnSubscribeTradeQuote(INTERNAL_CODE, new List<string> { instrument.Symbol });
+        }
+
+        private void OnTradeQuote(TradeQuote quote)
+        {
+            if (quote.TradePrice > 0)
+                PriceTick?.Invoke((decimal)quote.TradePrice, Robot.PriceType.Last, quote.Symbol, "STK");
+        }
 
         public new bool HasLocalOrders()
         {
@@ -112,6 +131,8 @@ namespace EvvoTia
             if (_connected)
                 return true;
             _connected = true;
+            if (MarketDataClient.Created)
+                MarketDataClient.Instance.OnTradeQuoteAdd(OnTradeQuote);
             if (_account == null)
             {
                 _account = new Account
@@ -149,6 +170,8 @@ namespace EvvoTia
             _connected = false;
             if (_fillTimer != null)
                 _fillTimer.Stop();
+            if (MarketDataClient.Created)
+                MarketDataClient.Instance.OnTradeQuoteRemove(OnTradeQuote);
             Disconnected?.Invoke(this);
             return true;
         }
@@ -235,6 +258,7 @@ namespace EvvoTia
                 order.Position = robot.GetPosition(order.Symbol, this, order.Account, "STK");
                 RobotUtils.AttachOrderToPosition(order.Position, order);
             }
+            StartMarketFeed(order.Instrument);
             OrderCreated?.Invoke(this, order);
             OrderUpdated?.Invoke(this, order);
             CheckOrders();
