@@ -55,7 +55,9 @@ namespace CyleNia.Tests.Charts
 
         // With the shipped settings a chart opened from the New menu (its layout rule, with only
         // its FORM_TYPE) and one from Send to > Chart are drawn by the program, not left to the
-        // browser view, and draw the stand-in's candles for their symbol.
+        // browser view, and draw the stand-in's candles for their symbol, on a drawn chart made on
+        // this thread (one made on the connection's thread by a reply that came before the window
+        // was shown is never painted).
         [Fact]
         public void NewAndSendToChartsDrawTheSymbolsCandles()
         {
@@ -80,6 +82,7 @@ namespace CyleNia.Tests.Charts
                 {
                     Assert.True(Pump.Until(() => chart._priceSeries.Points.Count > 0));
                     Assert.True(DrawnChart(chart).Visible);
+                    Assert.False(DrawnChart(chart).InvokeRequired);
                 }
                 Assert.StartsWith("CRST - ", fromMenu.Text);
                 Assert.StartsWith("ACME - Acme Tools Inc.", sentTo.Text);

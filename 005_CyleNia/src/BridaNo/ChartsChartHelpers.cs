@@ -460,6 +460,11 @@ namespace CyleNia.TIProGUI
             {
                 return;
             }
+            // The replies to the requests below come on the connection's thread and are handed to
+            // this window's thread only once it has a handle. A chart not shown yet has none, so a
+            // quick reply would make the chart's window on the connection's thread, never painted.
+            if (!IsHandleCreated)
+                CreateHandle();
 
             // The generation number is bumped before any request goes out. Replies tagged with an
             // older generation are then ignored, even if the user switches back to the same
