@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -52,6 +54,30 @@ namespace CyleNia.Tests.ConfigWin
                 DataGridView grid = Find<DataGridView>(form, "dataGridView1");
                 Assert.True(Pump.Until(() => grid.Rows.Count > 0 && grid.Rows.Cast<DataGridViewRow>()
                     .All(row => ((RowData)row.DataBoundItem).GetAsString("TYPE") == "NHP"), 40));
+            }
+        }
+
+        // A top list's config window, opened as its Configure... does: on every tab the controls
+        // anchored to the page's bottom or right edge (Load Settings, the Columns and Sort buttons,
+        // the summary's recent changes, the search and name boxes) are inside their page, not
+        // pushed below or past it.
+        [Fact]
+        public void EveryTabKeepsItsAnchoredControlsInsideThePage()
+        {
+            Func<Control, IEnumerable<Control>> all = null;
+            all = parent => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(all(child)));
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (ConfigWindow window = new ConfigWindow(ConfigurationType.TopList, standIn.Master, "form=1&show0=D_Symbol&show1=Price&WN=Mine"))
+            {
+                window.Show();
+                Assert.True(Pump.Until(() => !Find<Panel>(window, "pnlWait").Visible));
+                TabControl tabs = Find<TabControl>(window, "tabStrategies");
+                foreach (TabPage page in tabs.TabPages)
+                {
+                    Assert.True(Pump.Until(() => { tabs.SelectedTab = page; return tabs.SelectedTab == page; }));
+                    foreach (Control control in all(page).Where(c => (c.Anchor & AnchorStyles.Top) == 0 || (c.Anchor & AnchorStyles.Right) != 0))
+                        Assert.True(control.Right <= control.Parent.ClientSize.Width && control.Bottom <= control.Parent.ClientSize.Height, page.Name + " " + control.Name + " " + control.Bounds);
+                }
             }
         }
     }

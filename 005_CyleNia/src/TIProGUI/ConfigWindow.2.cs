@@ -161,6 +161,11 @@ namespace CyleNia.TIProGUI
                 _recentChanges.Clear();
                 searchFilters();
             }
+            FitInPage(lstSearchResults);
+            FitInPage(iconFlowLayoutPanel);
+            FitInPage(lstAllColumns);
+            FitInPage(lstSort);
+            FitInPage(pnlSummary);
             _loadingComplete = true;
             hideWaitPanel();
         }

@@ -178,7 +178,6 @@ namespace CyleNia.TIProGUI
             setSymbolListVisibilities();
 
             showCurrentSettingsOnStartup();
-            FitInPage(lstSearchResults);
             searchAlerts();
             searchFilters();
             if (null != _topListStrategy)
@@ -560,8 +559,9 @@ namespace CyleNia.TIProGUI
         /// Mono lays out the designer's panels, anchored on all sides, before their tab page has
         /// its size, and they end up far wider and taller than the page; the boxes placed at their
         /// right edge are then out of sight. The page's buttons anchored to its bottom are pushed
-        /// below it as far, so the whole tab looks empty. This keeps such a panel and its buttons
-        /// inside their page.
+        /// below it as far, so the whole tab looks empty; those anchored to its right edge are
+        /// pushed past it, and the boxes stretched across it are as much too wide. This keeps such
+        /// a panel, its buttons and boxes inside their page.
         /// </summary>
         private static void FitInPage(Control panel)
         {
@@ -573,8 +573,12 @@ namespace CyleNia.TIProGUI
             foreach (Control control in below)
                 control.Top -= over;
             panel.Height -= over;
-            if (panel.Right > page.ClientSize.Width)
-                panel.Width = Math.Max(100, page.ClientSize.Width - panel.Left - panel.Margin.Right);
+            List<Control> past = page.Controls.Cast<Control>().Where(c => (c.Anchor & (AnchorStyles.Left | AnchorStyles.Right)) == AnchorStyles.Right && c.Right > page.ClientSize.Width).ToList();
+            int overRight = past.Count == 0 ? 0 : past.Max(c => c.Right) - page.ClientSize.Width + panel.Margin.Right;
+            foreach (Control control in past)
+                control.Left -= overRight;
+            foreach (Control control in page.Controls.Cast<Control>().Where(c => (c.Anchor & (AnchorStyles.Left | AnchorStyles.Right)) == (AnchorStyles.Left | AnchorStyles.Right) && c.Right > page.ClientSize.Width))
+                control.Width = Math.Max(100, page.ClientSize.Width - control.Left - control.Margin.Right);
             if (panel.Bottom > page.ClientSize.Height)
                 panel.Height = Math.Max(50, page.ClientSize.Height - panel.Top - panel.Margin.Bottom);
         }
