@@ -50,8 +50,8 @@ namespace CyleNia.ZenbeLio.Configuration
         Screening = TopList,
         Multi = MultiStrategy,
         MultiConfig = MultiStrategy,
-        FilterColumnChooser = Columns,
         // The custom-column chooser (a grid's own columns): one mode under these names.
+        FilterColumnChooser = GuiToolsToBeCreatedFromColumns,
         AIConfig = GuiToolsToBeCreatedFromColumns,
         BUTTON = GuiToolsToBeCreatedFromColumns,
         LIMIT_ALERTS = GuiToolsToBeCreatedFromColumns
