@@ -44,6 +44,25 @@ namespace CyleNia.Tests.Lists
             }
         }
 
+        // Configure All's chooser offers the configured strategies only, not the empty "New
+        // Strategy" row a restored window keeps last (the config window would wait for it forever).
+        [Fact]
+        public void ConfigureAllChooserLeavesOutTheEmptyNewStrategy()
+        {
+            XmlDocument layout = new XmlDocument();
+            layout.LoadXml("<WINDOW><STRATEGIES><S NAME=\"Everything\" CONFIG=\"form=1&amp;WN=Everything\" /></STRATEGIES></WINDOW>");
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (MultiStrategy form = new MultiStrategy(standIn.Master))
+            using (MultiConfigStrategyChooser chooser = new MultiConfigStrategyChooser())
+            {
+                form.Restore(layout.DocumentElement, true, false);
+                Assert.Contains(form.MultiStrategyConfiguration.Strategies, strategy => !strategy.ConfigValid());
+                chooser.Strategies = form.MultiStrategyConfiguration.Strategies;
+                Assert.Equal(new[] { "Everything" }, chooser.Strategies.Select(strategy => strategy.Name));
+                Assert.Equal(1, chooser.Controls.OfType<CheckedListBox>().Single().Items.Count);
+            }
+        }
+
         private static string Strategy(DataGridViewRow row)
         {
             return ((MultiStrategy.DataWatcher)((RowData)row.DataBoundItem).GetAsObject(typeof(MultiStrategy.DataWatcher))).Name;

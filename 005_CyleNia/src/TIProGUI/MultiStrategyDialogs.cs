@@ -113,7 +113,7 @@ namespace CyleNia.TIProGUI
             get { return _strategies; }
             set
             {
-                _strategies = value ?? new List<MultiStrategy.DataWatcher>();
+                _strategies = (value ?? new List<MultiStrategy.DataWatcher>()).Where(strategy => strategy.ConfigValid()).ToList();
                 _list.Items.Clear();
                 foreach (MultiStrategy.DataWatcher strategy in _strategies)
                     _list.Items.Add(string.IsNullOrEmpty(strategy.Name) ? "(no name)" : strategy.Name);
