@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Xml;
 using CyleNia.Tests.Lists;
 using CyleNia.TIProGUI;
-using CyleNia.XML;
 using CyleNia.Tests.Support;
 using Xunit;
 
@@ -28,9 +27,8 @@ namespace CyleNia.Tests.Alerts
             }
         }
 
-        // A classic alert window opened as New > Classic opens one (a layout entry with only its
-        // FORM_TYPE) reads its title and every item of its right-click menu, submenus included,
-        // from the shipped phrases: none shows the "***" of a missing phrase.
+        // A classic alert window opened as New > Classic opens one (MainForm.OpenNew) reads its
+        // title and every item of its right-click menu, submenus included, from the shipped phrases: none shows the "***" of a missing phrase.
         [Fact]
         public void ClassicAlertWindowShowsNoMissingPhrase()
         {
@@ -46,11 +44,9 @@ namespace CyleNia.Tests.Alerts
                 try
                 {
                     AlertForm.RegisterLayout();
-                    XmlDocument layout = new XmlDocument();
-                    XmlElement all = layout.CreateElement("LAYOUT");
-                    layout.AppendChild(all);
-                    XmlHelper.SetProperty(XmlHelper.NewNode(all, "WINDOW"), LayoutManager.FORM_TYPE, "ALERT_WINDOW");
-                    LayoutManager.Instance().Restore(all, false);
+                    using (MainForm main = new MainForm())
+                        main.OpenNew("ALERT_WINDOW");
+                    GuiEnvironment.MAIN_FORM_OBJECT = null;
                     AlertForm form = Pump.For(() => Application.OpenForms.OfType<AlertForm>().FirstOrDefault(f => !before.Contains(f)));
                     Assert.NotNull(form);
                     using (form)

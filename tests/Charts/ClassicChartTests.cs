@@ -9,7 +9,6 @@ using System.Xml;
 using CyleNia.TIProGUI;
 using CyleNia.Tests.Alerts;
 using CyleNia.Tests.Lists;
-using CyleNia.XML;
 using Xunit;
 using ClassicChart = CyleNia.TIProGUI.Charts;
 
@@ -53,10 +52,9 @@ namespace CyleNia.Tests.Charts
             }
         }
 
-        // With the shipped settings a chart opened from the New menu (its layout rule, with only
-        // its FORM_TYPE) and one from Send to > Chart are drawn by the program, not left to the
-        // browser view, and draw the stand-in's candles for their symbol, on a drawn chart made on
-        // this thread (one made on the connection's thread by a reply that came before the window
+        // With the shipped settings a chart opened from the New menu (MainForm.OpenNew) and one
+        // from Send to > Chart are drawn by the program, not left to the browser view, and draw the
+        // stand-in's candles for their symbol, on a drawn chart made on this thread (one made on the connection's thread by a reply that came before the window
         // was shown is never painted).
         [Fact]
         public void NewAndSendToChartsDrawTheSymbolsCandles()
@@ -68,11 +66,9 @@ namespace CyleNia.Tests.Charts
                 System.Threading.Thread.Sleep(1500);
                 if (!LayoutManager.Instance().RestoreRuleTypes.Contains("CHART"))
                     ClassicChart.RegisterLayout();
-                XmlDocument document = new XmlDocument();
-                XmlElement all = document.CreateElement("LAYOUT");
-                document.AppendChild(all);
-                XmlHelper.SetProperty(XmlHelper.NewNode(all, "WINDOW"), LayoutManager.FORM_TYPE, "CHART");
-                LayoutManager.Instance().Restore(all, false);
+                using (MainForm main = new MainForm())
+                    main.OpenNew("CHART");
+                GuiEnvironment.MAIN_FORM_OBJECT = null;
                 ClassicChart fromMenu = Application.OpenForms.OfType<ClassicChart>().Single();
                 ClassicChart.OpenNewCharts("ACME", null);
                 ClassicChart sentTo = Application.OpenForms.OfType<ClassicChart>().Single(c => c != fromMenu);
