@@ -146,7 +146,7 @@ namespace CyleNia.Tests.NewWindows
                 object grid = typeof(LimitAlertsForm).GetField("_limitAlertsGrid", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
                 ((ToolStripMenuItem)typeof(LimitAlertsGrid).GetField("_toolStripMenuItemColumns", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid)).PerformClick();
                 cancel.Stop();
-                Assert.Equal(5, listed);
+                Assert.Equal(6, listed);
             }
         }
 
@@ -178,6 +178,44 @@ namespace CyleNia.Tests.NewWindows
                 {
                     GuiEnvironment.LimitAlerts.Clear();
                 }
+            }
+        }
+
+        // A new price-alert window shows its Symbol column, which tells alerts on ZEPH and ACME apart.
+        [Fact]
+        public void ANewPriceAlertWindowNamesEachAlertsSymbol()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (LimitAlertsForm form = OpenNew<LimitAlertsForm>(standIn, LimitAlertsForm.FORM_TYPE, LimitAlertsForm.RegisterLayout))
+            {
+                try
+                {
+                    DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
+                    GuiEnvironment.LimitAlertsMessageManager.CreateNewLimitAlert(new LimitAlert { Symbol = "ZEPH", Price = 100000, IsLong = true });
+                    GuiEnvironment.LimitAlertsMessageManager.CreateNewLimitAlert(new LimitAlert { Symbol = "ACME", Price = 100000, IsLong = true });
+                    Column symbol = grid.Columns.OfType<Column>().Single(c => c.ColumnInfo.InternalCode == "Symbol");
+                    Func<string[]> shown = () => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[symbol.Index].FormattedValue)).OrderBy(t => t).ToArray();
+                    Assert.True(Pump.Until(() => symbol.Visible && shown().SequenceEqual(new[] { "ACME", "ZEPH" })));
+                }
+                finally
+                {
+                    GuiEnvironment.LimitAlerts.Clear();
+                }
+            }
+        }
+
+        // Duplicate in a new price-alert window's menu opens a copy restored from the window's
+        // saved layout (its local sort flag saved as "0").
+        [Fact]
+        public void ANewPriceAlertWindowDuplicates()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (LimitAlertsForm form = OpenNew<LimitAlertsForm>(standIn, LimitAlertsForm.FORM_TYPE, LimitAlertsForm.RegisterLayout))
+            {
+                object grid = typeof(LimitAlertsForm).GetField("_limitAlertsGrid", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                ((ToolStripMenuItem)typeof(LimitAlertsGrid).GetField("_toolStripMenuItemDuplicate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid)).PerformClick();
+                using (LimitAlertsForm copy = Application.OpenForms.OfType<LimitAlertsForm>().Last())
+                    Assert.NotSame(form, copy);
             }
         }
 

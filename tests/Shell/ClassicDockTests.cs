@@ -58,5 +58,40 @@ namespace CyleNia.Tests.Shell
                 }
             }
         }
+
+        // Windows > Close All Unpinned closes an unpinned dock opened from the New menu, and the
+        // window docked in it.
+        [Fact]
+        public void CloseAllUnpinnedClosesADockAndItsDockedWindow()
+        {
+            LayoutManager layout = LayoutManager.Instance();
+            MainDockForm dock = null;
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (MainForm main = new MainForm())
+            using (AlertForm alert = new AlertForm(standIn.Master, "form=1&show0=D_Symbol&col_ver=1&WN=Everything"))
+            {
+                try
+                {
+                    main.Show();
+                    Find(Find(Find(main.MenuStrip.Items, "newToolStripMenuItem").DropDownItems, "classicToolStripMenuItem").DropDownItems, "newDockedWindowToolStripMenuItem").PerformClick();
+                    dock = layout.MainDockFormList.Last();
+                    layout.DockPanelFormFocused = dock;
+                    LayoutManager.AddFormToDockPanelForm(alert, alert.Name, dock.Name, dock.Text, "");
+                    Find(Find(main.MenuStrip.Items, "windowsToolStripMenuItem").DropDownItems, "closeAllUnpinnedToolStripMenuItem").PerformClick();
+                    Assert.True(dock.IsDisposed && alert.IsDisposed);
+                }
+                finally
+                {
+                    layout.DockPanelFormFocused = null;
+                    if (null != dock)
+                    {
+                        layout.MainDockFormList.Remove(dock);
+                        dock.Dispose();
+                    }
+                    GuiEnvironment.MAIN_FORM_OBJECT = null;
+                    GuiEnvironment.OpenNextGenStockRace = null;
+                }
+            }
+        }
     }
 }

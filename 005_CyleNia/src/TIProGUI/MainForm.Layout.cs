@@ -190,7 +190,8 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// Closes the saved windows that are (or are not) pinned, docks included; the main
+        /// Closes the saved windows that are (or are not) pinned, docks included (by their own
+        /// Pinned, with the windows docked in them); a docked window closes with its tab. The main
         /// window stays.
         /// </summary>
         private void CloseAll(bool pinned)
@@ -198,9 +199,14 @@ namespace CyleNia.TIProGUI
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
                 ISaveLayout window = form as ISaveLayout;
-                if (form == this || null == window || form.IsDisposed || window.Pinned != pinned)
+                MainDockForm dock = form as MainDockForm;
+                if (form == this || (null == window && null == dock) || form.IsDisposed || (null != window ? window.Pinned : dock.Pinned) != pinned)
                     continue;
-                form.Close();
+                WindowDocumentDock tab = form.ParentForm as WindowDocumentDock;
+                if (null != tab)
+                    tab.DockHandler.Close();
+                else
+                    form.Close();
             }
         }
     }

@@ -464,11 +464,11 @@ namespace CyleNia.TIProGUI.LimitAlerts
                 }
             }
 
-            // Property is called with a "" default, so this test always passes and the value below
-            // is always parsed. A stored value that is not a bool throws in bool.Parse.
+            // Property is called with a "" default, so this test always passes. The value is read
+            // as SaveLayout writes it ("1" or "0"); a missing or unreadable one reads as false.
             if (XmlHelper.Property(description, "LOCALSORTENABLED", "") != null)
             {
-                bool localSortEnabled = bool.Parse(XmlHelper.Property(description, "LOCALSORTENABLED", "False"));
+                bool localSortEnabled = XmlHelper.Property(description, "LOCALSORTENABLED", false);
                 _limitAlertsGrid.LocalSortEnabled = localSortEnabled;
             }
             if (XmlHelper.Property(description, "LOCALSORTTYPE", "") != null)

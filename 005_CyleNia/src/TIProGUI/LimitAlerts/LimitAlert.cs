@@ -68,6 +68,7 @@ namespace CyleNia.TIProGUI.LimitAlerts
             }
         }
 
+        [ColumnInfo(DisplayName = "Symbol", SizeHint = "GOOGLXX", DefaultVisible = true)]
         public string Symbol
         {
             get
