@@ -48,6 +48,10 @@ namespace CyleNia.TIProGUI
             OptionsV2.OptionsWorld.Apply();
             ReadMarketHours();
             ChartGlobalSettings.Initialize();
+            // The embedded browser (CEF) cannot run under Mono: disabled there, every part that asks
+            // BrowserManager for a browser gets none and shows its own classic form.
+            BrowserManager.CefSharpDisabled = Type.GetType("Mono.Runtime") != null;
+            BrowserManager.InitializeChromium();
             StartMarketData();
             ShellStep("The while-away recap", BeginWhileAway);
 

@@ -1199,7 +1199,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             lblVolume.Tag = lblVolume.Text;
             lblRelativeVolume.Text = GetDoubleString(rowData, "c_RV", 2) == "***" ? "" : GetDoubleString(rowData, "c_RV", 2);
             string exchange = CommonAlertFields.GetExchange(rowData);
-            string symbol = cboSymbol.Text;
+            string symbol = Symbol;
             _shortWindowName = CommonAlertFields.GetCompanyName(rowData);
             string exchangeSymbolText = "(" + exchange + ":" + symbol + ")";
             lblCompanyName.Text = GuiEnvironment.FixFormLabelText(CommonAlertFields.GetCompanyName(rowData)) + " " + exchangeSymbolText;
