@@ -82,6 +82,8 @@ namespace CyleNia.TIProGUI
                 _mainForm.FormClosing += (sender, e) => OnMainFormClosing(e, layoutFile);
                 Application.Run(_mainForm);
             }
+            if (!BrowserManager.CefSharpDisabled)
+                BrowserManager.CloseChromium();
             TILogger.Information("Stopped.", "Program.Main");
             return 0;
         }
