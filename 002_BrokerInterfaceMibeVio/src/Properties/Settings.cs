@@ -16,6 +16,21 @@ namespace BrokerInterfaceMibeVio.Properties
             get { return defaultInstance; }
         }
 
+        /// <summary>
+        /// Mono's settings provider writes a setting still at its default as an empty value (it
+        /// serializes the value field, which a default never fills), so a save lost the api hosts.
+        /// Such a setting, or one an earlier save under Mono left empty in user.config, is written
+        /// as its default, as on Windows. Reading PropertyValue first gives an unread setting its
+        /// default.
+        /// </summary>
+        public override void Save()
+        {
+            foreach (SettingsPropertyValue value in PropertyValues)
+                if ("".Equals(value.PropertyValue) && !value.IsDirty || value.UsingDefaultValue)
+                    value.SerializedValue = value.Property.DefaultValue;
+            base.Save();
+        }
+
         [UserScopedSetting]
         [DefaultSettingValue("")]
         public string accessToken
