@@ -575,6 +575,7 @@ namespace DataServerStandIn
             row.SetAttribute("ID", alert.Id.ToString(CultureInfo.InvariantCulture));
             row.SetAttribute("TYPE", alert.Type);
             row.SetAttribute("DESCRIPTION", alert.Description);
+            row.SetAttribute("ALT_DESCRIPTION", alert.AltDescription);
             row.SetAttribute("TIME", alert.TimeT.ToString(CultureInfo.InvariantCulture));
             config.AddFields(row, stock);
             row.SetAttribute("c_D_Time", row.GetAttribute("TIME"));
