@@ -201,7 +201,10 @@ namespace CyleNia.TIProGUI
         public void AddPanelToToolBar(Action showBrokerage, Action connectSimulated)
         {
             // In the bar's colour: Mono draws a transparent panel over a copy of the bar's items.
-            BrokeragePlusStartPanel panel = new BrokeragePlusStartPanel(showBrokerage, connectSimulated) { BackColor = menuStrip1.BackColor };
+            // In the bar's font, which the host would give it only later: measured in the default
+            // font the panel and its fixed-size host came out too narrow for Sim, and Mono's strip
+            // placed the host by that width but drew it wider, past the bar's right end.
+            BrokeragePlusStartPanel panel = new BrokeragePlusStartPanel(showBrokerage, connectSimulated) { BackColor = menuStrip1.BackColor, Font = menuStrip1.Font };
             ToolStripControlHost host = new ToolStripControlHost(panel) { Name = "brokeragePlusStartPanelHost", Alignment = ToolStripItemAlignment.Right, AutoSize = false, Size = panel.PreferredSize };
             menuStrip1.Items.Add(host);
             ToolStripMenuItem toggle = new ToolStripMenuItem(ToolbarV2.ToolbarNewMenu.BrokeragePanelText) { Name = "brokeragePanelToolStripMenuItem", Checked = true, CheckOnClick = true };
