@@ -285,7 +285,7 @@ namespace CyleNia.TIProGUI {
             SetInitialConfig(config);   //For single stock we pass in the config from the last time.
           }
           break;
-        case ConfigurationType.GuiWindowsSpecificFilters:
+        case ConfigurationType.MultiStrategy:
           tabStrategies.TabPages.Remove(tabColumnOrder);
           break;
         case ConfigurationType.GuiToolsToBeCreatedFromColumns:
@@ -369,7 +369,7 @@ namespace CyleNia.TIProGUI {
         tabStrategies.TabPages.Remove(tabStrategy);
         tabStrategies.SelectedTab = tabColumns;
         btnFlip.Enabled = false;
-      } else if (_configurationType == ConfigurationType.GuiWindowsSpecificFilters) {
+      } else if (_configurationType == ConfigurationType.MultiStrategy) {
         tabStrategies.TabPages.Remove(tabAlerts);
         tabStrategies.TabPages.Remove(tabWindowName);
         tabStrategies.TabPages.Remove(tabStrategy);
@@ -560,7 +560,7 @@ namespace CyleNia.TIProGUI {
     }
 
     /// <summary>
-    /// Adds or removes the list from the current strategy and, in windows-specific filter mode,
+    /// Adds or removes the list from the current strategy and, in multi-strategy mode (Configure All),
     /// from every loaded strategy too.
     /// </summary>
     void _panelCommonSymbolLists_SymbolListEnableChanged(SymbolList symbolList, bool listEnabled) {
@@ -583,7 +583,7 @@ namespace CyleNia.TIProGUI {
       }
 
       //do it for all of them in the dropdown, whether checked or not
-      if (_configurationType == ConfigurationType.GuiWindowsSpecificFilters) {
+      if (_configurationType == ConfigurationType.MultiStrategy) {
         // Only lists already tracked for multi-select get their status set to All or None and the
         // change copied to every loaded strategy.
         if (_symbolListMultiSelectStatus.ContainsKey(symbolList)) {

@@ -138,7 +138,7 @@ namespace CyleNia.TIProGUI
                     lstSortSetUp();
                 }
             }
-            else if (_configurationType == ConfigurationType.Custom)
+            else if (_configurationType == ConfigurationType.MultiStrategy)
             {
                 // The combined dictionaries are assigned before showImage so its tooltips read
                 // values from them rather than from _selected.
@@ -171,7 +171,7 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// Builds the max (useMaxFilters true) or min filter set shown for the Custom
+        /// Builds the max (useMaxFilters true) or min filter set shown for the
         /// multi-strategy view, following the order of FiltersInOrder. Any exception ends the scan
         /// and the partial dictionary is returned.
         /// </summary>
@@ -192,15 +192,10 @@ namespace CyleNia.TIProGUI
                         if (_loadedMultiStrategies.ContainsKey(dw))
                         {
                             PrepairedStrategy strat = _loadedMultiStrategies[dw];
-                            string value = "";
-                            if (useMaxFilters && strat.MaxFilters.ContainsKey(filter))
-                            {
-                                value = strat.MaxFilters[filter];
-                            }
-                            else if (!useMaxFilters && strat.MinFilters.ContainsKey(filter))
-                            {
-                                value = strat.MinFilters[filter];
-                            }
+                            // Each strategy was loaded with its own Filter objects, so its value
+                            // is found by the filter's code.
+                            string value = (useMaxFilters ? strat.MaxFilters : strat.MinFilters)
+                                .Where(f => f.Key.InternalCode == filter.InternalCode).Select(f => f.Value).FirstOrDefault() ?? "";
 
                             if (value == "")
                             {
@@ -289,7 +284,7 @@ namespace CyleNia.TIProGUI
                 _imageCacheManager.CachedImageAvailable -= _imageCacheManager_CachedImageAvailable;
                 DialogResult = DialogResult.OK;
             }
-            else if (tabStrategies.SelectedTab != tabStrategy && tabStrategies.SelectedTab != tabWindowName && !_isSingleStock && _configurationType != ConfigurationType.Custom)
+            else if (tabStrategies.SelectedTab != tabStrategy && tabStrategies.SelectedTab != tabWindowName && !_isSingleStock && _configurationType != ConfigurationType.MultiStrategy)
             {
                 // If user is on the criteria tabs and presses OK, we switch the focus to the Name tab to make user 
                 // aware of where the exit is. And to give user the chance to edit the name.
@@ -643,7 +638,7 @@ namespace CyleNia.TIProGUI
                         string text = "Max " + filterImage.Description;
 
                         Dictionary<Filter, string> dict = null;
-                        if (_multiCombinedMaxFilters != null && _configurationType == ConfigurationType.Custom)
+                        if (_multiCombinedMaxFilters != null && _configurationType == ConfigurationType.MultiStrategy)
                         {
                             dict = _multiCombinedMaxFilters;
                         }
@@ -676,7 +671,7 @@ namespace CyleNia.TIProGUI
                         string text = "Min " + filterImage.Description;
 
                         Dictionary<Filter, string> dict = null;
-                        if (_multiCombinedMinFilters != null && _configurationType == ConfigurationType.Custom)
+                        if (_multiCombinedMinFilters != null && _configurationType == ConfigurationType.MultiStrategy)
                         {
                             dict = _multiCombinedMinFilters;
                         }

@@ -419,6 +419,9 @@ namespace CyleNia.TIProGUI
                 {
                     _strategiesLoaded = true;
                     _strategy = new AlertStrategy();
+                    // The visible list is shared by every config window; this one shows the
+                    // filters of these strategies, as OnConfigLoaded does for one strategy.
+                    _visibleAlertsAndFilters.Clear();
                     showCurrentSettingsOnStartup();
                     PopulateCategories();
                     // Exchanges and symbol lists are merged into _strategy and their status maps

@@ -447,14 +447,17 @@ namespace CyleNia.TIProGUI
             if (null == _configurationWindowManager)
                 return;
             List<Filter> filters = _visibleAlertsAndFilters.OfType<Filter>().Where(f => null != f && isFilterValid(f)).ToList();
-            if (filters.SequenceEqual(_filtersShown) && filtersPanel.Controls.Count > 0 && _filtersShownFor == _strategy && _filtersShownWidth == filtersPanel.ClientSize.Width)
+            if (filters.SequenceEqual(_filtersShown) && filtersPanel.Controls.Count > 0 && _filtersShownFor == _strategy && _filtersShownWidth == filtersPanel.Width)
                 return;
             _filtersShown = filters;
             _filtersShownFor = _strategy;
-            _filtersShownWidth = filtersPanel.ClientSize.Width;
             bool combined = _configurationType == ConfigurationType.Custom || _configurationType == ConfigurationType.Multi;
             _fillingControls = true;
             FitInPage(filtersPanel);
+            // The width the rows are placed for is taken once the panel fits its page, and
+            // without its scroll bar, which comes and goes with the rows: a width that changed
+            // only by those makes the tab's Enter rebuild the rows, disposing the box being clicked.
+            _filtersShownWidth = filtersPanel.Width;
             filtersPanel.SuspendLayout();
             try
             {
@@ -686,7 +689,7 @@ namespace CyleNia.TIProGUI
         private void tabWindowsSpecificFilters_Enter(object sender, EventArgs e)
         {
             // Also when the panel got its real width since the rows were placed.
-            if (_needToInitializeFilterPanel || filtersPanel.Controls.Count == 0 || _filtersShownWidth != filtersPanel.ClientSize.Width)
+            if (_needToInitializeFilterPanel || filtersPanel.Controls.Count == 0 || _filtersShownWidth != filtersPanel.Width)
             {
                 _needToInitializeFilterPanel = false;
                 searchFilters();

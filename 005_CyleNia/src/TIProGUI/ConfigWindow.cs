@@ -7,6 +7,7 @@ using System.Xml;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Interfaces;
 using System.ComponentModel;
+using System.Linq;
 
 namespace CyleNia.TIProGUI
 {
@@ -183,19 +184,19 @@ namespace CyleNia.TIProGUI
 
 #region Filters
                     // Every min filter in the shared change set overwrites the same filter on each
-                    // strategy; a filter left out of the change set keeps that strategy's own
-                    // value.
+                    // strategy (found by its code: each strategy was loaded with its own Filter
+                    // objects); a filter left out of the change set keeps that strategy's own value.
                     var min_filters = ((PrepairedStrategy)_multiStrategyChanges).MinFilters;
                     foreach (KeyValuePair<Filter, string> min_filter in min_filters)
                     {
-                        Filter filter = min_filter.Key;
+                        Filter filter = ((PrepairedStrategy)strategy).MinFilters.Keys.FirstOrDefault(f => f.InternalCode == min_filter.Key.InternalCode) ?? min_filter.Key;
                         string value = min_filter.Value;
                         ((PrepairedStrategy)strategy).MinFilters[filter] = value;
                     }
                     var max_filters = ((PrepairedStrategy)_multiStrategyChanges).MaxFilters;
                     foreach (KeyValuePair<Filter, string> max_filter in max_filters)
                     {
-                        Filter filter = max_filter.Key;
+                        Filter filter = ((PrepairedStrategy)strategy).MaxFilters.Keys.FirstOrDefault(f => f.InternalCode == max_filter.Key.InternalCode) ?? max_filter.Key;
                         string value = max_filter.Value;
                         ((PrepairedStrategy)strategy).MaxFilters[filter] = value;
                     }
