@@ -37,8 +37,17 @@ namespace CyleNia.Tests.Lists
                 {
                     string title = null, tabs = null;
                     Timer user = new Timer { Interval = 200 };
+                    System.DateTime until = System.DateTime.Now.AddSeconds(30);
                     user.Tick += delegate
                     {
+                        if (System.DateTime.Now > until)
+                        {
+                            // Never ready: the window is closed so that the test fails instead of hanging.
+                            user.Stop();
+                            foreach (Form open in Application.OpenForms.OfType<ConfigWindow>().ToList())
+                                open.Close();
+                            return;
+                        }
                         MultiConfigStrategyChooser chooser = Application.OpenForms.OfType<MultiConfigStrategyChooser>().FirstOrDefault(f => f.Visible);
                         if (chooser != null)
                         {
