@@ -20,6 +20,8 @@ namespace CyleNia.Tests.Support
                 // A forwarder that throws must not reach the caller.
                 TILogger.SetForwarder((l, message, ex, location, broker) =>
                 {
+                    if (location != "Manager.Send")
+                        return; // a thread another test left running may still log
                     level = l;
                     forwarded = message + "|" + ex.Message + "|" + location + "|" + broker;
                     throw new InvalidOperationException("forwarder broke");
