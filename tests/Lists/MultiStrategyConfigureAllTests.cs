@@ -13,8 +13,9 @@ namespace CyleNia.Tests.Lists
     public class MultiStrategyConfigureAllTests
     {
         // Configure All... with both strategies chosen: the window names what it configures and
-        // shows its own tabs, a minimum price typed on Window Specific Filters reaches both
-        // strategies on OK, and a second Configure All right after it does the same.
+        // shows its own tabs, a minimum price typed on Window Specific Filters and an exchange
+        // ticked reach both strategies on OK, and a second Configure All right after it changes
+        // the price and takes the exchange off both.
         [Fact]
         public void ConfigureAllAppliesAMinimumPriceToBothStrategies()
         {
@@ -35,7 +36,7 @@ namespace CyleNia.Tests.Lists
                 form.Show();
                 foreach (string price in new[] { "100", "200" })
                 {
-                    string title = null, tabs = null;
+                    string title = null, tabs = null, exchange = null;
                     Timer user = new Timer { Interval = 200 };
                     System.DateTime until = System.DateTime.Now.AddSeconds(30);
                     user.Tick += delegate
@@ -69,6 +70,10 @@ namespace CyleNia.Tests.Lists
                         user.Stop();
                         title = window.Text;
                         tabs = string.Join(",", ((TabControl)window.Controls.Find("tabStrategies", true).Single()).TabPages.Cast<TabPage>().Select(page => page.Name));
+                        // An exchange ticked by the first Configure All and unticked by the second.
+                        CheckBox exchangeBox = window.Controls.Find("tabExchange", true).Single().Controls[0].Controls.OfType<CheckBox>().First();
+                        exchangeBox.CheckState = price == "100" ? CheckState.Checked : CheckState.Unchecked;
+                        exchange = exchangeBox.Name;
                         minPrice.Text = price;
                         window.Controls.Find("btnOK", true).OfType<Button>().Single().PerformClick();
                         if (window.Visible)
@@ -79,7 +84,11 @@ namespace CyleNia.Tests.Lists
                     user.Stop();
                     Assert.Equal("Configuring 2 strategies", title);
                     Assert.Equal("tabSearch,tabWindowsSpecificFilters,tabExchange", tabs);
-                    Assert.All(form.MultiStrategyConfiguration.Strategies.Where(s => s.ConfigValid()), s => Assert.Contains("&MinPrice=" + price + "&", s.Config));
+                    Assert.All(form.MultiStrategyConfiguration.Strategies.Where(s => s.ConfigValid()), s =>
+                    {
+                        Assert.Contains("&MinPrice=" + price + "&", s.Config);
+                        Assert.Equal(price == "100", ("&" + s.Config + "&").Contains("&" + exchange + "=on&"));
+                    });
                 }
             }
         }

@@ -18,6 +18,21 @@ namespace CyleNia.ZenbeLio.Configuration
             Description = node.PropertyForCulture("DESCRIPTION", InternalCode);
         }
 
+        /// <summary>
+        /// An exchange is the same exchange whichever config it was read from: each strategy of a
+        /// Configure All is read into its own objects, and the exchanges ticked or unticked there
+        /// are found in each strategy by code.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            return (obj as Exchange)?.InternalCode == InternalCode;
+        }
+
+        public override int GetHashCode()
+        {
+            return InternalCode == null ? 0 : InternalCode.GetHashCode();
+        }
+
         public override string ToString()
         {
             return Description;
