@@ -206,7 +206,8 @@ namespace CyleNia.Tests.Brokers
 
                 api.NewTradeQuote(Quote("AAPL", 184.5));
                 var deadline = DateTime.Now.AddSeconds(15);
-                while (_standIn.Server.MibeVio.Orders.Count == before && DateTime.Now < deadline)
+                // The server lists the order before its reply gives the local order the server's id.
+                while ((_standIn.Server.MibeVio.Orders.Count == before || stop.Data.OrderId.StartsWith("L")) && DateTime.Now < deadline)
                 {
                     Thread.Sleep(100);
                 }
