@@ -198,9 +198,8 @@ namespace CyleNia.TIProGUI
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
-                ISaveLayout window = form as ISaveLayout;
-                MainDockForm dock = form as MainDockForm;
-                if (form == this || (null == window && null == dock) || form.IsDisposed || (null != window ? window.Pinned : dock.Pinned) != pinned)
+                bool? formPinned = form is ISaveLayout ? ((ISaveLayout)form).Pinned : (form as MainDockForm)?.Pinned;
+                if (form == this || form.IsDisposed || formPinned != pinned)
                     continue;
                 WindowDocumentDock tab = form.ParentForm as WindowDocumentDock;
                 if (null != tab)
