@@ -124,29 +124,50 @@ namespace CyleNia.Tests.NewWindows
         }
 
         // Columns... in a new price-alert window opens the column chooser with the grid's shown
-        // columns (not the wait panel), and Cancel leaves them.
+        // columns (not the wait panel): Cancel leaves them, and Current Price added with OK closes
+        // the chooser and shows that column after them.
         [Fact]
-        public void PriceAlertColumnsOpensTheColumnChooser()
+        public void PriceAlertColumnsAppliesAChosenColumnOnOk()
         {
             using (RunningStandIn standIn = new RunningStandIn())
             using (LimitAlertsForm form = OpenNew<LimitAlertsForm>(standIn, LimitAlertsForm.FORM_TYPE, LimitAlertsForm.RegisterLayout))
             {
-                int listed = -1;
-                Timer cancel = new Timer { Interval = 300 };
-                cancel.Tick += delegate
+                DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
+                Func<string[]> shown = () => grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).Select(c => c.HeaderText).ToArray();
+                string[] before = shown();
+                object alertsGrid = typeof(LimitAlertsForm).GetField("_limitAlertsGrid", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                ToolStripMenuItem columns = (ToolStripMenuItem)typeof(LimitAlertsGrid).GetField("_toolStripMenuItemColumns", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(alertsGrid);
+                foreach (bool ok in new[] { false, true })
                 {
-                    ConfigWindow chooser = Application.OpenForms.OfType<ConfigWindow>().FirstOrDefault(f => f.Visible);
-                    if (chooser == null || chooser.Controls.Find("pnlWait", true).Single().Visible)
-                        return;
-                    cancel.Stop();
-                    listed = ((ListBox)chooser.Controls.Find("lstCurrentColumns", true).Single()).Items.Count;
-                    chooser.Controls.Find("btnCancel", true).OfType<Button>().Single().PerformClick();
-                };
-                cancel.Start();
-                object grid = typeof(LimitAlertsForm).GetField("_limitAlertsGrid", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-                ((ToolStripMenuItem)typeof(LimitAlertsGrid).GetField("_toolStripMenuItemColumns", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid)).PerformClick();
-                cancel.Stop();
-                Assert.Equal(6, listed);
+                    int listed = -1;
+                    Timer user = new Timer { Interval = 300 };
+                    user.Tick += delegate
+                    {
+                        ConfigWindow chooser = Application.OpenForms.OfType<ConfigWindow>().FirstOrDefault(f => f.Visible);
+                        if (chooser == null || chooser.Controls.Find("pnlWait", true).Single().Visible)
+                            return;
+                        user.Stop();
+                        ListBox current = (ListBox)chooser.Controls.Find("lstCurrentColumns", true).Single();
+                        listed = current.Items.Count;
+                        if (!ok)
+                        {
+                            chooser.Controls.Find("btnCancel", true).OfType<Button>().Single().PerformClick();
+                            return;
+                        }
+                        ListBox all = (ListBox)chooser.Controls.Find("lstAllColumns", true).Single();
+                        all.ClearSelected();
+                        all.SelectedItem = all.Items.Cast<object>().Single(c => ((CyleNia.ZenbeLio.ColumnInfo)c).Description == "Current Price");
+                        chooser.Controls.Find("btnAdd", true).OfType<Button>().Single().PerformClick();
+                        chooser.Controls.Find("btnOK", true).OfType<Button>().Single().PerformClick();
+                        if (chooser.DialogResult != DialogResult.OK)
+                            chooser.Close();
+                    };
+                    user.Start();
+                    columns.PerformClick();
+                    user.Stop();
+                    Assert.Equal(before.Length, listed);
+                    Assert.Equal(ok ? before.Concat(new[] { "Current Price" }) : before, shown());
+                }
             }
         }
 

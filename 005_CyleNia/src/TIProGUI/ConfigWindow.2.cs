@@ -270,13 +270,13 @@ namespace CyleNia.TIProGUI
         {
             GuiEnvironment.RecordUseCase(_windowPrefix + ".Button.OK", _sendManager);
 
-            // Highlight color and column chooser modes close the dialog at once without touching
-            // the strategy.
+            // Highlight color and the column chooser modes (a strategy's, or a grid's own columns)
+            // close the dialog at once without touching the strategy.
             if (_configurationType == ConfigurationType.HighlightColor)
             {
                 DialogResult = DialogResult.OK;
             }
-            else if (_columnChooserMode)
+            else if (_columnChooserMode || _configurationType == ConfigurationType.AIConfig)
             {
                 // Handlers are detached on every path that closes with OK, so the cache managers
                 // stop calling into a closed form.
