@@ -1,10 +1,16 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using CyleNia.Tests.Alerts;
+using CyleNia.ServerConnection;
 using CyleNia.Tests.Support;
 using CyleNia.TIProGUI;
+using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Interfaces;
 using Xunit;
 
 namespace CyleNia.Tests.Lists
@@ -15,7 +21,8 @@ namespace CyleNia.Tests.Lists
         // Configure All... with both strategies chosen: the window names what it configures and
         // shows its own tabs, a minimum price typed on Window Specific Filters and an exchange
         // ticked reach both strategies on OK, and a second Configure All right after it changes
-        // the price and takes the exchange off both.
+        // the price and takes the exchange off both. The server's replies come in before each new
+        // window has its handle, as they can on a fast machine.
         [Fact]
         public void ConfigureAllAppliesAMinimumPriceToBothStrategies()
         {
@@ -30,14 +37,14 @@ namespace CyleNia.Tests.Lists
                 + "<S NAME=\"Highs\" CONFIG=\"form=1&amp;Sh_NHP=on&amp;WN=Highs\" /><S NAME=\"Lows\" CONFIG=\"form=1&amp;Sh_NLP=on&amp;WN=Lows\" />"
                 + "</STRATEGIES></WINDOW>");
             using (RunningStandIn standIn = new RunningStandIn())
-            using (MultiStrategy form = new MultiStrategy(standIn.Master))
+            using (MultiStrategy form = new MultiStrategy(new RepliesFirst(standIn.Master)))
             {
                 form.Restore(layout.DocumentElement, true, false);
                 form.Show();
                 foreach (string price in new[] { "100", "200" })
                 {
                     string title = null, tabs = null, exchange = null;
-                    Timer user = new Timer { Interval = 200 };
+                    System.Windows.Forms.Timer user = new System.Windows.Forms.Timer { Interval = 200 };
                     System.DateTime until = System.DateTime.Now.AddSeconds(30);
                     user.Tick += delegate
                     {
@@ -91,6 +98,44 @@ namespace CyleNia.Tests.Lists
                     });
                 }
             }
+        }
+
+        // The program's connection, except that a strategy's config request returns only once its
+        // reply has been handled.
+        private sealed class RepliesFirst : IConnectionMaster, ISendManager
+        {
+            private readonly IConnectionMaster _master;
+            public RepliesFirst(IConnectionMaster master) { _master = master; }
+
+            public void SendMessage(Dictionary<string, byte[]> message, TalkWithServer.Response response = null, bool streaming = false, object clientId = null, TalkWithServer.CancelToken token = null)
+            {
+                if (null == response || Encoding.UTF8.GetString(message["command"]) != "edit_config_new")
+                {
+                    _master.SendManager.SendMessage(message, response, streaming, clientId, token);
+                    return;
+                }
+                ManualResetEvent replied = new ManualResetEvent(false);
+                _master.SendManager.SendMessage(message, (body, id) => { response(body, id); replied.Set(); }, streaming, clientId, token);
+                replied.WaitOne(5000);
+            }
+            public void CancelMessage(TalkWithServer.CancelToken token) { _master.SendManager.CancelMessage(token); }
+            public bool isDemo() { return _master.SendManager.isDemo(); }
+            public System.Action<string> IsTheGuiAliveAction { get { return _master.SendManager.IsTheGuiAliveAction; } set { _master.SendManager.IsTheGuiAliveAction = value; } }
+
+            public ISendManager SendManager { get { return this; } }
+            public ILoginManager LoginManager { get { return _master.LoginManager; } }
+            public PingManager PingManager { get { return _master.PingManager; } }
+            public ListManager ListManager { get { return _master.ListManager; } }
+            public StreamingAlertsManager StreamingAlertsManager { get { return _master.StreamingAlertsManager; } }
+            public HistoryManager HistoryManager { get { return _master.HistoryManager; } }
+            public TopListManager TopListManager { get { return _master.TopListManager; } }
+            public OddsMakerManager OddsMakerManager { get { return _master.OddsMakerManager; } }
+            public ImageCacheManager ImageCacheManager { get { return _master.ImageCacheManager; } }
+            public CompanyProfileManager CompanyProfileManager { get { return _master.CompanyProfileManager; } }
+            public SymbolDetailsCacheManager SymbolDetailsCacheManager { get { return _master.SymbolDetailsCacheManager; } }
+            public InsidersManager InsidersManager { get { return _master.InsidersManager; } }
+            public TraditionalAlertsManager TraditionalAlertsManager { get { return _master.TraditionalAlertsManager; } }
+            public ConnectionBase ConnectionBase { get { return _master.ConnectionBase; } }
         }
     }
 }

@@ -368,6 +368,13 @@ namespace CyleNia.TIProGUI
         /// </summary>
         private void OnMultiStrategyConfigLoaded(ConfigurationWindowManager configurationWindowManager)
         {
+            if (!IsHandleCreated)
+            {
+                // The reply beat the window's handle (the loads start from the constructor); it is
+                // handled once the handle exists.
+                HandleCreated += delegate { BeginInvoke((MethodInvoker)(() => OnMultiStrategyConfigLoaded(configurationWindowManager))); };
+                return;
+            }
             if (InvokeRequired)
             {
                 BeginInvoke((MethodInvoker)(() => OnMultiStrategyConfigLoaded(configurationWindowManager)));
