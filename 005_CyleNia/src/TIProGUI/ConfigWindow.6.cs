@@ -371,9 +371,11 @@ namespace CyleNia.TIProGUI
             if (!IsHandleCreated)
             {
                 // The reply beat the window's handle (the loads start from the constructor); it is
-                // handled once the handle exists.
+                // handled once the handle exists. A handle made while subscribing is seen below (a
+                // second run of the same reply changes nothing).
                 HandleCreated += delegate { BeginInvoke((MethodInvoker)(() => OnMultiStrategyConfigLoaded(configurationWindowManager))); };
-                return;
+                if (!IsHandleCreated)
+                    return;
             }
             if (InvokeRequired)
             {
