@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -109,7 +108,7 @@ namespace CyleNia.Tests.Lists
 
             public void SendMessage(Dictionary<string, byte[]> message, TalkWithServer.Response response = null, bool streaming = false, object clientId = null, TalkWithServer.CancelToken token = null)
             {
-                if (null == response || Encoding.UTF8.GetString(message["command"]) != "edit_config_new")
+                if (null == response || DataModel.FakeServer.Field(message, "command") != "edit_config_new")
                 {
                     _master.SendManager.SendMessage(message, response, streaming, clientId, token);
                     return;

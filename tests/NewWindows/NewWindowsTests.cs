@@ -37,6 +37,13 @@ namespace CyleNia.Tests.NewWindows
             typeof(GuiEnvironment).GetField("_limitAlertsMessageManager", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
 
+        // An item of a price-alert window's grid menu.
+        private static ToolStripMenuItem PriceAlertMenuItem(LimitAlertsForm form, string field)
+        {
+            object grid = typeof(LimitAlertsForm).GetField("_limitAlertsGrid", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            return (ToolStripMenuItem)typeof(LimitAlertsGrid).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid);
+        }
+
         /// <summary>
         /// New > (type) as the main window runs it, with the stand-in as the default connection and
         /// an empty data folder, so the shared default shipped in bin/SharedDefaults is the one used.
@@ -135,8 +142,7 @@ namespace CyleNia.Tests.NewWindows
                 DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
                 Func<string[]> shown = () => grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).Select(c => c.HeaderText).ToArray();
                 string[] before = shown();
-                object alertsGrid = typeof(LimitAlertsForm).GetField("_limitAlertsGrid", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-                ToolStripMenuItem columns = (ToolStripMenuItem)typeof(LimitAlertsGrid).GetField("_toolStripMenuItemColumns", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(alertsGrid);
+                ToolStripMenuItem columns = PriceAlertMenuItem(form, "_toolStripMenuItemColumns");
                 foreach (bool ok in new[] { false, true })
                 {
                     int listed = -1;
@@ -233,8 +239,7 @@ namespace CyleNia.Tests.NewWindows
             using (RunningStandIn standIn = new RunningStandIn())
             using (LimitAlertsForm form = OpenNew<LimitAlertsForm>(standIn, LimitAlertsForm.FORM_TYPE, LimitAlertsForm.RegisterLayout))
             {
-                object grid = typeof(LimitAlertsForm).GetField("_limitAlertsGrid", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-                ((ToolStripMenuItem)typeof(LimitAlertsGrid).GetField("_toolStripMenuItemDuplicate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid)).PerformClick();
+                PriceAlertMenuItem(form, "_toolStripMenuItemDuplicate").PerformClick();
                 using (LimitAlertsForm copy = Application.OpenForms.OfType<LimitAlertsForm>().Last())
                     Assert.NotSame(form, copy);
             }
