@@ -297,10 +297,11 @@ namespace CyleNia.ZenbeLio {
                         _heldRequests = ListDelta.Join(_heldRequests, _sentRequests);
                         _sentRequests = null;
                     } else {
-                        // The list request is satisfied only by a successful reply. On error,
-                        // ListRequested is carried into the retry, and the callback stays
-                        // registered.
-                        if (null!=_onOnListReturned) {
+                        // The list request is satisfied only by a successful reply to a message
+                        // that asked for the list. On error, ListRequested is carried into the
+                        // retry, and the callback stays registered; a request made while another
+                        // update was on its way waits for the held message that carries it.
+                        if (null!=_onOnListReturned && _sentRequests.ListRequested) {
                             callback = _onOnListReturned;
                             _onOnListReturned = null;
                             symbols = new HashSet<string>();

@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using CyleNia.Tests.Alerts;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.SymbolListEditorV2;
+using CyleNia.ZenbeLio;
 using Xunit;
 
 namespace CyleNia.Tests.Lists
@@ -32,6 +34,22 @@ namespace CyleNia.Tests.Lists
                 Assert.NotNull(RunningStandIn.Wait(() => reread.Ready ? reread : null));
                 Assert.Equal("Tech", reread.GetListName(made.Id, null));
                 Assert.Equal(new[] { "ACME", "ZEPH" }, reread.GetSymbols(made.Id).OrderBy(symbol => symbol));
+            }
+        }
+
+        // A list asked for while a change to it is still on its way comes back as the server holds
+        // it after the change, not with the change's own reply, which carries no symbols.
+        [Fact]
+        public void AListAskedForWhileItsChangeIsOnItsWayComesBackWithTheChange()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            {
+                ListManager.List list = standIn.Master.ListManager.Find(4711);
+                list.Name = "Watch";
+                HashSet<string> symbols = null;
+                list.AddSymbol("ACME");
+                list.RequestFromServer((returned, sent) => symbols = sent);
+                Assert.Equal(new[] { "ACME" }, RunningStandIn.Wait(() => symbols));
             }
         }
     }

@@ -566,11 +566,20 @@ namespace CyleNia.TIProGUI
         /// pushed past it, and the boxes stretched across it are as much too wide. This keeps such
         /// a panel, its buttons and boxes inside their page.
         /// </summary>
-        private static void FitInPage(Control panel)
+        private static void FitInPage(Control panel, bool fitAgainOnceSized = true)
         {
             Control page = panel.Parent;
             if (null == page)
                 return;
+            if (fitAgainOnceSized)
+            {
+                // Mono may give the page its size only later, when its tab control lays it out, and
+                // the anchors then carry along what was fitted to the earlier size; so the page is
+                // fitted once more at the next size it gets.
+                EventHandler sized = null;
+                sized = delegate { page.SizeChanged -= sized; FitInPage(panel, false); };
+                page.SizeChanged += sized;
+            }
             List<Control> below = page.Controls.Cast<Control>().Where(c => (c.Anchor & (AnchorStyles.Top | AnchorStyles.Bottom)) == AnchorStyles.Bottom && c.Bottom > page.ClientSize.Height).ToList();
             int over = below.Count == 0 ? 0 : below.Max(c => c.Bottom) - page.ClientSize.Height + panel.Margin.Bottom;
             foreach (Control control in below)
