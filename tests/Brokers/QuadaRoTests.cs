@@ -78,9 +78,11 @@ namespace CyleNia.Tests.Brokers
                 var updates = new BlockingCollection<TradeOrder>();
                 var fills = new BlockingCollection<TradeExecution>();
                 var accounts = new BlockingCollection<Account>();
+                var positions = new BlockingCollection<Position>();
                 manager.OrderUpdated += (broker, order) => updates.Add(order);
                 manager.ExecutionReported += (broker, execution, order) => fills.Add(execution);
                 manager.AccountReceived += (broker, account) => accounts.Add(account);
+                manager.PositionUpdated += (broker, position) => positions.Add(position);
 
                 manager.Connect();
                 var account = WaitFor(accounts, a => true);
@@ -104,6 +106,9 @@ namespace CyleNia.Tests.Brokers
 
                 manager.CancelOrder(other, TradeOrderSource.Unknown);
                 WaitFor(updates, o => o.OrderId == other.OrderId && o.Status == TradeOrderStatus.Cancelled);
+                // The broker reports the position in its own message after the fill's, which may
+                // come after the cancel's reply.
+                WaitFor(positions, p => p.Symbol == "ACME");
                 Assert.Equal(100m, robot.GetPosition("ACME", manager, account, "STK").Shares);
                 manager.Disconnect();
             }
