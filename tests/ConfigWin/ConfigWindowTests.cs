@@ -53,6 +53,7 @@ namespace CyleNia.Tests.ConfigWin
                 // minimum, search for the alert, pick it, Find puts it on its tab, tick it.
                 window.configFromOutside("Price");
                 window.Show();
+                Assert.True(Pump.Until(() => !Find<Panel>(window, "pnlWait").Visible));
                 TextBox minPrice = Pump.For(() => Find<TextBox>(window, "MinPrice"));
                 Assert.NotNull(minPrice);
                 minPrice.Text = "7";
