@@ -662,9 +662,8 @@ namespace BrokerInterfaceQuadaRo
                 var goodForSeconds = GetGoodForSeconds(rowData, strategy);
                 if (goodForSeconds != null)
                 {
-                    // The expiration uses strategy.LimitGoodForSeconds. The value from
-                    // GetGoodForSeconds only decides whether an expiration is set at all.
-                    order.TimeInForce.Expiration = ServerFormats.ToUtc(ServerFormats.Now.AddSeconds(strategy.LimitGoodForSeconds));
+                    // The expiration uses the good-for value read for this row.
+                    order.TimeInForce.Expiration = ServerFormats.ToUtc(ServerFormats.Now.AddSeconds(goodForSeconds.Value));
                 }
 
                 // The entry order
@@ -1045,8 +1044,8 @@ namespace BrokerInterfaceQuadaRo
 
         /// <summary>
         /// Applies a streamed order update, then reports a fill the first time a Filled or Filling
-        /// status is seen for that order number. Later partial fills of the same order produce no
-        /// new execution.
+        /// status is seen for that order number. Later partial fills of the same order report the
+        /// newly executed shares as a further execution.
         /// </summary>
         void ProcessOrderResponse(BrokerOrder brokerOrder)
         {
@@ -1083,10 +1082,32 @@ namespace BrokerInterfaceQuadaRo
                 };
                 var tradeOrder = _orders.FirstOrDefault(o => o.OrderId == brokerOrder.OrderNumber);
 
-                if (!_executions.ContainsKey(brokerOrder.OrderNumber))
+                TradeExecution previousExecution;
+                if (!_executions.TryGetValue(brokerOrder.OrderNumber, out previousExecution))
                 {
                     _executions.Add(brokerOrder.OrderNumber, execution);
                     ExecutionReported?.Invoke(this, execution, tradeOrder);
+                }
+                else if (execution.Shares > previousExecution.Shares)
+                {
+                    var newShares = execution.Shares - previousExecution.Shares;
+                    var newFill = new TradeExecution
+                    {
+                        Account = execution.Account,
+                        Broker = this,
+                        ExecId = brokerOrder.OrderNumber + "-" + execution.Shares,
+                        Symbol = execution.Symbol,
+                        Instrument = execution.Instrument,
+                        Shares = newShares,
+                        IsBuy = execution.IsBuy,
+                        OrderId = execution.OrderId,
+                        Price = (execution.Price * Convert.ToDouble(execution.Shares) - previousExecution.Price * Convert.ToDouble(previousExecution.Shares)) / Convert.ToDouble(newShares),
+                        Commission = execution.Commission - previousExecution.Commission,
+                        RealizedPnl = execution.RealizedPnl - previousExecution.RealizedPnl,
+                        FillTime = execution.FillTime,
+                    };
+                    _executions[brokerOrder.OrderNumber] = execution;
+                    ExecutionReported?.Invoke(this, newFill, tradeOrder);
                 }
             }
         }

@@ -113,5 +113,59 @@ namespace CyleNia.Tests.Brokers
                 manager.Disconnect();
             }
         }
+
+        /// <summary>
+        /// What the broker streams for a working order as it fills: the status, the shares
+        /// executed so far and their average price.
+        /// </summary>
+        private void StreamFill(TradeOrder order, string status, decimal executed, decimal averagePrice)
+        {
+            var message = QuadaRo.Message("order_response", new QuadaRo.Order
+            {
+                AccountId = order.Account.Name, OrderNumber = order.BrokerOrderId, OrderId = order.OrderId, LocalOrderId = order.BrokerOrderId,
+                Symbol = order.Symbol, Status = status, OrderType = "Limit", TradeAction = "BUY", TimeInForce = "GTC",
+                QuantityOrdered = order.Shares, QuantityExecuted = executed, LimitPrice = order.LimitPrice, AverageExecutionPrice = averagePrice,
+                CommissionFee = 0, RealizedProfitLoss = 0, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow, ExecutedAt = DateTime.UtcNow
+            });
+            var sessions = (List<Session>)typeof(Server).GetMethod("Sessions", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_server, null);
+            foreach (var session in sessions.Where(s => s.UserName == "alice"))
+                session.QuadaRoMessage(message);
+        }
+
+        [Fact]
+        public void PartialFills_EachReportTheSharesAndPriceOfThatFill()
+        {
+            using (Robot robot = new Robot(_master))
+            {
+                var brokers = (Dictionary<string, IBroker>)typeof(Robot).GetField("_brokerInterfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(robot);
+                var manager = brokers["TSS"];
+                var updates = new BlockingCollection<TradeOrder>();
+                var fills = new BlockingCollection<TradeExecution>();
+                var accounts = new BlockingCollection<Account>();
+                manager.OrderUpdated += (broker, order) => updates.Add(order);
+                manager.ExecutionReported += (broker, execution, order) => fills.Add(execution);
+                manager.AccountReceived += (broker, account) => accounts.Add(account);
+
+                manager.Connect();
+                var account = WaitFor(accounts, a => true);
+                manager.SubmitOrder(account, "ACME", true, TradeType.Limit, 100, 1m);
+                var working = WaitFor(updates, o => o.Symbol == "ACME" && o.LimitPrice == 1m);
+
+                // 40 shares at 10.00, then the other 60 at 10.50: the order's average is 10.30.
+                StreamFill(working, "FLP", 40, 10m);
+                var first = WaitFor(fills, e => e.OrderId == working.OrderId);
+                StreamFill(working, "FLL", 100, 10.3m);
+                var second = WaitFor(fills, e => e.OrderId == working.OrderId);
+                StreamFill(working, "FLL", 100, 10.3m);
+                Thread.Sleep(1500);
+
+                Assert.Equal(40m, first.Shares);
+                Assert.Equal(10d, first.Price, 6);
+                Assert.Equal(60m, second.Shares);
+                Assert.Equal(10.5d, second.Price, 6);
+                Assert.Equal(0, fills.Count);
+                manager.Disconnect();
+            }
+        }
     }
 }
