@@ -664,9 +664,8 @@ namespace BrokerInterfaceMibeVio
                 int? limitGoodForSeconds = GetGoodForSeconds(rowData, strategy);
                 if (limitGoodForSeconds != null)
                 {
-                    // The check reads the row-aware value, but the time added comes from
-                    // strategy.LimitGoodForSeconds.
-                    entryTradeOrder.GoodUntilTime = ServerFormats.Now.AddSeconds(strategy.LimitGoodForSeconds);
+                    // The check and the time added both use the row-aware value.
+                    entryTradeOrder.GoodUntilTime = ServerFormats.Now.AddSeconds(limitGoodForSeconds.Value);
                 }
 
                 entryTradeOrder.Status = TradeOrderStatus.Created;
@@ -1212,9 +1211,8 @@ namespace BrokerInterfaceMibeVio
                         tradeOrder.Status = TradeOrderStatus.Filled;
                         tradeOrder.FilledShares = sharesExecuted;
                         tradeOrder.FilledPrice = avgPrice;
-                        // ExecutedTime is cast without a null check. The fill time therefore has
-                        // to be present on EXECUTED updates.
-                        tradeOrder.Updated = (DateTime)orderWrapper.ExecutedTime;
+                        // A missing ExecutedTime falls back to the current time.
+                        tradeOrder.Updated = orderWrapper.ExecutedTime ?? ServerFormats.Now;
 
                         OrderUpdated?.Invoke(this, tradeOrder);
 
@@ -1223,8 +1221,7 @@ namespace BrokerInterfaceMibeVio
                         position.Broker = this;
 
                         // Only BUY and BUY_TO_COVER add shares. Every other action string,
-                        // including SELL_SHORT, subtracts. SharesSold is decreased here rather
-                        // than increased.
+                        // including SELL_SHORT, subtracts and increases SharesSold.
                         if (orderWrapper.OrderAction == "BUY" || orderWrapper.OrderAction == "BUY_TO_COVER")
                         {
                             position.Shares += sharesExecuted;
@@ -1233,7 +1230,7 @@ namespace BrokerInterfaceMibeVio
                         else
                         {
                             position.Shares -= sharesExecuted;
-                            position.SharesSold -= sharesExecuted;
+                            position.SharesSold += sharesExecuted;
                         }
 
                         // The position is taken off the robot's pending-actions list before
@@ -1253,7 +1250,7 @@ namespace BrokerInterfaceMibeVio
                             OrderId = orderWrapper.OrderId,
                             Price = Convert.ToDouble(orderWrapper.AverageExecutionPrice),
                             Commission = Convert.ToDouble(orderWrapper.EstimatedCommission),
-                            FillTime = (DateTime)orderWrapper.ExecutedTime
+                            FillTime = orderWrapper.ExecutedTime ?? ServerFormats.Now
                         };
 
                         _executions.Add(execution);
@@ -1603,7 +1600,7 @@ namespace BrokerInterfaceMibeVio
                                 OrderId = eto.OrderId,
                                 Price = Convert.ToDouble(eto.AverageExecutionPrice),
                                 Commission = Convert.ToDouble(eto.EstimatedCommission),
-                                FillTime = (DateTime)eto.ExecutedTime
+                                FillTime = eto.ExecutedTime ?? ServerFormats.Now
                             };
 
                             TradeOrder tradeOrder = _orders.FirstOrDefault(o => o.OrderId == eto.OrderId);

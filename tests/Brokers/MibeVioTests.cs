@@ -187,6 +187,36 @@ namespace CyleNia.Tests.Brokers
         }
 
         [Fact]
+        public void MarketBuyThenSell_CountsTheSharesBoughtAndSold()
+        {
+            SaveAccessToken();
+            using (var host = new BrokerHost(_standIn))
+            {
+                WithApiKey(() =>
+                {
+                    var manager = host.Broker("ETR");
+                    var fills = new List<TradeExecution>();
+                    var accounts = new List<EvvoTia.Account>();
+                    manager.ExecutionReported += (broker, execution, order) => { lock (fills) fills.Add(execution); };
+                    manager.AccountReceived += (broker, a) => accounts.Add(a);
+
+                    Assert.True(manager.Connect());
+                    Assert.True(Pump.Until(() => accounts.Count > 0), "accounts");
+                    var account = accounts.First();
+                    manager.SubmitOrder(account, "IBM", true, TradeType.Market, 10, timeInForce: "DAY");
+                    Assert.True(Pump.Until(() => { lock (fills) return fills.Any(f => f.Symbol == "IBM" && f.IsBuy); }, 30), "bought");
+                    manager.SubmitOrder(account, "IBM", false, TradeType.Market, 10, timeInForce: "DAY");
+                    Assert.True(Pump.Until(() => { lock (fills) return fills.Any(f => f.Symbol == "IBM" && !f.IsBuy); }, 30), "sold");
+
+                    var position = host.Robot.GetPosition("IBM", manager, account, "STK");
+                    Assert.Equal(0m, position.Shares);
+                    Assert.Equal(10m, position.SharesBought);
+                    Assert.Equal(10m, position.SharesSold);
+                });
+            }
+        }
+
+        [Fact]
         public void FlagStop_IsHeldLocallyUntilAQuoteCrossesItThenSentAsMarket()
         {
             var api = ConnectedApi();

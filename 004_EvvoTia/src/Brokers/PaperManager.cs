@@ -331,8 +331,9 @@ namespace EvvoTia
                 limitPrice = GetLimitPrice(rowData, strategy, minMove);
             }
             DateTime? goodUntil = null;
-            if (GetGoodForSeconds(rowData, strategy) != null && strategy.LimitGoodForSeconds > 0)
-                goodUntil = ServerFormats.Now.AddSeconds(strategy.LimitGoodForSeconds);
+            int? goodForSeconds = GetGoodForSeconds(rowData, strategy);
+            if (goodForSeconds != null)
+                goodUntil = ServerFormats.Now.AddSeconds(goodForSeconds.Value);
 
             TradeOrder entry = NewOrder(account, instrument.Symbol, buy, entryType, shares, limitPrice, stopPrice, strategy, null, null, goodUntil, source, strategy.TimeInForce, true);
             entry.RowData = rowData;
