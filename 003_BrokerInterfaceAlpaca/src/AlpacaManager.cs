@@ -348,12 +348,12 @@ namespace BrokerInterfaceAlpaca
                             });
                         }
 
-                        // The connecting flags are cleared only when streaming connects. If
-                        // ConnectStreaming fails they stay set, and every later Connect call
-                        // returns at once without retrying.
-                        _connecting = false;
-                        _client.Connecting = false;
                     }
+
+                    // The connecting flags are cleared whether or not streaming connects, so a
+                    // later Connect call can retry.
+                    _connecting = false;
+                    _client.Connecting = false;
                 });
             }
             catch (Exception ex)
@@ -371,12 +371,12 @@ namespace BrokerInterfaceAlpaca
             {
                 TILogger.Information("Disconnecting", "", BROKER);
 
-                // The client's Disconnect runs on a worker thread and captures the field, while
-                // the same field is set to null below; the disconnect may therefore see null and
-                // throw inside the task.
+                // The client's Disconnect runs on a worker thread on a local copy of the field,
+                // so setting the field to null below does not affect it.
+                var client = _client;
                 Task.Run(() => 
                 {
-                    _client.Disconnect();
+                    client.Disconnect();
                     return;
                 });
 
@@ -708,9 +708,8 @@ namespace BrokerInterfaceAlpaca
                 var goodForSeconds = GetGoodForSeconds(rowData, strategy);
                 if (goodForSeconds != null)
                 {
-                    // The check looks at the row's good-for value, but the time actually set is
-                    // now plus the strategy's LimitGoodForSeconds.
-                    brokerOrder.goodTillTime = (ServerFormats.Now.AddSeconds(strategy.LimitGoodForSeconds)).ToUtc();
+                    // The time set is now plus the good-for value read for this row.
+                    brokerOrder.goodTillTime = (ServerFormats.Now.AddSeconds((double)goodForSeconds)).ToUtc();
                 }
 
                 string entryOrderType = rowData.GetAsString("ENTRY_ORDER_TYPE", "");
@@ -1153,9 +1152,7 @@ namespace BrokerInterfaceAlpaca
                                 else
                                 {
                                     position.Shares -= exQty;
-                                    // SharesSold goes down on a sale while SharesBought goes up on
-                                    // a buy, so the two have opposite signs.
-                                    position.SharesSold -= exQty;
+                                    position.SharesSold += exQty;
                                 }
 
                                 // This runs after the share count has changed, so the pending

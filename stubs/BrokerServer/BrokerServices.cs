@@ -79,6 +79,11 @@ namespace BrokerServer
             _market.PriceChanged += onPriceChanged;
         }
 
+        /// <summary>
+        /// While set, /events answers 503: the service's event feed is away.
+        /// </summary>
+        public bool EventsAway { get; set; }
+
         public IList<Order> Orders(string environment)
         {
             lock (_lock) return _environments[environment].Orders.ToList();
@@ -130,6 +135,10 @@ namespace BrokerServer
 
                 if (rest == "events")
                 {
+                    if (EventsAway)
+                    {
+                        return new Reply(503, "{\"message\":\"event feed away\"}");
+                    }
                     return events(environment, request);
                 }
                 if (environment.AccountId == null)

@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
+using System.Threading;
 
+using BrokerInterfaceAlpaca;
 using CyleNia.TIProGUI;
+using DalneVia.Clients.Brokerage;
 using EvvoTia;
 using CyleNia.Tests.Lists;
 using Xunit;
@@ -54,6 +58,47 @@ namespace CyleNia.Tests.Brokers
                 manager.CancelOrder(order(7), TradeOrderSource.manual);
                 Assert.True(Pump.Until(() => order(7).Status == TradeOrderStatus.Cancelled), "cancelled");
                 Assert.Equal(5m, host.Robot.GetPosition("MSFT", manager, account, "STK").Shares);
+            }
+        }
+
+        [Fact]
+        public void Connect_TriesAgainAfterTheEventFeedFailedAndDisconnectStopsTheFeed()
+        {
+            using (var host = new BrokerHost(_standIn, logOn: true))
+            {
+                var manager = host.Broker("APS");
+                var connecting = typeof(AlpacaManager).GetField("_connecting", BindingFlags.NonPublic | BindingFlags.Instance);
+                new HttpClient().GetStringAsync(_standIn.Server.BaseAddress + "/brokerage/alpaca/paper/authorize").GetAwaiter().GetResult();
+
+                _standIn.Server.BrokerServices.EventsAway = true;
+                try
+                {
+                    manager.Connect();
+                    Assert.True(Pump.Until(() => !(bool)connecting.GetValue(manager)), "connect given up");
+                }
+                finally
+                {
+                    _standIn.Server.BrokerServices.EventsAway = false;
+                }
+                Assert.False(manager.IsConnected());
+
+                manager.Connect();
+                Assert.True(Pump.Until(() => manager.IsConnected()), "connected");
+                var client = (BrokerClient)typeof(AlpacaManager).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+                Assert.True(client.IsStreaming);
+                // On a busy machine the disconnect's worker starts only after Disconnect returned.
+                var busy = new ManualResetEventSlim();
+                for (int i = 0; i < 64; i++)
+                    ThreadPool.QueueUserWorkItem(_ => busy.Wait());
+                try
+                {
+                    manager.Disconnect();
+                }
+                finally
+                {
+                    busy.Set();
+                }
+                Assert.True(Pump.Until(() => !client.IsStreaming, 5), "feed stopped");
             }
         }
     }
