@@ -29,6 +29,7 @@ namespace EvvoTia
         private bool _pinned;
         private List<RowData> _mainRows = null;
         private Robot _theRobot;
+        private WebBodyClickAction _webBodyClickAction;
 
         private string _chartURL = "https://www.treemap-charts.example/EldeLio/treemap.html";
         private string _accountName = "";
@@ -158,10 +159,11 @@ namespace EvvoTia
             _theRobot = RobotUtils.FindExistingRobotForm();
             // Registered so a click inside the web page can close this control's WinForms context
             // menu, keyed by this control's window handle.
-            GuiEnvironment.TreemapWebBodyMouseClickActions.Add(new WebBodyClickAction { ClickAction = () => 
+            _webBodyClickAction = new WebBodyClickAction { ClickAction = () => 
             {
                 HideContextMenu();
-            }, Handle = this.Handle});
+            }, Handle = this.Handle};
+            GuiEnvironment.TreemapWebBodyMouseClickActions.Add(_webBodyClickAction);
             // The browser must exist before it is added to Controls and before Navigate, which
             // does nothing while it is null.
             InitializeChromium();
@@ -183,8 +185,9 @@ namespace EvvoTia
             image = screenshotTask.Result;
 
             using (MemoryStream ms = new MemoryStream(image))
+            using (Bitmap streamImage = new Bitmap(ms))
             {
-                tempimage = new Bitmap(ms);
+                tempimage = new Bitmap(streamImage);
             }
             return tempimage;
         }
@@ -575,7 +578,8 @@ namespace EvvoTia
 
         public void Cleanup()
         {
-            // Nothing is done if the browser never initialized.
+            GuiEnvironment.TreemapWebBodyMouseClickActions.Remove(_webBodyClickAction);
+            // Browser teardown is skipped if the browser never initialized.
             if (_webBrowser != null && _webBrowserIsInitialized && _webBrowser.IsDisposed == false)
             {
                 try

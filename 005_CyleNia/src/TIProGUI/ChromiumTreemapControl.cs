@@ -163,8 +163,9 @@ namespace CyleNia.TIProGUI
             // decodes them into a Bitmap.
             byte[] data = Task.Run<byte[]>(async () => await _webBrowser?.CaptureScreenshotAsync()).Result;
             using (var stream = new System.IO.MemoryStream(data))
+            using (var streamImage = new Bitmap(stream))
             {
-                actualImg = new Bitmap(stream);
+                actualImg = new Bitmap(streamImage);
             }
 
             return actualImg;

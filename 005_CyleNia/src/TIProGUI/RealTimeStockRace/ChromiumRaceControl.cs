@@ -93,8 +93,9 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
       {
          Bitmap image = null;
          using (var memoryStream = new System.IO.MemoryStream(Task.Run(async () => await _webBrowser?.CaptureScreenshotAsync(CaptureScreenshotFormat.Png)).Result))
+         using (var streamImage = new Bitmap(memoryStream))
          {
-            image = new Bitmap(memoryStream);
+            image = new Bitmap(streamImage);
          }
          return image;
       }
