@@ -272,7 +272,13 @@ namespace EvvoTia
                     }
                     else if (_moneyMachineSettings.UseRaceForEntry)
                     {
-                        StopProcessRaceDataTimer();
+                        if (_attachToRaceTimer != null)
+                        {
+                            _attachToRaceTimer.Enabled = false;
+                            _attachToRaceTimer.Elapsed -= _attachToRaceTimer_Elapsed;
+                        }
+                        if (_processRaceDataTimer != null)
+                            StopProcessRaceDataTimer();
                         if (CheckForAttachedRaceForm())
                         {
                             _realTimeStockRaceForm.CheckRacePositionFunction = null;
@@ -312,8 +318,11 @@ namespace EvvoTia
                     if (_showChart)
                     {
                         _treemapTimer.Enabled = false;
-                        _chromiumTreemapControl.ClearSymbolPositionList();
-                        _chromiumTreemapControl.ClearChart();
+                        if (_chromiumTreemapControl != null)
+                        {
+                            _chromiumTreemapControl.ClearSymbolPositionList();
+                            _chromiumTreemapControl.ClearChart();
+                        }
                         _initChartCreated = false;
                     }
 
@@ -640,8 +649,8 @@ namespace EvvoTia
                         {
                             // _tryAddingTradeWavePositions marks a lookup in flight, so repeated
                             // timer ticks do not start duplicate requests for the same symbol. It
-                            // is cleared only on the non-faulted path, so a faulted lookup leaves
-                            // the symbol marked.
+                            // is cleared when the lookup finishes, so a faulted lookup is tried
+                            // again on a later tick.
                             if (!_tryAddingTradeWavePositions.Contains(position.Symbol))
                             {
                                 _tryAddingTradeWavePositions.Add(position.Symbol);
@@ -692,6 +701,7 @@ namespace EvvoTia
                                     else if (task.IsFaulted)
                                     {
                                         _robot.AddMoneyMachineMessage(_account, "Get" + GlobalDataSettings.TradeWaveLabel + ": Error: " + task.Exception?.GetBaseException().Message);
+                                        _tryAddingTradeWavePositions.Remove(position.Symbol);
                                     }
                                 });
                             }
