@@ -150,7 +150,7 @@ namespace EvvoTia
                     if (_processingData == false)
                     {
                         // Re-entry guard. If an exception is thrown before the reset, the catch
-                        // does not clear this flag, so later passes keep skipping this block.
+                        // clears this flag, so later passes run this block again.
                         _processingData = true;
 
                         // A null cutoff means entries are allowed all day. At or after the cutoff,
@@ -259,6 +259,7 @@ namespace EvvoTia
                                         {
                                             string symbol = rowData.GetSymbol();
                                             double lastPrice = rowData.GetPrice();
+                                            int skippedBeforeRow = skippedPositionCount;
 
                                             // Counted before the rank gate. It is recounted below
                                             // after the re-entry check.
@@ -339,7 +340,7 @@ namespace EvvoTia
                                             // Skipped existing positions do not use up a rank.
                                             // With rank 3 and one skip, the next row is still
                                             // ranked 3.
-                                            symbolRank -= skippedPositionCount;
+                                            symbolRank -= skippedPositionCount - skippedBeforeRow;
                                         }
                                         this._robot.AddMoneyMachineMessage(this._account, $"Finished Processing {tempRowDataList.Count} rows for entries.");
                                     }
@@ -452,6 +453,7 @@ namespace EvvoTia
             catch (Exception ex)
             {
                 // Errors are logged and the pass ends. Nothing is rethrown to the caller.
+                _processingData = false;
                 TILogger.Error(ex.Message, ex, "MoneyMachineSessionClass.ProcessDataForAutoTrades", this._account.Broker.Name(), this._moneyMachineSettings);
                 if (GuiEnvironment.DevelopmentMode == true && this._robot != null)
                 {
