@@ -71,7 +71,7 @@ namespace EvvoTia
 
                                     // The count is taken again because AllowPositionReEntry can
                                     // change _moneyMachineSymbolPositions.
-                                    openAlertSymbolPositionCount = _moneyMachineSymbolPositions.Count(x => x != null && x.Open && x.UseAlertForEntry);
+                                    openAlertSymbolPositionCount = _moneyMachineSymbolPositions.Count(x => x != null && x.Open && x.UseAlertForEntry) + _enteringSymbolPositions.Count();
 
                                     // allowReEntryExceedingMax, set by AllowPositionReEntry, lets
                                     // a re-entry go past the position cap.
@@ -180,6 +180,7 @@ namespace EvvoTia
 
                             int skippedPositions = 0;
                             int idx = 0;
+                            int rowCount = 0;
 
                             foreach (RowData row in tmpRaceData)
                             {
@@ -246,10 +247,10 @@ namespace EvvoTia
 
                                 // idx counts rows that were not skipped, so an existing position
                                 // that is skipped does not use up one of the EntrySymbolPositions
-                                // slots. skippedPositions adds up over the whole loop, so each new
-                                // skip lowers idx by the running total, not just by one.
-                                idx++;
-                                idx = idx - skippedPositions;
+                                // slots. skippedPositions adds up over the whole loop, so idx is
+                                // the rows seen so far less the running total of skips.
+                                rowCount++;
+                                idx = rowCount - skippedPositions;
                             }
 
 
