@@ -457,7 +457,7 @@ namespace EvvoTia
 				// symbol is not known to be halted. Together these checks keep repeated price
 				// updates from sending duplicate exit orders.
 				if (forceExit == true && openSymbolPosition.EntryPriceUpdated == true 
-					&& HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, !openSymbolPosition.ShortPosition, 
+					&& HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, openSymbolPosition.ShortPosition, 
 					openSymbolPosition.Shares < 0 ? openSymbolPosition.Shares * -1 : openSymbolPosition.Shares, TradeType.Market) == false
 					&& _exitingPositions.Find(x => x.Symbol == openSymbolPosition.Symbol) == null
 					&& _haltedSymbols.Contains(symbol) == false)

@@ -216,7 +216,7 @@ namespace EvvoTia
 						{
 							// A short position is closed by buying and a long position by selling.
 							// The share count is made positive because Shares may be signed.
-							PlaceOrder(symbol, !openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares));
+							PlaceOrder(symbol, openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares));
 
 							openSymbolPosition.ExitRuleTriggered = true;
 						}
@@ -328,7 +328,7 @@ namespace EvvoTia
 								}
 								else
 								{
-									PlaceOrder(symbol, !openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares));
+									PlaceOrder(symbol, openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares));
 
 									openSymbolPosition.ExitRuleTriggered = true;
 								}
@@ -384,9 +384,9 @@ namespace EvvoTia
 						//Remove position and close/unsubscribe deactivated position.
 						executeExit = symbolPositionIndex >= _moneyMachineSettings.EntrySymbolPositions || symbolPositionIndex == -1;
 
-						// Note that the open-order check here passes the inverted side, unlike the
+						// Note that the open-order check here passes the same side as the
 						// cancel branch below.
-						if (executeExit && openSymbolPosition.EntryPriceUpdated && !HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, !openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares), TradeType.Market) &&  
+						if (executeExit && openSymbolPosition.EntryPriceUpdated && !HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares), TradeType.Market) &&  
 						    _exitingPositions.Find(x => x.Symbol == symbol) == null && !_haltedSymbols.Contains(symbol))
 						{
 							_exitingPositions.Add(new ExitingSymbolPosition { Symbol = symbol, Time = DateTime.Now, TradeWave = false });
@@ -401,7 +401,7 @@ namespace EvvoTia
 								}
 								else
 								{
-									PlaceOrder(openSymbolPosition.Symbol, !openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares));
+									PlaceOrder(openSymbolPosition.Symbol, openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares));
 
 									openSymbolPosition.ExitRuleTriggered = true;
 								}
@@ -509,7 +509,7 @@ namespace EvvoTia
 					}
 				}
 
-				if (executeExit && openSymbolPosition.EntryPriceUpdated && !HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, !openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares), TradeType.Market) &&
+				if (executeExit && openSymbolPosition.EntryPriceUpdated && !HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares), TradeType.Market) &&
 				    !_timeDecayExitingPositions.Contains(symbol) && !_haltedSymbols.Contains(symbol))
 				{
 					// Symbols are recorded only when prompting, so a prompted exit is not reported
@@ -547,7 +547,7 @@ namespace EvvoTia
 								// counts from entry again.
 								openSymbolPosition.TimeDecayExitStayInPositionRespondedTime = null;
 
-								PlaceOrder(symbol, !openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares));
+								PlaceOrder(symbol, openSymbolPosition.ShortPosition, Math.Abs(openSymbolPosition.Shares));
 
 								openSymbolPosition.ExitRuleTriggered = true;
 							}
