@@ -518,9 +518,9 @@ namespace EvvoTia
                                     // less means the position is exited straight away.
                                     if (_moneyMachineSettings.TimeDecayExitPromptTimeoutSeconds > 0)
                                     {
-                                        // When halt checking is on and exitPrompt is false, none
-                                        // of these actions runs, so the symbol stays in
-                                        // _timeDecayExitingPositions.
+                                        // When halt checking is on and exitPrompt is false, the
+                                        // stop is tightened instead, which also releases the
+                                        // symbol from _timeDecayExitingPositions.
                                         if (exitPrompt) // Alert the user via window to exit their position (Non MI mode)
                                         {
                                             Position p = GetPosition(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode);
@@ -556,6 +556,10 @@ namespace EvvoTia
                                                 },
                                                 stayInPositionAction,
                                                 tightenStopAction, openSymbolPosition.ForcedStopPriceUpdated);
+                                        }
+                                        else    // Won't exit position until Timeout logic is used afterwards.
+                                        {
+                                            tightenStopAction.Invoke();
                                         }
                                     }
                                     else
