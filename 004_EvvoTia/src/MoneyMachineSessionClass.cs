@@ -466,7 +466,7 @@ namespace EvvoTia
             {
                 // The error is logged with the broker name and settings, and the result stays
                 // "notstarted". This path reads _account.Broker.
-                CyleNia.Logging.TILogger.Error(ex.Message, ex, "MoneyMachineSessionClass.StartAutoTrading", _account.Broker.Name(), _moneyMachineSettings);
+                CyleNia.Logging.TILogger.Error(ex.Message, ex, "MoneyMachineSessionClass.StartAutoTrading", _account?.Broker?.Name(), _moneyMachineSettings);
 
                 if (CyleNia.TIProGUI.GuiEnvironment.DevelopmentMode)
                 {
