@@ -141,7 +141,8 @@ namespace EvvoTia
         /// </summary>
         public void MoneyMachine_CancelOpenOrder(string symbol, Account account, TradeType tradeType, bool buy, decimal shares)
         {
-            TradeOrder order = _orders.Where(x => x.Symbol == symbol && x.Account == account && x.TradeType == tradeType && x.Buy == buy && x.Shares == shares).FirstOrDefault();
+            TradeOrder order = _orders.Where(x => x.Symbol == symbol && x.Account == account && x.TradeType == tradeType && x.Buy == buy && x.Shares == shares &&
+                x.Status != TradeOrderStatus.Filled && x.Status != TradeOrderStatus.Canceled).FirstOrDefault();
             if (order != null && order.Broker != null && order.Status != TradeOrderStatus.Filled && order.Status != TradeOrderStatus.Canceled)
             {
                 order.Broker.CancelOrder(order, TradeOrderSource.MoneyMachineAutoTrade);
@@ -326,8 +327,13 @@ namespace EvvoTia
             if (tradingSignal != null)
             {
                 List<string> filtersValuesNeeded = tradingSignal.Strategy.FilterValuesNeeded(tradingSignal.RowData);
-                // This assumes at least one row. Unlike the instrument branch, there is no
-                // row-count check here.
+                // With no rows there are no filter values, so the signal is dropped after logging.
+                if (rows.Count == 0)
+                {
+                    LogMessage(new RobotMessage("Trade signal couldn't be performed because couldn't retrieve filter values for symbol " +
+                        tradingSignal.Symbol + " in strategy " + tradingSignal.Strategy.Name), false);
+                    return;
+                }
                 CyleNia.MiscSupport.RowData topListRequestResultsRowData = rows[0];
                 foreach (string filterName in filtersValuesNeeded)
                 {
