@@ -319,6 +319,11 @@ namespace EvvoTia
 				}
 			}
 
+			if (strategy == null)
+			{
+				return;
+			}
+
 			IBroker broker = null;
 
 			//Grab broker through strat.
