@@ -129,10 +129,14 @@ namespace EvvoTia
                     this.Controls.Add(stratGrid);
                 }
 
-            // The first child becomes the tracked control and supplies the tab caption.
+            // The last child becomes the tracked control and supplies the tab caption; older children are removed.
             if (this.Controls.Count > 0)
             {
-                _control = this.Controls[0];
+                _control = this.Controls[this.Controls.Count - 1];
+                while (this.Controls.Count > 1)
+                {
+                    this.Controls.RemoveAt(0);
+                }
                 this.Text = _control.Text;
             }
         }
