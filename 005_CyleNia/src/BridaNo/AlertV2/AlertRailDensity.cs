@@ -6,14 +6,14 @@ namespace CyleNia.TIProGUI.AlertV2
     // chosen, and the smallest step otherwise.
     public static class AlertRailDensity
     {
-        public const double DescriptionMinimum = 34;   // the smallest button height that still shows the description
+        public const double DescriptionMinimum = 34;   // the height of the name with its description
         private const double NameHeight = 16;           // the height of the name alone
         public const double DividerHeight = 9;
         public const double DividerWidth = 9;
 
         /// <summary>
         /// Largest first, as Choose returns the first that fits: 46, 40, 35 and 29; only the first
-        /// is at least DescriptionMinimum, so only it shows descriptions.
+        /// shows descriptions.
         /// </summary>
         public static readonly double[] Heights = { DescriptionMinimum + 12, NameHeight + 24, NameHeight + 19, NameHeight + 13 };
 
@@ -22,7 +22,7 @@ namespace CyleNia.TIProGUI.AlertV2
         // True while a button is tall enough for its description.
         public static bool ShowsDescription(double height)
         {
-            return height >= DescriptionMinimum;
+            return height >= Heights[0];
         }
 
         // The largest of Heights at which `buttons` stacked, plus one divider, fit inside
