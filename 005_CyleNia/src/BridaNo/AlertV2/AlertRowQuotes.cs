@@ -254,6 +254,9 @@ namespace CyleNia.TIProGUI.AlertV2
 			}
 			_source.Want(symbols);
 			Dictionary<string, LiveQuote> latest = _source.Latest();
+			// Symbols whose quote was first laid during this beat, so later rows sharing the
+			// symbol are laid as well.
+			HashSet<string> fresh = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			int laid = 0;
 			foreach (AlertRowV2 row in followed)
 			{
@@ -265,13 +268,15 @@ namespace CyleNia.TIProGUI.AlertV2
 				LiveQuote last;
 				// Each tick makes a new LiveQuote, so the same object means no tick since last
 				// time; the row is skipped.
-				if (_known.TryGetValue(row.Symbol, out last) && ReferenceEquals(last, quote))
+				if (!fresh.Contains(row.Symbol)
+					&& _known.TryGetValue(row.Symbol, out last) && ReferenceEquals(last, quote))
 				{
 					continue;
 				}
 				// Recorded before laying, so a quote that changes no cell is not tried again on
 				// the next beat.
 				_known[row.Symbol] = quote;
+				fresh.Add(row.Symbol);
 				AlertRowV2 next = Lay(row, columns, quote, format);
 				if (next != null && row.Update(next))
 				{
