@@ -35,7 +35,7 @@ namespace CyleNia.TIProGUI.AlertV2
                 // not taken for one.
                 if (!parts.HasTime && word.IndexOf(':') >= 0 && HasDigit(word))
                     parts.Time = word;   // the first clock in the cell, at any position
-                else if (HasDigit(word))
+                else if (HasDigit(word) || !IsPeriod(word))
                     datePending.Add(word);
                 else
                     periodPending.Add(word);
@@ -87,6 +87,19 @@ namespace CyleNia.TIProGUI.AlertV2
                     letters[i] = '0';
             }
             return new string(letters);
+        }
+
+        // A word is the period only if it is an AM or PM designator of the current culture or
+        // the invariant one, so month and day names stay with the date.
+        private static bool IsPeriod(string word)
+        {
+            foreach (DateTimeFormatInfo info in new[] { CultureInfo.CurrentCulture.DateTimeFormat, DateTimeFormatInfo.InvariantInfo })
+            {
+                if ((info.AMDesignator.Length > 0 && string.Equals(word, info.AMDesignator, StringComparison.CurrentCultureIgnoreCase))
+                    || (info.PMDesignator.Length > 0 && string.Equals(word, info.PMDesignator, StringComparison.CurrentCultureIgnoreCase)))
+                    return true;
+            }
+            return false;
         }
 
         private static bool HasDigit(string word)
