@@ -465,7 +465,8 @@ namespace CyleNia.TIProGUI.AlertV2
             foreach (ColumnInfo info in columns)
             {
                 // A column with no entry in the draft reads as None.
-                _draft.Columns.TryGetValue(info.InternalCode, out ColumnColoring coloring);
+                ColumnColoring coloring = null;
+                _draft?.Columns.TryGetValue(info.InternalCode, out coloring);
                 ColumnColorMode mode = coloring == null ? ColumnColorMode.None : coloring.Mode;
                 var row = new Grid { Margin = new Thickness(0, 0, 0, 6) };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

@@ -309,7 +309,8 @@ namespace CyleNia.TIProGUI.AlertV2
         /// </summary>
         private UIElement ColumnTile(ColumnInfo column)
         {
-            _draft.Columns.TryGetValue(column.InternalCode, out var coloring);
+            ColumnColoring coloring = null;
+            _draft?.Columns.TryGetValue(column.InternalCode, out coloring);
             // colored is false both for an uncolored column and for a coloring that yields an
             // empty gradient, so such a tile shows as uncolored.
             var gradient = ColoringRules.Build(coloring, PlainColor(), ThemePalette.IsLight);
