@@ -472,7 +472,7 @@ namespace CyleNia.TIProGUI.AlertV2
             _timeMeasuredFor = font;
 
             // A sample with a wide date and an evening time.
-            var widest = AlertTimeText.Sample(new DateTime(MaxRows, 12, 28, 20, 0, 0), format);
+            var widest = AlertTimeText.Sample(new DateTime(DateTime.Today.Year, 12, 28, 20, 0, 0), format);
             var parts = AlertTimeText.Split(widest);
             var timeAndPeriod = parts.Period.Length == 0 ? parts.Time : parts.Time + " " + parts.Period;
 
