@@ -482,6 +482,9 @@ namespace CyleNia.TIProGUI.AssistantV2
             }
             finally
             {
+                // A setup sent with an answer that never joined the history is sent again next time.
+                if (answer.Status != AssistantMessageStatus.Done)
+                    _lastContext = null;
                 _cancel = null;
                 SetBusy(false);
                 // Runs after busy drops, so the parked request starts as a fresh exchange instead
