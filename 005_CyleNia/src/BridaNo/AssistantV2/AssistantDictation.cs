@@ -503,12 +503,16 @@ namespace CyleNia.TIProGUI.AssistantV2
 
         void OnSessionClosed(ISpeechSession session)
         {
+            bool connecting;
             lock (_lock)
             {
-                // A close is treated as a pause only while Listening. During Connecting or
-                // Finishing it is ignored.
-                if (!ReferenceEquals(session, _session) || _state != DictationState.Listening) return;
+                // A close is treated as a pause while Listening and as a failure while Connecting.
+                // During Finishing it is ignored.
+                if (!ReferenceEquals(session, _session)) return;
+                connecting = _state == DictationState.Connecting;
+                if (!connecting && _state != DictationState.Listening) return;
             }
+            if (connecting) { FailAndStop("The speech service closed the connection. Try again."); return; }
             OnPause();
         }
 
