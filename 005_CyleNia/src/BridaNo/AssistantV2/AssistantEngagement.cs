@@ -191,7 +191,7 @@ namespace CyleNia.TIProGUI.AssistantV2
             element.SetAttribute("BEST_STREAK", BestStreak.ToString());
             // Written in the same invariant yyyy-MM-dd form that ReadFrom parses. An empty value
             // means no day yet.
-            element.SetAttribute("LAST_DAY", LastDay.HasValue ? LastDay.Value.ToString("yyyy-MM-dd") : "");
+            element.SetAttribute("LAST_DAY", LastDay.HasValue ? LastDay.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "");
             element.SetAttribute("WINDOWS_TODAY", WindowsToday.ToString());
             element.SetAttribute("TOP_LISTS", TopLists.ToString());
             element.SetAttribute("ALERTS", Alerts.ToString());
