@@ -38,7 +38,7 @@ namespace CyleNia.TIProGUI.AssistantV2
         /// to three leading spaces are allowed, and one to six '#' set Level.
         /// </summary>
         static readonly Regex Heading = new Regex(
-            @"^ {0,3}(#{1,6})[ \t]+(.*?)[ \t]*#*[ \t]*$", RegexOptions.Compiled);
+            @"^ {0,3}(#{1,6})[ \t]+(.*?)[ \t]*(?:(?<=[ \t])#+)?[ \t]*$", RegexOptions.Compiled);
         /// <summary>
         /// A rule is three or more of one character, '-', '*' or '_', optionally spaced, with
         /// nothing else on the line.
