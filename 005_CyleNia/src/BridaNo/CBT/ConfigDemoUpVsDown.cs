@@ -27,9 +27,6 @@ namespace CyleNia.TIProGUI.CBT
                 // The delegate captures saveUp, so each creator builds its control from its own
                 // record. Several FILTER entries in one record share that record.
                 var saveUp = upVsDown;
-                // Records with the "%" rule register no filters here.
-                if (XmlHelper.Property(upVsDown, "RULE", "-") == "%")
-                    continue;
                 foreach (XmlNode filter in upVsDown)
                 {
                     // Child nodes that are not FILTER elements are ignored.
