@@ -755,7 +755,7 @@ namespace CyleNia.TIProGUI.ChannelBarV2
                 int tick = Environment.TickCount;
                 // The count starts again once more than two seconds have passed since the first
                 // try of a burst.
-                if (tick - _snapBurstAt > 2000)
+                if (unchecked((uint)(tick - _snapBurstAt)) > 2000)
                 {
                     _snapBurstAt = tick;
                     _snapBurst = 0;
@@ -1123,7 +1123,7 @@ namespace CyleNia.TIProGUI.ChannelBarV2
             DockPane partner = own != null && own.Contents.Count > 1 ? own
                 : panel == null ? null
                 : panel.Panes.FirstOrDefault(p => p != own && p.DockState == DockState.DockLeft);
-            double chrome = Pixels(WantedColumnWidth()) + Pixels(8);
+            double chrome = Pixels(WantedColumnWidth()) > 0 ? Pixels(WantedColumnWidth()) + Pixels(8) : 0;
             if (partner == null || panel == null || chrome <= 0)
             {
                 SizeColumn(tab, DockState.DockLeft);
