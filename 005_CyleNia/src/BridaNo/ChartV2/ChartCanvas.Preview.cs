@@ -117,10 +117,10 @@ namespace CyleNia.TIProGUI.ChartV2
 					var chip = _tradeChips.FirstOrDefault(c => c.Line == line);
 					var nearLine = Math.Abs(_view.PriceToY(line.Price) - p.Y) <= half && p.X >= 0 && p.X <= _view.PlotWidth;
 					// The exit buttons belong to the line already hovered, so being over them
-					// keeps any eligible line hovered. The first eligible line in the list wins.
+					// keeps that line hovered. The first eligible line in the list wins.
 					var overControl = chip != null && chip.Chip.Contains(p)
-						|| this.ExitTargetButton.Contains(p)
-						|| this.ExitStopButton.Contains(p);
+						|| (ReferenceEquals(line, this._exitHoverLine)
+							&& (this.ExitTargetButton.Contains(p) || this.ExitStopButton.Contains(p)));
 					if (!nearLine && !overControl)
 					{
 						continue;
