@@ -284,7 +284,8 @@ namespace CyleNia.TIProGUI.ChartV2
             foreach (var m in MmTargets)
                 sb.Append("T|").Append(m.Account).Append('|').Append(m.Index).Append('|')
                   .Append(m.Price.ToString("R", CultureInfo.InvariantCulture)).Append('|')
-                  .Append(m.Shares.ToString("R", CultureInfo.InvariantCulture)).Append('|').Append(m.Taken).Append(';');
+                  .Append(m.Shares.ToString("R", CultureInfo.InvariantCulture)).Append('|').Append(m.Taken).Append('|')
+                  .Append(m.Off).Append(';');
             return sb.ToString();
         }
     }
