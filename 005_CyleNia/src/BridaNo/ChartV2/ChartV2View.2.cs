@@ -28,6 +28,7 @@ namespace CyleNia.TIProGUI.ChartV2
             _alertCard.MaxHeight = room;
             // Measure first so DesiredSize holds the card's real size for this width and height
             // cap; the placement below depends on it.
+            _alertCard.Margin = new Thickness(0);
             _alertCard.Measure(new Size(Math.Max(0, ChartHost.ActualWidth), room));
             Size size = _alertCard.DesiredSize;
             // Preferred spot is 16 px left of the point. Example: at.X 500 and a 340-wide card
