@@ -43,13 +43,15 @@ namespace CyleNia.TIProGUI.Charting.Controls.CustomHelpTooltip {
         protected override void OnPaintBackground(PaintEventArgs e) {
             // The whole area is first painted with the transparency colour, so anything the bubble
             // doesn't cover, such as the top band beside the arrow, is see-through.
-            e.Graphics.FillRectangle(Brushes.LimeGreen, new RectangleF(0, 0, e.ClipRectangle.Width, e.ClipRectangle.Height));
+            e.Graphics.FillRectangle(Brushes.LimeGreen, new RectangleF(0, 0, this.ClientSize.Width, this.ClientSize.Height));
 
             using(var g = Graphics.FromHwnd(Handle)) {
 
+                // g draws straight on the window, so it is held to the area this paint renews.
+                g.SetClip(e.ClipRectangle);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 // The body starts 10 pixels down to leave room for the arrow drawn in OnPaint.
-                var rect = new Rectangle(0, 10, e.ClipRectangle.Width, e.ClipRectangle.Height - 10);
+                var rect = new Rectangle(0, 10, this.ClientSize.Width, this.ClientSize.Height - 10);
 
                 using(var gp = CreatePath(rect, 0)) {
 
@@ -63,7 +65,7 @@ namespace CyleNia.TIProGUI.Charting.Controls.CustomHelpTooltip {
                 // The inset is 2 pixels on each side, giving a 2-pixel border. When the whole
                 // 386x216 client is repainted, the outer fill is 386x206 at (0,10) and the inner
                 // fill is 382x202 at (2,12).
-                rect = new Rectangle(2, 12, e.ClipRectangle.Width - 4, e.ClipRectangle.Height - 14);
+                rect = new Rectangle(2, 12, this.ClientSize.Width - 4, this.ClientSize.Height - 14);
 
                 using(var gp = CreatePath(rect, 0)) {
 
@@ -121,7 +123,7 @@ namespace CyleNia.TIProGUI.Charting.Controls.CustomHelpTooltip {
         /// shown.
         /// </summary>
         private void Button_Clicked(object sender, System.EventArgs e) {
-            if (this.CurrentStep == this.Messages.Count - 1) {
+            if (this.CurrentStep >= this.Messages.Count - 1) {
                 this.DialogResult = DialogResult.OK;
             } else {
                 CurrentStep++;
