@@ -91,8 +91,11 @@ namespace CyleNia.TIProGUI
             SendHeartStatusRequest(newHeartStatus);
         }
 
+        private bool _heartRequestResent;
+
         private void SendHeartStatusRequest(HeartRequest heartRequest)
         {
+            _heartRequestResent = false;
             // Any request still in flight is cancelled first, so only the newest heart request can
             // deliver a response through its token.
             CancelPreviousHeartRequest();
@@ -129,9 +132,12 @@ namespace CyleNia.TIProGUI
             if (body == null)
             {
                 // A null body means the server did not recognize the query, so the same request is
-                // sent again. This repeats for as long as the server keeps returning null; there
-                // is no retry limit.
-                if (heartRequest != null) SendHeartStatusRequest(heartRequest);
+                // sent again once. A second null body for that request is not resent.
+                if (heartRequest != null && !_heartRequestResent)
+                {
+                    SendHeartStatusRequest(heartRequest);
+                    _heartRequestResent = true;
+                }
                 return;
             }
             var allResponses = XmlHelper.Get(body);
