@@ -751,7 +751,7 @@ namespace CyleNia.TIProGUI
                     exitTimeUpdate = GuiEnvironment.GetMarketCloseLocalTime(entryDate);
                     // If no bar is near the close time, the raw X value for that time is used
                     // instead, so the arrow can still be drawn past the loaded bars.
-                    exitDate = GetNearestBar(ServerFormats.ToTimeT(exitTimeUpdate));
+                    exitDate = GetNearestBar(GetCurrentXValue(ServerFormats.ToTimeT(exitTimeUpdate)));
                     if (exitDate != null)
                     {
                         exitTimeX = exitDate.XValue;
