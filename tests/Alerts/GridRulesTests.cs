@@ -56,6 +56,27 @@ namespace CyleNia.Tests.Alerts
             Assert.Equal("80", saved["STATE"].ChildNodes.Cast<XmlElement>().Single().GetAttribute("WIDTH"));
         }
 
+        // A grid the settings force to fill still takes its layout when it has no columns.
+        [Fact]
+        public void AForcedFillGridWithNoColumnsTakesItsLayout()
+        {
+            List<XmlNode> globalSettings = GuiEnvironment.GlobalSettings;
+            GuiEnvironment.GlobalSettings = new List<XmlNode> { Read("<GLOBAL_SETTINGS><DATA_GRID_SETTINGS>"
+                + "<GRID FORM_TYPE=\"ALERT_WINDOW\" FILL_MODE=\"Fill\" /></DATA_GRID_SETTINGS></GLOBAL_SETTINGS>") };
+            try
+            {
+                using (DataGridView grid = new DataGridView { AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill })
+                {
+                    new ColumnListState().SaveTo(grid, new List<Column>(), "ALERT_WINDOW");
+                    Assert.Equal(DataGridViewAutoSizeColumnsMode.Fill, grid.AutoSizeColumnsMode);
+                }
+            }
+            finally
+            {
+                GuiEnvironment.GlobalSettings = globalSettings;
+            }
+        }
+
         // Grouping and sort direction survive a save and load; the sort column is not read back.
         [Fact]
         public void GroupAndSortChoicesComeBackWithoutTheSortColumn()

@@ -233,9 +233,9 @@ namespace CyleNia.TIProGUI
 		    if (columnState.Width > maxColWidth)
 		        maxColWidth = columnState.Width;
                     // Saved visibility applies only to state marked newer, or when the whole list
-                    // is newer or the language changed. Otherwise the column's default visibility
-                    // wins.
-                    if (columnState.isNewer || isNewer || GuiEnvironment.LanguageChanged)
+                    // is newer, the list controls column visibility, or the language changed.
+                    // Otherwise the column's default visibility wins.
+                    if (columnState.isNewer || isNewer || ControlsColumnVisibility || GuiEnvironment.LanguageChanged)
                     {
                         c.Visible = columnState.isVisible;
                     }
@@ -285,11 +285,11 @@ namespace CyleNia.TIProGUI
                         }
                     }
 
-                    if (fill_forced == true)
+                    if (fill_forced == true && destination.Columns.Count > 0)
                     {
                         // Forced fill gives every column, hidden ones included, an equal share.
-                        // For example, 900 px over 6 columns gives 150 each. This divides by zero
-                        // if the grid has no columns.
+                        // For example, 900 px over 6 columns gives 150 each. A grid with no
+                        // columns does not take this branch.
                         int width_per_fill_mode = destination.Width / destination.Columns.Count;
 
                         for (int i_column_count = 0; i_column_count < destination.Columns.Count; i_column_count++)
