@@ -814,6 +814,8 @@ namespace CyleNia.TIProGUI.CompareCountV2
 
         private CompareCountSettings _pending;
         private bool _loadingCard;
+        // Set while the one-line box is unchecked but the pending weights are still equal.
+        private bool _pendingTwoLines;
         private string _pendingBullishName = "";
         private string _pendingBearishName = "";
 
@@ -845,6 +847,7 @@ namespace CyleNia.TIProGUI.CompareCountV2
             OneLineBox.Click += delegate
             {
                 if (_loadingCard) return;
+                _pendingTwoLines = OneLineBox.IsChecked != true;
                 if (OneLineBox.IsChecked == true)
                     _pending.SlowWeight = _pending.FastWeight;
                 ShowPending();
@@ -875,6 +878,7 @@ namespace CyleNia.TIProGUI.CompareCountV2
         {
             // A clone, so editing the panel never touches the live settings until Apply.
             _pending = _settings.Clone();
+            _pendingTwoLines = false;
             _pendingBullishName = StrategyName(CompareSide.Bullish);
             _pendingBearishName = StrategyName(CompareSide.Bearish);
             ShowPending();
@@ -938,7 +942,7 @@ namespace CyleNia.TIProGUI.CompareCountV2
             FastSlider.Value = Math.Round(_pending.FastWeight * 100);
             FastText.Text = Math.Round(_pending.FastWeight * 100) + "%  ·  " +
                             CompareText.Smoothing(_pending.FastWeight, _pending.SecondsPerPoint);
-            bool oneLine = _pending.OneLine;
+            bool oneLine = _pending.OneLine && !_pendingTwoLines;
             OneLineBox.IsChecked = oneLine;
             SlowSlider.Value = Math.Round(_pending.SlowWeight * 100);
             SlowSlider.IsEnabled = !oneLine;
