@@ -46,6 +46,7 @@ namespace CyleNia.TIProGUI
         private GradientInfo _gradientInfo;
         private Image _logoImage;
         private bool _logoLoadFailed;
+        private int _logoGeneration;
         private SymbolPlusLayoutType _symbolPlusLayout;
 
         public string Format
@@ -384,7 +385,10 @@ namespace CyleNia.TIProGUI
             r.Width = r.Height;
             if (_logoImage is null == false)
             {                
-                graphics.DrawImage(CollaborateForm.resizeImage(_logoImage, new Size(r.Width, r.Height)), new Point(r.X, r.Y));
+                Image resized = CollaborateForm.resizeImage(_logoImage, new Size(r.Width, r.Height));
+                graphics.DrawImage(resized, new Point(r.X, r.Y));
+                // resizeImage hands back the logo itself for an empty square; only a copy is disposed.
+                if (resized != _logoImage) resized.Dispose();
             }
             else if(_logoLoadFailed)
             {
@@ -401,7 +405,9 @@ namespace CyleNia.TIProGUI
                     // A cache hit is cloned so that this cell owns its own image. Later paints
                     // then reuse _logoImage and skip the cache lookup.
                     _logoImage = (Image)GuiEnvironment.CompanyLogoCache[symbol].Clone();                    
-                    graphics.DrawImage(CollaborateForm.resizeImage(_logoImage, new Size(r.Width, r.Height)), new Point(r.X, r.Y));
+                    Image resized = CollaborateForm.resizeImage(_logoImage, new Size(r.Width, r.Height));
+                    graphics.DrawImage(resized, new Point(r.X, r.Y));
+                    if (resized != _logoImage) resized.Dispose();
                 }
                 else
                 {
@@ -414,6 +420,7 @@ namespace CyleNia.TIProGUI
 
         private async Task LoadCompanyLogo(string symbol)
         {
+            int generation = _logoGeneration;
             await Task.Run(() =>
             {
                 string logoURL = _companyLogosWebResource + WebUtility.UrlEncode(symbol) + ".png";
@@ -431,7 +438,8 @@ namespace CyleNia.TIProGUI
                                     // the image read from the stream is disposed when the using
                                     // blocks end. Each copy stands on its own, so the cell and the
                                     // shared cache never hold the same object.
-                                    _logoImage = new Bitmap(image);
+                                    if (generation == _logoGeneration)
+                                        _logoImage = new Bitmap(image);
                                     if (GuiEnvironment.CompanyLogoCache.ContainsKey(symbol) == false)
                                     {
                                         // TryAdd can fail when another cell added the same symbol
@@ -467,10 +475,11 @@ namespace CyleNia.TIProGUI
                 }
                 catch(Exception ex)
                 {
-                    // Any failure, such as a download error or bad image data, sets this flag.
+                    // Any failure for the symbol still shown, such as a download error or bad image data, sets this flag.
                     // Later paints then draw the coloured square and make no further downloads
                     // until ResetCompanyLogo clears it.
-                    _logoLoadFailed = true;
+                    if (generation == _logoGeneration)
+                        _logoLoadFailed = true;
                     ex.ToString();
                 }
             });
@@ -478,6 +487,7 @@ namespace CyleNia.TIProGUI
 
         public void ResetCompanyLogo()
         {
+            _logoGeneration++;
             _logoImage = null;
             _logoLoadFailed = false;
         }
@@ -531,7 +541,8 @@ namespace CyleNia.TIProGUI
             var priceSize = graphics.MeasureString(price, GuiEnvironment.FontSettings);
             // The change line uses a font 1.5 points smaller than the grid font. The same size
             // must be used when it is drawn below, or the measured height will not match.
-            var priceChangePercentSize = graphics.MeasureString(priceChangePercentFormatted, new Font(GuiEnvironment.FontSettings.FontFamily, GuiEnvironment.FontSettings.Size - 1.5f, FontStyle.Regular));
+            Font changeFont = new Font(GuiEnvironment.FontSettings.FontFamily, GuiEnvironment.FontSettings.Size - 1.5f, FontStyle.Regular);
+            var priceChangePercentSize = graphics.MeasureString(priceChangePercentFormatted, changeFont);
             int offset = 5;
 
             // draw symbol
@@ -584,9 +595,10 @@ namespace CyleNia.TIProGUI
                     {
                         alignedBottom = destination.Y + offset + (int)priceSize.Height;
                     }
-                    graphics.DrawString(priceChangePercentFormatted, new Font(GuiEnvironment.FontSettings.FontFamily, GuiEnvironment.FontSettings.Size - 1.5f, FontStyle.Regular), changeBrush, alignedLeft, alignedBottom);
+                    graphics.DrawString(priceChangePercentFormatted, changeFont, changeBrush, alignedLeft, alignedBottom);
                 }
             }
+            changeFont.Dispose();
         }
 
         // for both Paint() and GetFormattedValue()
