@@ -72,9 +72,10 @@ namespace CyleNia.TIProGUI.DockV2
             Color color = brush != null ? brush.Color : Colors.Magenta;
             // Only a fully opaque token is returned as is. Anything translucent is blended over
             // the composed "BgBrush", and that recursion stops because the background comes back
-            // opaque, once it is itself flattened. If "BgBrush" were missing or not a solid brush
+            // opaque: a translucent "BgBrush" itself simply has its alpha dropped. If "BgBrush" were missing or not a solid brush
             // it would fall back to opaque magenta, so the recursion still ends.
-            return color.A == 255 ? color : Over(color, Solid(palette, "BgBrush"));
+            if (color.A == 255) return color;
+            return token == "BgBrush" ? Color.FromRgb(color.R, color.G, color.B) : Over(color, Solid(palette, "BgBrush"));
         }
 
         private static Color Over(Color top, Color under)
