@@ -676,7 +676,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             _dontResize = true;
             tblDetails.SuspendLayout();
             tblDetails.RowCount = 0;
-            foreach (Control c in tblDetails.Controls)
+            foreach (Control c in tblDetails.Controls.Cast<Control>().ToList())
             {
                 ((UserControl)c).Resize -= UserControl_Resize;
                 ((UserControl)c).Load -= UserControl_Resize;
@@ -686,6 +686,14 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             tblDetails.Controls.Clear();
             tblDetails.RowStyles.Clear();
             tblDetails.ColumnStyles.Clear();
+            for (int col = 0; col < tblDetails.ColumnCount; col++)
+            {
+                ColumnStyle style = (col % 2 == 0) ? _columnStyle : _midColumnStyle;
+                if (style != null)
+                {
+                    tblDetails.ColumnStyles.Add(new ColumnStyle(style.SizeType, style.Width));
+                }
+            }
             tblDetails.ResumeLayout();
             _dontResize = false;
             _updateDetailsTable = true;
@@ -1112,12 +1120,12 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             if (earnedDate != null)
             {
                 // The integer part is a business-day offset from the data date; negative values
-                // are shifted one more business day back, so -1.25 lands two business days before
+                // with a fraction are shifted one more business day back, so -1.25 lands two business days before
                 // and 1.75 lands one business day after.
                 int intPartEarnedDate = (int)Math.Truncate((decimal)earnedDate.Value);
                 //Since value is negative, we subtract (-) business days because they are before Today.
                 string dayDate = "";
-                if (earnedDate < 0)
+                if (earnedDate < intPartEarnedDate)
                 {
                     dayDate = BusinessDays.AddBusinessDays(_currentDataDate, intPartEarnedDate - 1).ToString(GetLocaleDateFormat()).ToUpper();
                 }
