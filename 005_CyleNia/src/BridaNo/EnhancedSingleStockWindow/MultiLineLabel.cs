@@ -88,9 +88,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow {
 
                 var fontBrush = new SolidBrush(this.ForeColor);
 
-                // This measures the whole joined text, not one line. The height below multiplies
-                // that by the line count.
-                SizeF height = g.MeasureString(Text, Font);
+                // This measures a single line. The height below multiplies that by the line count.
+                SizeF height = g.MeasureString(_textLines[0], Font);
 
                 int lines = _textLines.Length;
                 // Resizing here, during paint, triggers another paint because ResizeRedraw is set.
