@@ -721,7 +721,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             pnlArticles.SuspendLayout();
             foreach (var data in _data)
             {
-                AddNewsArticle(data);
+                if (_nonEnglishAsciiLimit > -1 ? IsMostlyEnglish(data.Title) : _nonEnglishAsciiLimit == -1)
+                    AddNewsArticle(data);
             }
 
             PerformResize();
