@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
@@ -230,6 +231,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                 else
                 {
                     _config = CreateCompetitorConfigString(_currentSector);
+                    if (_config == "")
+                        _config = _defaultCompetitorConfig;
                 }
 
                 _config = EnhancedSingleStockDockWindow.PutOutSideMarketHours(_config, _outsideMarketHours);
@@ -255,13 +258,12 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
         }
 
         /// <summary>
-        /// Raises the event directly, which throws after StopTopListData has removed its only
-        /// handler.
+        /// Raises the event only while it has a handler; after StopTopListData nothing is raised.
         /// </summary>
         public void SetOutsideMarkeHours(bool value)
         {
             this._outsideMarketHours = value;
-            this.onMarketHoursChangedEvent(value);
+            this.onMarketHoursChangedEvent?.Invoke(value);
         }
 
         private void dgView_CellMouseLeave(object sender, DataGridViewCellEventArgs e)
@@ -920,6 +922,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         this._currentSector = this._rawIndustry;
 
                         this._config = this.CreateCompetitorConfigString(this._rawIndustry);
+                        if (this._config == "")
+                            this._config = this._defaultCompetitorConfig;
                         this._config = EnhancedSingleStockDockWindow.PutOutSideMarketHours(this._config, this._outsideMarketHours);
 
                         this.SetConfiguration(this._config);
@@ -932,6 +936,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         this._currentSector = this._rawIndGroup;
 
                         this._config = this.CreateCompetitorConfigString(this._rawIndGroup);
+                        if (this._config == "")
+                            this._config = this._defaultCompetitorConfig;
                         this._config = EnhancedSingleStockDockWindow.PutOutSideMarketHours(this._config, this._outsideMarketHours);
 
                         this.SetConfiguration(this._config);
@@ -943,6 +949,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         this._currentSector = this._rawSubsector;
 
                         this._config = this.CreateCompetitorConfigString(this._rawSubsector);
+                        if (this._config == "")
+                            this._config = this._defaultCompetitorConfig;
                         this._config = EnhancedSingleStockDockWindow.PutOutSideMarketHours(this._config, this._outsideMarketHours);
 
                         this.SetConfiguration(this._config);
@@ -954,6 +962,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         this._currentSector = this._rawSector;
 
                         this._config = this.CreateCompetitorConfigString(this._rawSector);
+                        if (this._config == "")
+                            this._config = this._defaultCompetitorConfig;
                         this._config = EnhancedSingleStockDockWindow.PutOutSideMarketHours(this._config, this._outsideMarketHours);
 
                         this.SetConfiguration(this._config);
@@ -1225,24 +1235,24 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             double r10DEF = 20;
             double r10DMin = Math.Round(r10D - r10DEF, 2);
             double r10DMax = Math.Round(r10D + r10DEF, 2);
-            // Numbers use the current culture's ToString, so a comma decimal separator ends up in
-            // the query text.
-            string r10DString = "&MinR10D=" + r10DMin.ToString() + "&MaxR10D=" + r10DMax.ToString(); ;
+            // Numbers use the invariant culture, so the query text always has a dot decimal
+            // separator.
+            string r10DString = "&MinR10D=" + r10DMin.ToString(CultureInfo.InvariantCulture) + "&MaxR10D=" + r10DMax.ToString(CultureInfo.InvariantCulture); ;
 
             double r3mDEF = 20;
             double r3mDMin = Math.Round(r3mo - r3mDEF, 2);
             double r3mDMax = Math.Round(r3mo + r3mDEF, 2);
-            string r3mDString = "&MinR3MO=" + r3mDMin.ToString() + "&MaxR3MO=" + r3mDMax.ToString();
+            string r3mDString = "&MinR3MO=" + r3mDMin.ToString(CultureInfo.InvariantCulture) + "&MaxR3MO=" + r3mDMax.ToString(CultureInfo.InvariantCulture);
 
             double r6mDEF = 20;
             double r6mDMin = Math.Round(r6mo - r6mDEF, 2);
             double r6mDMax = Math.Round(r6mo + r6mDEF, 2);
-            string r6mDString = "&MinR6MO=" + r6mDMin.ToString() + "&MaxR6MO=" + r6mDMax.ToString();
+            string r6mDString = "&MinR6MO=" + r6mDMin.ToString(CultureInfo.InvariantCulture) + "&MaxR6MO=" + r6mDMax.ToString(CultureInfo.InvariantCulture);
 
             double ryDEF = 5;
             double ryMin = Math.Round(ry - ryDEF, 2);
             double ryMax = Math.Round(ry + ryDEF, 2);
-            string ryString = "&MinRY=" + ryMin.ToString() + "&MaxRY=" + ryMax.ToString();
+            string ryString = "&MinRY=" + ryMin.ToString(CultureInfo.InvariantCulture) + "&MaxRY=" + ryMax.ToString(CultureInfo.InvariantCulture);
 
             string fcpString = "";
             // FCP is bucketed as (-2,0), below -2, (0,2) or above 2. Exactly 0, -2 or 2 fall in no
