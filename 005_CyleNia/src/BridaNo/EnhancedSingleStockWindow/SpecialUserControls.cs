@@ -61,7 +61,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow {
             rowCell = _rowData.GetAsDouble(wireName, 0);
 
             if (rowCell != 0) {
-                Rectangle clip = e.ClipRectangle;
+                Rectangle clip = ClientRectangle;
                 int middle = (int)(clip.Width / 2.0) + clip.X;
                 Brush brush = new SolidBrush(Color.White);
                 e.Graphics.FillRectangle(brush, clip);
@@ -252,7 +252,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow {
                     Left -= (Width - currentWidth);
                 }
 
-                Rectangle clip = e.ClipRectangle;
+                Rectangle clip = ClientRectangle;
 
                 // Example: clip width 120 with value 50 gives a cone 60 wide. Values above 100
                 // reach past the clip, which SetClip then cuts off.
