@@ -89,9 +89,9 @@ namespace CyleNia.TIProGUI.FirstRunV2
             dc.DrawText(Text("STRATEGIES TRY OUT FOR TOMORROW", 9, muted, bold: true), new Point(4, 6));
 
             double gap = 10;
-            double row = (width - 8 - gap * 4) / 5;
+            double row = Math.Max(0, (width - 8 - gap * 4) / 5);
             // Box height caps at 118 but shrinks so 70 px below stays free for the footer line.
-            double top = Math.Min(118, height - 70);
+            double top = Math.Max(0, Math.Min(118, height - 70));
             double centerY = 46;
 
             for (int i = 0; i < Steps.Count; i++)
@@ -142,7 +142,7 @@ namespace CyleNia.TIProGUI.FirstRunV2
                     new Point(x + row / 2 - numberText.Width / 2,
                         centerY - numberText.Height / 2));
 
-                MiniPicture(dc, i, new Rect(x + 8, centerY + 18, row - 16, 18), t, on, gain, muted);
+                MiniPicture(dc, i, new Rect(x + 8, centerY + 18, Math.Max(0, row - 16), 18), t, on, gain, muted);
 
                 var label = Text(Steps[i].Item1, 12, text, bold: true);
                 dc.DrawText(label, new Point(x + row / 2 - label.Width / 2, centerY + top * 0.46));
