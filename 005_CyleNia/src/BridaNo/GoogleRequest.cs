@@ -71,6 +71,7 @@ namespace CyleNia.TIProGUI
                     //If there is an existing refresh token we can get the email without user needing to sign in.
                     getEmailAddress();
                 }
+                gLoginDialog.Dispose();
             });
 
         }
@@ -115,8 +116,8 @@ namespace CyleNia.TIProGUI
                 if (email.ToString() != "")
                 {
                     _email = email.ToString();
-                    _firstName = firstName.ToString();
-                    _lastName = lastName.ToString();
+                    _firstName = Convert.ToString(firstName);
+                    _lastName = Convert.ToString(lastName);
                     // Settings are saved only when the token carried an e-mail claim.
                     settings.LoginApp = "2";
                     settings.Save();
