@@ -110,6 +110,7 @@ namespace CyleNia.TIProGUI.HollyV2
         bool _pricesPending;
         int _lastSecond = -1;
         readonly HashSet<string> _gapAsked = new HashSet<string>(StringComparer.Ordinal);
+        readonly Dictionary<string, KeyValuePair<double?, double?>> _gapNumbers = new Dictionary<string, KeyValuePair<double?, double?>>(StringComparer.Ordinal);
         readonly DateTime _openedUtc = DateTime.UtcNow;
         DateTime _nextCurveLog = DateTime.MinValue;
         /// <summary>The bars behind the equity curve of today's summary card.</summary>
@@ -1652,6 +1653,13 @@ namespace CyleNia.TIProGUI.HollyV2
                 // Only carried signals of six days or fewer are asked for. The request covers the
                 // signal's days plus six bars, so the entry day lies inside the answer.
                 if (!s.Carried || s.Days > 6) continue;
+                // Numbers answered earlier are laid again onto the fresh copies of a rebuilt book.
+                KeyValuePair<double?, double?> got;
+                if (s.Id != null && _gapNumbers.TryGetValue(s.Id, out got))
+                {
+                    if (!s.Day1Close.HasValue) s.Day1Close = got.Key;
+                    if (!s.NextOpen.HasValue) s.NextOpen = got.Value;
+                }
                 if (s.Day1Close.HasValue && s.NextOpen.HasValue) continue;
                 // The key is the id and the Eastern date, so each carried signal is asked for at
                 // most once per day. A day later it may be asked again if its numbers are still
@@ -1671,6 +1679,7 @@ namespace CyleNia.TIProGUI.HollyV2
                     if (found == null || (!dayOneClose.HasValue && !nextOpen.HasValue)) return;
                     if (dayOneClose.HasValue) found.Day1Close = dayOneClose;
                     if (nextOpen.HasValue) found.NextOpen = nextOpen;
+                    _gapNumbers[id] = new KeyValuePair<double?, double?>(found.Day1Close, found.NextOpen);
                     Recompute();
                     if (Edited != null) Edited();
                 });
