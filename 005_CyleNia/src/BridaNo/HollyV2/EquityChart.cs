@@ -241,7 +241,7 @@ namespace CyleNia.TIProGUI.HollyV2
                 double px = Math.Min(plot.Right - 2, X0(highlight) + stepW / 2), py = Y(pts[highlight].Total);
                 dc.DrawEllipse(null, new Pen(accent, 1.5), new Point(px, py), 7, 7);
                 dc.DrawEllipse(positive ? gain : loss, dotPen, new Point(px, py), 4, 4);
-                var label = Text(pts[highlight].Symbol, 10, text, true);
+                var label = Text(pts[highlight].Symbol ?? "", 10, text, true);
                 double lx = Math.Max(2, Math.Min(plot.Width - label.Width - 2, px - label.Width / 2));
                 // The label goes above the dot unless that would cross the plot top; then it goes
                 // below.
@@ -397,7 +397,7 @@ namespace CyleNia.TIProGUI.HollyV2
                 var pt = markers[highlight];
                 dc.DrawEllipse(null, new Pen(accent, 1.5), pt, 7, 7);
                 dc.DrawEllipse(pts[highlight].Pnl >= 0 ? gain : loss, dotPen, pt, 4, 4);
-                var label = Text(pts[highlight].Symbol, 10, text, true);
+                var label = Text(pts[highlight].Symbol ?? "", 10, text, true);
                 double lx = Math.Max(2, Math.Min(plot.Width - label.Width - 2, pt.X - label.Width / 2));
                 double ly = pt.Y - 10 * scale - label.Height < plot.Top ? pt.Y + 10 * scale : pt.Y - 10 * scale - label.Height;
                 dc.DrawText(label, new Point(lx, ly));
