@@ -695,11 +695,12 @@ namespace CyleNia.TIProGUI.HollyV2
             {
                 Pen fillPen = new Pen(Token("BgBrush", Colors.Black), 1d);
                 DateTime first = slice[0].Time;
+                DateTime? next = end + 1 < _candles.Count ? (DateTime?)_candles[end + 1].Time : null;
                 foreach (HollyFill fill in _fills)
                 {
                     // Fills earlier than the first visible candle are skipped. Each remaining fill
                     // is drawn on the latest candle at or before its time.
-                    if (fill.Price <= capMin || fill.Price >= capMax || fill.Time < first) continue;
+                    if (fill.Price <= capMin || fill.Price >= capMax || fill.Time < first || (next != null && fill.Time >= next.Value)) continue;
                     DateTime time = fill.Time;
                     int i = slice.FindLastIndex(c => c.Time <= time);
                     if (i < 0) continue;
