@@ -62,11 +62,11 @@ public sealed class HollyTradeEventTracker
                 e = Make(s, AiTradeEvent.ReEntered, s.ReentryPrice ?? s.Last ?? s.Entry,
                     s.ReentryTime ?? s.EntryTime);
             else if (hasExit && stopHit && (isNew
-                || (remembered && exitTicks != wasSeen.ExitTicks)))
+                || (remembered && (exitTicks != wasSeen.ExitTicks || !wasSeen.HadExit))))
                 e = Make(s, AiTradeEvent.Stopped, s.ExitPrice ?? s.Stop,
                     s.ExitTime ?? s.EntryTime);
             else if (hasExit && !stopHit && !reEntered && (isNew
-                || (remembered && exitTicks != wasSeen.ExitTicks)))
+                || (remembered && (exitTicks != wasSeen.ExitTicks || !wasSeen.HadExit))))
                 e = Make(s, AiTradeEvent.Exited, s.ExitPrice ?? s.Last ?? s.Entry,
                     s.ExitTime ?? s.EntryTime);
             else if (!hasExit && (isNew || recentEntry))
@@ -75,6 +75,7 @@ public sealed class HollyTradeEventTracker
             // refresh compares against this one and a change is seen only once.
             Seen seenNow = wasSeen ?? new Seen();
             seenNow.ExitTicks = exitTicks;
+            seenNow.HadExit = hasExit;
             seenNow.ReentryTicks = reenterTicks;
             _seen[s.Id] = seenNow;
             // Once a stop was announced and the last price is back past the re-entry
@@ -152,6 +153,7 @@ public sealed class HollyTradeEventTracker
         sealed class Seen
         {
             public long? ExitTicks;
+            public bool HadExit;
             public long? ReentryTicks;
             public bool NewSaid;
             public bool StopSaid;
