@@ -86,6 +86,7 @@ namespace CyleNia.TIProGUI.HollyV2
             Grid.Sorting += OnSorting;
             Grid.SelectionChanged += OnSelectionChanged;
             Grid.PreviewMouseLeftButtonDown += OnGridMouseDown;
+            Grid.PreviewMouseLeftButtonUp += (s, e) => _buttonDown = false;
             Grid.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnRowButton));
             Grid.Loaded += (s, e) =>
             {
