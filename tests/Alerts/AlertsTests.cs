@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
 using CyleNia.TIProGUI.AlertV2;
 using CyleNia.TIProGUI.EocV2;
 using CyleNia.TIProGUI.IdeaSurfV2;
@@ -53,6 +55,46 @@ namespace CyleNia.Tests.Alerts
             Assert.False(pacer.IsRunning);
             pacer.Stop();
             Assert.Equal(SurfHold.None, pacer.Holds);
+        }
+
+        // Looking back holds surfing; Play then surfs on from the live plan, so surfing runs again.
+        [Fact]
+        public void PlayAfterLookingBackSurfsOn()
+        {
+            DateTime now = new DateTime(2026, 12, 14, 10, 0, 0);
+            ISurfSource gappers = new TopListSource("AAA", "BBB", "CCC");
+            IdeaSurfer surfer = new IdeaSurfer
+            {
+                UseTimer = false, Now = () => now, LoadState = () => "", SaveState = text => { },
+                FindSources = () => new[] { gappers }, PointerOnStock = () => false,
+                LookingUpSymbol = () => false, Send = pick => { },
+            };
+            surfer.Play();
+            surfer.Next();
+            surfer.Back();
+            Assert.True(surfer.Holds.HasFlag(SurfHold.Review));
+            surfer.Play();
+            Assert.True(surfer.IsRunning);
+            Assert.True(surfer.ShowsPause);
+        }
+
+        /// <summary>A top list window with its symbols best first.</summary>
+        private sealed class TopListSource : ISurfSource
+        {
+            private readonly string[] _symbols;
+            public TopListSource(params string[] symbols) { _symbols = symbols; }
+            public string Key { get { return "Gappers"; } }
+            public string Title { get { return "Gappers"; } }
+            public string Kind { get { return "Top List"; } }
+            public Form Window { get { return null; } }
+            public object Identity { get { return this; } }
+            public bool IsShowing { get { return true; } }
+            public IReadOnlyList<SurfPick> Top(int count)
+            {
+                return _symbols.Take(count).Select((symbol, rank) => new SurfPick { Symbol = symbol, Source = this, Rank = rank }).ToList();
+            }
+            public void Show(SurfPick pick) { }
+            public void Clear() { }
         }
     }
 }

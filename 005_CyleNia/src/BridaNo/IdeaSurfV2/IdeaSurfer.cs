@@ -308,6 +308,7 @@ namespace CyleNia.TIProGUI.IdeaSurfV2
             // Leaves looking back before starting, so the next stock follows the live plan, not
             // the one being reviewed.
             _plan.Live();
+            _pacer.Release(SurfHold.Review, Now());
             _pacer.Start(Now());
             // Turned on with a pointer hold left over: nothing else would release it.
             LetGoOfAStalePointerHold();
@@ -347,8 +348,9 @@ namespace CyleNia.TIProGUI.IdeaSurfV2
                 return;
             }
             // Unlike Play, this keeps the current stock's own interval and does not advance.
-            _pacer.Interval = IntervalFor(_plan.Current);
             _plan.Live();
+            _pacer.Release(SurfHold.Review, Now());
+            _pacer.Interval = IntervalFor(_plan.Current);
             _pacer.Start(Now());
             LetGoOfAStalePointerHold();
             StartTimer();
