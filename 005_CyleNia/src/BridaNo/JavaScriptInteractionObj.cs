@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Web;
 using System.Windows.Forms;
 using CefSharp;
@@ -412,9 +413,9 @@ namespace CyleNia.TIProGUI
                     script += ",";
                 else
                     first = false;
-                // Prices are formatted with the current culture, so a culture using a comma
-                // decimal separator would break the array literal.
-                script += string.Format("{0}", CommonAlertFields.GetPrice(row, 0d));
+                // Prices are formatted with the invariant culture so the decimal separator is
+                // always a period inside the array literal.
+                script += string.Format(CultureInfo.InvariantCulture, "{0}", CommonAlertFields.GetPrice(row, 0d));
             }
             script += "];";
 
