@@ -138,6 +138,7 @@ namespace CyleNia.TIProGUI.LayoutConversion
                 // had nothing to convert. For example, with 3 converted and 2 KeptOnPurpose, the
                 // headline reads "3 windows opened as v2 windows; 2 stayed as they were."
                 int left = _windows.Count(w => w.Kind != WindowOutcomeKind.None
+                                               && w.Kind != WindowOutcomeKind.Converted
                                                && w.Kind != WindowOutcomeKind.KeptAlreadyV2
                                                && w.Kind != WindowOutcomeKind.KeptNothingToConvert);
                 string opened = n == 1 ? "1 window opened as a v2 window"
