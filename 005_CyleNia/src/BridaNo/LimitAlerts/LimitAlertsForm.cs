@@ -232,6 +232,8 @@ namespace CyleNia.TIProGUI.LimitAlerts
         {
             // Stops the refresh timer before disposing the grid, so a tick cannot run against a
             // disposed grid.
+            if (GuiEnvironment.LimitAlertsMessageManager != null)
+                GuiEnvironment.LimitAlertsMessageManager.StatusProcessed -= LimitAlertsMessageManager_StatusProcessed;
             _refreshTimer.Stop();
             _refreshTimer.Dispose();
             _limitAlertsGrid.Dispose();
