@@ -81,5 +81,32 @@ namespace CyleNia.Tests.ConfigWin
 
             Assert.Equal(new[] { "Morning gappers" }, Restored);
         }
+
+        // The type filter changed twice before the list comes back: each reply replaces the rows,
+        // so a saved layout is listed once.
+        [Fact]
+        public void TwoQuickTypeChangesListEachLayoutOnce()
+        {
+            using (Saved window = new Saved { Text = "Closing runners", ShowInTaskbar = false })
+            {
+                window.Show();
+                Assert.NotEqual("", SaveToCloud.DoIt(_master.SendManager, window, true));
+            }
+
+            using (LoadFromCloud load = new LoadFromCloud(_master.SendManager))
+            {
+                load.Show();
+                ListView list = (ListView)load.Controls.Find("listView1", true)[0];
+                Func<int> listed = () => list.Items.Cast<ListViewItem>().Count(row => row.Text == "Closing runners");
+                Assert.True(Pump.Until(() => listed() == 1));
+                ComboBox type = (ComboBox)load.Controls.Find("cboFileType", true)[0];
+                type.SelectedIndex = 1;
+                type.SelectedIndex = 0;
+                // The row comes back with the first reply; the second reply must not add it again.
+                Assert.True(Pump.Until(() => listed() > 0));
+                Pump.Until(() => listed() > 1, 3);
+                Assert.Equal(1, listed());
+            }
+        }
     }
 }

@@ -116,13 +116,14 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// Runs on the UI thread. This only adds rows, so callers must clear listView1 first.
-        /// cboFileType_SelectedIndexChanged does that before calling RequestList.
+        /// Runs on the UI thread. This clears listView1 and then adds the rows of this reply.
+        /// cboFileType_SelectedIndexChanged also clears it before calling RequestList.
         /// </summary>
         private void RequestListResponse(byte[] body)
         {
             if (_aborted)
                 return;
+            listView1.Items.Clear();
             _tempCurrentList.Clear();
             // A row is kept only when its FileType equals the combo filter exactly
             // (case-sensitive), or when the filter is "" for all types. _tempCurrentList holds the
@@ -801,7 +802,7 @@ namespace CyleNia.TIProGUI
             if (!_inConstructor)
             {
                 _comboBoxInAction = true;
-                // The list is cleared before the request because the reply only appends rows.
+                // The list is cleared before the request so that old rows are not shown while waiting.
                 listView1.Items.Clear();
                 DescribeSelectedItems();
                 RequestList();
