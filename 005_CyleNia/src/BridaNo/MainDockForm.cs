@@ -550,7 +550,7 @@ namespace CyleNia.TIProGUI
         {
             foreach (Form form in _childForms)
             {
-                if (!form.Visible)
+                if (!form.IsDisposed && !form.Visible)
                 {
                     form.Visible = true;
                 }
