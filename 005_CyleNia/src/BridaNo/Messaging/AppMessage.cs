@@ -311,7 +311,16 @@ namespace CyleNia.TIProGUI.Messaging
 
             public bool Deliver(AppMessage message)
             {
-                if (message == null || !CanShowNow) return false;
+                if (message == null) return false;
+                // A listener may deliver from its own thread; the stack and the window are only
+                // touched on the main window's thread.
+                System.Windows.Forms.Form main = _wiring == null ? null : _wiring.Main;
+                if (main != null && main.InvokeRequired)
+                {
+                    try { return (bool)main.Invoke(new Func<bool>(() => Deliver(message))); }
+                    catch (InvalidOperationException) { return false; }
+                }
+                if (!CanShowNow) return false;
                 message.Source = _source.Id;
 
                 // A real message, even when a promo is the one that let it through.
@@ -321,6 +330,14 @@ namespace CyleNia.TIProGUI.Messaging
 
             public void DeliverPromo(IEnumerable<AppMessage> messages, Promotion promo)
             {
+                // Moved to the main window's thread, as Deliver is.
+                System.Windows.Forms.Form main = _wiring == null ? null : _wiring.Main;
+                if (main != null && main.InvokeRequired)
+                {
+                    try { main.Invoke(new Action(() => DeliverPromo(messages, promo))); }
+                    catch (InvalidOperationException) { }
+                    return;
+                }
                 if (messages == null || promo == null || !CanShowNow) return;
 
                 // The daily cap is per promotion: stop once it is reached.
