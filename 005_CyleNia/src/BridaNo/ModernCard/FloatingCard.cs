@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using CyleNia.TIProGUI.ModernTheme;
 
@@ -200,6 +201,10 @@ namespace CyleNia.TIProGUI.ModernCard
                 if (before == DependencyProperty.UnsetValue)
                 {
                     target.ClearValue(property);
+                }
+                else if (before is BindingExpressionBase)
+                {
+                    BindingOperations.SetBinding(target, property, ((BindingExpressionBase)before).ParentBindingBase);
                 }
                 else
                 {
