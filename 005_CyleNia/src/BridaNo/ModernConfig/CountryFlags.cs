@@ -440,7 +440,7 @@ namespace CyleNia.TIProGUI.ModernConfig
         /// <summary>The flag (or badge) for a country name, or null when the name is unknown.</summary>
         public static ImageSource FlagOf(string countryName)
         {
-            if (Drawn.TryGetValue(countryName, out ImageSource cached)) return cached;
+            lock (Drawn) { if (Drawn.TryGetValue(countryName, out ImageSource cached)) return cached; }
             // Drawn countries are found by their exact Name with case. Other regions are found
             // ignoring case, because that is how OtherCountries keys them.
             Country country = Countries.FirstOrDefault(c => c.Name == countryName);
@@ -468,7 +468,7 @@ namespace CyleNia.TIProGUI.ModernConfig
             image.Freeze();
             // The cache is keyed by the name exactly as passed in, so two spellings of one region
             // build two images.
-            Drawn[countryName] = image;
+            lock (Drawn) Drawn[countryName] = image;
             return image;
         }
 
