@@ -393,9 +393,9 @@ namespace CyleNia.TIProGUI.ModernConfig
                 Across(alertDirAll, alertDirBull, alertDirBear),
                 searchAlerts, lblAlertExplore = new TextBlock(), btnAlertSeeAll, btnAlertGoalsFold,
                 alertGoalSwitch = new Border { Child = alertGoals = new WrapPanel() },
-                txtAlertGoal = new TextBlock(), alertCardsView);
+                txtAlertGoal = new TextBlock());
             // The user's alerts and the explore panel split the width evenly.
-            alertPairs = Columns(new Grid(), alertMineView, alertEasy);
+            alertPairs = Columns(new Grid(), alertMineView, Rows(new Grid(), 1, alertEasy, alertCardsView));
 
             // The selected side stretches its list (row 1). The available side has an extra search
             // box, so its list is row 2.
@@ -449,8 +449,8 @@ namespace CyleNia.TIProGUI.ModernConfig
                     btnFilterAsk, filterAskBox = new TextBox(), markFilterAsk = new TextBlock(),
                     txtFilterAsk = new TextBlock(), btnFilterEitherWay)
             };
-            filterEasy = Fill(new StackPanel(), searchFilters, filterAlertHint, filterCardsView);
-            filterPairs = Columns(new Grid(), filterMineView, filterEasy);
+            filterEasy = Fill(new StackPanel(), searchFilters, filterAlertHint);
+            filterPairs = Columns(new Grid(), filterMineView, Rows(new Grid(), 1, filterEasy, filterCardsView));
 
             filterListView = Columns(new Grid(),
                 Rows(new Grid(), 1, lblFiltersSelected = new TextBlock(), listFiltersSelected = RowList()),
