@@ -161,7 +161,8 @@ namespace CyleNia.TIProGUI.ModernConfig
                     replaced.Add("the sort");
                 }
                 (_searchSetup.Lists.Count > 0 ? replaced : kept).Add(_searchSetup.Lists.Count > 0 ? "the stock list" : "lists");
-                (_searchSetup.Exchanges.Count > 0 ? replaced : kept).Add(_searchSetup.Exchanges.Count > 0 ? "the exchanges" : "exchanges");
+                // ApplySearchStocks always sets the exchanges: the named ones, else the standard ones.
+                replaced.Add("the exchanges");
                 // "columns" is always in kept, so the "Your ... stay." part always has at least
                 // one word.
                 notes.Add("Replaces " + string.Join(", ", replaced) + " you have now. Your " +
