@@ -609,7 +609,7 @@ namespace CyleNia.TIProGUI.ModernConfig
                     // separates pharma from it, so pharma is left out too. A list that does not
                     // leave stocks out breaks that chain for the next one.
                     bool removing = held.SaidLeaveOut || leaveWord.Success || (joiningWords && OnlyJoining.IsMatch(between));
-                    UseList(held.List, held.Phrase, removing);
+                    if (held.List != null) UseList(held.List, held.Phrase, removing);
                     previous = held;
                     joiningWords = removing;
                 }
@@ -644,6 +644,7 @@ namespace CyleNia.TIProGUI.ModernConfig
                         {
                             string missing = "a list of " + sector.Name + " stocks";
                             if (!_setup.Missing.Contains(missing)) _setup.Missing.Add(missing);
+                            _held.Add(new HeldList { Index = m.Index, Length = m.Length, SaidLeaveOut = m.Groups[1].Success });
                             return true;
                         }
                         return Hold(m, picked[0], sector.Name + " (list \"" + picked[0].Name.Trim() + "\"" +
@@ -683,12 +684,15 @@ namespace CyleNia.TIProGUI.ModernConfig
                     // with or without "only", restricts the scan to those exchanges.
                     ExchangeChange change = m.Groups[2].Success ? ExchangeChange.Add
                         : m.Groups[3].Success ? ExchangeChange.Remove : ExchangeChange.Only;
-                    foreach (Match named in Regex.Matches(m.Groups[4].Value, one, Opts))
+                    string tail = m.Value.Substring(m.Groups[4].Index - m.Index);
+                    foreach (Match named in Regex.Matches(tail, one, Opts))
                     {
+                        if (named.Index >= m.Groups[4].Length) break;
                         // ExchangeWords is searched in order and the typed name must match a
                         // spelling whole, so more specific spellings listed earlier win. For
                         // example, "nyse arca" is taken by arca, not nyse.
-                        ExchangeWord word = ExchangeWords.First(x => Regex.IsMatch(named.Value, "^(?:" + x.Typed + ")$", Opts));
+                        string rest = tail.Substring(named.Index + named.Length);
+                        ExchangeWord word = ExchangeWords.First(x => Regex.IsMatch(tail.Substring(named.Index), "^(?:" + x.Typed + ")(?=" + Regex.Escape(rest) + "$)", Opts));
                         List<string> codes = exchanges
                             .Where(x => word.Is(ClassicSearch.Words(new[] { x.Description, x.Code })))
                             .Select(x => x.Code).ToList();
