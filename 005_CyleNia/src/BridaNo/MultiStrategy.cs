@@ -1429,9 +1429,9 @@ namespace CyleNia.TIProGUI
                     //This tells us where to look when we try to undo the scroll down in a few lines.
                     topRowIndexBeforeRefresh++;
                 }
-                // With the window-wide filter off, rows reaching this point are also collected for
-                // the actions.
-                if (!_inNoRepeatMode)
+                // With neither filter on, rows reaching this point are also collected for the
+                // actions.
+                if (!_inNoRepeatMode && dataWatcher.InNoRepeatMode != true)
                 {
                     _notInRepeatList.Add(CommonAlertFields.GetSymbol(row, ""));
                     _notInRepeatListText.Add(_actions.GetTextToSpeak(GetAlertTemplate(), GetSubstitutionRules(row)));
@@ -3963,7 +3963,9 @@ namespace CyleNia.TIProGUI
             private string AddAdditionalFieldsToConfig(string config, List<ColumnInfo> additionalColumns)
             {
                 var replaceConfig = config;
-                if (additionalColumns.Count > 0)
+                // A config with no show field gets the server's default columns, which any added
+                // field would replace, so nothing is added to it.
+                if (additionalColumns.Count > 0 && config.LastIndexOf("&show") >= 0)
                 {
                     int previousAdditionalColumn = 0;
                     var lastParamIndex = config.LastIndexOf("&show");
