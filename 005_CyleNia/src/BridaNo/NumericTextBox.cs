@@ -42,7 +42,7 @@ namespace CyleNia.TIProGUI
 
         public string Value
         {
-            get => this.txtNumeric.Text;
+            get => !string.IsNullOrEmpty(this.Placeholder) && this.txtNumeric.ForeColor == System.Drawing.Color.Gray && this.Placeholder.EqualsIgnoreCase(this.txtNumeric.Text) ? string.Empty : this.txtNumeric.Text;
             set => this.txtNumeric.Text = value;
         }
 
@@ -58,6 +58,8 @@ namespace CyleNia.TIProGUI
             // With AutoSize off, the docked text box can fill the full control height (30) instead
             // of the height of one font line.
             this.txtNumeric.AutoSize = false;
+            this.txtNumeric.Enter += (sender, e) => this.RemovePlaceholder();
+            this.txtNumeric.Leave += (sender, e) => this.AddPlaceholder();
         }
         
         public void SetTextBoxPlaceholder(string placeholder)
