@@ -93,7 +93,13 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
                     // run's scan would show under the current run; this check runs on the UI
                     // thread, so it cannot race with EnsureScan.
                     if (cancel.IsCancellationRequested || _disposed || !ReferenceEquals(run, _run) || !ReferenceEquals(equity, _equity))
+                    {
+                        // A superseded search that is still the latest one clears its running
+                        // mark, so returning to its run starts the search again.
+                        if (!cancel.IsCancellationRequested && ReferenceEquals(_scanCancel, cancel))
+                            _scanRunning = false;
                         return;
+                    }
                     _scan = result;
                     _scanRunning = false;
                     // The body is rebuilt only if the all-filters breakdown is still the one on
