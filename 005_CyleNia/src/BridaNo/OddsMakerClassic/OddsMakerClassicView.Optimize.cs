@@ -71,6 +71,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
                     // redrawn when the report actually changes.
                     if (st.Report == key) return;
                     st.Report = key;
+                    st.Interval = null;       // each report has its own kind of width
                     BuildResultBody();
                 };
                 reports.Children.Add(b);
@@ -226,7 +227,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             // the share of the total run from zero up to the largest group.
             var middles = HeatMiddles();
 
-            var pfs = rows.Select(r => r.ProfitFactor.Value).ToArray();
+            var pfs = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.PF, percentRun)).ToArray();
             var winRates = rows.Select(r => r.WinRate).ToArray();
             var averages = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.AvgGain, percentRun)).ToArray();
             var totals = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.TotalGain, percentRun)).ToArray();
@@ -235,9 +236,10 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             // absolute terms.
             var tradeCounts = rows.Select(r => (double)r.NumTrades).ToArray();
             var shares = rows.Select(r => OmBreakdown.MetricValue(r, PerformanceMetric.PercentOfTotal, percentRun)).ToArray();
-            // The empty case returns (0, 0), so a heat range never asks Min or Max of nothing.
+            // The empty case returns (0, 0), so a heat range never asks Min or Max of nothing. A
+            // missing profit factor (NaN) is left out of its range, or Min would be NaN for all.
             Func<double[], double[]> range = a => a.Length == 0 ? new double[] { 0, 0 } : new[] { a.Min(), a.Max() };
-            var rPf = range(pfs); var rWr = range(winRates); var rAv = range(averages);
+            var rPf = range(pfs.Where(v => !double.IsNaN(v)).ToArray()); var rWr = range(winRates); var rAv = range(averages);
             var rTo = range(totals); var rTr = range(tradeCounts); var rSh = range(shares);
 
             var list = new List<OmReportRow>();
