@@ -443,8 +443,11 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
                 var serial = ++_serial;
                 new ConfigurationWindowManager().LoadFromServer(_connectionMaster, ConfigurationType.ALERT_FILTER, loaded =>
                 {
-                    // Superseded by a stop or a newer start
-                    if (serial != _serial) return;
+                    if (IsDisposed) return;
+                    BeginInvoke(new MethodInvoker(() =>
+                    {
+                    // Superseded by a stop or a newer start, or the window closed
+                    if (IsDisposed || serial != _serial) return;
                     // If the loaded settings are not an AlertStrategy, the run falls back to the
                     // configuration text unchanged, with its own columns.
                     var config = _runConfig;
@@ -459,6 +462,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
                         config = strategy.MakeConfigString();
                     }
                     Begin(setup, config, sizing);
+                    }));
                 }, _runConfig, null, false);
             }
             else
