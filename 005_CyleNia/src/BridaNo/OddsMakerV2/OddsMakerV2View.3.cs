@@ -356,6 +356,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             // "70%", 0.12345 shows "12.35%".
             Func<double, string> show = v => (asPercent ? v * 100 : v).ToString("0.##", CultureInfo.CurrentCulture) + (asPercent ? "%" : "");
             box.Text = show(get());
+            _syncers.Add(() => box.Text = show(get()));
             Action commit = () =>
             {
                 // A trailing "%" is dropped before parsing, so "70" and "70%" both give 0.70 in
@@ -411,12 +412,14 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         // tried first, then the invariant one
         internal static bool TryNumber(string text, out double value)
         {
-            // First pass uses the user's culture, with "$" removed and thousands separators
-            // allowed.
-            if (double.TryParse((text ?? "").Trim().Replace("$", ""), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)) return true;
+            // First pass uses the user's culture, with "$" removed and no thousands separators.
+            if (double.TryParse((text ?? "").Trim().Replace("$", ""), NumberStyles.Float, CultureInfo.CurrentCulture, out value)) return true;
             // Fallback uses the invariant culture without thousands separators and without
             // removing "$", so "1.5" still parses where the user's decimal mark is a comma.
-            return double.TryParse((text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            if (double.TryParse((text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value)) return true;
+            // Last pass uses the user's culture again, with "$" removed and thousands separators
+            // allowed.
+            return double.TryParse((text ?? "").Trim().Replace("$", ""), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value);
         }
 
         // hands every picker the current filter choices, then puts the committed setup

@@ -511,9 +511,11 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             };
             reset.Click += (s, e) =>
             {
-                // Replaces the whole thresholds object with its defaults, then re-runs the
-                // analysis and reports the change.
+                // Replaces the whole thresholds object with its defaults, rebuilds the tab so the
+                // boxes show and edit the new object, then re-runs the analysis and reports the
+                // change.
                 _s.Thresholds = new OmQuantThresholds();
+                BuildSetupBody();
                 AnalyzeQuant();
                 RaiseSettingsChanged();
             };
