@@ -156,7 +156,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 		/// <summary>A percentage on a curve that grows past anything an account will meet, so it is worded rather than printed as one.</summary>
 		private static string CagrText(double c)
 		{
-			if (c > OddsMakerV2View.PastRunsWidth)
+			if (c > 1000)
 				return "> 1000%";
 			// Losses are capped in the wording at -100%.
 			if (c < -100)
