@@ -118,7 +118,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                     VerticalAlignment = VerticalAlignment.Center,
                 };
                 AutomationProperties.SetAutomationId(pickerControl, "OptimizeFilter");
-                pickerControl.SetFilters(addedColumns.Select(c => new OmFilterChoice(c.Description, "")).ToList());
+                pickerControl.SetFilters(addedColumns.Select(c => c.ToFilterChoice()).ToList());
                 pickerControl.SetSelected(st.Column);
                 pickerControl.Chosen += text => { st.Column = text; BuildResultBody(); };
                 chooser.Children.Add(pickerControl);
