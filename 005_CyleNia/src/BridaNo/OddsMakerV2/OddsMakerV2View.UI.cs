@@ -202,7 +202,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             kicker.SetResourceReference(TextBlock.ForegroundProperty, "WorkingBrush");
             page.Children.Add(kicker);
             page.Children.Add(new System.Windows.Controls.TextBlock { Text = "Backtest the event, not 50 years of SPY.", FontSize = narrow ? 24 : 32, FontWeight = FontWeights.SemiBold, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 6, 0, 6) });
-            var card = new System.Windows.Controls.TextBlock { FontSize = narrow ? TypicalPassRuns : 18, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 0, 0, 8) };
+            var card = new System.Windows.Controls.TextBlock { FontSize = narrow ? 16 : 18, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 0, 0, 8) };
             card.Inlines.Add(new System.Windows.Documents.Run("Like a Vegas "));
             var counter = new System.Windows.Documents.Run("card counter");
             counter.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty, "WorkingBrush");
