@@ -57,8 +57,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             string currency = "$")
         {
             // The key is the group index, not the price: an entry at 12.34 with a 5-dollar
-            // interval floors to 2 and lands in the 10.00 - 14.99 row.
-            return Grouped(trades, t => Math.Floor(t.EntryPrice / interval), havingAtLeast,
+            // interval floors to 2 and lands in the 10.00 - 14.99 row. The quotient is rounded
+            // first, so 0.30 over a 0.10 interval is group 3, not 2.999... floored to 2.
+            return Grouped(trades, t => Math.Floor(Math.Round(t.EntryPrice / interval, 9)), havingAtLeast,
                 (floor, r) =>
                 {
                     // The label's upper end is one cent short of the next group's start so that
