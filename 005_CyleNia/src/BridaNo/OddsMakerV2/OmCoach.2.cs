@@ -180,7 +180,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                         + " days" ;
                 // ReadyToShip depends on NotReadyBecause still being empty at this point; the
                 // too-few-trades path returned earlier, so nothing else has set it.
-                result.ReadyToShip = result.NotReadyBecause.Length == 0 ;
+                result.ReadyToShip = result.NotReadyBecause.Length == 0 && result.Grade != OmCoachGrade.Bad ;
             }
 
             // A run that is ready always grades Good, even when it was capped at Marginal above.
