@@ -72,6 +72,24 @@ namespace CyleNia.Tests.Strategy
             Assert.True(OmCsv.Load("Symbol,Price\r\nACME,1\r\n", true, false, false).NotAnOddsMakerFile);
         }
 
+        // A results file without the Moved column: every row is read and none skipped, and the
+        // move comes from the prices in the trade's direction.
+        [Fact]
+        public void OddsMakerResultsWithoutAMovedColumnAreAllRead()
+        {
+            const long T = 1765377000;
+            string csv = "Symbol,Entry Time (time_t),Entry Price,Exit Time (time_t),Exit Price,Exit Reason\r\n"
+                + "ACME," + T + ",10.00," + (T + 600) + ",10.50,Timeout\r\n"
+                + "NOVA," + (T + 60) + ",20.00," + (T + 120) + ",19.60,Timeout\r\n";
+
+            OmLoadResult loaded = OmCsv.Load(csv, true, false, false);
+
+            Assert.Equal(2, loaded.RowsRead);
+            Assert.Equal(0, loaded.RowsSkipped);
+            Assert.Equal(1, loaded.RawWinners);
+            Assert.Equal(1, loaded.RawLosers);
+        }
+
         // The race ranks by delta (lowest first when the loser wins), keeps three, records nothing
         // when every delta is zero, and orders the standings by wins, seconds, thirds, the latest
         // race and the symbol.

@@ -258,9 +258,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                         // When the moved column is empty or does not parse, the move is worked out
                         // from the prices in the trade's direction. Example: a short entered at
                         // 10.00 and exited at 9.50 gives +0.50.
-                        string movedText = csvReader[OddsMakerResultsConstants.FieldMoved];
+                        string movedText = Array.IndexOf(headers, OddsMakerResultsConstants.FieldMoved) >= 0 ? csvReader[OddsMakerResultsConstants.FieldMoved] : null;
                         double moved;
-                        if (!ServerFormats.TryParse(movedText, out moved) || string.IsNullOrWhiteSpace(movedText))
+                        if (string.IsNullOrWhiteSpace(movedText) || !ServerFormats.TryParse(movedText, out moved))
                             moved = isLong ? record.ExitPrice - record.EntryPrice : record.EntryPrice - record.ExitPrice;
                         // A move of exactly zero counts as neither a winner nor a loser.
                         if (moved > 0) { result.RawWinners++; result.RawWinnerMove += moved; }
@@ -783,8 +783,8 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             foreach (IGrouping<DateTime, OmTrade> sameMoment in trades.OrderBy(t => t.EntryTime).GroupBy(t => t.EntryTime))
             {
                 open.RemoveAll(x => x.ExitTime <= sameMoment.Key);
-                // The count is the open trades plus one, for the moment any trade enters.
-                int inMarket = open.Count + 1;
+                // The count is the open trades plus every trade entering at this moment.
+                int inMarket = open.Count + sameMoment.Count();
                 if (inMarket > s.MaxSimultaneousPositions) { s.MaxSimultaneousPositions = inMarket; s.WhenMaxSimultaneousPositions = sameMoment.Key; }
                 open.AddRange(sameMoment);
             }
