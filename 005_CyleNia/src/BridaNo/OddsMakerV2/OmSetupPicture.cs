@@ -230,7 +230,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                 // such box. The whole hint is dropped if that spot crosses the price line,
                 // overlaps another box or reaches the axis.
                 var over = taken.Where(t => t.IntersectsWith(box)).OrderByDescending(t => t.Bottom).FirstOrDefault();
-                if (!over.IsEmpty)
+                if (taken.Any(t => t.IntersectsWith(box)))
                 {
                     var below = new Rect(box.X, over.Bottom + 2, box.Width, box.Height);
                     if ((stop != _setup.Long ? below.Bottom > PriceY - 2 : below.Top < PriceY + 2) || taken.Any(t => t.IntersectsWith(below)) || below.Bottom > AxisY - 6)
