@@ -19,8 +19,9 @@ namespace CyleNia.TIProGUI.OptionsV2
 
             // A DataContext that is not an OptionsModel becomes null, which only detaches.
             DataContextChanged += (s, e) => Follow(e.NewValue as OptionsModel);
-            // Unloading detaches from the model. A later DataContextChanged or Follow call
-            // attaches again and rebuilds.
+            // Unloading detaches from the model. Loading again, a later DataContextChanged or a
+            // Follow call attaches again and rebuilds.
+            Loaded += (s, e) => Follow(DataContext as OptionsModel);
             Unloaded += (s, e) => Follow(null);
 
             CreateButton.Click += (s, e) => { if (_model != null) _model.CreateButton(); };
