@@ -118,9 +118,9 @@ namespace CyleNia.TIProGUI.OptionsV2 {
         }
 
         void OnFinished(bool saved) {
-            // On OK, or when nothing was picked, the current theme stays; otherwise _before is
-            // cleared first, so a second Finished call does not restore again.
-            if (saved || _before == null) return;
+            // On OK, or when nothing was picked, the current theme stays and _before is cleared;
+            // otherwise _before is cleared first, so a second Finished call does not restore again.
+            if (saved || _before == null) { _before = null; return; }
             ModernPalette back = _before;
             _before = null;
             // Set is called only when something differs, which avoids a Changed event and a
@@ -143,7 +143,8 @@ namespace CyleNia.TIProGUI.OptionsV2 {
                 _values.ProxyPassword = ProxyPasswordBox.Password;
             };
             // Unloading detaches from PropertyChanged so the values object does not keep this page
-            // alive; a later DataContext change attaches again.
+            // alive; loading again, or a later DataContext change, attaches again.
+            Loaded += (s, e) => Follow(DataContext as OptionsModel);
             Unloaded += (s, e) => Follow(null);
         }
 
