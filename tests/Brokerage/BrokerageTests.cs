@@ -176,6 +176,35 @@ namespace CyleNia.Tests.Brokerage
             });
         }
 
+        // The bracket popup's price boxes take digits and a point; where the decimal mark is a
+        // comma, "19.5" is still 19.5, not 195.
+        [Fact]
+        public void TheBracketPopupReadsPointPricesInACommaCulture()
+        {
+            var saved = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                using (var control = new CyleNia.TIProGUI.OrderEntry.BracketOrderControl(System.Drawing.Color.Gray, System.Drawing.Color.White))
+                {
+                    decimal stop = 0, limit = 0, target = 0;
+                    control.HidePopupAction = (addStop, stopType, s, l, addTarget, targetType, t) => { stop = s; limit = l; target = t; };
+                    Func<string, TextBox> box = name => (TextBox)control.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(control);
+                    box("txtStopPrice").Text = "19.5";
+                    box("txtLimitPrice").Text = "19.25";
+                    box("txtTargetOrderPrice").Text = "21.75";
+                    control.GetType().GetMethod("btnApply_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { null, EventArgs.Empty });
+                    Assert.Equal(19.5m, stop);
+                    Assert.Equal(19.25m, limit);
+                    Assert.Equal(21.75m, target);
+                }
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = saved;
+            }
+        }
+
         [Fact]
         public void TheLoaderHandsTheProgramToEachPlugInsGetBrokerExtensions()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -39,11 +40,11 @@ namespace CyleNia.TIProGUI.OrderEntry
         private void btnApply_Click(object sender, EventArgs e)
         {
             decimal stopPrice, limitPrice, targetOrderPrice;
-            decimal.TryParse(txtStopPrice.Text, out stopPrice);
-            decimal.TryParse(txtLimitPrice.Text, out limitPrice);
+            decimal.TryParse(txtStopPrice.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out stopPrice);
+            decimal.TryParse(txtLimitPrice.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out limitPrice);
             // A price box that is empty or holds only "." fails to parse and is passed on as 0, so
             // the caller gets no signal that the box was blank.
-            decimal.TryParse(txtTargetOrderPrice.Text, out targetOrderPrice);
+            decimal.TryParse(txtTargetOrderPrice.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out targetOrderPrice);
 
             // SelectedItem is never null here because the constructor selects index 0 in both
             // drop-down lists, which the user cannot clear. The limit price is passed even for
