@@ -70,6 +70,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
 
         private DateTime? _startedAt;
         private bool _paused;
+        private DateTime _pausedAt;
         private DateTime _replayAt;
         private DateTime _replayEnd;
         private bool _replaying;
@@ -1194,6 +1195,17 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
             }
 
             _paused = !_paused;
+            DateTime now = GuiEnvironment.GetNowInLocalTimeZone();
+            // Time spent paused does not count toward the race's length.
+            if (_paused)
+            {
+                _pausedAt = now;
+            }
+            else if (_startedAt.HasValue)
+            {
+                _startedAt = _startedAt.Value + (now - _pausedAt);
+            }
+
             _model.Status = _paused ? "Paused" : "Running";
         }
 
@@ -1423,7 +1435,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
                     return;
                 }
 
-                if (_replaying)
+                if (_replaying || _paused)
                 {
                     return;
                 }
@@ -1683,7 +1695,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
         /// </summary>
         private void Catchup()
         {
-            if (Gone || _replaying || !_model.Running)
+            if (Gone || _replaying || !_model.Running || _paused)
             {
                 return;
             }
@@ -1754,7 +1766,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
         {
             MiscHelper.BeginInvokeIfRequired(_ui, new MethodInvoker(delegate ()
             {
-                if (Gone || _replaying)
+                if (Gone || _replaying || _paused)
                 {
                     return;
                 }
