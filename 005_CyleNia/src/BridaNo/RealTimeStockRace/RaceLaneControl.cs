@@ -376,7 +376,8 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                 }
 
                 // Draw the base value
-                SizeF stringSize = e.Graphics.MeasureString("X", new Font(this.Font, FontStyle.Bold));
+                Font boldFont = new Font(this.Font, FontStyle.Bold);
+                SizeF stringSize = e.Graphics.MeasureString("X", boldFont);
                 int stringTopPoint = Convert.ToInt32((Convert.ToSingle(this.Height) - stringSize.Height) / 2);
 
                 double tempBasedOn;
@@ -392,12 +393,12 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
 
                 // Shows "$" before or "%" after the value depending on the units, using the K, M,
                 // B or T short form when the value is 1000 or more.
-                e.Graphics.DrawString((this._units == "$" ? this._units : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._units == "%" ? this._units : ""), new Font(this.Font, FontStyle.Bold), Brushes.Black, new Point(rect.Location.X + 2, rect.Y + stringTopPoint));
+                e.Graphics.DrawString((this._units == "$" ? this._units : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._units == "%" ? this._units : ""), boldFont, Brushes.Black, new Point(rect.Location.X + 2, rect.Y + stringTopPoint));
 
                 if (this._basedOnCompliment != null && this._startBasedOnCompliment != null)
                 {
                     // Draw the base value compliment
-                    SizeF basedOnStringSize = e.Graphics.MeasureString((this._units == "$" ? this._units : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._units == "%" ? this._units : ""), new Font(this.Font, FontStyle.Bold));
+                    SizeF basedOnStringSize = e.Graphics.MeasureString((this._units == "$" ? this._units : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._units == "%" ? this._units : ""), boldFont);
 
                     if (this._displayDeltaValue)
                     {
@@ -408,7 +409,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                         tempBasedOn = this._basedOnCompliment.Value;
                     }
 
-                    SizeF basedOnComplimentStringSize = e.Graphics.MeasureString((this._showComplimentUnits == true && this._units == "%" ? "$" : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._showComplimentUnits == true && this._units == "$" ? "%" : ""), new Font(this.Font, FontStyle.Bold));
+                    SizeF basedOnComplimentStringSize = e.Graphics.MeasureString((this._showComplimentUnits == true && this._units == "%" ? "$" : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._showComplimentUnits == true && this._units == "$" ? "%" : ""), boldFont);
 
                     // The compliment value is drawn just left of the car only when both strings
                     // plus a 5 pixel gap fit in the filled track, so short tracks show only the
@@ -417,14 +418,16 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                     {
                         if (this._biggestLoserWins)
                         {
-                            e.Graphics.DrawString((this._showComplimentUnits == true && this._units == "%" ? "$" : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._showComplimentUnits == true && this._units == "$" ? "%" : ""), new Font(this.Font, FontStyle.Bold), new SolidBrush(Color.FromArgb(246, 170, 148)), new Point((this._raceCarControl.Left) - Convert.ToInt32(basedOnComplimentStringSize.Width) - 3, rect.Y + stringTopPoint));
+                            e.Graphics.DrawString((this._showComplimentUnits == true && this._units == "%" ? "$" : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._showComplimentUnits == true && this._units == "$" ? "%" : ""), boldFont, new SolidBrush(Color.FromArgb(246, 170, 148)), new Point((this._raceCarControl.Left) - Convert.ToInt32(basedOnComplimentStringSize.Width) - 3, rect.Y + stringTopPoint));
                         }
                         else
                         {
-                            e.Graphics.DrawString((this._showComplimentUnits == true && this._units == "%" ? "$" : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._showComplimentUnits == true && this._units == "$" ? "%" : ""), new Font(this.Font, FontStyle.Bold), Brushes.GreenYellow, new Point((this._raceCarControl.Left) - Convert.ToInt32(basedOnComplimentStringSize.Width) - 3, rect.Y + stringTopPoint));
+                            e.Graphics.DrawString((this._showComplimentUnits == true && this._units == "%" ? "$" : "") + (CheckMBT(tempBasedOn) != "" ? CheckMBT(tempBasedOn) : tempBasedOn.ToString("N")) + (this._showComplimentUnits == true && this._units == "$" ? "%" : ""), boldFont, Brushes.GreenYellow, new Point((this._raceCarControl.Left) - Convert.ToInt32(basedOnComplimentStringSize.Width) - 3, rect.Y + stringTopPoint));
                         }
                     }
                 }
+
+                boldFont.Dispose();
             }
 
             // Draws the fading red trail from the car's right edge over the distance it has
