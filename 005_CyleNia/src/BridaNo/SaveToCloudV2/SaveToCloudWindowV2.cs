@@ -65,6 +65,16 @@ namespace CyleNia.TIProGUI.SaveToCloudV2
             _view.ColorsChanged += delegate { BackColor = _view.BackgroundColor; };
             _view.CloseRequested += delegate(bool kept)
             {
+                if (!IsHandleCreated)
+                {
+                    // The window does not exist yet, so the close waits until it is shown.
+                    Shown += delegate
+                    {
+                        DialogResult = kept ? DialogResult.OK : DialogResult.Cancel;
+                        Close();
+                    };
+                    return;
+                }
                 DialogResult = kept ? DialogResult.OK : DialogResult.Cancel;
                 Close();
             };
