@@ -72,7 +72,34 @@ namespace CyleNia.TIProGUI.SingleStockV2
             WireActions();
             InitDefaultDockLayout();
             SyncCustomizeControls();
-            Unloaded += (s, e) => Shutdown();
+            Unloaded += (s, e) => PauseRequests();
+            Loaded += (s, e) => ResumeRequests();
+        }
+
+        private bool _pausedMain, _pausedPeer;
+
+        /// <summary>Stops the requests and the quote stream while the window
+        /// is unloaded; ResumeRequests restarts them on reload.</summary>
+        private void PauseRequests()
+        {
+            _pausedMain = _mainToken != null;
+            _pausedPeer = _peerToken != null;
+            try { _mainToken?.Cancel(); } catch { }
+            try { _peerToken?.Cancel(); } catch { }
+            _mainToken = null; _peerToken = null;
+            StopMainWatchdog();
+            UnsubscribeTrades();
+        }
+
+        private void ResumeRequests()
+        {
+            if (_pausedMain) { _liveTimer?.Start(); StartMainRequest(); }
+            if (_pausedPeer)
+            {
+                if (_related == SingleStockRelatedMode.PriceAction) StartPeerRequestPriceAction();
+                else StartPeerRequest(_lastPeerCandidates);
+            }
+            _pausedMain = false; _pausedPeer = false;
         }
 
         /// <summary>Connects the window to the data server: the profile
