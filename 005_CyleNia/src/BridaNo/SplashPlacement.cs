@@ -147,6 +147,10 @@ namespace CyleNia.TIProGUI
                     continue;
                 if (reader.GetAttribute("FORM_TYPE") != MainFormType)
                     continue;
+                // A saved layout keeps the main window's bounds on its BASE child; the kept place
+                // file keeps them on the WINDOW itself.
+                if (reader.GetAttribute("Left") == null)
+                    reader.ReadToDescendant("BASE");
                 var left = ReadInt(reader, "Left");
                 var top = ReadInt(reader, "Top");
                 // Without a position there is nothing to place by; a missing size only shrinks the

@@ -309,7 +309,7 @@ namespace CyleNia.TIProGUI
                     // flags.
                     var bounds = window.GetAttribute("FORM_TYPE") == SplashPlacement.MainFormType
                         // The main window is the trader's, and the restore puts it back where it was.
-                        ? Bounds(window)
+                        ? Bounds(window["BASE"] ?? window)
                         // A window that would not be shown is not restored either, so it is no
                         // reason to cover its screen for the whole of the start-up.
                         : ShownBounds(window, screens);
