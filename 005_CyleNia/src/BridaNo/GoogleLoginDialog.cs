@@ -138,7 +138,7 @@ namespace CyleNia.TIProGUI
                     _chromeBrowser.Stop();
                     _chromeBrowser.LoadingStateChanged -= OnLoadingStateChanged;
                     _chromeBrowser.IsBrowserInitializedChanged -= OnIsBrowserInitializedChanged;
-                    if (this.Controls.Contains(_chromeBrowser)) this.Controls.Remove(_chromeBrowser);
+                    if (this.browserPanel.Controls.Contains(_chromeBrowser)) this.browserPanel.Controls.Remove(_chromeBrowser);
                     BrowserManager.RequestBrowserDisposal(_chromeBrowser);
                 }
                 catch

@@ -112,10 +112,10 @@ namespace CyleNia.TIProGUI
                 if (uri.ToString().Contains("access_token"))
                 {
                     var url = uri.ToString();
-                    // Everything after the marker is kept, e.g. "...access_token=abc&x=1" stores
-                    // "abc&x=1".
+                    // Only the value after the marker up to the next parameter is kept, e.g.
+                    // "...access_token=abc&x=1" stores "abc".
                     var parts = url.Split(new[] {"access_token="}, StringSplitOptions.RemoveEmptyEntries);
-                    _socialSettings.oAuthTokenStockTwits = parts[1];
+                    _socialSettings.oAuthTokenStockTwits = parts[1].Split('&')[0];
                     _socialSettings.Save();
                     // Stops GetStockTwitsToken from opening another authorization dialog for the
                     // rest of the session.
@@ -145,9 +145,9 @@ namespace CyleNia.TIProGUI
                     _chromeBrowser.Stop();
                     _chromeBrowser.LoadingStateChanged -= OnLoadingStateChanged;
                     _chromeBrowser.IsBrowserInitializedChanged -= OnIsBrowserInitializedChanged;
-                    if (Controls.Contains(_chromeBrowser))
+                    if (browserPanel.Controls.Contains(_chromeBrowser))
                     {
-                        Controls.Remove(_chromeBrowser);
+                        browserPanel.Controls.Remove(_chromeBrowser);
                     }
                     // browser manager will take care of disposing released browser
                     BrowserManager.RequestBrowserDisposal(_chromeBrowser);
