@@ -104,6 +104,7 @@ namespace CyleNia.TIProGUI
         public void GetNextResistanceSupport(string symbol)
         {
             _nextResistanceSupportSymbol = symbol;
+            _nextResistanceSupportRetried = false;
             GetNextResistanceSupportData();
         }
 
@@ -126,11 +127,19 @@ namespace CyleNia.TIProGUI
 
         private void GetNextResistanceSupportResponse(byte[] body, object clientId)
         {
-            // A null body is retried at once for the same symbol, with no limit on retries.
+            // A null body is retried once for the same symbol; a second null body is not retried.
             if (body == null)
             {
-                TILogger.Warning($"[{_nextResistanceSupportSymbol}] GetNextResistanceSupportResponse got null body - retrying");
-                GetNextResistanceSupportData();
+                if (!_nextResistanceSupportRetried)
+                {
+                    _nextResistanceSupportRetried = true;
+                    TILogger.Warning($"[{_nextResistanceSupportSymbol}] GetNextResistanceSupportResponse got null body - retrying");
+                    GetNextResistanceSupportData();
+                }
+                else
+                {
+                    TILogger.Warning($"[{_nextResistanceSupportSymbol}] GetNextResistanceSupportResponse got null body");
+                }
                 return;
             }
 
@@ -351,6 +360,8 @@ namespace CyleNia.TIProGUI
         private TalkWithServer.CancelToken _nextResistanceSupportRequestCancelToken;
 
         private string _nextResistanceSupportSymbol = "";
+
+        private bool _nextResistanceSupportRetried = false;
 
         public event Action DataUpdated;
 
