@@ -51,7 +51,7 @@ namespace CyleNia.TIProGUI
         }
 
         /// <summary>
-        /// Gets the private "upDownButtons" field of NumericUpDown by reflection. If the field is
+        /// Gets the private "upDownButtons" field of UpDownBase by reflection. If the field is
         /// not found, the standard buttons stay as they are. The null guard keeps Paint subscribed
         /// only once, even if the handle is created again.
         /// </summary>
@@ -60,7 +60,7 @@ namespace CyleNia.TIProGUI
             if (_upDownButtons != null)
                 return;
 
-            FieldInfo fi = typeof(NumericUpDown)
+            FieldInfo fi = typeof(UpDownBase)
                 .GetField("upDownButtons", BindingFlags.Instance | BindingFlags.NonPublic);
             _upDownButtons = fi?.GetValue(this) as Control;
 
