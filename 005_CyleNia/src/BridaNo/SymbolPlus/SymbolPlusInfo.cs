@@ -67,9 +67,10 @@ namespace CyleNia.TIProGUI.SymbolPlus
             // The arrow and the colour follow the day's move, when there is one to follow.
             double? moved = changeDollars ?? changePercent;
             // Dollars take precedence over percent, so a row with both follows the dollar sign; a
-            // move of exactly zero counts as Unknown, not Flat.
-            ChangeDirection direction = !moved.HasValue || moved.Value == 0
+            // move of exactly zero counts as Flat.
+            ChangeDirection direction = !moved.HasValue
                 ? ChangeDirection.Unknown
+                : moved.Value == 0 ? ChangeDirection.Flat
                 : moved.Value > 0 ? ChangeDirection.Up : ChangeDirection.Down;
             // A dollar change that rounds to zero is flat.
             if (changeDollars.HasValue && Signed(changeDollars.Value, pf)
