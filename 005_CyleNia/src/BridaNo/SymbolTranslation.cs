@@ -103,6 +103,9 @@ namespace CyleNia.TIProGUI
 
             List<string> xmlGroupName = new List<string>();
             _numberSymbolGroups = 0;
+            SymbolGroupNames.Clear();
+            AltMethodValues.Clear();
+            CutOffValues.Clear();
 
             foreach (XmlElement gr in XmlHelper.Enum(XmlHelper.Node(
                 _appConfig, "SYMBOL_GROUPS")))
