@@ -199,7 +199,7 @@ namespace CyleNia.TIProGUI.TradeTicket
         public static string SentText(TicketOrderRequest request, string accountName)
             => request == null ? ""
                 : (request.Buy ? "Buy " : "Sell ") + request.Shares.ToString("N0", CultureInfo.InvariantCulture) + " " + request.Symbol + " " +
-                  (request.Kind == TicketOrderKind.Limit && request.LimitPrice != null ? "@ " + request.LimitPrice.Value.ToString("N2", CultureInfo.InvariantCulture) : "MKT") +
+                  (request.Kind == TicketOrderKind.Limit && request.LimitPrice != null ? "@ " + request.LimitPrice.Value.ToString("N" + Decimals(request.LimitPrice.Value), CultureInfo.InvariantCulture) : "MKT") +
                   " → " + accountName;
     }
 
