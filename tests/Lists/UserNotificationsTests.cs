@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using CyleNia.ServerConnection;
 using CyleNia.Tests.Alerts;
 using CyleNia.TIProGUI.UserNotifications;
 using Xunit;
@@ -37,6 +38,29 @@ namespace CyleNia.Tests.Lists
                     form.Show();
                     Assert.False(Listed(form).Single().Font.Bold);
                 }
+            }
+        }
+
+        // A refresh rebuilds the notifications from the server: the listed item then holds the
+        // notification the window's close check reads, and one the server no longer has leaves
+        // the list.
+        [Fact]
+        public void ARefreshPointsTheListAtTheServersNotificationsAndDropsRemovedOnes()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (UserNotificationsForm form = new UserNotificationsForm(null, standIn.Master))
+            {
+                form.Show();
+                ListViewItem welcome = Listed(form).Single();
+                UserNotification before = (UserNotification)welcome.Tag;
+                form.RefreshNotifications();
+                Pump.Until(() => welcome.Tag != before, 10);
+                Assert.Same(UserNotifications.UserNotificationsQueue.Single(), welcome.Tag);
+
+                standIn.Master.SendManager.SendMessage(TalkWithServer.CreateMessage("command", "notification_command",
+                    "subcommand", "mark_notification_deleted", "id", before.ID));
+                form.RefreshNotifications();
+                Assert.True(Pump.Until(() => welcome.ListView == null, 10));
             }
         }
     }

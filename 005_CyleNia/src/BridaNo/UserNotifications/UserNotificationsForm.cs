@@ -210,13 +210,25 @@ namespace CyleNia.TIProGUI.UserNotifications
             if (lstNotifications.SelectedIndices.Count > 0)
                 selectedIndex = lstNotifications.SelectedIndices[0];
 
+            foreach (var listItem in lstNotifications.Items.Cast<ListViewItem>().ToList())
+            {
+                var listed = listItem.Tag as UserNotification;
+                if (listed == null)
+                    continue;
+                var queued = UserNotifications.UserNotificationsQueue.FirstOrDefault(n => n.ID == listed.ID);
+                if (queued != null)
+                    listItem.Tag = queued;
+                else
+                    lstNotifications.Items.Remove(listItem);
+            }
+
             var currentNotifications = lstNotifications.Items.Cast<ListViewItem>().ToList()
                 .Where(item => item.Tag is UserNotification)
                 .Select(item => item.Tag as UserNotification).ToList();
 
             // Only notifications whose ID is not already in the list are added; existing items
-            // keep their Tag objects. After a refresh those Tags may no longer be the instances in
-            // the rebuilt queue, so edits to an item's Tag are not seen by queue-based counts.
+            // have their Tags pointed at the instances in the rebuilt queue, and items the queue
+            // no longer holds are removed, so edits to an item's Tag are seen by queue-based counts.
             var notificationsToAdd = UserNotifications.UserNotificationsQueue.
                 Where(notification => !currentNotifications.Any(current => current.ID == notification.ID))
                 .ToList();
@@ -451,10 +463,10 @@ namespace CyleNia.TIProGUI.UserNotifications
 
         private void AcknowledgeNotification()
         {
-            if (_focusedItem != null)
+            if (_focusedItem != null && lstNotifications.SelectedItems.Count > 0)
             {
                 // The acknowledged item is the current selection, not the right-clicked one. The
-                // list is single-select, so SelectedItems[0] throws if nothing is selected.
+                // list is single-select, so nothing is done if nothing is selected.
                 _focusedItem = lstNotifications.SelectedItems[0];
                 ((UserNotification)_focusedItem.Tag).AcknowledgedDate = DateTime.Now;
                 _focusedItem.Font = new Font(_focusedItem.Font, FontStyle.Regular);
