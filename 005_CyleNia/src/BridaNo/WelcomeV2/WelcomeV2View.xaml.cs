@@ -459,6 +459,8 @@ namespace CyleNia.TIProGUI.WelcomeV2
                 if (!_disposed)
                 {
                     RefreshColors();
+                    // Channel faces pick their artwork and fixed colours for the theme when built.
+                    Render();
                 }
             });
         }
