@@ -11,12 +11,12 @@ namespace CyleNia.Tests.ConfigWin
     public class WhyNoMatchTests
     {
         // Missing Symbol Check on an alert window opens a window of the same strategy for that
-        // one symbol, its filters dropped and the heartbeat alert added, so the symbol shows.
+        // one symbol, its filters and alerts dropped and the heartbeat alert added, so the symbol shows.
         [Fact]
         public void WhyNoMatchOpensTheStrategyForTheOneSymbol()
         {
             using (RunningStandIn standIn = new RunningStandIn())
-            using (AlertForm form = new AlertForm(standIn.Master, "form=1&MinPrice=100&show0=D_Symbol&show1=Price&col_ver=1&WN=Mine"))
+            using (AlertForm form = new AlertForm(standIn.Master, "form=1&MinPrice=100&Sh_NHP=on&show0=D_Symbol&show1=Price&col_ver=1&WN=Mine"))
             {
                 form.Show();
                 // It asks for the program's default connection, as the start registers it.
@@ -31,6 +31,7 @@ namespace CyleNia.Tests.ConfigWin
                         string config = opened.GetConfigString();
                         Assert.Contains("SingleSymbol=CRST", config);
                         Assert.Contains("Sh_HB=on", config);
+                        Assert.DoesNotContain("Sh_NHP=on", config);
                         Assert.Contains("WN=Mine", config);
                     }
                 }

@@ -106,7 +106,6 @@ namespace CyleNia.TIProGUI
 
 
             // create copy of current strategy for all filters
-            strategyForWhyNoMatch.Alerts = currentStrategy.Alerts;
             foreach (IDisplayColumn column in currentStrategy.Columns)
             {
                 strategyForWhyNoMatch.Columns.Add(column);
@@ -118,6 +117,10 @@ namespace CyleNia.TIProGUI
             if (_filterToColumns)
             {
                 // add filters to columns
+                foreach (Alert alert in currentStrategy.Alerts)
+                {
+                    strategyForWhyNoMatch.Alerts.Add(alert);
+                }
                 strategyForWhyNoMatch.WindowName = currentStrategy.WindowName + " Filters as Columns";
                 strategyForWhyNoMatch.MaxFilters = currentStrategy.MaxFilters;
                 strategyForWhyNoMatch.MinFilters = currentStrategy.MinFilters;
