@@ -35,6 +35,9 @@ namespace CyleNia.TIProGUI
                 return false;
             }
 
+            if (nodeA.Value != nodeB.Value)
+                return false;
+
             XmlAttributeCollection attributesA = nodeA.Attributes;
             XmlAttributeCollection attributesB = nodeB.Attributes;
             if (attributesA == null || attributesB == null)
@@ -85,9 +88,9 @@ namespace CyleNia.TIProGUI
                 bool found = false;
                 for (int i = 0; i < childrenB.Count; i++)
                 {
-                    // The recursive call strips the grandchildren of nodes that match, and of
-                    // nodes it rejects after partial matching, before the pair is removed.
-                    if (NodesAreEqualNoOrder(childrenA[0], childrenB[i]))
+                    // The recursive call works on copies, so a rejected candidate leaves both
+                    // trees intact; a matching pair is removed below.
+                    if (NodesAreEqualNoOrder(childrenA[0].CloneNode(true), childrenB[i].CloneNode(true)))
                     {
                         found = true;
                         childrenA[0].ParentNode.RemoveChild(childrenA[0]);
