@@ -587,11 +587,12 @@ namespace CyleNia.TIProGUI.AI
 
 
             // GetStrategyTrade already sets the last-signal data and raises the new-trade event
-            // when the ID is new, so this event can fire twice for the same trade.
+            // when the ID is new, so here the event is only raised for a known ID.
+            var knownId = _strategyTrades.Any(x => x.ID == rowData.GetAsString("ID2", ""));
             var strat = GetStrategyTrade(rowData);
             SetLastSignalData(strat);
             
-            if (onNewStrategyTradeReceived != null)
+            if (knownId && onNewStrategyTradeReceived != null)
             {
                 onNewStrategyTradeReceived.Invoke(strat, this);
             }
@@ -800,7 +801,7 @@ namespace CyleNia.TIProGUI.AI
                 timeStop = GuiEnvironment.GetMarketCloseLocalTime(entryTime.Value.AddDays(days));
                 if (timeStop.Value.DayOfWeek == DayOfWeek.Saturday || timeStop.Value.DayOfWeek == DayOfWeek.Sunday)
                 {
-                    timeStop = timeStop.Value.AddDays(2);
+                    timeStop = timeStop.Value.AddDays(timeStop.Value.DayOfWeek == DayOfWeek.Saturday ? 2 : 1);
                 }
 
                 if (HolidayManager.Instance().IsMarketClosed(timeStop.Value))
@@ -814,7 +815,7 @@ namespace CyleNia.TIProGUI.AI
                 timeStop = GuiEnvironment.GetMarketOpenLocalTime(entryTime.Value.AddDays(days));
                 if (timeStop.Value.DayOfWeek == DayOfWeek.Saturday || timeStop.Value.DayOfWeek == DayOfWeek.Sunday)
                 {
-                    timeStop = timeStop.Value.AddDays(2);
+                    timeStop = timeStop.Value.AddDays(timeStop.Value.DayOfWeek == DayOfWeek.Saturday ? 2 : 1);
                 }
 
                 if (HolidayManager.Instance().IsMarketClosed(timeStop.Value))
