@@ -155,8 +155,15 @@ namespace CyleNia.TIProGUI.AIAssistant
             {
                 // Empty or null text is ignored, which leaves the current clipboard contents in
                 // place.
-                if (!string.IsNullOrEmpty(value))
-                    Clipboard.SetText(value);
+                try
+                {
+                    if (!string.IsNullOrEmpty(value))
+                        Clipboard.SetText(value);
+                }
+                catch (Exception e)
+                {
+                    SupportUploadLogger.LogError("AIAssistantForm bridge CopyToClipboard — could not copy the page's text to the clipboard", e);
+                }
             });
         }
     }
