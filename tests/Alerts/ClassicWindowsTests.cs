@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml;
 using CyleNia.Tests.Lists;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
@@ -61,6 +62,33 @@ namespace CyleNia.Tests.Alerts
                     info.GetAlertColor(CommonAlertFields.GetAlertType((RowData)row.DataBoundItem, "")) == AlertColorType.Bullish
                         ? AlertColors.Default.BullishBg : AlertColors.Default.BearishBg,
                     row.DefaultCellStyle.BackColor));
+            }
+        }
+
+        // A symbol-plus alert window whose config names no columns keeps the server's default
+        // columns and shows its alerts.
+        [Fact]
+        public void SymbolPlusAlertWindowWithNoColumnsInItsConfigShowsTheDefaultColumns()
+        {
+            List<XmlNode> saved = GuiEnvironment.GlobalSettings;
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml("<GLOBAL><DATA_GRID_SETTINGS><GRID FORM_TYPE=\"ALERT_WINDOW\">"
+                    + "<COLUMN CODE=\"D_Symbol\" FORMAT=\"symbolplus\"/></GRID></DATA_GRID_SETTINGS></GLOBAL>");
+                GuiEnvironment.GlobalSettings = new List<XmlNode> { doc.DocumentElement };
+                using (RunningStandIn standIn = new RunningStandIn())
+                using (AlertForm form = new AlertForm(standIn.Master, "form=1&col_ver=1&WN=Everything"))
+                {
+                    form.Show();
+                    DataGridView grid = All(form).OfType<DataGridView>().First();
+                    Assert.True(Pump.Until(() => grid.Rows.Count > 0));
+                    Assert.Contains(grid.Columns.Cast<Column>(), column => column.ColumnInfo.InternalCode == "D_Symbol");
+                }
+            }
+            finally
+            {
+                GuiEnvironment.GlobalSettings = saved;
             }
         }
     }

@@ -708,7 +708,9 @@ namespace CyleNia.TIProGUI
         {
             string adjustedConfig = config;
 
-            if(additionalColumns.Count > 0)
+            // A config with no show field gets the server's default columns, which any added
+            // field would replace, so nothing is added to it.
+            if(additionalColumns.Count > 0 && config.LastIndexOf("&show") >= 0)
             {
                 // Case 153586 fix. Need to add additional fields to the end of the existing fields so that the fields aren't overwritten.
                 int maxShowIndex = 0;
