@@ -174,7 +174,11 @@ namespace CyleNia.TIProGUI
                         FakeStreaming = true;
                         StreamingAlertIntervalMS = 7368;
                         //wait for streaming alerts to finish
-                        while (!_streamingAlertsComplete) ;
+                        while (!_streamingAlertsComplete)
+                        {
+                            Application.DoEvents();
+                            System.Threading.Thread.Sleep(10);
+                        }
                         _selectedSortColumnInfo = column.ColumnInfo;
                         // Repeated double-clicks step the sort type from None to Ascending and
                         // then to Descending. It stays at Descending after that. The column
