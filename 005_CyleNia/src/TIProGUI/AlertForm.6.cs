@@ -84,6 +84,7 @@ namespace CyleNia.TIProGUI
                         StreamingAlertIntervalMS = 7368; // When we hit the sort button the second time it will be while we are in fake streaming so we need to change the interval now to a value that will not print too quickly
                         do
                         {
+                            System.Windows.Forms.Application.DoEvents();
                         } while (!_streamingAlertsComplete);
 
                         this._selectedGroupType = _groupSortBy.SavedKeepingSymbolEnum;
