@@ -561,7 +561,7 @@ namespace CyleNia.TIProGUI
 
         public void ExecuteHistory(string config, DateTime? startTime, DateTime endTime)
         {
-            _historyConfig = _config;
+            _historyConfig = config;
             _historyStartTime = startTime;
             _historyEndTime = endTime;
         }
