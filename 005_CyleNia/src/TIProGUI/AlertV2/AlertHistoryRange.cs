@@ -55,12 +55,18 @@ namespace CyleNia.TIProGUI.AlertV2
         public static AlertHistoryRange ForYesterday()
         {
             DateTime now = GuiEnvironment.GetNowInMarketTimeZone();
-            DateTime end = now.Date.AddDays(-1);
+            DateTime end = now.Date;
             if (GuiEnvironment.IsPriorToPremarket(now))
             {
                 end = end.AddDays(-1);
                 now = now.AddDays(-1);
             }
+            while (GuiEnvironment.IsMarketClosed(end))
+            {
+                end = end.AddDays(-1);
+                now = now.AddDays(-1);
+            }
+            end = end.AddDays(-1);
             // Like ForToday, but one day earlier: Start is the day after End.
             DateTime start = now.Date;
             while (GuiEnvironment.IsMarketClosed(end))
