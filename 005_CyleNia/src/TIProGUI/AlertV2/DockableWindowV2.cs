@@ -913,7 +913,8 @@ namespace CyleNia.TIProGUI.AlertV2
             LayoutManager layout = LayoutManager.Instance();
             if (target == null)
             {
-                target = layout.CreateDockPanelForm(NewDockName, NewDockTitle, DockLook.Modern);
+                target = layout.CreateDockPanelForm(NewDockName, NewDockTitle, DockLook.Modern,
+                    this is IChannelBarWindow ? NewDockKind.ChannelBar : NewDockKind.Plain);
             }
 
             if (target.WindowState == FormWindowState.Minimized)
