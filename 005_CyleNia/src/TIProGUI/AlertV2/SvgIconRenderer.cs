@@ -401,7 +401,7 @@ namespace CyleNia.TIProGUI.AlertV2
                 // coordinate is ignored by the loop.
                 if (points.Length < 4)
                     return null;
-                StreamGeometry geometry = new StreamGeometry();
+                StreamGeometry geometry = new StreamGeometry { FillRule = FillRule.Nonzero };
                 using (StreamGeometryContext build = geometry.Open())
                 {
                     build.BeginFigure(new Point(points[0], points[1]), true, close);
@@ -719,7 +719,7 @@ namespace CyleNia.TIProGUI.AlertV2
                             throw new Unsupported("path command " + command);
                     }
                 }
-                StreamGeometry geometry = new StreamGeometry();
+                StreamGeometry geometry = new StreamGeometry { FillRule = FillRule.Nonzero };
                 using (StreamGeometryContext build = geometry.Open())
                 {
                     foreach (Figure each in figures)
