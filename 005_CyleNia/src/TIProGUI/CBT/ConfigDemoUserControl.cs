@@ -441,8 +441,11 @@ namespace CyleNia.TIProGUI.CBT
         /// <param name="reply">The message content, without a header.</param>
         private static void InitResponse(XmlNode reply, object data)
         {
-            if (!_initSyncControl.InvokeRequired)
-                throw new System.Exception("Trying to create GUI controls off the window thread.");
+            if (_initSyncControl.InvokeRequired)
+            {
+                _initSyncControl.BeginInvoke((MethodInvoker)delegate { InitResponse(reply, data); });
+                return;
+            }
             _configDemoXml = XmlHelper.Node(reply, 0);
             CurrentInitState = InitState.XmlReceived;
             FinishInitNow();
