@@ -183,6 +183,7 @@ namespace CyleNia.TIProGUI
 
         public void Initialize()
         {
+            for (int i = _calendarPanel.Controls.Count - 1; i >= 0; i--) _calendarPanel.Controls[i].Dispose();
             _calendarPanel.Controls.Clear();
             _calendarPanel.ColumnCount = 7;
             _calendarPanel.RowCount = 1;
@@ -351,8 +352,7 @@ namespace CyleNia.TIProGUI
             }
             set
             {
-                // Setting this to an empty list makes ComputeExtremeDays throw; null would throw
-                // as well.
+                // Setting this to null makes ComputeExtremeDays throw.
                 _tradeRecords = value;
                 ComputeExtremeDays();
             }
@@ -406,9 +406,12 @@ namespace CyleNia.TIProGUI
                 });
             }
 
-            // Max and Min throw on an empty sequence, so this method needs at least one trade
-            // record; TradeRecords is assigned only through the setter, which calls this every
-            // time.
+            // Max and Min throw on an empty sequence, so with no trade records the method returns
+            // after clearing the streak counts; TradeRecords is assigned only through the setter,
+            // which calls this every time.
+            _mostConsecutiveWinningDays = 0;
+            _mostConsecutiveLosingDays = 0;
+            if (!dailyRecords.Any()) return;
             var maxDailyProfit = dailyRecords.Max(x => x.Profit);
             _mostProfitableDayProfit = maxDailyProfit;
             try
@@ -445,8 +448,8 @@ namespace CyleNia.TIProGUI
                     consecutiveLossDays++;
                 }
 
-                // The maxima are not reset at the start of this method, so each assignment of
-                // TradeRecords can only raise the stored streak counts, never lower them.
+                // The maxima are cleared above before the loop, so each assignment of
+                // TradeRecords reports the streak counts for that data only.
                 if (consecutiveWinDays > _mostConsecutiveWinningDays) _mostConsecutiveWinningDays = consecutiveWinDays;
                 if (consecutiveLossDays > _mostConsecutiveLosingDays) _mostConsecutiveLosingDays = consecutiveLossDays;
             }
@@ -460,6 +463,7 @@ namespace CyleNia.TIProGUI
         {
             // Initialize clears the panel again and rebuilds the header row; both steps run before
             // any day cells are added at row 1 and below.
+            for (int i = _calendarPanel.Controls.Count - 1; i >= 0; i--) _calendarPanel.Controls[i].Dispose();
             _calendarPanel.Controls.Clear();
 
             Initialize();
