@@ -236,6 +236,10 @@ namespace CyleNia.TIProGUI.ChannelBarV2
             List<string> onIds = new List<string>();
             foreach (HtmlAgilityPack.HtmlNode node in nodes)
             {
+                if (!HasClass(node, tileClass ?? DefaultTileClass))
+                {
+                    continue;
+                }
                 // Tile divs nested directly inside another tile are skipped so one tile is not
                 // counted twice.
                 if (node.ParentNode != null && node.ParentNode.Name == "div" && HasClass(node.ParentNode, tileClass))
