@@ -723,7 +723,7 @@ namespace CyleNia.TIProGUI.ChartV2
 
         public bool SimulateVolumePress(Point p) { _pointer = p; bool handled = VhPress(FlatOf(p, false), 1); RenderOverlay(); return handled; }
         public void SimulateVolumeMove(Point p) { _pointer = p; if (_mode == Mode.VolumeRange) VhMove(FlatOf(p, true)); RenderOverlay(); }
-        public void SimulateVolumeRelease(Point p) { if (_mode == Mode.VolumeRange) VhRelease(p); _mode = Mode.None; RenderOverlay(); }
+        public void SimulateVolumeRelease(Point p) { if (_mode == Mode.VolumeRange) VhRelease(FlatOf(p, true)); _mode = Mode.None; RenderOverlay(); }
         public bool SimulateVolumeKey(Key key) { return VhKey(key); }
 
         public double VolumeRangeLeftX(VolumeRange range) { return VhLeftX(VhResolved(range).StartTimeT); }
