@@ -444,7 +444,7 @@ namespace CyleNia.TIProGUI.ChartV2
                 if (header != section) {
                     TimeframeChoices.Children.Add(new TextBlock {
                         Text = header, Style = (Style)FindResource("Mc.SectionLabel"),
-                        Margin = new Thickness(8, section == null ? 2 : RefreshSeconds, 0, 3)
+                        Margin = new Thickness(8, section == null ? 2 : 10, 0, 3)
                     });
                     section = header;
                 }
