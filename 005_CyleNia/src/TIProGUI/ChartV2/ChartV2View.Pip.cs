@@ -263,9 +263,9 @@ namespace CyleNia.TIProGUI.ChartV2
             _pip.SetSwapped(false);
             UpdateSwapButton();
 
-            // A left-edge time is restored only if the big chart was following live; otherwise 0
+            // A left-edge time is restored only if the big chart was not following live; otherwise 0
             // is passed and no scroll is pending.
-            if (restoreMain) ShowOnMain(memory.MainMinutes, memory.MainFollowing ? memory.MainFirstTimeT : 0);
+            if (restoreMain) ShowOnMain(memory.MainMinutes, memory.MainFollowing ? 0 : memory.MainFirstTimeT);
         }
 
         /// <summary>Put the window on a timeframe: its bars reload when the timeframe changes, and the view is
