@@ -5,6 +5,7 @@ using CefSharp.WinForms;
 using CyleNia.Tests.Alerts;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.ChartV2;
+using CyleNia.TIProGUI.ChartV2.Indicators;
 using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
@@ -79,6 +80,18 @@ namespace CyleNia.Tests.Charts
                     Assert.Contains(part, script);
                 Assert.DoesNotContain("updatePnPRealtimeData", script);
             }
+        }
+
+        // A period of 1500 goes into the column name and the formula asked of the server as plain
+        // digits, with no thousands comma to split the formula's arguments.
+        [Fact]
+        public void AnIndicatorsLargePeriodReachesItsFormulaAsPlainDigits()
+        {
+            IndicatorDef def = new IndicatorDef { ReferenceName = "SMA [Length]", Formula = "average([Length], 1, \"CLOSE\", 1)" };
+            def.Params.Add(new IndicatorParam { RefId = "Length", Default = 1500, Max = 5000 });
+            IndicatorSeries series = IndicatorInstance.Create(def).Series().Single();
+            Assert.Equal("SMA 1500", series.Column);
+            Assert.Equal("average(1500, 1, \"CLOSE\", 1)", series.Formula);
         }
     }
 }

@@ -115,7 +115,9 @@ namespace CyleNia.TIProGUI.ChartV2.Indicators
             // Stops at the shorter of the two lists, so a missing value leaves its [reference] in
             // the text.
             for (int p = 0; p < parameters.Count && p < values.Length; p++)
-                text = text.Replace("[" + parameters[p].RefId + "]", FormatValue(values[p], parameters[p].Format));
+                text = text.Replace("[" + parameters[p].RefId + "]", values[p].ToString(
+                    "F" + (string.IsNullOrEmpty(parameters[p].Format) ? "0" : parameters[p].Format),
+                    CultureInfo.InvariantCulture));
             return text;
         }
 
