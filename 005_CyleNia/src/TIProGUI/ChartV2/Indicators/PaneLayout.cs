@@ -113,7 +113,7 @@ namespace CyleNia.TIProGUI.ChartV2.Indicators
             if (divider > 0)
                 grow = Math.Min(above - aboveFloor, grow);
             else
-                grow = Math.Min(total - fractions.Sum() * total - fractions.Count * DividerHeight - MinMainHeight, grow);
+                grow = Math.Min(Math.Max(0, total - fractions.Sum() * total - fractions.Count * DividerHeight - MinMainHeight), grow);
             fractions[divider] = (below + grow) / total;
             if (divider > 0)
                 fractions[divider - 1] = (above - grow) / total;
