@@ -84,6 +84,10 @@ namespace CyleNia.TIProGUI.ChartV2
         /// <summary>Raised when the handle is clicked, for the form to expand or fold.</summary>
         public event Action CollapseToggled;
 
+        /// <summary>True when a double-click has just folded the panel, so its release is not
+        /// taken as a click on the folded strip.</summary>
+        private bool _skipRelease;
+
         /// <summary>When true a pill pair is shown at the left, for the user to choose between
         /// the fundamentals figures and the options ones.</summary>
         private bool _showSwitch;
@@ -696,6 +700,12 @@ namespace CyleNia.TIProGUI.ChartV2
                 e.Handled = true;
                 return;
             }
+            if (_skipRelease)
+            {
+                _skipRelease = false;
+                e.Handled = true;
+                return;
+            }
             // A click on the handle is never also taken as a pill click.
             var pill = HandleRect().Contains(e.GetPosition(this)) ? -1 : PillAtPoint(e.GetPosition(this));
             if (pill >= 0)
@@ -719,6 +729,7 @@ namespace CyleNia.TIProGUI.ChartV2
         protected override void OnMouseLeftButtonDown(System.Windows.Input.MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
+            _skipRelease = false;
             // Only the first click of a pair records a press. The second click folds the panel, so
             // it must not start a reorder.
             if (e.ClickCount == 1)
@@ -731,6 +742,7 @@ namespace CyleNia.TIProGUI.ChartV2
                 if (toggled != null)
                 {
                     toggled();
+                    _skipRelease = true;
                     e.Handled = true;
                 }
             }
