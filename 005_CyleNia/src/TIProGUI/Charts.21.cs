@@ -377,9 +377,8 @@ public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGr
                         businessDays++;
                     return source.AddDays(businessDays + ((businessDays + dayOfWeek) / 5) * 2);
                 }
-                // The whole-day part is truncated toward zero and then one more day is taken off,
-                // so -2.5 counts back 3 business days from now.
-                _pastEarningsDate = AddBusinessDays(localNow, (int)Math.Truncate((double)earningsDate - 1));
+                // The whole-day part is rounded down, so -2.5 counts back 3 business days from now.
+                _pastEarningsDate = AddBusinessDays(localNow, (int)Math.Floor((double)earningsDate));
                 // Stores the fractional part times 100 as an int. Example: -3.75 gives -75, the
                 // same code GetMarketStatus reads as before market open.
                 _pastEarningsDateDecimal = (int)(((double)earningsDate - (int)earningsDate) * 100);

@@ -37,9 +37,9 @@ namespace CyleNia.TIProGUI.ChartV2
         public static DateTime DateOf(double value, DateTime dataDate)
         {
             int days = (int)Math.Truncate(value);
-            // A negative value counts one extra business day back, so -0.25 is one business day
-            // before the data date.
-            return AddBusinessDays(dataDate.Date, value < 0 ? days - 1 : days);
+            // A negative value with a fraction counts one extra business day back, so -0.25 is one
+            // business day before the data date.
+            return AddBusinessDays(dataDate.Date, value < days ? days - 1 : days);
         }
 
         /// <summary>

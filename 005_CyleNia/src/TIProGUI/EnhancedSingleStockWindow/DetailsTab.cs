@@ -1534,10 +1534,10 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                 int businessDayCount = (int)Math.Truncate((decimal)wireValue.Value);
 
 
-                // A negative value has its truncated day count moved one more business day back,
-                // so -2.75 lands three business days before the data date. A positive 3.25 lands
-                // exactly three business days after it.
-                if (wireValue < 0)
+                // A negative value with a fraction has its truncated day count moved one more
+                // business day back, so -2.75 lands three business days before the data date. A
+                // positive 3.25 lands exactly three business days after it.
+                if (wireValue < businessDayCount)
                 {
                     dateString = BusinessDays.AddBusinessDays(_currentDataDate, businessDayCount - 1).ToString(getLocaleDateFormat()).ToUpper();
                 }
