@@ -61,7 +61,19 @@ namespace CyleNia.TIProGUI.ChartV2
                 // LoadIndicatorLibrary itself is not missed.
                 manager.ColumnLibraryReceived += handler;
                 timeout.Start();
-                manager.LoadIndicatorLibrary();
+                try
+                {
+                    manager.LoadIndicatorLibrary();
+                }
+                catch
+                {
+                    manager.ColumnLibraryReceived -= handler;
+                    timeout.Stop();
+                    if (done)
+                        return;
+                    done = true;
+                    throw;
+                }
             }
             catch (Exception ex)
             {
