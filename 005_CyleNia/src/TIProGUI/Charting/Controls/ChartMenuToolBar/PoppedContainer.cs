@@ -28,7 +28,7 @@ namespace CyleNia.TIProGUI.Charting.Controls.ChartMenuToolBar
             }
 
             // Sometimes Enter should click. (Per specification!)
-            if ((keyData & Keys.Enter) == Keys.Enter &&
+            if ((keyData & Keys.KeyCode) == Keys.Enter &&
                 ActiveControl is Button)
             {
                 ((Button)ActiveControl).PerformClick();
