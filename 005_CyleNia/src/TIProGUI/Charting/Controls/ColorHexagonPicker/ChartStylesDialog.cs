@@ -1085,6 +1085,7 @@ namespace CyleNia.TIProGUI.Charting.Controls.ColorHexagonPicker
                 // for every other type.
                 value = ChartType == TIChartType.Line ? 2 : 1;
             }
+            slider_LineWidth.Maximum = 7;
             slider_LineWidth.Value = value;
             SetChartThemeDropdownToCustom();
         }
@@ -1407,6 +1408,11 @@ namespace CyleNia.TIProGUI.Charting.Controls.ColorHexagonPicker
                 var existingTheme = currentUserDefinedThemes.FindIndex(x => x.Key.EqualsIgnoreCase(key));
                 if (existingTheme > -1)
                 {
+                    var chartThemeIndex = ChartThemes.IndexOf(currentUserDefinedThemes[existingTheme]);
+                    if (chartThemeIndex > -1)
+                    {
+                        ChartThemes[chartThemeIndex] = newMainChartTheme;
+                    }
                     currentUserDefinedThemes[existingTheme] = newMainChartTheme;
                 }
                 else
