@@ -432,6 +432,8 @@ namespace CyleNia.TIProGUI.Charting.Controls.ColorHexagonPicker
             {
                 lineWidth = ChartType == TIChartType.Line ? 2 : 1;
             }
+            // The designer's maximum of 7 comes back first; HandleLineWidthEnabled lowers it again for HLC/OHLC.
+            slider_LineWidth.Maximum = 7;
             slider_LineWidth.Value = lineWidth;
         }
 
