@@ -541,6 +541,7 @@ namespace CyleNia.TIProGUI.Charting
                 }
                 processEditedIndicator(newCol);
                 UpdateChangedIndicators(newCol);
+                lblTitle.Tag = newCol;
             }
         }
 
@@ -1021,8 +1022,11 @@ namespace CyleNia.TIProGUI.Charting
             updatateRemovablesStatus();
             checkRowSelectionStatus();
             int clickedIndex = e.RowIndex;
-            // A click on the column header gives RowIndex -1, and this index is used without a
-            // check.
+            // A click on the column header gives RowIndex -1, which has no indicator.
+            if (clickedIndex < 0)
+            {
+                return;
+            }
             TiqColumn col = _dataSource[clickedIndex].Indicator;
             if (_editMap.ContainsKey(col.HelperId))
             {
