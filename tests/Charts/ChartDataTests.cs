@@ -93,5 +93,20 @@ namespace CyleNia.Tests.Charts
             Assert.Equal("SMA 1500", series.Column);
             Assert.Equal("average(1500, 1, \"CLOSE\", 1)", series.Formula);
         }
+
+        // A broker's rejection text with an apostrophe reaches the page as one whole string.
+        [Fact]
+        public void AnOrderRejectionWithAnApostropheReachesThePageWhole()
+        {
+            using (ChromiumWebBrowser browser = new ChromiumWebBrowser("about:blank"))
+            {
+                ChartJSBridgeExecuteScript bridge = new ChartJSBridgeExecuteScript(browser, null, null);
+                bridge.ExecuteOrderRejectionMessage("Order rejected: can't short ACME");
+                // The stand-in runs a script once its page has loaded, which it does with its window.
+                Assert.NotEqual(IntPtr.Zero, browser.Handle);
+
+                Assert.StartsWith("var messageData = \"Order rejected: can't short ACME\";", browser.ExecutedScripts.Single());
+            }
+        }
     }
 }

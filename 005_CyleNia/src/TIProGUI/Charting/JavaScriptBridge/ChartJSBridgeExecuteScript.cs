@@ -651,8 +651,8 @@ namespace CyleNia.TIProGUI.Charting.JavaScriptBridge {
         public void ExecuteCompanyProfileData(CompanyProfileInfo companyProfile) {
             var javascript = "var companyProfileData = ";
             javascript += "{symbol:'" + companyProfile.Symbol +
-              "',summary:`" + companyProfile.Summary +
-              "`,country:'" + companyProfile.Country +
+              "',summary:" + JsonConvert.SerializeObject(companyProfile.Summary ?? string.Empty) +
+              ",country:'" + companyProfile.Country +
               "',website:'" + companyProfile.Website + "'";
             javascript += "};";
             javascript += "window.updateCompanyProfileData && window.updateCompanyProfileData(companyProfileData);";
@@ -890,7 +890,7 @@ namespace CyleNia.TIProGUI.Charting.JavaScriptBridge {
         }
 
         public void ExecuteOrderRejectionMessage(string message) {
-            var javascript = "var messageData = '" + message + "';";
+            var javascript = "var messageData = " + JsonConvert.SerializeObject(message ?? string.Empty) + ";";
             javascript += "window.updateOrderRejectionMessage && window.updateOrderRejectionMessage(messageData);";
             ExecuteScriptAsync(javascript, false);
         }
@@ -1225,7 +1225,7 @@ namespace CyleNia.TIProGUI.Charting.JavaScriptBridge {
         public void ExecuteLimitAlertImageData(LimitAlertImageViewModel model) {
             var javascript = "var limitAlertImageData = ";
             javascript += "{tooltip:`" + model.Tooltip.Replace("\r\n", "\n") +
-              "`,xValue:" + (model.XValue.HasValue ? model.XValue.Value.ToString() : "null") +
+              "`,xValue:" + (model.XValue.HasValue ? model.XValue.Value.ToString(CultureInfo.InvariantCulture) : "null") +
               ",up:" + model.Up.ToString().ToLower();
             javascript += "};";
             javascript += "window.updateLimitAlertImageData && window.updateLimitAlertImageData(limitAlertImageData);";
@@ -1423,7 +1423,7 @@ namespace CyleNia.TIProGUI.Charting.JavaScriptBridge {
                         javascript += ",";
                     }
                     if (field.Value is string) {
-                        javascript += string.Format("{0}:'{1}'", fieldName, field.Value);
+                        javascript += string.Format("{0}:{1}", fieldName, JsonConvert.SerializeObject((string)field.Value));
                     }
                     else if (field.Value is int) {
                         int tempValue = (int)field.Value;
