@@ -44,6 +44,9 @@ namespace CyleNia.TIProGUI
     {
         #region Populate Temporary Stop Losses
 
+        // Chains the added, updated and removed handlers so their bridge calls run in arrival order.
+        private Task _temporaryStopLossTask = Task.FromResult(0);
+
         /// <summary>
         /// Replays stored automated-position stop losses onto this chart, for example after the
         /// chart is created or the symbol changes.
@@ -116,11 +119,11 @@ namespace CyleNia.TIProGUI
             {
                 // Added and updated events share one path. An update re-sends the marker, which
                 // the bridge shows at the new price.
-                Task.Run(() =>
+                _temporaryStopLossTask = _temporaryStopLossTask.ContinueWith(_ =>
                 {
                     ChartPerfLog.Log(this, $"{symbol} {stopType} SL Added at {price}, Source: {source.ToString()}, MinMaxStop: {minMaxStopPrice}, EntryTime: {entryTime}");
                     AddTemporaryStopLoss(symbol, account, price, stopType, minMaxStopPrice, entryTime);
-                });
+                }, TaskScheduler.Default);
             }));
         }
 
@@ -133,11 +136,11 @@ namespace CyleNia.TIProGUI
 
             this.BeginInvokeIfRequired(new MethodInvoker(() =>
             {
-                Task.Run(() =>
+                _temporaryStopLossTask = _temporaryStopLossTask.ContinueWith(_ =>
                 {
                     ChartPerfLog.Log(this, $"{symbol} {stopType} SL Updated at {price}, Source: {source.ToString()}, MinMaxStop: {minMaxStopPrice}, EntryTime: {entryTime}");
                     AddTemporaryStopLoss(symbol, account, price, stopType, minMaxStopPrice, entryTime);
-                });
+                }, TaskScheduler.Default);
             }));
         }
 
@@ -153,7 +156,7 @@ namespace CyleNia.TIProGUI
 
             this.BeginInvokeIfRequired(new MethodInvoker(() =>
             {
-                Task.Run(() =>
+                _temporaryStopLossTask = _temporaryStopLossTask.ContinueWith(_ =>
                 {
                     ChartPerfLog.Log(this, $"{symbol} {stopType} SL Removed at {price}, Source: {source.ToString()}");
 
@@ -165,7 +168,7 @@ namespace CyleNia.TIProGUI
                     }
 
                     _chartJSBridgeExcuteScript?.ExecuteRemoveTemporaryStopLoss(account);
-                });
+                }, TaskScheduler.Default);
             }));
         }
         #endregion
