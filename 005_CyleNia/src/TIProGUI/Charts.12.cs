@@ -357,7 +357,7 @@ namespace CyleNia.TIProGUI
         string GetTooltip(DateTime? start, double open, double high, double low, double close, double volume, double volumeAvg)
         {
             string date = "";
-            // A NaN average is shown as 0, since casting NaN to int gives no usable value.
+            // A NaN average is shown as 0, since casting NaN to an integer gives no usable value.
             if(double.IsNaN(volumeAvg))
             {
                 volumeAvg = 0;
@@ -378,8 +378,8 @@ namespace CyleNia.TIProGUI
                 "\nHigh \t= $" + high.ToString(GetPriceFormat(high)) +
                 "\nLow \t= $" + low.ToString(GetPriceFormat(low)) +
                 "\nClose \t= $" + close.ToString(GetPriceFormat(close)) +
-                "\nVolume \t= " + ((int)volume).ToString("N0") +
-                "\nVol Avg \t= " + ((int)volumeAvg).ToString("N0");
+                "\nVolume \t= " + ((long)volume).ToString("N0") +
+                "\nVol Avg \t= " + ((long)volumeAvg).ToString("N0");
             }
             else
             {
@@ -389,8 +389,8 @@ namespace CyleNia.TIProGUI
                 "\nHigh \t= $" + high.ToString(GetPriceFormat(high)) +
                 "\nLow \t= $" + low.ToString(GetPriceFormat(low)) +
                 "\nClose \t= $" + close.ToString(GetPriceFormat(close)) +
-                "\nVolume \t= " + ((int)volume).ToString("N0") +
-                "\nVolume Avg \t= " + ((int)volumeAvg).ToString("N0");
+                "\nVolume \t= " + ((long)volume).ToString("N0") +
+                "\nVolume Avg \t= " + ((long)volumeAvg).ToString("N0");
             }
         }
         

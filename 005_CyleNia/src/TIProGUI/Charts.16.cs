@@ -67,9 +67,8 @@ namespace CyleNia.TIProGUI {
                 return null;
             }
 
-            // Volume is cut to int, so fractional volume is dropped and values above int.MaxValue
-            // do not fit.
-            TIDataPoint point = new TIDataPoint(start.Value, open.Value, high.Value, low.Value, close.Value, (int)volume.Value,
+            // Volume is cut to a whole number, so fractional volume is dropped.
+            TIDataPoint point = new TIDataPoint(start.Value, open.Value, high.Value, low.Value, close.Value, (long)volume.Value,
                 avgVol.Value, rowData, end.Value, TIChartType.Line);
             point.Symbol = symbol;
             return point;

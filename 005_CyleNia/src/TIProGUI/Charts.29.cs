@@ -189,7 +189,7 @@ namespace CyleNia.TIProGUI
             public double High { get; set; }
             public double Low { get; set; }
             public double Close { get; set; }
-            public int Volume { get; set; }
+            public long Volume { get; set; }
             public double VolumeAvg { get; set; }
             public double StartTimeT { get; set; }
             public double EndTimeT { get; set; }
@@ -200,7 +200,7 @@ namespace CyleNia.TIProGUI
 
             public TIDataPoint(){}
 
-            public TIDataPoint(double start, double open, double high, double low, double close, int volume, double volumeAvg, RowData rowData, double end, TIChartType chartType)
+            public TIDataPoint(double start, double open, double high, double low, double close, long volume, double volumeAvg, RowData rowData, double end, TIChartType chartType)
             {
                 // The start and end times are decoded from the text form of the raw number. If
                 // decoding fails, Start and End keep DateTime's default, while StartTimeT and

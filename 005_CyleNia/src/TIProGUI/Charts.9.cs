@@ -62,10 +62,10 @@ namespace CyleNia.TIProGUI
                 return null;
             }
 
-            // Volume is truncated to int here, so a fractional or very large volume loses its
-            // fraction, and a value beyond the int range does not carry over intact. END is not
-            // part of the null check above, so end.Value assumes END was present.
-            return new TIDataPoint(start.Value, open.Value, high.Value, low.Value, close.Value, (int)volume.Value, volumeAvg.Value, rowData, end.Value, ChartType) { Symbol = symbol };
+            // Volume is truncated to a whole number here, so a fractional volume loses its
+            // fraction. END is not part of the null check above, so end.Value assumes END was
+            // present.
+            return new TIDataPoint(start.Value, open.Value, high.Value, low.Value, close.Value, (long)volume.Value, volumeAvg.Value, rowData, end.Value, ChartType) { Symbol = symbol };
         }
 
         private void InitializeChart()
