@@ -100,5 +100,31 @@ namespace CyleNia.Tests.Charts
                 Assert.Equal(0, chart._priceSeries.Points.Count);
             });
         }
+
+        // A price label whose spot is where two fixed labels overlap is pushed past both of them,
+        // and not back and forth between them for ever (the window would hang).
+        [Fact]
+        public void ALabelOnTwoOverlappingFixedLabelsIsPushedPastBoth()
+        {
+            WithShippedChartSettings(standIn =>
+            {
+                // As above, the first candle comes with the stand-in's first price move.
+                System.Threading.Thread.Sleep(1500);
+                ClassicChart.OpenNewCharts("ACME", null);
+                ClassicChart chart = Application.OpenForms.OfType<ClassicChart>().Single();
+                Assert.True(Pump.Until(() => chart._priceSeries.Points.Count > 0));
+                Axis axis = DrawnChart(chart).ChartAreas[0].AxisY2;
+                double height = (axis.Maximum - axis.Minimum) / 20;
+                double middle = (axis.Maximum + axis.Minimum) / 2;
+                var upper = new YAxisLabelAnnotation { Arrangeable = false, AxisY = axis, Y = middle + height / 2, Height = height };
+                var lower = new YAxisLabelAnnotation { Arrangeable = false, AxisY = axis, Y = middle - height / 2, Height = height };
+                var label = new YAxisLabelAnnotation { AxisY = axis, PreferredYValue = middle, Y = middle, Height = height };
+                MethodInfo place = typeof(ClassicChart).GetMethod("PlaceYAxisAnnotation", BindingFlags.NonPublic | BindingFlags.Instance);
+                var placing = new System.Threading.Thread(() => place.Invoke(chart, new object[] { label, new List<YAxisLabelAnnotation> { upper, lower } })) { IsBackground = true };
+                placing.Start();
+                Assert.True(placing.Join(TimeSpan.FromSeconds(10)), "the label is still being pushed");
+                Assert.True(label.Y + label.Height < lower.Y);
+            });
+        }
     }
 }

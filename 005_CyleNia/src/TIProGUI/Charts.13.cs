@@ -323,12 +323,12 @@ namespace CyleNia.TIProGUI
             // moved.
             while (overlappingAnnotation != null && !double.IsNaN(annotation.Y))
             {
-                if (annotation.Y <= overlappingAnnotation.Y)
+                if (bottomEdge <= overlappingAnnotation.Y)
                 {
                     topEdge = overlappingAnnotation.Y - axisDistance;
                     bottomEdge = topEdge - annotation.Height;
                 }
-                else if (annotation.Y > overlappingAnnotation.Y)
+                else if (bottomEdge > overlappingAnnotation.Y)
                 {
                     bottomEdge = overlappingAnnotation.Y + overlappingAnnotation.Height + axisDistance;
                     topEdge = bottomEdge + annotation.Height;
