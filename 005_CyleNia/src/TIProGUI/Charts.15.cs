@@ -54,7 +54,8 @@ namespace CyleNia.TIProGUI
                         BorderColor = enableComparisonData.SelectedColor,
                         Color = enableComparisonData.SelectedColor,
                         YAxisType = AxisType.Secondary,
-                        ChartArea = _chartArea.Name
+                        ChartArea = _chartArea.Name,
+                        Tag = "Comparison_" + enableComparisonData.Symbol
                     };
                 }
 
