@@ -368,6 +368,21 @@ namespace CyleNia.TIProGUI
           this.SetComparisonSymbolsCompareTypeAnnotations(form.ComparisonSymbolCompareTypeMode);
           this.SetComparisonAnchorPointForDefault();
           this.SetComparisonSymbolsLineWidth(chartStyleModel.ComparisonSymbolLineWidth);
+          ChartTypeColorMode.Clear();
+          foreach (var entry in chartStyleModel.ChartTypeColorMode)
+          {
+            ChartTypeColorMode[entry.Key] = entry.Value;
+          }
+          ChartTypeLineWidth.Clear();
+          foreach (var entry in chartStyleModel.ChartTypeLineWidth)
+          {
+            ChartTypeLineWidth[entry.Key] = entry.Value;
+          }
+          ChartTypeLineColor.Clear();
+          foreach (var entry in chartStyleModel.ChartTypeLineColor)
+          {
+            ChartTypeLineColor[entry.Key] = entry.Value;
+          }
           // Per-type values are restored from the snapshot for the restored ChartType, falling
           // back to the defaults when the snapshot had no entry for that type.
           SetCurrentChartTypeColorOnMode(chartStyleModel.ChartTypeColorMode.ContainsKey(ChartType) ? chartStyleModel.ChartTypeColorMode[ChartType] : defaultChartColorSettings.IsOneColorMode(ChartType));
