@@ -393,7 +393,7 @@ namespace CyleNia.TIProGUI {
                     // The previous pane is stretched or shrunk to end at the handle. This pane
                     // then starts at the handle, capped at 100.
                     float prevChartAreaHeight = (float)resizer.Y - prevChartAreaYPos;
-                    float thisChartAreaHeight = thisChartAreaYPos - prevChartAreaHeight;
+                    float thisChartAreaHeight = thisChartAreaYPos - (float)resizer.Y;
                     float thisChartAreaYPos2 = Math.Min((float)resizer.Y, 100);
 
                     chart1.ChartAreas[prevIdx].Position.Height = ValidFloat0to100(prevChartAreaHeight);
