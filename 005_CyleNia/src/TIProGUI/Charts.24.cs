@@ -524,7 +524,7 @@ namespace CyleNia.TIProGUI
                 {
                     ret = min;
                 }
-                else if (0 <= valuePixelPosition && valuePixelPosition <= 100)
+                else
                 {
                     ret = axis.PixelPositionToValue(valuePixelPosition);
                 }
