@@ -547,6 +547,7 @@ namespace CyleNia.TIProGUI
                         _webBrowser.ShowDevTools();
 
                     _pageLoaded = true;
+                    _autoProfitLossElementAdded = false;
 
                     NewChart();
                 }

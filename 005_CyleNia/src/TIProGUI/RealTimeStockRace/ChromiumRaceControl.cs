@@ -546,6 +546,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                if (_webBrowser.IsValidWebBrowser() && GuiEnvironment.ShowDevTools)
                   _webBrowser.ShowDevTools();
                _pageLoaded = true;
+               _autoProfitLossElementAdded = false;
                NewChart();
             }
          }
