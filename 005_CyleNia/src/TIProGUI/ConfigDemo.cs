@@ -193,7 +193,7 @@ namespace CyleNia.TIProGUI {
             Text = description;
             _description = description;
             _code = code;
-            _inWordsRules = InWordsRulesCache[code];
+            InWordsRulesCache.TryGetValue(code, out _inWordsRules);
             if (null == _inWordsRules) {
                 viewsTabControl.TabPages.Remove(inWordsTabPage);
             } else {
