@@ -76,5 +76,27 @@ namespace CyleNia.Tests.ConfigWin
                 Assert.DoesNotContain("Sh_NLP", config);
             }
         }
+
+        // Sort By takes the one search result picked as a filter: it is offered for a filter and
+        // not for an alert.
+        [Fact]
+        public void SortByIsOfferedForAFilterPickedInTheSearchNotForAnAlert()
+        {
+            using (ConfigWindow window = new ConfigWindow(ConfigurationType.Alert, _master, "form=1&show0=D_Symbol&show1=Price&col_ver=1&WN=Mine"))
+            {
+                window.Show();
+                Assert.True(Pump.Until(() => !Find<Panel>(window, "pnlWait").Visible));
+                Find<TabControl>(window, "tabStrategies").SelectedTab = Find<TabPage>(window, "tabSearch");
+                ListBox results = Find<ListBox>(window, "lstSearchResults");
+                Button sortBy = Find<Button>(window, "btnSortBy");
+                Find<TextBox>(window, "txtSearchTerms").Text = "new high";
+                results.SelectedItem = Pump.For(() => results.Items.OfType<Alert>().FirstOrDefault(alert => alert.InternalCode == "NHP"));
+                Assert.False(sortBy.Enabled);
+                results.ClearSelected();
+                Find<TextBox>(window, "txtSearchTerms").Text = "price";
+                results.SelectedItem = Pump.For(() => results.Items.OfType<Filter>().FirstOrDefault());
+                Assert.True(sortBy.Enabled);
+            }
+        }
     }
 }

@@ -348,9 +348,9 @@ namespace CyleNia.TIProGUI
             {
                 //if there is one selection
 
-                //The Help, Sort By, and Find buttons are enabled.
+                //The Help and Find buttons are enabled; Sort By only for a filter.
                 btnHelp.Enabled = true;
-                btnSortBy.Enabled = true;
+                btnSortBy.Enabled = isFilterSelected();
                 // With one selection, isFilterSelected tells whether that item is a Filter.
                 if (isFilterSelected())
                 {
