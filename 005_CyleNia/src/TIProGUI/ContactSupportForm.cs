@@ -83,9 +83,8 @@ namespace CyleNia.TIProGUI
         {
              if (_webBrowser.IsValidWebBrowser())
             {
-                // The support page is resolved against the current working directory, not the
-                // executable's folder.
-                string folder = System.IO.Directory.GetCurrentDirectory();
+                // The support page is resolved against the executable's folder.
+                string folder = Application.StartupPath;
                 string currentFolder = new Uri(folder).ToString();
                 _webBrowser.Load(currentFolder + "/Resources/ContactSupportPage.html");
             }
