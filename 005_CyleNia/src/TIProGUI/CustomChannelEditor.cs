@@ -25,6 +25,7 @@ namespace CyleNia.TIProGUI
 		private bool _paintCropBox = true;
 		private bool _readyToPaint;
 		private static PrivateFontCollection _pfc;
+		private static IntPtr _fontPtr = IntPtr.Zero;
 		private Image _currentChannelImage;
 		private Image _currentActiveChannelImage;
 		private Image _currentBaseImage;
@@ -129,17 +130,23 @@ namespace CyleNia.TIProGUI
 		/// <summary>
 		/// Loads the font from embedded bytes into a static collection that every tile drawing
 		/// method reads through Families[0]. Each editor constructed replaces the collection. The
-		/// unmanaged buffer is freed right after AddMemoryFont.
+		/// unmanaged buffer is kept until the collection is next replaced.
 		/// </summary>
 		public static void InitOratorStdFont()
 		{
+			PrivateFontCollection oldPfc = _pfc;
+			IntPtr oldFontPtr = _fontPtr;
 			_pfc = new PrivateFontCollection();
 			int fontLength = Properties.Resources.OratorStd.Length;
 			byte[] fontdata = Properties.Resources.OratorStd;
 			IntPtr fontPtr = Marshal.AllocCoTaskMem(fontLength);
 			Marshal.Copy(fontdata, 0, fontPtr, fontLength);
 			_pfc.AddMemoryFont(fontPtr, fontLength);
-			Marshal.FreeCoTaskMem(fontPtr);
+			_fontPtr = fontPtr;
+			if (oldPfc != null)
+				oldPfc.Dispose();
+			if (oldFontPtr != IntPtr.Zero)
+				Marshal.FreeCoTaskMem(oldFontPtr);
 		}
 
 		public Image CurrenBaseImage
@@ -299,7 +306,16 @@ namespace CyleNia.TIProGUI
 						width3 = (int)Math.Ceiling((double)width2 * num);
 						height3 = (int)Math.Ceiling((double)height2 * num);
 					}
-					image = image.GetThumbnailImage(width3, height3, (Image.GetThumbnailImageAbort)null, IntPtr.Zero);
+					image = image.GetThumbnailImage(width3 + width1, height3 + height1, (Image.GetThumbnailImageAbort)null, IntPtr.Zero);
+					if (width1 > 0 || height1 > 0)
+					{
+						Bitmap trimmed = new Bitmap(width3, height3);
+						using (Graphics tg = Graphics.FromImage(trimmed))
+						{
+							tg.DrawImage(image, new Rectangle(0, 0, width3, height3), new Rectangle(width1 / 2, height1 / 2, width3, height3), GraphicsUnit.Pixel);
+						}
+						image = trimmed;
+					}
 				}
 				pictureBoxUpload.Image = image;
 				pictureBoxUpload.Width = image.Width;
@@ -564,15 +580,15 @@ namespace CyleNia.TIProGUI
 		{
 			if (_inEditMode)
 			{
-				if (_dataClone.baseImage != null)
+				if (_currentBaseImage != null)
 				{
 					_currentChannelImage = CreateDynamicInactiveChannel(_currentBaseImage, "");
 					_currentActiveChannelImage = CreateDynamicActiveChannel(_currentBaseImage, "");
 				}
-				else if ((_dataClone.imageResourceName != null) && (!_dataClone.imageResourceName.Equals("")))
+				else if (!string.IsNullOrEmpty(_imageResourceName))
 				{
-					_currentChannelImage = CreateDynamicInactiveResourceImageChannel(_dataClone.imageResourceName, "");
-					_currentActiveChannelImage = CreateDynamicActiveResourceImageChannel(_dataClone.imageResourceName, "");
+					_currentChannelImage = CreateDynamicInactiveResourceImageChannel(_imageResourceName, "");
+					_currentActiveChannelImage = CreateDynamicActiveResourceImageChannel(_imageResourceName, "");
 				}
 			}
 			else
@@ -603,15 +619,15 @@ namespace CyleNia.TIProGUI
 		{
 			if (_inEditMode)
 			{
-				if (_dataClone.baseImage != null)
+				if (_currentBaseImage != null)
 				{
 					_currentChannelImage = CreateDynamicInactiveChannel(_currentBaseImage, "");
 					_currentActiveChannelImage = CreateDynamicActiveChannel(_currentBaseImage, "");
 				}
-				else if ((_dataClone.imageResourceName != null) && (!_dataClone.imageResourceName.Equals("")))
+				else if (!string.IsNullOrEmpty(_imageResourceName))
 				{
-					_currentChannelImage = CreateDynamicInactiveResourceImageChannel(_dataClone.imageResourceName, "");
-					_currentActiveChannelImage = CreateDynamicActiveResourceImageChannel(_dataClone.imageResourceName, "");
+					_currentChannelImage = CreateDynamicInactiveResourceImageChannel(_imageResourceName, "");
+					_currentActiveChannelImage = CreateDynamicActiveResourceImageChannel(_imageResourceName, "");
 				}
 			}
 			pictureBoxChannel.Image = _currentChannelImage;
