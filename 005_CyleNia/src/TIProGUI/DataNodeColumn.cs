@@ -10,6 +10,7 @@ namespace CyleNia.TIProGUI
         private readonly DataNodeViewer _dataNodeViewer;
         public DataNodeColumn(DataNodeViewer dataNodeViewer) {
 			_dataNodeViewer = dataNodeViewer;
+			DataNodeViewer = dataNodeViewer;
             // Every cell cloned from this template paints with the same viewer.
             CellTemplate = new DataNodeCell(dataNodeViewer);
         }
