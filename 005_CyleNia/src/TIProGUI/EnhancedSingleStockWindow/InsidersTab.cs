@@ -259,6 +259,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             if (iData.Count == 0)
             {
                 clearHistoricalLabels();
+                updatePieChartData(null);
             }
 
             foreach (var trade in iData)
