@@ -105,10 +105,13 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             string symbol = _mainWindow.getCurrentSymbol();
             // Results for a symbol already on display are dropped, so repeated replies do not
             // clear and re-add the same list.
-            if (newsDetails.Length > 0 && newsDetails[0].Symbol == symbol && _data.Count > 0 && _data[0].Symbol == symbol) return;
-            // An empty reply does not wipe news already shown for the current symbol.
-            if (newsDetails.Length == 0 && _data.Count > 0 && _data[0].Symbol == symbol) return;
-            _data.Clear();
+            lock (_syncLock)
+            {
+                if (newsDetails.Length > 0 && newsDetails[0].Symbol == symbol && _data.Count > 0 && _data[0].Symbol == symbol) return;
+                // An empty reply does not wipe news already shown for the current symbol.
+                if (newsDetails.Length == 0 && _data.Count > 0 && _data[0].Symbol == symbol) return;
+                _data.Clear();
+            }
             
             if (newsDetails.Length == 0)
             {
@@ -187,7 +190,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                 {
                     // Brings the first item into view after a refill, so a new symbol does not
                     // open scrolled to an old position.
-                    _newsDataGrid.ScrollIntoView(_data.FirstOrDefault());
+                    NewsData first = _data.FirstOrDefault();
+                    this.Dispatcher.InvokeAsync(() => _newsDataGrid.ScrollIntoView(first));
                 }
             }
 
