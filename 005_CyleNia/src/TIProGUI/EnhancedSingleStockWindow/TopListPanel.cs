@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
@@ -214,13 +215,12 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
         }
 
         /// <summary>
-        /// Raises the event directly, so it throws if the handler has been removed, for example
-        /// after stopTopListData.
+        /// Raises the event only while it has a handler; after stopTopListData nothing is raised.
         /// </summary>
         public void setOutsideMarkeHours(bool value)
         {
             _outsideMarketHours = value;
-            onMarketHoursChangedEvent(value);
+            onMarketHoursChangedEvent?.Invoke(value);
         }
 
         void TopListPanel_onMarketHoursChangedEvent(bool isPrePostMarket)
@@ -638,12 +638,12 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             var upperRY = Math.Round((ry + thresh2),2);
 
 
-            // The numbers are concatenated with the current culture's formatting, so the decimal
-            // separator follows the machine's locale.
-            string Config10d = "&MinR10D=" + Low10d + "&MaxR10D=" + High10d;
-            string Config3mo = "&MinR3MO=" + Low3mo + "&MaxR3MO=" + High3mo;
-            string Config6mo = "&MinR6MO=" + Low6mo + "&MaxR6MO=" + High6mo;
-            string ConfigRY = "&MinRY=" + lowRY + "&MaxRY=" + upperRY;
+            // The numbers are formatted with the invariant culture, so the decimal separator is
+            // always a point.
+            string Config10d = "&MinR10D=" + Low10d.ToString(CultureInfo.InvariantCulture) + "&MaxR10D=" + High10d.ToString(CultureInfo.InvariantCulture);
+            string Config3mo = "&MinR3MO=" + Low3mo.ToString(CultureInfo.InvariantCulture) + "&MaxR3MO=" + High3mo.ToString(CultureInfo.InvariantCulture);
+            string Config6mo = "&MinR6MO=" + Low6mo.ToString(CultureInfo.InvariantCulture) + "&MaxR6MO=" + High6mo.ToString(CultureInfo.InvariantCulture);
+            string ConfigRY = "&MinRY=" + lowRY.ToString(CultureInfo.InvariantCulture) + "&MaxRY=" + upperRY.ToString(CultureInfo.InvariantCulture);
 
             // FCP buckets: (-2,0) and (0,2) map to bands, below -2 maps to MaxFCP=-2.01, and above
             // 2 maps to MinFCP=2.01. Values of exactly 0, -2 or 2 match no branch and add no FCP
@@ -735,6 +735,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             {
                 if (_focusColumnListStateCompetitor == null)
                 {
+                    _columnListState = new ColumnListState();
                     _columnListState.LoadFrom(_competitorNode);
                 }
                 else
@@ -746,6 +747,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             {
                 if (_focusColumnListStatePriceAction == null)
                 {
+                    _columnListState = new ColumnListState();
                     _columnListState.LoadFrom(_priceActionNode);
                 }
                 else
@@ -1114,6 +1116,10 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         _currentSect = Sector.INDUSTRY;
                         _currentSector = _rawIndustry; //sets new symbol for comapre in next go around.
                         _config = createCompetitorConfigString(_rawIndustry);
+                        if (_config == "")
+                        {
+                            _config = _defaultCompetitorConfig;
+                        }
                         _config = EnhancedSingleStockWindow.putOutSideMarketHours(_config, _outsideMarketHours);
                         SetConfiguration(_config);
                     }
@@ -1122,6 +1128,10 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         _currentSect = Sector.INDUSTRY_GROUP;
                         _currentSector = _rawIndGroup; //sets new symbol for comapre in next go around.
                         _config = createCompetitorConfigString(_rawIndGroup);
+                        if (_config == "")
+                        {
+                            _config = _defaultCompetitorConfig;
+                        }
                         _config = EnhancedSingleStockWindow.putOutSideMarketHours(_config, _outsideMarketHours);
                         SetConfiguration(_config);
                     }
@@ -1130,6 +1140,10 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         _currentSect = Sector.SUB_SECTOR;
                         _currentSector = _rawSubsector; //sets new symbol for comapre in next go around.
                         _config = createCompetitorConfigString(_rawSubsector);
+                        if (_config == "")
+                        {
+                            _config = _defaultCompetitorConfig;
+                        }
                         _config = EnhancedSingleStockWindow.putOutSideMarketHours(_config, _outsideMarketHours);
                         SetConfiguration(_config);
                     }
@@ -1138,6 +1152,10 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         _currentSect = Sector.SECTOR;
                         _currentSector = _rawSector; //sets new symbol for comapre in next go around.
                         _config = createCompetitorConfigString(_rawSector);
+                        if (_config == "")
+                        {
+                            _config = _defaultCompetitorConfig;
+                        }
                         _config = EnhancedSingleStockWindow.putOutSideMarketHours(_config, _outsideMarketHours);
                         SetConfiguration(_config);
                     }
