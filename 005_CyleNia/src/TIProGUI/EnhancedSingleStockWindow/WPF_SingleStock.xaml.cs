@@ -624,6 +624,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             // The loaded flag is set before SetConfiguration so later setNewSymbol calls send
             // requests directly. The request deferred since construction is started here.
             _isParentFormLoaded = true;
+            _insidersManager.InsidersReceived -= insidersManager_InsidersReceived;
+            _insidersManager.InsidersReceived += insidersManager_InsidersReceived;
             WPF_SingleStock wndw = (WPF_SingleStock)sender;
             formLoadedEvent(wndw.ActualWidth);
             SetConfiguration(_config);
@@ -637,8 +639,9 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
         private void MainWindow_Unloaded(object sender, RoutedEventArgs e)
         {
             // Unloading detaches the profile handler and stops the stream by passing a null
-            // config. The insiders handler stays attached.
+            // config. The insiders handler is detached too and attached again on load.
             _companyProfileManager.ProfileReceived -= _companyProfileManager_ProfileReceived;
+            _insidersManager.InsidersReceived -= insidersManager_InsidersReceived;
             detailsTab.unLoadEventHandlers();
             profileTab.unLoadEventHandlers();
             newsTab.unLoadEventHandlers();
