@@ -565,6 +565,7 @@ namespace CyleNia.TIProGUI
         {
             _listNameSelected = true;
             ListNameComboBoxSelect(sender);
+            _listNameSelected = false;
         }
 
         public void ListNameComboBoxSelect(object Sender)
