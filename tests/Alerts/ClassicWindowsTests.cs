@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml;
 using CyleNia.Tests.Lists;
+using CyleNia.Tests.Support;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
 using CyleNia.ZenbeLio;
@@ -70,13 +70,9 @@ namespace CyleNia.Tests.Alerts
         [Fact]
         public void SymbolPlusAlertWindowWithNoColumnsInItsConfigShowsTheDefaultColumns()
         {
-            List<XmlNode> saved = GuiEnvironment.GlobalSettings;
-            try
+            ShippedSettings.WithGlobal("<GLOBAL><DATA_GRID_SETTINGS><GRID FORM_TYPE=\"ALERT_WINDOW\">"
+                + "<COLUMN CODE=\"D_Symbol\" FORMAT=\"symbolplus\"/></GRID></DATA_GRID_SETTINGS></GLOBAL>", () =>
             {
-                XmlDocument doc = new XmlDocument();
-                doc.LoadXml("<GLOBAL><DATA_GRID_SETTINGS><GRID FORM_TYPE=\"ALERT_WINDOW\">"
-                    + "<COLUMN CODE=\"D_Symbol\" FORMAT=\"symbolplus\"/></GRID></DATA_GRID_SETTINGS></GLOBAL>");
-                GuiEnvironment.GlobalSettings = new List<XmlNode> { doc.DocumentElement };
                 using (RunningStandIn standIn = new RunningStandIn())
                 using (AlertForm form = new AlertForm(standIn.Master, "form=1&col_ver=1&WN=Everything"))
                 {
@@ -85,11 +81,7 @@ namespace CyleNia.Tests.Alerts
                     Assert.True(Pump.Until(() => grid.Rows.Count > 0));
                     Assert.Contains(grid.Columns.Cast<Column>(), column => column.ColumnInfo.InternalCode == "D_Symbol");
                 }
-            }
-            finally
-            {
-                GuiEnvironment.GlobalSettings = saved;
-            }
+            });
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.Tests.Lists;
+using CyleNia.Tests.Support;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.TopListV2;
 using CyleNia.ZenbeLio;
@@ -60,21 +61,15 @@ namespace CyleNia.Tests.Alerts
         [Fact]
         public void AForcedFillGridWithNoColumnsTakesItsLayout()
         {
-            List<XmlNode> globalSettings = GuiEnvironment.GlobalSettings;
-            GuiEnvironment.GlobalSettings = new List<XmlNode> { Read("<GLOBAL_SETTINGS><DATA_GRID_SETTINGS>"
-                + "<GRID FORM_TYPE=\"ALERT_WINDOW\" FILL_MODE=\"Fill\" /></DATA_GRID_SETTINGS></GLOBAL_SETTINGS>") };
-            try
+            ShippedSettings.WithGlobal("<GLOBAL_SETTINGS><DATA_GRID_SETTINGS>"
+                + "<GRID FORM_TYPE=\"ALERT_WINDOW\" FILL_MODE=\"Fill\" /></DATA_GRID_SETTINGS></GLOBAL_SETTINGS>", () =>
             {
                 using (DataGridView grid = new DataGridView { AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill })
                 {
                     new ColumnListState().SaveTo(grid, new List<Column>(), "ALERT_WINDOW");
                     Assert.Equal(DataGridViewAutoSizeColumnsMode.Fill, grid.AutoSizeColumnsMode);
                 }
-            }
-            finally
-            {
-                GuiEnvironment.GlobalSettings = globalSettings;
-            }
+            });
         }
 
         // Grouping and sort direction survive a save and load; the sort column is not read back.

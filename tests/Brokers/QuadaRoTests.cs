@@ -62,6 +62,32 @@ namespace CyleNia.Tests.Brokers
             throw new TimeoutException();
         }
 
+        /// <summary>
+        /// The Robot's QuadaRo manager, connected, with what it reports collected.
+        /// </summary>
+        private sealed class Watched
+        {
+            public IBroker Manager;
+            public Account Account;
+            public readonly BlockingCollection<TradeOrder> Updates = new BlockingCollection<TradeOrder>();
+            public readonly BlockingCollection<TradeExecution> Fills = new BlockingCollection<TradeExecution>();
+            public readonly BlockingCollection<Position> Positions = new BlockingCollection<Position>();
+        }
+
+        private static Watched Connect(Robot robot)
+        {
+            var brokers = (Dictionary<string, IBroker>)typeof(Robot).GetField("_brokerInterfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(robot);
+            var watched = new Watched { Manager = brokers["TSS"] };
+            var accounts = new BlockingCollection<Account>();
+            watched.Manager.OrderUpdated += (broker, order) => watched.Updates.Add(order);
+            watched.Manager.ExecutionReported += (broker, execution, order) => watched.Fills.Add(execution);
+            watched.Manager.AccountReceived += (broker, account) => accounts.Add(account);
+            watched.Manager.PositionUpdated += (broker, position) => watched.Positions.Add(position);
+            watched.Manager.Connect();
+            watched.Account = WaitFor(accounts, a => true);
+            return watched;
+        }
+
         private void SetPrice(string symbol, decimal price)
         {
             lock (_server.Market.Mutex)
@@ -73,44 +99,32 @@ namespace CyleNia.Tests.Brokers
         {
             using (Robot robot = new Robot(_master))
             {
-                var brokers = (Dictionary<string, IBroker>)typeof(Robot).GetField("_brokerInterfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(robot);
-                var manager = brokers["TSS"];
-                var updates = new BlockingCollection<TradeOrder>();
-                var fills = new BlockingCollection<TradeExecution>();
-                var accounts = new BlockingCollection<Account>();
-                var positions = new BlockingCollection<Position>();
-                manager.OrderUpdated += (broker, order) => updates.Add(order);
-                manager.ExecutionReported += (broker, execution, order) => fills.Add(execution);
-                manager.AccountReceived += (broker, account) => accounts.Add(account);
-                manager.PositionUpdated += (broker, position) => positions.Add(position);
-
-                manager.Connect();
-                var account = WaitFor(accounts, a => true);
+                var watched = Connect(robot);
                 decimal price;
                 lock (_server.Market.Mutex)
                     price = (decimal)_server.Market.BySymbol["ACME"].Price;
                 var buyLimit = Math.Round(price * 0.8m, 2);
 
-                manager.SubmitOrder(account, "ACME", true, TradeType.Limit, 100, buyLimit);
-                var working = WaitFor(updates, o => o.Symbol == "ACME" && o.LimitPrice == buyLimit);
-                manager.SubmitOrder(account, "ACME", true, TradeType.Limit, 50, Math.Round(price * 0.5m, 2));
-                var other = WaitFor(updates, o => o.Symbol == "ACME" && o.Shares == 50);
+                watched.Manager.SubmitOrder(watched.Account, "ACME", true, TradeType.Limit, 100, buyLimit);
+                var working = WaitFor(watched.Updates, o => o.Symbol == "ACME" && o.LimitPrice == buyLimit);
+                watched.Manager.SubmitOrder(watched.Account, "ACME", true, TradeType.Limit, 50, Math.Round(price * 0.5m, 2));
+                var other = WaitFor(watched.Updates, o => o.Symbol == "ACME" && o.Shares == 50);
                 Thread.Sleep(1500);
-                Assert.Equal(0, fills.Count);
+                Assert.Equal(0, watched.Fills.Count);
 
                 SetPrice("ACME", buyLimit * 0.95m);
-                var fill = WaitFor(fills, e => e.OrderId == working.OrderId);
+                var fill = WaitFor(watched.Fills, e => e.OrderId == working.OrderId);
                 Assert.True(fill.IsBuy);
                 Assert.Equal(100m, fill.Shares);
                 Assert.True((decimal)fill.Price <= buyLimit);
 
-                manager.CancelOrder(other, TradeOrderSource.Unknown);
-                WaitFor(updates, o => o.OrderId == other.OrderId && o.Status == TradeOrderStatus.Cancelled);
+                watched.Manager.CancelOrder(other, TradeOrderSource.Unknown);
+                WaitFor(watched.Updates, o => o.OrderId == other.OrderId && o.Status == TradeOrderStatus.Cancelled);
                 // The broker reports the position in its own message after the fill's, which may
                 // come after the cancel's reply.
-                WaitFor(positions, p => p.Symbol == "ACME");
-                Assert.Equal(100m, robot.GetPosition("ACME", manager, account, "STK").Shares);
-                manager.Disconnect();
+                WaitFor(watched.Positions, p => p.Symbol == "ACME");
+                Assert.Equal(100m, robot.GetPosition("ACME", watched.Manager, watched.Account, "STK").Shares);
+                watched.Manager.Disconnect();
             }
         }
 
@@ -137,25 +151,15 @@ namespace CyleNia.Tests.Brokers
         {
             using (Robot robot = new Robot(_master))
             {
-                var brokers = (Dictionary<string, IBroker>)typeof(Robot).GetField("_brokerInterfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(robot);
-                var manager = brokers["TSS"];
-                var updates = new BlockingCollection<TradeOrder>();
-                var fills = new BlockingCollection<TradeExecution>();
-                var accounts = new BlockingCollection<Account>();
-                manager.OrderUpdated += (broker, order) => updates.Add(order);
-                manager.ExecutionReported += (broker, execution, order) => fills.Add(execution);
-                manager.AccountReceived += (broker, account) => accounts.Add(account);
-
-                manager.Connect();
-                var account = WaitFor(accounts, a => true);
-                manager.SubmitOrder(account, "ACME", true, TradeType.Limit, 100, 1m);
-                var working = WaitFor(updates, o => o.Symbol == "ACME" && o.LimitPrice == 1m);
+                var watched = Connect(robot);
+                watched.Manager.SubmitOrder(watched.Account, "ACME", true, TradeType.Limit, 100, 1m);
+                var working = WaitFor(watched.Updates, o => o.Symbol == "ACME" && o.LimitPrice == 1m);
 
                 // 40 shares at 10.00, then the other 60 at 10.50: the order's average is 10.30.
                 StreamFill(working, "FLP", 40, 10m);
-                var first = WaitFor(fills, e => e.OrderId == working.OrderId);
+                var first = WaitFor(watched.Fills, e => e.OrderId == working.OrderId);
                 StreamFill(working, "FLL", 100, 10.3m);
-                var second = WaitFor(fills, e => e.OrderId == working.OrderId);
+                var second = WaitFor(watched.Fills, e => e.OrderId == working.OrderId);
                 StreamFill(working, "FLL", 100, 10.3m);
                 Thread.Sleep(1500);
 
@@ -163,8 +167,8 @@ namespace CyleNia.Tests.Brokers
                 Assert.Equal(10d, first.Price, 6);
                 Assert.Equal(60m, second.Shares);
                 Assert.Equal(10.5d, second.Price, 6);
-                Assert.Equal(0, fills.Count);
-                manager.Disconnect();
+                Assert.Equal(0, watched.Fills.Count);
+                watched.Manager.Disconnect();
             }
         }
     }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml;
+using CyleNia.Tests.Support;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.ModernConfig;
 using CyleNia.ZenbeLio;
@@ -57,24 +57,16 @@ namespace CyleNia.Tests.Shell
         [Fact]
         public void AGridColumnIsReadFromTheSettingsAndAnUnnamedOneKeepsItsOwn()
         {
-            List<XmlNode> saved = GuiEnvironment.GlobalSettings;
-            try
+            ShippedSettings.WithGlobal("<GLOBAL><DATA_GRID_SETTINGS><GRID FORM_TYPE=\"TOP_LIST_WINDOW\" FILL_MODE=\"Fill\">"
+                + "<COLUMN CODE=\"D_Symbol\" FORMAT=\"symbolplus\" PREFERREDWIDTH=\"90\"/></GRID></DATA_GRID_SETTINGS></GLOBAL>", () =>
             {
-                var doc = new XmlDocument();
-                doc.LoadXml("<GLOBAL><DATA_GRID_SETTINGS><GRID FORM_TYPE=\"TOP_LIST_WINDOW\" FILL_MODE=\"Fill\">"
-                    + "<COLUMN CODE=\"D_Symbol\" FORMAT=\"symbolplus\" PREFERREDWIDTH=\"90\"/></GRID></DATA_GRID_SETTINGS></GLOBAL>");
-                GuiEnvironment.GlobalSettings = new List<XmlNode> { doc.DocumentElement };
                 DataGridColumnSetting symbol = GlobalDataSettings.GetDataGridColumnSetting("TOP_LIST_WINDOW", "D_Symbol");
                 Assert.Equal("symbolplus", symbol.Format);
                 Assert.Equal(90, symbol.PreferredWidth);
                 Assert.Null(GlobalDataSettings.GetDataGridColumnSetting("TOP_LIST_WINDOW", "Price").Format);
                 Assert.Equal(DataGridFillMode.Fill.ToString(), GlobalDataSettings.GetDataGridSetting("TOP_LIST_WINDOW").FillMode);
                 Assert.Null(GlobalDataSettings.GetDataGridSetting("ALERT_WINDOW"));
-            }
-            finally
-            {
-                GuiEnvironment.GlobalSettings = saved;
-            }
+            });
         }
     }
 }

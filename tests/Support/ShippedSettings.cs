@@ -24,5 +24,22 @@ namespace CyleNia.Tests.Support
                 GuiEnvironment.XmlConfig = xmlConfig;
             }
         }
+
+        /// <summary>Runs the body with the given global settings (GlobalSettings.xml) in place of the program's.</summary>
+        public static void WithGlobal(string xml, Action body)
+        {
+            XmlDocument given = new XmlDocument();
+            given.LoadXml(xml);
+            List<XmlNode> globalSettings = GuiEnvironment.GlobalSettings;
+            GuiEnvironment.GlobalSettings = new List<XmlNode> { given.DocumentElement };
+            try
+            {
+                body();
+            }
+            finally
+            {
+                GuiEnvironment.GlobalSettings = globalSettings;
+            }
+        }
     }
 }
