@@ -196,10 +196,12 @@ namespace CyleNia.TIProGUI.FormulaEditor
                         new KeyValuePair<string, string>("graphics", formulaToSave.Graphics)
                     });
                     var result = await _client.PostAsync(uri, args);
+                    result.EnsureSuccessStatusCode();
                 }
                 catch (Exception e)
                 {
                     e.ToString();
+                    throw;
                 }
             }
 
@@ -571,7 +573,18 @@ namespace CyleNia.TIProGUI.FormulaEditor
             {
                 loadComboBox.SelectedIndex = formulaIndex;
             }
-            await TempData.Save(ConnectionMaster.LoginManager, FormulaToSave);
+            try
+            {
+                await TempData.Save(ConnectionMaster.LoginManager, FormulaToSave);
+            }
+            catch (Exception)
+            {
+                using (new CenterWinDialog(this))
+                {
+                    MessageBox.Show("Unable to save the formula.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+                return;
+            }
             statePictureBox.Image = _saveImage;
             statePictureBox.Visible = true;
             foreach (var forms in Application.OpenForms)
