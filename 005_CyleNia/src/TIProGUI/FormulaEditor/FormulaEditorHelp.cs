@@ -283,6 +283,7 @@ namespace CyleNia.TIProGUI.FormulaEditor
             if (e.CloseReason == CloseReason.UserClosing) {
                 e.Cancel = true;
                 Hide();
+                return;
             }
 
             if (WebBrowser.IsValidWebBrowser())
