@@ -188,7 +188,7 @@ namespace CyleNia.TIProGUI.HollyV2
             // The candles are dropped when the held set answers some other symbol or size, and
             // also when the automatic size flips between today and another day with no size
             // chosen. This keeps bars from the wrong key off the chart.
-            if (_subject != null && (_candlesFor != KeyOf() || beforeSize != EffectiveSize))
+            if (_subject != null && ((_candlesFor != KeyOf() && _requestedKey != KeyOf()) || beforeSize != EffectiveSize))
             {
                 _candles = new List<HollyCandle>();
                 _candlesFor = "";
