@@ -81,6 +81,7 @@ namespace CyleNia.TIProGUI.HollyV2
             Grid.Sorting += OnSorting;
             Grid.SelectionChanged += OnSelectionChanged;
             Grid.PreviewMouseLeftButtonDown += OnGridMouseDown;
+            Grid.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler((s, e) => _buttonDown = false), true);
             // All the row buttons live inside templates; one handler on the grid catches them
             // instead of wiring every cell's click by hand.
             Grid.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnRowButton));
