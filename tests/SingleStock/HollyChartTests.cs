@@ -37,5 +37,16 @@ namespace CyleNia.Tests.SingleStock
             Assert.Single(shown);
             Assert.Equal(12, shown[0].Time.Hour);
         }
+
+        [Fact]
+        public void ACustomRangeEndingTodayBeforeTheCloseEndsOnTheLastFinishedDay()
+        {
+            // Wednesday 4 March 2026 at 10:00, the close at 16:00: today is still rolling up.
+            var range = new HistoryRange { Preset = HistoryPreset.Custom, From = new DateTime(2026, 3, 2), To = new DateTime(2026, 3, 4) };
+            DateTime from, to;
+            HistoryRanges.Resolve(range, new DateTime(2026, 3, 4, 10, 0, 0), new DateTime(2026, 3, 4, 16, 0, 0),
+                day => day.DayOfWeek == DayOfWeek.Saturday || day.DayOfWeek == DayOfWeek.Sunday, out from, out to);
+            Assert.Equal(new DateTime(2026, 3, 3), to);
+        }
     }
 }

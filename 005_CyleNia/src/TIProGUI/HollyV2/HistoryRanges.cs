@@ -53,13 +53,14 @@ namespace CyleNia.TIProGUI.HollyV2
                     {
                         var swap = from; from = to; to = swap;
                     }
-                    // A future day has nothing behind it; ending on today is the widest it can go.
-                    if (to > day)
+                    // A day not yet finished has nothing behind it; ending on the last finished day
+                    // is the widest it can go.
+                    if (to > upTo)
                     {
-                        to = day;
+                        to = upTo;
                     }
-                    // Both dates were in the future, so clamping `to` left it before `from`. Both
-                    // end up on today.
+                    // Both dates were after the last finished day, so clamping `to` left it before
+                    // `from`. Both end up on the last finished day.
                     if (from > to)
                     {
                         from = to;
