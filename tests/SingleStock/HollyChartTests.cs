@@ -48,5 +48,18 @@ namespace CyleNia.Tests.SingleStock
                 day => day.DayOfWeek == DayOfWeek.Saturday || day.DayOfWeek == DayOfWeek.Sunday, out from, out to);
             Assert.Equal(new DateTime(2026, 3, 3), to);
         }
+
+        [Fact]
+        public void HistoricalRecordsWithoutAnEntryTimeKeepApartByTheirSignalTime()
+        {
+            Func<long, Dictionary<string, string>> row = timeT => new Dictionary<string, string>
+            {
+                { "symbol", "ABC" }, { "entry_price", "10" }, { "is_long", "1" }, { "timet", timeT.ToString() },
+            };
+            var now = new DateTime(2026, 3, 4);
+            HistoricalSignal first = HollyAdapters.ToHistorical(row(1772548200), t => t, null, now);
+            HistoricalSignal second = HollyAdapters.ToHistorical(row(1772634600), t => t, null, now);
+            Assert.NotEqual(first.Id, second.Id);
+        }
     }
 }

@@ -123,7 +123,7 @@ namespace CyleNia.TIProGUI.HollyV2
             DateTime? entryEt = ServerFormats.FromTimeT(entryT);
             // When entry_timet is absent the signal time stands in for the entry; a record with
             // neither is dropped.
-            if (!entryEt.HasValue) entryEt = signalEt;
+            if (!entryEt.HasValue) { entryEt = signalEt; entryT = timeT; }
             if (!entryEt.HasValue) return null;
 
             DateTime entryLocal = toEt(entryEt.Value);
