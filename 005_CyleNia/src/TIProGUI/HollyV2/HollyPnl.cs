@@ -38,7 +38,7 @@ namespace CyleNia.TIProGUI.HollyV2
 		public double Average => Count > 0 ? Total / Count : 0;
 
 		/// <summary>The largest gain on any one signal, or nothing when there were none.</summary>
-		public double Best => Top.Count > 0 ? Top.Max(c => c.Pnl) : 0;
+		public double Best => Equity.Select(e => e.Pnl).Where(v => v > 0).DefaultIfEmpty(0).Max();
 
 		/// <summary>The cumulative curve, which is not what the contributors list shows.</summary>
 		public List<EquityPoint> Equity = new List<EquityPoint>();
