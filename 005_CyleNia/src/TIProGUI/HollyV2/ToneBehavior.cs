@@ -99,10 +99,11 @@ namespace CyleNia.TIProGUI.HollyV2
             var border = d as Border;
             if (border == null) return;
             var tone = (TIProGUI.HollyV2.Tone)e.NewValue;
-            // Gain and loss fill with their full brush; other tones use their ink colour.
+            // Gain and loss fill with their full brush; Flat restores the plate colours; other tones use their ink colour.
             string key = tone == TIProGUI.HollyV2.Tone.Loss ? "LossBrush" : tone == TIProGUI.HollyV2.Tone.Gain ? "GainBrush" : InkKey(tone);
-            border.SetResourceReference(Border.BackgroundProperty, key);
-            border.SetResourceReference(Border.BorderBrushProperty, key);
+            bool flat = tone == TIProGUI.HollyV2.Tone.Flat;
+            border.SetResourceReference(Border.BackgroundProperty, flat ? SoftKey(GetPlate(border)) : key);
+            border.SetResourceReference(Border.BorderBrushProperty, flat ? LineKey(GetPlate(border)) : key);
             ApplyInk(border);
         }
 
