@@ -40,7 +40,7 @@ namespace CyleNia.TIProGUI.HollyV2
             // The first column is always kept, even when its minimum alone is wider than the
             // space.
             while (shown.Count > 1 && shown.Sum(c => c.Minimum) > available)
-                shown.Remove(shown.OrderBy(c => c.Priority).First());
+                shown.Remove(shown.Skip(1).OrderBy(c => c.Priority).First());
             return shown;
         }
 
