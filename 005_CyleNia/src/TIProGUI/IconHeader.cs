@@ -60,6 +60,11 @@ namespace CyleNia.TIProGUI
         /// </summary>
         private void ImageCacheManager_CachedImageAvailable()
         {
+            if (_threadControl.IsDisposed)
+            {
+                _imageCacheManager.CachedImageAvailable -= ImageCacheManager_CachedImageAvailable;
+                return;
+            }
             if (_threadControl.InvokeRequired)
             {
                 _threadControl.Invoke(new MethodInvoker(() =>
@@ -112,6 +117,13 @@ namespace CyleNia.TIProGUI
             
             var rect = new Rectangle(1, 1, 38, 18);
             _image = bitmap.Clone(rect, bitmap.PixelFormat);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _imageCacheManager != null)
+                _imageCacheManager.CachedImageAvailable -= ImageCacheManager_CachedImageAvailable;
+            base.Dispose(disposing);
         }
 
         protected override Size GetPreferredSize(Graphics graphics, DataGridViewCellStyle cellStyle, int rowIndex, Size constraintSize)
