@@ -299,6 +299,8 @@ namespace CyleNia.TIProGUI
             {
                 components.Dispose();
             }
+            if (disposing && _indexManager != null)
+                _indexManager.receiveIndexEvent -= _indexManager_receiveIndexEvent;
             base.Dispose(disposing);
         }
 
