@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using System.Xml;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
@@ -55,6 +57,34 @@ namespace CyleNia.Tests.Alerts
                 {
                     GuiEnvironment.LimitAlerts.Clear();
                     manager.StopListening();
+                }
+            }
+        }
+
+        // A right-click on a row's header selects that row for the grid's menu.
+        [Fact]
+        public void ARightClickOnARowHeaderSelectsThatRow()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            {
+                GuiEnvironment.AddConnectionMaster("", standIn.Master);
+                try
+                {
+                    using (LimitAlertsGrid grid = new LimitAlertsGrid(standIn.Master))
+                    {
+                        grid.AddLimitAlert(new LimitAlert { Symbol = "ACME", Price = 1000, IsLong = false });
+                        grid.DoDataBinding();
+                        DataGridView view = grid.getDataGridView();
+                        Assert.Equal(1, view.Rows.Count);
+                        // What the grid gets from a right-click on the row's header: row 0, column -1.
+                        typeof(LimitAlertsGrid).GetMethod("dataGridView1_CellMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid,
+                            new object[] { view, new DataGridViewCellMouseEventArgs(-1, 0, 2, 2, new MouseEventArgs(MouseButtons.Right, 1, 2, 2, 0)) });
+                        Assert.True(view.Rows[0].Selected);
+                    }
+                }
+                finally
+                {
+                    GuiEnvironment.AddConnectionMaster("", null);
                 }
             }
         }

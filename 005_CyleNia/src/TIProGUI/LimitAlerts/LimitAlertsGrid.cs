@@ -363,7 +363,10 @@ namespace CyleNia.TIProGUI.LimitAlerts
                 if (!MultipleRowsSelected())
                 {
                     dataGridView1.ClearSelection();
-                    dataGridView1.Rows[e.RowIndex].Cells[e.ColumnIndex].Selected = true;
+                    if (e.ColumnIndex >= 0)
+                        dataGridView1.Rows[e.RowIndex].Cells[e.ColumnIndex].Selected = true;
+                    else
+                        dataGridView1.Rows[e.RowIndex].Selected = true;
                     SetMenuItemStatus();
                 }
 
@@ -2019,6 +2022,12 @@ namespace CyleNia.TIProGUI.LimitAlerts
                 catch(Exception ex)
                 {
                     ex.StackTrace.ToString();
+                    GuiEnvironment.LogMessage("[DoDataBinding] " + ex.ToString());
+                    _limitAlerts.ListChanged -= _limitAlerts_ListChanged;
+                    _limitAlerts.BeforeRemove -= _limitAlerts_BeforeRemove;
+                    _limitAlerts.ListChanged += _limitAlerts_ListChanged;
+                    _limitAlerts.BeforeRemove += _limitAlerts_BeforeRemove;
+                    this.ResumeLayout();
                     _dataBindingInProgress = false;
                     if (!_refreshTimer.Enabled)
                     {
@@ -2352,6 +2361,12 @@ namespace CyleNia.TIProGUI.LimitAlerts
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                GuiEnvironment.QuoteFeedManager.QuoteFeedDataReceived -= QuoteFeedManager_QuoteFeedDataReceived;
+                _refreshTimer.Stop();
+                _refreshTimer.Dispose();
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
