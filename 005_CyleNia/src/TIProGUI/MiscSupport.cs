@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -13,7 +14,7 @@ namespace CyleNia.TIProGUI
         public static double nfroma(string s)
         {
             double returnValue;
-            if (!double.TryParse(s, out returnValue))
+            if (!double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out returnValue))
             {
                 MessageBox.Show("Could not parse " + s + " to double");
                 return -1;
@@ -38,7 +39,7 @@ namespace CyleNia.TIProGUI
         {
             double result;
 
-            if (!double.TryParse(input, out result))
+            if (!double.TryParse(input, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
             {
                 return defaultValue;
             }
