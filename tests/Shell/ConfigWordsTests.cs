@@ -55,6 +55,13 @@ namespace CyleNia.Tests.Shell
         }
 
         [Fact]
+        public void FullWidthDigitsWithAMultiplierAreLeftAsTyped()
+        {
+            int caret;
+            Assert.Equal("\uFF11\uFF12k", NumberEntry.Format("\uFF11\uFF12k", 3, out caret));
+        }
+
+        [Fact]
         public void AGridColumnIsReadFromTheSettingsAndAnUnnamedOneKeepsItsOwn()
         {
             ShippedSettings.WithGlobal("<GLOBAL><DATA_GRID_SETTINGS><GRID FORM_TYPE=\"TOP_LIST_WINDOW\" FILL_MODE=\"Fill\">"

@@ -135,6 +135,7 @@ public static class NumberEntry
                     NumberStyles.Float, Invariant) * Factor(abbreviation);
             }
             catch (OverflowException) { return text; }
+            catch (FormatException) { return text; }
             // The expanded value is written without exponent or trailing zeros and then regrouped,
             // e.g. "1.5m" becomes "1,500,000".
             string converted = Grouped(whole.ToString(DecimalFormat, Invariant));
