@@ -134,7 +134,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             // grouped separately below.
             var present = trades.Where(t => t.Record.GetFilterValueAsDouble(header) != null).ToList();
             var list = Grouped(present,
-                t => Math.Floor(t.Record.GetFilterValueAsDouble(header).Value / interval), havingAtLeast,
+                t => Math.Floor(Math.Round(t.Record.GetFilterValueAsDouble(header).Value / interval, 9)), havingAtLeast,
                 (floor, r) =>
                 {
                     double start = floor * interval;

@@ -55,7 +55,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             // 5 gives group 4, labelled 20.00 - 24.99.
             return Grouped(
                 trades,
-                t => Math.Floor(t.EntryPrice / interval),
+                t => Math.Floor(Math.Round(t.EntryPrice / interval, 9)),
                 havingAtLeast,
                 (floor, r) =>
                 {
@@ -142,7 +142,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             // percentages of all rows, blanks included, share one base.
             var rows = Grouped(
                 trades.Where(t => t.Record.GetFilterValueAsDouble(header).HasValue).ToList(),
-                t => Math.Floor(t.Record.GetFilterValueAsDouble(header).Value / interval),
+                t => Math.Floor(Math.Round(t.Record.GetFilterValueAsDouble(header).Value / interval, 9)),
                 havingAtLeast,
                 (floor, r) =>
                 {
