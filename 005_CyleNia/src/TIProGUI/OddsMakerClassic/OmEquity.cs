@@ -260,9 +260,8 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             foreach (var sameMoment in trades.OrderBy(t => t.EntryTime).GroupBy(t => t.EntryTime))
             {
                 open.RemoveAll(x => x.ExitTime <= sameMoment.Key);
-                // The +1 counts only one of the trades entering at this moment, however many share
-                // it.
-                int n = open.Count + 1;
+                // Every trade entering at this moment is counted, however many share it.
+                int n = open.Count + sameMoment.Count();
                 if (n > s.MaxSimultaneousPositions)
                 {
                     s.MaxSimultaneousPositions = n;
