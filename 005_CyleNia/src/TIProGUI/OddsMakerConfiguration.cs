@@ -261,8 +261,6 @@ namespace CyleNia.TIProGUI
                 Font fontSell = new Font(btnSimulateSell.Font, FontStyle.Regular);
                 btnSimulateSell.Font = fontSell;
                 btnSimulateBuy.Focus();
-                fontBuy.Dispose();
-                fontSell.Dispose();
             }
             else
             {                
@@ -271,8 +269,6 @@ namespace CyleNia.TIProGUI
                 Font fontBuy = new Font(btnSimulateBuy.Font, FontStyle.Regular);
                 btnSimulateBuy.Font = fontBuy;
                 btnSimulateSell.Focus();
-                fontSell.Dispose();
-                fontBuy.Dispose();
             }
         }
         Size _preHelpScreenFormSize;
@@ -909,6 +905,8 @@ namespace CyleNia.TIProGUI
                     _request.Location = SelectedLocation.Display;
                 }
                 double num;
+                _request.UseTargetFilter = false;
+                _request.UseStopFilter = false;
                 if (this.chkProfitTarget.Checked)
                 {
                     var selectedTargetFilter = this.comboBoxTargetFilter.SelectedItem as Filter;
@@ -961,7 +959,7 @@ namespace CyleNia.TIProGUI
                 _request.StopLossWiggle = this.chkWiggle.Checked;
 
                 // Both units send a minimum move of 0.01; only the percent branch sets
-                // SuccessTypePercent.
+                // SuccessTypePercent to true.
                 if (this.rdoByAtLeastPerCent.Checked)
                 {
                     _request.SuccessTypePercent = true;
@@ -969,6 +967,7 @@ namespace CyleNia.TIProGUI
                 }
                 else // rdoByAtLeastDollar.Checked is true
                 {
+                    _request.SuccessTypePercent = false;
                     _request.SuccessMinMove = 0.01;
                 }
 
@@ -3155,7 +3154,7 @@ namespace CyleNia.TIProGUI
                 // item, the previous code stays.
                 if (_default.comboBoxStopFilter.SelectedValue != null)
                 {
-                    _useStopFilter = true;
+                    _useStopFilter = _default.checkBoxUseStopFilter.Checked;
                     var selectedStopFilter = _default.comboBoxStopFilter.SelectedItem as Filter;
                     if (null != selectedStopFilter)
                     {
@@ -3169,7 +3168,7 @@ namespace CyleNia.TIProGUI
 
                 if (_default.comboBoxTargetFilter.SelectedValue != null)
                 {
-                    _useTargetFilter = true;
+                    _useTargetFilter = _default.checkBoxUseTargetFilter.Checked;
                     var selectedTargetFilter = _default.comboBoxTargetFilter.SelectedItem as Filter;
                     if (null != selectedTargetFilter)
                     {
