@@ -494,6 +494,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 
             _handshake.BeginAnimation(OpacityProperty, null);
             _handshake.Opacity = 1;
+            _handshake.IsHitTestVisible = true;
             _handshake.Visibility = Visibility.Visible;
 
             // Focus is deferred to Input priority so the newly built panel is in the tree first.
