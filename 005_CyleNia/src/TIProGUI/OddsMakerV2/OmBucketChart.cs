@@ -35,6 +35,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             set
             {
                 _profile = value;
+                _hover = -1;
                 InvalidateVisual();
             }
         }
