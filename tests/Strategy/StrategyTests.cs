@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using CyleNia.Tests.Alerts;
 using CyleNia.TIProGUI;
@@ -88,6 +89,33 @@ namespace CyleNia.Tests.Strategy
             Assert.Equal(0, loaded.RowsSkipped);
             Assert.Equal(1, loaded.RawWinners);
             Assert.Equal(1, loaded.RawLosers);
+        }
+
+        // A shelf file that cannot be read (here held open by another writer) is not overwritten
+        // by the next saved strategy, so the strategies already in it are kept.
+        [Fact]
+        public void AnUnreadableShelfIsNotOverwrittenByTheNextSave()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "om-recent-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, OmRecentStore.FileName);
+            File.WriteAllText(file, OmHistoryShelf.ToJson(new List<OmStrategySnapshot> { new OmStrategySnapshot { Config = "form=1&Sh_NHP=on", Name = "New Highs" } }));
+            Func<string> before = OmRecentStore.Folder;
+            try
+            {
+                OmRecentStore.Folder = () => folder;
+                OmRecentStore.Reset();
+                using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    Assert.Empty(OmRecentStore.All);
+                OmRecentStore.Put(new OmStrategySnapshot { Config = "form=1&Sh_NLP=on", Name = "New Lows" });
+                Assert.Equal(new[] { "New Highs" }, OmHistoryShelf.FromJson(File.ReadAllText(file)).Select(h => h.Name));
+            }
+            finally
+            {
+                OmRecentStore.Folder = before;
+                OmRecentStore.Reset();
+                try { Directory.Delete(folder, true); } catch { }
+            }
         }
 
         // The race ranks by delta (lowest first when the loser wins), keeps three, records nothing

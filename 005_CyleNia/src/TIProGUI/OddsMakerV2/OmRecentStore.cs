@@ -15,6 +15,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 
         private static List<OmStrategySnapshot> _all;
 
+        // Set when the file exists but could not be read, so it is not overwritten with a partial list.
+        private static bool _readFailed;
+
         /// <summary>Folder to read and write. Wired at layout time; tests point it at a temp folder.</summary>
         public static Func<string> Folder { get; set; }
 
@@ -122,6 +125,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             // The list is set before the read, so a missing file or a failed read still leaves an
             // empty list and does not retry on every access.
             _all = new List<OmStrategySnapshot>();
+            _readFailed = false;
             var p = Path();
             if (p == null) return;
             try
@@ -131,6 +135,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             catch (Exception)
             {
                 _all = new List<OmStrategySnapshot>();
+                _readFailed = true;
             }
             // Rows read from older files may have no run number, so they are numbered once here as
             // they are loaded.
@@ -140,7 +145,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         private static void Save()
         {
             var p = Path();
-            if (p == null) return;
+            if (p == null || _readFailed) return;
             // WriteAllText replaces the whole file.
             try { File.WriteAllText(p, OmHistoryShelf.ToJson(_all)); }
             catch (Exception)
