@@ -195,7 +195,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2 {
 
                 // Decided here, where the test and the time it ran are known.
                 LastEntryDay = OmRunCalendar.LastEntryDayOfRunAt(
-                    _now(), _setup.ExitKind, _setup.DaysAhead, _isClosed)
+                    _exchangeClock(_now()), _setup.ExitKind, _setup.DaysAhead, _isClosed)
             };
             result.Reconciliation = OmReconcile.Check(loaded, _server);
 
