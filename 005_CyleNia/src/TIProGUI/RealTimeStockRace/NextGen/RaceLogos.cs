@@ -43,7 +43,28 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
 				image.CacheOption = BitmapCacheOption.OnLoad;   // load now rather than when a cell asks
 				image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
 				image.UriSource = new Uri(url);
+				// A remote image downloads in the background; it is handed over only once it has
+				// arrived, and a failed download or decode is treated as a missing logo.
+				bool settled = false;
+				EventHandler<ExceptionEventArgs> failed = (s, e) =>
+				{
+					if (settled) return;
+					settled = true;
+					_known[symbol] = null;
+					arrived(null);
+				};
+				image.DownloadFailed += failed;
+				image.DecodeFailed += failed;
+				image.DownloadCompleted += (s, e) =>
+				{
+					if (settled) return;
+					settled = true;
+					_known[symbol] = image;
+					arrived(image);
+				};
 				image.EndInit();
+				if (settled || image.IsDownloading) return;
+				settled = true;
 				// The image is cached before the callback, so a symbol asked for again is served
 				// from the cache.
 				_known[symbol] = image;
