@@ -13,6 +13,7 @@ using CyleNia.Tests.Lists;
 using CyleNia.TIProGUI;
 using CyleNia.TIProGUI.LimitAlerts;
 using CyleNia.TIProGUI.RealTimeStockRace;
+using CyleNia.ZenbeLio;
 using DataServerStandIn;
 using CyleNia.Tests.Support;
 using Xunit;
@@ -86,6 +87,35 @@ namespace CyleNia.Tests.NewWindows
                 ((ToolStripMenuItem)typeof(RealTimeStockRaceForm).GetField("configureToolStripMenuItem", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(race)).PerformClick();
                 cancel.Stop();
                 Assert.True(shown);
+            }
+        }
+
+        // A live race with an added symbol the server has no row for still takes its rows: the
+        // symbol's empty lookup ends the batch and the rows go on to the race.
+        [Fact]
+        public void ARaceWithAnAddedSymbolTheServerDoesNotKnowStillTakesItsRows()
+        {
+            PropertyInfo first = typeof(ConnectionMaster).GetProperty("First");
+            object before = first.GetValue(null);
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (RealTimeStockRaceForm race = OpenNew<RealTimeStockRaceForm>(standIn, "REAL_TIME_STOCK_RACE_WINDOW", RealTimeStockRaceForm.RegisterLayout))
+            {
+                first.SetValue(null, standIn.Master);
+                try
+                {
+                    race.SetConfiguration(null);
+                    ((RaceSymbolSetupControl)typeof(RealTimeStockRaceForm).GetField("_raceSymbolSetupControl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(race)).SymbolList = new List<string> { "NOSUCH" };
+                    RowData acme = new RowData();
+                    acme.Data["c_D_Symbol"] = "ACME";
+                    typeof(RealTimeStockRaceForm).GetMethod("OnRowData", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(List<RowData>), typeof(DateTime?), typeof(DateTime?) }, null)
+                        .Invoke(race, new object[] { new List<RowData> { acme }, null, null });
+                    FieldInfo serverRows = typeof(RealTimeStockRaceForm).GetField("_serverSortedList", BindingFlags.Instance | BindingFlags.NonPublic);
+                    Assert.True(Pump.Until(() => ((List<RowData>)serverRows.GetValue(race)).Contains(acme), 10));
+                }
+                finally
+                {
+                    first.SetValue(null, before);
+                }
             }
         }
 

@@ -7,9 +7,10 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
 {
     /// <summary>
     /// Looks up one symbol the user added to the race: a single-symbol top list request for the
-    /// race's columns. When the first row arrives the lookup is Finished, holds the row, stops
-    /// its request and raises its event: SymbolDataLookupFinished with the batch of rows it was
-    /// started for (to merge into), or SingleSymbolDataLookupFinished when it was started without one.
+    /// race's columns. When its reply arrives the lookup is Finished, holds the row (none when the
+    /// server had no row for the symbol), stops its request and raises its event:
+    /// SymbolDataLookupFinished with the batch of rows it was started for (to merge into), or
+    /// SingleSymbolDataLookupFinished, with a row only, when it was started without one.
     /// </summary>
     public sealed class RaceSymbolTopList : TopListRequest.Listener
     {
@@ -25,7 +26,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
 
         public string Symbol { get; private set; }
 
-        /// <summary>The symbol's row, once it has arrived.</summary>
+        /// <summary>The symbol's row, once it has arrived; null when the reply had none.</summary>
         public RowData RowData { get; private set; }
 
         public bool Finished { get; private set; }
@@ -55,14 +56,15 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
 
         void TopListRequest.Listener.OnRowData(List<RowData> rows, DateTime? start, DateTime? end, TopListRequest.Token token)
         {
-            // Only the first reply with a row counts; the request is stopped once it is in.
-            if (Finished || rows == null || rows.Count == 0) return;
-            RowData = rows[0];
+            // A one-shot request gets one reply; the request is stopped once it is in, with or
+            // without a row.
+            if (Finished || rows == null) return;
+            RowData = rows.Count > 0 ? rows[0] : null;
             Finished = true;
             Stop();
             if (_rows != null)
                 SymbolDataLookupFinished?.Invoke(this, _rows, _start, _end);
-            else
+            else if (RowData != null)
                 SingleSymbolDataLookupFinished?.Invoke(this, RowData);
         }
 

@@ -654,7 +654,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
         {
             MiscHelper.BeginInvokeIfRequired(this, delegate
             {
-                if (raceSymbolTopList.Finished && (raceSymbolTopList.RowData != null))
+                if (raceSymbolTopList.Finished)
                 {
                     var symbolInRowData = false;
                     var symbolIndex = 0;
@@ -668,7 +668,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                     //
                     // replace the symbol's row if it exists, otherwise insert it at the top of the list
                     //
-                    RowData rowData = raceSymbolTopList.RowData.Clone();
+                    RowData rowData = raceSymbolTopList.RowData?.Clone();
 
                     foreach (RowData symbolRow in rows)
                     {
@@ -681,12 +681,12 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                         symbolIndex++;
                     }
 
-                    if (symbolInRowData)
+                    if ((rowData != null) && symbolInRowData)
                     {
                         // An existing row is replaced in place, so a symbol never appears twice.
                         rows[symbolIndex] = rowData;
                     }
-                    else
+                    else if (rowData != null)
                     {
                         rows.Insert(0, rowData);
                     }
