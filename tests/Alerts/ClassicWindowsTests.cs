@@ -45,6 +45,25 @@ namespace CyleNia.Tests.Alerts
             }
         }
 
+        // Send to Twitter from an alert window with no config: unticking the strategy box leaves
+        // the words the user typed as they were, spaces and all.
+        [Fact]
+        public void SendToWithNoConfigKeepsTheMessagesSpacesWhenTheStrategyIsUnticked()
+        {
+            RowData alert = new RowData();
+            alert.Data["SYMBOL"] = "ACME";
+            using (SendToForm form = new SendToForm(AlertForm.SocialNetwork.TWEET, alert, "", "Alert", "my own words"))
+            {
+                form.Show();
+                CheckBox strategy = All(form).OfType<CheckBox>().First();
+                TextBox text = (TextBox)form.Controls.Find("textBox1", true).First();
+                Assert.True(Pump.Until(() => strategy.Enabled));
+                strategy.Checked = true;
+                strategy.Checked = false;
+                Assert.Contains("my own words", text.Text);
+            }
+        }
+
         // Each row is coloured by its own alert's direction (general_info), also once later rows
         // have gone in above it; Mono's grid raises no RowsAdded for them.
         [Fact]

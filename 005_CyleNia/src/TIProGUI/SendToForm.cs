@@ -419,11 +419,12 @@ namespace CyleNia.TIProGUI
 
                     if (_timeString.Length > 0)
                     {
-                        // Keeps what the user typed, so re-checking the box can rebuild the
-                        // message as data plus this text.
-                        _userMessage = messageWithoutData.Replace(_timeString, "").Trim();
-                        newText = _userMessage;
+                        messageWithoutData = messageWithoutData.Replace(_timeString, "");
                     }
+                    // Keeps what the user typed, so re-checking the box can rebuild the
+                    // message as data plus this text.
+                    _userMessage = messageWithoutData.Trim();
+                    newText = _userMessage;
                 }
                 else if (_network == AlertForm.SocialNetwork.FBOOK)
                 {
@@ -431,7 +432,7 @@ namespace CyleNia.TIProGUI
                 }
                 else
                 {
-                    newText = currentText.Replace(_tinyConfig + " ", "");
+                    newText = string.IsNullOrEmpty(_tinyConfig) ? currentText : currentText.Replace(_tinyConfig + " ", "");
                 }
             }
 
@@ -660,9 +661,9 @@ namespace CyleNia.TIProGUI
                 form.Add(chartContent, "chart", "chart.png");
             
                 // Blocks only this worker thread; the UI thread stays responsive.
-                HttpResponseMessage response = client.PostAsync(requestString, form).Result;
                 try
                 {
+                    HttpResponseMessage response = client.PostAsync(requestString, form).Result;
                     if (response.IsSuccessStatusCode)
                     {
                         // Read by the UI callback after this returns; cleared so an earlier error
