@@ -325,7 +325,7 @@ namespace CyleNia.TIProGUI
                 if (Left != null)
                     Left += pixelsRight;
                 if (Right != null)
-                    Right += pixelsRight;
+                    Right -= pixelsRight;
             }
             /// <summary>
             /// Move the right edge of this control so many pixels to the right.
@@ -335,7 +335,7 @@ namespace CyleNia.TIProGUI
                 if (Width != null)
                     Width += pixelsRight;
                 if (Right != null)
-                    Right += pixelsRight;
+                    Right -= pixelsRight;
             }
             /// <summary>
             /// Move the top edge of this control so many pixels down.
@@ -356,7 +356,7 @@ namespace CyleNia.TIProGUI
                 if (Top != null)
                     Top += pixelsDown;
                 if (Bottom != null)
-                    Bottom += pixelsDown;
+                    Bottom -= pixelsDown;
             }
             /// <summary>
             /// Move the bottom edge of this control so many pixels down.
@@ -366,7 +366,7 @@ namespace CyleNia.TIProGUI
                 if (Height != null)
                     Height += pixelsDown;
                 if (Bottom != null)
-                    Bottom += pixelsDown;
+                    Bottom -= pixelsDown;
             }
             /// <summary>
             /// If Left is non-null Width and Right become non-null and Left becomes
