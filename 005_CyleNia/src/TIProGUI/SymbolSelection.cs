@@ -18,14 +18,14 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public class StateListener
         {
-            public void beforeChange(SymbolSelection symbolSelection) {}
-            public void onTextBoxValid(SymbolSelection symbolSelection) {}
-            public void onTextBoxInvalid(SymbolSelection symbolSelection) {}
-            public void onStateChange(SymbolSelection symbolSelection) {}
-            public void onListValid(SymbolSelection symbolSelection) {}
-            public void onListInvalid(SymbolSelection symbolSelection) {}
-            public void onSubmit(SymbolSelection symbolSelection) {}
-            public void onUserCancel(SymbolSelection symbolSelection) {}
+            public virtual void beforeChange(SymbolSelection symbolSelection) {}
+            public virtual void onTextBoxValid(SymbolSelection symbolSelection) {}
+            public virtual void onTextBoxInvalid(SymbolSelection symbolSelection) {}
+            public virtual void onStateChange(SymbolSelection symbolSelection) {}
+            public virtual void onListValid(SymbolSelection symbolSelection) {}
+            public virtual void onListInvalid(SymbolSelection symbolSelection) {}
+            public virtual void onSubmit(SymbolSelection symbolSelection) {}
+            public virtual void onUserCancel(SymbolSelection symbolSelection) {}
         }
 
         /// <summary>
