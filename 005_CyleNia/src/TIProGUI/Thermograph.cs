@@ -72,7 +72,7 @@ namespace CyleNia.TIProGUI
         /// </summary>
         public void DrawRectangle(Rectangle destinationRectangle, Graphics graphics, bool updateMinMax = false)
         {
-            if (updateMinMax)
+            if (updateMinMax && Values != null)
             {
                 UpdateMinMaxValues();
             }
