@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using CyleNia.TIProGUI;
@@ -45,6 +46,19 @@ namespace CyleNia.Tests.GuiCore
                     GuiEnvironment.MAIN_FORM_OBJECT = null;
                     GuiEnvironment.OpenNextGenStockRace = null;
                 }
+            }
+        }
+
+        // Before any tick the lamp shows its grey orb at the lamp's size, at its right end.
+        [Fact]
+        public void TheLampShowsItsGreyOrbBeforeAnyTick()
+        {
+            using (TickPanel lamp = new TickPanel { Size = new Size(120, 18) })
+            using (Bitmap bitmap = new Bitmap(120, 18))
+            {
+                lamp.DrawToBitmap(bitmap, new Rectangle(0, 0, 120, 18));
+                // The orb is 12 pixels across from (102, 2).
+                Assert.NotEqual(Color.Black.ToArgb(), bitmap.GetPixel(108, 8).ToArgb());
             }
         }
     }

@@ -53,7 +53,7 @@ namespace CyleNia.TIProGUI
         bool _disconnected = true;
 
         //The color of orb that's currently displayed.
-        StatusLevel _currentOrbStatus;
+        StatusLevel _currentOrbStatus = (StatusLevel)(-1);
 
         //This is to composite the border and inner gradient color. 
         Color _bottomColor = Color.White;
@@ -226,9 +226,9 @@ namespace CyleNia.TIProGUI
 
         protected override void OnResize(System.EventArgs e)
         {
-            // Forces the next paint to rescale the cached orb to the new controlHeight. This
-            // happens for any status other than None, since None would match and skip the rescale.
-            _currentOrbStatus = StatusLevel.None;
+            // Forces the next paint to rescale the cached orb to the new controlHeight. The
+            // out-of-range value never matches a real status, so every status rescales.
+            _currentOrbStatus = (StatusLevel)(-1);
             base.OnResize(e);
         }
 
@@ -782,6 +782,7 @@ namespace CyleNia.TIProGUI
             // tickTimer
             //
             tickTimer.Enabled = true;
+            tickTimer.Interval = 1000;
             tickTimer.Tick += tickTimer_Tick;
             //
             // TickPanel
