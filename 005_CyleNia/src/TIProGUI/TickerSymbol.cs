@@ -99,6 +99,7 @@ namespace CyleNia.TIProGUI
         void TickerSymbol_MouseLeave(object sender, EventArgs e)
         {
 
+            _then = DateTime.Now;
             timer.Start();
         }
         void TickerSymbol_MouseSingleClick(object sender, MouseEventArgs e)
@@ -118,6 +119,7 @@ namespace CyleNia.TIProGUI
                     }
                 }
                 // The timer is started again after a click is handled.
+                _then = DateTime.Now;
                 timer.Start();
             }
         }
@@ -155,12 +157,18 @@ namespace CyleNia.TIProGUI
                         break;
                     }
                 }
+                _then = DateTime.Now;
                 timer.Start();
             }
         }
 
          protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                timer.Stop();
+                timer.Dispose();
+            }
             if (disposing && (_components != null))
             {
                 _components.Dispose();
