@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
@@ -29,5 +31,25 @@ namespace CyleNia.Tests.Grid
                 Assert.True(prices.Zip(prices.Skip(1), (a, b) => a >= b).All(x => x));
             }
         }
+
+        // Under the server's sort, a single symbol's update that moves its sort value shows the
+        // new row instead of putting back the last full server list.
+        [Fact]
+        public void ASingleSymbolUpdateUnderTheServerSortShowsTheNewRow()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (TopListForm form = new TopListForm(standIn.Master, "form=1&count=5&show0=D_Symbol&show1=Price&WN=Dear"))
+            {
+                form.Show();
+                DataGridView grid = form.Controls.Find("dataGridView1", true).OfType<DataGridView>().First();
+                Pump.Until(() => grid.Rows.Count >= 5);
+                typeof(TopListForm).GetField("_serverSortField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, "Price");
+                RowData moved = ((RowData)grid.Rows[2].DataBoundItem).Clone();
+                moved.Data["c_Price"] = "12345";
+                typeof(TopListForm).GetMethod("UpdateDataFromSingleSymbol", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { new List<RowData> { moved } });
+                Assert.Contains(moved, grid.Rows.Cast<DataGridViewRow>().Select(row => row.DataBoundItem));
+            }
+        }
+
     }
 }

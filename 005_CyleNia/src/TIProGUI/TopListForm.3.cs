@@ -832,10 +832,10 @@ namespace CyleNia.TIProGUI
             }
 
             // Server sort, or having no column to sort by, returns the unsorted server copy saved
-            // in OnRowData and ignores the rows argument.
+            // in OnRowData, except for a fast update, which keeps the rows argument as given.
             if (sortType == TopListSortType.ServerSort || sortColumnInfo == null)
             {
-                return _serverSortedList;
+                return isFastUpdate ? rows : _serverSortedList;
             }
 
             if (sortColumnInfo.Format == "" || sortColumnInfo.Format == "symbolplus")
