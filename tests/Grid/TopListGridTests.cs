@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using CyleNia.MiscSupport;
 using CyleNia.TIProGUI;
+using CyleNia.TIProGUI.TopListV2;
 using CyleNia.Tests.Alerts;
 using CyleNia.Tests.Lists;
 using Xunit;
@@ -51,5 +52,15 @@ namespace CyleNia.Tests.Grid
             }
         }
 
+        // Entries of size 0 among positive ones get empty tiles, also with a minimum share, and
+        // the others share all the space.
+        [Fact]
+        public void ATreemapGivesAZeroSizeEntryAnEmptyTile()
+        {
+            IReadOnlyList<TreemapTile> tiles = TreemapLayout.Compute(new double[] { 3, 0, 1 }, 100, 100, 0.2).Tiles;
+            Assert.Equal(0, tiles[1].Area);
+            Assert.Equal(7500, tiles[0].Area, 6);
+            Assert.Equal(2500, tiles[2].Area, 6);
+        }
     }
 }

@@ -199,7 +199,7 @@ namespace CyleNia.TIProGUI.TopListV2
                         continue;
                     }
                     result[i] = weight[i] * scale;
-                    if (result[i] < floor)
+                    if (result[i] < floor && weight[i] > 0)
                     {
                         bumped[i] = true;
                         newlyBumped = true;
