@@ -15,6 +15,8 @@ namespace CyleNia.TIProGUI.TradeTicket
         private readonly LiveConfirmGate _gate;
         private readonly bool _simFirst;
         private readonly TicketChoice _choice = new TicketChoice();
+        // Guards the quote, the plans and the limit row's price, which the feed thread and the UI thread both set.
+        private readonly object _sync = new object();
         private IDisposable _quoteSubscription;
         private (DateTime, int, decimal)? _printKey;
         private bool _sizeStacking;
@@ -210,18 +212,21 @@ namespace CyleNia.TIProGUI.TradeTicket
 
         private void OnQuote(TicketQuote quote)
         {
-            TicketQuote before = Quote;
-            // NotePrint runs before Quote is replaced because it needs the previous quote to place
-            // the new trade against the bid and ask.
-            NotePrint(before, quote);
-            Quote = quote;
+            lock (_sync)
+            {
+                TicketQuote before = Quote;
+                // NotePrint runs before Quote is replaced because it needs the previous quote to place
+                // the new trade against the bid and ask.
+                NotePrint(before, quote);
+                Quote = quote;
 
-            // A limit row opened before any quote arrived is seeded from the first quote with a
-            // last price; a price the user typed is left alone.
-            if (LimitRowOpen && !LimitRowPrice.HasValue)
-                LimitRowPrice = SeedPrice();
+                // A limit row opened before any quote arrived is seeded from the first quote with a
+                // last price; a price the user typed is left alone.
+                if (LimitRowOpen && !LimitRowPrice.HasValue)
+                    LimitRowPrice = SeedPrice();
 
-            Recompute();
+                Recompute();
+            }
             Raise();
         }
 
@@ -288,7 +293,8 @@ namespace CyleNia.TIProGUI.TradeTicket
                 : bid ? (Quote.Bid > 0 ? Quote.Bid : (decimal?)null)
                 : (Quote.Ask > 0 ? Quote.Ask : (decimal?)null);
             if (price.HasValue)
-                LimitRowPrice = price;
+                lock (_sync)
+                    LimitRowPrice = price;
             Changed_();
         }
 
@@ -826,7 +832,8 @@ namespace CyleNia.TIProGUI.TradeTicket
         public void SetLimitRowPrice(decimal? price)
         {
             // Zero, negative or null clears the price.
-            LimitRowPrice = price > 0 ? price : null;
+            lock (_sync)
+                LimitRowPrice = price > 0 ? price : null;
             DropPending();
             Raise();
         }
@@ -950,8 +957,11 @@ namespace CyleNia.TIProGUI.TradeTicket
 
         private void Recompute()
         {
-            BuyPlan = TicketOrderPlanner.Plan(_choice, buy: true, Quote);
-            SellPlan = TicketOrderPlanner.Plan(_choice, buy: false, Quote);
+            lock (_sync)
+            {
+                BuyPlan = TicketOrderPlanner.Plan(_choice, buy: true, Quote);
+                SellPlan = TicketOrderPlanner.Plan(_choice, buy: false, Quote);
+            }
         }
 
         /// <summary>
