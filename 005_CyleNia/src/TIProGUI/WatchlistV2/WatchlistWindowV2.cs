@@ -1195,6 +1195,7 @@ namespace CyleNia.TIProGUI.WatchlistV2
             _columns = null;
             _rowsBeforeColumns = null;
             _data = new List<AlertRowV2>();
+            _fast.Clear();
             _view.ClearRows();
             _view.SetColumnOrder(AlertConfigColumns.ShowCodes(_config));
             StartRequest();
