@@ -491,7 +491,7 @@ namespace CyleNia.TIProGUI.WelcomeV2
 		/// <summary>
 		/// Never write a character XML cannot hold: one entry that will not serialise must
 		/// not lose someone the whole rest of their list on the next save. Anything outside
-		/// XmlConvert.IsXmlChar is dropped.
+		/// XmlConvert.IsXmlChar, other than a whole surrogate pair, is dropped.
 		/// </summary>
 		private static void Set(XmlElement e, string name, string value)
 		{
@@ -505,7 +505,16 @@ namespace CyleNia.TIProGUI.WelcomeV2
 		{
 			if (string.IsNullOrEmpty(text)) return "";
 			StringBuilder kept = new StringBuilder(text.Length);
-			foreach (char c in text) if (XmlConvert.IsXmlChar(c)) kept.Append(c);
+			for (int i = 0; i < text.Length; i++)
+			{
+				char c = text[i];
+				if (char.IsHighSurrogate(c) && i + 1 < text.Length && XmlConvert.IsXmlSurrogatePair(text[i + 1], c))
+				{
+					kept.Append(c).Append(text[i + 1]);
+					i++;
+				}
+				else if (XmlConvert.IsXmlChar(c)) kept.Append(c);
+			}
 			return kept.ToString();
 		}
 	}
