@@ -644,7 +644,8 @@ namespace DalneVia.Clients.MarketData
                                             // The pending quote is null when an in-order tick was
                                             // emitted directly after this flush was scheduled. In
                                             // that case nothing is emitted.
-                                            if (sub.PendingFlushQuote != null)
+                                            if (sub.PendingFlushQuote != null &&
+                                                sub.PendingFlushQuote.TradeSequenceIdentifier > (sub.LastTradeQuote?.TradeSequenceIdentifier ?? 0))
                                             {
                                                 TradeQuote toFlush = sub.PendingFlushQuote;
                                                 sub.PendingFlushQuote = null;
@@ -951,12 +952,15 @@ namespace DalneVia.Clients.MarketData
         {
             // TryTake times out after 5 seconds, so the loop rechecks Connected and exits soon
             // after the socket drops, even when no requests are queued.
-            while (_ws.Connected)
+            ClientWebSocketWrapper ws = _ws;
+
+            while (ws.Connected)
             {
                 try
                 {
                     // A request taken here is not put back if sending fails. The exception is only
-                    // logged.
+                    // logged. It goes out on the current socket, so the replay a reconnect queues
+                    // while this worker still waits on its dropped socket is not lost.
                     if (_bcqSubscriptionRequests.TryTake(out string request, 5000))
                     {
                         await _ws.SendMessageAsync(request);

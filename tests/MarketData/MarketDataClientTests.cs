@@ -176,5 +176,23 @@ namespace CyleNia.Tests.MarketData
             Assert.Contains("\"CNDR\"", replay);
             Assert.NotEqual(DateTime.MinValue, client.LastReconnectionMadeWhen);
         }
+
+        // A tick repeating the sequence identifier of the one just emitted is not emitted again.
+        [Fact]
+        public void RepeatedTickIsNotEmittedAgain()
+        {
+            MarketDataClient client = NewClient(GOOD_KEY);
+            int emitted = 0;
+            client.OnTradeQuoteAdd(q => { if (q.Symbol == "ZZTEST") Interlocked.Increment(ref emitted); });
+            client.SubscribeTradeQuote("test", "ZZTEST");
+            MethodInfo onMessage = typeof(MarketDataClient).GetMethod("OnWebsocketMessage", BindingFlags.NonPublic | BindingFlags.Instance);
+            string tick = "{\"MessageType\":2,\"Data\":{\"Symbol\":\"ZZTEST\",\"TradeSequenceIdentifier\":7,\"TradePrice\":10.5}}";
+
+            onMessage.Invoke(client, new object[] { tick, null });
+            onMessage.Invoke(client, new object[] { tick, null });
+
+            Thread.Sleep(500);
+            Assert.Equal(1, emitted);
+        }
     }
 }
