@@ -76,5 +76,19 @@ namespace CyleNia.Tests.DataModel
             Assert.False(flipped.BiggestOnTop);
             Assert.Equal("Flipped: Gappers", flipped.WindowName);
         }
+
+        // A reply listing two alerts with one code fails to parse; it is not asked for again.
+        [Fact]
+        public void ReplyThatFailsToParseIsNotRequestedAgain()
+        {
+            string reply = CONFIG.Replace("{0}", "").Replace("</ALERT_TYPES>", "<NHP CODE=\"NHP\" DESCRIPTION=\"New high\"/></ALERT_TYPES>");
+            int replies = 0;
+            FakeServer server = new FakeServer(message => ++replies <= 3 ? reply : null);
+            ConfigurationWindowManager manager = new ConfigurationWindowManager();
+            manager.LoadFromServer(server, ConfigurationType.Alerts, null, "", "en");
+
+            Assert.Single(server.Sent);
+            Assert.False(manager.Loaded);
+        }
     }
 }

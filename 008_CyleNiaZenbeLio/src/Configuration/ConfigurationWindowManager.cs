@@ -93,9 +93,9 @@ namespace CyleNia.ZenbeLio.Configuration
                 Response, false);
         }
         /// <summary>
-        /// Any exception while parsing, or a reply that is not XML, leaves increment false and
-        /// resends the same request. A reply that keeps failing is therefore requested again
-        /// without limit until Abandon is called.
+        /// Any exception while parsing, or a reply that is not XML, leaves increment false. The
+        /// same request is resent only when no reply body arrived; a reply that fails to parse
+        /// is not requested again.
         /// </summary>
         private void Response(byte[] body, object unused)
         {
@@ -111,7 +111,7 @@ namespace CyleNia.ZenbeLio.Configuration
                     HashSet<string> categoriesFilters = new HashSet<string>();
                     _searchTargets = new Dictionary<object, string[]>();
                     // The lookup tables are cleared for each reply, but Dictionary.Add throws on a
-                    // duplicate InternalCode, which sends the whole reply down the retry path.
+                    // duplicate InternalCode, which makes the whole reply fail.
                     _alertsById.Clear();
                     List<Alert> alertsInOrder = new List<Alert>();
                     node = top.Node(0).Node("CONFIG").Node("ALERT_TYPES");
@@ -245,7 +245,7 @@ namespace CyleNia.ZenbeLio.Configuration
                 if (_onLoaded != null)
                     _onLoaded(this);
             }
-            else
+            else if (body == null)
             {
                 LoadFromServerImpl();
             }
