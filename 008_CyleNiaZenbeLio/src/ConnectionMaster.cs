@@ -68,17 +68,23 @@ namespace CyleNia.ZenbeLio
 
 		public void Dispose()
 		{
-			if (_connectionLifeCycle != null)
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		private void Dispose(bool disposing)
+		{
+			if (disposing && _connectionLifeCycle != null)
 				_connectionLifeCycle.Dispose();
 		}
 
 		/// <summary>
-		/// Finalization is never suppressed, so this runs Dispose again even after an explicit
-		/// call.
+		/// An explicit Dispose suppresses finalization; the finalizer leaves the shared connection
+		/// to the managers that may still hold it.
 		/// </summary>
 		~ConnectionMaster()
 		{
-			Dispose();
+			Dispose(false);
 		}
 	}
 }
