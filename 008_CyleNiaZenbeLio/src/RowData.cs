@@ -37,7 +37,7 @@ namespace CyleNia.MiscSupport
                 {
                     return ServerFormats.ToString(numeric.Value);
                 }
-                return Data[StringKey].ToString();
+                return Data[StringKey]?.ToString() ?? ifNotFound;
             }
             else
             {
@@ -85,7 +85,7 @@ namespace CyleNia.MiscSupport
                 return (double?)Data[CacheKey];
             }
             double? result=null;
-            if (Data.ContainsKey(StringKey) && ServerFormats.TryParse(Data[StringKey].ToString(), out double r)) {
+            if (Data.ContainsKey(StringKey) && ServerFormats.TryParse(Data[StringKey]?.ToString(), out double r)) {
                 result = r;
             }
             Data[CacheKey]=result;
@@ -130,7 +130,7 @@ namespace CyleNia.MiscSupport
                 return (int?)Data[CacheKey];
             }
             int? result=null;
-            if (Data.ContainsKey(StringKey) && ServerFormats.TryParse(Data[StringKey].ToString(), out int r)) {
+            if (Data.ContainsKey(StringKey) && ServerFormats.TryParse(Data[StringKey]?.ToString(), out int r)) {
                 result = r;
             }
             Data[CacheKey]=result;

@@ -16,5 +16,14 @@ namespace CyleNia.Tests.DataServer
             // Nothing was cached under the defaults.
             Assert.Single(row.Data);
         }
+
+        [Fact]
+        public void ACacheKeyHoldingAFailedParseReadsAsTheDefault()
+        {
+            RowData row = new RowData();
+            row.Data["c_Price"] = "n/a";
+            Assert.Null(row.GetAsDouble("c_Price", "price"));
+            Assert.Equal("***", row.GetAsString("price", "***"));
+        }
     }
 }
