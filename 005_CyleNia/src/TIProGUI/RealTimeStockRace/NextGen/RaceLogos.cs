@@ -46,29 +46,21 @@ namespace CyleNia.TIProGUI.RealTimeStockRace.NextGen
 				// A remote image downloads in the background; it is handed over only once it has
 				// arrived, and a failed download or decode is treated as a missing logo.
 				bool settled = false;
-				EventHandler<ExceptionEventArgs> failed = (s, e) =>
+				Action<ImageSource> settle = logo =>
 				{
 					if (settled) return;
 					settled = true;
-					_known[symbol] = null;
-					arrived(null);
+					// The image is cached before the callback, so a symbol asked for again is served
+					// from the cache.
+					_known[symbol] = logo;
+					arrived(logo);
 				};
-				image.DownloadFailed += failed;
-				image.DecodeFailed += failed;
-				image.DownloadCompleted += (s, e) =>
-				{
-					if (settled) return;
-					settled = true;
-					_known[symbol] = image;
-					arrived(image);
-				};
+				image.DownloadFailed += (s, e) => settle(null);
+				image.DecodeFailed += (s, e) => settle(null);
+				image.DownloadCompleted += (s, e) => settle(image);
 				image.EndInit();
-				if (settled || image.IsDownloading) return;
-				settled = true;
-				// The image is cached before the callback, so a symbol asked for again is served
-				// from the cache.
-				_known[symbol] = image;
-				arrived(image);
+				if (!image.IsDownloading)
+					settle(image);
 			}
 			catch
 			{
