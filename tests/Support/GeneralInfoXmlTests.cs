@@ -11,7 +11,7 @@ using Xunit;
 namespace CyleNia.Tests.Support
 {
     /// <summary>
-    /// 008's GeneralInfo reads the general_info reply through XmlHelper.
+    /// CyleNiaZenbeLio's GeneralInfo reads the general_info reply through XmlHelper.
     /// </summary>
     public class GeneralInfoXmlTests
     {
