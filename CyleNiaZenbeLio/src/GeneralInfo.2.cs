@@ -1,6 +1,0 @@
-using CyleNia.ServerConnection;
-using CyleNia.XML;
-
-namespace CyleNia.ZenbeLio
-{
-}
