@@ -195,7 +195,7 @@ namespace BrokerInterfaceAlpaca
             {
                 _client?.SettingsClosed();
             }
-            else if (formSettings.DiconnectFlag)
+            else if (formSettings.DisconnectFlag)
             {
                 //If external settings have changed, let's disconnect
                 Task.Run(async () =>

@@ -155,7 +155,7 @@ namespace BrokerInterfaceMibeVio
                 {
                     // Disconnect runs before Connect, so a settings change that sets both flags
                     // rebuilds the api from scratch.
-                    if (settings.DiconnectFlag)
+                    if (settings.DisconnectFlag)
                         this.Disconnect();
 
                     if (settings.ReconnectFlag)

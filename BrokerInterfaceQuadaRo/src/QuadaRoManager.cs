@@ -198,7 +198,7 @@ namespace BrokerInterfaceQuadaRo
 
             // When the settings dialog asks to disconnect, a server reset is sent and then every
             // connected instance is disconnected, paper and live alike.
-            if (manageChanges && frm.DiconnectFlag == true)
+            if (manageChanges && frm.DisconnectFlag == true)
             {
                 Reset();
                 foreach (var quadaRoManager in _quadaRoManagerInstances)
