@@ -1519,7 +1519,7 @@ namespace BrokerInterfaceAlpaca
 
         private LogHeader LogHeader(string message = null, object data = null)
         {
-            return _client.GetIntegfaceLogHeader(message, data);
+            return _client.GetInterfaceLogHeader(message, data);
         }
         private void SendMessage(string message, string source = "Alpaca Manager")
         {

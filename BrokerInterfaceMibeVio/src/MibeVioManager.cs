@@ -209,7 +209,7 @@ namespace BrokerInterfaceMibeVio
                 _api = new MibeVioApi(_userName, _version);
                 // The settings callback is registered before connecting so the api can open the
                 // settings dialog during Connect.
-                _api.OnSetttings(onSettings);
+                _api.OnSettings(onSettings);
 
                 MarketDataClient.Instance.OnTradeQuoteAdd(onTradeQuote);
 
@@ -1775,7 +1775,7 @@ namespace BrokerInterfaceMibeVio
             {
                 // This throws when _api is null, for example before Connect or after Disconnect.
                 // The method then logs and returns false, so the callers' log line is skipped.
-                logHeader = _api.getIntegfaceLogHeader(message, data);
+                logHeader = _api.getInterfaceLogHeader(message, data);
                 return true;
             }
             catch (Exception ex)

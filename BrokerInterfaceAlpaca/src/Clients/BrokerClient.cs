@@ -172,7 +172,7 @@ namespace DalneVia.Clients.Brokerage
             await SendRequest<BrokerAuthorization>(HttpMethod.Delete, "authorization");
         }
 
-        public LogHeader GetIntegfaceLogHeader(string message, object data = null)
+        public LogHeader GetInterfaceLogHeader(string message, object data = null)
         {
             return new LogHeader
             {

@@ -2390,7 +2390,7 @@ namespace BrokerInterfaceMibeVio.Api
             return Properties.Settings.Default.linkedAccounts.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
-        public MibeVioApi OnSetttings(Action onSettings)
+        public MibeVioApi OnSettings(Action onSettings)
         {
             _onSettings = onSettings;
             return this;
@@ -2439,7 +2439,7 @@ namespace BrokerInterfaceMibeVio.Api
             };
         }
 
-        public LogHeader getIntegfaceLogHeader(string message, dynamic data = null)
+        public LogHeader getInterfaceLogHeader(string message, dynamic data = null)
         {
             return getLogHeader(message, data, "Interface");
         }
