@@ -660,10 +660,10 @@ namespace BrokerInterfaceMibeVio.Api
                     {
                         // Uses the newest placed time among past open orders as the range start,
                         // the same bound getOrders2 uses.
-                        var eooldest = openOrders.Select(o => o.PlacedTime).Max();
+                        var newestPlacedTime = openOrders.Select(o => o.PlacedTime).Max();
                         var eOpenOrders = SendRequest<OrdersResponseWrapper>(_session, HttpMethod.Get,
                                 string.Format("/v1/accounts/{0}/orders?status=OPEN&fromDate={1:MMddyyyy}&toDate={2:MMddyyyy}", account.IdKey,
-                                eooldest, ordersTimeFrameEnd.AddDays(-1)), "application/json");
+                                newestPlacedTime, ordersTimeFrameEnd.AddDays(-1)), "application/json");
 
                         logit(LogType.Warn, getApiLogHeader("Portfolio Dump - Open Orders", scrubObject(eOpenOrders)));
                     }
