@@ -165,7 +165,7 @@ namespace CyleNia.ZenbeLio
         /// After nulls are taken care of we return the text that we get from
         /// the server.
         /// </summary>
-        public String GetQualtyFormat(String internalCode)
+        public String GetQualityFormat(String internalCode)
         {
             Dictionary<string, XmlNode> alertInfo = _alertInfo;
             if (null == alertInfo)

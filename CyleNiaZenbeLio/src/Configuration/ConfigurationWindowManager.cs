@@ -501,9 +501,9 @@ namespace CyleNia.ZenbeLio.Configuration
         public void AddSymbolList(SymbolList list)
         {
             int numFolders = 0;
-            foreach(SymbolList curentList in SymbolListsInOrder)
+            foreach(SymbolList currentList in SymbolListsInOrder)
             {
-                if(curentList.InternalCode.Substring(0,5) == "SL_0_") {
+                if(currentList.InternalCode.Substring(0,5) == "SL_0_") {
                     numFolders++;
                 } else {
                     break;
