@@ -298,8 +298,8 @@ namespace EvvoTia
                 
                 // Positions entered by hand in this grid go to positionGrid_AddPosition, which
                 // passes them on only for paper accounts.
-                positionsGrid.PositionSubmited -= positionGrid_AddPosition;
-                positionsGrid.PositionSubmited += positionGrid_AddPosition;
+                positionsGrid.PositionSubmitted -= positionGrid_AddPosition;
+                positionsGrid.PositionSubmitted += positionGrid_AddPosition;
                 // The grid exposes two order entry panels; only the one it shows is linked, so
                 // this must follow any setting that decides ShowNewOrderEntryControl.
                 if(positionsGrid.ShowNewOrderEntryControl)

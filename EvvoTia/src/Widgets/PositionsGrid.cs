@@ -46,7 +46,7 @@ namespace EvvoTia
         public event CreatePositionQuickButtonHandler CreatePositionQuickButton;
         public event PositionActionHandler CancelOrders;
         public event PositionActionHandler LimitOut;
-        public event PositionSubmittedHandler PositionSubmited;
+        public event PositionSubmittedHandler PositionSubmitted;
 
         /// <summary>
         /// How long before the close the countdown runs (MoneyMachineSessionClass starts it).
