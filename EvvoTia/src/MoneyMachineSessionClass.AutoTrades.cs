@@ -402,7 +402,7 @@ namespace EvvoTia
                                 {
                                     // The prompt is throttled to once every 10 seconds, whatever
                                     // the configured timeout is.
-                                    if (this._lastTimeDecayExitPromptShown == null || (this._lastTimeDecayExitPromptShown != null && (DateTime.Now - this._lastTimeDecayExitPromptShown.Value).TotalSeconds >= 10))
+                                    if (this._lastTimeDecayExitPromptShown == null || (this._lastTimeDecayExitPromptShown != null && (DateTime.Now - this._lastTimeDecayExitPromptShown.Value).TotalSeconds >= SLOW_TIME_DECAY_EXIT_PROMPT_DELAY_SECONDS))
                                     {
                                         List<SymbolPositionProfitLoss> profitLossList = new List<SymbolPositionProfitLoss>();
                                         foreach (MoneyMachineSymbolPositionClass moneyMachinePosition in moneyMachineSymbolPositions)
