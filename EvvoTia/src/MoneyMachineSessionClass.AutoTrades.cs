@@ -30,19 +30,19 @@ namespace EvvoTia
             // Only a closed trailing-stop exit with a recorded exit price counts here. List.Find
             // returns the first match, so if there are several records for the symbol, only the
             // earliest is considered.
-            MoneyMachineSymbolPositionClass symbolPosition = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.TrailingStopExit == true && x.ExitPrice != null);
-            if (symbolPosition != null)
+            MoneyMachineSymbolPositionClass trailingStopPosition = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.TrailingStopExit == true && x.ExitPrice != null);
+            if (trailingStopPosition != null)
             {
                 // Re-entry after a trailing stop needs the price to break past the prior extreme
                 // or move past the exit price by the configured percent. Short sessions need the
                 // price below; long sessions need it above. Example: a long exit at 20.00 with 5
                 // percent needs a last price of 21.00 or more, unless the price is already above
                 // PreviousHigh.
-                if ((this._createShortPositions == true && lastPrice < symbolPosition.PreviousLow) || (this._createShortPositions == true && lastPrice <= symbolPosition.ExitPrice * ((100d - this._moneyMachineSettings.ReEntryAboveExitPricePercent) / 100d)) ||
-                    (this._createShortPositions == false && lastPrice > symbolPosition.PreviousHigh) || (this._createShortPositions == false && lastPrice >= symbolPosition.ExitPrice * ((100d + this._moneyMachineSettings.ReEntryAboveExitPricePercent) / 100d)))
+                if ((this._createShortPositions == true && lastPrice < trailingStopPosition.PreviousLow) || (this._createShortPositions == true && lastPrice <= trailingStopPosition.ExitPrice * ((100d - this._moneyMachineSettings.ReEntryAboveExitPricePercent) / 100d)) ||
+                    (this._createShortPositions == false && lastPrice > trailingStopPosition.PreviousHigh) || (this._createShortPositions == false && lastPrice >= trailingStopPosition.ExitPrice * ((100d + this._moneyMachineSettings.ReEntryAboveExitPricePercent) / 100d)))
                 {
                     allowReEntry = true;
-                    symbolPosition.ReEntryBlocked = false;
+                    trailingStopPosition.ReEntryBlocked = false;
                     // Only this path can let a re-entry go past MaxSymbolPositions, and only when
                     // the setting allows it. The ref flag is otherwise left as the caller set it.
                     allowReEntryExceedingMax = this._moneyMachineSettings.ReEntryExceedsMaxPositions;
@@ -50,74 +50,74 @@ namespace EvvoTia
                 else
                 {
                     allowReEntry = false;
-                    symbolPosition.ReEntryBlocked = true;
+                    trailingStopPosition.ReEntryBlocked = true;
                 }
             }
 
-            MoneyMachineSymbolPositionClass symbolPosition2 = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.ForcedStopExit == true && x.ExitPrice != null);
-            if (symbolPosition2 != null)
+            MoneyMachineSymbolPositionClass forcedStopPosition = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.ForcedStopExit == true && x.ExitPrice != null);
+            if (forcedStopPosition != null)
             {
                 // A timeout of zero never reopens the symbol. The else branch blocks it, so zero
                 // means no re-entry after this exit kind, not "no wait". A missing ExitTime also
                 // blocks.
-                if (symbolPosition2.ExitTime != null && this._moneyMachineSettings.ForcedExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition2.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.ForcedExitReentryTimeoutMinutes)
+                if (forcedStopPosition.ExitTime != null && this._moneyMachineSettings.ForcedExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(forcedStopPosition.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.ForcedExitReentryTimeoutMinutes)
                 {
                     allowReEntry = true;
-                    symbolPosition2.ReEntryBlocked = false;
+                    forcedStopPosition.ReEntryBlocked = false;
                 }
                 else
                 {
                     allowReEntry = false;
-                    symbolPosition2.ReEntryBlocked = true;
+                    forcedStopPosition.ReEntryBlocked = true;
                 }
             }
 
-            MoneyMachineSymbolPositionClass symbolPosition3 = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.ManualExit == true && x.ExitPrice != null);
-            if (symbolPosition3 != null)
+            MoneyMachineSymbolPositionClass manualExitPosition = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.ManualExit == true && x.ExitPrice != null);
+            if (manualExitPosition != null)
             {
                 // Same rule as the forced-stop check: zero minutes or no exit time keeps the
                 // symbol blocked.
-                if (symbolPosition3.ExitTime != null && this._moneyMachineSettings.ManualExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition3.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.ManualExitReentryTimeoutMinutes)
+                if (manualExitPosition.ExitTime != null && this._moneyMachineSettings.ManualExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(manualExitPosition.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.ManualExitReentryTimeoutMinutes)
                 {
                     allowReEntry = true;
-                    symbolPosition3.ReEntryBlocked = false;
+                    manualExitPosition.ReEntryBlocked = false;
                 }
                 else
                 {
                     allowReEntry = false;
-                    symbolPosition3.ReEntryBlocked = true;
+                    manualExitPosition.ReEntryBlocked = true;
                 }
             }
 
-            MoneyMachineSymbolPositionClass symbolPosition4 = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.UseTradeWave == true && x.ExitPrice != null);
-            if (symbolPosition4 != null)
+            MoneyMachineSymbolPositionClass tradeWavePosition = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.UseTradeWave == true && x.ExitPrice != null);
+            if (tradeWavePosition != null)
             {
                 // Same timeout rule, applied to positions that were run by trade wave.
-                if (symbolPosition4.ExitTime != null && this._moneyMachineSettings.TradeWaveReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition4.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.TradeWaveReentryTimeoutMinutes)
+                if (tradeWavePosition.ExitTime != null && this._moneyMachineSettings.TradeWaveReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(tradeWavePosition.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.TradeWaveReentryTimeoutMinutes)
                 {
                     allowReEntry = true;
-                    symbolPosition4.ReEntryBlocked = false;
+                    tradeWavePosition.ReEntryBlocked = false;
                 }
                 else
                 {
                     allowReEntry = false;
-                    symbolPosition4.ReEntryBlocked = true;
+                    tradeWavePosition.ReEntryBlocked = true;
                 }
             }
 
-            MoneyMachineSymbolPositionClass symbolPosition5 = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.TimeDecayExit == true && x.ExitPrice != null);
-            if (symbolPosition5 != null)
+            MoneyMachineSymbolPositionClass timeDecayPosition = _moneyMachineSymbolPositions.Find(x => x != null && x.Symbol == symbol && x.Open == false && x.TimeDecayExit == true && x.ExitPrice != null);
+            if (timeDecayPosition != null)
             {
                 // Same timeout rule, applied to positions closed by time decay.
-                if (symbolPosition5.ExitTime != null && this._moneyMachineSettings.TimeDecayExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(symbolPosition5.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.TimeDecayExitReentryTimeoutMinutes)
+                if (timeDecayPosition.ExitTime != null && this._moneyMachineSettings.TimeDecayExitReentryTimeoutMinutes != 0 && GuiEnvironment.MinutesBetweenDates(timeDecayPosition.ExitTime.Value, GuiEnvironment.GetNowInMarketTimeZone()) >= this._moneyMachineSettings.TimeDecayExitReentryTimeoutMinutes)
                 {
                     allowReEntry = true;
-                    symbolPosition5.ReEntryBlocked = false;
+                    timeDecayPosition.ReEntryBlocked = false;
                 }
                 else
                 {
                     allowReEntry = false;
-                    symbolPosition5.ReEntryBlocked = true;
+                    timeDecayPosition.ReEntryBlocked = true;
                 }
             }
 
