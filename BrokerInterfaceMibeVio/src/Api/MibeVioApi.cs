@@ -2079,10 +2079,10 @@ namespace BrokerInterfaceMibeVio.Api
                     }
                 }
 
-                var exit1 = childOrders.FirstOrDefault(o => o.PriceType == "STOP");
-                if (exit1 != null)
+                var stopOrder = childOrders.FirstOrDefault(o => o.PriceType == "STOP");
+                if (stopOrder != null)
                 {
-                    var index = account.getOrderIndex(exit1.OrderId);
+                    var index = account.getOrderIndex(stopOrder.OrderId);
                     if (success)
                     {
                         account.Orders[index].Status = "OPEN";
@@ -2090,18 +2090,18 @@ namespace BrokerInterfaceMibeVio.Api
                     }
                     else
                     {
-                        exit1.Status = "NEW";
-                        if (PlaceOrder(exit1, false).IsSuccess)
+                        stopOrder.Status = "NEW";
+                        if (PlaceOrder(stopOrder, false).IsSuccess)
                         {
                             success = true;
                         }
                     }
                 }
 
-                var exit2 = childOrders.FirstOrDefault(o => o.PriceType == "LIMIT");
-                if (exit2 != null)
+                var limitOrder = childOrders.FirstOrDefault(o => o.PriceType == "LIMIT");
+                if (limitOrder != null)
                 {
-                    var index = account.getOrderIndex(exit2.OrderId);
+                    var index = account.getOrderIndex(limitOrder.OrderId);
                     if (success)
                     {
                         account.Orders[index].Status = "OPEN";
@@ -2109,18 +2109,18 @@ namespace BrokerInterfaceMibeVio.Api
                     }
                     else
                     {
-                        exit2.Status = "NEW";
-                        if (PlaceOrder(exit2, false).IsSuccess)
+                        limitOrder.Status = "NEW";
+                        if (PlaceOrder(limitOrder, false).IsSuccess)
                         {
                             success = true;
                         }
                     }
                 }
 
-                var exit3 = childOrders.FirstOrDefault(o => o.PriceType == "MARKET" && o.IsTimeStop());
-                if (exit3 != null)
+                var timeStopOrder = childOrders.FirstOrDefault(o => o.PriceType == "MARKET" && o.IsTimeStop());
+                if (timeStopOrder != null)
                 {
-                    var index = account.getOrderIndex(exit3.OrderId);
+                    var index = account.getOrderIndex(timeStopOrder.OrderId);
                     account.Orders[index].Status = "OPEN";
                     _onOrderAction("OPEN", account.Orders[index]);
                 }
