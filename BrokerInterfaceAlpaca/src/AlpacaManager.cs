@@ -1045,8 +1045,8 @@ namespace BrokerInterfaceAlpaca
                                 // tradeOrder is null, and the catch below logs the error and skips
                                 // the update.
                                 tradeOrder.ParentId = orderMessage.Order.brokerParentOrderId;
-                                tradeOrder.StopPrice = (decimal?)orderMessage.Order.stopPrice;
-                                tradeOrder.LimitPrice = (decimal?)orderMessage.Order.limitPrice;
+                                tradeOrder.StopPrice = orderMessage.Order.stopPrice;
+                                tradeOrder.LimitPrice = orderMessage.Order.limitPrice;
                                 tradeOrder.GoodAfterTime = orderMessage.Order.goodAfterTime.FromUtc();
                                 tradeOrder.GoodUntilTime = orderMessage.Order.goodTillTime.FromUtc();
                                 tradeOrder.Shares = orderMessage.Order.orderedQuantity ?? 0;

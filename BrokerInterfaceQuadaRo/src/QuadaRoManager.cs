@@ -1193,7 +1193,7 @@ namespace BrokerInterfaceQuadaRo
                     BrokerOrderId = brokerOrder.OrderNumber,
                     OrderId = brokerOrder.OrderId,
                     TradeType = GetCyleNiaTradeType(brokerOrder.OrderType),
-                    Created = ServerFormats.FromUtc((DateTime)brokerOrder.CreatedAt),
+                    Created = ServerFormats.FromUtc(brokerOrder.CreatedAt),
                     LocalOrderId = brokerOrder.OrderNumber,
                     ParentId = brokerOrder.ParentOrderId,
 

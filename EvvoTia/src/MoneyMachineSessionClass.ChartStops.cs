@@ -85,7 +85,7 @@ namespace EvvoTia
                                         // as is. Any other mode gives 0. An alertPrice of 0 makes
                                         // the decimal division throw, and the catch below logs
                                         // that.
-                                        var shares = Math.Truncate(_moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.DollarAmount ? Math.Max(Math.Floor(_moneyMachineSettings.PositionSize / (Decimal) alertPrice), decimal.One) : _moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.Share ? (Decimal)_moneyMachineSettings.PositionSize : 0);
+                                        var shares = Math.Truncate(_moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.DollarAmount ? Math.Max(Math.Floor(_moneyMachineSettings.PositionSize / (Decimal) alertPrice), decimal.One) : _moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.Share ? _moneyMachineSettings.PositionSize : 0);
 
                                         if ((openPosition) && (!HasOpenOrder(alertSymbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, shares, TradeType.Market)) && (!_enteringSymbolPositions.Contains(alertSymbol)) && (!_haltedSymbols.Contains(alertSymbol)))
                                         {
@@ -210,7 +210,7 @@ namespace EvvoTia
                                     if (this._moneyMachineSettings.UseRaceForEntry && (openRaceSymbolPositionCount < this._moneyMachineSettings.MaxSymbolPositions || allowReEntryExceedingMax))
                                     {
 
-                                        var shares = Math.Truncate(_moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.DollarAmount ? Math.Max(Math.Floor(_moneyMachineSettings.PositionSize / (Decimal)lastPrice), decimal.One) : _moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.Share ? (Decimal)_moneyMachineSettings.PositionSize : 0);
+                                        var shares = Math.Truncate(_moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.DollarAmount ? Math.Max(Math.Floor(_moneyMachineSettings.PositionSize / (Decimal)lastPrice), decimal.One) : _moneyMachineSettings.PositionSizingMode == GuiEnvironment.MMPositionSizing.Share ? _moneyMachineSettings.PositionSize : 0);
 
                                         if ((openPosition) && (!HasOpenOrder(symbol, _moneyMachineSettings.UserAccountId, _moneyMachineSettings.BrokerInternalCode, shares, TradeType.Market)) && (!_enteringSymbolPositions.Contains(symbol)) && (!_haltedSymbols.Contains(symbol)))
                                         {

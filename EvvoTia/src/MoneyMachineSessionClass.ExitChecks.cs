@@ -444,7 +444,7 @@ namespace EvvoTia
 				double? lastPrice;
 
 				//Update Symbol Rank
-				int symbolPositionIndex = (int)GetTopListRowDataSymbolIndex(symbol);
+				int symbolPositionIndex = GetTopListRowDataSymbolIndex(symbol);
 
 				lastPrice = GetTopListServiceSymbolLastPrice(symbol);
 

@@ -54,12 +54,12 @@ namespace EvvoTia
 			if (openSymbolPosition != null)
 			{
 				if (openSymbolPosition.TradeWaveExcludeDistanceAboveTopPercent != 0) tradeWaveRequest.DifferenceAboveTop = (double?)openSymbolPosition.TradeWaveExcludeDistanceAboveTopPercent;
-				if (openSymbolPosition.TradeWaveExcludeDistanceBetweenBands != 0) tradeWaveRequest.DifferenceBetweenBands = (double?)openSymbolPosition.TradeWaveExcludeDistanceBetweenBands;
+				if (openSymbolPosition.TradeWaveExcludeDistanceBetweenBands != 0) tradeWaveRequest.DifferenceBetweenBands = openSymbolPosition.TradeWaveExcludeDistanceBetweenBands;
 			}
 			else
 			{
 				if (_moneyMachineSettings.TradeWaveExcludeDistanceAboveTopPercent != 0) tradeWaveRequest.DifferenceAboveTop = (double?)_moneyMachineSettings.TradeWaveExcludeDistanceAboveTopPercent;
-				if (_moneyMachineSettings.TradeWaveExcludeDistanceBetweenBands != 0) tradeWaveRequest.DifferenceBetweenBands = (double?)_moneyMachineSettings.TradeWaveExcludeDistanceBetweenBands;
+				if (_moneyMachineSettings.TradeWaveExcludeDistanceBetweenBands != 0) tradeWaveRequest.DifferenceBetweenBands = _moneyMachineSettings.TradeWaveExcludeDistanceBetweenBands;
 			}
 
 			// A new client is created for each request, using the chart's pre-market and
