@@ -266,7 +266,7 @@ namespace CyleNia.TIProGUI
             this.panelButtonContainer.Controls.Add(this.btnMoveLeftColumnOrder);
             this.panelButtonContainer.Location = new System.Drawing.Point(287, 337);
             this.panelButtonContainer.Name = "panelButtonContainer";
-            this.panelButtonContainer.Size = new System.Drawing.Size(281, ICON_WIDTH);
+            this.panelButtonContainer.Size = new System.Drawing.Size(281, 40);
             this.panelButtonContainer.TabIndex = 19;
             // 
             // btnMoveDownColumnOrder
@@ -277,7 +277,7 @@ namespace CyleNia.TIProGUI
             this.btnMoveDownColumnOrder.ImageList = this.upDownImageList;
             this.btnMoveDownColumnOrder.Location = new System.Drawing.Point(225, 0);
             this.btnMoveDownColumnOrder.Name = "btnMoveDownColumnOrder";
-            this.btnMoveDownColumnOrder.Size = new System.Drawing.Size(56, ICON_WIDTH);
+            this.btnMoveDownColumnOrder.Size = new System.Drawing.Size(56, 40);
             this.btnMoveDownColumnOrder.TabIndex = 11;
             this.btnMoveDownColumnOrder.UseVisualStyleBackColor = true;
             this.btnMoveDownColumnOrder.Click += new System.EventHandler(this.btnMoveDownColumnOrder_Click);
@@ -290,7 +290,7 @@ namespace CyleNia.TIProGUI
             this.btnMoveUpColumnOrder.ImageList = this.upDownImageList;
             this.btnMoveUpColumnOrder.Location = new System.Drawing.Point(163, 0);
             this.btnMoveUpColumnOrder.Name = "btnMoveUpColumnOrder";
-            this.btnMoveUpColumnOrder.Size = new System.Drawing.Size(56, ICON_WIDTH);
+            this.btnMoveUpColumnOrder.Size = new System.Drawing.Size(56, 40);
             this.btnMoveUpColumnOrder.TabIndex = 18;
             this.btnMoveUpColumnOrder.UseVisualStyleBackColor = true;
             this.btnMoveUpColumnOrder.Click += new System.EventHandler(this.btnMoveUpColumnOrder_Click);
@@ -303,7 +303,7 @@ namespace CyleNia.TIProGUI
             this.btnMoveRightColumnOrder.ImageList = this.columChooserImageList;
             this.btnMoveRightColumnOrder.Location = new System.Drawing.Point(62, 0);
             this.btnMoveRightColumnOrder.Name = "btnMoveRightColumnOrder";
-            this.btnMoveRightColumnOrder.Size = new System.Drawing.Size(56, ICON_WIDTH);
+            this.btnMoveRightColumnOrder.Size = new System.Drawing.Size(56, 40);
             this.btnMoveRightColumnOrder.TabIndex = 15;
             this.btnMoveRightColumnOrder.UseVisualStyleBackColor = true;
             this.btnMoveRightColumnOrder.Click += new System.EventHandler(this.btnMoveRightColumnOrder_Click);
@@ -316,7 +316,7 @@ namespace CyleNia.TIProGUI
             this.btnMoveLeftColumnOrder.ImageList = this.columChooserImageList;
             this.btnMoveLeftColumnOrder.Location = new System.Drawing.Point(0, 0);
             this.btnMoveLeftColumnOrder.Name = "btnMoveLeftColumnOrder";
-            this.btnMoveLeftColumnOrder.Size = new System.Drawing.Size(56, ICON_WIDTH);
+            this.btnMoveLeftColumnOrder.Size = new System.Drawing.Size(56, 40);
             this.btnMoveLeftColumnOrder.TabIndex = 16;
             this.btnMoveLeftColumnOrder.UseVisualStyleBackColor = true;
             this.btnMoveLeftColumnOrder.Click += new System.EventHandler(this.btnMoveLeftColumnOrder_Click);
@@ -569,7 +569,7 @@ namespace CyleNia.TIProGUI
             this.btnAddDefaultColumn.Location = new System.Drawing.Point(552, 347);
             this.btnAddDefaultColumn.Name = "btnAddDefaultColumn";
             this.btnAddDefaultColumn.Size = new System.Drawing.Size(100, 30);
-            this.btnAddDefaultColumn.TabIndex = ICON_WIDTH;
+            this.btnAddDefaultColumn.TabIndex = 40;
             this.btnAddDefaultColumn.Text = "Add Default";
             this.btnAddDefaultColumn.UseVisualStyleBackColor = true;
             this.btnAddDefaultColumn.Click += new System.EventHandler(this.btnBegColumn_Click);
@@ -663,7 +663,7 @@ namespace CyleNia.TIProGUI
             this.btnDown.ImageList = this.upDownImageList;
             this.btnDown.Location = new System.Drawing.Point(384, 167);
             this.btnDown.Name = "btnDown";
-            this.btnDown.Size = new System.Drawing.Size(56, ICON_WIDTH);
+            this.btnDown.Size = new System.Drawing.Size(56, 40);
             this.btnDown.TabIndex = 37;
             this.btnDown.UseVisualStyleBackColor = true;
             this.btnDown.Visible = false;
@@ -677,7 +677,7 @@ namespace CyleNia.TIProGUI
             this.btnUp.ImageList = this.upDownImageList;
             this.btnUp.Location = new System.Drawing.Point(384, 121);
             this.btnUp.Name = "btnUp";
-            this.btnUp.Size = new System.Drawing.Size(56, ICON_WIDTH);
+            this.btnUp.Size = new System.Drawing.Size(56, 40);
             this.btnUp.TabIndex = 36;
             this.btnUp.UseVisualStyleBackColor = false;
             this.btnUp.Visible = false;
@@ -690,7 +690,7 @@ namespace CyleNia.TIProGUI
             this.btnAdd.ImageList = this.columChooserImageList;
             this.btnAdd.Location = new System.Drawing.Point(384, 75);
             this.btnAdd.Name = "btnAdd";
-            this.btnAdd.Size = new System.Drawing.Size(56, ICON_WIDTH);
+            this.btnAdd.Size = new System.Drawing.Size(56, 40);
             this.btnAdd.TabIndex = 35;
             this.btnAdd.UseVisualStyleBackColor = true;
             this.btnAdd.Click += new System.EventHandler(this.btnAdd_Click);
@@ -702,7 +702,7 @@ namespace CyleNia.TIProGUI
             this.btnRemove.ImageList = this.columChooserImageList;
             this.btnRemove.Location = new System.Drawing.Point(384, 29);
             this.btnRemove.Name = "btnRemove";
-            this.btnRemove.Size = new System.Drawing.Size(56, ICON_WIDTH);
+            this.btnRemove.Size = new System.Drawing.Size(56, 40);
             this.btnRemove.TabIndex = 34;
             this.btnRemove.UseVisualStyleBackColor = true;
             this.btnRemove.Click += new System.EventHandler(this.btnRemove_Click);

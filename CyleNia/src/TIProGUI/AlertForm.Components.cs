@@ -90,7 +90,7 @@ namespace CyleNia.TIProGUI
             //
             // contextMenuStrip1
             //
-            contextMenuStrip1.ImageScalingSize = new Size(DEFAULT_ROW_HEIGHT, DEFAULT_ROW_HEIGHT);
+            contextMenuStrip1.ImageScalingSize = new Size(20, 20);
             contextMenuStrip1.Items.AddRange(new ToolStripItem[] {
                 configureToolStripMenuItem,
                 historyToolStripMenuItem,
@@ -471,7 +471,7 @@ namespace CyleNia.TIProGUI
             formSnapper1.ContainerControl = this;
             formSnapper1.Enabled = false;
             formSnapper1.FamilyName = "";
-            formSnapper1.SnapDistance = DEFAULT_ROW_HEIGHT;
+            formSnapper1.SnapDistance = 20;
             formSnapper1.Win10HeightAdjustment = 0;
             formSnapper1.Win10WidthAdjustment = 0;
             //
@@ -499,7 +499,7 @@ namespace CyleNia.TIProGUI
             lblGoBack.LinkColor = Color.White;
             lblGoBack.Location = new Point(0, 0);
             lblGoBack.Name = "lblGoBack";
-            lblGoBack.Size = new Size(80, DEFAULT_ROW_HEIGHT);
+            lblGoBack.Size = new Size(80, 20);
             lblGoBack.TabIndex = 2;
             lblGoBack.TabStop = true;
             lblGoBack.Text = "linkLabel1";
@@ -582,7 +582,7 @@ namespace CyleNia.TIProGUI
             pnlHider.Controls.Add(picBoxHide);
             pnlHider.Location = new Point(1007, 3);
             pnlHider.Name = "pnlHider";
-            pnlHider.Size = new Size(29, DEFAULT_ROW_HEIGHT);
+            pnlHider.Size = new Size(29, 20);
             pnlHider.TabIndex = 4;
             //
             // picBoxHide

@@ -208,7 +208,7 @@ namespace CyleNia.TIProGUI
             formSnapper1.ContainerControl = this;
             formSnapper1.Enabled = false;
             formSnapper1.FamilyName = "";
-            formSnapper1.SnapDistance = DEFAULT_ROW_HEIGHT;
+            formSnapper1.SnapDistance = 20;
             formSnapper1.Win10HeightAdjustment = 0;
             formSnapper1.Win10WidthAdjustment = 0;
             //
@@ -264,7 +264,7 @@ namespace CyleNia.TIProGUI
             pnlHider.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             pnlHider.Controls.Add(picBoxHide);
             pnlHider.Name = "pnlHider";
-            pnlHider.Size = new Size(29, DEFAULT_ROW_HEIGHT);
+            pnlHider.Size = new Size(29, 20);
             pnlHider.TabIndex = 5;
             picBoxHide.Cursor = Cursors.Hand;
             picBoxHide.Location = new Point(8, 4);
@@ -290,7 +290,7 @@ namespace CyleNia.TIProGUI
             chart1.Dock = DockStyle.Fill;
             chart1.Margin = new Padding(0);
             chart1.Name = "chart1";
-            chart1.Size = new Size(600, DEFAULT_ROW_HEIGHT);
+            chart1.Size = new Size(600, 20);
             chart1.TabIndex = 6;
             chart1.Visible = false;
             chart1.VisibleChanged += chart1_VisibleChanged;
