@@ -186,19 +186,19 @@ namespace CyleNia.TIProGUI
                     // Every min filter in the shared change set overwrites the same filter on each
                     // strategy (found by its code: each strategy was loaded with its own Filter
                     // objects); a filter left out of the change set keeps that strategy's own value.
-                    var min_filters = ((PrepairedStrategy)_multiStrategyChanges).MinFilters;
+                    var min_filters = _multiStrategyChanges.MinFilters;
                     foreach (KeyValuePair<Filter, string> min_filter in min_filters)
                     {
-                        Filter filter = ((PrepairedStrategy)strategy).MinFilters.Keys.FirstOrDefault(f => f.InternalCode == min_filter.Key.InternalCode) ?? min_filter.Key;
+                        Filter filter = strategy.MinFilters.Keys.FirstOrDefault(f => f.InternalCode == min_filter.Key.InternalCode) ?? min_filter.Key;
                         string value = min_filter.Value;
-                        ((PrepairedStrategy)strategy).MinFilters[filter] = value;
+                        strategy.MinFilters[filter] = value;
                     }
-                    var max_filters = ((PrepairedStrategy)_multiStrategyChanges).MaxFilters;
+                    var max_filters = _multiStrategyChanges.MaxFilters;
                     foreach (KeyValuePair<Filter, string> max_filter in max_filters)
                     {
-                        Filter filter = ((PrepairedStrategy)strategy).MaxFilters.Keys.FirstOrDefault(f => f.InternalCode == max_filter.Key.InternalCode) ?? max_filter.Key;
+                        Filter filter = strategy.MaxFilters.Keys.FirstOrDefault(f => f.InternalCode == max_filter.Key.InternalCode) ?? max_filter.Key;
                         string value = max_filter.Value;
-                        ((PrepairedStrategy)strategy).MaxFilters[filter] = value;
+                        strategy.MaxFilters[filter] = value;
                     }
 #endregion Filters
 #region Exchanges
@@ -206,9 +206,9 @@ namespace CyleNia.TIProGUI
                     // already has is not added a second time.
                     foreach (var addedExchanges in _multiExchangesToAdd)
                     {
-                        if (!((PrepairedStrategy)strategy).Exchanges.Contains(addedExchanges))
+                        if (!strategy.Exchanges.Contains(addedExchanges))
                         {
-                            ((PrepairedStrategy)strategy).Exchanges.Add(addedExchanges);
+                            strategy.Exchanges.Add(addedExchanges);
                         }
                     }
 
@@ -216,9 +216,9 @@ namespace CyleNia.TIProGUI
                     // remove sets ends up removed.
                     foreach (var removedExchanges in _multiExchangesToRemove)
                     {
-                        if (((PrepairedStrategy)strategy).Exchanges.Contains(removedExchanges))
+                        if (strategy.Exchanges.Contains(removedExchanges))
                         {
-                            ((PrepairedStrategy)strategy).Exchanges.Remove(removedExchanges);
+                            strategy.Exchanges.Remove(removedExchanges);
                         }
                     }
 #endregion Exchanges
@@ -231,14 +231,14 @@ namespace CyleNia.TIProGUI
                         // Indexing throws if a loaded strategy has no snapshot entry, so both
                         // dictionaries must be filled for the same keys.
                         var orig_strategy = _loadedMultiStrategiesInitialSymbolList[key];
-                        ((PrepairedStrategy)strategy).SingleSymbol = ((PrepairedStrategy)orig_strategy).SingleSymbol;
-                        ((PrepairedStrategy)strategy).SymbolListDisposition = ((PrepairedStrategy)orig_strategy).SymbolListDisposition;
-                        ((PrepairedStrategy)strategy).SymbolLists = ((PrepairedStrategy)orig_strategy).SymbolLists;
+                        strategy.SingleSymbol = orig_strategy.SingleSymbol;
+                        strategy.SymbolListDisposition = orig_strategy.SymbolListDisposition;
+                        strategy.SymbolLists = orig_strategy.SymbolLists;
                     }
                     else if (_multiEditSymbolListChanges)
                     {
-                        ((PrepairedStrategy)strategy).SingleSymbol = _strategy.SingleSymbol;
-                        ((PrepairedStrategy)strategy).SymbolListDisposition = _strategy.SymbolListDisposition;
+                        strategy.SingleSymbol = _strategy.SingleSymbol;
+                        strategy.SymbolListDisposition = _strategy.SymbolListDisposition;
                     }
 #endregion SymbolList
 
@@ -246,7 +246,7 @@ namespace CyleNia.TIProGUI
                     // first one's settings text wins.
                     if (!changedStrategies.ContainsKey(config))
                     {
-                        changedStrategies.Add(config, ((PrepairedStrategy)strategy).MakeConfigString());
+                        changedStrategies.Add(config, strategy.MakeConfigString());
                     }
                 }
                 return changedStrategies;

@@ -167,9 +167,9 @@ namespace CyleNia.TIProGUI
         {
             foreach (System.Windows.Forms.Control control in filtersPanel.Controls)
             {
-                if ((object)control is System.Windows.Forms.TextBox)
+                if (control is System.Windows.Forms.TextBox)
                 {
-                    System.Windows.Forms.TextBox textBox = (System.Windows.Forms.TextBox)(object)control;
+                    System.Windows.Forms.TextBox textBox = (System.Windows.Forms.TextBox)control;
                     if (textBox.Name.Substring(3) == code)
                     {
                         if (textBox.Name.Contains("Min"))
@@ -189,9 +189,9 @@ namespace CyleNia.TIProGUI
         {
             foreach (System.Windows.Forms.Control control in filtersPanel.Controls)
             {
-                if ((object)control is System.Windows.Forms.TextBox)
+                if (control is System.Windows.Forms.TextBox)
                 {
-                    System.Windows.Forms.TextBox textBox = (System.Windows.Forms.TextBox)(object)control;
+                    System.Windows.Forms.TextBox textBox = (System.Windows.Forms.TextBox)control;
                     if (textBox.Name.Substring(3) == code)
                     {
                         if (textBox.Name.Contains("Min") & isMin)

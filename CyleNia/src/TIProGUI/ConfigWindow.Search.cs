@@ -923,14 +923,14 @@ namespace CyleNia.TIProGUI
                         // being shown as a new column.
                         _strategy = _alertStrategy;
 
-                        ((PrepairedStrategy)_alertStrategy).Columns.Add((IDisplayColumn)filter);
+                        _alertStrategy.Columns.Add(filter);
                         fillCurrentColumnsList();
                         btnOK.Enabled = true;
                     }
                     else //the _configurationType is TopListStrategy
                     {
                         _strategy = _topListStrategy;
-                        ((PrepairedStrategy)_topListStrategy).Columns.Add((IDisplayColumn)filter);
+                        _topListStrategy.Columns.Add(filter);
                         fillCurrentColumnsList();
                         btnOK.Enabled = true;
                     }
@@ -961,14 +961,14 @@ namespace CyleNia.TIProGUI
                                 // being shown as a new column.
                                 _strategy = _alertStrategy;
 
-                                ((PrepairedStrategy)_alertStrategy).Columns.Add((IDisplayColumn)(Filter)obj);
+                                _alertStrategy.Columns.Add((Filter)obj);
                                 fillCurrentColumnsList();
                                 btnOK.Enabled = true;
                             }
                             else // _configurationType is TopListStrategy
                             {
                                 _strategy = _topListStrategy;
-                                ((PrepairedStrategy)_topListStrategy).Columns.Add((IDisplayColumn)(Filter)obj);
+                                _topListStrategy.Columns.Add((Filter)obj);
                                 fillCurrentColumnsList();
                                 btnOK.Enabled = true;
                             }
