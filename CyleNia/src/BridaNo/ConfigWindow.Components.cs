@@ -746,7 +746,7 @@ namespace CyleNia.TIProGUI
             this.buttonAddListToCommon.TabIndex = 7;
             this.buttonAddListToCommon.Text = "Add Existing List";
             this.buttonAddListToCommon.UseVisualStyleBackColor = true;
-            this.buttonAddListToCommon.Click += new System.EventHandler(this.button1_Click);
+            this.buttonAddListToCommon.Click += new System.EventHandler(this.buttonAddListToCommon_Click);
             // 
             // cboSelectionCombo
             // 

@@ -279,7 +279,7 @@ namespace CyleNia.TIProGUI {
         }
       }
 
-      private void SmallBordersToolStipMenuItem_Click(object sender, EventArgs e) {
+      private void SmallBordersToolStripMenuItem_Click(object sender, EventArgs e) {
         setBorders();
       }
 

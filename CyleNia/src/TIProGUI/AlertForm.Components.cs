@@ -330,7 +330,7 @@ namespace CyleNia.TIProGUI
             smallBordersToolStripMenuItem.Name = "smallBordersToolStripMenuItem";
             smallBordersToolStripMenuItem.Size = new Size(183, 22);
             smallBordersToolStripMenuItem.Text = "Small Borders";
-            smallBordersToolStripMenuItem.Click += SmallBordersToolStipMenuItem_Click;
+            smallBordersToolStripMenuItem.Click += SmallBordersToolStripMenuItem_Click;
             //
             // speedToolStripMenuItem
             //

@@ -615,8 +615,8 @@ namespace CyleNia.TIProGUI
             // The bound list is copied before it is cleared, because the cleared list is then
             // refilled from that copy. SuspendLayout/ResumeLayout keep the grid from repainting
             // for every Add.
-            List<RowData> _lists = _boundList.ToList();
-            List<RowData> lists = RemoveDuplicateData(_lists);
+            List<RowData> boundRows = _boundList.ToList();
+            List<RowData> lists = RemoveDuplicateData(boundRows);
             dataGridView1.SuspendLayout();
             _boundList.Clear();
             if (lists.Count > 0)
@@ -643,46 +643,46 @@ namespace CyleNia.TIProGUI
 
         private List<RowData> RemoveDuplicateData(List<RowData> data)
         {
-            BindingList<RowData> _rowDataToDelete = new BindingList<RowData>();
+            BindingList<RowData> keptRows = new BindingList<RowData>();
             foreach (RowData rowData in data)
             {
                 // Inserting each row at position 0 reverses the input order. With one or zero rows
                 // this reversed copy is returned as it is, because the sort and dedup step below
                 // runs only for two or more rows.
-                _rowDataToDelete.Insert(0, rowData);
+                keptRows.Insert(0, rowData);
             }
 
-            List<RowData> lists11 = _rowDataToDelete.ToList();
+            List<RowData> reversedRows = keptRows.ToList();
 
             if (data.Count > 1)
             {
-                _rowDataToDelete.Clear();
+                keptRows.Clear();
 
                 // SortRowsInitial must put equal symbols next to each other, because
                 // DeletionList(rows) compares only each row with the row right after it.
-                foreach (RowData rowData in SortRowsInitial(lists11))
+                foreach (RowData rowData in SortRowsInitial(reversedRows))
                 {
-                    _rowDataToDelete.Add(rowData);
+                    keptRows.Add(rowData);
                 }
 
-                List<RowData> lists = _rowDataToDelete.ToList();
+                List<RowData> sortedRows = keptRows.ToList();
 
                 {
-                    List<int> list234 = DeletionList(lists);
-                    if (list234.Count > 0)
+                    List<int> duplicateIndexes = DeletionList(sortedRows);
+                    if (duplicateIndexes.Count > 0)
                     {
                         foreach (
                             int i in
-                            list234.OrderByDescending(x => x))
+                            duplicateIndexes.OrderByDescending(x => x))
                         {
                             // Indices are removed from highest to lowest, so each removal leaves
                             // the positions of the remaining lower indices unchanged.
-                            _rowDataToDelete.RemoveAt(i);
+                            keptRows.RemoveAt(i);
                         }
                     }
                 }
             }
-            return _rowDataToDelete.ToList();
+            return keptRows.ToList();
         }
 
         private List<int> DeletionList(List<RowData> rows)

@@ -63,7 +63,7 @@ namespace CyleNia.TIProGUI
         {
             _notInRepeatList.Clear();
             _newlyProcessedList.Clear();
-            _newlyPrecessedListText.Clear();
+            _newlyProcessedListText.Clear();
             _notInRepeatListText.Clear();
             _streamingAlertsComplete = false;
             this.SuspendLayout();
@@ -138,16 +138,16 @@ namespace CyleNia.TIProGUI
                     if (ignoreActions == false)
                     {
                         List<string> actionSymbolsList = new List<string>();
-                        List<string> notInListSymbols2 = new List<string>();
+                        List<string> notInListSymbols = new List<string>();
 
                         if (_notInRepeatList.Count > 0)
                         {
-                            notInListSymbols2 = _notInRepeatList.ToList();
+                            notInListSymbols = _notInRepeatList.ToList();
                         }
 
                         // Symbols from this batch that were removed again by the deletion pass are
                         // dropped, so actions run only for new rows that stay in the grid.
-                        foreach (var it in notInListSymbols2.ToList())
+                        foreach (var it in notInListSymbols.ToList())
                         {
                             if (!deletedSymbols.Contains(it))
                             {
@@ -284,8 +284,8 @@ namespace CyleNia.TIProGUI
                     //Consolidate based on _inNoRepeatMode
                     if (_inNoRepeatMode)
                     {
-                        if (_newlyPrecessedListText.Count > 0)
-                            _actions.Perform(_newlyPrecessedListText);
+                        if (_newlyProcessedListText.Count > 0)
+                            _actions.Perform(_newlyProcessedListText);
                     }
                     else
                     {
@@ -397,7 +397,7 @@ namespace CyleNia.TIProGUI
             // Only accepted rows reach here. Their symbol and spoken text are what no-repeat mode
             // passes to actions.
             _newlyProcessedList.Add(symbol);
-            _newlyPrecessedListText.Add(_actions.GetTextToSpeak(GetAlertTemplate(), GetSubstitutionRules(rowData)));
+            _newlyProcessedListText.Add(_actions.GetTextToSpeak(GetAlertTemplate(), GetSubstitutionRules(rowData)));
             return true;
         }
 

@@ -514,7 +514,7 @@ namespace CyleNia.TIProGUI
 
         private void dataGridView1_KeyUp(object sender, System.Windows.Forms.KeyEventArgs e)
         {
-            var botOn = this._symbolLinking.SavedSymbolListName;
+            var savedSymbolListName = this._symbolLinking.SavedSymbolListName;
             int originalFocusIndex = 0;
 
             if (dataGridView1.SelectedRows.Count == 1)

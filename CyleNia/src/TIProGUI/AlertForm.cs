@@ -76,7 +76,7 @@ namespace CyleNia.TIProGUI
 
         private List<string> _newlyProcessedList = new List<string>();
         private List<string> _notInRepeatList = new List<string>();
-        private List<string> _newlyPrecessedListText = new List<string>();
+        private List<string> _newlyProcessedListText = new List<string>();
         private List<string> _notInRepeatListText = new List<string>();
         private List<ToolStripMenuItem> _speedItems = new List<ToolStripMenuItem>();
         private bool _symbolSpecificContextMenuOpen = false;
@@ -443,7 +443,7 @@ namespace CyleNia.TIProGUI
         {
             if (GuiEnvironment.RowDataExtensions != null && GuiEnvironment.RowDataExtensions.Count > 0)
             {
-                bool shouldInsertSeperator = false;
+                bool addedSeparator = false;
                 foreach (var extension in GuiEnvironment.RowDataExtensions)
                 {   
                     ToolStripMenuItem newMenuItem = null;
@@ -459,13 +459,13 @@ namespace CyleNia.TIProGUI
                         newMenuItem = extension.GetMenuItem(this);
                         if (newMenuItem != null)
                         {
-                            if (!shouldInsertSeperator)
+                            if (!addedSeparator)
                             {
                                 // ToggleExtensionItems finds this separator by its Name, so the
                                 // name must stay equal to separatorCSV_Name.
                                 ToolStripSeparator s = new ToolStripSeparator() { Name = separatorCSV_Name };
                                 contextMenuStrip1.Items.Add(s);
-                                shouldInsertSeperator = true;
+                                addedSeparator = true;
                             }
                             contextMenuStrip1.Items.Add(newMenuItem);
                             _extensionMenuItems.Add(extension, newMenuItem);

@@ -196,7 +196,7 @@ namespace CyleNia.TIProGUI
                 }
                 if (lstAllColumns.Items.Count > 0)
                 {
-                    getLabelStringLength(lstAllColumns);
+                    setHorizontalExtent(lstAllColumns);
                 }
             }
             catch (NullReferenceException)
@@ -735,7 +735,7 @@ namespace CyleNia.TIProGUI
 
                 if (lstCurrentColumns.Items.Count > 0)
                 {
-                    getLabelStringLength(lstCurrentColumns);
+                    setHorizontalExtent(lstCurrentColumns);
                 }
             }
             catch (NullReferenceException)
@@ -782,7 +782,7 @@ namespace CyleNia.TIProGUI
         /// sure the list is not empty, because Max throws on an empty sequence. An extent of 0
         /// removes the scroll range when everything fits.
         /// </summary>
-        private void getLabelStringLength(ListBox lBox)
+        private void setHorizontalExtent(ListBox lBox)
         {
             List<int> sizeList = new List<int>();
 

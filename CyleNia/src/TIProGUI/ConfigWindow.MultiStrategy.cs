@@ -231,7 +231,7 @@ namespace CyleNia.TIProGUI
             DialogResult = DialogResult.Cancel;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttonAddListToCommon_Click(object sender, EventArgs e)
         {
             GuiEnvironment.RecordUseCase(_windowPrefix + ".Button.AddExistingList", _sendManager);
             // A new drop-down is built on each click. It is half the panel's width and the panel's

@@ -612,7 +612,7 @@ namespace CyleNia.TIProGUI
             string type = null;
 
             int size = 24; // Height
-            int maxWideth = 44; // Width
+            int maxWidth = 44; // Width
             iconFlowLayoutPanel.SuspendLayout();
 
             for (int i = 0; i < objects.Count; i++)
@@ -623,7 +623,7 @@ namespace CyleNia.TIProGUI
                 picbox.MouseClick += new MouseEventHandler(pictureBox_MouseClick);
                 picbox.Visible = true;
                 picbox.Height = size;
-                picbox.Width = maxWideth;
+                picbox.Width = maxWidth;
                 picbox.SizeMode = PictureBoxSizeMode.CenterImage;
                 if (objects[i] as Filter != null)
                 {

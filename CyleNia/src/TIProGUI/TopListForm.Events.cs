@@ -304,7 +304,7 @@ namespace CyleNia.TIProGUI
 			}
 			// One-shot: the flag is cleared, so the minimum height is applied once until something
 			// sets it again. Turning off auto-size keeps the grid from recomputing the heights.
-			if (_adjustGridRowsHeigth)
+			if (_adjustGridRowsHeight)
 			{
 				dataGridView1.SuspendLayout();
 				dataGridView1.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None;
@@ -312,7 +312,7 @@ namespace CyleNia.TIProGUI
 				{
 					row.MinimumHeight = DEFAULT_ROW_HEIGHT;
 				}
-				_adjustGridRowsHeigth = false;
+				_adjustGridRowsHeight = false;
 				dataGridView1.ResumeLayout();
 			}
 		}

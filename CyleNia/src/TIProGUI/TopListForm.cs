@@ -94,7 +94,7 @@ namespace CyleNia.TIProGUI
         private bool _gridVisible = false;
         private bool _formresizing = false;
         private bool _restoringLayout = false;
-        private bool _adjustGridRowsHeigth = false;     //adjust grid row heigth
+        private bool _adjustGridRowsHeight = false;     //adjust grid row height
         private bool _adjustSymbolPlus = false;
         private const int MIN_COLUMN_WIDTH = 5;
         private const int DEFAULT_ROW_HEIGHT = 20;
@@ -495,7 +495,7 @@ namespace CyleNia.TIProGUI
             // any extension yields a non-null item.
             if (GuiEnvironment.RowDataExtensions != null && GuiEnvironment.RowDataExtensions.Count > 0)
             {
-                bool addedSeperator = false;
+                bool addedSeparator = false;
                 foreach (IRowDataExtension extension in GuiEnvironment.RowDataExtensions)
                 {
                     ToolStripMenuItem menuItem = null;
@@ -515,17 +515,17 @@ namespace CyleNia.TIProGUI
                         menuItem = extension.GetMenuItem(this);
                         if (menuItem != null)
                         {
-                            if (!addedSeperator)
+                            if (!addedSeparator)
                             {
                                 // The separator is found later by its name in
                                 // ToggleExtensionItems, so that name must stay unique within this
                                 // menu.
-                                ToolStripSeparator csvSeperator = new ToolStripSeparator()
+                                ToolStripSeparator csvSeparator = new ToolStripSeparator()
                                 {
                                     Name = separatorCSV_Name
                                 };
-                                contextMenuStrip1.Items.Add(csvSeperator);
-                                addedSeperator = true;
+                                contextMenuStrip1.Items.Add(csvSeparator);
+                                addedSeparator = true;
                             }
                             contextMenuStrip1.Items.Add(menuItem);
                             _extensionMenuItems.Add(extension, menuItem);
