@@ -386,7 +386,7 @@ namespace CyleNia.TIProGUI {
                     // so the cells read the same value the next time they paint.
                     columnInfo.GradientInfo = colorChooser.GradientInfo;
                     UpdateColors();
-                    dataGridView1.Invalidate();//Fix Issue (most cells don't properly repaint after updating their gradient
+                    dataGridView1.Invalidate();// most cells don't properly repaint after updating their gradient without this
                 }
                 // The dialog is disposed explicitly because ShowDialog does not dispose the form
                 // when it closes.
