@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace CyleNia.TIProGUI.PriceAlertsV2
 {
   /// <summary>
-  /// Interaction logic for priceAlertsViewV2.xaml.
+  /// The fixed orders the view's pickers step through.
   /// </summary>
   public partial class PriceAlertsV2View : UserControl, System.IDisposable
   {
