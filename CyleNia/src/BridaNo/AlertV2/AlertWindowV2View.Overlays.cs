@@ -25,7 +25,7 @@ namespace CyleNia.TIProGUI.AlertV2
                    : dir == CyleNia.ZenbeLio.AlertColorType.Bullish ? rb.BullishBg : (Brush)Brushes.Transparent;
             var fg = dir == CyleNia.ZenbeLio.AlertColorType.Neutral ? rb.NeutralFg
                    : dir == CyleNia.ZenbeLio.AlertColorType.Bearish ? rb.BearishFg
-                   : dir == CyleNia.ZenbeLio.AlertColorType.Bullish ? rb.BullishFg : (Brush)Token("TextBrush");
+                   : dir == CyleNia.ZenbeLio.AlertColorType.Bullish ? rb.BullishFg : Token("TextBrush");
             // A plate is drawn only when the layout is on and the chosen background has one. With
             // the layout Off, the background choice has no effect.
             bool onPlate = layout != CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.Off &&

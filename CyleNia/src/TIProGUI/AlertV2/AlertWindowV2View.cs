@@ -351,7 +351,7 @@ namespace CyleNia.TIProGUI.AlertV2
                 AlertNewRowCue.Bar => ncBar,
                 AlertNewRowCue.Outline => ncOutline,
                 AlertNewRowCue.SlideWash => ncSlideWash,
-                _ => (RadioButton)ncSlideBarWash,
+                _ => ncSlideBarWash,
             }).IsChecked = true;
         }
 
@@ -394,7 +394,7 @@ namespace CyleNia.TIProGUI.AlertV2
                 AlertLineSpacing.Roomy => lsRoomy,
                 AlertLineSpacing.Compact => lsCompact,
                 AlertLineSpacing.Tight => lsTight,
-                _ => (RadioButton)lsNormal,
+                _ => lsNormal,
             }).IsChecked = true;
         }
 

@@ -488,11 +488,11 @@ namespace CyleNia.TIProGUI.ChartV2 {
                 TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(quote.TradeTime, DateTimeKind.Unspecified), EasternZone());
             ChartTrade trade = new ChartTrade {
                 TimeT = ChartBar.ToTimeT(utc),
-                Price = (double)quote.TradePrice, Size = quote.TradeSize
+                Price = quote.TradePrice, Size = quote.TradeSize
             };
             ChartQuote chartQuote = new ChartQuote {
-                Last = (double)quote.TradePrice, PreviousClose = (double)quote.PreviousClosePrice,
-                Change = (double)quote.DollarChange, PercentChange = (double)quote.PercentChange, TimeT = trade.TimeT
+                Last = quote.TradePrice, PreviousClose = (double)quote.PreviousClosePrice,
+                Change = quote.DollarChange, PercentChange = quote.PercentChange, TimeT = trade.TimeT
             };
             try {
                 // Delivery is posted to the window's thread; BeginInvoke throws
