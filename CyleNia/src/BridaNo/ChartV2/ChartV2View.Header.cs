@@ -54,7 +54,7 @@ namespace CyleNia.TIProGUI.ChartV2 {
             LogoTile.Padding = new Thickness(1);                 // a thin frame around the chip
             LogoInitial.FontSize = Px(11);
             LogoGap.Width = WholePx(6);
-            SymbolBox.FontSize = Px(LiveQuoteMaxAgeMinutes);
+            SymbolBox.FontSize = Px(15);
             SymbolBox.Padding = new Thickness(WholePx(2), 0, WholePx(9), 0);
             // From step 3 the symbol box narrows to 86, and the Last block gains an 8 px left
             // margin in place of the hidden change.
@@ -64,7 +64,7 @@ namespace CyleNia.TIProGUI.ChartV2 {
             NameBlock.Margin = new Thickness(WholePx(8), 0, 0, 0);
             NameText.FontSize = Px(11);
             NameText.MaxWidth = WholePx(160);
-            LastText.FontSize = Px(LiveQuoteMaxAgeMinutes);
+            LastText.FontSize = Px(15);
             LastText.Margin = new Thickness(0);
 
             // The stacked text is smaller than the big header's one row, so each value sizes to its line.
@@ -124,7 +124,7 @@ namespace CyleNia.TIProGUI.ChartV2 {
         private void InitHeader() {
             // The quote throttle: ticks that arrive inside the cooling window fold into one flush when the
             // timer fires, instead of redrawing a change that someone would never read (V1's _quoteTimer).
-            _quoteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+            _quoteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(QuoteIntervalMilliseconds) };
             _quoteTimer.Tick += (s, e) => {
                 // A tick with nothing pending ends the cooling window, so the next quote paints at
                 // once instead of waiting for the timer.
@@ -623,7 +623,7 @@ namespace CyleNia.TIProGUI.ChartV2 {
         private void ColorRelVol() {
             // The box is painted only at 3× and up; anything lower, or no value at all, goes back
             // to a clear box and the theme's text color.
-            if (_relVol is double rv && rv >= 3) {
+            if (_relVol is double rv && rv >= RelVolBlueFrom) {
                 // Against the chrome the box sits on.
                 var bg = TryFindResource("ChromeBrush") as SolidColorBrush;
                 // The blue scale is blended against the chrome the box sits on, with black when

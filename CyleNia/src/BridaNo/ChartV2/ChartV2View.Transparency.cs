@@ -9,11 +9,11 @@ namespace CyleNia.TIProGUI.ChartV2 {
 		public void ApplyResponsiveLayout() {
 			if (_disposed || ActualWidth < 1 || ActualHeight < 1)
 				return;
-			bool compactVertical = ActualHeight < 520;
+			bool compactVertical = ActualHeight < TallHeader;
 			// Mini replaces the toolbar band when compact mode has its extra rows hidden, or when
 			// either side drops under 420; the vertical threshold (520) is looser so the full
 			// header condenses before it goes mini.
-			SetMini(_compact && !_compactRows || ActualHeight < 420 || ActualWidth < 420);
+			SetMini(_compact && !_compactRows || ActualHeight < MiniHeight || ActualWidth < MiniWidth);
 			PlaceCompactTools();
 			FitHeader(compactVertical);
 			if (!MiniHeader) {
@@ -24,7 +24,7 @@ namespace CyleNia.TIProGUI.ChartV2 {
 			}
 			bool toolsAll = !MiniHeader && IndicatorsButton.Visibility == Visibility.Visible;
 			MoreToolButtons.Visibility = toolsAll ? Visibility.Collapsed : Visibility.Visible;
-			ChartV2ToolRail.Visibility = _showDrawingTools && ActualWidth >= 520
+			ChartV2ToolRail.Visibility = _showDrawingTools && ActualWidth >= RailMinWidth
 				? Visibility.Visible : Visibility.Collapsed;
 			ApplyBottomBand();
 			PlaceStockPanel();
@@ -107,7 +107,7 @@ namespace CyleNia.TIProGUI.ChartV2 {
 		private void FitHeader(bool compactVertical) {
 			// Full header has seven steps (0..6); compact and mini each have four (0..3). Every
 			// step fully re-applies the state, so steps can be tried in any order.
-			int steps = _compact ? 3 : MiniHeader ? 3 : 6;
+			int steps = _compact ? CompactSteps : MiniHeader ? MiniSteps : HeaderSteps;
 			int step = 0;
 			for (; step <= steps; step++) {
 				if (_compact)
@@ -228,7 +228,7 @@ namespace CyleNia.TIProGUI.ChartV2 {
 			ChangeBlock.Margin = new Thickness(comfortableName ? 14 : 28, 0, 0, 0);
 			LastBlock.Margin = new Thickness(step >= 6 ? 12 : 0, 0, 0, 0);
 			ChartV2HeaderBand.Padding = comfortableName ? new Thickness(12, 3, 12, 3) : new Thickness(16, 3, 16, 3);
-			ChartV2HeaderBand.MinHeight = comfortableName ? 0 : WholePx(49);
+			ChartV2HeaderBand.MinHeight = comfortableName ? 0 : WholePx(HeaderBandMinHeight);
 			SymbolBlock.Width = WholePx(step >= 6 ? 100 : 118);
 			SymbolBlock.Height = WholePx(compactVertical ? 32 : 36);
 			ReserveCells();

@@ -71,7 +71,7 @@ namespace CyleNia.TIProGUI.ChartV2
             _symbolLookupGeneration++;
             if (_symbolLookupTimer == null)
             {
-                _symbolLookupTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+                _symbolLookupTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SymbolLookupDelayMilliseconds) };
                 _symbolLookupTimer.Tick += (_, __) => FlushSymbolLookup();
             }
             _symbolLookupTimer.Stop();
