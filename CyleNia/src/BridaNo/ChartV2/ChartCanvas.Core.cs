@@ -95,7 +95,7 @@ namespace CyleNia.TIProGUI.ChartV2
                 AddLogicalChild(layer);
             }
 
-            _view.SlotWidth = 9;
+            _view.SlotWidth = DefaultSlotWidth;
             Loaded += (s, e) => RefreshTheme();
         }
 
@@ -309,7 +309,7 @@ namespace CyleNia.TIProGUI.ChartV2
                     // themes, or 12% toward white on dark ones, with alpha 240; for example, a bg
                     // channel of 20 on a dark theme gives 20 + (255 - 20) * 0.12 = 48.2, rounded
                     // to 48.
-                    _compactBg = ChartTheme.Frozen(System.Windows.Media.Color.FromArgb(240, (byte)Math.Round(bg.R + (ink.R - bg.R) * amt),
+                    _compactBg = ChartTheme.Frozen(System.Windows.Media.Color.FromArgb(CompactBackgroundAlpha, (byte)Math.Round(bg.R + (ink.R - bg.R) * amt),
                         (byte)Math.Round(bg.G + (ink.G - bg.G) * amt), (byte)Math.Round(bg.B + (ink.B - bg.B) * amt)));
                     _compactBgOf = bg;
                 }
@@ -328,7 +328,7 @@ namespace CyleNia.TIProGUI.ChartV2
         {
             // Normal mode keeps at least 8 empty slots on the right, more if level labels ask for
             // them through _levelPadSlots.
-            get { return _compact ? 1.5 : Math.Max(8d, _levelPadSlots); }
+            get { return _compact ? 1.5 : Math.Max(RightPaddingSlots, _levelPadSlots); }
         }
 
         /// <summary>Fits the view from the given slot to the latest bar.</summary>
@@ -374,7 +374,7 @@ namespace CyleNia.TIProGUI.ChartV2
         void FitSlots(double firstSlot)
         {
             if (_view.PlotWidth < 20 || ActualWidth < 20) return;
-            double lastGap = _compact ? 1.5 : 8;
+            double lastGap = _compact ? 1.5 : RightPaddingSlots;
             // The span counts from firstSlot to just past the latest bar, at least half a slot, so
             // the division never falls to zero.
             double span = Math.Max(0.5, LiveRightSlot - RightPadding - firstSlot);

@@ -97,10 +97,10 @@ namespace CyleNia.TIProGUI.ChartV2
             double top = Math.Round(h - labelHeight - 6 * Math.Max(0.5, Scale));
 
             // The band's own face, drawn from its 24-unit viewBox at icon size.
-            double scale = icon / 24;
+            double scale = icon / SessionBands.IconBox;
             dc.PushTransform(new TranslateTransform(left, top + (labelHeight - icon) / 2));
             dc.PushTransform(new ScaleTransform(scale, scale));
-            var pen = new Pen(brush, 1.8)
+            var pen = new Pen(brush, SessionBands.IconStroke)
                 { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
             dc.DrawGeometry(null, pen, part == SessionPart.Pre ? SessionBands.Sun : SessionBands.Moon);
             dc.Pop();

@@ -174,7 +174,7 @@ namespace CyleNia.TIProGUI.ChartV2
         }
 
         /// <summary>Fill color of the linked-trade chips (alpha 175).</summary>
-        public static Color LinkedChipColor(byte r, byte g, byte b) => Color.FromArgb(175, r, g, b);
+        public static Color LinkedChipColor(byte r, byte g, byte b) => Color.FromArgb(LinkedChipAlpha, r, g, b);
 
         public ChartLinkedTrade LinkedTrade => _linked;
 
@@ -330,8 +330,8 @@ namespace CyleNia.TIProGUI.ChartV2
             var entryY = _view.PriceToY(_linked.EntryPrice);
             var stopY = _view.PriceToY(_linked.StopPrice);
             // Both fills use alpha 24 of 255, about 9% opacity.
-            Brush lossFill = ChartTheme.Frozen(Color.FromArgb(24, 239, 68, 68));    // red, ~9% over...
-            Brush profitFill = ChartTheme.Frozen(Color.FromArgb(24, 34, 197, 94)); // ...light green
+            Brush lossFill = ChartTheme.Frozen(Color.FromArgb(LinkedZoneAlpha, 239, 68, 68));    // red, ~9% over...
+            Brush profitFill = ChartTheme.Frozen(Color.FromArgb(LinkedZoneAlpha, 34, 197, 94)); // ...light green
             // Loss band: entry to stop.
             dc.DrawRectangle(lossFill, null, new Rect(x0, Math.Min(entryY, stopY), x1 - x0, Math.Abs(stopY - entryY)));
             // Profit band: entry to the profit edge.
@@ -386,14 +386,14 @@ namespace CyleNia.TIProGUI.ChartV2
                     ChartLinkedTradeRules.EntryTooltip(_linked)));
             if (x1 > x0)
             {
-                dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(150, 37, 99, 235)), 1),
+                dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(LinkedLineAlpha, 37, 99, 235)), LinkedLineWidth),
                     new Point(x0, entryY), new Point(x1, entryY));
-                dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(150, 239, 68, 68)), 1),
+                dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(LinkedLineAlpha, 239, 68, 68)), LinkedLineWidth),
                     new Point(x0, stopY), new Point(x1, stopY));
                 if (profit.HasValue)
                 {
                     var profitLineY = Crisp(_view.PriceToY(profit.Value));
-                    dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(150, 34, 197, 94)), 1),
+                    dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(LinkedLineAlpha, 34, 197, 94)), LinkedLineWidth),
                         new Point(x0, profitLineY), new Point(x1, profitLineY));
                     // The profit edge rule's hover band.
                     _linkedHits.Add(new KeyValuePair<Rect, string>(
@@ -599,7 +599,7 @@ namespace CyleNia.TIProGUI.ChartV2
         }
 
         private double FractionOf(string key)
-            => _paneFractions.TryGetValue(key, out var f) ? f : 0.2;
+            => _paneFractions.TryGetValue(key, out var f) ? f : PaneLayout.DefaultSubFraction;
 
         private void ComputeLayout()
         {
