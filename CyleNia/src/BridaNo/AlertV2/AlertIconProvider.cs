@@ -127,7 +127,7 @@ namespace CyleNia.TIProGUI.AlertV2 {
             if (image == null) return false;
             // Rounded here, once, not at the call to GetAlert. That way the server asset is unchanged,
             // and anything else that asks for it gets the icon it expects.
-            source.Image = ToImageSource(image, 1.5);
+            source.Image = ToImageSource(image, AlertIconCorners.DefaultRadius);
             return true;
         }
 

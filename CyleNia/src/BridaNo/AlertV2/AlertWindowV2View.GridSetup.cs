@@ -149,8 +149,8 @@ namespace CyleNia.TIProGUI.AlertV2
             // Every size scales together. At a scale of 1.25, the small font is 13.75 and the
             // title is 17.5.
             TokenSlot.Set(Resources, "Aw.GridFontSize", GridBaseFontSize * s);
-            TokenSlot.Set(Resources, "Aw.SmallFontSize", 11 * s);
-            TokenSlot.Set(Resources, "Aw.TitleFontSize", 14 * s);
+            TokenSlot.Set(Resources, "Aw.SmallFontSize", SmallBaseFontSize * s);
+            TokenSlot.Set(Resources, "Aw.TitleFontSize", TitleBaseFontSize * s);
             ApplyLineSpacing();
         }
 
@@ -210,7 +210,7 @@ namespace CyleNia.TIProGUI.AlertV2
 
         public void SetStale(bool stale)
         {
-            double opacity = stale ? 0.5 : 1.0;
+            double opacity = stale ? StaleOpacity : 1.0;
             grid.Opacity = opacity;
             treemapHost.Opacity = opacity;
         }

@@ -30,7 +30,7 @@ namespace CyleNia.TIProGUI.AlertV2
             // the layout Off, the background choice has no effect.
             bool onPlate = layout != CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.Off &&
                 CyleNia.TIProGUI.SymbolPlus.SymbolPlusPlates.HasPlate(background);
-            double contentW = 168, rowMinHeight = this.Resources["Aw.RowMinHeight"] is double rh ? rh : 24;
+            double contentW = PlusPreviewCellWidth, rowMinHeight = this.Resources["Aw.RowMinHeight"] is double rh ? rh : 24;
             FrameworkElement content = layout == CyleNia.TIProGUI.SymbolPlus.SymbolPlusLayout.Off
                 ? (FrameworkElement)new TextBlock { Text = _plusSample.Symbol, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center }
                 : new ContentControl { Content = _plusSample,

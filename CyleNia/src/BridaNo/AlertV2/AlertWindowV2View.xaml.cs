@@ -257,7 +257,7 @@ namespace CyleNia.TIProGUI.AlertV2
         {
             var cards = CardsShowing;
             var charts = _watchlistView == TopListView.Charts;
-            this.Resources["Aw.CardWidth"] = charts ? 320d : 168d;
+            this.Resources["Aw.CardWidth"] = charts ? ChartsWidth : CardsWidth;
             this.Resources["Aw.CardHeight"] = charts ? ChartsHeight : CardsHeight;
             this.Resources["Aw.CardLineHeight"] = charts ? ChartsLine : CardsLine;
             this.Resources["Aw.CardLineTip"] = CardLineTip();
@@ -302,8 +302,8 @@ namespace CyleNia.TIProGUI.AlertV2
             // 320 for charts and 168 for cards, with a gap of 8.
             var across = WatchlistCardRows.Across(
                 cardsHost.ActualWidth - cardsHost.Padding.Left - cardsHost.Padding.Right,
-                _watchlistView == TopListView.Charts ? 320d : 168d,
-                8d);
+                _watchlistView == TopListView.Charts ? ChartsWidth : CardsWidth,
+                CardGap);
             var order = _rows.ToArray();
             // Rows are compared by reference and in order. A row whose values change in place does
             // not cause a rebuild.
@@ -681,8 +681,8 @@ namespace CyleNia.TIProGUI.AlertV2
             rail.ClearValue(FrameworkElement.WidthProperty);
             rail.ClearValue(FrameworkElement.HeightProperty);
             DockPanel.SetDock(railGrip, row ? Dock.Left : Dock.Top);
-            railGrip.Width = row ? 14d : double.NaN;
-            railGrip.Height = row ? double.NaN : 14d;
+            railGrip.Width = row ? RailGripSize : double.NaN;
+            railGrip.Height = row ? double.NaN : RailGripSize;
             railGripDots.Data = GripDots(!row);
             railGripDots.RenderTransform = new TranslateTransform(row ? 3 : 0, row ? 0 : 3);
             btnPin.Visibility = row ? Visibility.Collapsed : Visibility.Visible;

@@ -141,7 +141,7 @@ namespace CyleNia.TIProGUI.AlertV2
         {
             CloseTreemapSort();
             // Under the button, and pulled left so the panel does not run off the end of the bar.
-            treemapOptionsPopup.HorizontalOffset = Math.Min(0, btnTreemapOptions.ActualWidth - 320);
+            treemapOptionsPopup.HorizontalOffset = Math.Min(0, btnTreemapOptions.ActualWidth - TreemapOptionsWidth);
             _optionsGuard.Opening();
             treemapOptionsPopup.IsOpen = true;
         }

@@ -201,7 +201,7 @@ namespace CyleNia.TIProGUI.AlertV2
             // The lambda reads _liveSource on each call, so a source set later through
             // UseLiveQuoteSource is picked up without building a new overlay.
             _liveQuotes = new GridQuoteOverlay(() => _liveSource());
-            _liveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000) };
+            _liveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(GridQuoteOverlay.BeatMs) };
             _liveTimer.Tick += (s, e) => LiveQuotesBeat();
             Loaded += (s, e) => _liveTimer?.Start();
             // On unload the overlay is released and the beat stops. Loading again restarts the
@@ -284,7 +284,7 @@ namespace CyleNia.TIProGUI.AlertV2
         /// <param name="count">Rows that just arrived, newest first, from the top.</param>
         private void SlideRowsIn(int count)
         {
-            SlideRowsIn(count, 0.2);
+            SlideRowsIn(count, AlertNewRowCues.SlideSeconds);
         }
 
         /// <param name="seconds">How long the ease lasts.</param>
