@@ -50,7 +50,7 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             _likedWidths = WidthsLiked(columns, width);
             // In automatic mode, unless all five core columns are shown, Symbol flexes and the rest
             // stay at their narrowest.
-            bool allCore = columns.Count(c => PriceAlertAutoColumns.IsCore(c.Key)) == 5;
+            bool allCore = columns.Count(c => PriceAlertAutoColumns.IsCore(c.Key)) == PriceAlertAutoColumns.CoreCount;
             // Raised while columns are cleared and added, so the reorder handler ignores the
             // DisplayIndex changes this causes.
             _buildingColumns = true;

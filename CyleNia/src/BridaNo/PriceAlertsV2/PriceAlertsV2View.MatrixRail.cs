@@ -337,8 +337,8 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             // value comes back different.
             if (MatrixMode) XmlHelper.SetProperty(description, "VIEW", "MATRIX");
             if (!PriceAlertMatrix.IsDefaultStates(_matrixStates)) XmlHelper.SetProperty(description, "MATRIX_STATES", PriceAlertMatrix.StatesKey(_matrixStates));
-            if (_matrixClosest != 20) XmlHelper.SetProperty(description, "MATRIX_CLOSEST", _matrixClosest);
-            if (_matrixWithin != 5) XmlHelper.SetProperty(description, "MATRIX_WITHIN", _matrixWithin);
+            if (_matrixClosest != PriceAlertMatrix.DefaultClosest) XmlHelper.SetProperty(description, "MATRIX_CLOSEST", _matrixClosest);
+            if (_matrixWithin != PriceAlertMatrix.DefaultWithin) XmlHelper.SetProperty(description, "MATRIX_WITHIN", _matrixWithin);
         }
 
         private void LoadMatrix(XmlNode description)
@@ -347,8 +347,8 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             // matrix is first shown with the loaded settings. A missing VIEW, or any value other
             // than MATRIX in any case, gives the grid.
             MatrixStates = PriceAlertMatrix.ParseStates(XmlHelper.Property(description, "MATRIX_STATES", ""));
-            MatrixClosest = XmlHelper.Property(description, "MATRIX_CLOSEST", 20);
-            MatrixWithin = XmlHelper.Property(description, "MATRIX_WITHIN", 5.0);
+            MatrixClosest = XmlHelper.Property(description, "MATRIX_CLOSEST", PriceAlertMatrix.DefaultClosest);
+            MatrixWithin = XmlHelper.Property(description, "MATRIX_WITHIN", PriceAlertMatrix.DefaultWithin);
             ViewMode = string.Equals(XmlHelper.Property(description, "VIEW", ""), "MATRIX", StringComparison.OrdinalIgnoreCase)
                 ? PriceAlertViewMode.Matrix : PriceAlertViewMode.Grid;
         }

@@ -78,8 +78,8 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
 
         private IEnumerable<PriceAlertRow> _rows = Enumerable.Empty<PriceAlertRow>();
         private Func<PriceAlertRow, bool> _include;
-        private int _closest = 20;
-        private double _within = 5.0;
+        private int _closest = PriceAlertMatrix.DefaultClosest;
+        private double _within = PriceAlertMatrix.DefaultWithin;
 
         /// <summary>
         /// The view lends the rows and its filter; this element never fetches.

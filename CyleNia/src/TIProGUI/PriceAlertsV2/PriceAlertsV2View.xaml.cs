@@ -131,8 +131,8 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
         private bool _scopeOwnChoice = true;
         private readonly Dictionary<RearmExpiry, RadioButton> _rearmButtons =
             new Dictionary<RearmExpiry, RadioButton>();
-        private int _matrixClosest = 20;
-        private double _matrixWithin = 5;
+        private int _matrixClosest = PriceAlertMatrix.DefaultClosest;
+        private double _matrixWithin = PriceAlertMatrix.DefaultWithin;
         private bool _matrixWords = true;
         private readonly PriceAlertFilter _matrixFilter = new PriceAlertFilter();
         private List<PriceAlertState> _matrixStates = new List<PriceAlertState>(PriceAlertMatrix.DefaultStates);
