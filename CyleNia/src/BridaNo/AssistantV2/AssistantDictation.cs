@@ -224,7 +224,7 @@ namespace CyleNia.TIProGUI.AssistantV2
             // Set before the stop is queued, so Send drops audio from here on and the end of the
             // receive loop does not raise Closed.
             _finishing = true;
-            QueueSend(System.Text.Encoding.UTF8.GetBytes("{\"type\":\"stop\"}"), WebSocketMessageType.Text);
+            QueueSend(System.Text.Encoding.UTF8.GetBytes(SpeechProtocol.StopMessage), WebSocketMessageType.Text);
             // The wait for the Final starts only after the stop has actually been sent.
             try { await _sendTail.ConfigureAwait(false); } catch (Exception) { }
             // Bounded wait: it returns after waitForFinal even if no Final arrives, for example 3

@@ -174,8 +174,8 @@ namespace CyleNia.TIProGUI.MarketExplorerV2
             _view.SetRailItemVisible("timeframe", false);
             _view.SetRailItemVisible("collaborate", false);
             _view.SetRailItem("configure", "Columns", "Choose which columns to show", ModernTheme.ModernIcons.Get("Mc.Icon.Columns"));
-            _view.AddRailItem(0, "windows", "Windows", "", "Choose a Market Explorer window");
-            _view.SetRailItem("windows", "Windows", "Choose a Market Explorer window", ModernTheme.ModernIcons.Get("Mc.Icon.MarketExplorer"));
+            _view.AddRailItem(0, "windows", "Windows", "", MeText.ChooseHint);
+            _view.SetRailItem("windows", "Windows", MeText.ChooseHint, ModernTheme.ModernIcons.Get("Mc.Icon.MarketExplorer"));
             _view.ShowStockRaceItem("Race the first symbols of the window");
             _view.AddRailItemAfter("stockrace", "export", "Export", "Save the rows you see as a CSV file", "\uE896", null);
             _view.AddRailItemAfter("export", "cloud", "Save to cloud", "Keep this window in your cloud", "\uE753", null);
@@ -185,11 +185,11 @@ namespace CyleNia.TIProGUI.MarketExplorerV2
 
         private void ShowWindowState()
         {
-            string title = _spec?.Name ?? "Market Explorer";
+            string title = _spec?.Name ?? MeText.Unbound;
             SetOwnName(title);
             _view.SetTitle(title);
             if (_spec == null) _view.SetStatus("");
-            _view.SetRailItem("windows", "Windows", _spec == null ? "Choose a Market Explorer window"
+            _view.SetRailItem("windows", "Windows", _spec == null ? MeText.ChooseHint
                 : MeText.Summary(_spec.Name, _received ? _view.RowCount : (int?)null, MeRows.SymbolCount(_data), _receivedAt.HasValue ? TimeText(_receivedAt.Value) : ""));
             _view.SetEmptyText(MeText.EmptyText(_spec != null, _received));
         }
