@@ -127,7 +127,7 @@ namespace CyleNia.TIProGUI {
                 // registered.
                 if (!success) {
                     var exitCode = Cef.GetExitCode();
-                    SupportUploadLogger.Log($"BrowserManager.InitializeChromium — Cef.Initialize failed, exit code: {exitCode} ({GetCefExitCodeDescription((int)exitCode)})");
+                    SupportUploadLogger.Log($"BrowserManager.InitializeChromium — Cef.Initialize failed, exit code: {exitCode} ({GetCefExitCodeDescription(exitCode)})");
                     var cefSharpInitializedFailedErrorMessage = GuiEnvironment.CefSharpInitializedFailedErrorMessage;
                     if (!string.IsNullOrEmpty(cefSharpInitializedFailedErrorMessage)) {
                         cefSharpInitializedFailedErrorMessage += Environment.NewLine + Environment.NewLine;

@@ -326,7 +326,7 @@ namespace CyleNia.TIProGUI
                             int fillTi_endIter = 0;
                             foreach (Column item in destination.Columns)
                             {
-                                Column column = item as Column;
+                                Column column = item;
                                 if (item.Visible == true)
                                 {
                                     // Columns with a maximum are pinned at that maximum rather
@@ -364,7 +364,7 @@ namespace CyleNia.TIProGUI
                             int fillRi_endIter = 0;
                             foreach (Column item in destination.Columns)
                             {
-                                Column column = item as Column;
+                                Column column = item;
                                 if (item.Visible == true)
                                 {
                                     if (column.ColumnInfo.MaximumWidth == 0)

@@ -1373,7 +1373,7 @@ namespace CyleNia.TIProGUI
                 return "";
             // PossibleDateTime returns default(DateTime) when no pattern parses. That value is
             // used as the "could not parse" signal, so the raw text is shown unchanged.
-            DateTime myTime = (DateTime)PossibleDateTime(s);
+            DateTime myTime = PossibleDateTime(s);
             if (DateTime.Equals(myTime, default(DateTime)))
                 return s;
             string time = "";
@@ -1601,7 +1601,7 @@ namespace CyleNia.TIProGUI
         {
             if (string.IsNullOrEmpty(s))
                 return "";
-            DateTime myTime = (DateTime)PossibleDateTime(s);
+            DateTime myTime = PossibleDateTime(s);
             if (DateTime.Equals(myTime, default(DateTime)))
                 return s;
             return string.Format("{0:d}", myTime);
@@ -1614,7 +1614,7 @@ namespace CyleNia.TIProGUI
         {
             if (string.IsNullOrEmpty(s))
                 return "";
-            DateTime myTime = (DateTime)PossibleDateTime(s);
+            DateTime myTime = PossibleDateTime(s);
             if (DateTime.Equals(myTime, default(DateTime)))
                 return s;
             string date = string.Format("{0:d}", myTime);

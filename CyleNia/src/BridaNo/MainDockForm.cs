@@ -857,8 +857,8 @@ namespace CyleNia.TIProGUI
             // the previous adjustment values in place.
             if (GuiEnvironment.RunningWin10 & enabled)
             {
-                formSnapper1.Win10HeightAdjustment = (int)GuiEnvironment.HEIGHT_INCREASE;
-                formSnapper1.Win10WidthAdjustment = (int)GuiEnvironment.WIDTH_INCREASE;
+                formSnapper1.Win10HeightAdjustment = GuiEnvironment.HEIGHT_INCREASE;
+                formSnapper1.Win10WidthAdjustment = GuiEnvironment.WIDTH_INCREASE;
             }
         }
         #endregion snap_to_grid

@@ -757,7 +757,7 @@ namespace CyleNia.TIProGUI
             TIContentMenuItem columnMenuItem = sender as TIContentMenuItem;
             if (columnMenuItem != null)
             {
-                ColumnInfo columnInfo = columnMenuItem.ColumnInfo as ColumnInfo;
+                ColumnInfo columnInfo = columnMenuItem.ColumnInfo;
                 GradientColorChooser colorChooser = new GradientColorChooser();
                 GradientInfo info = new GradientInfo();
                 if (_columnColors.ContainsKey(columnInfo.InternalCode))
@@ -1639,7 +1639,7 @@ namespace CyleNia.TIProGUI
         {
             for (int i = 0; i < e.RowCount; i++)
             {
-                DataGridViewRow row = dataGridView1.Rows[e.RowIndex + (int)i];
+                DataGridViewRow row = dataGridView1.Rows[e.RowIndex + i];
                 StyleRow(row);
             }
         }

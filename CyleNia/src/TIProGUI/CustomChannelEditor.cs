@@ -153,21 +153,21 @@ namespace CyleNia.TIProGUI
 		{
 			get
 			{
-				return (Image)_currentBaseImage;
+				return _currentBaseImage;
 			}
 		}
 		public Image CurrentChannelImage
 		{
 			get
 			{
-				return (Image)_currentChannelImage;
+				return _currentChannelImage;
 			}
 		}
 		public Image CurrentActiveChannelImage
 		{
 			get
 			{
-				return (Image)_currentActiveChannelImage;
+				return _currentActiveChannelImage;
 			}
 		}
 		public string CurrentChannelName
@@ -462,7 +462,7 @@ namespace CyleNia.TIProGUI
 		private Image Crop(Image image, Size targetSize, int x, int y)
 		{
 			Rectangle rect = new Rectangle(_cropRect.X, _cropRect.Y, targetSize.Width, targetSize.Height);
-			Bitmap bitmap1 = new Bitmap((Image)pictureBoxUpload.Image, pictureBoxUpload.Width, pictureBoxUpload.Height);
+			Bitmap bitmap1 = new Bitmap(pictureBoxUpload.Image, pictureBoxUpload.Width, pictureBoxUpload.Height);
 			Bitmap bitmap2 = new Bitmap(targetSize.Width, targetSize.Height);
 			bitmap2.SetResolution(image.HorizontalResolution, image.VerticalResolution);
 			Graphics graphics = Graphics.FromImage((Image)bitmap2);

@@ -75,7 +75,7 @@ namespace CyleNia.TIProGUI
                 currentMainDockForm = new MainDockForm();
                 currentMainDockForm.Name = mainFormName;
                 currentMainDockForm.Text = mainFormTitle;
-                ((LayoutManager)LayoutManager.Instance()).SetFormDefaultSizeAndLocation(currentMainDockForm);
+                LayoutManager.Instance().SetFormDefaultSizeAndLocation(currentMainDockForm);
 
                 currentMainDockForm.Show();
                 _mainDockFormList.Add(currentMainDockForm);
@@ -90,7 +90,7 @@ namespace CyleNia.TIProGUI
 
                 currentMainDockForm.Name = mainFormName;
                 currentMainDockForm.Text = mainFormTitle;
-                ((LayoutManager)LayoutManager.Instance()).SetFormDefaultSizeAndLocation(currentMainDockForm);
+                LayoutManager.Instance().SetFormDefaultSizeAndLocation(currentMainDockForm);
 
                 currentMainDockForm.Show();
                 if (dockIndex < _mainDockFormList.Count && _mainDockFormList.Count > 0)
@@ -988,7 +988,7 @@ namespace CyleNia.TIProGUI
                 // Without Docked, RestoreBase falls back to the mode used at load time, so the
                 // file can be opened docked or floating. If this step throws, the file is not
                 // saved.
-                XmlNode mainWindowLayout = CyleNia.XML.XmlHelper.Node((XmlNode)(CyleNia.XML.XmlHelper.Node(saveFile, 0)), "WINDOW");
+                XmlNode mainWindowLayout = CyleNia.XML.XmlHelper.Node(CyleNia.XML.XmlHelper.Node(saveFile, 0), "WINDOW");
                 if (mainWindowLayout != null)
                     CyleNia.XML.XmlHelper.Node(mainWindowLayout, BASE).Attributes.RemoveNamedItem("Docked");
                 saveFile.Save(fileName);
@@ -1516,7 +1516,7 @@ namespace CyleNia.TIProGUI
         {
             foreach (MainDockForm form in Application.OpenForms.OfType<MainDockForm>().Where(x => !x.IsDisposed).ToList())
             {
-                MainDockForm mainDockForm = form as MainDockForm;
+                MainDockForm mainDockForm = form;
                 mainDockForm?.MakeAllChildFormsVisible();
             }
         }

@@ -385,7 +385,7 @@ namespace CyleNia.TIProGUI
             // cap of .12.
             if (pixelsBehind >= 1000)
             {
-                _scrollSpeed += .006 * (timeDiff / (double)120.0);
+                _scrollSpeed += .006 * (timeDiff / 120.0);
                 _scrollSpeed = Math.Min(_scrollSpeed, .12);
                 return;
             }
@@ -393,7 +393,7 @@ namespace CyleNia.TIProGUI
             {
                 // Between 300 and 999 pixels behind, the speed rises at half that rate, capped at
                 // .09.
-                _scrollSpeed += .003 * (timeDiff / (double)120.0);
+                _scrollSpeed += .003 * (timeDiff / 120.0);
                 _scrollSpeed = Math.Min(_scrollSpeed, .09);
                 return;
             }
@@ -401,18 +401,18 @@ namespace CyleNia.TIProGUI
             {
                 // Under 50 pixels behind, the speed falls so the strip does not race to the end.
                 // It never drops below .018.
-                _scrollSpeed -= .006 * (timeDiff / (double)120.0);
+                _scrollSpeed -= .006 * (timeDiff / 120.0);
                 _scrollSpeed = Math.Max(_scrollSpeed, .018);
                 return;
             }
             else if (_scrollSpeed > .75)
             {
-                _scrollSpeed -= .003 * (timeDiff / (double)120.0);
+                _scrollSpeed -= .003 * (timeDiff / 120.0);
                 _scrollSpeed = Math.Max(_scrollSpeed, .075);
                 return;
             }
             // Between 50 and 299 pixels behind, the speed creeps up toward .075.
-            _scrollSpeed += .003 * (timeDiff / (double)120.0);
+            _scrollSpeed += .003 * (timeDiff / 120.0);
             _scrollSpeed = Math.Min(_scrollSpeed, .075);
 
         }

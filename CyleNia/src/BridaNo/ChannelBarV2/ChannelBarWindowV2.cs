@@ -778,7 +778,7 @@ namespace CyleNia.TIProGUI.ChannelBarV2
             // A pane holding other tabs is left as it is, since widening it would widen them too.
             if (own == null || own.Contents.Count != 1)
                 return;
-            DockWindow window = own.DockWindow as DockWindow;
+            DockWindow window = own.DockWindow;
             if (window == null || window.Width <= 0)
                 return;
             int client = own.Width;

@@ -54,7 +54,7 @@ namespace CyleNia.TIProGUI.EndOfDayV2
         /// Checks once a minute; the offer, the gathering and the morning list all run from this
         /// tick.
         /// </summary>
-        private readonly Timer _timer = new Timer { Interval = (int)(1000 * 60) };
+        private readonly Timer _timer = new Timer { Interval = 1000 * 60 };
 
         private EodMoverFinder _finder;
         private EodMover _ready;

@@ -311,7 +311,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                 // A pending focus request from the parent is handled once. Focus returns to the
                 // stored window only while the application is active, and checkFocus is then
                 // cleared.
-                if (((EnhancedSingleStockDockWindow)_parentForm).checkFocus && ((IntPtr)((EnhancedSingleStockDockWindow)_parentForm).focusWindowHandle != ((EnhancedSingleStockDockWindow)_parentForm).thisWindowHandle))
+                if (((EnhancedSingleStockDockWindow)_parentForm).checkFocus && (((EnhancedSingleStockDockWindow)_parentForm).focusWindowHandle != ((EnhancedSingleStockDockWindow)_parentForm).thisWindowHandle))
                 {
                     IntPtr focusHandle = ((EnhancedSingleStockDockWindow)_parentForm).focusWindowHandle;
                     if (GuiEnvironment.ApplicationIsActivated())

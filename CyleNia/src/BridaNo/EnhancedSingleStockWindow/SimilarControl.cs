@@ -783,7 +783,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             foreach (RowData row in this._boundList)
             {
 
-                Nullable<GradientColorChooser.ColorPair> backColor = this._gradientColorChooser.GetColors((RowData)row);
+                Nullable<GradientColorChooser.ColorPair> backColor = this._gradientColorChooser.GetColors(row);
 
                 DataGridViewCellStyle dgvcs = dgvSimilar.DefaultCellStyle.Clone();
                 dgvcs.Alignment = DataGridViewContentAlignment.NotSet;

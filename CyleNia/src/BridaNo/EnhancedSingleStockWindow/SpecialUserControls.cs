@@ -88,7 +88,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow {
                     // 100 - 40 = 60 wide and ends at the centre.
                     newClip.Width = (int)(newClip.Width * (rowCell / 100.0));
                     Rectangle temp = clip;
-                    temp.Width = (int)((double)(clip.Width / 2.0) - (double)newClip.Width);
+                    temp.Width = (int)((clip.Width / 2.0) - (double)newClip.Width);
                     temp.Location = new Point((middle - temp.Width), clip.Y);
                     e.Graphics.FillRectangle(redBrush, temp);
                     redBrush.Dispose();

@@ -33,7 +33,7 @@ namespace CyleNia.TIProGUI.WatchlistV2
             long ticks = at.Ticks;
             // 15 seconds is 150,000,000 ticks, so two moments 14 seconds apart in the same span
             // share a bucket.
-            const long span = BucketSeconds * (long)System.TimeSpan.TicksPerSecond;
+            const long span = BucketSeconds * System.TimeSpan.TicksPerSecond;
             // Ticks are taken as given, so a local time and a UTC time for the same instant land
             // in different buckets.
             return ticks / span;

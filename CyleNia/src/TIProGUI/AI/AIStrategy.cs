@@ -797,7 +797,7 @@ namespace CyleNia.TIProGUI.AI
             DateTime? timeStop = null;
             if (_oddsMakerRequest.UseExitTimeFutureClose)
             {
-                var days = (int)_oddsMakerRequest.ExitTimeCloseDays;
+                var days = _oddsMakerRequest.ExitTimeCloseDays;
                 timeStop = GuiEnvironment.GetMarketCloseLocalTime(entryTime.Value.AddDays(days));
                 if (timeStop.Value.DayOfWeek == DayOfWeek.Saturday || timeStop.Value.DayOfWeek == DayOfWeek.Sunday)
                 {
@@ -811,7 +811,7 @@ namespace CyleNia.TIProGUI.AI
             }
             else if (_oddsMakerRequest.UseExitTimeFutureOpen)
             {
-                var days = (int)_oddsMakerRequest.ExitTimeOpenDays;
+                var days = _oddsMakerRequest.ExitTimeOpenDays;
                 timeStop = GuiEnvironment.GetMarketOpenLocalTime(entryTime.Value.AddDays(days));
                 if (timeStop.Value.DayOfWeek == DayOfWeek.Saturday || timeStop.Value.DayOfWeek == DayOfWeek.Sunday)
                 {
@@ -825,12 +825,12 @@ namespace CyleNia.TIProGUI.AI
             }
             else if (_oddsMakerRequest.UseExitAtTimeOfDay)
             {
-                var minutes = (int)_oddsMakerRequest.ExitTimeMinutesBefore;
+                var minutes = _oddsMakerRequest.ExitTimeMinutesBefore;
                 timeStop = GuiEnvironment.GetMarketCloseLocalTime(entryTime!.Value).AddMinutes(-1 * minutes);
             }
             else
             {
-                var minutes = (int)_oddsMakerRequest.ExitTimeMinutesAfter;
+                var minutes = _oddsMakerRequest.ExitTimeMinutesAfter;
                 timeStop = entryTime!.Value.AddMinutes(minutes);
                 var end = GuiEnvironment.GetMarketCloseLocalTime(timeStop.Value);
                 if (timeStop.Value > end)

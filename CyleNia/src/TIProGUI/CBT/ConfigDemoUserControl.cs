@@ -275,9 +275,9 @@ namespace CyleNia.TIProGUI.CBT
             // Fetched only while empty, so repeat calls keep the first images. The key is "Min" or
             // "Max" plus the code, e.g. "MinEarningD".
             if (minPictureBox.Image == null)
-                minPictureBox.Image = (Bitmap)_args.ConnectionMaster.ImageCacheManager.GetFilter("Min" + _args.Filter.InternalCode, false);
+                minPictureBox.Image = _args.ConnectionMaster.ImageCacheManager.GetFilter("Min" + _args.Filter.InternalCode, false);
             if (maxPictureBox.Image == null)
-                maxPictureBox.Image = (Bitmap)_args.ConnectionMaster.ImageCacheManager.GetFilter("Max" + _args.Filter.InternalCode, false);
+                maxPictureBox.Image = _args.ConnectionMaster.ImageCacheManager.GetFilter("Max" + _args.Filter.InternalCode, false);
         }
         #endregion
 

@@ -165,8 +165,8 @@ namespace CyleNia.TIProGUI.CBT
             _container = container;
             _container.MinTextBox.TextChanged += new System.EventHandler(this.MinTextBox_TextChanged);
             _container.MaxTextBox.TextChanged += new System.EventHandler(this.MaxTextBox_TextChanged);
-            minPictureBox.Source = ToWpfImage((Bitmap)container.ConnectionMaster.ImageCacheManager.GetFilter("MinEarningD", false));
-            maxPictureBox.Source = ToWpfImage((Bitmap)container.ConnectionMaster.ImageCacheManager.GetFilter("MaxEarningD", false));
+            minPictureBox.Source = ToWpfImage(container.ConnectionMaster.ImageCacheManager.GetFilter("MinEarningD", false));
+            maxPictureBox.Source = ToWpfImage(container.ConnectionMaster.ImageCacheManager.GetFilter("MaxEarningD", false));
             updateCalendar();
         }
 

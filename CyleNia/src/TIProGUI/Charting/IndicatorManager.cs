@@ -900,7 +900,7 @@ namespace CyleNia.TIProGUI.Charting
                 dataGridView1.DataSource = _dataSource;                
                 for (int i = 0; i < dataGridView1.RowCount; i++)
                 {
-                    DataGridViewCell dc = dataGridView1.Rows[i].Cells[0] as DataGridViewCell;
+                    DataGridViewCell dc = dataGridView1.Rows[i].Cells[0];
                     CustomDataItem custData = _dataSource[i];
                     dc.Style.BackColor = custData.Color;
                     dc.Style.ForeColor = custData.Color;

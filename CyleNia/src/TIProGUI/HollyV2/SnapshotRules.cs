@@ -214,7 +214,7 @@ namespace CyleNia.TIProGUI.HollyV2
             // daily paths start at entry midnight.
             var from = minutes > 0 ? entryEt.AddMinutes(-minutes) : entryEt.Date;
             // The sort keeps the path in time order even when the source sends bars out of order.
-            foreach (var b in bars.OrderBy(x => (long)x.TimeT))
+            foreach (var b in bars.OrderBy(x => x.TimeT))
             {
                 var et = TimeZoneInfo.ConvertTimeFromUtc(ChartBar.ToUtc(b.TimeT), zone);
                 if (et < from || et > endEt) continue;

@@ -1235,7 +1235,7 @@ namespace CyleNia.TIProGUI.LimitAlerts
             Dictionary<string, object> ret = new Dictionary<string, object>();
             if (_currentValues.ContainsKey(symbol))
             {
-                ret = _currentValues[symbol] as Dictionary<string, object>;
+                ret = _currentValues[symbol];
             }
             else
             {

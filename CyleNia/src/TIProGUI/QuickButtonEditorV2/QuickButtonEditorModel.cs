@@ -81,7 +81,7 @@ namespace CyleNia.TIProGUI.QuickButtonEditorV2
             _maxDollars = maxDollars ?? (() => GuiEnvironment.OEPOrderMaximumDollars);
             // Read through a delegate on each OrderMaximum call, so a changed setting shows
             // without rebuilding the model.
-            _maxShares = maxShares ?? (() => (decimal)GuiEnvironment.OEPOrderMaximumShares);
+            _maxShares = maxShares ?? (() => GuiEnvironment.OEPOrderMaximumShares);
             Source = source;
             Load(source);
         }
