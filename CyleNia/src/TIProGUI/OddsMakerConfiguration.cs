@@ -364,7 +364,7 @@ namespace CyleNia.TIProGUI
             SetDailyExitDays();
             SetTimeAfterEntryExit();
 
-            //estblish boundraies for trackbars
+            //establish boundaries for trackbars
             labelEndTimeMax.Text = GuiEnvironment.GetMarketCloseLocalTime().ToShortTimeString();
             labelStartTimeMax.Text = GuiEnvironment.GetMarketCloseLocalTime().ToShortTimeString();
             labelEndTimeMin.Text = GuiEnvironment.GetMarketOpenLocalTime().ToShortTimeString();
