@@ -715,21 +715,21 @@ namespace CyleNia.TIProGUI
                 cellStyle.BackColor = Color.FromArgb(0, 0, 9);
 
                 base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedValue, errorText, cellStyle, advancedBorderStyle, paintParts & ~DataGridViewPaintParts.ContentForeground);
-                string formattedCalue = "";
+                string formattedText = "";
                 
                 cellStyle.WrapMode = DataGridViewTriState.True;
                 // The fit steps are one decimal, then whole number, then K/M/B. The width is taken
                 // from cellBounds, not the border-reduced rectangle.
-                formattedCalue = cellAsDouble.ToString("#,#0.0");
-                if (tooWide(formattedCalue, cellBounds.Width))
+                formattedText = cellAsDouble.ToString("#,#0.0");
+                if (tooWide(formattedText, cellBounds.Width))
                 {
-                    formattedCalue = Math.Round(cellAsDouble).ToString("#,##0");
-                    if (tooWide(formattedCalue, cellBounds.Width))
+                    formattedText = Math.Round(cellAsDouble).ToString("#,##0");
+                    if (tooWide(formattedText, cellBounds.Width))
                     {
-                        formattedCalue = getSmarterFormattedValue(formattedCalue, cellAsDouble, cellBounds.Width);
+                        formattedText = getSmarterFormattedValue(formattedText, cellAsDouble, cellBounds.Width);
                     }
                 }
-                DrawTheCones(cellAsDouble, r, coneWidth, formattedCalue, graphics);
+                DrawTheCones(cellAsDouble, r, coneWidth, formattedText, graphics);
             }
             else if (_graphics == "%R" && !PreferText())
             {
@@ -825,15 +825,15 @@ namespace CyleNia.TIProGUI
             }
             else if (_mode == Mode.DateTime || _mode == Mode.ShortDate)
             {
-                string formattedCalue;
+                string formattedText;
                 // The tooltip always shows the full short date, even when the cell text is
                 // shortened.
                 string tt = getShortDate((string)formattedValue);
                 if (_mode == Mode.DateTime)
-                    formattedCalue = makeTimeFit((string)formattedValue, cellBounds.Width);
+                    formattedText = makeTimeFit((string)formattedValue, cellBounds.Width);
                 else
                 {
-                    formattedCalue = makeShortDateFit((string)formattedValue, cellBounds.Width);
+                    formattedText = makeShortDateFit((string)formattedValue, cellBounds.Width);
                     this.ToolTipText = tt;
                 }
                 // Draw the values manually.  If the background color is Color.Transparent this draws the text moved slightly tot the left.  With a real color this looks good.
@@ -847,7 +847,7 @@ namespace CyleNia.TIProGUI
                     fontBrush = new SolidBrush(cellStyle.SelectionForeColor);
                     bgBrush = new SolidBrush(cellStyle.SelectionBackColor);
                     graphics.FillRectangle(bgBrush, cellBounds);
-                    graphics.DrawString(formattedCalue, GuiEnvironment.FontSettings, fontBrush, cellBounds, format);
+                    graphics.DrawString(formattedText, GuiEnvironment.FontSettings, fontBrush, cellBounds, format);
                     bgBrush.Dispose();
                     fontBrush.Dispose();
                 }
@@ -856,7 +856,7 @@ namespace CyleNia.TIProGUI
                     fontBrush = new SolidBrush(cellStyle.ForeColor);
                     bgBrush = new SolidBrush(cellStyle.BackColor);
                     graphics.FillRectangle(bgBrush, cellBounds);
-                    graphics.DrawString(formattedCalue, GuiEnvironment.FontSettings, fontBrush, cellBounds, format);
+                    graphics.DrawString(formattedText, GuiEnvironment.FontSettings, fontBrush, cellBounds, format);
                     bgBrush.Dispose();
                     fontBrush.Dispose();
                 }
@@ -867,55 +867,55 @@ namespace CyleNia.TIProGUI
             }
             else if (_mode == Mode.Number && _format == "N0")
             {
-                string formattedCalue = "";
+                string formattedText = "";
                 cellStyle.WrapMode = DataGridViewTriState.True;
                 double cellAsDouble = GetValueAsDouble(rowIndex);
                 if (double.IsNaN(cellAsDouble) == false)
                 {
-                    formattedCalue = cellAsDouble.ToString("#,##0");
-                    if (tooWide(formattedCalue, cellBounds.Width))
+                    formattedText = cellAsDouble.ToString("#,##0");
+                    if (tooWide(formattedText, cellBounds.Width))
                     {
-                        formattedCalue = getSmarterFormattedValue(formattedCalue, cellAsDouble, cellBounds.Width);
+                        formattedText = getSmarterFormattedValue(formattedText, cellAsDouble, cellBounds.Width);
                     }
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.Number && _format != "N0")
             {
-                string formattedCalue = "";
+                string formattedText = "";
                 cellStyle.WrapMode = DataGridViewTriState.True;
                 double cellAsDouble = GetValueAsDouble(rowIndex);
                 if (double.IsNaN(cellAsDouble) == false)
                 {
                     // Display the formatted value.  Check if too wide.
-                    formattedCalue = GetSmarterFormattedValue(cellAsDouble, _format, cellBounds.Width);
+                    formattedText = GetSmarterFormattedValue(cellAsDouble, _format, cellBounds.Width);
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.Price)
             {
-                string formattedCalue = "";
+                string formattedText = "";
                 cellStyle.WrapMode = DataGridViewTriState.True;
                 double cellAsDouble = GetValueAsDouble(rowIndex);
                 if (double.IsNaN(cellAsDouble))
                 {
-                    formattedCalue = "";
+                    formattedText = "";
                 }
                 else
                 {
-                    formattedCalue = GetPriceStringValue(rowIndex);
+                    formattedText = GetPriceStringValue(rowIndex);
                     // Check if too wide.
-                    if (tooWide(formattedCalue, cellBounds.Width) && tooWide(formattedCalue, cellBounds.Width))
+                    if (tooWide(formattedText, cellBounds.Width) && tooWide(formattedText, cellBounds.Width))
                     {
                         // Display a shortened value.
-                        formattedCalue = getSmarterFormattedValue(formattedCalue, cellAsDouble, cellBounds.Width);
+                        formattedText = getSmarterFormattedValue(formattedText, cellAsDouble, cellBounds.Width);
                     }
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.NonExitStopped)
             {
-                string formattedCalue = "";
+                string formattedText = "";
                 cellStyle.WrapMode = DataGridViewTriState.True;
                 double cellAsDouble = GetValueAsDouble(rowIndex);
                 double tradeZone = GetValueAsDouble(rowIndex, key: "TRADE_ZONE");
@@ -923,16 +923,16 @@ namespace CyleNia.TIProGUI
                     tradeZone = GetValueAsDouble(rowIndex, key: "TradeZone");
                 if (double.IsNaN(cellAsDouble))
                 {
-                    formattedCalue = "";
+                    formattedText = "";
                 }
                 else
                 {
-                    formattedCalue = GetPriceStringValue(rowIndex);
+                    formattedText = GetPriceStringValue(rowIndex);
                     // Check if too wide.
-                    if (tooWide(formattedCalue, cellBounds.Width) && tooWide(formattedCalue, cellBounds.Width))
+                    if (tooWide(formattedText, cellBounds.Width) && tooWide(formattedText, cellBounds.Width))
                     {
                         // Display a shortened value.
-                        formattedCalue = getSmarterFormattedValue(formattedCalue, cellAsDouble, cellBounds.Width);
+                        formattedText = getSmarterFormattedValue(formattedText, cellAsDouble, cellBounds.Width);
                     }
                 }
                 // Trade zone 1 gives a blue background and -1 gives red. Other values, including a
@@ -947,30 +947,30 @@ namespace CyleNia.TIProGUI
                     cellStyle.BackColor = Color.Red;
                     cellStyle.ForeColor = GradientInfo.AltColor(cellStyle.BackColor);
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.TextAlignCenter)
             {
-                string formattedCalue = GetStringValue(rowIndex);
+                string formattedText = GetStringValue(rowIndex);
                 cellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.TextAlignRight)
             {
-                string formattedCalue = GetStringValue(rowIndex);
+                string formattedText = GetStringValue(rowIndex);
                 cellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.RelativeTime)
             {
                 string cellValue = GetStringValue(rowIndex);
-                string formattedCalue = "";
+                string formattedText = "";
                 DateTime cellAsTime;
                 if (DateTime.TryParse(cellValue, out cellAsTime))
                 {
-                    formattedCalue = GetRelativeTime(cellAsTime);
+                    formattedText = GetRelativeTime(cellAsTime);
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.TimeOfDay)
             {
@@ -990,9 +990,9 @@ namespace CyleNia.TIProGUI
                 // case) shows "Off". The starting value of true has no effect. The same applies to
                 // the LimitAlertDirection and BuySell branches.
                 bool.TryParse(cellValue, out cellAsBool);
-                string formattedCalue = "On";
+                string formattedText = "On";
                 if (cellAsBool == false)
-                    formattedCalue = "Off";
+                    formattedText = "Off";
                 cellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
                 if (cellAsBool)
                 {
@@ -1004,29 +1004,29 @@ namespace CyleNia.TIProGUI
                     cellStyle.ForeColor = Color.FromArgb(255, 0, 0);
                     cellStyle.SelectionForeColor = Color.FromArgb(255, 0, 0);
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.StrategyName)
             {
                 string cellValue = GetStringValue(rowIndex);
-                string formattedCalue = cellValue;
+                string formattedText = cellValue;
                 cellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
                 if (cellValue == "Discretionary Long" || cellValue == "Discretionary Short")
                 {
                     cellStyle.ForeColor = Color.FromArgb(0, 255, 255);
                     cellStyle.SelectionForeColor = Color.FromArgb(0, 255, 255);
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.LimitAlertDirection)
             {
                 string cellValue = GetStringValue(rowIndex);
                 bool cellAsBool = true;
                 bool.TryParse(cellValue, out cellAsBool);
-                string formattedCalue = "From Below";
+                string formattedText = "From Below";
                 if (cellAsBool == false)
                 {
-                    formattedCalue = "From Above";
+                    formattedText = "From Above";
                 }
                 if (cellAsBool)
                 {
@@ -1039,35 +1039,35 @@ namespace CyleNia.TIProGUI
                     cellStyle.SelectionForeColor = Color.FromArgb(255, 0, 0);
                 }
                 cellStyle.Font = new Font(cellStyle.Font, FontStyle.Bold);
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.ExitReason)
             {
                 string cellValue = GetStringValue(rowIndex);
-                string formattedCalue = cellValue;
+                string formattedText = cellValue;
                 if (cellValue == "stop_hit")
                 {
-                    formattedCalue = "Stop Hit";
+                    formattedText = "Stop Hit";
                 }
                 else if (cellValue == "target_hit")
                 {
-                    formattedCalue = "Target Hit";
+                    formattedText = "Target Hit";
                 }
                 else if (cellValue == "time_stop")
                 {
-                    formattedCalue = "Timed Exit";
+                    formattedText = "Timed Exit";
                 }
                 else if (cellValue == "Re-Entered")
                 {
-                    formattedCalue = "Re-Entered";
+                    formattedText = "Re-Entered";
                 }
                 cellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.LimitAlertStatus)
             {
                 string cellValue = GetStringValue(rowIndex);
-                string formattedCalue = cellValue;
+                string formattedText = cellValue;
                 if (cellValue == "TRIGGERED")
                 {
                     cellStyle.ForeColor = Color.FromArgb(0, 255, 0);
@@ -1084,13 +1084,13 @@ namespace CyleNia.TIProGUI
                     cellStyle.SelectionForeColor = Color.Yellow;
                 }
                 cellStyle.Font = new Font(cellStyle.Font, FontStyle.Bold);
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.LongShort)
             {
                 string cellValue = GetStringValue(rowIndex);
                 bool? cellAsBool = null;
-                string formattedCalue = "";
+                string formattedText = "";
                 // If we stored a 0 for this, even though the API protocol says the data type is a string, then we will not have reason information (which is also in the same cell).
                 // This means that the parsed cell value will be a bool value.  Check this using the t/f.
                 bool caseBool = true;
@@ -1099,19 +1099,19 @@ namespace CyleNia.TIProGUI
                 if ((cellValue == "") == false)
                 {
                     bool.TryParse(cellValue, out caseBool);
-                    formattedCalue = "Long";
+                    formattedText = "Long";
                     cellAsBool = true;
                     if (!caseBool)
                     {
-                        formattedCalue = "Short";
+                        formattedText = "Short";
                         cellAsBool = false;
                     }
                 }
                 // The probe is five X's, not the word itself. When "XXXXX" does not fit, only "L"
                 // or "S" is shown.
-                if (formattedCalue.Length > 0 && tooWide("XXXXX", cellBounds.Width))
+                if (formattedText.Length > 0 && tooWide("XXXXX", cellBounds.Width))
                 {
-                    formattedCalue = formattedCalue.Substring(0, 1);
+                    formattedText = formattedText.Substring(0, 1);
                 }
                 cellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
                 if (cellAsBool == true && caseBool)
@@ -1126,22 +1126,22 @@ namespace CyleNia.TIProGUI
                 }
                 // A new bold Font is made on every paint of this cell.
                 cellStyle.Font = new Font(cellStyle.Font, FontStyle.Bold);
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.BuySell)
             {
                 string cellValue = GetStringValue(rowIndex);
                 bool cellAsBool = true;
                 bool.TryParse(cellValue, out cellAsBool);
-                string formattedCalue = "Buy";
+                string formattedText = "Buy";
                 if (cellAsBool == false)
-                    formattedCalue = "Sell";
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                    formattedText = "Sell";
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.Prof)
             {
                 double cellAsDouble = GetValueAsDouble(rowIndex);
-                string formattedCalue = "";
+                string formattedText = "";
                 if (double.IsNaN(cellAsDouble) == false)
                 {
                     string leadingCharacter = "";
@@ -1161,37 +1161,37 @@ namespace CyleNia.TIProGUI
                         cellStyle.ForeColor = Color.White;
                         cellStyle.SelectionForeColor = Color.White;
                     }
-                    formattedCalue = leadingCharacter + cellAsDouble.ToString("N0");
+                    formattedText = leadingCharacter + cellAsDouble.ToString("N0");
                 }
                 cellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.Dollars)
             {
                 double cellAsDouble = GetValueAsDouble(rowIndex);
                 // The text is built before the NaN check, and that check replaces it with empty
                 // text when there is no value.
-                string formattedCalue = "$" + cellAsDouble.ToString("N2");
+                string formattedText = "$" + cellAsDouble.ToString("N2");
                 if (double.IsNaN(cellAsDouble))
                 {
-                    formattedCalue = "";
+                    formattedText = "";
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.Percent)
             {
                 double cellAsDouble = GetValueAsDouble(rowIndex);
-                string formattedCalue = (cellAsDouble.ToString("N2")) + "%";
+                string formattedText = (cellAsDouble.ToString("N2")) + "%";
                 if (double.IsNaN(cellAsDouble))
                 {
-                    formattedCalue = "";
+                    formattedText = "";
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.Profit || _mode == Mode.ProfitPercent)
             {
                 double cellAsDouble = GetValueAsDouble(rowIndex);
-                string formattedCalue = "";
+                string formattedText = "";
                 if (double.IsNaN(cellAsDouble) == false)
                 {
                     string leadingCharacter = "";
@@ -1215,14 +1215,14 @@ namespace CyleNia.TIProGUI
                     // two decimals.
                     if (_columnInfo.HideProfitDigits && _mode == Mode.Profit)
                     {
-                        formattedCalue = leadingCharacter + cellAsDouble.ToString("N0");
+                        formattedText = leadingCharacter + cellAsDouble.ToString("N0");
                     }
                     else {
-                        formattedCalue = leadingCharacter + cellAsDouble.ToString("N2");
+                        formattedText = leadingCharacter + cellAsDouble.ToString("N2");
                     }
                 }
                 cellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.TransType)
             {
@@ -1250,12 +1250,12 @@ namespace CyleNia.TIProGUI
             }
             else if (_mode == Mode.SharesTraded)
             {
-                string formattedCalue = "";
+                string formattedText = "";
                 cellStyle.WrapMode = DataGridViewTriState.True;
                 double cellAsDouble = GetValueAsDouble(rowIndex);
                 if (double.IsNaN(cellAsDouble) == false)
                 {
-                    formattedCalue = cellAsDouble.ToString("#,##0");
+                    formattedText = cellAsDouble.ToString("#,##0");
                 }
                 // The sign and colour come from the row's colTransType value, not from this cell.
                 // Sell-type codes add a leading "-".
@@ -1264,7 +1264,7 @@ namespace CyleNia.TIProGUI
                     case "Sell":
                     case "AS":
                     case "D":
-                        formattedCalue = "-" + formattedCalue;
+                        formattedText = "-" + formattedText;
                         cellStyle.ForeColor = Color.Red;
                         break;
                     case "Buy":
@@ -1275,7 +1275,7 @@ namespace CyleNia.TIProGUI
                     default:
                         break;
                 }
-                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedCalue, errorText, cellStyle, advancedBorderStyle, paintParts);
+                base.Paint(graphics, clipBounds, cellBounds, rowIndex, dataGridViewElementState, value, formattedText, errorText, cellStyle, advancedBorderStyle, paintParts);
             }
             else if (_mode == Mode.SymbolPlus)
             {

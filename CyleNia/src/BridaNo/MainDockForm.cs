@@ -285,9 +285,9 @@ namespace CyleNia.TIProGUI
 
         public void LoadLayoutFromString(string xmlLayout)
         {
-            using (System.IO.MemoryStream msDesd = new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes(xmlLayout)))
+            using (System.IO.MemoryStream layoutStream = new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes(xmlLayout)))
             {
-                dockPanel.LoadFromXml(msDesd, _deserializeDockContent);
+                dockPanel.LoadFromXml(layoutStream, _deserializeDockContent);
             }
         }
 

@@ -92,7 +92,7 @@ namespace CyleNia.TIProGUI
                 // authorization this session.
                 MiscHelper.InvokeIfRequired(controlForThreading, () =>
                 {
-                    if (!GuiEnvironment.isStocktwitsInintialized)
+                    if (!GuiEnvironment.isStocktwitsInitialized)
                     {
                         var sTwits = new StockTwitsForm(oAuth, socialSettings);
                         sTwits.ShowDialog();    

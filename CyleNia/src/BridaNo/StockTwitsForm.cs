@@ -119,7 +119,7 @@ namespace CyleNia.TIProGUI
                     _socialSettings.Save();
                     // Stops GetStockTwitsToken from opening another authorization dialog for the
                     // rest of the session.
-                    GuiEnvironment.isStocktwitsInintialized = true;
+                    GuiEnvironment.isStocktwitsInitialized = true;
                     // Setting DialogResult ends the ShowDialog loop; from another thread Close is
                     // also posted to the form's thread.
                     DialogResult = DialogResult.OK;

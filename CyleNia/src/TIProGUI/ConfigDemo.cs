@@ -453,13 +453,13 @@ namespace CyleNia.TIProGUI {
                 header.FontFamily = new System.Windows.Media.FontFamily(GuiEnvironment.FontSettings.FontFamily.Name);
                 header.FontSize = 1.5*GuiEnvironment.FontSettings.Size;
                 result.Add(header);
-                var tik = new System.Windows.Documents.List();
-                result.Add(tik);
+                var items = new System.Windows.Documents.List();
+                result.Add(items);
                 bool first = true;
                 foreach (var s in Results) {
-                    var tok = new Paragraph();
-                    tok.FontFamily = new System.Windows.Media.FontFamily(GuiEnvironment.FontSettings.FontFamily.Name);
-                    tok.FontSize = 1.5 * GuiEnvironment.FontSettings.Size;
+                    var paragraph = new Paragraph();
+                    paragraph.FontFamily = new System.Windows.Media.FontFamily(GuiEnvironment.FontSettings.FontFamily.Name);
+                    paragraph.FontSize = 1.5 * GuiEnvironment.FontSettings.Size;
                     string prefix;
                     if (first) {
                         prefix = "Show me stocks where:  ";
@@ -467,31 +467,31 @@ namespace CyleNia.TIProGUI {
                     } else {
                         prefix = "Also show me stocks where:  ";
                     }
-                    tok.Inlines.Add(new Italic(new Run(prefix)));
-                    tok.Inlines.Add(new Run(s));
-                    tik.ListItems.Add(new ListItem(tok));
+                    paragraph.Inlines.Add(new Italic(new Run(prefix)));
+                    paragraph.Inlines.Add(new Run(s));
+                    items.ListItems.Add(new ListItem(paragraph));
                 }
                 // A single warning sits inline as one red item. Several are nested under one
                 // "Warning:" item.
                 if (Warnings.Count == 1) {
-                    var tok = new Paragraph(new Run("Warning:  " + Warnings[0]));
-                    tok.FontFamily = new System.Windows.Media.FontFamily(GuiEnvironment.FontSettings.FontFamily.Name);
-                    tok.FontSize = 1.5 * GuiEnvironment.FontSettings.Size;
-                    tok.Foreground = WARNING_BRUSH;
-                    tik.ListItems.Add(new ListItem(tok));
+                    var paragraph = new Paragraph(new Run("Warning:  " + Warnings[0]));
+                    paragraph.FontFamily = new System.Windows.Media.FontFamily(GuiEnvironment.FontSettings.FontFamily.Name);
+                    paragraph.FontSize = 1.5 * GuiEnvironment.FontSettings.Size;
+                    paragraph.Foreground = WARNING_BRUSH;
+                    items.ListItems.Add(new ListItem(paragraph));
                 } else if (Warnings.Count > 1) {
                     var wrap = new ListItem();
                     wrap.Blocks.Add(new Paragraph(new Run("Warning:")));
-                    var tik2 = new System.Windows.Documents.List();
-                    wrap.Blocks.Add(tik2);
+                    var warningItems = new System.Windows.Documents.List();
+                    wrap.Blocks.Add(warningItems);
                     foreach (var s in Warnings) {
-                        var tok = new Paragraph(new Run(s));
-                        tok.FontFamily = new System.Windows.Media.FontFamily(GuiEnvironment.FontSettings.FontFamily.Name);
-                        tok.FontSize = 1.5 * GuiEnvironment.FontSettings.Size;
-                        tok.Foreground = WARNING_BRUSH;
-                        tik2.ListItems.Add(new ListItem(tok));
+                        var paragraph = new Paragraph(new Run(s));
+                        paragraph.FontFamily = new System.Windows.Media.FontFamily(GuiEnvironment.FontSettings.FontFamily.Name);
+                        paragraph.FontSize = 1.5 * GuiEnvironment.FontSettings.Size;
+                        paragraph.Foreground = WARNING_BRUSH;
+                        warningItems.ListItems.Add(new ListItem(paragraph));
                     }
-                    tik.ListItems.Add(wrap);
+                    items.ListItems.Add(wrap);
                 }
                 return result;
             }

@@ -149,7 +149,7 @@ namespace CyleNia.TIProGUI
 				Marshal.FreeCoTaskMem(oldFontPtr);
 		}
 
-		public Image CurrenBaseImage
+		public Image CurrentBaseImage
 		{
 			get
 			{
@@ -238,7 +238,7 @@ namespace CyleNia.TIProGUI
 		/// </summary>
 		private void LoadImageResourceListView()
 		{
-			LoadImageResourceThunbnail();
+			LoadImageResourceThumbnail();
 			imageResourceListView.Items.Clear();
 			_imageResourceName = null;
 			for(int i = 0; i < imageResourceThumbnail.Images.Count; i++)
@@ -251,7 +251,7 @@ namespace CyleNia.TIProGUI
 			}
 		}
 
-		private void LoadImageResourceThunbnail()
+		private void LoadImageResourceThumbnail()
 		{
 			imageResourceImageList.Images.Clear();
 			imageResourceImageList = GuiEnvironment.GetCustomChannelImageResourceList();
@@ -277,42 +277,42 @@ namespace CyleNia.TIProGUI
 			Image image = Image.FromFile(path);
 			if (image != null)
 			{
-				int width1 = 0;
-				int height1 = 0;
-				int width2 = image.Width;
-				int height2 = image.Height;
-				int width3 = width2;
-				int height3 = height2;
+				int trimWidth = 0;
+				int trimHeight = 0;
+				int sourceWidth = image.Width;
+				int sourceHeight = image.Height;
+				int fitWidth = sourceWidth;
+				int fitHeight = sourceHeight;
 				// Only pictures larger than the 346 pixel upload area are scaled. With "Trim to
 				// fit" checked, the larger ratio is used and the overshoot is then subtracted, so
 				// both sides end at 346. For example, 692x519 gives max(0.5, 0.667), which is
 				// 462x346 before subtraction and 346x346 after. Unchecked, the smaller ratio fits
 				// the whole picture: 692x519 gives 0.5, which is 346x260 because 259.5 rounds up.
-				if (width2 > 346 || height2 > 346)
+				if (sourceWidth > 346 || sourceHeight > 346)
 				{
 					if (checkBox1.Checked)
 					{
-						double num = Math.Max((double)346 / (double)width2, (double)346 / (double)height2);
-						width3 = (int)Math.Ceiling((double)width2 * num);
-						height3 = (int)Math.Ceiling((double)height2 * num);
-						width1 = width3 - 346;
-						height1 = height3 - 346;
-						width3 -= width1;
-						height3 -= height1;
+						double scale = Math.Max((double)346 / (double)sourceWidth, (double)346 / (double)sourceHeight);
+						fitWidth = (int)Math.Ceiling((double)sourceWidth * scale);
+						fitHeight = (int)Math.Ceiling((double)sourceHeight * scale);
+						trimWidth = fitWidth - 346;
+						trimHeight = fitHeight - 346;
+						fitWidth -= trimWidth;
+						fitHeight -= trimHeight;
 					}
 					else
 					{
-						double num = Math.Min((double)346 / (double)width2, (double)346 / (double)height2);
-						width3 = (int)Math.Ceiling((double)width2 * num);
-						height3 = (int)Math.Ceiling((double)height2 * num);
+						double scale = Math.Min((double)346 / (double)sourceWidth, (double)346 / (double)sourceHeight);
+						fitWidth = (int)Math.Ceiling((double)sourceWidth * scale);
+						fitHeight = (int)Math.Ceiling((double)sourceHeight * scale);
 					}
-					image = image.GetThumbnailImage(width3 + width1, height3 + height1, (Image.GetThumbnailImageAbort)null, IntPtr.Zero);
-					if (width1 > 0 || height1 > 0)
+					image = image.GetThumbnailImage(fitWidth + trimWidth, fitHeight + trimHeight, (Image.GetThumbnailImageAbort)null, IntPtr.Zero);
+					if (trimWidth > 0 || trimHeight > 0)
 					{
-						Bitmap trimmed = new Bitmap(width3, height3);
+						Bitmap trimmed = new Bitmap(fitWidth, fitHeight);
 						using (Graphics tg = Graphics.FromImage(trimmed))
 						{
-							tg.DrawImage(image, new Rectangle(0, 0, width3, height3), new Rectangle(width1 / 2, height1 / 2, width3, height3), GraphicsUnit.Pixel);
+							tg.DrawImage(image, new Rectangle(0, 0, fitWidth, fitHeight), new Rectangle(trimWidth / 2, trimHeight / 2, fitWidth, fitHeight), GraphicsUnit.Pixel);
 						}
 						image = trimmed;
 					}
@@ -347,7 +347,7 @@ namespace CyleNia.TIProGUI
 		{
 			if (_readyToPaint && _paintCropBox)
 			{
-				int num1 = 5;
+				int handleSize = 5;
 				_cropPen = new Pen(Color.Black, 2f);
 				_cropPen.DashStyle = DashStyle.Dash;
 				e.Graphics.DrawRectangle(_cropPen, _cropRect);
@@ -355,28 +355,28 @@ namespace CyleNia.TIProGUI
 				Pen pen1 = new Pen(Color.White, 2f);
 				pen1.DashStyle = DashStyle.Solid;
 				int x1 = _cropRect.Location.X + _cropRect.Width / 2;
-				Rectangle rect1 = new Rectangle(x1, _cropRect.Location.Y, num1, num1);
+				Rectangle rect1 = new Rectangle(x1, _cropRect.Location.Y, handleSize, handleSize);
 				e.Graphics.DrawRectangle(pen1, rect1);
 				e.Graphics.FillRectangle(Brushes.White, rect1);
 
 				Pen pen2 = new Pen(Color.White, 2f);
 				pen2.DashStyle = DashStyle.Solid;
 				int x2 = _cropRect.Location.X + _cropRect.Width / 2;
-				Rectangle rect2 = new Rectangle(x2, _cropRect.Location.Y + _cropRect.Height - num1, num1, num1);
+				Rectangle rect2 = new Rectangle(x2, _cropRect.Location.Y + _cropRect.Height - handleSize, handleSize, handleSize);
 				e.Graphics.DrawRectangle(pen2, rect2);
 				e.Graphics.FillRectangle(Brushes.White, rect2);
 
 				Pen pen3 = new Pen(Color.White, 2f);
 				pen3.DashStyle = DashStyle.Solid;
 				int x3 = _cropRect.Location.X;
-				Rectangle rect3 = new Rectangle(x3, _cropRect.Location.Y + _cropRect.Height / 2, num1, num1);
+				Rectangle rect3 = new Rectangle(x3, _cropRect.Location.Y + _cropRect.Height / 2, handleSize, handleSize);
 				e.Graphics.DrawRectangle(pen3, rect3);
 				e.Graphics.FillRectangle(Brushes.White, rect3);
 
 				Pen pen4 = new Pen(Color.White, 2f);
 				pen4.DashStyle = DashStyle.Solid;
-				int x4 = _cropRect.Location.X + _cropRect.Width - num1;
-				Rectangle rect4 = new Rectangle(x4, _cropRect.Location.Y + _cropRect.Height / 2, num1, num1);
+				int x4 = _cropRect.Location.X + _cropRect.Width - handleSize;
+				Rectangle rect4 = new Rectangle(x4, _cropRect.Location.Y + _cropRect.Height / 2, handleSize, handleSize);
 				e.Graphics.DrawRectangle(pen4, rect4);
 				e.Graphics.FillRectangle(Brushes.White, rect4);
 
@@ -462,10 +462,10 @@ namespace CyleNia.TIProGUI
 		private Image Crop(Image image, Size targetSize, int x, int y)
 		{
 			Rectangle rect = new Rectangle(_cropRect.X, _cropRect.Y, targetSize.Width, targetSize.Height);
-			Bitmap bitmap1 = new Bitmap(pictureBoxUpload.Image, pictureBoxUpload.Width, pictureBoxUpload.Height);
-			Bitmap bitmap2 = new Bitmap(targetSize.Width, targetSize.Height);
-			bitmap2.SetResolution(image.HorizontalResolution, image.VerticalResolution);
-			Graphics graphics = Graphics.FromImage((Image)bitmap2);
+			Bitmap shown = new Bitmap(pictureBoxUpload.Image, pictureBoxUpload.Width, pictureBoxUpload.Height);
+			Bitmap cropped = new Bitmap(targetSize.Width, targetSize.Height);
+			cropped.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+			Graphics graphics = Graphics.FromImage((Image)cropped);
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
 			graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
 			graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
@@ -473,9 +473,9 @@ namespace CyleNia.TIProGUI
 			// Turning the crop box off here means later repaints of the upload box no longer draw
 			// the dashed rectangle and handles over the cropped result.
 			_paintCropBox = false;
-			graphics.DrawImage((Image)bitmap1, 0, 0, rect, GraphicsUnit.Pixel);
+			graphics.DrawImage((Image)shown, 0, 0, rect, GraphicsUnit.Pixel);
 			graphics.Dispose();
-			return (Image)bitmap2;
+			return (Image)cropped;
 		}
 
 

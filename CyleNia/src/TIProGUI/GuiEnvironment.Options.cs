@@ -122,7 +122,7 @@ namespace CyleNia.TIProGUI
         public static System.Collections.Generic.List<string> TwitterHashtags = new System.Collections.Generic.List<string>();
         public static bool TwitterUseExternalComposer;
         public static bool isFacebookInintialized { get; set; }
-        public static bool isStocktwitsInintialized { get; set; }
+        public static bool isStocktwitsInitialized { get; set; }
         public static bool stTwitter { get; set; }
         public static bool stFacebook { get; set; }
         public static bool stLinkedIn { get; set; }

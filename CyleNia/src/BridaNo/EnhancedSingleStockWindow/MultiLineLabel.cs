@@ -102,8 +102,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow {
                 for (int i = 0; i < lines; i++) {
                     //measure text for centering
                     SizeF stringSize = g.MeasureString(_textLines[i], Font);
-                    float ofsetX = stringSize.Width / 2;
-                    float posX = Width / 2 - ofsetX;
+                    float offsetX = stringSize.Width / 2;
+                    float posX = Width / 2 - offsetX;
 
                     e.Graphics.DrawString(_textLines[i], font, fontBrush, posX, offsetY, newsFormat);
                     // Each line advances by only 65% of its measured height, plus LineDistance.

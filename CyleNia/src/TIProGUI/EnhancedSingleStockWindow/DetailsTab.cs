@@ -1352,15 +1352,15 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             double conversion;
             // The range test uses the magnitude, but the division keeps the sign. For example,
             // -2,500 gives "-2.50K" and 1,234,567 gives "1.23M".
-            double asPerc               = Math.Abs(value);
+            double magnitude            = Math.Abs(value);
 
-            if (asPerc >= 1000 && asPerc < 1000000)
+            if (magnitude >= 1000 && magnitude < 1000000)
             {
                 conversion      = ((value) / 1000);
                 convertedTo     = conversion.ToString("N02") + "K";
             }
 
-            if (asPerc >= 1000000 && asPerc < 1000000000)
+            if (magnitude >= 1000000 && magnitude < 1000000000)
             {
                 conversion      = ((value) / 1000000);
                 convertedTo     = conversion.ToString("N02") + "M";
@@ -1368,12 +1368,12 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
 
             // The K and M checks are separate ifs, but the ranges are disjoint, so at most one
             // suffix is ever written.
-            if (asPerc >= 1000000000 && asPerc < 1000000000000)
+            if (magnitude >= 1000000000 && magnitude < 1000000000000)
             {
                 conversion      = ((value) / 1000000000);
                 convertedTo     = conversion.ToString("N02") + "B";
             }
-            else if (asPerc >= 1000000000000)
+            else if (magnitude >= 1000000000000)
             {
                 conversion      = ((value) / 1000000000000);
                 convertedTo     = conversion.ToString("N02") + "T";
@@ -1750,7 +1750,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                         if (double.TryParse(temp, out result))
                         {
                             _lblVolume.Content = checkMBT(result);
-                            double xdsx                         = minimumLabelContentWidth - thresholdWidth;
+                            double overflow                     = minimumLabelContentWidth - thresholdWidth;
                             // Between 405 and 445 pixels, only the titles are abbreviated and the
                             // title column shrinks to 43 pixels.
                             if (_currentWidthOfThisWindow <= VOLUME_DATA_TITLE_THRESHOLD && _currentWidthOfThisWindow > VOLUME_DATA_ALL_THRESHOLD)
@@ -1779,8 +1779,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                             {
                                 // Above 445 pixels, the values are pushed left by the overflow
                                 // amount and the full titles are restored.
-                                _lblVolume.Margin           = new Thickness(0, 12, xdsx, 0);
-                                _lblRelativeVolume.Margin   = new Thickness(0, 4, xdsx, 0);
+                                _lblVolume.Margin           = new Thickness(0, 12, overflow, 0);
+                                _lblRelativeVolume.Margin   = new Thickness(0, 4, overflow, 0);
                                 _lblVolumeTitle.Content     = GetVolumeLabel();
                                 _lblRelativeVolumeTitle.Content = "Relative Volume";
                                 _gridVolume.ColumnDefinitions[0].Width = new GridLength(100);

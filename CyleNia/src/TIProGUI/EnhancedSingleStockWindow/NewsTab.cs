@@ -72,21 +72,21 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                 // The exchange is upper-cased and mapped so that "ARCA" becomes "NYSE" and "PINK"
                 // becomes "OTC", the names getExchange knows.
                 string exchange = CommonAlertFields.GetExchange(rowData, "c_D_Exch").ToUpper();
-                string tNamec = CommonAlertFields.GetCompanyName(rowData, "c_D_Name").ToUpper();
-                tNamec = sanitizeCompanyName(tNamec);
+                string companyName = CommonAlertFields.GetCompanyName(rowData, "c_D_Name").ToUpper();
+                companyName = sanitizeCompanyName(companyName);
                 if (exchange == "ARCA") exchange = "NYSE";
                 if (exchange == "PINK") exchange = "OTC";
                 string symbol = _mainWindow.getCurrentSymbol();
                 // A name equal to the upper-cased field code means no company name came back. Only
                 // then is the symbol searched, together with an exchange; otherwise the exchange
                 // stays NONE.
-                if (tNamec == "C_D_NAME")
+                if (companyName == "C_D_NAME")
                 {
-                    tNamec = symbol;
+                    companyName = symbol;
                     exch = getExchange(exchange);
                 }
                 
-                _googleNews.GetNewsAsync(tNamec, exch, symbol);
+                _googleNews.GetNewsAsync(companyName, exch, symbol);
             }
             else
             {
