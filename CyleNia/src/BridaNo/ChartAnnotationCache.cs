@@ -141,8 +141,7 @@ namespace CyleNia.TIProGUI
                     }
                 }
 
-                String output = description.OuterXml;
-                return output;
+                return description.OuterXml;
             }
             catch (Exception e)
             {

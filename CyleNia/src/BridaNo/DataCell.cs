@@ -1923,8 +1923,7 @@ namespace CyleNia.TIProGUI
 
                 // Decoded server times are re-rendered in the alert format. Paint then parses that
                 // text again through PossibleDateTime, so the two formats must stay in step.
-                var formattedValue = dt.Value.ToString(GuiEnvironment.AlertDateTimeFormat);
-                return formattedValue;
+                return dt.Value.ToString(GuiEnvironment.AlertDateTimeFormat);
 
             }
             else

@@ -2920,8 +2920,7 @@ namespace CyleNia.TIProGUI
         private DataWatcher getSpecificStrategy(object s)
         {
             int index = (int)((ToolStripMenuItem)s).Tag;
-            DataWatcher strategy = _config.Strategies[index];
-            return strategy;
+            return _config.Strategies[index];
         }
 
         private void dataGridView1_ColumnWidthChanged(object sender, DataGridViewColumnEventArgs e)

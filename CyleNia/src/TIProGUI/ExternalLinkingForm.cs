@@ -361,8 +361,7 @@ namespace CyleNia.TIProGUI
             {
                 ListName = _defaultExternalListName;
             }
-            AxCyleNiaGenericConnector3X Connector = Links.Add(ListName, "").Connector;
-            return Connector;
+            return Links.Add(ListName, "").Connector;
         }
 
         private void CreateNewListButton_Click(object sender, EventArgs e)

@@ -590,8 +590,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             // The list code is inserted as a parameter name, and config3 begins with "=on", so the
             // result reads "&<code>=on".
             var config4 = "&" + listSym;
-            var final = config2 + config4 + config3;
-            return final;
+            return config2 + config4 + config3;
         }
 
 
@@ -681,8 +680,7 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             {
                 configRV = "&MinRV=5";
             }
-            string result = config2 + Config10d + Config3mo + ConfigRY + Config6mo + configFCP + configRV + config3;
-            return result;
+            return config2 + Config10d + Config3mo + ConfigRY + Config6mo + configFCP + configRV + config3;
         }
 
         public void setViewModeOnRestore(ViewMode mode)

@@ -429,8 +429,7 @@ namespace CyleNia.TIProGUI.FormulaEditor
 
         private string GetSource()
         {
-            var found = sourceDelayTextBox.Text.Replace(@"▶", "");
-            return found;
+            return sourceDelayTextBox.Text.Replace(@"▶", "");
         }
         
         private static bool InternalCodeIsValid(string internalCode)

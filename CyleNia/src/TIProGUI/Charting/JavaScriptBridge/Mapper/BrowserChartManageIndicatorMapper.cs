@@ -22,8 +22,7 @@ namespace CyleNia.TIProGUI.Charting.JavaScriptBridge.Mapper
         /// </summary>
         public static TiqColumn Map(ManageIndicatorViewModel manageIndicatorViewModel)
         {
-            var tiqColumn = GetInitialTiqColumn(manageIndicatorViewModel);
-            return tiqColumn;
+            return GetInitialTiqColumn(manageIndicatorViewModel);
         }
 
         /// <summary>
