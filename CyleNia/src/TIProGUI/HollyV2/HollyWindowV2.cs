@@ -414,7 +414,7 @@ namespace CyleNia.TIProGUI.HollyV2
                 LayoutManager.RestoreBase(description, this, ignorePosition, cascadePosition, null, false,
                     dockPanelMode, mainDockPanelName, mainDockPanelTitle, dockPanelID);
 
-                // Its own theme, if it was ever given one.  "#GM-85411-GM-83960"
+                // Its own theme, if it was ever given one.
                 Shell.SetOwnTheme(
                     XmlHelper.Property(description, "OWN_THEME", (string)null),
                     XmlHelper.Property(description, "OWN_ACCENT", (string)null));
