@@ -285,9 +285,9 @@ namespace CyleNia.TIProGUI
 
         public void LoadLayoutFromString(string xmlLayout)
         {
-            using (System.IO.MemoryStream msDesd = new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes(xmlLayout)))
+            using (System.IO.MemoryStream layoutStream = new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes(xmlLayout)))
             {
-                dockPanel.LoadFromXml(msDesd, _deserializeDockContent);
+                dockPanel.LoadFromXml(layoutStream, _deserializeDockContent);
             }
         }
 
@@ -857,8 +857,8 @@ namespace CyleNia.TIProGUI
             // the previous adjustment values in place.
             if (GuiEnvironment.RunningWin10 & enabled)
             {
-                formSnapper1.Win10HeightAdjustment = (int)GuiEnvironment.HEIGHT_INCREASE;
-                formSnapper1.Win10WidthAdjustment = (int)GuiEnvironment.WIDTH_INCREASE;
+                formSnapper1.Win10HeightAdjustment = GuiEnvironment.HEIGHT_INCREASE;
+                formSnapper1.Win10WidthAdjustment = GuiEnvironment.WIDTH_INCREASE;
             }
         }
         #endregion snap_to_grid
