@@ -404,7 +404,7 @@ namespace EvvoTia
                                     // the configured timeout is.
                                     if (this._lastTimeDecayExitPromptShown == null || (this._lastTimeDecayExitPromptShown != null && (DateTime.Now - this._lastTimeDecayExitPromptShown.Value).TotalSeconds >= SLOW_TIME_DECAY_EXIT_PROMPT_DELAY_SECONDS))
                                     {
-                                        List<SymbolPositionProfitLoss> profitLossList = new List<SymbolPositionProfitLoss>();
+                                        List<SymbolPostionProfitLoss> profitLossList = new List<SymbolPostionProfitLoss>();
                                         foreach (MoneyMachineSymbolPositionClass moneyMachinePosition in moneyMachineSymbolPositions)
                                         {
                                             // This is a dry run with false, used only to collect
@@ -413,7 +413,7 @@ namespace EvvoTia
                                             decimal? percentGainLoss = ProcessTimeDecayExit(moneyMachinePosition.Symbol, false);
                                             if (percentGainLoss != null)
                                             {
-                                                profitLossList.Add(new SymbolPositionProfitLoss() { Symbol = moneyMachinePosition.Symbol, PercentGainLoss = percentGainLoss.Value });
+                                                profitLossList.Add(new SymbolPostionProfitLoss() { Symbol = moneyMachinePosition.Symbol, PercentGainLoss = percentGainLoss.Value });
                                             }
                                         }
 
