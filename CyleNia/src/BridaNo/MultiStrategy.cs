@@ -78,7 +78,7 @@ namespace CyleNia.TIProGUI
             _newlyPrecessedList = new List<string>();
         private List<string> _notInRepeatList = new List<string>();
 
-        private List<string> _newlyPrecessedListText = new List<string>();
+        private List<string> _newlyProcessedListText = new List<string>();
         private List<string> _notInRepeatListText = new List<string>();
 
         /// <summary>
@@ -1073,7 +1073,7 @@ namespace CyleNia.TIProGUI
             // Only accepted rows get here. Their symbol and text feed _actions.Perform in
             // StreamingAlertsData.
             _newlyPrecessedList.Add(symbol);
-            _newlyPrecessedListText.Add(_actions.GetTextToSpeak(GetAlertTemplate(), GetSubstitutionRules(rowData)));
+            _newlyProcessedListText.Add(_actions.GetTextToSpeak(GetAlertTemplate(), GetSubstitutionRules(rowData)));
             return true;
         }
 
@@ -1384,7 +1384,7 @@ namespace CyleNia.TIProGUI
             _notInRepeatList.Clear();
             _newlyPrecessedList.Clear();
             _notInRepeatListText.Clear();
-            _newlyPrecessedListText.Clear();
+            _newlyProcessedListText.Clear();
             bool bumped = false;
             int topRowIndexBeforeRefresh = dataGridView1.FirstDisplayedScrollingRowIndex;
             int leftColumnIndexBeforeRefresh = dataGridView1.FirstDisplayedScrollingColumnIndex;
@@ -1447,7 +1447,7 @@ namespace CyleNia.TIProGUI
             {
                 if (_newlyPrecessedList.Count > 0)
                 {
-                    _actions.Perform(_newlyPrecessedListText);
+                    _actions.Perform(_newlyProcessedListText);
                 }
                 if (_notInRepeatList.Count > 0)
                 {
