@@ -727,7 +727,7 @@ namespace CyleNia.TIProGUI
 
                     var rowDatas = new List<RowData>() { rowData };
 
-                    UpdateChartWithRealTimeRefresehedPoints(rowDatas);
+                    UpdateChartWithRealTimeRefreshedPoints(rowDatas);
                 }
             }
             else
@@ -736,7 +736,7 @@ namespace CyleNia.TIProGUI
             }
         }
 
-        private void UpdateChartWithRealTimeRefresehedPoints(List<RowData> recentRecords)
+        private void UpdateChartWithRealTimeRefreshedPoints(List<RowData> recentRecords)
         {
             try
             {

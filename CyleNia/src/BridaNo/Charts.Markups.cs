@@ -83,7 +83,7 @@ namespace CyleNia.TIProGUI {
                 CancelComparisonSymbolAnchorSelectionMode();
                 if (_comparisonAnchorPoint != null) {
                     // The retry counter is reset before each new recheck pass starts.
-                    _recheckComparionSymbolCount = 0;
+                    _recheckComparisonSymbolCount = 0;
                     RecheckAllRatiosAreFromTheSameXValue(_comparisonAnchorPoint);
                 }
             }

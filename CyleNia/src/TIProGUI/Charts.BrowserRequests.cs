@@ -258,14 +258,14 @@ namespace CyleNia.TIProGUI
 
     private void OnBrowserSetPnPStateRequested(
       string position,
-      bool expaned,
+      bool expanded,
       ChartTimeframe timeframe,
       PnPChartTimeFrameRange range)
     {
       MiscHelper.BeginInvokeIfRequired((Control) this, (MethodInvoker) (() =>
       {
         PNPStateModel.Position = position;
-        PNPStateModel.Expanded = expaned;
+        PNPStateModel.Expanded = expanded;
         PNPStateModel.Timeframe = timeframe;
         PNPStateModel.SetTimeFrameFromRange(range);
       }));

@@ -101,7 +101,7 @@ namespace CyleNia.TIProGUI
             // Showing a temporary stop loss always turns smart risk levels off first, so the two
             // never appear together. The hide is posted to the UI thread while the script call
             // continues here.
-            HideSmartRishLevel();
+            HideSmartRiskLevel();
             _chartJSBridgeExcuteScript?.ExecuteAddTemporaryStopLoss(account, symbol, price.Value, stopType, minMaxStopPrice, entryTime);
         }
 
@@ -176,7 +176,7 @@ namespace CyleNia.TIProGUI
         /// <summary>
         /// Posts to the UI thread because it changes a menu item's state.
         /// </summary>
-        private void HideSmartRishLevel()
+        private void HideSmartRiskLevel()
         {
             this.BeginInvokeIfRequired(new MethodInvoker(() =>
             {

@@ -149,7 +149,7 @@ namespace CyleNia.TIProGUI
         /// </summary>
         private List<string> _enableComparisonSymbols => ComparisonSymbols.Where(x => x.IsEnabled && !string.IsNullOrEmpty(x.Symbol))
             .Select(x => x.Symbol).Distinct().ToList();
-        private int _recheckComparionSymbolCount { get; set; }
+        private int _recheckComparisonSymbolCount { get; set; }
         private int _comparisonBackfillCount { get; set; }
         private TIDataPoint _comparisonAnchorPoint { get; set; }
         private TIDataPoint _defaultComparisonSymbolDataPoint { get; set; }

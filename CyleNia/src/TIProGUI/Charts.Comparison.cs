@@ -61,7 +61,7 @@ namespace CyleNia.TIProGUI
 
                 if(anchorDataPoint != null)
                 {
-                    CalculateComparionPointRatioForPrice(enableComparisonData, anchorDataPoint.XValue);
+                    CalculateComparisonPointRatioForPrice(enableComparisonData, anchorDataPoint.XValue);
                 }
 
                 series.Points.Clear();
@@ -147,7 +147,7 @@ namespace CyleNia.TIProGUI
 
         private void RecheckAllRatiosAreFromTheSameXValue(TIDataPoint anchorPoint = null)
         {
-            if (_recheckComparionSymbolCount > 10 || _enableComparisonDataSymbols.Count == 0)
+            if (_recheckComparisonSymbolCount > 10 || _enableComparisonDataSymbols.Count == 0)
             {
                 return;
             }
@@ -166,10 +166,10 @@ namespace CyleNia.TIProGUI
             var updateWithAnchorPoint = differentXValueComparison && anchorPoint != null && recheckMaxXValue != null;
             if (updateNormalPercentageMode || updateWithAnchorPoint)
             {
-                _recheckComparionSymbolCount += 1;
+                _recheckComparisonSymbolCount += 1;
                 if (updateNormalPercentageMode)
                 {
-                    RenderInitailComparisonData(null, recheckMaxXValue);
+                    RenderInitialComparisonData(null, recheckMaxXValue);
                 }
 
                 if (updateWithAnchorPoint)
@@ -185,17 +185,17 @@ namespace CyleNia.TIProGUI
                 RenderUpdateComparisonDataAnchorPoint(_comparisonAnchorPoint);
             }
         }
-        private void CalculateComparionPointRatioForPrice(EnabledComparisonSymbolData comparisonData, double? xValue = null, bool init = false)
+        private void CalculateComparisonPointRatioForPrice(EnabledComparisonSymbolData comparisonData, double? xValue = null, bool init = false)
         {
             var ratio = 1.0;
             var maxXValue = -1.0;
             var matchingPrimaryComparison = FindMatchingPrimaryComparisonPointPair(comparisonData.OriginalPoints, xValue);
             if (matchingPrimaryComparison != null)
             {
-                ratio = matchingPrimaryComparison.PrimaryDataPoint.Close / matchingPrimaryComparison.MatchingComparisonataPoint.Close;
+                ratio = matchingPrimaryComparison.PrimaryDataPoint.Close / matchingPrimaryComparison.MatchingComparisonDataPoint.Close;
                 maxXValue = matchingPrimaryComparison.PrimaryDataPoint.XValue;
-                Console.WriteLine($"Primary symbol {matchingPrimaryComparison.PrimaryDataPoint.Symbol}, Comparison symbol {matchingPrimaryComparison.MatchingComparisonataPoint.Symbol} Ratio: {ratio}");
-                Console.WriteLine($"PrimaryDataPoint.Close {matchingPrimaryComparison.PrimaryDataPoint.Close}, PrimaryDataPint.StartTime {matchingPrimaryComparison.PrimaryDataPoint.Start} ComparisonDataPoint.Close {matchingPrimaryComparison.MatchingComparisonataPoint.Close} ComparisonDataPoint.StartTime {matchingPrimaryComparison.MatchingComparisonataPoint.Start}");
+                Console.WriteLine($"Primary symbol {matchingPrimaryComparison.PrimaryDataPoint.Symbol}, Comparison symbol {matchingPrimaryComparison.MatchingComparisonDataPoint.Symbol} Ratio: {ratio}");
+                Console.WriteLine($"PrimaryDataPoint.Close {matchingPrimaryComparison.PrimaryDataPoint.Close}, PrimaryDataPint.StartTime {matchingPrimaryComparison.PrimaryDataPoint.Start} ComparisonDataPoint.Close {matchingPrimaryComparison.MatchingComparisonDataPoint.Close} ComparisonDataPoint.StartTime {matchingPrimaryComparison.MatchingComparisonDataPoint.Start}");
             }
             else
             {
@@ -203,7 +203,7 @@ namespace CyleNia.TIProGUI
             }
 
             comparisonData.StartTime = matchingPrimaryComparison?.PrimaryDataPoint.Start;
-            comparisonData.AnchorDataPoint = matchingPrimaryComparison?.MatchingComparisonataPoint;
+            comparisonData.AnchorDataPoint = matchingPrimaryComparison?.MatchingComparisonDataPoint;
             comparisonData.Ratio = ratio;
             comparisonData.XValue = maxXValue;
 
@@ -212,7 +212,7 @@ namespace CyleNia.TIProGUI
                 _defaultComparisonSymbolDataPoint = matchingPrimaryComparison?.PrimaryDataPoint;
             }
         }
-        private string CalculateComparionPointPercentage(TIDataPoint tiDataPoint)
+        private string CalculateComparisonPointPercentage(TIDataPoint tiDataPoint)
         {
             double closeValue = GetCurrentPrimaryAnchorPoint(); ;
             if (closeValue == 0 || tiDataPoint == null)
@@ -260,23 +260,23 @@ namespace CyleNia.TIProGUI
                 for (int count = primaryDataPointStartIndex; count >= 0 && count < _initialTIDataPoints.Count; count++)
                 {
                     var primaryDataPoint = _initialTIDataPoints[count];
-                    TIDataPoint matchingComparisonataPoint = null;
+                    TIDataPoint matchingComparisonDataPoint = null;
                     if (IsComparisonPercentageMode())
                     {
-                        matchingComparisonataPoint = comparisonDataPoints.FirstOrDefault(x => x.XValue == primaryDataPoint.XValue);
+                        matchingComparisonDataPoint = comparisonDataPoints.FirstOrDefault(x => x.XValue == primaryDataPoint.XValue);
                     }
 
-                    if (matchingComparisonataPoint == null)
+                    if (matchingComparisonDataPoint == null)
                     {
-                        matchingComparisonataPoint = comparisonDataPoints.FirstOrDefault(x => x.Start == primaryDataPoint.Start);
+                        matchingComparisonDataPoint = comparisonDataPoints.FirstOrDefault(x => x.Start == primaryDataPoint.Start);
                     }
 
-                    if (matchingComparisonataPoint != null)
+                    if (matchingComparisonDataPoint != null)
                     {
                         return new PrimaryComparisonPointPair()
                         {
                             PrimaryDataPoint = primaryDataPoint,
-                            MatchingComparisonataPoint = matchingComparisonataPoint
+                            MatchingComparisonDataPoint = matchingComparisonDataPoint
                         };
                     }
                 }
@@ -284,13 +284,13 @@ namespace CyleNia.TIProGUI
 
             foreach (var primaryDataPoint in _initialTIDataPoints.OrderBy(x => x.StartTimeT))
             {
-                var matchingComparisonataPoint = comparisonDataPoints.FirstOrDefault(x => x.Start == primaryDataPoint.Start);
-                if (matchingComparisonataPoint != null)
+                var matchingComparisonDataPoint = comparisonDataPoints.FirstOrDefault(x => x.Start == primaryDataPoint.Start);
+                if (matchingComparisonDataPoint != null)
                 {
                     return new PrimaryComparisonPointPair()
                     {
                         PrimaryDataPoint = primaryDataPoint,
-                        MatchingComparisonataPoint = matchingComparisonataPoint
+                        MatchingComparisonDataPoint = matchingComparisonDataPoint
                     };
                 }
             }
@@ -474,7 +474,7 @@ namespace CyleNia.TIProGUI
         {
             _backfillComparisonSymbolsRequest = false;
             _enableComparisonDataSymbols.Clear();
-            _recheckComparionSymbolCount = 0;
+            _recheckComparisonSymbolCount = 0;
             foreach (var symbol in _enableComparisonSymbols)
             {
                 var modelSymbol = ComparisonSymbols.FirstOrDefault(x => x.IsEnabled && x.Symbol.EqualsIgnoreCase(symbol));

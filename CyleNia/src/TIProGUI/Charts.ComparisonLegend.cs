@@ -232,7 +232,7 @@ namespace CyleNia.TIProGUI
             }
         }
 
-        private void AddPrimarySymbolComparisonLengend()
+        private void AddPrimarySymbolComparisonLegend()
         {
             if (IsComparisonPercentageMode())
             {
@@ -257,7 +257,7 @@ namespace CyleNia.TIProGUI
         private void SetupComparisonLegend()
         {
             ClearFlowLayoutPanelComparisonControls();
-            AddPrimarySymbolComparisonLengend();
+            AddPrimarySymbolComparisonLegend();
             if (_enableComparisonDataSymbols.Count == 0)
             {
                 return;
@@ -302,12 +302,12 @@ namespace CyleNia.TIProGUI
             _comparisonAnchorUseBarBack = true;
             _comparisonAnchorTotalBarBack = barback;
             CancelComparisonSymbolAnchorSelectionMode();
-            RestoreComparsionAnchorPointFromBarBackOrStartTime();
+            RestoreComparisonAnchorPointFromBarBackOrStartTime();
             if (_comparisonAnchorPoint != null)
             {
                 // The counter is reset here for the same reason, and only when an anchor point
                 // could be restored from the bar-back value.
-                _recheckComparionSymbolCount = 0;
+                _recheckComparisonSymbolCount = 0;
                 RecheckAllRatiosAreFromTheSameXValue(_comparisonAnchorPoint);
             }
         }
@@ -415,7 +415,7 @@ namespace CyleNia.TIProGUI
                 var closePrice = comparisonSymbolDataPoint.Close.ToString(GetPriceFormat(comparisonSymbolDataPoint.Close));
                 if (IsComparisonPercentageMode())
                 {
-                    closePrice = CalculateComparionPointPercentage(comparisonSymbolDataPoint);
+                    closePrice = CalculateComparisonPointPercentage(comparisonSymbolDataPoint);
                 }
 
                 comparisonSymbolControl.SetClosePrice(closePrice);
@@ -515,7 +515,7 @@ namespace CyleNia.TIProGUI
                     var closePrice = comparisonSymbolDataPoint.Close.ToString(GetPriceFormat(comparisonSymbolDataPoint.Close));
                     if (IsComparisonPercentageMode())
                     {
-                        closePrice = CalculateComparionPointPercentage(comparisonSymbolDataPoint);
+                        closePrice = CalculateComparisonPointPercentage(comparisonSymbolDataPoint);
                     }
 
                     comparisonSymbolControl.SetClosePrice(closePrice);
@@ -560,8 +560,8 @@ namespace CyleNia.TIProGUI
                 var text = symbol + " ";
                 if (IsComparisonPercentageMode())
                 {
-                    var peroentageValue = CalculateComparionPointPercentage(dataPoint);
-                    text += peroentageValue;
+                    var percentageValue = CalculateComparisonPointPercentage(dataPoint);
+                    text += percentageValue;
                 }
                 else
                 {
@@ -680,7 +680,7 @@ namespace CyleNia.TIProGUI
             {
                 // The recheck counter is reset before rendering so the check that all ratios start
                 // from the same X value begins from zero for the new anchor.
-                _recheckComparionSymbolCount = 0;
+                _recheckComparisonSymbolCount = 0;
                 RenderUpdateComparisonDataAnchorPoint(_comparisonAnchorPoint);
             }
         }

@@ -414,12 +414,12 @@ namespace CyleNia.TIProGUI
                 var obj = CyleNia.TIProGUI.Charting.ChartStyleUserSettings.GetInstance();
 
                 // AdvancedOEPExpandedTable can be null, and null counts as the compact table.
-                bool isAdvancedOepTosExpanedTable = AdvancedOEPExpandedTable != null && AdvancedOEPExpandedTable == true;
+                bool isAdvancedOepTosExpandedTable = AdvancedOEPExpandedTable != null && AdvancedOEPExpandedTable == true;
 
                 // Width is compared against the stored value for the current layout, while height
                 // is compared against the single shared height. If nothing changed, the method
                 // returns without saving.
-                if ((isAdvancedOepTosExpanedTable ? obj.AdvancedOEPExpandedWidth : obj.AdvancedOEPWidth) == this.Width &&
+                if ((isAdvancedOepTosExpandedTable ? obj.AdvancedOEPExpandedWidth : obj.AdvancedOEPWidth) == this.Width &&
                     obj.AdvancedOEPHeight == this.Height)
                 {
                     return;
@@ -428,9 +428,9 @@ namespace CyleNia.TIProGUI
                 // The fallback sizes depend on the layout. When the expanded table is shown under
                 // the dev-mode flag, only the width default is swapped. The height default stays
                 // the expanded height.
-                int defaultWidth = isAdvancedOepTosExpanedTable ? ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_EXPANED_WIDTH : ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_WIDTH;
-                int defaultHeight = isAdvancedOepTosExpanedTable ? ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_EXPANED_HEIGHT : ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_HEIGHT;
-                if (ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_TOS_DEVMODE_ENABLED && isAdvancedOepTosExpanedTable)
+                int defaultWidth = isAdvancedOepTosExpandedTable ? ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_EXPANED_WIDTH : ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_WIDTH;
+                int defaultHeight = isAdvancedOepTosExpandedTable ? ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_EXPANED_HEIGHT : ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_HEIGHT;
+                if (ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_TOS_DEVMODE_ENABLED && isAdvancedOepTosExpandedTable)
                 {
                     defaultWidth = ChartGlobalSettings.Charts.BrowserCharts.ADVANCED_OEP_DEVMODE_EXPANED_WIDTH;
                 }
@@ -444,7 +444,7 @@ namespace CyleNia.TIProGUI
                 // Width is stored per layout, so the compact and expanded tables each remember
                 // their own width. Height is shared, so saving one layout also changes the height
                 // the other layout gets.
-                if (isAdvancedOepTosExpanedTable)
+                if (isAdvancedOepTosExpandedTable)
                 {
                     obj.AdvancedOEPExpandedWidth = this.Width;
                 }

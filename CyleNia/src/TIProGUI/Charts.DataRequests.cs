@@ -494,10 +494,10 @@ namespace CyleNia.TIProGUI
 
             if (this.PNPStateModel.IsTimeframeIntraday())
             {
-                int mintuesPerCandle = PNPStateModel.GetMinutesPerCandle();
+                int minutesPerCandle = PNPStateModel.GetMinutesPerCandle();
 
                 proto1 = @"intraday {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}}}" +
-                            " {row_count " + rows + anchor + " pack 1 minutes_per_candle " + mintuesPerCandle + " start_offset " + this.GetPreMarketMinutes() + " end_offset " + this.GetPostMarketMinutes() + "}";
+                            " {row_count " + rows + anchor + " pack 1 minutes_per_candle " + minutesPerCandle + " start_offset " + this.GetPreMarketMinutes() + " end_offset " + this.GetPostMarketMinutes() + "}";
             }
             return proto1;
         }
@@ -577,7 +577,7 @@ namespace CyleNia.TIProGUI
 
             MiscHelper.BeginInvokeIfRequired(this, delegate
             {
-                RenderInitailComparisonData(symbol);
+                RenderInitialComparisonData(symbol);
             });
         }
         private void RenderBackfillComparisonData(string csvData, string symbol)
@@ -630,17 +630,17 @@ namespace CyleNia.TIProGUI
 
             // The backfill flag clears only when one response has been counted per enabled
             // comparison symbol. A symbol that never answers keeps it set.
-            if (ComparionsBackFillRequestFinished())
+            if (ComparisonsBackFillRequestFinished())
             {
                 _backfillComparisonSymbolsRequest = false;
             }
         }
-        private bool ComparionsBackFillRequestFinished()
+        private bool ComparisonsBackFillRequestFinished()
         {
             var requestedSymbols = _enableComparisonSymbols.Count;
             return _comparisonBackfillCount == requestedSymbols;
         }
-        private void RenderInitailComparisonData(string symbol = null, double? xValue = null)
+        private void RenderInitialComparisonData(string symbol = null, double? xValue = null)
         {
             // Comparison lines are aligned to primary candles, so nothing is drawn until the main
             // price series has points.
@@ -671,7 +671,7 @@ namespace CyleNia.TIProGUI
                     ChartArea = _chartArea.Name,
                 };
 
-                CalculateComparionPointRatioForPrice(symbolModel, xValue, true);
+                CalculateComparisonPointRatioForPrice(symbolModel, xValue, true);
 
                 line.Tag = "Comparison_" + symbolModel.Symbol;
                 line.Name = "Comparison_" + symbolModel.Symbol;

@@ -387,7 +387,7 @@ namespace CyleNia.TIProGUI
                 // thread.
                 MiscHelper.BeginInvokeIfRequired(this, () =>
                 {
-                    UpdateChartWithRefresehedPoints(swingExit);
+                    UpdateChartWithRefreshedPoints(swingExit);
                 });
             }
             catch (Exception ex)
@@ -396,7 +396,7 @@ namespace CyleNia.TIProGUI
             }
         }
 
-        private void UpdateChartWithRefresehedPoints(double? swingExit = null)
+        private void UpdateChartWithRefreshedPoints(double? swingExit = null)
         {
             try
             {
@@ -719,11 +719,11 @@ namespace CyleNia.TIProGUI
                 // after a backfill.
                 if (hasIncomingData)
                 {
-                    RestoreComparsionAnchorPointFromBarBackOrStartTime();
+                    RestoreComparisonAnchorPointFromBarBackOrStartTime();
 
                     MiscHelper.BeginInvokeIfRequired(this, () =>
                     {
-                        RenderInitailComparisonData(null);
+                        RenderInitialComparisonData(null);
                     });
 
                 }
@@ -738,7 +738,7 @@ namespace CyleNia.TIProGUI
         /// Restores the comparison anchor, either as a count of bars back from the newest or as a
         /// saved start time.
         /// </summary>
-        private void RestoreComparsionAnchorPointFromBarBackOrStartTime()
+        private void RestoreComparisonAnchorPointFromBarBackOrStartTime()
         {
             if (_initialTIDataPoints.Count == 0) { return; }
             var allPoints = _initialTIDataPoints;

@@ -174,7 +174,7 @@ namespace CyleNia.TIProGUI
         public class PrimaryComparisonPointPair
         {
             public TIDataPoint PrimaryDataPoint { get; set; }
-            public TIDataPoint MatchingComparisonataPoint { get; set; }
+            public TIDataPoint MatchingComparisonDataPoint { get; set; }
         }
 
         /// <summary>

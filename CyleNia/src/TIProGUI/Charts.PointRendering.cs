@@ -562,7 +562,7 @@ namespace CyleNia.TIProGUI
         {
             // The parameter is local to this call. Setting it only affects the gridline alpha for
             // this point.
-            void AddLabels(bool majorMilestontReached, TIDataPoint previousPoint)
+            void AddLabels(bool majorMilestoneReached, TIDataPoint previousPoint)
             {
                 string label = "";
                 // A year change outranks a day change, and either one outranks an hourly label.
@@ -571,12 +571,12 @@ namespace CyleNia.TIProGUI
                 {
 
                     label = point.Start.ToString(DateLabelFormat(true));
-                    majorMilestontReached = true;
+                    majorMilestoneReached = true;
                 }
                 else if (previousPoint != null && previousPoint.Start.ToString("yyyy-MM-dd") != point.Start.ToString("yyyy-MM-dd"))
                 {
                     label = point.Start.ToString(DateLabelFormat(false));
-                    majorMilestontReached = true;
+                    majorMilestoneReached = true;
                 }
                 else if ((settings.ShowAllHours && point.Start.Minute == 0) ||
                     (settings.ShowNoonAndThreePm && (point.Start.Minute == 0 && (GuiEnvironment.ToMarketTimeZone(point.Start).Hour == 12 || GuiEnvironment.ToMarketTimeZone(point.Start).Hour == 15))) || 
@@ -605,7 +605,7 @@ namespace CyleNia.TIProGUI
                 {
                     // Unlike SetDateLabels(), this path draws gridlines even when _gridLineEnabled
                     // is off.
-                    AddCustomVerticalGridline(point.XValue, majorMilestontReached ? MAJOR_DATE_MILESTONE_ALPHA : 35);
+                    AddCustomVerticalGridline(point.XValue, majorMilestoneReached ? MAJOR_DATE_MILESTONE_ALPHA : 35);
                 }
                 // PreviousPoint is stored in the shared settings, so consecutive calls compare
                 // each bar with the one before it.
@@ -673,7 +673,7 @@ namespace CyleNia.TIProGUI
             return GuiEnvironment.IsPostMarket(point.Start) && _showPostMarket && TimeframeIntraday();
         }
 
-        #region HIghlight Pre/Post Market
+        #region Highlight Pre/Post Market
         /// <summary>
         /// Handles the highlight pre post market
         /// </summary>
@@ -906,11 +906,11 @@ namespace CyleNia.TIProGUI
                         // Annotation names are numbered by position in the list. Redrawing with
                         // the same symbol reuses and updates the existing annotation instead of
                         // adding a duplicate.
-                        var existHAnnotaions = chart1.Annotations.ToList().Where(x => x.Name == annotationName).ToList();
+                        var existingHAnnotations = chart1.Annotations.ToList().Where(x => x.Name == annotationName).ToList();
 
-                        if (existHAnnotaions.Count > 0)
+                        if (existingHAnnotations.Count > 0)
                         {
-                            hAnnotation = existHAnnotaions[0] as HorizontalLineAnnotation;
+                            hAnnotation = existingHAnnotations[0] as HorizontalLineAnnotation;
                         }
 
                         hAnnotation.IsSizeAlwaysRelative = false;

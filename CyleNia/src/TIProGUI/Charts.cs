@@ -37,7 +37,7 @@ namespace CyleNia.TIProGUI
     public partial class Charts : System.Windows.Forms.Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGrid, IDemoMode, ICultureListener, IFont, IAccountStatusChanged, TopListRequest.Listener, IHandlesAIData, IContextMenuStrip, ISymbolLinkingChannel
     {
 
-        #region AI Indictors
+        #region AI Indicators
 
         string _serverCommand = XmlHelper.Property(XmlHelper.Node(XmlHelper.Node(GuiEnvironment.GlobalSettings, "AI_LONG_TERM"), "AI_LONG_TERM_COMMAND"), "VALUE", "ai_long_term");
         List<ColumnInfo> _columns = RowDataHelper.GetColumnInfoFromClass(typeof(LongTermStrategyTrade), "CHART");
