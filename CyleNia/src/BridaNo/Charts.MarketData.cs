@@ -717,11 +717,11 @@ namespace CyleNia.TIProGUI
                     // keeps that level until fresh data arrives.
                     if(lastChartPoint.RowData.Data.Keys.Contains(GoLevelBarIndicator.Name) == true)
                     {
-                        var goashData = lastChartPoint.RowData.Data[GoLevelBarIndicator.Name];
+                        var goLevelData = lastChartPoint.RowData.Data[GoLevelBarIndicator.Name];
 
-                        if(goashData != null)
+                        if(goLevelData != null)
                         {
-                            rowData.Data.Add(GoLevelBarIndicator.Name, goashData);
+                            rowData.Data.Add(GoLevelBarIndicator.Name, goLevelData);
                         }
                     }
 

@@ -197,10 +197,10 @@ namespace CyleNia.TIProGUI
                 // A code can count as support, resistance or both; rows that are neither are
                 // skipped. IsSupport follows the support test only, so a code that is both is sent
                 // as support.
-                bool flag = IsSupportAlertCode(alertCode, nextSupportResistance);
-                bool flag1 = IsResistanceAlertCode(alertCode, nextSupportResistance);
-                bool flag2 = !flag;
-                if (!flag1 && flag2) continue;
+                bool isSupport = IsSupportAlertCode(alertCode, nextSupportResistance);
+                bool isResistance = IsResistanceAlertCode(alertCode, nextSupportResistance);
+                bool isNotSupport = !isSupport;
+                if (!isResistance && isNotSupport) continue;
                 System.Collections.Specialized.NameValueCollection description = DescriptionFormatter.ParseEncodedDescription(alertDescription);
                 // The price and start date come from the encoded description fields "p" and "mdy";
                 // a row with no start date or a zero price is dropped, so a line always has both
@@ -211,7 +211,7 @@ namespace CyleNia.TIProGUI
 
                 supportResistanceLines.Add(new CyleNia.TIProGUI.Charting.JavaScriptBridge.Models.SupportResistanceLineViewModel
                 {
-                    IsSupport = flag,
+                    IsSupport = isSupport,
                     Price = resistancePrice,
                     From = from,
                     To = to,
@@ -546,9 +546,9 @@ namespace CyleNia.TIProGUI
             RectangleF innerPlotPositionClientRectangle = InnerPlotPositionClientRectangle(chart1, chartArea);
             // Percentages are relative to the inner plot area, not the whole chart; a 20-pixel
             // image in a 400-pixel-wide plot is 5%.
-            float f2 = 100.0f * width / innerPlotPositionClientRectangle.Width;
-            float f1 = 100.0f * height / innerPlotPositionClientRectangle.Height;
-            return new SizeF(f2, f1);
+            float widthPercent = 100.0f * width / innerPlotPositionClientRectangle.Width;
+            float heightPercent = 100.0f * height / innerPlotPositionClientRectangle.Height;
+            return new SizeF(widthPercent, heightPercent);
         }
 
         //The arrow works on percentage of the chart, where arrow were too small when zoom out. 

@@ -369,14 +369,14 @@ namespace CyleNia.TIProGUI
         try
         {
           ChartManualTradeV2RequestModel model = JsonConvert.DeserializeObject<ChartManualTradeV2RequestModel>(data);
-          double? nullable1 = model.QuoteQuantity.ToValidDoubleValue(4);
-          double? nullable2 = model.Price.ToValidDoubleValue(4);
+          double? validQuoteQuantity = model.QuoteQuantity.ToValidDoubleValue(4);
+          double? validPrice = model.Price.ToValidDoubleValue(4);
           // A quantity that fails validation drops the request. A price that fails validation
           // becomes 0, which market orders allow.
-          if (!nullable1.HasValue)
+          if (!validQuoteQuantity.HasValue)
             return;
-          model.QuoteQuantity = nullable1.Value;
-          model.Price = nullable2.GetValueOrDefault();
+          model.QuoteQuantity = validQuoteQuantity.Value;
+          model.Price = validPrice.GetValueOrDefault();
           double lastPrice = GetLastPrice();
           // model is already dereferenced above, so a null result from deserializing makes the
           // access throw into the catch before this check is reached.
@@ -439,7 +439,7 @@ namespace CyleNia.TIProGUI
     {
       try
       {
-        ChartBracketOrderEntryModel sender = new ChartBracketOrderEntryModel()
+        ChartBracketOrderEntryModel bracketOrder = new ChartBracketOrderEntryModel()
         {
           Symbol = _symbol,
           AccountName = model.Account,
@@ -454,44 +454,44 @@ namespace CyleNia.TIProGUI
         };
         if (GuiEnvironment.OEPStopLoss)
         {
-          sender.StopLossTradeStopLossType = TradeStopLossType.Dollars;
-          decimal val1 = (decimal) model.Price;
+          bracketOrder.StopLossTradeStopLossType = TradeStopLossType.Dollars;
+          decimal basePrice = (decimal) model.Price;
           // Market orders carry no usable price, so the offsets are measured from the last traded
           // price instead.
           if (model.OrderType.EqualsIgnoreCase("Market"))
-            val1 = (decimal) lastPrice;
+            basePrice = (decimal) lastPrice;
           // The bracket is skipped when the base price is not positive or no default offset is
           // set, so no zero or negative leg is computed.
-          if (val1 > 0M && GuiEnvironment.OEPDefaultStopLossValue != 0M)
+          if (basePrice > 0M && GuiEnvironment.OEPDefaultStopLossValue != 0M)
           {
             // Stop-loss sits on the losing side of the entry: below it for a buy, above it for a
             // sell. A "$" type moves by a fixed amount, any other type by a percentage rounded to
             // cents. Example: a buy at 50.00 with a 2% value gives 50 - 1.00 = 49.00; a sell at
             // 50.00 with $0.75 gives 50.75.
-            decimal val2_2 = !model.IsBuy ? (!(GuiEnvironment.OEPDefaultStopLossType == "$") ? Math.Round(val1 + val1 * (GuiEnvironment.OEPDefaultStopLossValue / 100M), 2) : val1 + GuiEnvironment.OEPDefaultStopLossValue) : (!(GuiEnvironment.OEPDefaultStopLossType == "$") ? Math.Round(val1 - val1 * (GuiEnvironment.OEPDefaultStopLossValue / 100M), 2) : val1 - GuiEnvironment.OEPDefaultStopLossValue);
+            decimal offsetPrice = !model.IsBuy ? (!(GuiEnvironment.OEPDefaultStopLossType == "$") ? Math.Round(basePrice + basePrice * (GuiEnvironment.OEPDefaultStopLossValue / 100M), 2) : basePrice + GuiEnvironment.OEPDefaultStopLossValue) : (!(GuiEnvironment.OEPDefaultStopLossType == "$") ? Math.Round(basePrice - basePrice * (GuiEnvironment.OEPDefaultStopLossValue / 100M), 2) : basePrice - GuiEnvironment.OEPDefaultStopLossValue);
             // A dollar offset larger than the entry price would go below zero, so the stop price
             // is floored at 0.
-            decimal num = Math.Max(val2_2, 0M);
-            sender.StopLossStopPrice = (double) num;
+            decimal flooredPrice = Math.Max(offsetPrice, 0M);
+            bracketOrder.StopLossStopPrice = (double) flooredPrice;
           }
         }
         if (GuiEnvironment.OEPProfitTarget)
         {
-          sender.TargetOrderTradeStopLossType = TradeStopLossType.Dollars;
-          decimal val1 = (decimal) model.Price;
+          bracketOrder.TargetOrderTradeStopLossType = TradeStopLossType.Dollars;
+          decimal basePrice = (decimal) model.Price;
           if (model.OrderType.EqualsIgnoreCase("Market"))
-            val1 = (decimal) lastPrice;
-          if (val1 > 0M && GuiEnvironment.OEPDefaultProfitTargetValue != 0M)
+            basePrice = (decimal) lastPrice;
+          if (basePrice > 0M && GuiEnvironment.OEPDefaultProfitTargetValue != 0M)
           {
             // Profit target mirrors the stop-loss on the winning side: above the entry for a buy,
             // below it for a sell. Example: a buy at 40.00 with a 5% value gives 40 + 2.00 =
             // 42.00.
-            decimal val2_2 = !model.IsBuy ? (!(GuiEnvironment.OEPDefaultProfitTargetType == "$") ? Math.Round(val1 - val1 * (GuiEnvironment.OEPDefaultProfitTargetValue / 100M), 2) : val1 - GuiEnvironment.OEPDefaultProfitTargetValue) : (!(GuiEnvironment.OEPDefaultProfitTargetType == "$") ? Math.Round(val1 + val1 * (GuiEnvironment.OEPDefaultProfitTargetValue / 100M), 2) : val1 + GuiEnvironment.OEPDefaultProfitTargetValue);
-            decimal num = Math.Max(val2_2, 0M);
-            sender.TargetOrderPrice = (double) num;
+            decimal offsetPrice = !model.IsBuy ? (!(GuiEnvironment.OEPDefaultProfitTargetType == "$") ? Math.Round(basePrice - basePrice * (GuiEnvironment.OEPDefaultProfitTargetValue / 100M), 2) : basePrice - GuiEnvironment.OEPDefaultProfitTargetValue) : (!(GuiEnvironment.OEPDefaultProfitTargetType == "$") ? Math.Round(basePrice + basePrice * (GuiEnvironment.OEPDefaultProfitTargetValue / 100M), 2) : basePrice + GuiEnvironment.OEPDefaultProfitTargetValue);
+            decimal flooredPrice = Math.Max(offsetPrice, 0M);
+            bracketOrder.TargetOrderPrice = (double) flooredPrice;
           }
         }
-        GuiEnvironment.ChartBracketOrderTradeInitiated?.Invoke(sender);
+        GuiEnvironment.ChartBracketOrderTradeInitiated?.Invoke(bracketOrder);
       }
       catch (Exception ex)
       {
@@ -555,8 +555,8 @@ namespace CyleNia.TIProGUI
         {
           if (PrimitiveMode)
             return;
-          AdvancedOEPState state1 = AdvancedOEPState.GetState(state ?? string.Empty);
-          _perWindowAdvancedOEPStateJson = state1.ToJson();
+          AdvancedOEPState advancedOEPState = AdvancedOEPState.GetState(state ?? string.Empty);
+          _perWindowAdvancedOEPStateJson = advancedOEPState.ToJson();
           _chartStyleUserSettings.AdvancedOEPState = _perWindowAdvancedOEPStateJson;
           _chartStyleUserSettings.Save();
           AdvancedOEPOpen = open;

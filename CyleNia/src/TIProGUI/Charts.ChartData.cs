@@ -18,7 +18,7 @@ using System.Xml.Serialization;
 using CyleNia.TIProSpeechManager;
 using CyleNia.TIProGUI.Charting;
 using System.Threading.Tasks;
-using EVTARIX = CyleNia.MiscSupport;
+using CyleNiaMiscSupport = CyleNia.MiscSupport;
 using CyleNia.TIProGUI.Charting.Controls;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
@@ -513,7 +513,7 @@ namespace CyleNia.TIProGUI
                 return;
             }
 
-            var entryDate = EVTARIX.ServerFormats.FromTimeT((long)entryDateUnixEpoch);
+            var entryDate = CyleNiaMiscSupport.ServerFormats.FromTimeT((long)entryDateUnixEpoch);
 
             // Picks the first bar whose start-to-end span includes the entry time. Both ends
             // count, so a time right on a boundary matches the earlier bar.
@@ -633,14 +633,14 @@ namespace CyleNia.TIProGUI
                                 // The epoch is decoded from its string form. A NaN START gives
                                 // null, and then Start keeps its default while StartTimeT still
                                 // holds NaN.
-                                var start = EVTARIX.ServerFormats.DecodeServerTime(startEpoch.ToString());
+                                var start = CyleNiaMiscSupport.ServerFormats.DecodeServerTime(startEpoch.ToString());
                                 if (start != null)
                                 {
                                     tDataPoint.Start = start.Value;
                                 }
                                 tDataPoint.StartTimeT = startEpoch;
                                 var endEpoch = data.GetAsDouble("END", double.NaN);
-                                var end = EVTARIX.ServerFormats.DecodeServerTime(endEpoch.ToString());
+                                var end = CyleNiaMiscSupport.ServerFormats.DecodeServerTime(endEpoch.ToString());
                                 if (end != null)
                                 {
                                     tDataPoint.End = end.Value;

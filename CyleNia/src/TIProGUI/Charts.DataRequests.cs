@@ -190,7 +190,7 @@ namespace CyleNia.TIProGUI
             string avgVolumePattern = "{AVG_VOLUME {{average(" + BARS_FOR_VOLUME_AVERAGE + ", 1, \"VOLUME\", 1)}}}";
             string outerPack = string.Empty;
 
-            string proto1 =
+            string prototype =
             @"daily {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}} {VOLUME {{}}} {SWING_EXIT {{}}} " + avgVolumePattern + extraVariables + "}" +
                                        " {row_count " + rowCountPlusOne + outerPack + " pack 1 candle_size " + name + "}";
 
@@ -198,13 +198,13 @@ namespace CyleNia.TIProGUI
             // Daily, weekly and monthly timeframes use a named candle size instead.
             if (isIntraday)
             {
-                proto1 = "intraday" +
+                prototype = "intraday" +
                              @" {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}} {VOLUME {{}}} " +
                              avgVolumePattern + extraVariables + "}" +
                              " {row_count " + rowCountPlusOne + outerPack + " pack 1 minutes_per_candle " + GetMinutesPerCandle(timeframe) + " start_offset " +
                              PRE_MARKET_SHIFT + " end_offset " + POST_MARKET_SHIFT + "}";
             }
-            return proto1;
+            return prototype;
         }
 
         private void GatherDataFromSimpleTiDataPoints(string body, string symbol, ChartTimeframe timeframe)
@@ -488,7 +488,7 @@ namespace CyleNia.TIProGUI
             else if (this.PNPStateModel.Timeframe == ChartTimeframe.Weekly)
                 name = "week";
 
-            string proto1 =
+            string prototype =
             @"daily {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}}}" +
                                        " {row_count " + rows + anchor + " pack 1 candle_size " + name + "}";
 
@@ -496,10 +496,10 @@ namespace CyleNia.TIProGUI
             {
                 int minutesPerCandle = PNPStateModel.GetMinutesPerCandle();
 
-                proto1 = @"intraday {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}}}" +
+                prototype = @"intraday {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}}}" +
                             " {row_count " + rows + anchor + " pack 1 minutes_per_candle " + minutesPerCandle + " start_offset " + this.GetPreMarketMinutes() + " end_offset " + this.GetPostMarketMinutes() + "}";
             }
-            return proto1;
+            return prototype;
         }
 
         private List<TIDataPoint> PreparePnPChartData(string body, string symbol, int xValue = 0)

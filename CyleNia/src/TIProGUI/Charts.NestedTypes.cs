@@ -532,8 +532,8 @@ namespace CyleNia.TIProGUI
             {
                 // The height comes from TextRenderer, while the width comes from a tighter GDI+
                 // character-range measure.
-                Size size1 = TextRenderer.MeasureText(Text, Font);
-                Height = size1.Height;
+                Size textSize = TextRenderer.MeasureText(Text, Font);
+                Height = textSize.Height;
                 using (Graphics g = CreateGraphics())
                 {
                     Width = MeasureDisplayStringWidth(g, Text, Font);

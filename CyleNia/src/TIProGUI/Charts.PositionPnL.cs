@@ -94,11 +94,11 @@ public partial class Charts : Form, IAcceptSymbolLinking, ISaveLayout, ISnapToGr
             string entryTimeString = "";
             if (entryTime.HasValue)
                 entryTimeString = entryTime.Value.ToString("MMM dd, yyyy") + " at " + entryTime.Value.ToString("h:mm:ss tt");
-            string bly = "BUY";
+            string direction = "BUY";
             if (!isLong)
-                bly = "SHORT";
+                direction = "SHORT";
             return entryTimeString + "\n" +
-                bly + $" SIGNAL - {symbol}" + "\n" +
+                direction + $" SIGNAL - {symbol}" + "\n" +
                     "   Entry\t $" + trade.GetAsDouble("ENTRY_PRICE", 0).ToString(GetPriceFormat(trade.GetAsDouble("ENTRY_PRICE", 0))) + "\n" +
                     "   Exit\t $" + exitPrice.ToString(GetPriceFormat(exitPrice)) + "\n" +
                     "   Profit\t " + profitText + "\n" +
