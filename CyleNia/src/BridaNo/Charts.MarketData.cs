@@ -515,8 +515,8 @@ namespace CyleNia.TIProGUI
                     return;
                 }
 
-                _changeFromCloseDollarsFromTradeQuote = (double)realTimeTrade.DollarChange;
-                _changeFromClosePercentageFromTradeQuote = (double)realTimeTrade.PercentChange;
+                _changeFromCloseDollarsFromTradeQuote = realTimeTrade.DollarChange;
+                _changeFromClosePercentageFromTradeQuote = realTimeTrade.PercentChange;
 
                 UpdatePnLLabelPanel();
 

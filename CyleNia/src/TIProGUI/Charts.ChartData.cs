@@ -384,7 +384,7 @@ namespace CyleNia.TIProGUI
 
                                     // The ToolTip is set through the series index, which is the
                                     // point just added.
-                                    _priceSeries.Points[_priceSeries.Points.Count - 1].ToolTip = GetTooltip(point.Start, point.Open, point.High, point.Low, point.Close, point.Volume, (double)volumeAveragePoint.YValues[0]);
+                                    _priceSeries.Points[_priceSeries.Points.Count - 1].ToolTip = GetTooltip(point.Start, point.Open, point.High, point.Low, point.Close, point.Volume, volumeAveragePoint.YValues[0]);
 
                                     if (NotPrimitiveMode)
                                     {

@@ -720,7 +720,7 @@ namespace CyleNia.TIProGUI
                     _priceSeries.Points[0].ToolTip = //toolTip
                     GetTooltip(tiPoint.Start,
                                 tiPoint.Open, tiPoint.High, tiPoint.Low,
-                                tiPoint.Close, tiPoint.Volume, (double)list[2].YValues[0]);
+                                tiPoint.Close, tiPoint.Volume, list[2].YValues[0]);
 
                     DataPoint volume = list[1]; // DataPoint volume
                     StyleVolumePoint((TIDataPoint)price, volume);

@@ -318,8 +318,8 @@ namespace CyleNia.TIProGUI
                     return;
                 }
 
-                XmlNode root = XmlHelper.Get((byte[])body);
-                XmlElement el = (XmlElement)XmlHelper.Node(root, 0);
+                XmlNode root = XmlHelper.Get(body);
+                XmlElement el = XmlHelper.Node(root, 0);
 
                 int status = XmlHelper.Property(el, "status", 0);
                 string description = XmlHelper.Property(el, "reason", string.Empty);
