@@ -44,8 +44,7 @@ namespace CyleNia.TIProGUI
             // in the bottom-right corner.
             var yPosition = yAxis.Minimum + width + spacingY;
 
-            var rectangle = new ChartRectangle(xPosition, yPosition, height, width);
-            return rectangle;
+            return new ChartRectangle(xPosition, yPosition, height, width);
         }
 
         private void SetHistoricalArrowAnnotationImage()
@@ -317,8 +316,7 @@ namespace CyleNia.TIProGUI
             var yPosition = yAxis.Maximum - height - spacingY;
             if (!normal) yPosition = yAxis.Minimum + spacingY;
 
-            var rectangle = new ChartRectangle(xPosition, yPosition, width, height);
-            return rectangle;
+            return new ChartRectangle(xPosition, yPosition, width, height);
         }
 
         private void SetHeartAnnotationImage()
@@ -470,8 +468,7 @@ namespace CyleNia.TIProGUI
             var xPosition = referenceX + referenceWidth + spacingX;
             var yPosition = yAxis.Maximum - height - spacingY;
 
-            var rectangle = new ChartRectangle(xPosition, yPosition, width, height);
-            return rectangle;
+            return new ChartRectangle(xPosition, yPosition, width, height);
         }
         private void ToolbarColorSelected()
         {

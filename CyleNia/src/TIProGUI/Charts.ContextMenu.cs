@@ -394,8 +394,7 @@ namespace CyleNia.TIProGUI
 
         private static bool GetShouldHideUseBrowserDevToolInterfaceMenu()
         {
-            bool shouldNotDisplayDevTools = !ChartGlobalSettings.Charts.BrowserCharts.DISPLAY_DEV_TOOLS_MENU;
-            return shouldNotDisplayDevTools;
+            return !ChartGlobalSettings.Charts.BrowserCharts.DISPLAY_DEV_TOOLS_MENU;
         }
 
         /// <summary>

@@ -546,8 +546,7 @@ namespace CyleNia.TIProGUI
 
                 // Converts an axis distance to a percentage of the axis span. For example, 5 units
                 // on an axis from 10 to 30 gives 25.
-                var result = (axisPoints / (axisRange)) * 100;
-                return result;
+                return (axisPoints / (axisRange)) * 100;
             }
             catch
             {
