@@ -297,7 +297,7 @@ namespace CyleNia.TIProGUI {
             AddHorizontalLineAnnotation(_lastContextMenuLocationY, DEFAULT_ANNOTATION_COLOR, true, "", _userAnnotationTag);
         }
 
-        private void AddHorizontalLineAnnotation(double y, Color color, bool cache = true, string id = "", string type = "user", int lineWidth = 2, ChartDashStyle lineDashStyle = ChartDashStyle.Solid, bool allowMoving = true, string toolTip = "", CyleNia.TIProGUI.LimitAlerts.LimitAlert limitAlert = null) {
+        private void AddHorizontalLineAnnotation(double y, Color color, bool cache = true, string id = "", string type = _userAnnotationTag, int lineWidth = 2, ChartDashStyle lineDashStyle = ChartDashStyle.Solid, bool allowMoving = true, string toolTip = "", CyleNia.TIProGUI.LimitAlerts.LimitAlert limitAlert = null) {
             try {
                 bool foundAnnotationInChart = false;
                 TIHorizontalLineAnnotation hLine = new TIHorizontalLineAnnotation();

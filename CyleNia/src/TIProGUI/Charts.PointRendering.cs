@@ -521,7 +521,7 @@ namespace CyleNia.TIProGUI
                         {
                             label = point.Start.ToString("HH:mm");
                         }
-                        else if (showQuarterHours && (point.Start.Minute == 15 || point.Start.Minute == BARS_FOR_VOLUME_AVERAGE || point.Start.Minute == 45))
+                        else if (showQuarterHours && (point.Start.Minute == 15 || point.Start.Minute == 30 || point.Start.Minute == 45))
                         {
                             label = point.Start.ToString("HH:mm");
                         }
@@ -580,7 +580,7 @@ namespace CyleNia.TIProGUI
                 }
                 else if ((settings.ShowAllHours && point.Start.Minute == 0) ||
                     (settings.ShowNoonAndThreePm && (point.Start.Minute == 0 && (GuiEnvironment.ToMarketTimeZone(point.Start).Hour == 12 || GuiEnvironment.ToMarketTimeZone(point.Start).Hour == 15))) || 
-                    (settings.ShowQuarterHours && (point.Start.Minute == 15 || point.Start.Minute == BARS_FOR_VOLUME_AVERAGE || point.Start.Minute == 45)) ||
+                    (settings.ShowQuarterHours && (point.Start.Minute == 15 || point.Start.Minute == 30 || point.Start.Minute == 45)) ||
                     (settings.ShowFiveMinuteLabels && point.Start.Minute % 5 == 0)
                 )
                 {
