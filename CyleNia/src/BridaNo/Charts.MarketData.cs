@@ -1,7 +1,7 @@
 #nullable enable
 
 /**
- * @file Charts.cs
+ * @file Charts.MarketData.cs
  * @brief WinForms Implementation for the Chart
  */
 
