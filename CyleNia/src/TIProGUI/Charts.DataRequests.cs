@@ -190,7 +190,7 @@ namespace CyleNia.TIProGUI
             string avgVolumePattern = "{AVG_VOLUME {{average(" + BARS_FOR_VOLUME_AVERAGE + ", 1, \"VOLUME\", 1)}}}";
             string outerPack = string.Empty;
 
-            string proto1 =
+            string prototype =
             @"daily {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}} {VOLUME {{}}} {SWING_EXIT {{}}} " + avgVolumePattern + extraVariables + "}" +
                                        " {row_count " + rowCountPlusOne + outerPack + " pack 1 candle_size " + name + "}";
 
@@ -198,13 +198,13 @@ namespace CyleNia.TIProGUI
             // Daily, weekly and monthly timeframes use a named candle size instead.
             if (isIntraday)
             {
-                proto1 = "intraday" +
+                prototype = "intraday" +
                              @" {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}} {VOLUME {{}}} " +
                              avgVolumePattern + extraVariables + "}" +
                              " {row_count " + rowCountPlusOne + outerPack + " pack 1 minutes_per_candle " + GetMinutesPerCandle(timeframe) + " start_offset " +
                              PRE_MARKET_SHIFT + " end_offset " + POST_MARKET_SHIFT + "}";
             }
-            return proto1;
+            return prototype;
         }
 
         private void GatherDataFromSimpleTiDataPoints(string body, string symbol, ChartTimeframe timeframe)
@@ -488,18 +488,18 @@ namespace CyleNia.TIProGUI
             else if (this.PNPStateModel.Timeframe == ChartTimeframe.Weekly)
                 name = "week";
 
-            string proto1 =
+            string prototype =
             @"daily {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}}}" +
                                        " {row_count " + rows + anchor + " pack 1 candle_size " + name + "}";
 
             if (this.PNPStateModel.IsTimeframeIntraday())
             {
-                int mintuesPerCandle = PNPStateModel.GetMinutesPerCandle();
+                int minutesPerCandle = PNPStateModel.GetMinutesPerCandle();
 
-                proto1 = @"intraday {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}}}" +
-                            " {row_count " + rows + anchor + " pack 1 minutes_per_candle " + mintuesPerCandle + " start_offset " + this.GetPreMarketMinutes() + " end_offset " + this.GetPostMarketMinutes() + "}";
+                prototype = @"intraday {{START {{current(""start"")}}} {END {{current(""end"")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}}}" +
+                            " {row_count " + rows + anchor + " pack 1 minutes_per_candle " + minutesPerCandle + " start_offset " + this.GetPreMarketMinutes() + " end_offset " + this.GetPostMarketMinutes() + "}";
             }
-            return proto1;
+            return prototype;
         }
 
         private List<TIDataPoint> PreparePnPChartData(string body, string symbol, int xValue = 0)
@@ -577,7 +577,7 @@ namespace CyleNia.TIProGUI
 
             MiscHelper.BeginInvokeIfRequired(this, delegate
             {
-                RenderInitailComparisonData(symbol);
+                RenderInitialComparisonData(symbol);
             });
         }
         private void RenderBackfillComparisonData(string csvData, string symbol)
@@ -630,17 +630,17 @@ namespace CyleNia.TIProGUI
 
             // The backfill flag clears only when one response has been counted per enabled
             // comparison symbol. A symbol that never answers keeps it set.
-            if (ComparionsBackFillRequestFinished())
+            if (ComparisonsBackFillRequestFinished())
             {
                 _backfillComparisonSymbolsRequest = false;
             }
         }
-        private bool ComparionsBackFillRequestFinished()
+        private bool ComparisonsBackFillRequestFinished()
         {
             var requestedSymbols = _enableComparisonSymbols.Count;
             return _comparisonBackfillCount == requestedSymbols;
         }
-        private void RenderInitailComparisonData(string symbol = null, double? xValue = null)
+        private void RenderInitialComparisonData(string symbol = null, double? xValue = null)
         {
             // Comparison lines are aligned to primary candles, so nothing is drawn until the main
             // price series has points.
@@ -671,7 +671,7 @@ namespace CyleNia.TIProGUI
                     ChartArea = _chartArea.Name,
                 };
 
-                CalculateComparionPointRatioForPrice(symbolModel, xValue, true);
+                CalculateComparisonPointRatioForPrice(symbolModel, xValue, true);
 
                 line.Tag = "Comparison_" + symbolModel.Symbol;
                 line.Name = "Comparison_" + symbolModel.Symbol;

@@ -1,7 +1,7 @@
 #nullable enable
 
 /**
- * @file Charts.cs
+ * @file Charts.MarketData.cs
  * @brief WinForms Implementation for the Chart
  */
 
@@ -515,8 +515,8 @@ namespace CyleNia.TIProGUI
                     return;
                 }
 
-                _changeFromCloseDollarsFromTradeQuote = (double)realTimeTrade.DollarChange;
-                _changeFromClosePercentageFromTradeQuote = (double)realTimeTrade.PercentChange;
+                _changeFromCloseDollarsFromTradeQuote = realTimeTrade.DollarChange;
+                _changeFromClosePercentageFromTradeQuote = realTimeTrade.PercentChange;
 
                 UpdatePnLLabelPanel();
 
@@ -717,17 +717,17 @@ namespace CyleNia.TIProGUI
                     // keeps that level until fresh data arrives.
                     if(lastChartPoint.RowData.Data.Keys.Contains(GoLevelBarIndicator.Name) == true)
                     {
-                        var goashData = lastChartPoint.RowData.Data[GoLevelBarIndicator.Name];
+                        var goLevelData = lastChartPoint.RowData.Data[GoLevelBarIndicator.Name];
 
-                        if(goashData != null)
+                        if(goLevelData != null)
                         {
-                            rowData.Data.Add(GoLevelBarIndicator.Name, goashData);
+                            rowData.Data.Add(GoLevelBarIndicator.Name, goLevelData);
                         }
                     }
 
                     var rowDatas = new List<RowData>() { rowData };
 
-                    UpdateChartWithRealTimeRefresehedPoints(rowDatas);
+                    UpdateChartWithRealTimeRefreshedPoints(rowDatas);
                 }
             }
             else
@@ -736,7 +736,7 @@ namespace CyleNia.TIProGUI
             }
         }
 
-        private void UpdateChartWithRealTimeRefresehedPoints(List<RowData> recentRecords)
+        private void UpdateChartWithRealTimeRefreshedPoints(List<RowData> recentRecords)
         {
             try
             {
