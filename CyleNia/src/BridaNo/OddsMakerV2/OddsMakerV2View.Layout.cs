@@ -13,7 +13,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 {
     public partial class OddsMakerV2View : UserControl, IDisposable
     {
-        /// <summary>The two-step live-money confirmation (simulator-plan.md D12).</summary>
+        /// <summary>The two-step live-money confirmation.</summary>
         private UIElement LiveConfirm(OmMmAccount account, bool asTested)
         {
             // Builds the live-money confirmation panel: the LIVE warning, what the Money Machine
@@ -94,7 +94,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         }
 
         // The mode color is the card's border, the one cue that these
-        // numbers are the Money Machine's own (simulator-plan.md D14).
+        // numbers are the Money Machine's own.
         private Border MoneyMachineBorder(UIElement child, string brush)
         {
             var card = Card(child);
@@ -108,14 +108,13 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         }
 
         // ---------------------------------------------------------------
-        //  Layout modes (simulator-plan.md V2 layouts)
+        //  Layout modes
         // ---------------------------------------------------------------
 
         /// <summary>
-        /// Today's fit-break, or the measured three-level layout
-        /// (spec/simulator-plan.md V2 layouts). Chosen by the window's own
+        /// Today's fit-break, or the measured three-level layout. Chosen by the window's own
         /// measured width: it changes the instant the user resizes, no second
-        /// trigger (story.md, rules.md 15).
+        /// trigger.
         /// </summary>
         public OmLayout Layout { get; private set; }
 
@@ -155,7 +154,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             // resolved Layout.
             SizeChanged += (s, e) => { UpdateLayout(false); RefitOverview(); RefitWhyEvents(); };
             // The header can outgrow its bar without the window changing
-            // layout, so it refits off its own bar too (story.md, 51d).
+            // layout, so it refits off its own bar too.
             HeaderBar.SizeChanged += (s, e) => { if (e.WidthChanged) FitHeader(); };
             SyncLayoutBar();
             ApplyChrome();
@@ -225,7 +224,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// <summary>
         /// A resize past the Results body's last drawn rule (the overview's
         /// ladder or the body's width mode) refits the page, so the body in
-        /// place always matches its rule (story.md, rules.md 15, 70). Tabs
+        /// place always matches its rule. Tabs
         /// not on show are rebuilt when they are next drawn.
         /// </summary>
         private void RefitOverview()
@@ -260,7 +259,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 
         /// <summary>
         /// The header chrome, resolved from the layout: today's keeps the
-        /// pills, Auto's shows the seamless segmented group (story.md, 59).
+        /// pills, Auto's shows the seamless segmented group.
         /// Idempotent, and called after every resize and before every
         /// header fit.
         /// </summary>
@@ -322,7 +321,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 
         /// <summary>
         /// Restores the header whole, then drops its items step by step until
-        /// what's left fits its own bar (simulator-plan.md, range 51d/e).
+        /// what's left fits its own bar.
         /// </summary>
         private void FitHeader()
         {
@@ -382,8 +381,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
 
         /// <summary>
         /// The header's adaptive steps, in the order they are tried: each
-        /// runs only while the header still doesn't fit its bar (story.md,
-        /// 51d/e).
+        /// runs only while the header still doesn't fit its bar.
         /// </summary>
         private IEnumerable<Action> HeaderSteps()
         {
@@ -443,7 +441,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             if (b != null) b.Content = words;
         }
 
-        // ---- the Results body's layouts (rules.md 14, simulator-plan.md) ----
+        // ---- the Results body's layouts ----
 
         private double ChartHeight
         {
@@ -550,7 +548,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// <summary>
         /// Builds the scrim and sheet once, spanning every row of the root
         /// Grid, then swaps the Money Machine card in as its content on each
-        /// open: the same single card build the setup panel uses (rules.md).
+        /// open: the same single card build the setup panel uses.
         /// </summary>
         private void ShowMoneyMachineSheet()
         {
@@ -630,7 +628,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             _mmSheetLayer.Focus();
         }
 
-        /// <summary>Swaps the live card in as the scroll view's content: same card, same automation id, single definition (55b/55c).</summary>
+        /// <summary>Swaps the live card in as the scroll view's content: same card, same automation id, single definition.</summary>
         private void FillMoneyMachineSheet()
         {
             // With no run there is no card to show, and the sheet keeps whatever it held before.
