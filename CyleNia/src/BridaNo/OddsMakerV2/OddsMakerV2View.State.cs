@@ -110,9 +110,9 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// The state the past-runs page's handlers share (search, checks, the day menu, the width
         /// level), kept together so the handlers can live as methods.
         /// </summary>
-        private sealed partial class bkd
+        private sealed partial class PastRunsPage
         {
-            public OddsMakerV2View qdh;
+            public OddsMakerV2View owner;
             public List<OmStrategySnapshot> all;
             public int fit;
             public bool drawn;
