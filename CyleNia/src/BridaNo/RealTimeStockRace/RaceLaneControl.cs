@@ -22,7 +22,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
         private int _alpha = 255; // The alpha value used for the fading lane flash
         private int _lastLaneWidth;
         private double _startBasedOn;
-        System.Drawing.Font _orignalFont;
+        System.Drawing.Font _originalFont;
 
         private string _units;
         private bool _showComplimentUnits;
@@ -80,7 +80,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
 
             this.InitializeComponent();
 
-            this._orignalFont = this.Font;
+            this._originalFont = this.Font;
             this.SetLaneSize();
 
             this._lastLaneWidth = this.Width;
@@ -122,7 +122,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
         /// </summary>
         private void SetLaneSize()
         {
-            this.Font = RealTimeStockRaceForm.CalculateLaneFontSize(_orignalFont, _laneSize);
+            this.Font = RealTimeStockRaceForm.CalculateLaneFontSize(_originalFont, _laneSize);
             this.Height = RealTimeStockRaceForm.CalculateLaneRowSize(_laneSize);
 
 

@@ -80,7 +80,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
 
             // Arrow visibility depends on the new scroll position, so it is refreshed after every
             // step.
-            SetWinnerScollVisibility();
+            SetWinnerScrollVisibility();
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                 pnlRaceWinners.PerformLayout();
             }
 
-            SetWinnerScollVisibility();
+            SetWinnerScrollVisibility();
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
             {
                 pnlRaceWinnersHolder.Height = pnlRaceWinners.Height;
 
-                SetWinnerScollVisibility();
+                SetWinnerScrollVisibility();
             }
         }
 
@@ -200,7 +200,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
             {
                 pnlRaceWinnersHolder.Height = pnlRaceTopWinners.Height;
 
-                SetWinnerScollVisibility();
+                SetWinnerScrollVisibility();
             }
         }
 
@@ -592,7 +592,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
             _raceSymbolSetupPopup.Close();
         }
 
-        private bool RaceLaneThreholdExceeded()
+        private bool RaceLaneThresholdExceeded()
         {
             // A threshold of zero or below turns the check off.
             if (GlobalDataSettings.RaceLaneThreshold > 0)

@@ -702,7 +702,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
             SetRaceBasedOnLabel();
         }
 
-        private void SetWinnerScollVisibility()
+        private void SetWinnerScrollVisibility()
         {
             // The arrows track whichever winners panel is showing. With no vertical scrollbar,
             // both arrows are hidden.

@@ -31,7 +31,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                 int raceWinnerCount = SetGetRaceWinnerCount();
                 ShowHideTopRaceWinners();
                 AddTopRaceWinner();
-                SetWinnerScollVisibility();
+                SetWinnerScrollVisibility();
                 return;
             }
 
@@ -125,7 +125,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                         pnlRaceWinners.ScrollControlIntoView(raceWinnerControl);
                     
                     AddTopRaceWinner();
-                    SetWinnerScollVisibility();
+                    SetWinnerScrollVisibility();
                 };
                 raceWinnerControl.StartMoveTimer();
             }
@@ -173,7 +173,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                 ShowHideTopRaceWinners();
 
                 SortRaceWinnerProfitLossControls();
-                SetWinnerScollVisibility();
+                SetWinnerScrollVisibility();
             }
         }
 

@@ -565,11 +565,11 @@ namespace CyleNia.TIProGUI.RealTimeStockRace {
         }
 
         private void PnlRaceWinners_MouseWheel(object sender, MouseEventArgs e) {
-            SetWinnerScollVisibility();
+            SetWinnerScrollVisibility();
         }
 
         private void PnlRaceTopWinners_MouseWheel(object sender, MouseEventArgs e) {
-            SetWinnerScollVisibility();
+            SetWinnerScrollVisibility();
         }
 
         #endregion Properties

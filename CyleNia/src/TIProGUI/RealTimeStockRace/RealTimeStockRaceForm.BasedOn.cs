@@ -184,7 +184,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
             }
 
             int maxSymbolWidth = GetMaxSymbolWidth(useHistoricalData, CalculateLaneFontSize(Font, _laneSize));
-            var raceLaneThreholdExceeded = RaceLaneThreholdExceeded();
+            var raceLaneThresholdExceeded = RaceLaneThresholdExceeded();
             // The loop stops early with a break when the source list is shorter than the lane
             // range, so fewer lanes than requested is allowed.
             for (int i = startIndex; i < (startIndex + laneCount); i++)
@@ -226,7 +226,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                         }
                         // The threshold result is computed once before the loop so every lane in
                         // this pass moves with the same setting.
-                        raceLaneControl.SetTop(startTop, raceLaneThreholdExceeded);
+                        raceLaneControl.SetTop(startTop, raceLaneThresholdExceeded);
                     }
                     else
                         raceLaneControl.SetBorderColor(null);
