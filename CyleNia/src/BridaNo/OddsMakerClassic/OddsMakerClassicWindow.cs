@@ -825,7 +825,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             catch { /* a damaged default is not a reason to refuse to open */ }
 
             if (memento != null)
-                settings.Setup = OmSetup.FromMemento(memento, maxTestDays, 390);
+                settings.Setup = OmSetup.FromMemento(memento, maxTestDays, OmSetup.RegularSessionMinutes);
 
             // A new window means the column configuration last used for a run
             settings.Setup.Columns = GuiEnvironment.OddsMakerColumnConfigType;
@@ -928,7 +928,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             {
                 var run = new OddsMakerConfigMemento();
                 run.Load(memento);
-                setup = OmSetup.FromMemento(run, _view.MaxTestDays, 390);
+                setup = OmSetup.FromMemento(run, _view.MaxTestDays, OmSetup.RegularSessionMinutes);
             }
 
             // The file is read with the stop and target of the run's setup

@@ -1697,7 +1697,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             catch { /* the defaults stand */ }
 
             if (memento != null)
-                settings.Setup = OmSetup.FromMemento(memento, maxTestDays, 390);
+                settings.Setup = OmSetup.FromMemento(memento, maxTestDays, OmSetup.RegularSessionMinutes);
             // The global column choice always overrides the column setting from the file or the
             // memento.
             settings.Setup.Columns = GuiEnvironment.OddsMakerColumnConfigType;
@@ -1785,7 +1785,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             {
                 var memento = new OddsMakerConfiguration.OddsMakerConfigMemento();
                 memento.Load(setupNode);
-                setup = OmSetup.FromMemento(memento, _view.MaxTestDays, 390);
+                setup = OmSetup.FromMemento(memento, _view.MaxTestDays, OmSetup.RegularSessionMinutes);
             }
             bool useStop = setup.UseStop;
             bool useTarget = setup.UseTarget;

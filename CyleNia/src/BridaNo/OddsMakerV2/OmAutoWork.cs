@@ -35,7 +35,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// <param name="marketOpen">When the market opens, for reading the trading days.</param>
         public OmAutoWork(OmSetup start, IReadOnlyList<OmTrade> trades, object startTag,
                           OmSizing sizing, DateTime marketOpen,
-                          int sessionMinutes = 390,
+                          int sessionMinutes = OmSetup.RegularSessionMinutes,
                           int maxRuns = DefaultMaxRuns, OmCoachThresholds thresholds = null,
                           IReadOnlyList<OmAddedColumn> columns = null,
                           IEnumerable<OmStrategyFilter> strategyFilters = null,

@@ -15,7 +15,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// measured to do.
         /// </summary>
         public static OmCoachResult Analyze ( IReadOnlyList<OmTrade> trades , OmSizing sizing , OmSetup setup ,
-            DateTime marketOpen , int sessionMinutes = 390 , OmCoachThresholds thresholds = null )
+            DateTime marketOpen , int sessionMinutes = OmSetup.RegularSessionMinutes , OmCoachThresholds thresholds = null )
         {
             // With no thresholds passed, the defaults apply, and the result keeps them so its text
             // can be read against the same limits.
@@ -29,7 +29,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             // A session shorter than two minutes cannot be split into entry windows, so the
             // 390-minute default is used instead.
             if ( sessionMinutes < 2 )
-                sessionMinutes = 390 ;
+                sessionMinutes = OmSetup.RegularSessionMinutes ;
 
             // Shares are set on every trade before anything is summed, because net, flipped and
             // ThinEdge all read t.Shares. This also changes the trades the caller passed in.

@@ -41,14 +41,14 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         /// Counts the days that ran out. A day counts as full once it holds
         /// <see cref="TradesPerDay"/> trades; it filled at its last entry.
         /// </summary>
-        public static OmDayCap Read(IEnumerable<OmTrade> trades, DateTime marketOpen, OmSetup setup = null, int sessionMinutes = 390)
+        public static OmDayCap Read(IEnumerable<OmTrade> trades, DateTime marketOpen, OmSetup setup = null, int sessionMinutes = OmSetup.RegularSessionMinutes)
         {
             OmDayCap cap = new OmDayCap();
             List<OmTrade> all = (trades ?? Enumerable.Empty<OmTrade>()).Where(t => t != null).ToList();
 
             // Below two minutes the session is taken as the full 390-minute day.
             if (sessionMinutes < 2)
-                sessionMinutes = 390;
+                sessionMinutes = OmSetup.RegularSessionMinutes;
             double entryStart = setup == null ? 0 : Math.Max(0, setup.EntryStartMinutes);
             // EntryEndMinutes counts back from the close, so the window ends at sessionMinutes
             // minus it.

@@ -11,7 +11,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2 {
         public readonly bool        ThenOptimize;   // carry on to the optimizer when there are enough trades
         private readonly int        _sessionMinutes;
 
-        public OmSlSearch(OmSlProfile profile, bool isLong, string alertCode, bool thenOptimize, int sessionMinutes = 390) {
+        public OmSlSearch(OmSlProfile profile, bool isLong, string alertCode, bool thenOptimize, int sessionMinutes = OmSetup.RegularSessionMinutes) {
             Profile = profile; Long = isLong; AlertCode = alertCode; ThenOptimize = thenOptimize; _sessionMinutes = sessionMinutes;
             Running = true;
         }

@@ -318,7 +318,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2 {
             return true;
         }
 
-        public static OmSlStrategy StrategyAt(OmSlProfile p, int step, bool isLong, string alertCode, int sessionMinutes = 390) {
+        public static OmSlStrategy StrategyAt(OmSlProfile p, int step, bool isLong, string alertCode, int sessionMinutes = OmSetup.RegularSessionMinutes) {
             if (p == null) return null;
 
             // FirstOrDefault returns 0 when alertCode is not one of the EntryMinutes windows, so

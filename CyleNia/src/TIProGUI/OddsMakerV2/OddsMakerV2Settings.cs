@@ -82,7 +82,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
                 var memento = new OddsMakerConfiguration.OddsMakerConfigMemento();
                 memento.Load(description);
                 // 390 is passed as-is to FromMemento alongside maxTestDays.
-                Setup = OmSetup.FromMemento(memento, maxTestDays, 390);
+                Setup = OmSetup.FromMemento(memento, maxTestDays, OmSetup.RegularSessionMinutes);
             }
             Sizing.CommissionPerTrade = Number(description, "COMMISSION", Sizing.CommissionPerTrade);
             Sizing.StartingEquity = Number(description, "STARTING_EQUITY", Sizing.StartingEquity);

@@ -76,7 +76,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
         {
             // A zero or negative session length falls back to 390, so a missing length still gives
             // a usable window.
-            int span = sessionMinutes > 0 ? sessionMinutes : 390;
+            int span = sessionMinutes > 0 ? sessionMinutes : OmSetup.RegularSessionMinutes;
             // Start is clamped to 0 through span - 1, which leaves room for a window of at least
             // one minute.
             start = Math.Max(0, Math.Min(span - 1, setup.EntryStartMinutes));
