@@ -447,8 +447,8 @@ namespace CyleNia.TIProGUI.ModernConfig
             _powerSurprise = null;
             // The opening page sizes: 12 tiles when browsing, 8 for found results; ChoosePowerSide
             // resets the browse size to 12 as well.
-            _powerShown = 12;
-            _powerFoundShown = 8;
+            _powerShown = EverythingWords.Step;
+            _powerFoundShown = EverythingWords.Found;
             // A new random seed each time the screen opens, between 0 and 999, so the surprise
             // picks differ from one opening to the next.
             _powerSpin = new Random().Next(1000);
@@ -588,7 +588,7 @@ namespace CyleNia.TIProGUI.ModernConfig
                 _powerText = _powerSearch.Text ?? "";
                 // New search text starts the found list back at 8 and drops any surprise pick, so
                 // old results do not carry over.
-                _powerFoundShown = 8;
+                _powerFoundShown = EverythingWords.Found;
                 _powerSurprise = null;
                 BuildPowerResults();
             };
@@ -715,7 +715,7 @@ namespace CyleNia.TIProGUI.ModernConfig
             // and the paging are reset to their opening values.
             _powerFamily = null;
             _powerSurprise = null;
-            _powerShown = 12;
+            _powerShown = EverythingWords.Step;
             ClearPowerSearch();
             BuildPowerStats();
             // The search hint is set again because it words itself for the side now shown.

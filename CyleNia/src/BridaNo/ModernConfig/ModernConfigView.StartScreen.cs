@@ -22,7 +22,7 @@ namespace CyleNia.TIProGUI.ModernConfig
             // Resets the power-search state: no text, the first 8 matches shown, and the box
             // emptied while _powerBuilding is set.
             _powerText = "";
-            _powerFoundShown = 8;
+            _powerFoundShown = EverythingWords.Found;
             // _powerBuilding is raised around the programmatic Text change so code watching that
             // flag can tell this reset from typing; the finally lowers it even if setting Text
             // throws.
@@ -134,7 +134,7 @@ namespace CyleNia.TIProGUI.ModernConfig
                     // The family name is copied to a local so each tile's click opens its own
                     // family rather than the loop's last one.
                     _powerFamily = name;
-                    _powerShown = 12;
+                    _powerShown = EverythingWords.Step;
                     // Opening a family drops the surprise, so the family list starts at the top of
                     // the panel, which the scroll call then shows.
                     _powerSurprise = null;

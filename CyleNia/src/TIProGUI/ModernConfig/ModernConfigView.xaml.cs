@@ -102,8 +102,8 @@ namespace CyleNia.TIProGUI.ModernConfig
         /// How many items the power panel shows before the user asks for more; _powerFoundShown
         /// does the same for search results.
         /// </summary>
-        int _powerShown = 12;
-        int _powerFoundShown = 8;
+        int _powerShown = EverythingWords.Step;
+        int _powerFoundShown = EverythingWords.Found;
         static ControlTemplate _bare;
 
         readonly bool _openOnStart;
