@@ -51,7 +51,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             var title = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
             title.Children.Add(new TextBlock { Text = "Past runs", FontSize = 22, FontWeight = FontWeights.SemiBold });
             var note = Muted("Review and build on the strategies you tested. The newest "
-                + 100.ToString(CultureInfo.CurrentCulture)
+                + OmHistoryShelf.Cap.ToString(CultureInfo.CurrentCulture)
                 + " are kept, and every starred one.", 12);
             note.Margin = new Thickness(0, 2, 0, 0);
             note.TextWrapping = TextWrapping.Wrap;
