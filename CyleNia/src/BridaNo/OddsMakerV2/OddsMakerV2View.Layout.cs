@@ -272,10 +272,10 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             {
                 HeaderBar.Height = shallow ? 36 : double.NaN;
                 HeaderBar.Padding = shallow ? new Thickness(10, 0, 8, 0) : new Thickness(14, 7, 14, 7);
-                var grp = shallow ? (Style)S("Om.SegmentGroup") : null;
+                var grp = shallow ? S("Om.SegmentGroup") : null;
                 PageGroup.Style = grp;
                 ModeGroup.Style = grp;
-                var seg = (Style)S(shallow ? "Om.Segment" : "Om.PillBar");
+                var seg = S(shallow ? "Om.Segment" : "Om.PillBar");
                 foreach (var b in _pageButtons) b.Style = seg;
                 foreach (var b in _modeButtons) b.Style = seg;
                 _chromeToday = !shallow;
@@ -301,15 +301,15 @@ namespace CyleNia.TIProGUI.OddsMakerV2
             // The header's own lens, shown exactly when the mode group is not.
             if (_lensClassic == null)
             {
-                _lensClassic = new RadioButton { Style = (Style)S("Om.Segment"), Content = "Classic", GroupName = "OmLens", Focusable = false };
-                _lensQuant = new RadioButton { Style = (Style)S("Om.Segment"), Content = "Quant", GroupName = "OmLens", Focusable = false };
+                _lensClassic = new RadioButton { Style = S("Om.Segment"), Content = "Classic", GroupName = "OmLens", Focusable = false };
+                _lensQuant = new RadioButton { Style = S("Om.Segment"), Content = "Quant", GroupName = "OmLens", Focusable = false };
                 AutomationProperties.SetAutomationId(_lensClassic, "LensClassic");
                 AutomationProperties.SetAutomationId(_lensQuant, "LensQuant");
                 _lensClassic.Checked += (s, e) => { if (!_syncing) Mode = OmMode.Classic; };
                 _lensQuant.Checked += (s, e) => { if (!_syncing) Mode = OmMode.Quant; };
                 var inner = new StackPanel { Orientation = Orientation.Horizontal };
                 inner.Children.Add(_lensClassic); inner.Children.Add(_lensQuant);
-                LensBar.Children.Add(new Border { Style = (Style)S("Om.SegmentGroup"), Child = inner });
+                LensBar.Children.Add(new Border { Style = S("Om.SegmentGroup"), Child = inner });
             }
             // Checking a lens button here must not set Mode back, so _syncing is raised for the
             // assignment.

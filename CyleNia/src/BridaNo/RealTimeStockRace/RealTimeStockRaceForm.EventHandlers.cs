@@ -602,7 +602,7 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                 // limit applies to the whole application.
                 foreach (RealTimeStockRaceForm raceForm in Application.OpenForms.OfType<RealTimeStockRaceForm>().Where(x => !x.IsDisposed).ToList())
                 {
-                    RealTimeStockRaceForm raceFormTarget = raceForm as RealTimeStockRaceForm;
+                    RealTimeStockRaceForm raceFormTarget = raceForm;
                     if (raceFormTarget != null)
                     {
                         raceLaneCount += raceFormTarget.RaceLanes;

@@ -446,13 +446,13 @@ namespace CyleNia.TIProGUI.RealTimeStockRace
                 {
                     // A leader at or past the finish value ends the race at 100. This also avoids
                     // dividing by a span that has reached zero.
-                    if (highestBasedOn < ((double)(decimal)numFinishValue.Value))
+                    if (highestBasedOn < ((double)numFinishValue.Value))
                     {
                         // Progress is the leader's climb from the start value toward the finish
                         // value, as a percentage. With a start of 2, a finish of 10 and a leader
                         // at 6, that is (6 - 2) / (10 - 2) * 100 = 50. A null start value makes
                         // the result null, and Convert.ToInt32 of a null nullable gives 0.
-                        var lp = ((highestBasedOn - _raceStartValue) / ((double)(decimal)numFinishValue.Value - _raceStartValue)) * 100;
+                        var lp = ((highestBasedOn - _raceStartValue) / ((double)numFinishValue.Value - _raceStartValue)) * 100;
                         raceProgress = Convert.ToInt32(lp);
                     }
                     else
