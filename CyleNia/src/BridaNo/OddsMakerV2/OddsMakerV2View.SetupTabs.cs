@@ -407,6 +407,7 @@ namespace CyleNia.TIProGUI.OddsMakerV2
       {
         if (stop) _s.Setup.StopFilter = code;
         else _s.Setup.TargetFilter = code;
+        _s.Setup.UseStop = _s.Setup.UseStop;
         SetupChanged();
       };
       Action commit = delegate

@@ -181,6 +181,7 @@ namespace CyleNia.TIProGUI.OddsMakerClassic
             {
                 if (stop) _s.Setup.StopFilter = code;
                 else _s.Setup.TargetFilter = code;
+                _s.Setup.UseStop = _s.Setup.UseStop;
                 SetupChanged();
             };
             Action commit = () =>
