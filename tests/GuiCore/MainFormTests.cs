@@ -20,7 +20,7 @@ namespace CyleNia.Tests.GuiCore
             {
                 try
                 {
-                    // The names ToolbarNewMenu, ToolbarToolsMenu and ToolbarWindowsMenu (BridaNo/ToolbarV2) look for.
+                    // The names ToolbarNewMenu, ToolbarToolsMenu and ToolbarWindowsMenu (TIProGUI/ToolbarV2) look for.
                     Assert.Equal("MainForm", main.Name);
                     ToolStripMenuItem newMenu = Find(main.MenuStrip.Items, "newToolStripMenuItem");
                     ToolStripMenuItem tools = Find(main.MenuStrip.Items, "toolsToolStripMenuItem");
