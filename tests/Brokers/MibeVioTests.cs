@@ -252,6 +252,22 @@ namespace CyleNia.Tests.Brokers
             }
         }
 
+        [Fact]
+        public void PortfolioSnapshot_WithNoSavedLocalOrdersListsTheAccounts()
+        {
+            var api = ConnectedApi();
+            try
+            {
+                // As on a first run: nothing saved yet.
+                BrokerStandIn.SetSetting(typeof(MibeVioApi), "localOrders", "");
+                Assert.NotEmpty(api.GetUserPortfolioSnapshot());
+            }
+            finally
+            {
+                api.Disconnect();
+            }
+        }
+
         /// <summary>
         /// A quote as the market-data client hands it on (its constructor is the client's own).
         /// </summary>

@@ -559,7 +559,7 @@ namespace BrokerInterfaceMibeVio.Api
                                 }
                             }
 
-                            var localOrders = JsonConvert.DeserializeObject<List<OrderWrapper>>(Properties.Settings.Default.localOrders);
+                            var localOrders = JsonConvert.DeserializeObject<List<OrderWrapper>>(Properties.Settings.Default.localOrders) ?? new List<OrderWrapper>();
                             localOrders = localOrders.GroupBy(x => x.OrderId).Select(g => g.First()).ToList();
 
                             localOrders?.RemoveAll(lo =>
