@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 
 using BrokerInterfaceMibeVio.Api;
@@ -249,6 +251,45 @@ namespace CyleNia.Tests.Brokers
             finally
             {
                 api.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void PlaceOrder_WhenBothPlaceAttemptsFailReportsFailure()
+        {
+            var api = ConnectedApi();
+            try
+            {
+                var account = api.GetUserPortfolio().First().Id;
+                var client = typeof(MibeVioApi).GetField("_httpClient", BindingFlags.Instance | BindingFlags.NonPublic);
+                client.SetValue(api, new HttpClient(new PlaceFails()) { BaseAddress = ((HttpClient)client.GetValue(api)).BaseAddress });
+
+                // The preview goes through; both place calls are answered with a server error.
+                Assert.False(api.PlaceOrder(Order(account, "BUY", "MARKET"), false).IsSuccess);
+                Assert.Empty(_standIn.Server.MibeVio.Orders);
+            }
+            finally
+            {
+                api.Disconnect();
+            }
+        }
+
+        /// <summary>
+        /// Passes every call on to the stand-in except the order place call, which fails.
+        /// </summary>
+        private class PlaceFails : DelegatingHandler
+        {
+            public PlaceFails() : base(new HttpClientHandler())
+            {
+            }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                if (request.RequestUri.AbsolutePath.EndsWith("/orders/place"))
+                {
+                    return Task.FromResult(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent("") });
+                }
+                return base.SendAsync(request, cancellationToken);
             }
         }
 

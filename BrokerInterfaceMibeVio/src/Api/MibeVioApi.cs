@@ -916,8 +916,7 @@ namespace BrokerInterfaceMibeVio.Api
                         string.Format("/v1/accounts/{0}/orders/place", account.IdKey), "application/json", "application/json", json);
 
                     // The place call is repeated once after one second with the same preview ids
-                    // and body. If both attempts fail, the error returned is the preview
-                    // response's, which succeeded.
+                    // and body. If both attempts fail, the second attempt's error is returned.
                     if (!placeResp.IsSuccess)
                     {
                         // retry once after a short pause
@@ -928,7 +927,7 @@ namespace BrokerInterfaceMibeVio.Api
                         if (!placeResp.IsSuccess)
                         {
                             _activeSymbols[orderWrapper.Symbol].manualResetEvent.Set();
-                            return new Response<OrderWrapper>(previewResp.Status, previewResp.ErrorMessage);
+                            return new Response<OrderWrapper>(placeResp.Status, placeResp.ErrorMessage);
                         }
                     }
 
