@@ -208,8 +208,9 @@ namespace EvvoTia
             {
                 try
                 {
-                    // For a halted symbol no exit order is placed and the position stays open.
-                    // Execution then falls through to clear _exitingPositions below.
+                    // For a halted symbol, or with no last price, no exit order is placed and the
+                    // position stays open. Execution then falls through to clear _exitingPositions
+                    // below.
                     if (getHaltResumeForSymbolResult.Data.First().Type == "Halted")
                     {
                         if (!_haltedSymbols.Contains(symbol))
@@ -217,6 +218,10 @@ namespace EvvoTia
                             _robot.AddMoneyMachineMessage(_account, getHaltResumeForSymbolResult.Data.First().Symbol + " " + getHaltResumeForSymbolResult.Data.First().Type);
                             _haltedSymbols.Add(symbol);
                         }
+                    }
+                    else if (lastPrice == null)
+                    {
+                        _robot.AddMoneyMachineMessage(_account, symbol + " Last Price is null.");
                     }
                     else
                     {
@@ -262,8 +267,6 @@ namespace EvvoTia
                             openSymbolPosition.ShortPosition = !openSymbolPosition.ShortPosition;
                             openSymbolPosition.StopPrice = null;
                             openSymbolPosition.TrailingStopActivated = false;
-                            // lastPrice is cast here without a null check, so a null lastPrice
-                            // throws at this point and the catch logs it.
                             openSymbolPosition.EntryPrice = (double)lastPrice;
                             openSymbolPosition.EntryPriceUpdated = false;
                             if (GuiEnvironment.IsMarketOpenNow())
@@ -317,8 +320,8 @@ namespace EvvoTia
                 try
                 {
 
-                    // As with protective stops, a halted symbol keeps its position open and only
-                    // has its _exitingPositions entry removed.
+                    // As with protective stops, a halted symbol, or one with no last price, keeps
+                    // its position open and only has its _exitingPositions entry removed.
                     if (getHaltResumeForSymbolResult.Data.First().Type == "Halted")
                     {
                         if (!_haltedSymbols.Contains(symbol))
@@ -326,6 +329,10 @@ namespace EvvoTia
                             _robot.AddMoneyMachineMessage(_account, getHaltResumeForSymbolResult.Data.First().Symbol + " " + getHaltResumeForSymbolResult.Data.First().Type);
                             _haltedSymbols.Add(symbol);
                         }
+                    }
+                    else if (lastPrice == null)
+                    {
+                        _robot.AddMoneyMachineMessage(_account, symbol + " Last Price is null.");
                     }
                     else
                     {
