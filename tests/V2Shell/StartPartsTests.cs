@@ -81,6 +81,20 @@ namespace CyleNia.Tests.V2Shell
             }
         }
 
+        // What the monitor reports as exceeded is the worst number: a later Critical wins over an
+        // earlier Warning, as the status does.
+        [Fact]
+        public void ThePerformanceReportNamesTheWorstNumberAsExceeded()
+        {
+            PerformanceCounts counts = new PerformanceCounts { GdiHandles = PerformanceRules.GdiCriticalLine };
+            counts.Alerts.Windows = 6;
+            PerformanceReport report = PerformanceRules.Evaluate(counts, null,
+                type => type == "Alerts" ? new PerformanceMonitorSetting { WarningThreshold = 5, CriticalThreshold = 10 } : null, DateTime.Now);
+            Assert.Equal(PerformanceLevel.Critical, report.Worst);
+            Assert.Equal(PerformanceRules.GdiKey, report.ExceededField);
+            Assert.Equal(PerformanceRules.GdiCriticalLine, report.ExceededThreshold);
+        }
+
         // The end-of-day card's watch is made and started at the start (its first day recorded),
         // so the preview links reach it.
         [Fact]

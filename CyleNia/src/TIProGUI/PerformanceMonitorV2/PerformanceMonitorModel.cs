@@ -192,9 +192,9 @@ namespace CyleNia.TIProGUI.PerformanceMonitorV2
                     Worst = metric.Level;
                 }
 
-                // ExceededField takes the first metric in list order that is not Good, not the
-                // worst one. An earlier Warning is kept even when a later metric is Critical.
-                if (string.IsNullOrEmpty(ExceededField) && metric.Level != PerformanceLevel.Good)
+                // ExceededField takes the worst metric, the first in list order among equals, as
+                // Worst and Detail do. A later Critical replaces an earlier Warning.
+                if (metric.Level != PerformanceLevel.Good && (string.IsNullOrEmpty(ExceededField) || metric.Level > _byKey[ExceededField].Level))
                 {
                     ExceededField = metric.Key;
                     ExceededThreshold = metric.Line;
