@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using CyleNia.TIProGUI.AlertV2;
 using CyleNia.TIProGUI.EocV2;
 using CyleNia.TIProGUI.IdeaSurfV2;
+using CyleNia.TIProGUI.SymbolPlus;
 using Xunit;
 
 namespace CyleNia.Tests.Alerts
@@ -40,6 +41,17 @@ namespace CyleNia.Tests.Alerts
             Assert.Equal(EocAccess.NoConnection, EocAccessRules.Evaluate(false, new Dictionary<string, bool> { { "rbi_gbi", true } }));
             Assert.Equal(EocAccess.NoPermission, EocAccessRules.Evaluate(true, new Dictionary<string, bool>()));
             Assert.Equal(EocAccess.Allowed, EocAccessRules.Evaluate(true, new Dictionary<string, bool> { { "rbi_gbi", true } }));
+        }
+
+        // Symbol+ turned off and saved over a description that held it on loads back off.
+        [Fact]
+        public void SymbolPlusTurnedOffLoadsBackOff()
+        {
+            System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+            document.LoadXml("<WINDOW />");
+            new SymbolPlusSettings { Layout = SymbolPlusLayout.SymbolLogo }.Save(document.DocumentElement);
+            new SymbolPlusSettings { Layout = SymbolPlusLayout.Off }.Save(document.DocumentElement);
+            Assert.False(SymbolPlusSettings.Load(document.DocumentElement).IsOn);
         }
 
         // Two holds at once: releasing one leaves surfing still; stopping clears the touch hold.

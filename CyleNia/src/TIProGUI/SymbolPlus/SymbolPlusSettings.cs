@@ -29,16 +29,16 @@ public sealed class SymbolPlusSettings
         Background = Background,
     };
 
-    /// <summary>Writes the settings into the description; nothing is written while off.</summary>
+    /// <summary>Writes the settings into the description; only the layout is written while off.</summary>
     public void Save(XmlNode description)
     {
-        // Off writes nothing, so a description saved while off keeps any earlier Symbol+ values,
-        // and Load reads those back.
+        XmlHelper.SetProperty(description, "SYMBOL_PLUS_LAYOUT", Layout.ToString());
+        // Off writes only the layout, so a description saved while off keeps any earlier side and
+        // background, and Load reads the layout back as Off.
         if (!IsOn)
         {
             return;
         }
-        XmlHelper.SetProperty(description, "SYMBOL_PLUS_LAYOUT", Layout.ToString());
         XmlHelper.SetProperty(description, "SYMBOL_PLUS_LOGO_SIDE", Side.ToString());
         XmlHelper.SetProperty(description, "SYMBOL_PLUS_BACKGROUND", Background.ToString());
     }
