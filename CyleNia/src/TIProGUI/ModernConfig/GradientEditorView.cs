@@ -31,6 +31,9 @@ namespace CyleNia.TIProGUI.ModernConfig
         private Button _suggest;
         private readonly IList<GradientPreset> _presets;
         private GradientStop _selected;
+        // The stop whose value _valueBox was filled with; its commit goes there, not to a stop
+        // selected since.
+        private GradientStop _boxStop;
 
         public event Action<bool> Closing;
         public event Action ClassicRequested;
@@ -806,6 +809,7 @@ namespace CyleNia.TIProGUI.ModernConfig
             // never shows a stop that is gone.
             if (_selected == null || !_stops.Contains(_selected)) { _selected = null; return; }
 
+            _boxStop = _selected;
             _valueBox.Text = GradientModel.Show(_selected.Value);
             _stopPanel.Children.Add(_valueBox);
 
@@ -852,9 +856,9 @@ namespace CyleNia.TIProGUI.ModernConfig
         private void CommitValue()
         {
             if (_selected == null) return;
-            if (!NumberEntry.TryParse(_valueBox.Text, out double v)) { _valueBox.Text = GradientModel.Show(_selected.Value); return; }
-            if (v == _selected.Value) return;
-            _selected.Value = v;
+            if (!NumberEntry.TryParse(_valueBox.Text, out double v)) { _valueBox.Text = GradientModel.Show(_boxStop.Value); return; }
+            if (v == _boxStop.Value) return;
+            _boxStop.Value = v;
             MergeSameValues();
             Redraw(resetRange: true);
         }
