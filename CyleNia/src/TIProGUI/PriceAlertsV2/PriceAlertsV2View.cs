@@ -23,7 +23,7 @@ namespace CyleNia.TIProGUI.PriceAlertsV2
             double scaleD = (scale is double v && v > 0) ? v : 1.0;
             this.Resources["Pa.GridFontSize"] = 13.0 * scaleD;
             this.Resources["Pa.SmallFontSize"] = 11.0 * scaleD;
-            this.Resources["Pa.TitleFontSize"] = RailGripSize * scaleD;
+            this.Resources["Pa.TitleFontSize"] = 14.0 * scaleD;
             // Row heights depend on the same scale, so they are recomputed with the fonts.
             ApplyLineSpacing();
         }
