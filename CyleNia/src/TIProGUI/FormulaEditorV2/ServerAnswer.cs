@@ -156,13 +156,16 @@ namespace CyleNia.TIProGUI.FormulaEditorV2
 
             try
             {
-                string uri = Root + "List.php?internal_code=*&username="
-                    + WebUtility.UrlEncode(_loginManager.Username)
-                    + "&password=" + WebUtility.UrlEncode(_loginManager.Password);
+                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Root + "List.php");
+                request.Content = new FormUrlEncodedContent(new[]
+                {
+                    new KeyValuePair<string, string>("internal_code", "*"),
+                    new KeyValuePair<string, string>("username", _loginManager.Username ?? ""),
+                    new KeyValuePair<string, string>("password", _loginManager.Password ?? ""),
+                });
 
                 string text;
-                using (HttpResponseMessage response =
-                    await Send(new HttpRequestMessage(HttpMethod.Get, uri), _asking).ConfigureAwait(true))
+                using (HttpResponseMessage response = await Send(request, _asking).ConfigureAwait(true))
                 {
                     if (!response.IsSuccessStatusCode)
                     {
@@ -255,11 +258,14 @@ namespace CyleNia.TIProGUI.FormulaEditorV2
             if (NotSignedIn) return ServerAnswer.Failed(NotSignedInText);
             try
             {
-                string uri = Root + "Remove.php?username=" + WebUtility.UrlEncode(_loginManager.Username)
-                    + "&password=" + WebUtility.UrlEncode(_loginManager.Password)
-                    + "&internal_code=" + WebUtility.UrlEncode(code);
-                using (HttpResponseMessage response =
-                    await Send(new HttpRequestMessage(HttpMethod.Get, uri), _asking).ConfigureAwait(true))
+                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Root + "Remove.php");
+                request.Content = new FormUrlEncodedContent(new[]
+                {
+                    new KeyValuePair<string, string>("username", _loginManager.Username ?? ""),
+                    new KeyValuePair<string, string>("password", _loginManager.Password ?? ""),
+                    new KeyValuePair<string, string>("internal_code", code),
+                });
+                using (HttpResponseMessage response = await Send(request, _asking).ConfigureAwait(true))
                 {
                     return response.IsSuccessStatusCode ? ServerAnswer.Success : ServerAnswer.Failed(StatusText(response));
                 }
