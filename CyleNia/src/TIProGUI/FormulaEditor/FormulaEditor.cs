@@ -133,11 +133,16 @@ namespace CyleNia.TIProGUI.FormulaEditor
             {
                 try
                 {
-                    var uri = @"https://www.formulas.example/FormulaEditorAPI/List.php?internal_code=*&username=";
-                    uri += WebUtility.UrlEncode(loginManager.Username);
-                    uri += @"&password=";
-                    uri += WebUtility.UrlEncode(loginManager.Password);
-                    string responseBody = await _client.GetStringAsync(uri);
+                    var uri = @"https://www.formulas.example/FormulaEditorAPI/List.php";
+                    var args = new FormUrlEncodedContent(new[]
+                    {
+                        new KeyValuePair<string, string>("internal_code", "*"),
+                        new KeyValuePair<string, string>("username", loginManager.Username),
+                        new KeyValuePair<string, string>("password", loginManager.Password)
+                    });
+                    var result = await _client.PostAsync(uri, args);
+                    result.EnsureSuccessStatusCode();
+                    string responseBody = await result.Content.ReadAsStringAsync();
                     var xmlResponse = new XmlDocument();
                     xmlResponse.LoadXml(responseBody);
                     var ans = new List<FormulaInfo>();
@@ -209,18 +214,19 @@ namespace CyleNia.TIProGUI.FormulaEditor
             {
                 try
                 {
-                    var url = new StringBuilder(@"https://www.formulas.example//FormulaEditorAPI/Remove.php?username=");
-                    url.Append(WebUtility.UrlEncode(loginManager.Username));
-                    url.Append(@"&password=");
-                    url.Append(WebUtility.UrlEncode(loginManager.Password));
-                    url.Append(@"&internal_code=");
-                    url.Append(WebUtility.UrlEncode(formulaToSave.InternalCode));
+                    var url = new StringBuilder(@"https://www.formulas.example//FormulaEditorAPI/Remove.php");
+                    var args = new FormUrlEncodedContent(new[]
+                    {
+                        new KeyValuePair<string, string>("username", loginManager.Username),
+                        new KeyValuePair<string, string>("password", loginManager.Password),
+                        new KeyValuePair<string, string>("internal_code", formulaToSave.InternalCode)
+                    });
                     // Nobody really cares about the return code. 
                     // There wasn't an error if we timed out.
                     // Even if it took 10 seconds and there was an error we may have
                     // done all we can.  Wait for a hundred milliseconds is unlikely to
                     // help in this case.
-                    _client.GetStringAsync(url.ToString());
+                    _client.PostAsync(url.ToString(), args);
                 }
                 catch (HttpRequestException e)
                 {
