@@ -1,8 +1,10 @@
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml;
 using CyleNia.Tests.Alerts;
+using CyleNia.Tests.Support;
 using CyleNia.TIProGUI;
 using Xunit;
 
@@ -27,6 +29,34 @@ namespace CyleNia.Tests.Lists
                 Assert.True(Pump.Until(() => chart.Series["BullFastSeries"].Points.Any(point => point.YValues[0] > 0.1), 30));
                 Assert.All(chart.Series["BearFastSeries"].Points, point => Assert.True(point.YValues[0] < 0.001));
             }
+        }
+
+        private static ToolStripMenuItem Item(CompareCount form, string name)
+        {
+            return (ToolStripMenuItem)typeof(CompareCount).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        // With phrases other than the designer's English texts, clicking a display mode still
+        // checks that mode alone.
+        [Fact]
+        public void DisplayModeSwitchesWhateverThePhrasesSay()
+        {
+            ShippedSettings.With(() =>
+            {
+                XmlNode phrases = GuiEnvironment.XmlConfig[0].SelectSingleNode("COMPARE_COUNT/PHRASES");
+                phrases.SelectSingleNode("SHOW_POINTS").Attributes["TEXT"].Value = "Punkte";
+                phrases.SelectSingleNode("SHOW_PERCENT").Attributes["TEXT"].Value = "Prozent";
+                phrases.SelectSingleNode("SHOW_BOTH").Attributes["TEXT"].Value = "Beides";
+                using (RunningStandIn standIn = new RunningStandIn())
+                using (CompareCount form = new CompareCount(standIn.Master))
+                {
+                    string[] modes = { "showPointsToolStripMenuItem", "showPercentToolStripMenuItem", "showBothToolStripMenuItem" };
+                    Item(form, modes[1]).PerformClick();
+                    Assert.Equal(new[] { false, true, false }, modes.Select(name => Item(form, name).Checked));
+                    Item(form, modes[2]).PerformClick();
+                    Assert.Equal(new[] { false, false, true }, modes.Select(name => Item(form, name).Checked));
+                }
+            });
         }
     }
 }

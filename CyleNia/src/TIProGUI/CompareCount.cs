@@ -1102,9 +1102,9 @@ namespace CyleNia.TIProGUI
 
         private void showPlots_Click(object sender, EventArgs e)
         {
-            // Matching uses the clicked item's text, so the strings in UpdateCheckedItems must
-            // equal the menu texts. The three display modes act as one choice; the legend item
-            // toggles itself.
+            // Matching uses the clicked item's text, which UpdateCheckedItems compares with the
+            // menu texts set from the phrases. The three display modes act as one choice; the
+            // legend item toggles itself.
             UpdateCheckedItems(sender.ToString());
 
             this.Settings.showPoints = showPointsToolStripMenuItem.Checked;
@@ -1117,19 +1117,19 @@ namespace CyleNia.TIProGUI
 
         private void UpdateCheckedItems(string item)
         {
-            if (item == "Show Points")
+            if (item == this.showPointsToolStripMenuItem.Text)
             {
                 this.showPointsToolStripMenuItem.Checked = true;
                 this.showPercentToolStripMenuItem.Checked = false;
                 this.showBothToolStripMenuItem.Checked = false;
             }
-            else if (item == "Show Percent")
+            else if (item == this.showPercentToolStripMenuItem.Text)
             {
                 this.showPointsToolStripMenuItem.Checked = false;
                 this.showPercentToolStripMenuItem.Checked = true;
                 this.showBothToolStripMenuItem.Checked = false;
             }
-            else if (item == "Show Both")
+            else if (item == this.showBothToolStripMenuItem.Text)
             {
                 this.showPointsToolStripMenuItem.Checked = false;
                 this.showPercentToolStripMenuItem.Checked = false;
