@@ -717,8 +717,8 @@ namespace CyleNia.TIProGUI
             {
                 wpfTimer.Stop();
                 wpfTimer.Tick -= RunEvent;
+                wpfTimer.Dispose();
             }
-            wpfTimer.Dispose();
             comboMenu.close();
 
             ///Resolves booleans on SavedColumnWidthMode being reset when switching from alert to non
