@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using CefSharp.WinForms;
 using CyleNia.Tests.Alerts;
 using CyleNia.TIProGUI;
@@ -10,6 +11,7 @@ using CyleNia.TIProGUI.Charting;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge;
 using CyleNia.TIProGUI.Charting.JavaScriptBridge.Models;
 using Xunit;
+using ClassicChart = CyleNia.TIProGUI.Charts;
 
 namespace CyleNia.Tests.Charts
 {
@@ -92,6 +94,20 @@ namespace CyleNia.Tests.Charts
             IndicatorSeries series = IndicatorInstance.Create(def).Series().Single();
             Assert.Equal("SMA 1500", series.Column);
             Assert.Equal("average(1500, 1, \"CLOSE\", 1)", series.Formula);
+        }
+
+        // Bars that come back as a header and no rows (a symbol with no history for the
+        // timeframe yet) still finish the chart's setup: it counts as drawn.
+        [Fact]
+        public void ABodyWithAHeaderAndNoBarsStillFinishesTheChartsSetup()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (ClassicChart chart = new ClassicChart(standIn.Master))
+            {
+                chart.Show();
+                chart.UpdateChart("START,END,OPEN,HIGH,LOW,CLOSE,VOLUME\n", "ACME");
+                Assert.True((bool)typeof(ClassicChart).GetField("_chartDrawn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(chart));
+            }
         }
 
         // A broker's rejection text with an apostrophe reaches the page as one whole string.

@@ -431,11 +431,10 @@ namespace CyleNia.TIProGUI
                         area.AxisX.Interval = _priceSeries.Points.Count + 1;
                     }
 
-                    // Points[0] is read before the HasPoints check. A body with no plottable bars
-                    // throws here, and the catch below then skips the rest of the setup.
-                    _oldestDate = ((TIDataPoint)_priceSeries.Points[0]).Start;
+                    // A body with no plottable bars leaves both dates as they were.
                     if (_priceSeries.HasPoints())
                     {
+                        _oldestDate = ((TIDataPoint)_priceSeries.Points[0]).Start;
                         _newestDate = ((TIDataPoint)_priceSeries.Points.Last()).Start;
                     }
 
