@@ -110,6 +110,9 @@ namespace CyleNia.ZenbeLio {
                 get {
                     return _listRequested;
                 }
+                set {
+                    _listRequested = value;
+                }
             }
             public HashSet<string> ToAdd {
                 get {
@@ -227,6 +230,7 @@ namespace CyleNia.ZenbeLio {
             public void SendRequestNow() {
                 lock (_mutex) {
                     ArrayList header=new ArrayList();
+                    ListDelta rest = null;
                     header.Add("id"); header.Add(_id);
                     header.Add("name"); header.Add(_name);
                     // A held DeleteList wins over everything else in the delta: only delete_list
@@ -240,10 +244,20 @@ namespace CyleNia.ZenbeLio {
                         if (_heldRequests.ToAdd.Count > 0) {
                             header.Add("add");
                             string body = Join(_heldRequests.ToAdd);
-                            // The add payload is cut at 20000 characters. The cut can land in the
-                            // middle of a symbol, and anything past the limit is not sent.
+                            // The add payload is cut at 20000 characters, after the last whole
+                            // symbol. The symbols past the cut, and a list request, go into a fresh
+                            // held delta, which is sent when this message is answered.
                             if (body.Length > 20000) {
-                                body = body.Substring(0, 20000);
+                                int cut = body.LastIndexOf('\n', 20000 - 1) + 1;
+                                rest = new ListDelta();
+                                foreach (string symbol in body.Substring(cut).TrimEnd('\n').Split('\n')) {
+                                    rest.AddSymbol(symbol);
+                                }
+                                if (_heldRequests.ListRequested) {
+                                    rest.RequestFromServer();
+                                    _heldRequests.ListRequested = false;
+                                }
+                                body = body.Substring(0, cut);
                             }
                             header.Add(body);
                         }
@@ -257,9 +271,9 @@ namespace CyleNia.ZenbeLio {
                     header.Add("command"); header.Add("update_list");
                     // The held delta moves to the sent slot before sending. If the reply fails, it
                     // can then be merged back, and changes made meanwhile go into a fresh held
-                    // delta.
+                    // delta (or into the symbols held back above).
                     _sentRequests = _heldRequests;
-                    _heldRequests = null;
+                    _heldRequests = rest;
                     TalkWithServer talkWithServer = _listManager._connectionLifeCycle.GetServerConnection(true);
                     talkWithServer.SendMessage(TalkWithServer.CreateMessageFromArray(header.ToArray()), Response, false, null);
                 }

@@ -52,5 +52,23 @@ namespace CyleNia.Tests.Lists
                 Assert.Equal(new[] { "ACME" }, RunningStandIn.Wait(() => symbols));
             }
         }
+
+        // A list of 3000 symbols, more than one update_list's 20000 characters of adds, set and
+        // asked for while another change is on its way, reaches the server and comes back whole.
+        [Fact]
+        public void AListTooLongForOneMessageReachesTheServerWhole()
+        {
+            using (RunningStandIn standIn = new RunningStandIn())
+            {
+                ListManager.List list = standIn.Master.ListManager.Find(4712);
+                list.Name = "Long";
+                HashSet<string> all = new HashSet<string>(Enumerable.Range(0, 3000).Select(i => "SYM" + i.ToString("D5")));
+                HashSet<string> symbols = null;
+                list.AddSymbol("ACME");
+                list.SetAllSymbols(all);
+                list.RequestFromServer((returned, sent) => symbols = sent);
+                Assert.True(all.SetEquals(RunningStandIn.Wait(() => symbols)));
+            }
+        }
     }
 }
