@@ -12,7 +12,7 @@ namespace CyleNia.TIProGUI
     /// stacks can be read from it.
     /// </summary>
     [ComImport]
-    [Guid("bf4c0eaf-411b-4056-9b55-9dccd00edb29")]
+    [Guid("471c35b4-7c2f-4ef0-a945-00f8c38056f1")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface ICLRDataEnumMemoryRegions
     {
@@ -20,7 +20,7 @@ namespace CyleNia.TIProGUI
     }
 
     [ComImport]
-    [Guid("471c35b4-7c2f-4ef0-a945-00f8c38056f1")]
+    [Guid("BCDD6908-BA2D-4ec5-96CF-DF4D5CDCB4A4")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface ICLRDataEnumMemoryRegionsCallback
     {
@@ -224,9 +224,9 @@ namespace CyleNia.TIProGUI
         public int ContextCount { get { return _contexts.Count; } }
         #endregion
 
-        public int GetMachineType(out uint machineType) { machineType = 0x8664; return S_OK; } // IMAGE_FILE_MACHINE_AMD64
+        public int GetMachineType(out uint machineType) { machineType = IntPtr.Size == 8 ? 0x8664u : 0x014cu; return S_OK; } // IMAGE_FILE_MACHINE_AMD64 or _I386
 
-        public int GetPointerSize(out uint pointerSize) { pointerSize = 8; return S_OK; }
+        public int GetPointerSize(out uint pointerSize) { pointerSize = (uint)IntPtr.Size; return S_OK; }
 
         /// <summary>
         /// Looks up the base address of one of this process's modules by its file name.
