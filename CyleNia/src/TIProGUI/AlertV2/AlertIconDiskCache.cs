@@ -36,7 +36,7 @@ namespace CyleNia.TIProGUI.AlertV2
          * so no path-tampering check is needed here. */
         private string StemFor(AlertIconKind kind, string name)
         {
-            // The prefix separates kinds. For example, Add "X.svg" becomes "A-X.svg", with marker
+            // The prefix separates kinds. For example, Alert "X.svg" becomes "A-X.svg", with marker
             // "A-X.svg.none".
             return (kind == AlertIconKind.Alert ? "A-" : "F-") + name;
         }

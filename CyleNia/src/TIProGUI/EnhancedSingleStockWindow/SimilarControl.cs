@@ -1062,9 +1062,9 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
                 //restore selection, if row/column is invalid do not restore
                 int rowidx = currentRowIndex[i];
                 int colidx = currentColumnIndex[i];
-                // Indexes past the new row count are skipped. Only the first restored cell becomes
-                // the current cell so the grid does not jump between cells.
-                if (rowidx < this.dgvSimilar.RowCount && colidx <= this.dgvSimilar.ColumnCount)
+                // Indexes past the new row or column count are skipped. Only the first restored cell
+                // becomes the current cell so the grid does not jump between cells.
+                if (rowidx < this.dgvSimilar.RowCount && colidx < this.dgvSimilar.ColumnCount)
                 {
                     if (!hasSetCurrentCell)
                     {

@@ -1236,9 +1236,8 @@ namespace CyleNia.TIProGUI.EnhancedSingleStockWindow
             {
                 int rIndex = rowIndex[i];
                 int cIndex = colIndex[i];
-                // cIndex is allowed to equal ColumnCount here. Any exception from Cells[cIndex] is
-                // not caught in this block.
-                if (rIndex < _dgView.RowCount && cIndex <= _dgView.ColumnCount)
+                // A cell is selected again only where its row and column still exist.
+                if (rIndex < _dgView.RowCount && cIndex < _dgView.ColumnCount)
                 {
                     if (!selectionDone)
                     {
