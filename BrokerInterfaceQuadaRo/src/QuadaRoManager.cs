@@ -631,7 +631,7 @@ namespace BrokerInterfaceQuadaRo
                     return;
                 }
 
-                int roundedShares = (int)GetShares(rowData, strategy, (double)instrument.MinMove);
+                decimal roundedShares = shares;
 
                 var tradeRequest = new BrokerOrderRequestWrapper
                 {

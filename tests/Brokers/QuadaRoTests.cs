@@ -8,11 +8,13 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 
+using CyleNia.MiscSupport;
 using CyleNia.ServerConnection;
 using CyleNia.TIProGUI;
 using CyleNia.ZenbeLio;
 using DataServerStandIn;
 using EvvoTia;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Account = EvvoTia.Account;
 
@@ -124,6 +126,26 @@ namespace CyleNia.Tests.Brokers
                 // come after the cancel's reply.
                 WaitFor(watched.Positions, p => p.Symbol == "ACME");
                 Assert.Equal(100m, robot.GetPosition("ACME", watched.Manager, watched.Account, "STK").Shares);
+                watched.Manager.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void StrategyOrders_SendAFractionalSizeAsItIs()
+        {
+            using (Robot robot = new Robot(_master))
+            {
+                var watched = Connect(robot);
+                RowData rowData = new RowData();
+                rowData.Data["SYMBOL"] = "ACME";
+                rowData.Data["TotalShares"] = 0.5;
+                TradingStrategy strategy = new TradingStrategy { Name = "Half", Long = true, Account = watched.Account };
+
+                watched.Manager.SubmitOrders(watched.Account, new Instrument("ACME"), rowData, strategy);
+                WaitFor(watched.Updates, o => o.Symbol == "ACME");
+
+                var sent = JObject.Parse(_server.QuadaRo.Portfolio("alice"))["Data"][0]["BrokerOrders"];
+                Assert.Equal(0.5m, (decimal)Assert.Single(sent)["QuantityOrdered"]);
                 watched.Manager.Disconnect();
             }
         }

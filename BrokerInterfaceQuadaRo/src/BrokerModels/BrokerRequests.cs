@@ -51,7 +51,7 @@ namespace DalneVia.BrokerModels
         public string OrderID { get; set; }
         public string AccountID { get; set; }
         public string Symbol { get; set; }
-        public int Quantity { get; set; }
+        public decimal Quantity { get; set; }
         public string OrderType { get; set; }
         public string TradeAction { get; set; }
         public string Route { get; set; }
