@@ -433,7 +433,7 @@ namespace BrokerInterfaceQuadaRo
                         new BrokerOrderRequest
                         {
                             OrderID = tradeOrder.OrderId,
-                            Quantity = Convert.ToInt32(tradeOrder.Shares),
+                            Quantity = tradeOrder.Shares,
                             OrderType = OrderType(tradeOrder.TradeType),
 
                             LimitPrice = tradeOrder.LimitPrice,
@@ -509,7 +509,7 @@ namespace BrokerInterfaceQuadaRo
                         {
                             Symbol = symbol,
                             AccountID = account.Name,
-                            Quantity = Convert.ToInt32(actions[0].Quantity),
+                            Quantity = actions[0].Quantity,
                             OrderType = OrderType(tradeType),
                             TradeAction = actions[0].TradeAction,
                             Route = "Intelligent",
@@ -552,7 +552,7 @@ namespace BrokerInterfaceQuadaRo
                                 {
                                     Symbol = symbol,
                                     AccountID = account.Name,
-                                    Quantity = Convert.ToInt32(actions[1].Quantity),
+                                    Quantity = actions[1].Quantity,
                                     OrderType = OrderType(tradeType),
                                     TradeAction = actions[1].TradeAction,
                                     Route = "Intelligent",

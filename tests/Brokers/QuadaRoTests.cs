@@ -131,7 +131,7 @@ namespace CyleNia.Tests.Brokers
         }
 
         [Fact]
-        public void StrategyOrders_SendAFractionalSizeAsItIs()
+        public void StrategyAndManualOrders_SendAFractionalSizeAsItIs()
         {
             using (Robot robot = new Robot(_master))
             {
@@ -146,6 +146,9 @@ namespace CyleNia.Tests.Brokers
 
                 var sent = JObject.Parse(_server.QuadaRo.Portfolio("alice"))["Data"][0]["BrokerOrders"];
                 Assert.Equal(0.5m, (decimal)Assert.Single(sent)["QuantityOrdered"]);
+
+                watched.Manager.SubmitOrder(watched.Account, "KITE", true, TradeType.Market, 0.5m);
+                Assert.Equal(0.5m, WaitFor(watched.Updates, o => o.Symbol == "KITE").Shares);
                 watched.Manager.Disconnect();
             }
         }
