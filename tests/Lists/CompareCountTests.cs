@@ -1,11 +1,14 @@
+using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml;
 using CyleNia.Tests.Alerts;
 using CyleNia.Tests.Support;
 using CyleNia.TIProGUI;
+using CyleNia.ZenbeLio;
 using Xunit;
 
 namespace CyleNia.Tests.Lists
@@ -28,6 +31,41 @@ namespace CyleNia.Tests.Lists
                 Chart chart = form.Controls.Find("chart1", true).OfType<Chart>().First();
                 Assert.True(Pump.Until(() => chart.Series["BullFastSeries"].Points.Any(point => point.YValues[0] > 0.1), 30));
                 Assert.All(chart.Series["BearFastSeries"].Points, point => Assert.True(point.YValues[0] < 0.001));
+            }
+        }
+
+        // Several alert batches land in one 60-second interval, then the interval closes. The share
+        // bar's running total (point 0 of "High") grows by each batch's own rate as it comes, and
+        // after the tick holds the interval's rate once (above its 0.0001 seed): the closed point of
+        // the bullish line.
+        [Fact]
+        public void ShareTotalHoldsEachIntervalsRateOnce()
+        {
+            XmlDocument layout = new XmlDocument();
+            layout.LoadXml("<WINDOW><SETTINGS BULLISH=\"form=1&amp;WN=Bull\" BEARISH=\"form=1&amp;MinPrice=100000&amp;WN=Bear\" SECONDS=\"60\" /></WINDOW>");
+            using (RunningStandIn standIn = new RunningStandIn())
+            using (CompareCount form = new CompareCount(standIn.Master))
+            {
+                form.Restore(layout.DocumentElement, true, false);
+                object bullish = typeof(CompareCount).GetField("_bullishSeries", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                StreamingAlerts provider = (StreamingAlerts)bullish.GetType().GetField("_dataProvider").GetValue(bullish);
+                int liveBatches = 0;
+                provider.StreamingAlertsData += (rows, source) =>
+                {
+                    if (rows.Any(row => row.GetAsString("HISTORICAL", "") != "1")) Interlocked.Increment(ref liveBatches);
+                };
+                form.Show();
+                Chart chart = form.Controls.Find("chart1", true).OfType<Chart>().First();
+                Assert.True(Pump.Until(() => Volatile.Read(ref liveBatches) >= 2, 30));
+                Series bullFast = chart.Series["BullFastSeries"];
+                Assert.Single(bullFast.Points);
+                Assert.True(bullFast.Points[0].YValues[0] > 0);
+                Assert.Equal(0.0001 + bullFast.Points[0].YValues[0], chart.Series["High"].Points[0].YValues[0], 9);
+
+                typeof(CompareCount).GetMethod("timer1_Tick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+                Assert.Single(bullFast.Points);
+                Assert.Equal(0.0001 + bullFast.Points[0].YValues[0], chart.Series["High"].Points[0].YValues[0], 9);
+                Assert.Equal(0.0001 + chart.Series["BearFastSeries"].Points[0].YValues[0], chart.Series["Low"].Points[0].YValues[0], 9);
             }
         }
 

@@ -86,7 +86,8 @@ namespace CyleNia.TIProGUI
 
             /// <summary>
             /// Runs for every batch of alerts. The rate for the current data point builds up in
-            /// _recentCount until StartNewDataPoint closes the point and resets it.
+            /// _recentCount until StartNewDataPoint closes the point and resets it. Only what this
+            /// batch adds goes to the share series, so it counts each alert once.
             /// </summary>
             private void dataProvider_StreamingAlertsData(List<RowData> data, StreamingAlerts source)
             {
@@ -150,6 +151,7 @@ namespace CyleNia.TIProGUI
                             }
                         }
 
+                        double previousCount = _recentCount;
                         // Turns the batch count into alerts per second for the interval, with the
                         // divisor never below 5. Example: 12 alerts with 10 s per point add 1.2;
                         // the same 12 with 2 s per point add 12 / 5 = 2.4.
@@ -176,7 +178,7 @@ namespace CyleNia.TIProGUI
                             series.UpdateLastPoint(_recentCount, currentTime, false);
                         }
 
-                        UpdateSumSeries(_recentCount);
+                        UpdateSumSeries(_recentCount - previousCount);
 
                         this._mainControl.CheckMinMax();
                     }
@@ -227,7 +229,8 @@ namespace CyleNia.TIProGUI
             /// <summary>
             /// Called on each timer tick. It closes the open point (freeze = true) with the
             /// interval's final rate, then resets the rate. The reset must come after CheckMinMax
-            /// so the percent line sees the final value.
+            /// so the percent line sees the final value. The share series already holds the
+            /// interval's rate, added batch by batch.
             /// </summary>
             public void StartNewDataPoint()
             {
@@ -240,8 +243,6 @@ namespace CyleNia.TIProGUI
                 {
                     series.UpdateLastPoint(_recentCount, currentTime, true);
                 }
-
-                UpdateSumSeries(_recentCount);
 
                 this._mainControl.CheckMinMax();
                 _recentCount = 0.0;
