@@ -606,9 +606,11 @@ namespace CyleNia.ZenbeLio {
         /// Expects to only be called when appropriate
         /// </summary>
         private void SendDeleteAllNow() {
-            // The flag is cleared before sending, and DeleteAllResponse sets it again if the reply
-            // fails.
+            // _needToSendDeleteAll is cleared before sending, and DeleteAllResponse sets it again if
+            // the reply fails. _sentDeleteAll holds list updates back until DeleteAllResponse clears
+            // it.
             _needToSendDeleteAll = false;
+            _sentDeleteAll = true;
             TalkWithServer talkWithServer = _connectionLifeCycle.GetServerConnection(true);
             talkWithServer.SendMessage(TalkWithServer.CreateMessage("command", "delete_all_lists"), DeleteAllResponse, false, null);
         }
